@@ -1,0 +1,25 @@
+using System.Windows.Controls;
+using Xceed.Wpf.Toolkit.PropertyGrid;
+using Xceed.Wpf.Toolkit.PropertyGrid.Editors;
+
+namespace CLApp.Modules.Validation.PropertyGridEditors
+{
+    /// <summary>
+    /// Interaction logic for ExportReplicateRatiosActionEditor.xaml
+    /// </summary>
+    public partial class ExportReplicateRatiosActionEditor : UserControl, ITypeEditor
+    {
+
+        public ExportReplicateRatiosActionEditor()
+        {
+            InitializeComponent();
+        }
+
+        public System.Windows.FrameworkElement ResolveEditor(PropertyItem propertyItem)
+        {
+            // The control itself is the editor; propertyItem is never read, so every call yields
+            // this same instance.
+            return this;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using CrossLink.Core.Domain.OMSSA;
+
+namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
+{
+    /// <summary>
+    /// scoreBeta chooses whether the beta peptide is scored as well.
+    /// </summary>
+    public interface IOMSSALikeScorer
+    {
+        (double, double, double) Score(OMSSALikeSpectrumParameters shared, OMSSALikeSpecificParameters specific, bool scoreBeta);
+    }
+}

@@ -1,0 +1,12 @@
+using HXApp.Core.Domain;
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace HXApp.Core.Events
+{
+    /// <summary>
+    /// Published when a result placeholder is added.
+    /// </summary>
+    public class ResultAddedEvent : PubSubEvent<ResultPlaceholder>
+    {
+    }
+}

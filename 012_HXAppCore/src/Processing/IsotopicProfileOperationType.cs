@@ -1,0 +1,12 @@
+namespace HXApp.Core.Processing
+{
+    /// <summary>
+    /// The kind of change made to an isotopic profile.
+    /// </summary>
+    public enum IsotopicProfileOperationType
+    {
+        Add,
+        Remove,
+        Replace,        
+    }
+}

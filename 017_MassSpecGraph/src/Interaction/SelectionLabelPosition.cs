@@ -1,0 +1,13 @@
+namespace MassSpecGraph.Interaction
+{
+    public enum SelectionLabelPosition
+    {
+        /// <summary>
+        /// Sets where the selection label sits.
+        /// </summary>
+        Left,
+        Top,
+        Right,
+        Bottom
+    }
+}

@@ -1,0 +1,205 @@
+using MassSpecGraph.Series.Visualization;
+using System.Windows;
+using MassSpecGraph.Series;
+using System.Windows.Shapes;
+using System.Windows.Media;
+using MassSpecGraph.Algorithm;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Runtime.CompilerServices;
+using MassSpecGraph.UI;
+
+namespace MassSpecGraph.Renderer
+{
+    class ScatterPlotRenderer : IRenderer
+    {
+        /// <summary>
+        /// Minimum point size in pixels, so that small points stay visible and clickable.
+        /// </summary>
+        private const double PointOverlapThreshold = 2.0;
+        private DataSeriesCollection dataSeries;
+        private Series.SeriesBase series;
+        private Canvas canvas;
+        private Size screenSize;
+
+        public ScatterPlotRenderer(Canvas canvas, DataSeriesCollection dataSeries)
+        {
+            this.dataSeries = dataSeries;
+            this.canvas = canvas;
+        }
+
+        public void Render(SeriesBase series, System.Windows.Size screenSize)
+        {
+            // These are kept in fields so the click handler and the visibility test can use them
+            // after Render returns.
+            this.series = series;
+            this.screenSize = screenSize;
+
+            DataRange visibleRangeX = dataSeries.VisibleXRange;
+            DataRange visibleRangeY = dataSeries.VisibleYRange;
+
+            if (series.Count > 0)
+            {
+                Brush pointColor = GetLineColor(series);
+                double pointThickness = GetLineThickness(series);
+
+                DataPoint dataPoint = series.GetDataPoint(0);
+                Point screenPoint = DataPointConverter.ToScreenPoint(dataPoint, visibleRangeX, visibleRangeY, screenSize);
+                // The first point is always drawn, even off screen. Every later point is drawn
+                // only when it falls within the plot area.
+                DrawPoint(pointColor, pointThickness, screenPoint, dataPoint);
+
+                for (int i = 0; i < series.Count - 1; i++)
+                {
+                    dataPoint = series.GetDataPoint(i + 1);
+                    screenPoint = DataPointConverter.ToScreenPoint(dataPoint, visibleRangeX, visibleRangeY, screenSize);
+                    if (IsPointWithinVisibleRange(screenPoint))
+                    {
+                        DrawPoint(pointColor, pointThickness, screenPoint, dataPoint);
+                    }
+                }
+            }
+        }
+
+        private void DrawPoint(Brush pointColor, double pointThickness, Point screenPoint, DataPoint dataPoint)
+        {
+            UIElement point;
+
+            // The cast throws if the series uses any visualization other than
+            // ScatterPlotVisualization.
+            switch (((ScatterPlotVisualization)series.VisualizationType).PointShape)
+            {
+                case PointShape.Diamond:
+                    point = DrawDiamond(pointColor, pointThickness, screenPoint, dataPoint);
+                    break;
+                case PointShape.Square:
+                    point = DrawSquare(pointColor, pointThickness, screenPoint, dataPoint);
+                    break;
+                case PointShape.Triangle:
+                    point = DrawTriangle(pointColor, pointThickness, screenPoint, dataPoint);
+                    break;
+                case PointShape.Circle:
+                default:
+                    point = DrawCircle(pointColor, pointThickness, screenPoint, dataPoint);
+                    break;
+            }
+
+            // A BasicShapeCachingCanvas takes shapes through AddElement; any other canvas gets
+            // them added as plain children.
+            BasicShapeCachingCanvas shapeCanvas = canvas as UI.BasicShapeCachingCanvas;
+            if (shapeCanvas != null)
+            {
+                shapeCanvas.AddElement(point);
+            }
+            else
+            {
+                canvas.Children.Add(point);
+            }
+        }
+
+        private UIElement DrawDiamond(Brush pointColor, double pointThickness, Point screenPoint, DataPoint dataPoint)
+        {
+            Polygon polygon = new Polygon() { StrokeThickness = 0, Fill = pointColor};
+            // Half the size is the distance from the centre to each vertex. A size of 6 at (50,50)
+            // gives a diamond from 47 to 53 on each axis.
+            double offset = pointThickness / 2;
+            polygon.Points.Add(new Point(screenPoint.X, screenPoint.Y - offset));
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y));
+            polygon.Points.Add(new Point(screenPoint.X, screenPoint.Y + offset));
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y));
+            polygon.MouseDown += new MouseButtonEventHandler(OnMouseDown); //adds the click event
+            // The data point in the Tag is what OnMouseDown reports and how RemoveEvents
+            // recognises point shapes.
+            polygon.Tag = dataPoint;
+            return polygon;
+        }
+
+        private UIElement DrawSquare(Brush pointColor, double pointThickness, Point screenPoint, DataPoint dataPoint)
+        {
+            Polygon polygon = new Polygon() { StrokeThickness = 0, Fill = pointColor };
+            double offset = pointThickness / 2;
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y - offset));
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y + offset));
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y + offset));
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y - offset));
+            polygon.MouseDown += new MouseButtonEventHandler(OnMouseDown); //adds the click event 
+            polygon.Tag = dataPoint;
+            return polygon;
+        }
+
+        private UIElement DrawTriangle(Brush pointColor, double pointThickness, Point screenPoint, DataPoint dataPoint)
+        {
+            Polygon polygon = new Polygon() { StrokeThickness = 0, Fill = pointColor };
+            double offset = pointThickness / 2;
+            polygon.Points.Add(new Point(screenPoint.X, screenPoint.Y - offset));
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y + offset));
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y + offset));
+            polygon.MouseDown += new MouseButtonEventHandler(OnMouseDown); //adds the click event  
+            polygon.Tag = dataPoint;
+            return polygon;
+        }
+
+        private UIElement DrawCircle(Brush pointColor, double pointThickness, Point screenPoint, DataPoint dataPoint)
+        {
+            double offset = pointThickness / 2;
+            Ellipse ellipse = new Ellipse() { Fill = pointColor, Width = pointThickness, Height = pointThickness };
+            ellipse.MouseDown += new MouseButtonEventHandler(OnMouseDown); //adds the click event 
+            ellipse.Tag = dataPoint;
+            // The ellipse is placed by its top-left corner, so it is shifted by half its size to
+            // centre it on the point.
+            Canvas.SetTop(ellipse, screenPoint.Y - offset);
+            Canvas.SetLeft(ellipse, screenPoint.X - offset);
+            return ellipse;
+        }
+
+        private void OnMouseDown(object sender, MouseButtonEventArgs e) // reports the clicked data point to the series
+        {
+            // Uses the series from the most recent Render, so when one renderer draws several
+            // series, a click is reported to the last series rendered.
+            series.OnDataSelectionChanged(((Shape)sender).Tag); 
+        }
+
+        private double GetLineThickness(SeriesBase series)
+        {
+            double pointThickness = ((ScatterPlotVisualization)series.VisualizationType).PointSize;
+
+            // A PointSize of 1 is raised to 2. The selected series then gets one extra pixel,
+            // making it 3.
+            pointThickness = pointThickness < PointOverlapThreshold ? PointOverlapThreshold : pointThickness;
+
+            if (dataSeries.SelectedSeries == series)
+                pointThickness = pointThickness + 1;
+
+            return pointThickness;
+        }
+
+        private Brush GetLineColor(SeriesBase series)
+        {
+            Brush brush = series.VisualizationType.Color.Clone();
+
+            if (dataSeries.SelectedSeries != null && series != dataSeries.SelectedSeries)
+                brush.Opacity = series.VisualizationType.DimmedPercentage;
+            else
+                brush.Opacity = 1.0;
+
+            return brush; //brush is the color 
+        }
+
+        private bool IsPointWithinVisibleRange(Point point)// if the point is within the visible range true 
+        {
+            return (point.X >= 0 && point.X <= screenSize.Width) &&
+                   (point.Y >= 0 && point.Y <= screenSize.Height);
+        }
+
+        public bool RemoveEvents(FrameworkElement element)
+        {
+            // Returns true for every element, data point or not, so the caller sees this element
+            // as handled.
+            if (element.Tag is DataPoint && (element is Rectangle || element is Polygon || element is Ellipse))
+            {
+                element.MouseDown -= new MouseButtonEventHandler(OnMouseDown); //removes the mouse click event
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace MassSpecGraph.Series
+{
+    public enum SeriesVisualizationType
+    {
+        /// <summary>
+        /// Chooses how a series is drawn.
+        /// </summary>
+        LinePlot,
+        ScatterPlot,
+        LineSegment
+    }
+}

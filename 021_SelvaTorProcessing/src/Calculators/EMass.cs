@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using SelvaTor.Core.Domain;
+
+namespace SelvaTor.Processing.Calculators
+{
+    public static class EMass
+    {
+        /// <summary>
+        /// Placeholder mass for gap entries and for convolution slots with zero total abundance, so
+        /// that adjacent list entries stay one nominal mass unit apart.
+        /// </summary>
+        private const double DUMMY_MASS = -1e7;
+        private static readonly object _staticLock = new object();
+        private static readonly string _dataPath;
+        private static readonly IReadOnlyDictionary<string, List<Isotope>> _map;
+
+        static EMass()
+        {
+            // The data file must sit next to this assembly, because a failed read here makes the
+            // type initializer fail on first use.
+            _dataPath = Path.Combine(Path.GetDirectoryName(Assembly.GetAssembly(typeof(EMass)).Location), "ISOTOPE.DAT");
+            // Setup static reference map.
+            if (_map == null)
+            {
+                lock (_staticLock)
+                    if (_map == null)
+                        _map = ReadIsotopes(_dataPath);
+            }
+        }
+
+        public static IList<MSPeak> Calculate(string formulaString, int charge, int significantDigits, double pruningLimit)
+        {
+            var formula = new MolecularFormula(formulaString);
+
+            return Calculate(formula, charge, significantDigits, pruningLimit);
+        }
+
+        public static IList<MSPeak> Calculate(MolecularFormula formula, int charge, int significantDigits, double pruningLimit)
+        {
+            // Start from a single zero-mass, unit-abundance entry, since convolving with it leaves
+            // any distribution unchanged.
+            var y1 = new List<Isotope>
+            {
+                new Isotope(0, 1)
+            };
+
+            foreach (var element in formula.Elements)
+            {
+                // Throws KeyNotFoundException for symbols absent from the data file.
+                var v3 = _map[element.Symbol].ToList();
+                var isotopesList = new List<List<Isotope>> {v3};
+                // Atom counts are truncated to whole numbers.
+                var index1 = (int) formula[element];
+                var index2 = 0;
+                // Square-and-multiply over the atom count: isotopesList[k] holds the distribution
+                // for 2^k atoms, and each set bit is folded into the result. For 5 atoms (binary
+                // 101) the 1-atom and 4-atom distributions are used.
+                while (index1 > 0)
+                {
+                    var count = isotopesList.Count;
+                    if (index2 == count)
+                    {
+                        isotopesList.Add(new List<Isotope>());
+                        Convolute(isotopesList[index2], isotopesList[index2 - 1], isotopesList[index2 - 1]);
+                        Prune(isotopesList[index2], pruningLimit);
+                    }
+                    if ((index1 & 1) > 0)
+                    {
+                        var isotopes = new List<Isotope>();
+                        Convolute(isotopes, y1, isotopesList[index2]);
+                        Prune(isotopes, pruningLimit);
+                        y1 = isotopes;
+                    }
+                    index1 >>= 1;
+                    ++index2;
+                }
+            }
+            // Heights are rescaled so the tallest peak is 100.
+            var maxIntensity = y1.Max(isotope => isotope.Abundance);
+            for (var delta = 0; delta < y1.Count; ++delta)
+            {
+                var isotope = y1[delta];
+                // Converts neutral mass to m/z, so 1000 at charge +2 gives 500 minus one electron
+                // mass, while charge 0 keeps the neutral mass.
+                if (charge > 0)
+                    isotope.Mass = isotope.Mass / charge - Element.ElectronMass;
+                else if (charge < 0)
+                    isotope.Mass = isotope.Mass / -charge + Element.ElectronMass;
+                isotope.Abundance = 100.0 * isotope.Abundance / maxIntensity;
+            }
+
+            // Cutoff is on the 0 to 100 scale, so 6 digits gives 5e-7.
+            var significantLimit = Math.Pow(10, -significantDigits) / 2.0;
+            var peaks = y1.Where(isotope => isotope.Abundance != DUMMY_MASS && isotope.Abundance >= significantLimit).Select(isotope => isotope.ToPeak).ToList();
+            return peaks;
+        }
+
+
+        /// <summary>
+        /// Result is cleared first, so it must not be the same list as g or f. Entry k sums every
+        /// g[i]*f[k-i] pair, giving count(g)+count(f)-1 entries, and its mass is the
+        /// abundance-weighted mean of the pair masses.
+        /// </summary>
+        internal static void Convolute(List<Isotope> result, List<Isotope> g, List<Isotope> f)
+        {
+            result.Clear();
+            if (g.Count == 0 || f.Count == 0)
+                return;
+            var count1 = g.Count;
+            var count2 = f.Count;
+            for (var index1 = 0; index1 < count1 + count2 - 1; ++index1)
+            {
+                double num1 = 0, num2 = 0;
+                var num3 = index1 < count2 - 1 ? 0 : index1 - count2 + 1;
+                int val1 = index1 < count1 - 1 ? index1 : count1 - 1;
+                for (var index2 = num3; index2 <= val1; ++index2)
+                {
+                    var d = g[index2].Abundance * f[index1 - index2].Abundance;
+                    var v2 = g[index2].Mass + f[index1 - index2].Mass;
+                    num1 += d;
+                    num2 += d * v2;
+                }
+                var isotope = new Isotope(DUMMY_MASS, num1);
+                // With zero total abundance the slot keeps the placeholder mass.
+                if (num1 != 0.0)
+                    isotope.Mass = num2 / num1;
+                isotope.Abundance = num1;
+                result.Add(isotope);
+            }
+        }
+
+        /// <summary>
+        /// Trims only leading and trailing entries at or below the limit, keeping interior ones so
+        /// the one-unit spacing holds.
+        /// </summary>
+        internal static void Prune(List<Isotope> isotopes, double limit)
+        {
+            int count;
+            for (count = 0; count <= isotopes.Count - 1 && isotopes[count].Abundance <= limit; ++count) { }
+            int num;
+            for (num = isotopes.Count - 1; num >= 0 && isotopes[num].Abundance <= limit; --num) { }
+            if (num < isotopes.Count - 1)
+                isotopes.RemoveRange(num + 1, isotopes.Count - num - 1);
+            if (count <= 0)
+                return;
+            isotopes.RemoveRange(0, count);
+        }
+
+        /// <summary>
+        /// Passed by ref because Array.Resize replaces the array.
+        /// </summary>
+        internal static void Prune(ref Isotope[] isotopes, double limit)
+        {
+            int num1;
+            for (num1 = 0; num1 <= isotopes.Length - 1 && isotopes[num1].Abundance <= limit; ++num1) { }
+            int num2;
+            for (num2 = isotopes.Length - 1; num2 >= 0 && isotopes[num2].Abundance <= limit; --num2) { }
+            int length = num2 - num1 + 1;
+            Array.Copy(isotopes, num1, isotopes, 0, length);
+            Array.Resize(ref isotopes, length);
+        }
+
+        /// <summary>
+        /// A line whose first token is not a number starts a new element, and numeric lines give
+        /// mass then abundance for the current element. A repeated symbol throws on Add.
+        /// </summary>
+        internal static IReadOnlyDictionary<string, List<Isotope>> ReadIsotopes(string path)
+        {
+            var symbol = string.Empty;
+            var dictionary = new Dictionary<string, List<Isotope>>();
+            foreach (var rawLine in File.ReadAllLines(path).Where(l => !string.IsNullOrWhiteSpace(l?.Trim())))
+            {
+                var line = rawLine.Split().Select(l => l.Trim()).Where(l => !string.IsNullOrWhiteSpace(l)).ToArray();
+                double mass;
+                if (!double.TryParse(line[0], out mass))
+                {
+                    symbol = line[0];
+                    dictionary.Add(symbol, new List<Isotope>());
+                }
+                else
+                {
+                    var isotopes = dictionary[symbol];
+                    if (isotopes.Count > 0)
+                    {
+                        var mass1 = isotopes.Last().Mass;
+                        // Fills skipped nominal masses with zero-abundance placeholders, so masses
+                        // 16 then 18 give (int)(2-0.5)=1 gap entry.
+                        var dummyCount = (int)(mass - mass1 - 0.5);
+                        for (var index2 = 0; index2 < dummyCount; ++index2)
+                            isotopes.Add(new Isotope(DUMMY_MASS, 0));
+                    }
+                    isotopes.Add(new Isotope(mass, double.Parse(line[1])));
+                }
+            }
+            return dictionary;
+        }
+    }
+
+    [System.Diagnostics.DebuggerDisplay("Mass = {Mass} Abundance = {Abundance}")]
+    internal class Isotope
+    {
+        public Isotope(double mass, double abundance)
+        {
+            Mass = mass;
+            Abundance = abundance;
+        }
+
+        public double Mass { get; set; }
+        public double Abundance { get; set; }
+        public MSPeak ToPeak => new MSPeak(Mass, Abundance, 0, 0, 0);
+    }
+}
