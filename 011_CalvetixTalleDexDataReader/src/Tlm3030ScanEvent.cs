@@ -140,6 +140,11 @@ namespace Calvetix.TalleDex.DataReader
             nTotalSize += sizeof(Int16);        // デバイスID
             nTotalSize += _stTLM3030EventParameter.SerializeLocalLength();
             nTotalSize += _stTLM3030ScanParameter.SerializeLocalLength();
+            for (int ch = 0; ch < 2; ch++)
+            {
+                nTotalSize += _objAnalogParameter[ch].SerializeLocalLength();
+            }
+            nTotalSize += _objScanSurveyCondition.SerializeLocalLength();
             return nTotalSize;
         }
     }

@@ -237,6 +237,14 @@ namespace Calvetix.TalleDex.DataReader
             nTotalSize += _stTLM3030EventParameter.SerializeLocalLength();
             nTotalSize += _stTLM3030SIMParameter.SerializeLocalLength();
             nTotalSize += sizeof(Int16);        // 実際の_arraySIMChannelsの数
+            for (int i = 0; i < _arraySIMChannels.Count; i++)
+            {
+                nTotalSize += _arraySIMChannels[i].SerializeLocalLength();
+            }
+            for (int ch = 0; ch < 2; ch++)
+            {
+                nTotalSize += _objAnalogParameter[ch].SerializeLocalLength();
+            }
             return nTotalSize;
         }
 

@@ -58,6 +58,8 @@ namespace Calvetix.TalleDex.DataReader
         public void SetByteStream(BinaryReader reader)
         {
             uint ulID = reader.ReadUInt32();
+            _arrayMCTable.Clear();
+            _arrayMICTable.Clear();
 
             // Version 1 differs from version 0 only in the body size, which is skipped.
             if (ulID == 1)
@@ -68,7 +70,7 @@ namespace Calvetix.TalleDex.DataReader
                 _wUsedFlag = reader.ReadUInt16();
 
                 // Masking times are a 16-bit count followed by that many 32-bit values in seconds.
-                // The lists are not cleared first, so reading into a used object appends.
+                // The lists are cleared first, so reading into a used object replaces them.
                 Int16 nCount1 = reader.ReadInt16();
                 for (int i = 0; i < nCount1; i++)
                 {
