@@ -718,10 +718,10 @@ namespace CLApp.Modules.Validation.Controls
                 {
                     case SelectionDirection.None:
                         break;
-                    case SelectionDirection.Add:
+                    case SelectionDirection.LeftToRight:
                         newRanges = Range.AddAndMerge(currentRanges, deltaRange);
                         break;
-                    case SelectionDirection.Delete:
+                    case SelectionDirection.RightToLeft:
                         newRanges = Range.RemoveAndMerge(currentRanges, deltaRange);
                         break;
                     default:

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using CrossLink.Core.Domain;
 using CrossLink.Modules.Validation.Controls;
-using MassSpecGraph.Core;
 using MassSpecGraph.Series;
 using MassSpecGraph.Series.Visualization;
 

@@ -11,7 +11,6 @@ using CrossLink.Core.Domain;
 using CrossLink.Modules.Validation.Controls;
 using CrossLink.Modules.Validation.Controls.RetentionTimeNormalizationControl;
 using CrossLink.Processing.Steps;
-using MassSpecGraph.Core;
 using MassSpecGraph.Series;
 using MassSpecGraph.Series.Math;
 using MassSpecGraph.Series.Visualization;

@@ -638,7 +638,7 @@ namespace HXApp.Modules.Validation.Controls
                         lowerAnnotation.AnnotationClick += OnSwathWindowMinAnnotationClicked;
                         spectrum.GraphControl.XAxis.Annotations.Add(lowerAnnotation);
 
-                        var upperAnnotation = new DotAnnotation(Colors.Red, PointShape.Rectangle, 10, bin.Maximum);
+                        var upperAnnotation = new DotAnnotation(Colors.Red, PointShape.Square, 10, bin.Maximum);
                         upperAnnotation.AnnotationClick += OnSwathWindowMaxAnnotationClicked;
                         spectrum.GraphControl.XAxis.Annotations.Add(upperAnnotation);
                     }
@@ -658,7 +658,7 @@ namespace HXApp.Modules.Validation.Controls
                         }
                         if (visibleRange.ContainsValue(bin.Maximum))
                         {
-                            var upperAnnotation = new DotAnnotation(Colors.Gray, PointShape.Rectangle, 10, bin.Maximum);
+                            var upperAnnotation = new DotAnnotation(Colors.Gray, PointShape.Square, 10, bin.Maximum);
                             upperAnnotation.AnnotationClick += OnSwathWindowMaxAnnotationClicked;
                             spectrum.GraphControl.XAxis.Annotations.Add(upperAnnotation);
                         }

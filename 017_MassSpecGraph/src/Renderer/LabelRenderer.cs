@@ -10,7 +10,6 @@ using System.Windows.Media;
 using MassSpecGraph.Series.Label;
 using MassSpecGraph.Label;
 using System.Windows.Shapes;
-using MassSpecGraph.Algorithm;
 using MassSpecGraph.UI;
 
 namespace MassSpecGraph.Renderer

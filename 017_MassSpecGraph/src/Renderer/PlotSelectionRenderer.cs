@@ -1,7 +1,6 @@
 using MassSpecGraph.Series;
 using System.Windows;
 using System.Windows.Shapes;
-using MassSpecGraph.Algorithm;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Input;

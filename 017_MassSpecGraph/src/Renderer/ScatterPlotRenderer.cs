@@ -3,7 +3,6 @@ using System.Windows;
 using MassSpecGraph.Series;
 using System.Windows.Shapes;
 using System.Windows.Media;
-using MassSpecGraph.Algorithm;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Runtime.CompilerServices;
@@ -78,6 +77,15 @@ namespace MassSpecGraph.Renderer
                 case PointShape.Triangle:
                     point = DrawTriangle(pointColor, pointThickness, screenPoint, dataPoint);
                     break;
+                case PointShape.Cross:
+                    point = DrawCross(pointColor, pointThickness, screenPoint, dataPoint);
+                    break;
+                case PointShape.HorizontalLine:
+                    point = DrawHorizontalLine(pointColor, pointThickness, screenPoint, dataPoint);
+                    break;
+                case PointShape.None:
+                    // Invisible marker: nothing is drawn for the point.
+                    return;
                 case PointShape.Circle:
                 default:
                     point = DrawCircle(pointColor, pointThickness, screenPoint, dataPoint);
@@ -135,6 +143,39 @@ namespace MassSpecGraph.Renderer
             polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y + offset));
             polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y + offset));
             polygon.MouseDown += new MouseButtonEventHandler(OnMouseDown); //adds the click event  
+            polygon.Tag = dataPoint;
+            return polygon;
+        }
+
+        private UIElement DrawCross(Brush pointColor, double pointThickness, Point screenPoint, DataPoint dataPoint)
+        {
+            // Both diagonals are traced as the outline of a polygon with no area (corner, centre,
+            // next corner, centre, ...), so the polygon's stroke draws an X.
+            Polygon polygon = new Polygon() { StrokeThickness = System.Math.Max(1.0, pointThickness / 5), Stroke = pointColor, Fill = Brushes.Transparent };
+            double offset = pointThickness / 2;
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y - offset));
+            polygon.Points.Add(screenPoint);
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y - offset));
+            polygon.Points.Add(screenPoint);
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y + offset));
+            polygon.Points.Add(screenPoint);
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y + offset));
+            polygon.Points.Add(screenPoint);
+            polygon.MouseDown += new MouseButtonEventHandler(OnMouseDown); //adds the click event
+            polygon.Tag = dataPoint;
+            return polygon;
+        }
+
+        private UIElement DrawHorizontalLine(Brush pointColor, double pointThickness, Point screenPoint, DataPoint dataPoint)
+        {
+            // A bar PointSize wide and 2 pixels high, centred on the point.
+            Polygon polygon = new Polygon() { StrokeThickness = 0, Fill = pointColor };
+            double offset = pointThickness / 2;
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y - 1));
+            polygon.Points.Add(new Point(screenPoint.X - offset, screenPoint.Y + 1));
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y + 1));
+            polygon.Points.Add(new Point(screenPoint.X + offset, screenPoint.Y - 1));
+            polygon.MouseDown += new MouseButtonEventHandler(OnMouseDown); //adds the click event
             polygon.Tag = dataPoint;
             return polygon;
         }

@@ -68,6 +68,17 @@ namespace MassSpecGraph.Series.Annotation
                 case PointShape.Triangle:
                     DrawTriangle(drawingContext, screenX);
                     break;
+                case PointShape.Inverted_Triangle:
+                    DrawInvertedTriangle(drawingContext, screenX);
+                    break;
+                case PointShape.InvertedDome:
+                    DrawInvertedDome(drawingContext, screenX);
+                    break;
+                case PointShape.Cross:
+                    DrawCross(drawingContext, screenX);
+                    break;
+                case PointShape.None:
+                    break;
                 case PointShape.Circle:
                 // Any unlisted shape falls back to a circle.
                 default:
@@ -133,6 +144,47 @@ namespace MassSpecGraph.Series.Annotation
             var geometry = new PathGeometry(new[] {figure});
 
             drawingContext.DrawGeometry(new SolidColorBrush(color), new Pen(Brushes.Transparent, 0), geometry);
+        }
+
+        private void DrawInvertedTriangle(DrawingContext drawingContext, double screenX)
+        {
+            var halfSize = size / 2.0;
+            var lineSegments = new[]
+            {
+                new LineSegment(new Point(screenX + halfSize, LineOffset - halfSize), true),
+                new LineSegment(new Point(screenX, LineOffset + halfSize), true)
+            };
+
+            // Base at the top and apex at the bottom, pointing down at the axis value.
+            var figure = new PathFigure(new Point(screenX - halfSize, LineOffset - halfSize), lineSegments, true);
+            var geometry = new PathGeometry(new[] {figure});
+
+            drawingContext.DrawGeometry(new SolidColorBrush(color), new Pen(Brushes.Transparent, 0), geometry);
+        }
+
+        private void DrawInvertedDome(DrawingContext drawingContext, double screenX)
+        {
+            var halfSize = size / 2.0;
+            var lineSegments = new PathSegment[]
+            {
+                new LineSegment(new Point(screenX + halfSize, LineOffset - halfSize), true),
+                new ArcSegment(new Point(screenX - halfSize, LineOffset - halfSize), new Size(halfSize, halfSize), 0, false, SweepDirection.Clockwise, true)
+            };
+
+            // Flat edge at the top and a half circle below it, bulging down towards the axis value.
+            var figure = new PathFigure(new Point(screenX - halfSize, LineOffset - halfSize), lineSegments, true);
+            var geometry = new PathGeometry(new[] {figure});
+
+            drawingContext.DrawGeometry(new SolidColorBrush(color), new Pen(Brushes.Transparent, 0), geometry);
+        }
+
+        private void DrawCross(DrawingContext drawingContext, double screenX)
+        {
+            var halfSize = size / 2.0;
+            var pen = new Pen(new SolidColorBrush(color), System.Math.Max(1.0, size / 5.0));
+
+            drawingContext.DrawLine(pen, new Point(screenX - halfSize, LineOffset - halfSize), new Point(screenX + halfSize, LineOffset + halfSize));
+            drawingContext.DrawLine(pen, new Point(screenX - halfSize, LineOffset + halfSize), new Point(screenX + halfSize, LineOffset - halfSize));
         }
     }
 }

@@ -8,6 +8,11 @@ namespace MassSpecGraph.Series.Visualization
         Circle,
         Diamond,
         Square,
-        Triangle  
+        Triangle,
+        Inverted_Triangle,
+        InvertedDome,
+        Cross,
+        HorizontalLine,
+        None
     }
 }
