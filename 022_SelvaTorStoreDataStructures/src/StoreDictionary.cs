@@ -60,7 +60,7 @@ namespace SelvaTor.Store.DataStructures
 
         public bool TryRemove(K k, out V v)
         {
-            v = (V)_table.Get(k);
+            v = _table.Get(k) is V found ? found : default(V);
             return _table.Remove(k);
         }
 
@@ -68,17 +68,18 @@ namespace SelvaTor.Store.DataStructures
         {
             // Stays val unless the factory runs, in which case the factory's result is returned.
             V inserted = val;
-            _table.GetOrPut(key, (t, k, o) =>
+            var old = _table.GetOrPut(key, (t, k, o) => val, null, out var result);
+            if (result != PutResult.Inserted)
             {
-                inserted = updateValueFactory(k, (V) o);
-                return inserted;
-            }, null, out var _);
+                inserted = updateValueFactory(key, (V) old);
+                _table.Put(key, inserted);
+            }
             return inserted;
         }
 
         public V GetOrAdd(K key, V value)
         {
-            return default(V); 
+            return (V) _table.GetOrPut(key, (t, k, o) => value, null, out _);
         }
         
         // ICollection interface supported methods
@@ -111,6 +112,7 @@ namespace SelvaTor.Store.DataStructures
         {
             using (var enumerator = _table.AsEnumerable(true).GetEnumerator())
             {
+                enumerator.MoveNext();
                 for (var i = arrayIndex; i < array.Length; i++)
                 {
                     if (enumerator.Current == null)
@@ -142,7 +144,7 @@ namespace SelvaTor.Store.DataStructures
         }
 
         /// <summary>
-        /// Only Add, Remove(K) and Clear check this flag.
+        /// Only Add, Remove(K), Clear and the indexer's set check this flag.
         /// </summary>
         public bool IsReadOnly { get; set; }
 
@@ -210,9 +212,15 @@ namespace SelvaTor.Store.DataStructures
                 TryGetValue(k, out v);
                 return v; 
             }
-            // Assignment goes through Add, so setting an existing key throws, as does any set
-            // while read-only.
-            set { Add(k, value); }
+            // Assignment adds the key or replaces its value; any set while read-only throws.
+            set
+            {
+                if (IsReadOnly)
+                {
+                    throw new ArgumentException("Cannot add to a read-only dictionary.");
+                }
+                _table.Put(k, value);
+            }
         }
 
 

@@ -37,7 +37,7 @@ namespace SelvaTor.UI.Controls
         {
         }
 
-        public MSPeakLabel(double x, double y, string label, string chargeLabel, bool includeMassLabel, Color color, object data)
+        public MSPeakLabel(double x, double y, string label, string chargeLabel, bool includeMassLabel, Color color, object data = null)
             :this(x, y, label, chargeLabel, includeMassLabel, color, Colors.Transparent, Colors.LightGray, data, null)
         { 
         }
@@ -47,7 +47,7 @@ namespace SelvaTor.UI.Controls
         {
         }
 
-        public MSPeakLabel(double x, double y, string label, string chargeLabel, bool includeMassLabel, Color foregroundColor, Color backgroundColor, Color selectedColor, object data, IDictionary<string, EventHandler> menuItems)
+        public MSPeakLabel(double x, double y, string label, string chargeLabel, bool includeMassLabel, Color foregroundColor, Color backgroundColor, Color selectedColor, object data = null, IDictionary<string, EventHandler> menuItems = null)
             : base(x, y)
         { 
             _label = label;

@@ -723,7 +723,7 @@ namespace CrossLink.Modules.Validation.Controls
                     {
                         contextMenuOptions = new Dictionary<string, EventHandler> { { "Remove Fragment", OnRemoveFragment } };
                     }
-                    var peak = new MSPeakLabel(fragmentPeaks[item].MZ, fragmentPeaks[item].Intensity, item.IdentifierLabel, item.ChargeLabel, false, innerColor, data: item, contextMenuOptions: contextMenuOptions);
+                    var peak = new MSPeakLabel(fragmentPeaks[item].MZ, fragmentPeaks[item].Intensity, item.IdentifierLabel, item.ChargeLabel, false, innerColor, data: item, menuItems: contextMenuOptions);
                     peak.IsHighlighted = _showHiddenFragments;
                     series.PeakList.Add(peak);
                     var tooltip = GenerateToolTipForFragment(item.IdentifierLabel, item.ChargeLabel, includeMass: true, data, new List<MSPeak> { fragmentPeaks[item] }, item.TheoreticalIsotopicProfile.GetIsotopesPastMaximumUpToPercentIntensityCutoff(5), innerColor);

@@ -450,6 +450,7 @@ namespace HXApp.Modules.Validation.Views
         {
             var window = new SettingsWindow(this._settingsViewModel);
             window.ShowDialog();
+            this._settingsViewModel.Save();
         }
 
         /// <summary>

@@ -147,10 +147,10 @@ namespace Proteomics.Modules.Results.Views
                     {
                         ChromatographicPeak chromatographPeak = ViewModel.XICPeaks[j];
                         var label = new MSPeakLabel(
-                            mz: chromatographPeak.RT, intensity: chromatographPeak.Intensity,
-                            text: string.Empty, chargeString: string.Empty,
-                            isOffsetEnabled: true,
-                            textColor: peakLabelTextColor, backgroundColor: peakLabelBackgroundColor, borderColor: peakLabelBorderColor)
+                            x: chromatographPeak.RT, y: chromatographPeak.Intensity,
+                            label: string.Empty, chargeLabel: string.Empty,
+                            includeMassLabel: true,
+                            foregroundColor: peakLabelTextColor, backgroundColor: peakLabelBackgroundColor, selectedColor: peakLabelBorderColor)
                         {
                             IsHighlighted = false,
                         };
@@ -196,10 +196,10 @@ namespace Proteomics.Modules.Results.Views
                     {
                         MSPeak spectrumPeak = ViewModel.MS1Peaks[j];
                         var label = new MSPeakLabel(
-                            mz: spectrumPeak.MZ, intensity: spectrumPeak.Intensity,
-                            text: string.Empty, chargeString: string.Empty,
-                            isOffsetEnabled: true,
-                            textColor: peakLabelTextColor, backgroundColor: peakLabelBackgroundColor, borderColor: peakLabelBorderColor)
+                            x: spectrumPeak.MZ, y: spectrumPeak.Intensity,
+                            label: string.Empty, chargeLabel: string.Empty,
+                            includeMassLabel: true,
+                            foregroundColor: peakLabelTextColor, backgroundColor: peakLabelBackgroundColor, selectedColor: peakLabelBorderColor)
                         {
                             IsHighlighted = false,
                         };
@@ -286,10 +286,10 @@ namespace Proteomics.Modules.Results.Views
                     {
                         MSPeak spectrumPeak = this.ViewModel.MS2Peaks[j];
                         var label = new MSPeakLabel(
-                            mz: spectrumPeak.MZ, intensity: spectrumPeak.Intensity,
-                            text: string.Empty, chargeString: string.Empty,
-                            isOffsetEnabled: true,
-                            textColor: peakLabelTextColor, backgroundColor: peakLabelBackgroundColor, borderColor: peakLabelBorderColor)
+                            x: spectrumPeak.MZ, y: spectrumPeak.Intensity,
+                            label: string.Empty, chargeLabel: string.Empty,
+                            includeMassLabel: true,
+                            foregroundColor: peakLabelTextColor, backgroundColor: peakLabelBackgroundColor, selectedColor: peakLabelBorderColor)
                         {
                             IsHighlighted = false,
                         };
@@ -304,11 +304,11 @@ namespace Proteomics.Modules.Results.Views
                         MSPeak spectrumPeak = this.ViewModel.FragmentLabels[j].Item1;
                         FragmentIon fragment = this.ViewModel.FragmentLabels[j].Item2;
                         var label = new MSPeakLabel(
-                            mz: spectrumPeak.MZ, intensity: spectrumPeak.Intensity,
-                            text: GetFragmentLabel(fragment),
-                            chargeString: GetChargeSymbol(fragment.Charge),
-                            isOffsetEnabled: true,
-                            textColor: this.ViewModel.IsTransition(fragment) ? labelColor : noTransitionPeakLabelColor, backgroundColor: peakLabelColor, borderColor: peakLineColor)
+                            x: spectrumPeak.MZ, y: spectrumPeak.Intensity,
+                            label: GetFragmentLabel(fragment),
+                            chargeLabel: GetChargeSymbol(fragment.Charge),
+                            includeMassLabel: true,
+                            foregroundColor: this.ViewModel.IsTransition(fragment) ? labelColor : noTransitionPeakLabelColor, backgroundColor: peakLabelColor, selectedColor: peakLineColor)
                         {
                             IsHighlighted = true,
                         };
