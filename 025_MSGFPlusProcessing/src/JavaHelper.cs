@@ -51,7 +51,7 @@ namespace MSGFPlus.Processing
                 // hence only stderr is redirected.
                 Process process = Process.Start(new ProcessStartInfo
                 {
-                    FileName = "java.exe",
+                    FileName = Properties.Settings.Default.JavaPath,
                     Arguments = @" -version",
                     RedirectStandardError = true,
                     UseShellExecute = false

@@ -4,6 +4,7 @@ using MSGFPlus.Processing.Events;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -25,7 +26,7 @@ namespace MSGFPlus.Processing
         public const string DecoyTag = "XXX";
         public const string DecoyDatabaseFileTag = ".revCat";
 
-        private const string JavaExe = "java.exe";
+        private static string JavaExe => Properties.Settings.Default.JavaPath;
         private const string MSGFPlusJar = "MSGFPlus.jar";
         private const string BuildSAClass = "edu.ucsd.msjava.msdbsearch.BuildSA";
         private const string MzIDToTsvClass = "edu.ucsd.msjava.ui.MzIDToTsv";
@@ -122,7 +123,7 @@ namespace MSGFPlus.Processing
 
         /// <summary>
         /// Throws JavaRuntimeNotFoundException before starting anything if the detected Java is
-        /// older than 1.6.
+        /// older than 9, the first to take --add-opens.
         /// </summary>
         public void ExecuteSearch(string spectrumFilePath, string databaseFilePath, string modificationFilePath, string outputMzIdFilePath)
         {
@@ -260,7 +261,7 @@ namespace MSGFPlus.Processing
                     var match = regex.Match(data);
                     if (match.Success)
                     {
-                        _searchOutputTracer.ThreadEValueProgress[threadNum] = double.Parse(match.Groups["progress"].Value);
+                        _searchOutputTracer.ThreadEValueProgress[threadNum] = double.Parse(match.Groups["progress"].Value, CultureInfo.InvariantCulture);
                     }
                 }
                 else if (data.Contains("Database search finished"))
@@ -273,7 +274,7 @@ namespace MSGFPlus.Processing
                     var match = regex.Match(data);
                     if (match.Success)
                     {
-                        _searchOutputTracer.ThreadSearchProgress[threadNum] = double.Parse(match.Groups["progress"].Value);
+                        _searchOutputTracer.ThreadSearchProgress[threadNum] = double.Parse(match.Groups["progress"].Value, CultureInfo.InvariantCulture);
                     }
                 }
                 else if (data.Contains("Preprocessing spectra finished"))
@@ -313,15 +314,16 @@ namespace MSGFPlus.Processing
         }
 
         /// <summary>
-        /// Compares the detected runtime against 1.6; versions below it throw.
+        /// Compares the detected runtime against 9, since every command passes --add-opens;
+        /// versions below it throw.
         /// </summary>
         private static void CheckJavaVersion()
         {
-            var required = new Version(1, 6);
+            var required = new Version(9, 0);
             
             if (JavaHelper.JavaRuntimeVersion < required)
             {
-                throw new JavaRuntimeNotFoundException("Java version 1.6 or greater is required. Download and intall the latest Java Runtime Environment 64-bit (JRE) version from https://java.com/en/download/manual.jsp");
+                throw new JavaRuntimeNotFoundException("Java version 9 or greater is required. Download and intall the latest Java Runtime Environment 64-bit (JRE) version from https://java.com/en/download/manual.jsp");
             }
         }
 

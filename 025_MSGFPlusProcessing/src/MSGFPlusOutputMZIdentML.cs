@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.IO;
 using System.Runtime.Serialization;
+using System.Globalization;
 
 namespace MSGFPlus.Processing
 {
@@ -87,7 +88,7 @@ namespace MSGFPlus.Processing
 
                 // A missing retention time leaves zero rather than NaN, so the NaN check below
                 // only guards explicit NaN text.
-                double.TryParse(tsm.cvParam.FirstOrDefault(x => x.accession == "MS:1000016")?.value, out double retentionTime);
+                double.TryParse(tsm.cvParam.FirstOrDefault(x => x.accession == "MS:1000016")?.value, NumberStyles.Float, CultureInfo.InvariantCulture, out double retentionTime);
                 
                 var retentionTimeUnit = tsm.cvParam.FirstOrDefault(x => x.accession == "MS:1000016")?.unitName;
 
@@ -116,44 +117,44 @@ namespace MSGFPlus.Processing
                         out int denovoScore);
                     
                     double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:SpecEValue")?.value, 
-                        out double specEValue);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double specEValue);
                     double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:EValue")?.value, 
-                        out double eValue);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double eValue);
                     double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:QValue")?.value, 
-                        out double qValue);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double qValue);
                     double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:PepQValue")?.value, 
-                        out double pepQValue);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double pepQValue);
 
                     int.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "IsotopeError")?.value, 
                         out int isotopeError);
                     string? fragmentationMethod = tspm.userParam.FirstOrDefault(x => x.name == "AssumedDissociationMethod")?.value;
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "ExplainedIonCurrentRatio")?.value, 
-                        out double explainedIonRatio);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double explainedIonRatio);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "NTermIonCurrentRatio")?.value, 
-                        out double nTermIonRatio);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double nTermIonRatio);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "CTermIonCurrentRatio")?.value, 
-                        out double cTermIonRatio);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double cTermIonRatio);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MS2IonCurrent")?.value, 
-                        out double ms2IonCurrent);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double ms2IonCurrent);
                     int.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "NumMatchedMainIons")?.value, 
                         out int numMatchedMainIons);
 
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanErrorAll")?.value, 
-                        out double meanErrorAll);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double meanErrorAll);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevErrorAll")?.value, 
-                        out double stdevErrorAll);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevErrorAll);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanErrorTop7")?.value,
-                        out double meanErrorTop7);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double meanErrorTop7);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevErrorTop7")?.value,
-                        out double stdevErrorTop7);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevErrorTop7);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanRelErrorAll")?.value,
-                        out double meanRelErrorAll);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double meanRelErrorAll);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevRelErrorAll")?.value,
-                        out double stdevRelErrorAll);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevRelErrorAll);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanRelErrorTop7")?.value,
-                        out double meanRelErrorTop7);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double meanRelErrorTop7);
                     double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevRelErrorTop7")?.value,
-                        out double stdevRelErrorTop7);
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevRelErrorTop7);
 
                     // The peptide, its modifications and its sequence are shared by every evidence
                     // row produced for this item.
@@ -166,10 +167,10 @@ namespace MSGFPlus.Processing
                     {
                         foreach (ModificationType mod in peptidePair.Item1.Modification)
                         {
-                            // mzIdentML locations are 1-based with 0 for the N-terminus, so
-                            // subtracting one gives 0-based residue indices and -1 for an
-                            // N-terminal mod.
-                            mods.Add(new Tuple<int, double>(mod.location - 1, (double)mod.monoisotopicMassDelta));
+                            // mzIdentML locations are 1-based with 0 for the N-terminus and
+                            // length + 1 for the C-terminus, so subtracting one gives 0-based
+                            // residue indices, and terminal mods go on the first or last residue.
+                            mods.Add(new Tuple<int, double>(Math.Min(Math.Max(mod.location - 1, 0), peptideSequence.Length - 1), (double)mod.monoisotopicMassDelta));
                         }
                     }
 

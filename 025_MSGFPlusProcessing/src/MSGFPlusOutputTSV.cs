@@ -83,7 +83,7 @@ namespace MSGFPlus.Processing
                     psm.SpecEValue = record.SpecEValue;
                     psm.EValue = record.EValue;
                     psm.QValue = record.QValue;
-                    psm.PepQValue = record.QValue;
+                    psm.PepQValue = record.PepQValue;
                     psm.FragmentationMethod = record.FragmentationMethod;
                     psm.IsDecoy = record.ProteinName.Contains(decoyTag);
 
@@ -106,13 +106,13 @@ namespace MSGFPlus.Processing
                     // Three covers the N flank, its dot and the shift to a 0-based residue index;
                     // each earlier delta's length is then added so the positions count residues
                     // only. In "K.P+15.995EP.R" the delta at index 3 maps to 0, meaning it follows
-                    // residue P.
+                    // residue P; an N-terminal delta, before the first residue, goes on residue 0.
                     int offset = 3;
                     for (int i = 0; i < tempMods.Count; i++)
                     {
                         psm.Modifications.Add(new Tuple<int, double>(
-                            tempMods[i].Item1 - offset,
-                            double.Parse(tempMods[i].Item2)
+                            Math.Max(tempMods[i].Item1 - offset, 0),
+                            double.Parse(tempMods[i].Item2, CultureInfo.InvariantCulture)
                             ));
                         // The text length is used, so "+15.995" moves later positions back by
                         // seven.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Utility;
 
@@ -47,14 +48,14 @@ namespace MSGFPlus.Processing
 
         /// <summary>
         /// Enums are sent as their integer values, so those values must match the jar's IDs.
-        /// Tolerance is suffixed "Da" only for Absolute, otherwise "ppm", e.g. "-t 20ppm".
+        /// Tolerance is suffixed "Da" only for Th, otherwise "ppm", e.g. "-t 20ppm".
         /// </summary>
         public string ToArgsString()
         {
             var args = string.Format(
                 "-t {0} -ti \"{1}\" -thread {2} -tda {3} -m {4} -inst {5} -e {6} -protocol {7} -ntt {8} -minLength {9} " +
                 "-maxLength {10} -minCharge {11} -maxCharge {12} -n {13} -addFeatures {14}",
-                PrecursorMassTolerance.Value + (PrecursorMassTolerance.Option == MassToleranceOption.Absolute ? "Da" : "ppm"),
+                PrecursorMassTolerance.Value.ToString(CultureInfo.InvariantCulture) + (PrecursorMassTolerance.Option == MassToleranceOption.Th ? "Da" : "ppm"),
                 IsotopeErrorRange,
                 NumThreads,
                 Convert.ToInt32(SearchDecoyDataBase),

@@ -19,8 +19,8 @@ namespace Percolator.Processing
 
         public IEnumerable<string> ToXML(int level)
         {
-            // The value is formatted with the current culture, unlike FeatureInput.ToString.
-            yield return $"{string.Concat(Enumerable.Repeat("  ", level))}<feature>{Value}</feature>";
+            // FeatureInput.ToString formats the value with the invariant culture.
+            yield return $"{string.Concat(Enumerable.Repeat("  ", level))}<feature>{_feature}</feature>";
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -28,8 +29,8 @@ namespace Percolator.Processing
             var spacing = string.Concat(Enumerable.Repeat("  ", level));
             var innerSpacing = string.Concat(Enumerable.Repeat("  ", level + 1));
 
-            // IsDecoy is lowercased to true or false for XML; the numbers use the current culture.
-            yield return $"{spacing}<peptideSpectrumMatch calculatedMass=\"{CalculatedMass}\" chargeState=\"{ChargeState}\" experimentalMass=\"{ExperimentalMass}\" id=\"{Id}\" isDecoy=\"{IsDecoy.ToString().ToLower()}\" observedTime=\"{ObservedTime}\">";
+            // IsDecoy is lowercased to true or false for XML; the numbers use the invariant culture.
+            yield return FormattableString.Invariant($"{spacing}<peptideSpectrumMatch calculatedMass=\"{CalculatedMass}\" chargeState=\"{ChargeState}\" experimentalMass=\"{ExperimentalMass}\" id=\"{Id}\" isDecoy=\"{IsDecoy.ToString().ToLower()}\" observedTime=\"{ObservedTime}\">");
 
             // Features come before peptide and occurrences, and null sections are left out.
             if (Features != null)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using SelvaTor.Core;
@@ -38,7 +39,7 @@ namespace Percolator.Processing
             string error;
             // Quotes are stripped from the decoy tag so it cannot break the quoted -P argument;
             // the final "-" reads input from standard input.
-            Execute(string.Format("-F {0} -t {1} -v {2} {3}-P \"{4}\" -d {5} - ",
+            Execute(string.Format(CultureInfo.InvariantCulture, "-F {0} -t {1} -v {2} {3}-P \"{4}\" -d {5} - ",
                 TrainingFalseDiscoveryRate, TestFalseDiscoveryRate, Verbosity, PerformProteinInferenceUsingFido ? "-A " : string.Empty, DecoyTextTag?.Replace("\"", string.Empty), FidoGridSearchDeph),
                 input.ToTSV(), out output, out error);
 
@@ -69,7 +70,7 @@ namespace Percolator.Processing
             // A fresh GUID keeps runs from overwriting each other's output file.
             var outputFilePath = Path.GetTempPath() + Guid.NewGuid() + ".xml";
 
-            Execute(string.Format("-F \"{0}\" -t \"{1}\" -v \"{2}\" {3}-P \"{4}\" -d \"{5}\" -e -X \"{6}\"",
+            Execute(string.Format(CultureInfo.InvariantCulture, "-F \"{0}\" -t \"{1}\" -v \"{2}\" {3}-P \"{4}\" -d \"{5}\" -e -X \"{6}\"",
                 TrainingFalseDiscoveryRate, TestFalseDiscoveryRate, Verbosity, PerformProteinInferenceUsingFido ? "-A " : string.Empty, DecoyTextTag?.Replace("\"", string.Empty), FidoGridSearchDeph, outputFilePath),
                 input.ToXML(), out string output, out string error);
 
@@ -105,14 +106,13 @@ namespace Percolator.Processing
 
 
         /// <summary>
-        /// Resolves percolator.exe in "External Libraries" beside this assembly and runs it from
-        /// the assembly folder.
+        /// Resolves the percolator setting (by default percolator.exe in "External Libraries")
+        /// against this assembly's folder and runs it from the assembly folder.
         /// </summary>
         internal void Execute(string args, IEnumerable<string> stdIn, out string output, out string error)
         {
             var assemblyPath = Path.GetDirectoryName(Assembly.GetAssembly(typeof(PercolatorEngine)).Location);
-            var percolatorExternalLibrariesPath = Path.Combine(assemblyPath, "External Libraries");
-            Execute(Path.Combine(percolatorExternalLibrariesPath, "percolator.exe"), assemblyPath, args, stdIn,
+            Execute(Path.Combine(assemblyPath, Properties.Settings.Default.PercolatorPath), assemblyPath, args, stdIn,
                 out output, out error);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -22,7 +23,7 @@ namespace Percolator.Processing
 
         /// <summary>
         /// Parses tab-separated output that may hold a match section, a protein section, or both;
-        /// the Peptides list is always left empty. Numbers go through double.Parse with the current
+        /// the Peptides list is always left empty. Numbers go through double.Parse with the invariant
         /// culture, and a bad value throws instead of becoming NaN.
         /// </summary>
         public static PercolatorOutput FromTSV(string tsv)
@@ -73,9 +74,9 @@ namespace Percolator.Processing
                     var psm = new PeptideSpectrumMatchOutput()
                     {
                         Id = fields[0],
-                        SVMScore = double.Parse(fields[1]),
-                        QValue = double.Parse(fields[2]),
-                        Pep = double.Parse(fields[3]),
+                        SVMScore = double.Parse(fields[1], CultureInfo.InvariantCulture),
+                        QValue = double.Parse(fields[2], CultureInfo.InvariantCulture),
+                        Pep = double.Parse(fields[3], CultureInfo.InvariantCulture),
                         FlankN = peppro[0] == "-" ? string.Empty : peppro[0],
                         Sequence = peppro[1],
                         FlankC = peppro[2] == "-" ? string.Empty : peppro[2],
@@ -98,8 +99,8 @@ namespace Percolator.Processing
                     {
                         Id = fields[0],
                         GroupId = fields[1],
-                        QValue = double.Parse(fields[2]),
-                        Pep = double.Parse(fields[3]),
+                        QValue = double.Parse(fields[2], CultureInfo.InvariantCulture),
+                        Pep = double.Parse(fields[3], CultureInfo.InvariantCulture),
                         PeptideSequences = spl
                     };
                     po.Proteins.Add(pro);
@@ -176,15 +177,15 @@ namespace Percolator.Processing
             {
                 pi0Peptides = 0;
             }
-            if (!double.TryParse(processInfoElement?.Element(nameSpace + "alpha")?.Value, out var alpha))
+            if (!double.TryParse(processInfoElement?.Element(nameSpace + "alpha")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var alpha))
             {
                 alpha = double.NaN;
             }
-            if (!double.TryParse(processInfoElement?.Element(nameSpace + "beta")?.Value, out var beta))
+            if (!double.TryParse(processInfoElement?.Element(nameSpace + "beta")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var beta))
             {
                 beta = double.NaN;
             }
-            if (!double.TryParse(processInfoElement?.Element(nameSpace + "gamma")?.Value, out var gamma))
+            if (!double.TryParse(processInfoElement?.Element(nameSpace + "gamma")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var gamma))
             {
                 gamma = double.NaN;
             }
@@ -222,27 +223,27 @@ namespace Percolator.Processing
         /// </summary>
         public static PeptideSpectrumMatchOutput MakePSM(XElement psmElement, XNamespace nameSpace, XNamespace pNameSpace)
         {
-            if (!double.TryParse(psmElement?.Element(nameSpace + "svm_score")?.Value, out var svmScore))
+            if (!double.TryParse(psmElement?.Element(nameSpace + "svm_score")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var svmScore))
             {
                 svmScore = double.NaN;
             }
-            if (!double.TryParse(psmElement?.Element(nameSpace + "p_value")?.Value, out var pValue))
+            if (!double.TryParse(psmElement?.Element(nameSpace + "p_value")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var pValue))
             {
                 pValue = double.NaN;
             }
-            if (!double.TryParse(psmElement?.Element(nameSpace + "q_value")?.Value, out var qValue))
+            if (!double.TryParse(psmElement?.Element(nameSpace + "q_value")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var qValue))
             {
                 qValue = double.NaN;
             }
-            if (!double.TryParse(psmElement?.Element(nameSpace + "pep")?.Value, out var pep))
+            if (!double.TryParse(psmElement?.Element(nameSpace + "pep")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var pep))
             {
                 pep = double.NaN;
             }
-            if (!double.TryParse(psmElement?.Element(nameSpace + "exp_mass")?.Value, out var expMass))
+            if (!double.TryParse(psmElement?.Element(nameSpace + "exp_mass")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var expMass))
             {
                 expMass = double.NaN;
             }
-            if (!double.TryParse(psmElement?.Element(nameSpace + "calc_mass")?.Value, out var calcMass))
+            if (!double.TryParse(psmElement?.Element(nameSpace + "calc_mass")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var calcMass))
             {
                 calcMass = double.NaN;
             }
@@ -272,27 +273,27 @@ namespace Percolator.Processing
         /// </summary>
         public static PeptideOutput MakePeptide(XElement peptideElement, XNamespace nameSpace, XNamespace pNameSpace)
         {
-            if (!double.TryParse(peptideElement?.Element(nameSpace + "svm_score")?.Value, out var svmScore))
+            if (!double.TryParse(peptideElement?.Element(nameSpace + "svm_score")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var svmScore))
             {
                 svmScore = double.NaN;
             }
-            if (!double.TryParse(peptideElement?.Element(nameSpace + "p_value")?.Value, out var pValue))
+            if (!double.TryParse(peptideElement?.Element(nameSpace + "p_value")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var pValue))
             {
                 pValue = double.NaN;
             }
-            if (!double.TryParse(peptideElement?.Element(nameSpace + "q_value")?.Value, out var qValue))
+            if (!double.TryParse(peptideElement?.Element(nameSpace + "q_value")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var qValue))
             {
                 qValue = double.NaN;
             }
-            if (!double.TryParse(peptideElement?.Element(nameSpace + "pep")?.Value, out var pep))
+            if (!double.TryParse(peptideElement?.Element(nameSpace + "pep")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var pep))
             {
                 pep = double.NaN;
             }
-            if (!double.TryParse(peptideElement?.Element(nameSpace + "exp_mass")?.Value, out var expMass))
+            if (!double.TryParse(peptideElement?.Element(nameSpace + "exp_mass")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var expMass))
             {
                 expMass = double.NaN;
             }
-            if (!double.TryParse(peptideElement?.Element(nameSpace + "calc_mass")?.Value, out var calcMass))
+            if (!double.TryParse(peptideElement?.Element(nameSpace + "calc_mass")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var calcMass))
             {
                 calcMass = double.NaN;
             }
@@ -315,11 +316,11 @@ namespace Percolator.Processing
         /// </summary>
         public static ProteinOutput MakeProtein(XElement proteinElement, XNamespace nameSpace, XNamespace pNameSpace)
         {
-            if (!double.TryParse(proteinElement?.Element(nameSpace + "q_value")?.Value, out var qValue))
+            if (!double.TryParse(proteinElement?.Element(nameSpace + "q_value")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var qValue))
             {
                 qValue = double.NaN;
             }
-            if (!double.TryParse(proteinElement?.Element(nameSpace + "pep")?.Value, out var pep))
+            if (!double.TryParse(proteinElement?.Element(nameSpace + "pep")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var pep))
             {
                 pep = double.NaN;
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -46,13 +47,12 @@ namespace Percolator.Processing
             foreach (var peptideSpectrumMatch in PeptideSpectrumMatches)
             {
                 var line = new StringBuilder();
-                line.Append(
-                    $"{peptideSpectrumMatch.SpecId}\t{peptideSpectrumMatch.Label}\t{peptideSpectrumMatch.ScanNumber}\t{peptideSpectrumMatch.ExpMass}\t{peptideSpectrumMatch.CalcMass}");
+                line.Append(FormattableString.Invariant(
+                    $"{peptideSpectrumMatch.SpecId}\t{peptideSpectrumMatch.Label}\t{peptideSpectrumMatch.ScanNumber}\t{peptideSpectrumMatch.ExpMass}\t{peptideSpectrumMatch.CalcMass}"));
 
                 foreach (var feature in peptideSpectrumMatch.Features) {
-                    // Each feature value is formatted with the current culture, unlike
-                    // FeatureInput.ToString.
-                    line.Append($"\t{feature.Value}");
+                    // FeatureInput.ToString formats with the invariant culture.
+                    line.Append($"\t{feature}");
                 }
                 
                 line.Append("\t" + peptideSpectrumMatch.PeptideSequence);

@@ -48,7 +48,7 @@ namespace Proteomics.Processing.Steps
             // gives 7 threads and 1 core gives 1.
             Parameters = new MSGFPlusParameters
             {
-                EnzymeID = EnzymeID.Unspecific_cleavage,
+                EnzymeID = EnzymeID.FullUnspecific,
                 NumThreads = Math.Max(1, SelvaTor.Core.Performance.GlobalPerformanceSettings.Default.NumberOfLogicalCoresUsable - 1),
                 MinCharge = 1,
                 MaxCharge = 5,

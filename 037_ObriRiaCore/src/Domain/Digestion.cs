@@ -1,5 +1,4 @@
 using SelvaTor.Core.Serialization;
-using SelvaTor.Processing.Isotopics;
 using ObriRia.Core.Domain;
 using System;
 using System.Collections.Generic;

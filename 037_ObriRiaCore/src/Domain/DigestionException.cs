@@ -44,9 +44,7 @@ namespace ObriRia.Core.Domain
             if (sequence[cleaveSiteIndex] == cleaveSite)
             {
                 bool triggered = true;
-                // Reads the field, not the lazy property, so an exception created without any
-                // AminoAcids access has a null list here.
-                foreach (var aminoAcid in aminoAcids)
+                foreach (var aminoAcid in AminoAcids)
                 {
                     var aaOffset = aminoAcid.Item1;
                     var aaConstituent = aminoAcid.Item2;

@@ -73,6 +73,9 @@ namespace ObriRia.Core.Domain
         [DataMember(Order = 8)]
         public virtual Protein Protein { get; set; }
 
+        [DataMember(Order = 9)]
+        public virtual string ElementalComposition { get; set; }
+
         public virtual bool IsForwardIon
         {
             get { return IonTypes.IsForwardIon(Type); }
@@ -124,7 +127,7 @@ namespace ObriRia.Core.Domain
         /// Builds a label such as "b5(-H2O)+2". Internal ions show the residue span in brackets,
         /// with one residue shown as letter plus position. Parent ions omit the number.
         /// </summary>
-        public virtual string GetIdentifierLabel(bool includeCharge, bool includeMod = true)
+        public virtual string GetIdentifierLabel(bool includeCharge = true, bool includeMod = true)
         {
             var number = IonTypes.IsParentIon(Type) ? string.Empty : Number.ToString();
             var charge = includeCharge && Charge > 0 ? "+" + Charge : string.Empty;

@@ -1,4 +1,3 @@
-using SelvaTor.Processing.Isotopics;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
 using System.Collections.Generic;

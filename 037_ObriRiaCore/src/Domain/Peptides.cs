@@ -1,4 +1,3 @@
-using CsvHelper;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Serialization;

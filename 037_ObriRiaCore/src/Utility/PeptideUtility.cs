@@ -24,7 +24,7 @@ namespace ObriRia.Core.Utility
         /// <param name="method">The method.</param>
         /// <returns></returns>
         public static IEnumerable<(int ionNumber, double ionMass)> GenerateFragmentIonMasses(
-            Peptide peptide,
+            this Peptide peptide,
             FragmentationMethod method)
         {
             return GenerateFragmentIonMasses(peptide, method, false, false);
@@ -37,7 +37,7 @@ namespace ObriRia.Core.Utility
         /// <param name="methods">The method.</param>
         /// <returns></returns>
         public static IEnumerable<(int ionNumber, double ionMass)> GenerateFragmentIonMasses(
-            Peptide peptide,
+            this Peptide peptide,
             IEnumerable<FragmentationMethod> methods)
         {
             return GenerateFragmentIonMasses(peptide, methods, false, false);
@@ -52,7 +52,7 @@ namespace ObriRia.Core.Utility
         /// <param name="neutralLossAmonia">if set to <c>true</c> [neutral loss amonia].</param>
         /// <returns></returns>
         public static IEnumerable<(int ionNumber, double ionMass)> GenerateFragmentIonMasses(
-            Peptide peptide,
+            this Peptide peptide,
             FragmentationMethod method,
             bool neutralLossWater,
             bool neutralLossAmonia)
@@ -67,7 +67,7 @@ namespace ObriRia.Core.Utility
         /// <param name="ionType">Type of the ion.</param>
         /// <returns></returns>
         public static IEnumerable<(int ionNumber, double ionMass)> GenerateFragmentIonMasses(
-            Peptide peptide,
+            this Peptide peptide,
             IonType ionType)
         {
             // The default window is 1 to the sequence length. The loops themselves never reach the
@@ -84,7 +84,7 @@ namespace ObriRia.Core.Utility
         /// <param name="neutralLossAmonia">if set to <c>true</c> [neutral loss amonia].</param>
         /// <returns></returns>
         public static IEnumerable<(int ionNumber, double ionMass)> GenerateFragmentIonMasses(
-            Peptide peptide,
+            this Peptide peptide,
             IEnumerable<FragmentationMethod> methods,
             bool neutralLossWater,
             bool neutralLossAmonia)
@@ -215,7 +215,7 @@ namespace ObriRia.Core.Utility
         /// <param name="maxLength">Maximum length.</param>
         /// <returns></returns>
         public static IEnumerable<(int ionNumber, double ionMass)> GenerateFragmentIonMasses(
-            Peptide peptide,
+            this Peptide peptide,
             IonType ionType,
             int minLength,
             int maxLength)
@@ -511,7 +511,7 @@ namespace ObriRia.Core.Utility
         /// </summary>
         /// <param name="peptide">A peptide.</param>
         /// <returns>The monoisotopic mass of teh peptide</returns>
-        public static double GetMonoIsotopicMass(Peptide peptide)
+        public static double GetMonoIsotopicMass(this Peptide peptide)
         {
             if (peptide.HasModifications)
             {
@@ -536,7 +536,7 @@ namespace ObriRia.Core.Utility
         /// <returns>
         /// The monoisotopic mass of the peptide
         /// </returns>
-        public static double GetMonoIsotopicMass(FragmentIon fragmentIon)
+        public static double GetMonoIsotopicMass(this FragmentIon fragmentIon)
         {
             // The fragment's formula is its residues plus the ion-type delta from
             // GetFragmentTypeMolecularModification. For a Y ion that delta is H2O, so a y ion
@@ -1085,7 +1085,12 @@ namespace ObriRia.Core.Utility
             double c = charge;
 
             // This is the inverse of GetChargedMass: m/z·z − z·proton. For example, 501.00728 at
-            // charge 2 gives back about 1000. A charge of 0 yields 0.
+            // charge 2 gives back about 1000. A charge of 0 means the mass is already neutral.
+            if (charge == 0)
+            {
+                return chargedMass;
+            }
+
             return chargedMass * c - (c * Element.ProtonMass);
         }
 
@@ -1405,7 +1410,7 @@ namespace ObriRia.Core.Utility
         /// <param name="peptide">The peptide</param>
         /// <param name="method">The method</param>
         /// <returns></returns>
-        public static IEnumerable<FragmentIon> GenerateFragmentIons(Peptide peptide, FragmentationMethod method)
+        public static IEnumerable<FragmentIon> GenerateFragmentIons(this Peptide peptide, FragmentationMethod method)
         {
             return GenerateFragmentIons(peptide, method, false, false);
         }
@@ -1418,7 +1423,7 @@ namespace ObriRia.Core.Utility
         /// <param name="neutralLossWater">if true, calculates an additional set of ions that has undergone a water neutral loss.</param>
         /// <param name="neutralLossAmonia">if true, calculates an additional set of ions that has undergone a NH3 neutral loss.</param>
         /// <returns></returns>
-        public static IEnumerable<FragmentIon> GenerateFragmentIons(Peptide peptide, FragmentationMethod method, bool neutralLossWater, bool neutralLossAmonia)
+        public static IEnumerable<FragmentIon> GenerateFragmentIons(this Peptide peptide, FragmentationMethod method, bool neutralLossWater, bool neutralLossAmonia = false)
         {
             return GenerateFragmentIons(peptide, new List<FragmentationMethod> { method }, neutralLossWater, neutralLossAmonia);
         }
@@ -1429,7 +1434,7 @@ namespace ObriRia.Core.Utility
         /// <param name="peptide">The peptide</param>
         /// <param name="methods">The methods</param>
         /// <returns></returns>
-        public static IEnumerable<FragmentIon> GenerateFragmentIons(Peptide peptide, IEnumerable<FragmentationMethod> methods)
+        public static IEnumerable<FragmentIon> GenerateFragmentIons(this Peptide peptide, IEnumerable<FragmentationMethod> methods)
         {
             return GenerateFragmentIons(peptide, methods, false, false);
         }
@@ -1507,7 +1512,7 @@ namespace ObriRia.Core.Utility
         /// <param name="neutralLossWater">if set to <c>true</c> [neutral loss water].</param>
         /// <param name="neutralLossAmonia">if set to <c>true</c> [neutral loss amonia].</param>
         /// <returns></returns>
-        public static IEnumerable<FragmentIon> GenerateFragmentIons(Peptide peptide, IEnumerable<FragmentationMethod> methods, bool neutralLossWater, bool neutralLossAmonia)
+        public static IEnumerable<FragmentIon> GenerateFragmentIons(this Peptide peptide, IEnumerable<FragmentationMethod> methods, bool neutralLossWater, bool neutralLossAmonia = false)
         {
             // The FragmentIon version yields in the same order as the mass-only version, starting
             // with ByAll.
@@ -1627,7 +1632,7 @@ namespace ObriRia.Core.Utility
         /// <param name="peptide">The peptide.</param>
         /// <param name="ionType">Type of the ion.</param>
         /// <returns>An enumerable collection of fragment ions.</returns>
-        public static IEnumerable<FragmentIon> GenerateFragmentIons(Peptide peptide, IonType ionType)
+        public static IEnumerable<FragmentIon> GenerateFragmentIons(this Peptide peptide, IonType ionType)
         {
             return GenerateFragmentIons(peptide, ionType, 1, peptide.Sequence.Length);
         }
@@ -1640,7 +1645,7 @@ namespace ObriRia.Core.Utility
         /// <param name="minLength">Minimum length.</param>
         /// <param name="maxLength">Maximum length.</param>
         /// <returns>An enumerable collection of fragment ions.</returns>
-        public static IEnumerable<FragmentIon> GenerateFragmentIons(Peptide peptide, IonType ionType, int minLength, int maxLength)
+        public static IEnumerable<FragmentIon> GenerateFragmentIons(this Peptide peptide, IonType ionType, int minLength, int maxLength)
         {
             var peptideSequence = peptide.Sequence;
             if (ionType == IonType.Parent)
@@ -1861,7 +1866,7 @@ namespace ObriRia.Core.Utility
         /// </summary>
         /// <param name="peptide"></param>
         /// <returns></returns>
-        public static IsotopicProfile GetIsotopicProfile(Peptide peptide)
+        public static IsotopicProfile GetIsotopicProfile(this Peptide peptide)
         {
             return GetIsotopicProfile(GetMolecularFormulaFromPeptideCharged(peptide), peptide.Charge);
         }
@@ -1871,7 +1876,7 @@ namespace ObriRia.Core.Utility
         /// </summary>
         /// <param name="fragment"></param>
         /// <returns></returns>
-        public static IsotopicProfile GetIsotopicProfile(FragmentIon fragment)
+        public static IsotopicProfile GetIsotopicProfile(this FragmentIon fragment)
         {
             return GetIsotopicProfile(GetMolecularFormulaFromFragmentIonCharged(fragment), fragment.Charge);
         }
@@ -2277,7 +2282,7 @@ namespace ObriRia.Core.Utility
 
             if (n15)
             {
-                var nitro = baseComposition.Elements.FirstOrDefault(e => e.Name == Element.Nitrogen.Name);
+                var nitro = baseComposition.Elements.FirstOrDefault(e => e.Symbol == Element.Nitrogen.Symbol);
                 if (nitro is object)
                 {
                     var nitroCount = baseComposition[Element.Nitrogen];
@@ -2293,7 +2298,7 @@ namespace ObriRia.Core.Utility
 
             if (c13)
             {
-                var carb = baseComposition.Elements.FirstOrDefault(e => e.Name == Element.Carbon.Name);
+                var carb = baseComposition.Elements.FirstOrDefault(e => e.Symbol == Element.Carbon.Symbol);
                 if (carb is object)
                 {
                     var nitroCount = baseComposition[Element.Carbon];

@@ -166,7 +166,7 @@ namespace ObriRia.Core.Utility
             return decoy;
         }
 
-        public static IEnumerable<Peptide> FilterDecoys(IEnumerable<Peptide> peptides)
+        public static IEnumerable<Peptide> FilterDecoys(this IEnumerable<Peptide> peptides)
         {
             foreach (var peptide in peptides)
             {
@@ -207,7 +207,7 @@ namespace ObriRia.Core.Utility
         /// Decoy Ids continue after the largest target Id. Decoys whose sequence equals any target
         /// sequence are dropped.
         /// </summary>
-        public static IEnumerable<Protein> CreateDecoys(IEnumerable<Protein> proteins, string decoyPrefix = "DECOY_", Digestion digestion = null)
+        public static IEnumerable<Protein> CreateDecoys(this IEnumerable<Protein> proteins, string decoyPrefix = "DECOY_", Digestion digestion = null)
         {
             var maxId = 0;
             var plist = new HashSet<string>();
@@ -299,7 +299,7 @@ namespace ObriRia.Core.Utility
             }
         }
 
-        public static IEnumerable<Peptide> DigestProteinAndAssignModifications(Protein protein,
+        public static IEnumerable<Peptide> DigestProteinAndAssignModifications(this Protein protein,
                                                                                 IEnumerable<AminoAcidModificationRule> aminoAcidModifications, 
                                                                                 Digestion digestion,
                                                                                 int maxNumTotalVarmods = Int32.MaxValue,
@@ -332,7 +332,7 @@ namespace ObriRia.Core.Utility
             }
         }
 
-        public static IEnumerable<Peptide> GetPeptideVariantsWithModifications(Peptide peptide, 
+        public static IEnumerable<Peptide> GetPeptideVariantsWithModifications(this Peptide peptide, 
             IEnumerable<AminoAcidModificationRule> mods, 
             bool skipOriginal = false,
             int maxNumTotalVarmods = Int32.MaxValue,
@@ -407,7 +407,7 @@ namespace ObriRia.Core.Utility
             }
         }
 
-        public static IEnumerable<Peptide> DigestProteinsAndAssignModifications(IEnumerable<Protein> proteins, 
+        public static IEnumerable<Peptide> DigestProteinsAndAssignModifications(this IEnumerable<Protein> proteins, 
                                                                                 IEnumerable<AminoAcidModificationRule> aminoAcidModifications, 
                                                                                 Digestion digestion,
                                                                                 int maxNumTotalVarmods = Int32.MaxValue,
@@ -517,7 +517,7 @@ namespace ObriRia.Core.Utility
             // Only fixed rules with the same Sites text conflict. GroupBy keys on the Sites
             // characters.
             var duplicateRuleSites = aminoAcidModificationRules.Where(item => item.Type == AminoAcidModificationRuleType.Fixed)
-                .GroupBy(mod => mod.Sites.Select(c => c)).Where(site => site.Count() > 1).SelectMany(mod => mod).ToList();
+                .GroupBy(mod => mod.Sites).Where(site => site.Count() > 1).SelectMany(mod => mod).ToList();
 
             if (duplicateRuleSites.Any())
             {
@@ -680,7 +680,7 @@ namespace ObriRia.Core.Utility
 
                             // Under CID, a b2 ion also produces its matching a2 ion at the same
                             // charge.
-                            if (method.Equals(FragmentationMethod.CID) && number == 2 && type == IonType.B)
+                            if (method.Equals(FragmentationMethod.Cid) && number == 2 && type == IonType.B)
                             {
                                 var aIonMod = PeptideUtility.GetFragmentTypeMolecularModification(IonType.A).MonoIsotopicMass;
                                 yield return new FragmentIon(protein)
