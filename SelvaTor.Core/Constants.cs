@@ -2,8 +2,12 @@ using System;
 using System.IO;
 using SelvaTor.Core.Domain;
 
-namespace SelvaTor.Core
+namespace SelvaTor
 {
+    /// <summary>
+    /// Values of the application shared by its parts (in namespace SelvaTor, so that the parts
+    /// find it without a using and it does not collide with the families' own Constants).
+    /// </summary>
     public static class Constants
     {
         /// <summary>
@@ -27,21 +31,5 @@ namespace SelvaTor.Core
         /// </summary>
         public static string LocalComponentsFolder { get; set; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ApplicationNameSpace, "Components");
-    }
-
-    /// <summary>
-    /// Fixed strings shared by the data providers and their callers.
-    /// </summary>
-    public static class StringTable
-    {
-        /// <summary>
-        /// The MS level of survey (precursor) scans.
-        /// </summary>
-        public const string MS1TermString = "1";
-
-        /// <summary>
-        /// The MS level of fragment scans.
-        /// </summary>
-        public const string MS2TermString = "2";
     }
 }

@@ -16,6 +16,12 @@ namespace SelvaTor.Core
         public event EventHandler ProcessExited;
 
         /// <summary>
+        /// How long a run may take; a process still running then is killed and the run throws a
+        /// TimeoutException. 0 (the default) waits without limit.
+        /// </summary>
+        public double TimeoutInMinutes { get; set; }
+
+        /// <summary>
         /// The exit code of the last run.
         /// </summary>
         public int ExitCode { get; private set; }
@@ -33,7 +39,7 @@ namespace SelvaTor.Core
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                process.WaitForExit();
+                WaitForExit(process);
                 ExitCode = process.ExitCode;
             }
 
@@ -58,14 +64,40 @@ namespace SelvaTor.Core
                 }
 
                 process.StandardInput.Close();
+                WaitForExit(process);
                 Task.WaitAll(outputTask, errorTask);
-                process.WaitForExit();
                 ExitCode = process.ExitCode;
                 output = outputTask.Result;
                 error = errorTask.Result;
             }
 
             ProcessExited?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void WaitForExit(Process process)
+        {
+            if (TimeoutInMinutes <= 0)
+            {
+                process.WaitForExit();
+                return;
+            }
+
+            if (!process.WaitForExit((int)Math.Min(int.MaxValue, TimeoutInMinutes * 60000)))
+            {
+                try
+                {
+                    process.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                    // It ended meanwhile.
+                }
+
+                throw new TimeoutException($"'{process.StartInfo.FileName}' did not finish within {TimeoutInMinutes} minutes.");
+            }
+
+            // Waits for the end of the redirected output as well.
+            process.WaitForExit();
         }
 
         private static ProcessStartInfo CreateStartInfo(string fileName, string workingDirectory, string arguments, bool redirectInput)

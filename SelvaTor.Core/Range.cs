@@ -36,6 +36,14 @@ namespace SelvaTor.Core
             return value >= Minimum && value <= Maximum;
         }
 
+        /// <summary>
+        /// Whether the two ranges share at least one value.
+        /// </summary>
+        public bool OverlapsRange(Range other)
+        {
+            return other != null && other.Minimum <= Maximum && other.Maximum >= Minimum;
+        }
+
         public int CompareTo(Range other)
         {
             if (other == null) return 1;

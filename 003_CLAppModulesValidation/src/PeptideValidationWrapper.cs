@@ -75,10 +75,10 @@ namespace CLApp.Modules.Validation
         public int SingleLabelPSMs => Peptide.PSMs.Count(psm => psm.Reagents.Count == 1);
 
         /// <summary>
-        /// The cutoff is strict: a PSM with Q equal to the cutoff is not counted. Only PSMs
-        /// carrying exactly one reagent count.
+        /// A PSM with Q equal to the cutoff counts, as in the Q cutoff applied to the calculations.
+        /// Only PSMs carrying exactly one reagent count.
         /// </summary>
-        public int ValidSingleLabelPSMs => Peptide.PSMs.Where(psm => psm.Q < _qCutoff).Count(psm => psm.Reagents.Count == 1);
+        public int ValidSingleLabelPSMs => Peptide.PSMs.Where(psm => psm.Q <= _qCutoff).Count(psm => psm.Reagents.Count == 1);
 
         public IEnumerable<AssessmentFlag> AssessmentFlags { get; private set; }
 

@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows.Input;
 using Microsoft.Practices.Prism.PubSubEvents;
 using SelvaTor.Core;
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
 using System.ComponentModel;
 using System.IO;
@@ -188,6 +189,27 @@ namespace CLApp.Modules.Validation
 
         private void OnExportPSMInfo()
         {
+            var csv = GetPSMInfoCsv();
+            // Save the csv file containing the PSM info
+            var sfd = new VistaSaveFileDialog
+            {
+                Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*"
+            };
+
+            var result = sfd.ShowDialog();
+            if (result == true && !String.IsNullOrEmpty(sfd.FileName))
+            {
+                // The chosen extension is replaced, so "out.csv" is saved as "out.psms.csv". An
+                // existing file with that name is overwritten.
+                File.WriteAllText(Path.ChangeExtension(sfd.FileName, ".psms.csv"), csv.ToString());
+            }
+        }
+
+        /// <summary>
+        /// The PSM info as CSV text: a header line, then one line per PSM of the run result.
+        /// </summary>
+        internal StringBuilder GetPSMInfoCsv()
+        {
             var csv = new StringBuilder();
             var headers = new List<string>() { "run", "protein", "state", "reagent", "sequence", "start", "stop", "charge", "num_labels", "monoisotopic_mz", "rt", "scan", "max_spectrum_intensity", "conditioning_intensity", "used_in_calculation" };
             var ionTypes = new List<IonType>();
@@ -309,22 +331,31 @@ namespace CLApp.Modules.Validation
 
                 csv.Append(PrepareCSVLine(line));
             }
-            // Save the csv file containing the PSM info
-            var sfd = new VistaSaveFileDialog
+            return csv;
+        }
+
+        private void OnExportReplicateRatios()
+        {
+            var result = GetReplicateRatiosCsv();
+
+            var sfd = new Ookii.Dialogs.Wpf.VistaSaveFileDialog
             {
                 Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*"
             };
 
-            var result = sfd.ShowDialog();
-            if (result == true && !String.IsNullOrEmpty(sfd.FileName))
+            var dialogResult = sfd.ShowDialog();
+            if (dialogResult == true && !String.IsNullOrEmpty(sfd.FileName))
             {
-                // The chosen extension is replaced, so "out.csv" is saved as "out.psms.csv". An
-                // existing file with that name is overwritten.
-                File.WriteAllText(Path.ChangeExtension(sfd.FileName, ".psms.csv"), csv.ToString());
+                // As with the PSM export, the extension is replaced, giving for example
+                // "out.ratios.csv".
+                File.WriteAllText(Path.ChangeExtension(sfd.FileName, ".ratios.csv"), result.ToString());
             }
         }
 
-        private void OnExportReplicateRatios()
+        /// <summary>
+        /// The forward and backward jumper ratios as two CSV lines.
+        /// </summary>
+        internal StringBuilder GetReplicateRatiosCsv()
         {
             StringBuilder result = new StringBuilder();
             // Row labels mark the forward (a/b/c) and backward (x/y/z) ion series. There is no
@@ -342,18 +373,7 @@ namespace CLApp.Modules.Validation
                 result.Append("," + RunResult.BackwardJumperResidueRatios[i].ToString());
             }
 
-            var sfd = new Ookii.Dialogs.Wpf.VistaSaveFileDialog
-            {
-                Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*"
-            };
-
-            var dialogResult = sfd.ShowDialog();
-            if (dialogResult == true && !String.IsNullOrEmpty(sfd.FileName))
-            {
-                // As with the PSM export, the extension is replaced, giving for example
-                // "out.ratios.csv".
-                File.WriteAllText(Path.ChangeExtension(sfd.FileName, ".ratios.csv"), result.ToString());
-            }
+            return result;
         }
 
         private IList<string> CreateIonTypeHeaders(int sequenceLength, IonType ionType, int numLabels)

@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Diagnostics;
+using System.Linq;
 using SelvaTor.Core.Processing;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
 using CLApp.Core.Domain;
 using CLApp.Core.Events;
+using CLApp.Processing.Steps;
 using ObriRia.Core.Domain;
 
 namespace CLApp.Processing
@@ -19,7 +21,7 @@ namespace CLApp.Processing
     /// </summary>
     [Export(typeof(IProcessingRoutine))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    public class CLDefaultProcessingRoutine : CLRoutineBase
+    public partial class CLDefaultProcessingRoutine : CLRoutineBase
     {
         /// <summary>
         /// TypeId returns this same value, so the static and instance identifiers cannot drift
@@ -58,9 +60,19 @@ namespace CLApp.Processing
         /// </summary>
         public override IList<SelvaTor.Core.Domain.Tag> Tags => new List<SelvaTor.Core.Domain.Tag>() { CLApp.Core.Constants.CovalentLabelingTag };
 
+        private readonly MSGFPlusIdentificationStep _identificationStep;
+        private readonly AdditionalParameters _additionalParameters;
+
+        /// <summary>
+        /// The steps are registered under their names, which is how a saved result finds them again.
+        /// </summary>
         [ImportingConstructor]
-        public CLDefaultProcessingRoutine()
+        public CLDefaultProcessingRoutine(MSGFPlusIdentificationStep identificationStep, AdditionalParameters additionalParameters)
         {
+            _identificationStep = identificationStep;
+            _additionalParameters = additionalParameters;
+            RegisterStep(new ProcessingStepSelector(identificationStep.Name, identificationStep));
+            RegisterStep(new ProcessingStepSelector(additionalParameters.Name, additionalParameters));
         }
 
         public override void Execute(BackgroundWorker worker, ExperimentBase experimentBase)
@@ -88,6 +100,9 @@ namespace CLApp.Processing
             try
             {
                 experiment.Results.Add(result);
+                result.PercentInterpolationThreshold = _additionalParameters.PercentInterpolationThreshold;
+                Identify(worker, experiment, result);
+                ProcessAll(worker, result);
 
                 timer.Stop();
                 this.OutputText("------ Processing Completed (" + DateTime.Now.ToString() + ") - Duration = " + timer.Elapsed.ToString() + " ------");
@@ -119,6 +134,8 @@ namespace CLApp.Processing
             var timer = Stopwatch.StartNew();
             try
             {
+                Process(result, runResult);
+                UpdateLabellingResult(result.LabellingResults.First(item => item.RunResults.Contains(runResult)));
                 this.OutputText("------ Re-Processing Completed (" + DateTime.Now.ToString() + ") - Duration = " + timer.Elapsed.ToString() + " ------");
             }
             catch (Exception ex)
@@ -127,13 +144,31 @@ namespace CLApp.Processing
                 return null;
             }
 
+            EventAggregator.GetEvent<RunResultUpdatedEvent>().Publish(runResult);
             EventAggregator.GetEvent<StatusUpdateEvent>().Publish("Re-processing Succeeded");
             return runResult;
         }
 
+        /// <summary>
+        /// Re-processes the run results that are flagged for it and updates every peptide result.
+        /// </summary>
         public override void ReExecuteAll(BackgroundWorker worker, CLApp.Core.Domain.Result result)
         {
-            throw new NotImplementedException();
+            this.ResetProgress(worker);
+            var timer = Stopwatch.StartNew();
+            try
+            {
+                ProcessAll(worker, result);
+                this.OutputText("------ Re-Processing Completed (" + DateTime.Now.ToString() + ") - Duration = " + timer.Elapsed.ToString() + " ------");
+            }
+            catch (Exception ex)
+            {
+                this.ReportError(ex, timer.Elapsed);
+                return;
+            }
+
+            EventAggregator.GetEvent<ResultUpdatedEvent>().Publish(result);
+            EventAggregator.GetEvent<StatusUpdateEvent>().Publish("Re-processing Succeeded");
         }
     }
 }

@@ -1,12 +1,27 @@
 using System.ComponentModel;
+using System.ComponentModel.Composition;
 using CrossLink.Core.Domain;
 using SelvaTor.Core.Processing;
+using Microsoft.Practices.Prism.MefExtensions.Modularity;
 
 namespace CrossLink.Processing
 {
-    public class CrossLinkProcessingModule
+    /// <summary>
+    /// Prism discovers this module through MEF; routines and steps are exported by their own
+    /// attributes.
+    /// </summary>
+    [ModuleExport(typeof(CrossLinkProcessingModule))]
+    [ExportMetadata("Title", "Cross-Link Processing Module")]
+    [ExportMetadata("Type", "Module")]
+    [ExportMetadata("Author", "Lorvalix Lab")]
+    [ExportMetadata("Description", "This module provides processing tools for cross-linking applications.")]
+    public class CrossLinkProcessingModule : SelvaTor.Core.Module
     {
         public CrossLinkProcessingModule()
+        {
+        }
+
+        public override void Initialize()
         {
         }
     }

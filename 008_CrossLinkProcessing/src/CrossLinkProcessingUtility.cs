@@ -91,14 +91,14 @@ namespace CrossLink.Processing
         public static List<CrossLinkSite> GetCrossLinkSites(RunResult runResult)
         {
             List<CrossLinkSite> sites = new List<CrossLinkSite>();
-            if (runResult.LinkedPeptide.Type == CrossLinkType.FreePeptide)
+            if (runResult.LinkedPeptide.Type == CrossLinkType.Free)
             {
                 return sites;
             }
 
             CrossLinkPeptide xl = runResult.LinkedPeptide;
             List<int> alphaPeptideAlphaSites = xl.AlphaPeptide.GetAlphaLinkSites(xl.CrossLinker);
-            if (xl.Type == CrossLinkType.IrreversiblyHydrolyzed || xl.Type == CrossLinkType.LooplinkIrreversiblyHydrolyzed)
+            if (xl.Type == CrossLinkType.CrossLinked || xl.Type == CrossLinkType.CrossLinkedPlusDeadEnd)
             {
                 List<int> betaPeptideBetaSites = xl.BetaPeptide.GetBetaLinkSites(xl.CrossLinker);
                 if (xl.CrossLinker.HeteroBiFunctional)
@@ -115,7 +115,7 @@ namespace CrossLink.Processing
                     sites.AddRange(alphaPeptideAlphaSites.SelectMany(alphaSite => betaPeptideBetaSites, (alphaSite, betaSite) => new CrossLinkSite(xl, alphaSite, betaSite)));
                 }
             }
-            else if (xl.Type == CrossLinkType.CrossLinkedLooplink)
+            else if (xl.Type == CrossLinkType.SelfLinked)
             {
                 if (xl.CrossLinker.HeteroBiFunctional)
                 {
@@ -141,7 +141,7 @@ namespace CrossLink.Processing
                         .Select(a => new CrossLinkSite(xl, a.alphaSite, a.alphaSite2)));
                 }
             }
-            else if (xl.Type == CrossLinkType.Looplink || xl.Type == CrossLinkType.TrueSingleCut)
+            else if (xl.Type == CrossLinkType.DeadEnd || xl.Type == CrossLinkType.CleavedCrossLink)
             {
                 if (xl.CrossLinker.HeteroBiFunctional)
                 {
@@ -238,7 +238,7 @@ namespace CrossLink.Processing
                 double tolerance = fragmentTolerance;
 
                 // Score via Eab
-                double probability = XLinkAlgorithm.EabScore(includeFirstFragment: false, M: numberOfSites, m: numMatched, N: maxSupport, n: totalPeakCount, tol: tolerance, maxFragmentMass: maxFragmentMass);
+                double probability = XLinkAlgorithm.EabScore(false, numberOfSites, numMatched, maxSupport, totalPeakCount, tolerance, maxFragmentMass);
                 // Scores are negative log probabilities, so a less likely chance match gives a
                 // higher score. For example, p = 0.01 gives about 4.6.
                 scores[site] = -Math.Log(probability);
@@ -250,7 +250,7 @@ namespace CrossLink.Processing
         public static void ScoreSites(RunResult runResult, List<CrossLinkFragment> possibleFragments, double rt, double fragmentTolerance, int totalFragmentPeakCount)
         {
             // Check to see if the best hit was a free peptide.
-            if (runResult.LinkedPeptide.Type == CrossLinkType.FreePeptide)
+            if (runResult.LinkedPeptide.Type == CrossLinkType.Free)
             {
                 AssignFreePeptideFauxSiteScore(runResult, possibleFragments, rt, fragmentTolerance, totalFragmentPeakCount);
                 return;
@@ -298,7 +298,7 @@ namespace CrossLink.Processing
                 double tolerance = fragmentTolerance;
 
                 // Score via Eab
-                double probability = XLinkAlgorithm.EabScore(includeFirstFragment: false, M: numberOfSites, m: numMatched, N: maxSupport, n: totalPeakCount, tol: tolerance, maxFragmentMass: maxFragmentMass);
+                double probability = XLinkAlgorithm.EabScore(false, numberOfSites, numMatched, maxSupport, totalPeakCount, tolerance, maxFragmentMass);
                 site.SiteScore = -Math.Log(probability);
             }
         }
@@ -350,7 +350,7 @@ namespace CrossLink.Processing
             double tolerance = fragmentTolerance;
 
             // Score via Eab
-            double probability = XLinkAlgorithm.EabScore(includeFirstFragment: false, M: numberOfSites, m: numMatched, N: maxSupport, n: totalPeakCount, tol: tolerance, maxFragmentMass: maxFragmentMass);
+            double probability = XLinkAlgorithm.EabScore(false, numberOfSites, numMatched, maxSupport, totalPeakCount, tolerance, maxFragmentMass);
             // BestSiteScore only ever increases here. An existing higher score is kept.
             runResult.BestSiteScore = Math.Max(-Math.Log(probability), runResult.BestSiteScore);
         }
@@ -372,7 +372,7 @@ namespace CrossLink.Processing
                 bool sameRun = runResult == rr;
                 // A result whose decision differs from this one is skipped, unless its decision is
                 // still None.
-                bool doNotPassFilter = runResult.DecisionStatus != rr.DecisionStatus && rr.DecisionStatus != RunResultDecisionStatus.None;
+                bool doNotPassFilter = runResult.DecisionStatus != rr.DecisionStatus && rr.DecisionStatus != RunResultDecisionStatus.Unknown;
                 // Decoys never conflict. A result is a conflict only when its mass lies strictly
                 // between 5 below and 2 above this one's mass. For a mass of 1000, the other mass
                 // must be between 995 and 1002. The window is not symmetric, so swapping the two
@@ -424,12 +424,12 @@ namespace CrossLink.Processing
             {
                 flagList.Add(AssessmentFlag.GenericMissingFragmentsOneSideFlag);
             }
-            if (alphaPeptideFragments.Any(item => item.Type == CrossLinkType.TrueSingleCut && item.AlphaFragment.IsParentIon)
-                || alphaPeptideFragments.Any(item => item.Type == CrossLinkType.IrreversiblyHydrolyzed && item.AlphaFragment.IsParentIon && item.BetaFragment.IsInternalIon && item.BetaFragment.Sequence.Length == 1))
+            if (alphaPeptideFragments.Any(item => item.Type == CrossLinkType.CleavedCrossLink && item.AlphaFragment.IsParentIon)
+                || alphaPeptideFragments.Any(item => item.Type == CrossLinkType.CrossLinked && item.AlphaFragment.IsParentIon && item.BetaFragment.IsInternalIon && item.BetaFragment.Sequence.Length == 1))
             {
                 // The cleaved-link parent-ion reward only applies when the linked peptide itself
                 // is neither a free peptide nor a cross-linked looplink.
-                if (runResult.LinkedPeptide.Type != CrossLinkType.FreePeptide && runResult.LinkedPeptide.Type != CrossLinkType.CrossLinkedLooplink)
+                if (runResult.LinkedPeptide.Type != CrossLinkType.Free && runResult.LinkedPeptide.Type != CrossLinkType.SelfLinked)
                 {
                     flagList.Add(AssessmentFlag.CleavedLinkParentIonReward);
                 }
@@ -502,10 +502,10 @@ namespace CrossLink.Processing
                 flagList.Add(AssessmentFlag.GenericNoContiguousFragments);
             }
 
-            if (betaPeptideFragments.Any(item => item.Type == CrossLinkType.TrueSingleCut && item.BetaFragment.IsParentIon) ||
-                betaPeptideFragments.Any(item => item.Type == CrossLinkType.IrreversiblyHydrolyzed && item.BetaFragment.IsParentIon && item.AlphaFragment.IsInternalIon && item.AlphaFragment.Sequence.Length == 1))
+            if (betaPeptideFragments.Any(item => item.Type == CrossLinkType.CleavedCrossLink && item.BetaFragment.IsParentIon) ||
+                betaPeptideFragments.Any(item => item.Type == CrossLinkType.CrossLinked && item.BetaFragment.IsParentIon && item.AlphaFragment.IsInternalIon && item.AlphaFragment.Sequence.Length == 1))
             {
-                if (runResult.LinkedPeptide.Type != CrossLinkType.FreePeptide && runResult.LinkedPeptide.Type != CrossLinkType.CrossLinkedLooplink)
+                if (runResult.LinkedPeptide.Type != CrossLinkType.Free && runResult.LinkedPeptide.Type != CrossLinkType.SelfLinked)
                 {
                     flagList.Add(AssessmentFlag.CleavedLinkParentIonReward);
                 }

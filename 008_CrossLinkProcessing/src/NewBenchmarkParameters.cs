@@ -34,10 +34,10 @@ namespace CrossLink.Processing {
         private string _reductionFTs="2";
         private string _processorFTs = "2";
         /// <summary>
-        /// The default path is built from the user name of the account running the process when the
-        /// step is created. A value the user saves replaces it.
+        /// The default path is the benchmark results folder of the settings when the step is
+        /// created. A value the user saves replaces it.
         /// </summary>
-        private string _outDir = $"C:\\Users\\{Environment.UserName}\\Documents\\CRIMP Benchmark\\Results";
+        private string _outDir = CrossLinkProcessingSettings.BenchmarkResultsFolder;
         [Browsable(false)]
         public override string Name { get; set; } = "Benchmark Configuration";
         /// <summary>

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using Accord.Statistics.Models.Regression.Linear;
-using HXApp.Core.Communication;
 using HXApp.Core.Domain;
-using HXApp.Core.Repositories;
 using HXApp.Core.Utility;
 using HXApp.Processing.Steps;
 using SelvaTor.Core.Domain;
@@ -15,9 +13,9 @@ using SelvaTor.Processing.Steps;
 using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.ServiceLocation;
 using Proteomics.Core.Domain;
+using Result = HXApp.Core.Domain.Result;
 using Proteomics.Processing.Steps;
 using ObriRia.Core.Domain;
-using ObriRia.Core.Repositories;
 using ObriRia.Core.Utility;
 
 namespace HXApp.Processing
@@ -47,16 +45,16 @@ namespace HXApp.Processing
                             //now check if there is any outlier among each group of replicates
                             foreach (var runGroup in
                                 fragmentRunResults
-                                .Where(weightedIntegrationPowerRR => weightedIntegrationPowerRR.Run.FractionDeuteriumOExchanged == labeling.LabelingPercent &&
-                                    weightedIntegrationPowerRR.ProteinState.Conformation == state.Conformation)
+                                .Where(weightedIntegrationPowerRR => weightedIntegrationPowerRR.Run.Labeling.LabelingPercent == labeling.LabelingPercent &&
+                                    weightedIntegrationPowerRR.Run.ProteinState.Conformation == state.Conformation)
                                 .GroupBy(item => item.FragmentIon).ToList())
                             {
                                 // A spread can only be measured with two or more replicates, so
                                 // single runs of a fragment are never marked here.
                                 if (runGroup.Count() >= 2)
                                 {
-                                    var avgErr = MathUtility.GetAverage(runGroup.Select(item => item.AverageDeviationFromGrandMean));
-                                    var stdErr = MathUtility.GetStandardDeviation(runGroup.Select(item => item.AverageDeviationFromGrandMean));
+                                    var avgErr = MathUtility.GetAverage(runGroup.Select(item => item.CorrectedPercentFittedDeuteration));
+                                    var stdErr = MathUtility.GetStandardDeviation(runGroup.Select(item => item.CorrectedPercentFittedDeuteration));
                                     // A NaN mean or standard deviation counts as a failure too. In
                                     // that case every replicate of the fragment is rejected, not
                                     // just one.
@@ -145,7 +143,7 @@ namespace HXApp.Processing
             fragRunResults = fragRunResults.Where(fr => fr.IsUsedInCalculation).ToList();
             // build data sample set
             // using relative deuteration as the xy sample space
-            var x = fragRunResults.Select(fr => fr.RelativeLabelingTime).ToArray();
+            var x = fragRunResults.Select(fr => (double)fr.NumExchangableHydrogensScrambling / fr.NumExchangableHydrogensScramblingForPrecursor).ToArray();
             const int rank = 3;
             // With no more points than the rank, the random subsets could not be told apart, so
             // every used result is returned as an inlier.
@@ -154,7 +152,7 @@ namespace HXApp.Processing
                 return fragRunResults;
             }
 
-            var y = fragRunResults.Select(fr => fr.AverageDeviationFromGrandMean).ToArray();
+            var y = fragRunResults.Select(fr => fr.CorrectedPercentFittedDeuteration / 100.0).ToArray();
 
             // calculate the weight of each data point.
             var weightMap = CalculateFragmentWeights(fragRunResults);

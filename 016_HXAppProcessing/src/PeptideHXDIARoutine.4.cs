@@ -1,6 +1,5 @@
 using HXApp.Core.Domain;
 using HXApp.Core.Utility;
-using HXApp.Processing.Events;
 using HXApp.Processing.Steps;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;

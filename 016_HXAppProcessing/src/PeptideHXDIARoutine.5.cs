@@ -1,8 +1,6 @@
 using HXApp.Core.Domain;
-using HXApp.Core.Extensions;
 using HXApp.Core.Processing;
 using HXApp.Processing.Steps;
-using HXApp.Processing.Steps.Search;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Extensions;
@@ -165,7 +163,7 @@ namespace HXApp.Processing
                     }
 
                     // ...strongest charge state, most intense ratio envelope
-                    PeptideIsotopeCluster bestPIC = refPep.IsotopeClusters.Cast<PeptideIsotopeCluster>().OrderByDescending(it => it.ChargeState).OrderByDescending(it => it.EnvelopePoints.Count).FirstOrDefault();
+                    PeptideIsotopeCluster bestPIC = refPep.IsotopeClusters.Cast<PeptideIsotopeCluster>().OrderByDescending(it => it.ChargeState).ThenByDescending(it => it.EnvelopePoints.Count).FirstOrDefault();
                     XYData referenceYData = new XYData();
                     XYData referenceXData = new XYData();
 

@@ -15,13 +15,14 @@ using ObriRia.Core.Domain;
 using HXApp.Core.Domain;
 using HXApp.Core.Processing;
 using Proteomics.Core.Domain;
+using Result = HXApp.Core.Domain.Result;
+using Experiment = HXApp.Core.Domain.Experiment;
 using Proteomics.Processing;
 using Proteomics.Processing.Steps;
 using XmlSerializable = SelvaTor.Core.Serialization.XmlSerializable;
 using ObriRia.Core.Utility;
 using Accord.Math;
 using SelvaTor.Core.Performance;
-using Accord.Math.Differentiation;
 using SelvaTor.Core.Extensions;
 using Microsoft.Practices.ServiceLocation;
 

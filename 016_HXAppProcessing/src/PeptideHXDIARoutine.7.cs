@@ -29,15 +29,15 @@ namespace HXApp.Processing
             if (ProcessingSteps.OfType<ICPLRecalibrationStep>().FirstOrDefault()?.IsEnabled != true)
                 return;
 
-            var runResults = deutResult.Experiment.Result.RunResults.Where(rr => rr.Run.Labeling.Name == deutResult.Labeling.Name && rr.Run.ProteinState.Name == deutResult.ProteinState.Name).ToList();
+            var runResults = deutResult.ReplicateResults.Where(rr => rr.Run.Labeling.Name == deutResult.Labeling.Name && rr.Run.ProteinState.Name == deutResult.ProteinState.Name).ToList();
             var mono = runResults.Average(rr => rr.CorrectedPercentFittedDeuteration);
 
             // Filters the permutation results to within two standard deviations of their mean and
             // averages them. Empty runResults or an empty filtered set makes Average throw.
-            var permuteScramble = deutResult.RescuedPermutationsDeuterationResults.Where(kvp => Math.Abs(kvp.Value.Item1 - deutResult.RescuedPermutationsDeuterationMean) <= 2 * deutResult.RescuedPermutationsDeuterationStandardDeviation).Average(kvp => kvp.Value.Item1);
+            var permuteScramble = deutResult.RescuedPermutations.Where(kvp => Math.Abs(kvp.Value.Item1 - deutResult.RescuedPermutationsDeuterationMean) <= 2 * deutResult.RescuedPermutationsDeuterationStandardDeviation).Average(kvp => kvp.Value.Item1);
             // Uses a one-standard-deviation window; the difference from the two-sigma average
             // becomes ScramblingDelta.
-            var permuteMono = deutResult.RescuedPermutationsDeuterationResults.Where(kvp => Math.Abs(kvp.Value.Item1 - deutResult.RescuedPermutationsDeuterationMean) <= deutResult.RescuedPermutationsDeuterationStandardDeviation).Average(kvp => kvp.Value.Item1);
+            var permuteMono = deutResult.RescuedPermutations.Where(kvp => Math.Abs(kvp.Value.Item1 - deutResult.RescuedPermutationsDeuterationMean) <= deutResult.RescuedPermutationsDeuterationStandardDeviation).Average(kvp => kvp.Value.Item1);
             deutResult.ScramblingDelta = permuteScramble - permuteMono;
             deutResult.MonoScramblingDelta = permuteMono - mono;
         }

@@ -7,9 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using HXApp.Core.Domain;
-using HXApp.Core.Performance;
 using HXApp.Core.Processing;
-using HXApp.Core.Services;
 using HXApp.Processing.Steps;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
@@ -21,7 +19,6 @@ using SelvaTor.Processing;
 using SelvaTor.Processing.Steps;
 using Proteomics.Processing.Steps;
 using ObriRia.Core.Domain;
-using ObriRia.Core.Extensions;
 using ObriRia.Processing.Steps;
 
 namespace HXApp.Processing
@@ -209,14 +206,14 @@ namespace HXApp.Processing
                     // single state, each deuteration result is sampled on its own.
                     if (result.Experiment.ProteinStates.Count > 1)
                     {
-                        foreach (var comparisonResult in result.ComparisonResultsMap[runResult.Peptide.Id].Where(x => mSampleNames.Contains(x.SampleName)).ToList().Where(x => mSampleNames.Contains(x.SampleName)).DistinctBy(x => x.PeptideStatesCompared))
+                        foreach (var comparisonResult in result.ComparisonResultsMap[runResult.Peptide.Id].Where(x => x.ProteinState1.Name != x.ProteinState2.Name).DistinctBy(x => x.SymetricalIdentifier))
                         {
                             SampleFragmentDeuterationPermutationsDifferential(result, comparisonResult);
                         }
                     }
                     else
                     {
-                        foreach (var deuterationResult in result.DeuterationResultsMap[runResult.Peptide.Id].Where(x => mSampleNames.Contains(x.Run.SampleName)).ToList())
+                        foreach (var deuterationResult in result.DeuterationResultsMap[runResult.Peptide.Id].Where(x => x.ReplicateResults.Any(rr => mSampleNames.Contains(rr.Run.SampleName))).ToList())
                         {
                             SampleFragmentDeuterationPermutationsSingleState(result, deuterationResult);
                         }

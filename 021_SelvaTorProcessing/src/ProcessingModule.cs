@@ -46,9 +46,9 @@ namespace SelvaTor.Processing
                 // DeconTools.Backend lives outside the probing path, so it is loaded by full path
                 // relative to this module's own location before any routine that depends on it is
                 // resolved.
-                Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Assembly.GetAssembly(typeof(ProcessingModule)).Location), @"External Libraries\DeconTools.Backend.dll"));
+                Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Assembly.GetAssembly(typeof(ProcessingModule)).Location), "External Libraries", "DeconTools.Backend.dll"));
             }
-            catch (CompositionException)
+            catch (Exception e) when (e is IOException || e is BadImageFormatException)
             {
             }
 

@@ -1,6 +1,5 @@
 using MassSpecGraph.Series.Annotation;
 using MassSpecGraph.Series.Label;
-using MassSpecGraph.Series.SeriesTypes;
 using MassSpecGraph.Series.Visualization;
 using SelvaTor.Core.Domain;
 using SelvaTor.UI.Controls;
@@ -121,7 +120,7 @@ namespace OpenDIA.Modules.Results.Views
                 {
                     VisualizationType = new LinePlotVisualization { Color = Brushes.Black, Thickness = 1 }
                 };
-                parentXICSeries.Annotations.Add(new PeakAreaAnnotation(parentXICSeries, annotationOpacity: 0.1, minimum: SelectedTransitionGroup.LeftWidth, maximum: SelectedTransitionGroup.RightWidth, horizontalValue: 0));
+                parentXICSeries.Annotations.Add(new PeakAreaAnnotation(parentXICSeries, opacity: 0.1, startXDataPoint: SelectedTransitionGroup.LeftWidth, endXDataPoint: SelectedTransitionGroup.RightWidth, baselineIntensity: 0));
                 foreach (var peak in SelectedTransitionGroup.TransitionResult.CachedParentXICPeaks)
                 {
                     parentXICSeries.PeakList.Add(new MSPeakLabel(peak.RT, peak.Intensity, Colors.Black));
@@ -142,7 +141,7 @@ namespace OpenDIA.Modules.Results.Views
                     {
                         VisualizationType = new LinePlotVisualization { Color = ViewModel.DifferentColors ? GetBrush(index) : Brushes.Red, Thickness = 1 }
                     };
-                    transitionXICSeries.Annotations.Add(new PeakAreaAnnotation(transitionXICSeries, annotationOpacity: 0.1, minimum: SelectedTransitionGroup.LeftWidth, maximum: SelectedTransitionGroup.RightWidth, horizontalValue: 0));
+                    transitionXICSeries.Annotations.Add(new PeakAreaAnnotation(transitionXICSeries, opacity: 0.1, startXDataPoint: SelectedTransitionGroup.LeftWidth, endXDataPoint: SelectedTransitionGroup.RightWidth, baselineIntensity: 0));
                     // Peaks are looked up by the same key as the chromatogram, so
                     // CachedTransitionXICPeaks has to hold an entry for every non-empty transition
                     // XIC.

@@ -111,6 +111,7 @@ namespace Proteomics.Processing
                 Dictionary<string, Protein> proteins = null;
 
                 var psms = new List<PeptideSpectrumMatch>();
+                var identifications = new Dictionary<PeptideSpectrumMatch, Proteomics.Core.Domain.PeptideSpectrumMatch>();
 
                 // Only runs whose sample file extension contains .mzml or .mzxml, in any case, are
                 // searched; other runs are skipped silently.
@@ -216,6 +217,7 @@ namespace Proteomics.Processing
                         }
 
                         experimentProteinResult.PeptideSpectrumMatches.Add(identification);
+                        identifications[psm] = identification;
                         // The back reference lets each match reach the protein result it was
                         // grouped under.
                         identification.ProteinResult = experimentProteinResult;
@@ -238,9 +240,11 @@ namespace Proteomics.Processing
                     try
                     {
                         // Percolator is given every run's matches together, with decoys tagged
-                        // "XXX" and an FDR of 0.01. Its return value is not used here, so the
-                        // saved results come from the MS-GF+ grouping above.
+                        // "XXX" and an FDR of 0.01. The saved results keep the MS-GF+ grouping
+                        // above, with the q-values Percolator gave the matches.
                         RunPercolatorTSV(psms, "no_enzyme", 0.01, 100, "XXX");
+                        foreach (var kvp in identifications)
+                            kvp.Value.Q = kvp.Key.QValue;
                     }
                     catch (Exception e)
                     {
@@ -440,7 +444,16 @@ namespace Proteomics.Processing
                 DecoyTextTag = randomTextTag
             };
 
-            percolatorEngine.Execute(percolatorInput);
+            var output = percolatorEngine.Execute(percolatorInput);
+
+            // Each rescored row (spectrum id and flanked sequence) gives its q-value to the matches
+            // it came from.
+            var rows = psmsList.ToLookup(psm => (psm.IsDecoy ? "dec" : "trg") + "_" + psm.SpecID.Replace(" ", "_") + "|" + psm.PeptideSequence);
+            foreach (var rescored in output.PeptideSpectrumMatches)
+            {
+                foreach (var psm in rows[rescored.Id + "|" + rescored.Sequence])
+                    psm.QValue = rescored.QValue;
+            }
 
             var results = new Dictionary<Protein, IEnumerable<PeptideSpectrumMatch>>();
 

@@ -426,13 +426,12 @@ namespace Proteomics.Processing
                     // search for the isotope masses up to two beyond the most abundant one
                     var potentialRTIndexes = new List<double>();
                     // Candidate isotope indexes run from the monoisotopic peak to two past the
-                    // estimated most abundant one. Each step adds one average isotope spacing to
-                    // the peptide mass without dividing by charge. The scoring loop further down
-                    // divides the same spacing by peptide.Charge.
+                    // estimated most abundant one. Each step adds one average isotope spacing,
+                    // divided by charge, to the peptide m/z, as in the scoring loop further down.
                     for (var j = 0; j <= highestIndex + 2; j++)
                     {
                         var testMass = peptide.MonoIsotopicMass +
-                                       j*IsotopicProfile.GlobalAverageUnitDistanceBetweenIsotopes;
+                                       j*IsotopicProfile.GlobalAverageUnitDistanceBetweenIsotopes/peptide.Charge;
                         var tolerance = _parentAccurateMassSelector.GetMZToleranceForMassOneSide(testMass);
                         // GetRange returns precursor masses from the sorted key list that fall
                         // inside the window. Overlapping windows for neighbouring isotopes can

@@ -127,9 +127,7 @@ namespace Proteowizard.SelvaTor.DataProvider
                 // small RT range in a sorted list of RTs. This allows this to
                 // run quickly for data files with MANY spectra.
                 var minimumRt = settings.RTRanges.Min(range => range.Minimum);
-                // Uses Min of the maxima, so with several RT ranges the scan stops at the end of
-                // the earliest-ending range.
-                var maximumRt = settings.RTRanges.Min(range => range.Maximum);
+                var maximumRt = settings.RTRanges.Max(range => range.Maximum);
 
                 // Assumes retention time never decreases with scan number; returns the last scan
                 // at or before minimumRt, or scan 1.

@@ -50,7 +50,7 @@ namespace Proteowizard.SelvaTor.DataProvider
             }
 
             // Throws if MZRanges is null, though GetSpectrum would accept that.
-            return new IonChromatogram(settings.MZRanges.Min(item => item.Minimum), settings.MZRanges.Min(item => item.Maximum),
+            return new IonChromatogram(settings.MZRanges.Min(item => item.Minimum), settings.MZRanges.Max(item => item.Maximum),
                                        settings.MSLevel, settings.PrecursorMass, settings.IonMobility, rtIntensities.Values.ToList());
         }
     }

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Linq;
 using SelvaTor.Core.Domain;
+using SelvaTor.Core.DataProvider;
 
 namespace Proteowizard.SelvaTor.DataProvider
 {

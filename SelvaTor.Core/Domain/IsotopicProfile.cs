@@ -38,10 +38,14 @@ namespace SelvaTor.Core.Domain
             Charge = charge;
         }
 
+        /// <summary>
+        /// A null among the peaks (an isotope left out) becomes a zero-intensity peak, so the
+        /// isotope numbers of the others are kept.
+        /// </summary>
         public IsotopicProfile(double monoIsotopicMZ, int charge, IEnumerable<MSPeak> peaks) : this(monoIsotopicMZ, charge)
         {
             if (peaks != null)
-                Peaks.AddRange(peaks);
+                Peaks.AddRange(peaks.Select((p, i) => p ?? new MSPeak(ExpectedMZ(i), 0)));
         }
 
         /// <summary>
@@ -102,6 +106,13 @@ namespace SelvaTor.Core.Domain
 
         public MSPeak FirstPeak => FirstPeakIndex < 0 ? null : Peaks[FirstPeakIndex];
 
+        public MSPeak LastPeak => LastPeakIndex < 0 ? null : Peaks[LastPeakIndex];
+
+        /// <summary>
+        /// The peak of isotope 0 (null for an empty profile).
+        /// </summary>
+        public MSPeak MonoisotopicPeak => Peaks.Count == 0 ? null : Peaks[0];
+
         public double SumOfIsotopicPeakIntensities => Peaks.Where(p => p != null).Sum(p => p.Intensity);
 
         /// <summary>
@@ -146,9 +157,12 @@ namespace SelvaTor.Core.Domain
             Peaks.Add(peak);
         }
 
+        /// <summary>
+        /// Leaves a zero-intensity peak in the slot, so later isotope numbers keep their place.
+        /// </summary>
         public void RemovePeak(int index)
         {
-            Peaks.RemoveAt(index);
+            Peaks[index] = new MSPeak(Peaks[index]?.MZ ?? ExpectedMZ(index), 0);
         }
 
         /// <summary>
@@ -171,6 +185,25 @@ namespace SelvaTor.Core.Domain
         }
 
         /// <summary>
+        /// The most intense peaks that together hold at least <paramref name="percent"/> % of the
+        /// profile's intensity, in isotope order.
+        /// </summary>
+        public IEnumerable<MSPeak> GetIsotopesWithinTotalPercentIntensityCutoff(double percent)
+        {
+            var total = SumOfIsotopicPeakIntensities;
+            var chosen = new HashSet<MSPeak>();
+            double sum = 0;
+            foreach (var peak in Peaks.Where(p => p != null && p.Intensity > 0).OrderByDescending(p => p.Intensity))
+            {
+                if (sum >= total * percent / 100d) break;
+                chosen.Add(peak);
+                sum += peak.Intensity;
+            }
+
+            return Peaks.Where(chosen.Contains).ToList();
+        }
+
+        /// <summary>
         /// All peaks up to the highest one, then the following peaks while they stay at or above
         /// <paramref name="percent"/> % of the highest.
         /// </summary>
@@ -188,6 +221,17 @@ namespace SelvaTor.Core.Domain
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Removes the peaks after the highest one from the first that falls below
+        /// <paramref name="percent"/> % of the highest.
+        /// </summary>
+        public void TrimEndToPercentIntensityCutoff(double percent)
+        {
+            var kept = GetIsotopesPastMaximumUpToPercentIntensityCutoff(percent).Count();
+            if (kept > 0 && kept < Peaks.Count)
+                Peaks.RemoveRange(kept, Peaks.Count - kept);
         }
 
         /// <summary>

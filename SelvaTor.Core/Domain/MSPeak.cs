@@ -58,6 +58,11 @@ namespace SelvaTor.Core.Domain
         public double RT { get; set; }
 
         /// <summary>
+        /// Orders peaks by m/z.
+        /// </summary>
+        public static readonly IComparer<MSPeak> MZComparer = new MSPeakMZComparer();
+
+        /// <summary>
         /// Same m/z and intensity.
         /// </summary>
         public bool EqualsPeak(MSPeak other)

@@ -1,23 +1,33 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using SelvaTor.Core.DataProvider;
 
 namespace SelvaTor.Core.Domain
 {
     public interface IMassSpectrum : IXYData
     {
-        bool IsCentroid { get; set; }
-        double RetentionTime { get; set; }
-        double RetentionTimeOffset { get; set; }
-        string MSLevel { get; set; }
+        string Id { get; set; }
+        double StartRT { get; set; }
+        double EndRT { get; set; }
+        int StartScanNumber { get; set; }
+        int EndScanNumber { get; set; }
+        /// <summary>The MS level ("1", "2", ...).</summary>
+        string Level { get; set; }
         double PrecursorMass { get; set; }
+        int PrecursorCharge { get; set; }
+        bool IsCentroid { get; set; }
         double IonMobility { get; set; }
-        FragmentationMethod FragmentationMethod { get; set; }
-        int ScanNumber { get; set; }
+        AcquisitionType AcquisitionType { get; set; }
+        double CollisionEnergy { get; set; }
+        double IsolationWindowLowerOffset { get; set; }
+        double IsolationWindowUpperOffset { get; set; }
+        IList<FragmentationMethod> FragmentationMethods { get; set; }
+        double RetentionTimeOffset { get; set; }
     }
 
     /// <summary>
-    /// A spectrum: m/z values (x) and intensities (y) with the scan's description.
+    /// A spectrum: m/z values (x) and intensities (y) with the description of its scans.
     /// </summary>
     [DataContract(IsReference = true)]
     public class MassSpectrum : XYData, IMassSpectrum
@@ -51,39 +61,40 @@ namespace SelvaTor.Core.Domain
         {
             if (template == null) return;
             Title = template.Title;
-            IsCentroid = template.IsCentroid;
-            RetentionTime = template.RetentionTime;
-            RetentionTimeOffset = template.RetentionTimeOffset;
-            MSLevel = template.MSLevel;
+            Id = template.Id;
+            StartRT = template.StartRT;
+            EndRT = template.EndRT;
+            StartScanNumber = template.StartScanNumber;
+            EndScanNumber = template.EndScanNumber;
+            Level = template.Level;
             PrecursorMass = template.PrecursorMass;
+            PrecursorCharge = template.PrecursorCharge;
+            IsCentroid = template.IsCentroid;
             IonMobility = template.IonMobility;
-            FragmentationMethod = template.FragmentationMethod;
-            ScanNumber = template.ScanNumber;
+            AcquisitionType = template.AcquisitionType;
+            CollisionEnergy = template.CollisionEnergy;
+            IsolationWindowLowerOffset = template.IsolationWindowLowerOffset;
+            IsolationWindowUpperOffset = template.IsolationWindowUpperOffset;
+            FragmentationMethods = template.FragmentationMethods;
+            RetentionTimeOffset = template.RetentionTimeOffset;
         }
 
-        [DataMember(Order = 10)]
-        public bool IsCentroid { get; set; }
-
-        [DataMember(Order = 11)]
-        public double RetentionTime { get; set; }
-
-        [DataMember(Order = 12)]
-        public double RetentionTimeOffset { get; set; }
-
-        [DataMember(Order = 13)]
-        public string MSLevel { get; set; }
-
-        [DataMember(Order = 14)]
-        public double PrecursorMass { get; set; }
-
-        [DataMember(Order = 15)]
-        public double IonMobility { get; set; }
-
-        [DataMember(Order = 16)]
-        public FragmentationMethod FragmentationMethod { get; set; }
-
-        [DataMember(Order = 17)]
-        public int ScanNumber { get; set; }
+        [DataMember(Order = 10)] public string Id { get; set; }
+        [DataMember(Order = 11)] public double StartRT { get; set; }
+        [DataMember(Order = 12)] public double EndRT { get; set; }
+        [DataMember(Order = 13)] public int StartScanNumber { get; set; }
+        [DataMember(Order = 14)] public int EndScanNumber { get; set; }
+        [DataMember(Order = 15)] public string Level { get; set; }
+        [DataMember(Order = 16)] public double PrecursorMass { get; set; }
+        [DataMember(Order = 17)] public int PrecursorCharge { get; set; }
+        [DataMember(Order = 18)] public bool IsCentroid { get; set; }
+        [DataMember(Order = 19)] public double IonMobility { get; set; }
+        [DataMember(Order = 20)] public AcquisitionType AcquisitionType { get; set; }
+        [DataMember(Order = 21)] public double CollisionEnergy { get; set; }
+        [DataMember(Order = 22)] public double IsolationWindowLowerOffset { get; set; }
+        [DataMember(Order = 23)] public double IsolationWindowUpperOffset { get; set; }
+        [DataMember(Order = 24)] public IList<FragmentationMethod> FragmentationMethods { get; set; } = new List<FragmentationMethod>();
+        [DataMember(Order = 25)] public double RetentionTimeOffset { get; set; }
     }
 
     public interface IIonChromatogram : IXYData
@@ -93,6 +104,7 @@ namespace SelvaTor.Core.Domain
         string Level { get; set; }
         double PrecursorMass { get; set; }
         double IonMobility { get; set; }
+        double RetentionTimeOffset { get; set; }
     }
 
     /// <summary>
@@ -147,5 +159,8 @@ namespace SelvaTor.Core.Domain
 
         [DataMember(Order = 14)]
         public double IonMobility { get; set; }
+
+        [DataMember(Order = 15)]
+        public double RetentionTimeOffset { get; set; }
     }
 }

@@ -54,7 +54,30 @@ namespace SelvaTor.Core.Domain
         public string DataProviderType { get; set; }
 
         [DataMember(Order = 103)]
-        public IList<Range> FragmentationBins { get; set; } = new List<Range>();
+        private IList<Range> _fragmentationBins;
+
+        /// <summary>
+        /// The isolation windows (m/z) of the MS2 scans, i.e. the DIA windows: taken from the file
+        /// the first time they are asked for while the provider is open, then kept.
+        /// </summary>
+        public IList<Range> FragmentationBins
+        {
+            get
+            {
+                if ((_fragmentationBins == null || _fragmentationBins.Count == 0) && DataProviderIsOpen)
+                {
+                    _fragmentationBins = Extractor.SpectrumInfoList
+                        .Where(s => s.Level == "2" && (s.IsolationWindowLowerOffset > 0 || s.IsolationWindowUpperOffset > 0))
+                        .Select(s => new Range(s.PrecursorMass - s.IsolationWindowLowerOffset, s.PrecursorMass + s.IsolationWindowUpperOffset))
+                        .Distinct()
+                        .OrderBy(r => r)
+                        .ToList();
+                }
+
+                return _fragmentationBins ?? (_fragmentationBins = new List<Range>());
+            }
+            set { _fragmentationBins = value; }
+        }
 
         [DataMember(Order = 104)]
         private List<FragmentationMethod> _ms2FragmentationMethods;
@@ -119,8 +142,8 @@ namespace SelvaTor.Core.Domain
                 if (_ms2FragmentationMethods == null && DataProviderIsOpen)
                 {
                     _ms2FragmentationMethods = Extractor.SpectrumInfoList
-                        .Where(s => s.MSLevel == "2")
-                        .Select(s => s.FragmentationMethod)
+                        .Where(s => s.Level == "2")
+                        .SelectMany(s => s.FragmentationMethods ?? new List<FragmentationMethod>())
                         .Distinct()
                         .ToList();
                 }

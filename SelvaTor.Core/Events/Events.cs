@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Practices.Prism.PubSubEvents;
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Processing;
 
 namespace SelvaTor.Core.Events

@@ -12,6 +12,8 @@ namespace SelvaTor.Core.Indexing
         int Count { get; }
         void Add(double mass, T item);
         IEnumerable<T> GetRange(double lowerMass, double upperMass);
+        int GetBin(double mass);
+        IEnumerable<T> GetValues(int bin);
     }
 
     /// <summary>
@@ -69,6 +71,36 @@ namespace SelvaTor.Core.Indexing
             return true;
         }
 
+        /// <summary>
+        /// The number of bins holding at least one item.
+        /// </summary>
+        public int BinCount
+        {
+            get { lock (_bins) return _bins.Count(kvp => kvp.Value.Count > 0); }
+        }
+
+        /// <summary>
+        /// Whether the bin of <paramref name="mass"/> holds <paramref name="item"/>.
+        /// </summary>
+        public bool Contains(double mass, T item)
+        {
+            lock (_bins)
+                return _bins.TryGetValue(GetBin(mass), out var list) && list.Any(t => EqualityComparer<T>.Default.Equals(t.item, item));
+        }
+
+        /// <summary>
+        /// Removes <paramref name="item"/> from the bin of <paramref name="mass"/> (every entry
+        /// equal to it, or comparing as 0 with <paramref name="comparer"/> when one is given).
+        /// </summary>
+        public void RemoveEntry(double mass, T item, IComparer<T> comparer = null)
+        {
+            lock (_bins)
+            {
+                if (!_bins.TryGetValue(GetBin(mass), out var list)) return;
+                _count -= list.RemoveAll(t => comparer != null ? comparer.Compare(t.item, item) == 0 : EqualityComparer<T>.Default.Equals(t.item, item));
+            }
+        }
+
         public bool Any()
         {
             return Count > 0;
@@ -121,6 +153,46 @@ namespace SelvaTor.Core.Indexing
                 if (Any(bin))
                     result.Add(bin);
             return result;
+        }
+
+        /// <summary>
+        /// Every item, by ascending bin.
+        /// </summary>
+        public IEnumerable<T> Flatten()
+        {
+            lock (_bins)
+                return _bins.OrderBy(kvp => kvp.Key).SelectMany(kvp => kvp.Value.Select(t => t.item)).ToList();
+        }
+
+        /// <summary>
+        /// The lowest mass held (NaN when empty).
+        /// </summary>
+        public double MinMass()
+        {
+            lock (_bins)
+                return _count == 0 ? double.NaN : _bins.Values.SelectMany(l => l).Min(t => t.mass);
+        }
+
+        /// <summary>
+        /// The highest mass held (NaN when empty).
+        /// </summary>
+        public double MaxMass()
+        {
+            lock (_bins)
+                return _count == 0 ? double.NaN : _bins.Values.SelectMany(l => l).Max(t => t.mass);
+        }
+
+        /// <summary>
+        /// The items of this index that have no item of <paramref name="other"/> within one bin
+        /// width of their mass.
+        /// </summary>
+        public IEnumerable<T> LeftSetDifference(MassIndexBase<T> other)
+        {
+            List<(double mass, T item)> items;
+            lock (_bins)
+                items = _bins.Values.SelectMany(l => l).ToList();
+            return items.Where(t => !other.GetRangeWithMass(t.mass - other.BinSize, t.mass + other.BinSize).Any())
+                .Select(t => t.item).ToList();
         }
 
         /// <summary>

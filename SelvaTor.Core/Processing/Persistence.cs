@@ -20,18 +20,23 @@ namespace SelvaTor.Core.Processing
     }
 
     /// <summary>
-    /// One saved parameter: a name and its value.
+    /// One saved parameter: its name and its value as invariant text.
     /// </summary>
     [DataContract]
     public class PersistedParameter
     {
-        [DataMember(Order = 0)] public string Name { get; set; }
-        [DataMember(Order = 1)] public object Value { get; set; }
+        [DataMember(Order = 0)] public string Key { get; set; }
+        [DataMember(Order = 1)] public string Value { get; set; }
+
+        /// <summary>
+        /// The TypeConverter that made the text, when the value was not written in the default way.
+        /// </summary>
+        [DataMember(Order = 2)] public string ConverterTypeName { get; set; }
     }
 
     /// <summary>
-    /// The saved state of a step: its type, name, the selector it was chosen in and its parameter
-    /// values. Made from a step, it holds the step's [PersistentParameter] properties.
+    /// The saved state of a step: its type, name and parameter values (as text). Made from a step,
+    /// it holds the step's [PersistentParameter] properties.
     /// </summary>
     [DataContract]
     public class PersistedProcessingStep
@@ -45,53 +50,74 @@ namespace SelvaTor.Core.Processing
             TypeName = step.GetType().FullName;
             Name = step.Name;
             Enabled = enabled;
-            foreach (var (property, name) in PersistentProperties(step.GetType()))
-                AddParameter(name, property.GetValue(step));
+            AddDecoratedProperties(step, false);
         }
 
         [DataMember(Order = 0)] public string TypeName { get; set; }
         [DataMember(Order = 1)] public string Name { get; set; }
-        [DataMember(Order = 2)] public string SelectorKey { get; set; }
-        [DataMember(Order = 3)] public bool Enabled { get; set; } = true;
-        [DataMember(Order = 4)] public List<PersistedParameter> Parameters { get; set; } = new List<PersistedParameter>();
+        [DataMember(Order = 2)] public bool Enabled { get; set; } = true;
+        [DataMember(Order = 3)] public List<PersistedParameter> Parameters { get; set; } = new List<PersistedParameter>();
 
         /// <summary>
-        /// Sets (or replaces) a parameter.
+        /// Sets (or replaces) a parameter. Simple values and enums are kept as invariant text,
+        /// other values as their data contract XML.
         /// </summary>
         public void AddParameter(string name, object value)
         {
-            var existing = Parameters.FirstOrDefault(p => p.Name == name);
-            if (existing != null)
-                existing.Value = value;
-            else
-                Parameters.Add(new PersistedParameter { Name = name, Value = value });
+            Set(name, ToText(value), null);
+        }
+
+        /// <summary>
+        /// Sets a parameter kept as the text <paramref name="converter"/> makes of the value; the
+        /// same converter turns it back.
+        /// </summary>
+        public void AddParameter(string name, object value, TypeConverter converter)
+        {
+            Set(name, converter.ConvertToInvariantString(value), converter.GetType().AssemblyQualifiedName);
+        }
+
+        /// <summary>
+        /// Adds the step's [PersistentParameter] properties (with
+        /// <paramref name="advancedOnly"/>, only those also marked [AdvancedProcessingParameter]).
+        /// </summary>
+        public void AddDecoratedProperties(IProcessingStep step, bool advancedOnly)
+        {
+            foreach (var (property, name) in PersistentProperties(step.GetType()))
+            {
+                if (advancedOnly && property.GetCustomAttribute<AdvancedProcessingParameterAttribute>() == null) continue;
+                AddParameter(name, property.GetValue(step));
+            }
         }
 
         public bool HasParameter(string name)
         {
-            return Parameters.Any(p => p.Name == name);
-        }
-
-        public object GetParameter(string name)
-        {
-            return Parameters.FirstOrDefault(p => p.Name == name)?.Value;
+            return Parameters.Any(p => p.Key == name);
         }
 
         /// <summary>
         /// Sets the step's properties from the parameters (by property name, or by the name given
         /// in [PersistentParameter]); parameters the step has no writable property for are skipped.
         /// </summary>
-        public void ApplyTo(IProcessingStep step)
+        public void RefreshInstance(IProcessingStep step)
         {
             var type = step.GetType();
-            var named = PersistentProperties(type).ToDictionary(t => t.Item2, t => t.Item1);
+            var named = PersistentProperties(type).GroupBy(t => t.Item2).ToDictionary(g => g.Key, g => g.First().Item1);
             foreach (var parameter in Parameters)
             {
-                if (!named.TryGetValue(parameter.Name, out var property))
-                    property = type.GetProperty(parameter.Name, BindingFlags.Public | BindingFlags.Instance);
+                if (!named.TryGetValue(parameter.Key, out var property))
+                    property = type.GetProperty(parameter.Key, BindingFlags.Public | BindingFlags.Instance);
                 if (property == null || !property.CanWrite || property.GetSetMethod() == null) continue;
-                property.SetValue(step, ConvertValue(parameter.Value, property.PropertyType));
+                property.SetValue(step, FromText(parameter, property.PropertyType));
             }
+        }
+
+        private void Set(string name, string text, string converterTypeName)
+        {
+            var existing = Parameters.FirstOrDefault(p => p.Key == name);
+            if (existing == null)
+                Parameters.Add(existing = new PersistedParameter { Key = name });
+            existing.Value = text;
+            existing.ConverterTypeName = converterTypeName;
         }
 
         internal static IEnumerable<(PropertyInfo, string)> PersistentProperties(Type type)
@@ -109,29 +135,62 @@ namespace SelvaTor.Core.Processing
         internal static bool IsStorable(Type type)
         {
             var t = Nullable.GetUnderlyingType(type) ?? type;
-            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime)
-                   || t == typeof(TimeSpan) || t.GetCustomAttribute<DataContractAttribute>() != null;
+            return IsSimple(t) || t.GetCustomAttribute<DataContractAttribute>() != null;
         }
 
-        private static object ConvertValue(object value, Type target)
+        private static bool IsSimple(Type t)
         {
-            if (value == null) return null;
+            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(TimeSpan);
+        }
+
+        private static string ToText(object value)
+        {
+            switch (value)
+            {
+                case null:
+                    return null;
+                case string text:
+                    return text;
+                case Enum e:
+                    return e.ToString();
+                case IFormattable formattable when IsSimple(value.GetType()):
+                    return formattable.ToString(value is double || value is float ? "R" : null, CultureInfo.InvariantCulture);
+                case IConvertible convertible:
+                    return convertible.ToString(CultureInfo.InvariantCulture);
+            }
+
+            return value.GetType().GetCustomAttribute<DataContractAttribute>() != null
+                ? XmlSerializable.ToXml(value)
+                : TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
+        }
+
+        private static object FromText(PersistedParameter parameter, Type target)
+        {
+            var text = parameter.Value;
+            if (parameter.ConverterTypeName != null)
+            {
+                var converterType = Type.GetType(parameter.ConverterTypeName);
+                if (converterType != null)
+                    return ((TypeConverter)Activator.CreateInstance(converterType)).ConvertFromInvariantString(text);
+            }
+
+            if (text == null) return null;
             var t = Nullable.GetUnderlyingType(target) ?? target;
-            if (t.IsInstanceOfType(value)) return value;
-            if (t.IsEnum)
-                return value is string s ? Enum.Parse(t, s) : Enum.ToObject(t, value);
-            if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(t))
-                return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
-            var converter = TypeDescriptor.GetConverter(t);
-            if (converter.CanConvertFrom(value.GetType()))
-                return converter.ConvertFrom(null, CultureInfo.InvariantCulture, value);
-            return value;
+            if (t == typeof(string)) return text;
+            if (t.IsEnum) return Enum.Parse(t, text);
+            if (t == typeof(TimeSpan)) return TimeSpan.Parse(text, CultureInfo.InvariantCulture);
+            if (typeof(IConvertible).IsAssignableFrom(t) && IsSimple(t))
+                return Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
+            if (t.GetCustomAttribute<DataContractAttribute>() != null)
+                return typeof(XmlSerializable).GetMethod(nameof(XmlSerializable.FromXml)).MakeGenericMethod(t).Invoke(null, new object[] { text });
+            return TypeDescriptor.GetConverter(t).ConvertFromInvariantString(text);
         }
     }
 
     /// <summary>
-    /// The saved state of a routine: which routine, when, and the selected step of each of its
-    /// selectors with the step's parameters.
+    /// The saved state of a routine: which routine, when, and - by selector key - the selected
+    /// step of each of its selectors with the step's parameters (an empty entry for a selector
+    /// left empty).
     /// </summary>
     [DataContract]
     public class PersistedProcessingRoutine
@@ -148,9 +207,9 @@ namespace SelvaTor.Core.Processing
             foreach (var selector in routine.ProcessingSteps)
             {
                 var step = selector.SelectedProcessingStep;
-                var persisted = step == null ? new PersistedProcessingStep() : step.BuildSerializableParameterList() ?? new PersistedProcessingStep(step);
-                persisted.SelectorKey = selector.Key;
-                ProcessingSteps.Add(persisted);
+                ProcessingSteps[selector.Key] = step == null
+                    ? new PersistedProcessingStep()
+                    : step.BuildSerializableParameterList() ?? new PersistedProcessingStep(step);
             }
         }
 
@@ -159,7 +218,7 @@ namespace SelvaTor.Core.Processing
         [DataMember(Order = 2)] public DateTime Date { get; set; }
         [DataMember(Order = 3)] public bool IsPermanent { get; set; }
         [DataMember(Order = 4)] public PersistedProcessingRoutineType Type { get; set; }
-        [DataMember(Order = 5)] public List<PersistedProcessingStep> ProcessingSteps { get; set; } = new List<PersistedProcessingStep>();
+        [DataMember(Order = 5)] public Dictionary<string, PersistedProcessingStep> ProcessingSteps { get; set; } = new Dictionary<string, PersistedProcessingStep>();
 
         public override string ToString()
         {

@@ -72,15 +72,15 @@ namespace SelvaTor.Core.Processing
 
         /// <summary>
         /// Restores a saved state: in each selector (matched by key) the saved step (matched by type)
-        /// is selected and gets its saved parameters; an optional selector saved empty is emptied.
+        /// is selected and gets its saved parameters; a selector that allows null and was saved
+        /// empty is emptied.
         /// </summary>
         public virtual void SetParameters(PersistedProcessingRoutine routine)
         {
-            if (routine == null) return;
-            foreach (var saved in routine.ProcessingSteps)
+            if (routine?.ProcessingSteps == null) return;
+            foreach (var selector in _processingSteps)
             {
-                var selector = _processingSteps.FirstOrDefault(s => s.Key == saved.SelectorKey);
-                if (selector == null) continue;
+                if (!routine.ProcessingSteps.TryGetValue(selector.Key, out var saved) || saved == null) continue;
                 if (saved.TypeName == null)
                 {
                     if (selector.IsOptional)
@@ -90,7 +90,7 @@ namespace SelvaTor.Core.Processing
 
                 var step = selector.ProcessingSteps.FirstOrDefault(s => s.GetType().FullName == saved.TypeName);
                 if (step == null) continue;
-                saved.ApplyTo(step);
+                saved.RefreshInstance(step);
                 selector.SelectedProcessingStep = step;
             }
         }
@@ -165,15 +165,23 @@ namespace SelvaTor.Core.Processing
     }
 
     /// <summary>
-    /// Base of post-processing routines.
+    /// Base of post-processing routines: the data a run works on is kept in <see cref="Data"/>.
     /// </summary>
     public abstract class PostProcessingRoutineBase<T> : ProcessingRoutineBase, IPostProcessingRoutine<T>
     {
+        /// <summary>
+        /// The data of the current run.
+        /// </summary>
+        protected T Data { get; set; }
+
         public abstract void Execute(BackgroundWorker worker, ExperimentBase experiment, T data);
 
+        /// <summary>
+        /// Runs on the data of the last run.
+        /// </summary>
         public override void Execute(BackgroundWorker worker, ExperimentBase experiment)
         {
-            throw new NotSupportedException(Name + " runs on data picked in a results view.");
+            Execute(worker, experiment, Data);
         }
     }
 }

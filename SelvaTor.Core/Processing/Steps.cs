@@ -105,8 +105,8 @@ namespace SelvaTor.Core.Processing
     }
 
     /// <summary>
-    /// A choice among steps of one kind, shown under <see cref="Key"/>; optional choices may be
-    /// left empty.
+    /// A choice among steps of one kind, shown under <see cref="Key"/>; a choice that allows
+    /// null may be left empty.
     /// </summary>
     public interface IProcessingStepSelector
     {
@@ -128,18 +128,21 @@ namespace SelvaTor.Core.Processing
         }
 
         /// <summary>
-        /// A selector over the steps; the first is selected unless the choice is optional.
+        /// A selector over the steps; the first is selected unless the choice allows null.
         /// </summary>
-        public ProcessingStepSelector(string key, IEnumerable<IProcessingStep> steps, bool isOptional = false)
+        public ProcessingStepSelector(string key, IEnumerable<IProcessingStep> steps, bool allowNull = false)
         {
             Key = key;
-            IsOptional = isOptional;
+            IsOptional = allowNull;
             ProcessingSteps = (steps ?? Enumerable.Empty<IProcessingStep>()).Where(s => s != null).ToList();
-            if (!isOptional)
+            if (!allowNull)
                 _selectedProcessingStep = ProcessingSteps.FirstOrDefault();
         }
 
         public string Key { get; }
+        /// <summary>
+        /// Whether the choice may be left empty.
+        /// </summary>
         public bool IsOptional { get; }
         public IList<IProcessingStep> ProcessingSteps { get; }
 

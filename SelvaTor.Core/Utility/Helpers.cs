@@ -15,7 +15,7 @@ namespace SelvaTor.Core.Utility
         /// <summary>
         /// Replaces every character that is not a letter, digit or dash.
         /// </summary>
-        public static string SanitizeStringAlphanumericWithDashes(string text, string replacement = "")
+        public static string SanitizeStringAlphanumericWithDashes(this string text, string replacement = "")
         {
             return text == null ? null : Regex.Replace(text, "[^A-Za-z0-9-]", replacement ?? string.Empty);
         }

@@ -9,7 +9,7 @@ namespace SelvaTor.Core.Utility
 {
     public static class MathUtility
     {
-        public static double GetAverage(IEnumerable<double> values)
+        public static double GetAverage(this IEnumerable<double> values)
         {
             var list = values.ToList();
             return list.Count == 0 ? double.NaN : list.Average();
@@ -18,7 +18,7 @@ namespace SelvaTor.Core.Utility
         /// <summary>
         /// Sample standard deviation (n - 1); NaN for fewer than two values.
         /// </summary>
-        public static double GetStandardDeviation(IEnumerable<double> values)
+        public static double GetStandardDeviation(this IEnumerable<double> values)
         {
             var list = values.ToList();
             if (list.Count < 2) return double.NaN;

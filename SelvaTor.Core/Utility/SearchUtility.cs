@@ -66,7 +66,7 @@ namespace SelvaTor.Core.Utility
         /// The items of an ascending list from <paramref name="lower"/> to <paramref name="upper"/>,
         /// both included.
         /// </summary>
-        public static IEnumerable<T> GetRange<T>(IList<T> sortedList, T lower, T upper, IComparer<T> comparer = null)
+        public static IEnumerable<T> GetRange<T>(this IList<T> sortedList, T lower, T upper, IComparer<T> comparer = null)
         {
             comparer = comparer ?? Comparer<T>.Default;
             if (sortedList == null) yield break;

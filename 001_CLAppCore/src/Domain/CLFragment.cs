@@ -1,3 +1,4 @@
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Serialization;
 using ObriRia.Core.Domain;
 using System;

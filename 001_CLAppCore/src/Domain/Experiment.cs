@@ -90,7 +90,7 @@ namespace CLApp.Core.Domain
                 // A null or empty value leaves the previously parsed proteins in place.
                 if (!String.IsNullOrEmpty(_proteinInfo))
                 {
-                    _proteins = ObriRia.Core.Utility.ProteinUtility.GetProteinsFromFASTA(_proteinInfo).ToList();
+                    Proteins = ObriRia.Core.Utility.ProteinUtility.GetProteinsFromFASTA(_proteinInfo).ToList();
                 }
             }
         }

@@ -131,73 +131,73 @@ namespace CLApp.Core.Domain
                 var other = string.Empty;
                 switch (Fragment.Type)
                 {
-                    case IonType.AIon:
+                    case IonType.A:
                         prefix = "a";
                         break;
-                    case IonType.AIonMinusH2O:
+                    case IonType.AMinusH2O:
                         prefix = "a";
                         other = "(-H2O)";
                         break;
-                    case IonType.AIonMinusNH3:
+                    case IonType.AMinusNH3:
                         prefix = "a";
                         other = "(-NH3)";
                         break;
-                    case IonType.XIon:
+                    case IonType.X:
                         prefix = "x";
                         break;
-                    case IonType.XIonMinusH2O:
+                    case IonType.XMinusH2O:
                         prefix = "x";
                         other = "(-H2O)";
                         break;
-                    case IonType.XIonMinusNH3:
+                    case IonType.XMinusNH3:
                         prefix = "x";
                         other = "(-NH3)";
                         break;
-                    case IonType.BIon:
+                    case IonType.B:
                         prefix = "b";
                         break;
-                    case IonType.BIonMinusH2O:
+                    case IonType.BMinusH2O:
                         prefix = "b";
                         other = "(-H2O)";
                         break;
-                    case IonType.BIonMinusNH3:
+                    case IonType.BMinusNH3:
                         prefix = "b";
                         other = "(-NH3)";
                         break;
-                    case IonType.YIon:
+                    case IonType.Y:
                         prefix = "y";
                         break;
-                    case IonType.YIonMinusH2O:
+                    case IonType.YMinusH2O:
                         prefix = "y";
                         other = "(-H2O)";
                         break;
-                    case IonType.YIonMinusNH3:
+                    case IonType.YMinusNH3:
                         prefix = "y";
                         other = "(-NH3)";
                         break;
-                    case IonType.CIon:
+                    case IonType.C:
                         prefix = "c";
                         break;
-                    case IonType.CIonMinusH2O:
+                    case IonType.CMinusH2O:
                         prefix = "c";
                         other = "(-H2O)";
                         break;
-                    case IonType.CIonMinusNH3:
+                    case IonType.CMinusNH3:
                         prefix = "c";
                         other = "(-NH3)";
                         break;
-                    case IonType.ZIon:
+                    case IonType.Z:
                         prefix = "z";
                         break;
-                    case IonType.ZIonMinusH2O:
+                    case IonType.ZMinusH2O:
                         prefix = "z";
                         other = "(-H2O)";
                         break;
-                    case IonType.ZIonMinusNH3:
+                    case IonType.ZMinusNH3:
                         prefix = "z";
                         other = "(-NH3)";
                         break;
-                    case IonType.ParentIon:
+                    case IonType.Parent:
                         prefix = "Parent";
                         break;
                 }

@@ -32,7 +32,7 @@ namespace CLApp.Core.Domain
 
         public Result(string name, Experiment experiment)
         {
-            StudioVersionAndTimeStamp = $"v{Assembly.GetEntryAssembly().GetName().Version} {DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss")}";
+            StudioVersionAndTimeStamp = $"v{(Assembly.GetEntryAssembly() ?? typeof(Result).Assembly).GetName().Version} {DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss")}";
             Experiment = experiment;
             Name = name;
             // Dots stand in for colons, which Windows file names cannot contain. Results created
@@ -77,8 +77,8 @@ namespace CLApp.Core.Domain
         public static List<Result> OpenDirectory(Experiment experiment)
         {
             var resultFiles = Directory.GetFiles(experiment.ResultsLocation, "*" + ResultFileExtension);
-            // A file that no serializer can read adds a null entry.
-            var list = resultFiles.Select(resultFile => Open(experiment, resultFile)).ToList();
+            // A file that no serializer can read is left out.
+            var list = resultFiles.Select(resultFile => Open(experiment, resultFile)).Where(result => result != null).ToList();
             return list;
         }
 

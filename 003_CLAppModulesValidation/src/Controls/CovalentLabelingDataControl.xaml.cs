@@ -1,5 +1,4 @@
 using CLApp.Core.Domain;
-using CLApp.Modules.Validation.ViewModel;
 using MassSpecGraph;
 using MassSpecGraph.Series;
 using MassSpecGraph.Series.Annotation;
@@ -547,8 +546,8 @@ namespace CLApp.Modules.Validation.Controls
             var end = theoreticalPeaks.Last().MZ + startTolerance;
             var theoreticalProfileData = new List<XYPoint>();
 
-            var min = SearchUtility.BinarySearch(data.XValues, start, NotFoundSearchOption.Smallest);
-            var max = SearchUtility.BinarySearch(data.XValues, end, NotFoundSearchOption.Largest);
+            var min = SearchUtility.BinarySearch(data.XValues, start, NotFoundSearchOption.NextHigherScanOrValueToRight);
+            var max = SearchUtility.BinarySearch(data.XValues, end, NotFoundSearchOption.PreviousLowerScanOrValueToLeft);
             var max_p = 0.0;
             theoreticalProfileData.Add(new XYPoint(start, 0));
             // The whole point range is skipped when the search results fall outside the data or

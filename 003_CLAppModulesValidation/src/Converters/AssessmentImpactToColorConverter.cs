@@ -32,20 +32,20 @@ namespace CLApp.Modules.Validation.Converters
             // AssessmentFlagImpact.
             var typedValue = (AssessmentFlagImpact)value;
 
-            // Colours run from light grey for Info to dark red for Critical, getting darker as
+            // Colours run from light grey for None to dark red for Critical, getting darker as
             // severity rises.
             switch (typedValue)
             {
-                case AssessmentFlagImpact.Info:
+                case AssessmentFlagImpact.None:
                     return new SolidColorBrush(Colors.LightGray);
 
-                case AssessmentFlagImpact.Low:
+                case AssessmentFlagImpact.Minor:
                     return new SolidColorBrush(Colors.PaleGoldenrod);
 
-                case AssessmentFlagImpact.Medium:
+                case AssessmentFlagImpact.Average:
                     return new SolidColorBrush(Colors.Orange);
 
-                case AssessmentFlagImpact.High:
+                case AssessmentFlagImpact.Major:
                     return new SolidColorBrush(Colors.OrangeRed);
 
                 case AssessmentFlagImpact.Critical:

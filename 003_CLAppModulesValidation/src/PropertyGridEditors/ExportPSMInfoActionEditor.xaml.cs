@@ -17,8 +17,8 @@ namespace CLApp.Modules.Validation.PropertyGridEditors
 
         public System.Windows.FrameworkElement ResolveEditor(PropertyItem propertyItem)
         {
-            // Returns this control as the editor; propertyItem goes unused, so repeated calls all
-            // share one instance.
+            // Returns this control as the editor, its button bound to the item's command (Value).
+            DataContext = propertyItem;
             return this;
         }
     }

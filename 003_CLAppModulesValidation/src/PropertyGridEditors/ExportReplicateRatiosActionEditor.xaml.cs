@@ -17,8 +17,8 @@ namespace CLApp.Modules.Validation.PropertyGridEditors
 
         public System.Windows.FrameworkElement ResolveEditor(PropertyItem propertyItem)
         {
-            // The control itself is the editor; propertyItem is never read, so every call yields
-            // this same instance.
+            // The control itself is the editor, its button bound to the item's command (Value).
+            DataContext = propertyItem;
             return this;
         }
     }

@@ -37,7 +37,7 @@ namespace CLApp.Modules.Validation.Views
             IEventAggregator eventAggregator)
         {
             _eventAggregator = eventAggregator;
-            _percentInterpolationThreshold = result.InterpolationThreshold;
+            _percentInterpolationThreshold = result.PercentInterpolationThreshold ?? Constants.DefaultPercentInterpolcationThreshold;
 
             var mscore = result.ProcessingRoutine.ProcessingSteps.Where(item => item.Key == "MS-GF+ Configuration").Select(item => item.Value).FirstOrDefault();
             if (mscore != null)

@@ -341,6 +341,7 @@ namespace CLApp.Processing.Steps
             var step = base.BuildSerializableParameterList();
             step.AddParameter(nameof(NumTolerableTermini), NumTolerableTermini);
             step.AddParameter(nameof(NumThreads), NumThreads);
+            step.AddParameter(nameof(JavaRuntimeStackSizeMB), JavaRuntimeStackSizeMB);
             step.AddParameter(nameof(MinPepLength), MinPepLength);
             step.AddParameter(nameof(MaxPepLength), MaxPepLength);
             step.AddParameter(nameof(MinPepCharge), MinPepCharge);

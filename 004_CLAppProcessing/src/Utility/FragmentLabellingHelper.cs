@@ -610,9 +610,8 @@ namespace CLApp.Processing.Utility
                     if (notBindableResIndexes.Contains(residueIndex))
                     {
                         // The added amount comes from the original input, not from data, so
-                        // consecutive non-bindable residues each add only their own value. A
-                        // bindable residue at index 0 never receives any.
-                        if (lastBindableResidueIndex > 0)
+                        // consecutive non-bindable residues each add only their own value.
+                        if (lastBindableResidueIndex >= 0)
                             data[lastBindableResidueIndex] += residueLabelling[residueIndex];
 
                         data[residueIndex] = 0;

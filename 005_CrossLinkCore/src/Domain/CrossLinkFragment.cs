@@ -96,10 +96,9 @@ namespace CrossLink.Core.Domain
 
         public virtual int FeatureKey
         {
-            // The cast binds before the multiply: the rounded mass is truncated to a whole number
-            // first, so masses within the same integer share the same key part. Example: 1234.5678
-            // at charge 2 gives 1234 * 100000 + 2 = 123400002.
-            get => ((int)Math.Round(MonoIsotopicMass, 4) * 100000) + Charge;
+            // The mass rounded to four decimals, times 100000, plus the charge. Example: 1234.5678
+            // at charge 2 gives 123456780 + 2 = 123456782.
+            get => (int)(Math.Round(MonoIsotopicMass, 4) * 100000) + Charge;
         }
 
         public virtual IsotopicProfile TheoreticalIsotopicProfile
@@ -391,16 +390,16 @@ namespace CrossLink.Core.Domain
 
                 if (AlphaFragment != null && BetaFragment != null)
                 {
-                    alpha = AlphaFragment.IsParentIon ? "" : AlphaFragment.GetIdentifierLabel(short_format: true);
+                    alpha = AlphaFragment.IsParentIon ? "" : AlphaFragment.GetIdentifierLabel(includeCharge: false);
                     alpha += "α";
-                    beta = BetaFragment.IsParentIon ? "" : BetaFragment.GetIdentifierLabel(short_format: true);
+                    beta = BetaFragment.IsParentIon ? "" : BetaFragment.GetIdentifierLabel(includeCharge: false);
                     beta += "β";
                     return alpha + "_" + capMod + "_" + beta + secondCapMod + spacerMod;
                 }
                 else if (AlphaFragment != null)
                 {
                     // With a single chain, a parent ion is shown as just α or β.
-                    alpha = AlphaFragment.IsParentIon ? "α" : AlphaFragment.GetIdentifierLabel(short_format: true);
+                    alpha = AlphaFragment.IsParentIon ? "α" : AlphaFragment.GetIdentifierLabel(includeCharge: false);
                     if (capMod != "")
                     {
                         return alpha + "_" + capMod + secondCapMod + spacerMod;
@@ -412,7 +411,7 @@ namespace CrossLink.Core.Domain
                 }
                 else if (BetaFragment != null)
                 {
-                    beta = BetaFragment.IsParentIon ? "β" : BetaFragment.GetIdentifierLabel(short_format: true);
+                    beta = BetaFragment.IsParentIon ? "β" : BetaFragment.GetIdentifierLabel(includeCharge: false);
                     if (capMod != "")
                     {
                         return beta + "_" + capMod + secondCapMod + spacerMod;
@@ -548,7 +547,7 @@ namespace CrossLink.Core.Domain
         {
             // Sites are zero-based while AminoAcidStart/Stop are one-based, hence the +1. A
             // precursor-type ion is never judged here, and with no usable ion the result is false.
-            if (AlphaFragment != null && AlphaFragment.Type != FragmentIonType.Precursor)
+            if (AlphaFragment != null && AlphaFragment.Type != IonType.Parent)
             {
                 if (site.IsSelfLinked)
                 {
@@ -575,7 +574,7 @@ namespace CrossLink.Core.Domain
                     return !(firstOk && secondOk);
                 }
             }
-            else if (BetaFragment != null && BetaFragment.Type != FragmentIonType.Precursor)
+            else if (BetaFragment != null && BetaFragment.Type != IonType.Parent)
             {
                 if (site.IsSelfLinked)
                 {

@@ -65,8 +65,8 @@ namespace CrossLink.Core.Domain
 
             // Every linked type needs a main modification, because GetMonoisotopicMass and
             // ElementalComposition read it without a null check for any type other than
-            // NotCrossLinked.
-            if (type != CrossLinkType.NotCrossLinked && mainModification == null)
+            // Free.
+            if (type != CrossLinkType.Free && mainModification == null)
             {
                 throw new ArgumentException("A crosslink peptide of type '" + type + "' must have a mass modification. Mass modification is missing.", "type");
             }
@@ -110,8 +110,8 @@ namespace CrossLink.Core.Domain
                     // identical, the peptide with the larger MonoIsotopicMass becomes alpha. That
                     // last value can differ for the same sequence when the peptides carry
                     // different modifications.
-                    var alpha = PeptideUtility.GetMonoIsotopicMassFromAminoAcidSequenceCharged(AlphaPeptide.Sequence, 1);
-                    var beta = BetaPeptide != null ? PeptideUtility.GetMonoIsotopicMassFromAminoAcidSequenceCharged(BetaPeptide.Sequence, 1) : 0.0;
+                    var alpha = PeptideUtility.GetMonoIsotopicMassFromAminoAcidSequenceCharged(AlphaPeptide.Sequence, 1, 18.0105633);
+                    var beta = BetaPeptide != null ? PeptideUtility.GetMonoIsotopicMassFromAminoAcidSequenceCharged(BetaPeptide.Sequence, 1, 18.0105633) : 0.0;
                     if (alpha < beta)
                     {
                         var peptideSwap = BetaPeptide;
@@ -382,7 +382,7 @@ namespace CrossLink.Core.Domain
                 var secondaryFormula = MolecularFormula.Empty;
                 var tertiaryFormula = TertiaryMassModification?.MolecularFormula ?? MolecularFormula.Empty;
 
-                if (Type != CrossLinkType.NotCrossLinked)
+                if (Type != CrossLinkType.Free)
                 {
                     modFormula = MassModification.MolecularFormula;
                     // Only CrossLinked and CrossLinkedPlusDeadEnd contribute the beta peptide's
@@ -500,10 +500,10 @@ namespace CrossLink.Core.Domain
                         // location of alpha residue in beta frame
                         if (AlphaPeptide.IsDecoy)
                         {
-                            // The decoy peptide's start is mirrored into the target frame as
-                            // length minus start plus one. For example, in a protein of length
-                            // 100, start 10 maps to 91.
-                            var start = AlphaPeptide.Protein.Sequence.Length - AlphaPeptide.AminoAcidStart + 1;
+                            // The decoy peptide's range is mirrored into the target frame, each
+                            // position p to length minus p plus one. For example, in a protein of
+                            // length 100, residues 10 to 19 map to 82 to 91.
+                            var start = AlphaPeptide.Protein.Sequence.Length - AlphaPeptide.AminoAcidStop + 1;
                             var stop = AlphaPeptide.Protein.Sequence.Length - AlphaPeptide.AminoAcidStart + 1;
                             return ((BetaPeptide.AminoAcidStart <= start
                                      && start <= BetaPeptide.AminoAcidStop)
@@ -512,7 +512,7 @@ namespace CrossLink.Core.Domain
                         }
                         else // location of beta residue in alpha frame
                         {
-                            var start = BetaPeptide.Protein.Sequence.Length - BetaPeptide.AminoAcidStart + 1;
+                            var start = BetaPeptide.Protein.Sequence.Length - BetaPeptide.AminoAcidStop + 1;
                             var stop = BetaPeptide.Protein.Sequence.Length - BetaPeptide.AminoAcidStart + 1;
                             return ((AlphaPeptide.AminoAcidStart <= start && start <= AlphaPeptide.AminoAcidStop) ||
                                     (start <= AlphaPeptide.AminoAcidStart && AlphaPeptide.AminoAcidStart <= stop));
@@ -554,9 +554,9 @@ namespace CrossLink.Core.Domain
                         // location of alpha residue in beta frame
                         if (AlphaPeptide.IsDecoy)
                         {
-                            // The decoy start is mirrored into the target frame as length minus
-                            // start plus one.
-                            var start = AlphaPeptide.Protein.Sequence.Length - AlphaPeptide.AminoAcidStart + 1;
+                            // The decoy range is mirrored into the target frame, each position p
+                            // to length minus p plus one.
+                            var start = AlphaPeptide.Protein.Sequence.Length - AlphaPeptide.AminoAcidStop + 1;
                             var stop = AlphaPeptide.Protein.Sequence.Length - AlphaPeptide.AminoAcidStart + 1;
                             return ((BetaPeptide.AminoAcidStart <= start
                                      && start <= BetaPeptide.AminoAcidStop)
@@ -565,7 +565,7 @@ namespace CrossLink.Core.Domain
                         }
                         else // location of beta residue in alpha frame
                         {
-                            var start = BetaPeptide.Protein.Sequence.Length - BetaPeptide.AminoAcidStart + 1;
+                            var start = BetaPeptide.Protein.Sequence.Length - BetaPeptide.AminoAcidStop + 1;
                             var stop = BetaPeptide.Protein.Sequence.Length - BetaPeptide.AminoAcidStart + 1;
                             return ((AlphaPeptide.AminoAcidStart <= start && start <= AlphaPeptide.AminoAcidStop) ||
                                     (start <= AlphaPeptide.AminoAcidStart && AlphaPeptide.AminoAcidStart <= stop));

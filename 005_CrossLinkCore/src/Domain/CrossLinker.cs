@@ -1,6 +1,5 @@
 using SelvaTor.Core;
 using SelvaTor.Core.Serialization;
-using SelvaTor.Processing.Utilities;
 using Newtonsoft.Json;
 using ObriRia.Core.Domain;
 using System;

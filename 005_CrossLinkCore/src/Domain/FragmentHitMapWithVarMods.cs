@@ -1,3 +1,4 @@
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Performance;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;

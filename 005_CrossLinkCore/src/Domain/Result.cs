@@ -12,7 +12,6 @@ using CrossLink.Processing.Steps.Scoring;
 using PPI = CrossLink.Processing.Steps.Scoring.PPI;
 using Sample = SelvaTor.Core.Domain.Sample;
 using System.Runtime.Serialization;
-using CrossLink.Core.Processing.Steps.Scoring;
 
 namespace CrossLink.Core.Domain
 {
@@ -370,12 +369,12 @@ namespace CrossLink.Core.Domain
 
         private double GetMZTolerance(double mz, double massTolerance, MassToleranceOption option)
         {
-            if (option == MassToleranceOption.Ppm)
+            if (option == MassToleranceOption.PPM)
             {
                 // A 10 ppm tolerance at m/z 1000 gives 1000 * 10 / 1e6 = 0.01.
                 return mz * massTolerance / 1e6;
             }
-            else if (option == MassToleranceOption.Da)
+            else if (option == MassToleranceOption.Th)
             {
                 return massTolerance;
             }

@@ -6,13 +6,9 @@ using System.Threading.Tasks;
 using CrossLink.Core.Utility;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
-using SelvaTor.Core.Domain.AnalysisRun;
 using SelvaTor.Core.Extensions;
 using SelvaTor.Core.Performance;
-using SelvaTor.Core.Processing.TandemMassSpectrometry;
 using SelvaTor.Core.Serialization;
-using SelvaTor.Core.Tasks.Processing;
-using SelvaTor.Processing.Processing.Precursor;
 using ObriRia.Core.Domain.Alignment;
 
 namespace CrossLink.Core.Domain

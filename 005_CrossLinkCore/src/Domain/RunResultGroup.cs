@@ -43,9 +43,9 @@ namespace CrossLink.Core.Domain
             // Distinct keeps a run result shared by several groups from being counted twice.
             RunResults = redundant.SelectMany(x => x.RunResults).Distinct().ToList();
 
-            // Combined score is the best score plus the mean over count+2, so a group never scores
-            // below its best member. Example: scores 4 and 2 give 6/4 + 4 = 5.5.
-            Score = redundant.Sum(p => p.Score) / (redundant.Count + 2) + redundant.Max(p => p.Score);
+            // Combined score is the sum plus the best score, over count+2, as in the other merges.
+            // Example: scores 4 and 2 give 10/4 = 2.5.
+            Score = (redundant.Sum(p => p.Score) + redundant.Max(p => p.Score)) / (redundant.Count + 2);
             // Q is the harmonic mean of the members' Q values. Example: Q 0.01 and 0.04 give 2/125
             // = 0.016. Any member with Q of zero drives the result to zero.
             Q = redundant.Count / redundant.Sum(x => 1.0 / x.Q);

@@ -1,4 +1,3 @@
-using CrossLink.Core.Domain.Scoring;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

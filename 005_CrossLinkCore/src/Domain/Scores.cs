@@ -267,7 +267,7 @@ namespace CrossLink.Core.Domain
                     throw new DivideByZeroException("divisor.E was 0");
                 if (Math.Abs(x.Ea) < double.Epsilon)
                     throw new DivideByZeroException("divisor.AlphaE was 0");
-                if (Math.Abs(x.Ea) < double.Epsilon)
+                if (Math.Abs(x.Eb) < double.Epsilon)
                     throw new DivideByZeroException("divisor.BetaE was 0");
 
                 return new CrossLinkExpectationScores

@@ -1,4 +1,3 @@
-using ObriRia.Core.Measurements;
 using System;
 using System.Collections.Generic;
 using System.Linq;

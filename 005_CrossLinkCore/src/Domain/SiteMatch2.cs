@@ -1,4 +1,3 @@
-using ObriRia.Core.Measurements;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

@@ -27,7 +27,7 @@ namespace CrossLink.Core.Domain
         public string StateGroup { get; set; }
 
         [System.Runtime.Serialization.DataMemberAttribute()]
-        public List<(SiteMatch, RunResultGroup)> Support { get; set; }
+        public List<(SiteMatch Site, RunResultGroup RunResultGroup)> Support { get; set; }
 
         [System.Runtime.Serialization.DataMemberAttribute()]
         public Protein FirstSiteProtein { get; set; }
@@ -78,10 +78,10 @@ namespace CrossLink.Core.Domain
             get
             {
                 // Cached after the first read, so a later change to either protein does not update
-                // it. Names not starting with the decoy prefix have it removed before the ordinal
-                // compare. A name that starts with it is compared unchanged.
+                // it. Names starting with the decoy prefix have it removed before the ordinal
+                // compare.
                 if (!_isObligate.HasValue)
-                    _isObligate = SecondSiteProtein != null && string.Compare(SecondSiteProtein.Name.StartsWith(Constants.DecoyPrefix) ? SecondSiteProtein.Name : SecondSiteProtein.Name.Replace(Constants.DecoyPrefix, ""), FirstSiteProtein.Name.StartsWith(Constants.DecoyPrefix) ? FirstSiteProtein.Name : FirstSiteProtein.Name.Replace(Constants.DecoyPrefix, ""), StringComparison.Ordinal) == 0;
+                    _isObligate = SecondSiteProtein != null && string.Compare(SecondSiteProtein.Name.StartsWith(Constants.DecoyPrefix) ? SecondSiteProtein.Name.Replace(Constants.DecoyPrefix, "") : SecondSiteProtein.Name, FirstSiteProtein.Name.StartsWith(Constants.DecoyPrefix) ? FirstSiteProtein.Name.Replace(Constants.DecoyPrefix, "") : FirstSiteProtein.Name, StringComparison.Ordinal) == 0;
 
                 return _isObligate.Value;
             }

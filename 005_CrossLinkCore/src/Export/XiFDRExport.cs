@@ -60,12 +60,12 @@ namespace CrossLink.Core.Export
 		}
 
 		/// <summary>
-		/// Link positions come from the lowest-scoring valid site, or from the lowest-scoring site
-		/// of all when none is valid; with no sites both positions are -1.
+		/// Link positions come from the highest-scoring valid site, or from the highest-scoring
+		/// site of all when none is valid; with no sites both positions are -1.
 		/// </summary>
 		public override string Record(RunResult rr)
 		{
-			var s = rr.CrossLinkSites?.Any() ?? false ? rr.CrossLinkSites.WhereOrFallback(t => t.IsValid, sites => sites).OrderBy(x => x.SiteScore).First() : null;
+			var s = rr.CrossLinkSites?.Any() ?? false ? rr.CrossLinkSites.WhereOrFallback(t => t.IsValid, sites => sites).OrderByDescending(x => x.SiteScore).First() : null;
 			return
 			string.Join(AttributeDelimiter,
 				rr.Run.Source.Identifier,

@@ -4,13 +4,9 @@ using System.Linq;
 
 namespace CrossLink.Core.Export
 {
-	/// <summary>
-	/// The third export contract names CrossLinkSite while the class formats UniqueResiduePair
-	/// records.
-	/// </summary>
 	[Export]
 	[Export(typeof(IExportFormatter))]
-	[Export(typeof(IExportFormatter<CrossLinkSite>))]
+	[Export(typeof(IExportFormatter<UniqueResiduePair>))]
 	[PartCreationPolicy(CreationPolicy.Shared)]
 	public class XiViewSitesExport : BaseExport<UniqueResiduePair>
 	{

@@ -39,7 +39,7 @@ namespace CrossLink.Core.Utility
         /// </summary>
         public static IEnumerable<FragmentIon> InternallyFragmentIfHCDCID(this Peptide p, IEnumerable<FragmentationMethod> fragmentationMethods) {
             foreach (FragmentationMethod fm in fragmentationMethods) {
-                if (fm == FragmentationMethod.HCD || fm == FragmentationMethod.CID) {
+                if (fm == FragmentationMethod.Hcd || fm == FragmentationMethod.Cid) {
 
                     // Example: a 10-residue peptide passes the bounds 2 and 8.
                     foreach (FragmentIon f in ObriRia.Core.Utility.PeptideUtility.GenerateFragmentIons(p, IonType.Y, 2, p.Sequence.Length - 2)) {
@@ -67,7 +67,7 @@ namespace CrossLink.Core.Utility
                 IEnumerable<FragmentIon> peptide2Fragments = xlp.BetaPeptide.GenerateFragmentIons(fragmentationMethods, h2oLoss, nh3Loss).Concat(includeInternals ? xlp.BetaPeptide.InternallyFragmentIfHCDCID(fragmentationMethods) : new FragmentIon[0]);
                 foreach (FragmentIon fragment1 in peptide1Fragments) {
                     bool fragment1CanBeXLed = fragment1.Sequence.Any(c => xlp.CrossLinker.BindingSites1.Contains(c));
-                    if (fragment1.IsBackwardIon()) {
+                    if (fragment1.IsBackwardIon) {
                         // For a backward ion, offset drops the first residue and end drops the
                         // last one, unless the linker flags allow those residues.
                         // Substring(offset, end) then takes the residues that remain. Example:
@@ -94,7 +94,7 @@ namespace CrossLink.Core.Utility
                             if (fragment1.Type != IonType.CInternal && fragment2.Type != IonType.CInternal) { continue; }
 
                             bool fragment2CanBeXLed = fragment2.Sequence.Any(c => xlp.CrossLinker.BindingSites2.Contains(c));
-                            if (fragment2.IsBackwardIon()) {
+                            if (fragment2.IsBackwardIon) {
                                 int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue ?? false) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                                 int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue ?? false) ? fragment2.Sequence.Length : fragment2.Sequence.Length - 1;
                                 end -= offset;
@@ -132,7 +132,7 @@ namespace CrossLink.Core.Utility
                     // loop; dead-end precursors skip this test.
                     if (xlp.Type == CrossLinkType.SelfLinked && !fragment.CanSelfLink(xlp.CrossLinker)) { continue; }
                     bool fragmentCanBeXLed = fragment.Sequence.Any(c => xlp.CrossLinker.BindingSites1.Contains(c));
-                    if (fragment.IsBackwardIon()) {
+                    if (fragment.IsBackwardIon) {
                         int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true ) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                         int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? fragment.Sequence.Length : fragment.Sequence.Length - 1;
                         end -= offset;
@@ -165,7 +165,7 @@ namespace CrossLink.Core.Utility
                     // This path counts sites rather than testing for any, because the linked pair
                     // below needs room for both the link and the dead end.
                     int fragment1NumSites = fragment1.Sequence.Count(c => xlp.CrossLinker.BindingSites1.Contains(c));
-                    if (fragment1.IsBackwardIon()) {
+                    if (fragment1.IsBackwardIon) {
                         int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                         int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? fragment1.Sequence.Length : fragment1.Sequence.Length - 1;
                         end -= offset;
@@ -182,7 +182,7 @@ namespace CrossLink.Core.Utility
                             if (fragment1.Type != IonType.CInternal && fragment2.Type != IonType.CInternal) { continue; }
 
                             int fragment2NumSites = fragment2.Sequence.Count(c => xlp.CrossLinker.BindingSites2.Contains(c));
-                            if (fragment2.IsBackwardIon()) {
+                            if (fragment2.IsBackwardIon) {
                                 int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                                 int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? fragment2.Sequence.Length : fragment2.Sequence.Length - 1;
                                 end -= offset;
@@ -211,7 +211,7 @@ namespace CrossLink.Core.Utility
                     // Beta fragments with a site are emitted alone as dead-end fragments; the
                     // alpha side is left null.
                     int numSites = f.Sequence.Count(c => xlp.CrossLinker.BindingSites1.Contains(c));
-                    if (f.IsBackwardIon()) {
+                    if (f.IsBackwardIon) {
                         int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                         int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? f.Sequence.Length : f.Sequence.Length - 1;
                         end -= offset;
@@ -283,7 +283,7 @@ namespace CrossLink.Core.Utility
             // foreach fragment from the source peptide
             foreach (FragmentIon fragment1 in peptide1Fragments) {
                 bool fragment1RequiresLink = fragment1.Sequence.Any(c => xlp.CrossLinker.BindingSites1.Contains(c));
-                if (fragment1.IsBackwardIon()) {
+                if (fragment1.IsBackwardIon) {
                     int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                     int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? fragment1.Sequence.Length : fragment1.Sequence.Length - 1;
                     end -= offset;
@@ -300,7 +300,7 @@ namespace CrossLink.Core.Utility
                         if (!FragmentsCanCoexistInSameSpectrum(fragment1, fragment2)) { continue; }
 
                         bool fragment2RequiresLink = fragment2.Sequence.Any(c => xlp.CrossLinker.BindingSites2.Contains(c));
-                        if (fragment2.IsBackwardIon()) {
+                        if (fragment2.IsBackwardIon) {
                             int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                             int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? fragment2.Sequence.Length : fragment2.Sequence.Length - 1;
                             end -= offset;
@@ -402,7 +402,7 @@ namespace CrossLink.Core.Utility
                     foreach (CrossLinkFragment f in xlFragmentsForTags.Where(f => f.AlphaFragment != null)) {
 
                         bool fragmentCanBeXLed = f.AlphaFragment.Sequence.Any(c => xlp.CrossLinker.BindingSites1.Contains(c));
-                        if (f.AlphaFragment.IsBackwardIon()) {
+                        if (f.AlphaFragment.IsBackwardIon) {
                             int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                             int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? f.AlphaFragment.Sequence.Length : f.AlphaFragment.Sequence.Length - 1;
                             end -= offset;
@@ -437,7 +437,7 @@ namespace CrossLink.Core.Utility
                         FragmentIon betaFragment = f.BetaFragment;
 
                         bool fragmentCanBeXLed = betaFragment.Sequence.Any(c => xlp.CrossLinker.BindingSites2.Contains(c));
-                        if (betaFragment.IsBackwardIon()) {
+                        if (betaFragment.IsBackwardIon) {
                             int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                             int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? betaFragment.Sequence.Length : betaFragment.Sequence.Length - 1;
                             end -= offset;
@@ -470,7 +470,7 @@ namespace CrossLink.Core.Utility
                         if (f.AlphaFragment != null) {
 
                             bool fragmentCanBeXLed = f.AlphaFragment.Sequence.Any(c => xlp.CrossLinker.BindingSites1.Contains(c));
-                            if (f.AlphaFragment.IsBackwardIon()) {
+                            if (f.AlphaFragment.IsBackwardIon) {
                                 int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                                 int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? f.AlphaFragment.Sequence.Length : f.AlphaFragment.Sequence.Length - 1;
                                 end -= offset;
@@ -489,7 +489,7 @@ namespace CrossLink.Core.Utility
                             FragmentIon betaFragment = f.BetaFragment;
 
                             bool fragmentCanBeXLed = betaFragment.Sequence.Any(c => xlp.CrossLinker.BindingSites2.Contains(c));
-                            if (betaFragment.IsBackwardIon()) {
+                            if (betaFragment.IsBackwardIon) {
                                 int offset = (xlp.CrossLinker.CanBeLinkedToPeptideNTerminalResidue.GetValueOrDefault() == true) ? 0 : 1; // the 'backward' offset is +1 for most of these residues due to peptide formation loss of water
                                 int end = (xlp.CrossLinker.CanBeLinkedToPeptideCTerminalResidue.GetValueOrDefault() == true) ? betaFragment.Sequence.Length : betaFragment.Sequence.Length - 1;
                                 end -= offset;

@@ -3,12 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using SelvaTor.Core.Extensions;
 using ObriRia.Core.Domain;
-using ObriRia.Core.Extensions;
 using ObriRia.Core.Utility;
 using CrossLink.Core.Domain;
 using SelvaTor.Core.Domain;
 using System.Linq;
-using CrossLink.Core.Domain.Parameters;
 
 namespace CrossLink.Core.Utility
 {
@@ -229,7 +227,7 @@ namespace CrossLink.Core.Utility
                     foreach (var fragment2 in peptide2Fragments)
                     {
                         //Make sure the fragments can co-exist in the same spectrum.
-                        if (fragment1.Type != IonType.Precursor && fragment2.Type != IonType.Precursor && FragmentsCanCoexistInSameSpectrum(fragment1, fragment2))
+                        if (fragment1.Type != IonType.Parent && fragment2.Type != IonType.Parent && FragmentsCanCoexistInSameSpectrum(fragment1, fragment2))
                         {
                             var xlnBeta = fragment2.Sequence.Where(c => xlp.CrossLinker.BindingSites2.Contains(c)).Any();
                             // Check that the internal ion can hold the cross-linker based on the CanBeLinkedToPeptideNTerminalResidue property.
@@ -468,14 +466,14 @@ namespace CrossLink.Core.Utility
             }
             // Rejects a pair where exactly one side is a c or z type ion and the other is not; two
             // c/z ions, or two non-c/z ions, may coexist.
-            if ((fragment1.Type == IonType.CIon || fragment1.Type == IonType.CIonMinusOne || fragment1.Type == IonType.ZDotIon ||
-                 fragment1.Type == IonType.ZDotIonMinusOne || fragment1.Type == IonType.ZIon || fragment1.Type == IonType.ZIonMinusOne) &&
-                (fragment2.Type != IonType.CIon && fragment2.Type != IonType.CIonMinusOne && fragment2.Type != IonType.ZDotIon &&
-                 fragment2.Type != IonType.ZDotIonMinusOne && fragment2.Type != IonType.ZIon && fragment2.Type != IonType.ZIonMinusOne) ||
-                (fragment2.Type == IonType.CIon || fragment2.Type == IonType.CIonMinusOne || fragment2.Type == IonType.ZDotIon ||
-                 fragment2.Type == IonType.ZDotIonMinusOne || fragment2.Type == IonType.ZIon || fragment2.Type == IonType.ZIonMinusOne) &&
-                (fragment1.Type != IonType.CIon && fragment1.Type != IonType.CIonMinusOne && fragment1.Type != IonType.ZDotIon &&
-                 fragment1.Type != IonType.ZDotIonMinusOne && fragment1.Type != IonType.ZIon && fragment1.Type != IonType.ZIonMinusOne))
+            if ((fragment1.Type == IonType.C || fragment1.Type == IonType.CIonMinusOne || fragment1.Type == IonType.ZDotIon ||
+                 fragment1.Type == IonType.ZDotIonMinusOne || fragment1.Type == IonType.Z || fragment1.Type == IonType.ZIonMinusOne) &&
+                (fragment2.Type != IonType.C && fragment2.Type != IonType.CIonMinusOne && fragment2.Type != IonType.ZDotIon &&
+                 fragment2.Type != IonType.ZDotIonMinusOne && fragment2.Type != IonType.Z && fragment2.Type != IonType.ZIonMinusOne) ||
+                (fragment2.Type == IonType.C || fragment2.Type == IonType.CIonMinusOne || fragment2.Type == IonType.ZDotIon ||
+                 fragment2.Type == IonType.ZDotIonMinusOne || fragment2.Type == IonType.Z || fragment2.Type == IonType.ZIonMinusOne) &&
+                (fragment1.Type != IonType.C && fragment1.Type != IonType.CIonMinusOne && fragment1.Type != IonType.ZDotIon &&
+                 fragment1.Type != IonType.ZDotIonMinusOne && fragment1.Type != IonType.Z && fragment1.Type != IonType.ZIonMinusOne))
             {
                 return false;
             }

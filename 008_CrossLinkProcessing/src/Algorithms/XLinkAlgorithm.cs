@@ -1,4 +1,3 @@
-using ObriRia.Core.Algorithms.BioActivity;
 using ObriRia.Processing.Algorithms;
 using System.Collections.Concurrent;
 using SelvaTor.Core.Utility;

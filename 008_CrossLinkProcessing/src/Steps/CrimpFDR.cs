@@ -76,10 +76,10 @@ namespace CrossLink.Processing.Steps
 
                 if (xl.Type == CrossLinkType.DeadEnd)
                     return DeadEnd;
-                if (xl.Type == CrossLinkType.LoopLink)
+                if (xl.Type == CrossLinkType.SelfLinked)
                     return LoopLinked;
 
-                if (xl.Type == CrossLinkType.DeadEndBound)
+                if (xl.Type == CrossLinkType.CleavedCrossLink)
                     return DeadEnd;
             }
 

@@ -1,7 +1,5 @@
 using CrossLink.Core.Domain;
 using CrossLink.Processing.Steps.Scoring;
-using CrossLink.Processing.Steps.Scoring.Heuristics;
-using CrossLink.Processing.Steps.Scoring.LDA;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Processing;
@@ -11,18 +9,10 @@ using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Numerics;
-using System.Windows;
-using SelvaTor.Core.DataAccess.Repositories.Interfaces.Experiment;
-using SelvaTor.Core.Modification;
-using ObriRia.Core.Model;
-using ObriRia.Core.Repositories;
 using CrossLink.Processing.Routines.PostProcessing;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
-using SelvaTor.Core.Spectra;
 using CrossLink.Core.Utility;
-using MoreLinq;
 using ObriRia.Processing.Steps;
-using ObriRia.Processing.Scoring;
 
 namespace CrossLink.Processing.Steps
 {
@@ -47,12 +37,12 @@ namespace CrossLink.Processing.Steps
         /// there.
         /// </summary>
         private IntegrationTarget _aggregationTarget = IntegrationTarget.Dataset;
-        private IntegrationTarget _propagate = IntegrationTarget.State;
+        private IntegrationTarget _propagate = IntegrationTarget.State_Run_Group;
         
         public CrossLinkRoutineParameters()
         {
             Name = "Cross-Link Peptide Search Settings";
-            _propagate = IntegrationTarget.State;
+            _propagate = IntegrationTarget.State_Run_Group;
             _aggregationTarget = IntegrationTarget.Dataset;
         }
 

@@ -84,13 +84,13 @@ namespace CrossLink.Processing.Steps
         }
 
         /// <summary>
-        /// Item1 holds the decoy scores and Item2 the real scores; Item3 is always empty here.
+        /// Item1 holds the real scores and Item2 the decoy scores; Item3 is always empty here.
         /// </summary>
         public (List<double>, List<double>, List<double>) SortAdapter(IList<RunResult> rrs)
         {
             // Sort
-            var (decoys, real) = SelvaTor.Core.Utility.LinearFDR.ScoreSort(rrs, rr => rr.Score, rr => rr.Decoy);
-            return (decoys, real, new List<double>());
+            var (real, decoys) = SelvaTor.Core.Utility.LinearFDR.ScoreSort(rrs, rr => rr.Score, rr => rr.Decoy);
+            return (real, decoys, new List<double>());
         }
 
         public virtual int GetClassNumber(RunResult rr)
@@ -107,17 +107,18 @@ namespace CrossLink.Processing.Steps
 
             var (s1, s2) = ScoreSort(g,  rr => rr.Score);
 
-            var decoyScores = s1;
-            var realScores = s2;
+            // ScoreSort returns the real scores first and the decoy scores second.
+            var realScores = s1;
+            var decoyScores = s2;
         
-            var o = (double) decoyScores.Count;
+            var o = (double) realScores.Count;
 
             foreach (var rr in g)
             {
                 var score = rr.Score;
-                // Q is the number of second-list entries scoring at or above this match, divided
-                // by the size of the first list.
-                var idx = realScores.Count(s => s.Item2 >= score);
+                // Q is the number of decoys scoring at or above this match, divided by the number
+                // of real matches.
+                var idx = decoyScores.Count(s => s.Item2 >= score);
                 lock (rr)
                     rr.Q = (double)idx / (double)o;
             }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using SelvaTor.Core.Domain;
-using CrossLink.Processing.Steps.Analytics;
 using CrossLink.Core.Domain;
 using SelvaTor.Core.Processing;
 

@@ -1,9 +1,9 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using SelvaTor.Core.Utility;
 using SelvaTor.Store.DataStructures;
 using ObriRia.Core.Domain;
 using CrossLink.Core.Domain;
-using SelvaTor.Core.DatastoreModel;
 
 namespace CrossLink.Processing.Steps
 {
@@ -21,7 +21,7 @@ namespace CrossLink.Processing.Steps
         /// Each factory method returns a fresh store for one reduction stage.
         /// </summary>
         IConcurrentDictionary<int, Peptide> NewPeptidesMap();
-        IConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double Intensity)> Profile)> NewReductionMap();
+        IConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> NewReductionMap();
         /// <summary>
         /// Keyed by a pair of ids, which lets a pair that was already examined be skipped.
         /// </summary>

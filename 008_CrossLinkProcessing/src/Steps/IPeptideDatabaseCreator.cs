@@ -38,7 +38,7 @@ namespace CrossLink.Processing.Steps
         /// <param name="exp">Experiment</param>
         /// <param name="run">Run</param>
         /// <returns>Final peptides map, event count</returns>
-        (IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double Intensity)> Profile)> finalPeptides, int events) CreatePeptideDatabase(
+        (IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptides, int events) CreatePeptideDatabase(
             BackgroundWorker bw, 
             Experiment exp, 
             IRun run, 

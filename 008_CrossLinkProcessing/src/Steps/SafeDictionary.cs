@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using SelvaTor.Core.Utility;
 using SelvaTor.Store.DataStructures;
 
 namespace CrossLink.Processing.Steps

@@ -148,7 +148,7 @@ namespace CrossLink.Processing.Utility
 
 			return CategoricalScoreCorrector.ApplyCERCutoff(runResults,
 															x => x.Decoy || !decisions[x], x => x.Score, (x, b) => decisions[x] &= b,
-															po, pvalue: -1.65);
+															po, keepSD: -1.65);
 		}
 
 		/// <summary>
@@ -523,7 +523,7 @@ namespace CrossLink.Processing.Utility
 				rr.LinkedAlphaScore = pos.Linked.AlphaScore - neg.Linked.AlphaScore;
 				rr.LinkedBetaScore = pos.Linked.BetaScore - neg.Linked.BetaScore;
 
-				if (rr.LinkedPeptide.Type == CrossLinkType.Monolink)
+				if (rr.LinkedPeptide.Type == CrossLinkType.DeadEnd)
 				{
 					rr.BestSiteScore = rr.SimpleFragsScore;
 					rr.BestSiteMinHalfScore = rr.SimpleFragsAlphaScore;
@@ -1106,7 +1106,7 @@ namespace CrossLink.Processing.Utility
 
 		public static void FindComplementaryMatches(List<RunResult> rrs, ElutionTimeSelector ets)
 		{
-			var idx = new HashMassIndex<RunResult>(rrs.Where(rr => rr.LinkedPeptide.Type != CrossLinkType.Monolink && rr.LinkedPeptide.Type != CrossLinkType.LoopLink)
+			var idx = new HashMassIndex<RunResult>(rrs.Where(rr => rr.LinkedPeptide.Type != CrossLinkType.DeadEnd && rr.LinkedPeptide.Type != CrossLinkType.SelfLinked)
 													  .Select(rr => (rr.BestFragmentRT, rr)),
 												   ets.ElutionWidth/10.0);
 
@@ -1117,7 +1117,7 @@ namespace CrossLink.Processing.Utility
 				rr.ComplementaryRunResults = rr.ComplementaryRunResults != null ? new List<RunResult>(rr.ComplementaryRunResults) : new List<RunResult>();
 			});
 
-			Parallel.ForEach(rrs.Where(rr => rr.LinkedPeptide.Type == CrossLinkType.Monolink || rr.LinkedPeptide.Type == CrossLinkType.LoopLink), GlobalPerformanceSettings.Default.PForOptions, rr =>
+			Parallel.ForEach(rrs.Where(rr => rr.LinkedPeptide.Type == CrossLinkType.DeadEnd || rr.LinkedPeptide.Type == CrossLinkType.SelfLinked), GlobalPerformanceSettings.Default.PForOptions, rr =>
 			{
 				var near = ((MassIndexBase<RunResult>)idx).GetRange(rr.BestFragmentRT - ets.ElutionWidth / 2.0, rr.BestFragmentRT + ets.ElutionWidth / 2.0);
 
@@ -1125,7 +1125,7 @@ namespace CrossLink.Processing.Utility
 				{
 					// A loop-link is never paired with a monolink; monolink to monolink pairs are
 					// kept.
-					if (rr.LinkedPeptide.Type == CrossLinkType.LoopLink && next.LinkedPeptide.Type == CrossLinkType.Monolink)
+					if (rr.LinkedPeptide.Type == CrossLinkType.SelfLinked && next.LinkedPeptide.Type == CrossLinkType.DeadEnd)
 						continue;
 
 					if (rr.LinkedPeptide.AlphaPeptide.Sequence.Contains(next.LinkedPeptide.AlphaPeptide.Sequence)

@@ -93,7 +93,7 @@ namespace CrossLink.Processing.Utility
             var reducedTDArray = rrs.Where(rr => rr.LinkedPeptide.BetaPeptide != null).SelectMany(rr => rr.CrossLinkSites).ToList();
             _fdrReducer.AddQValuesWithMultiGroupedAvg(_bw, reducedTDArray);
 
-            reducedTDArray = rrs.Where(rr => rr.LinkedPeptide.BetaPeptide == null && rr.LinkedPeptide.Type != LinkedPeptideType.Linear).SelectMany(rr => rr.CrossLinkSites).ToList();
+            reducedTDArray = rrs.Where(rr => rr.LinkedPeptide.BetaPeptide == null && rr.LinkedPeptide.Type != CrossLinkType.Free).SelectMany(rr => rr.CrossLinkSites).ToList();
             _fdrReducer.AddQValuesWithMultiGroupedAvg(_bw, reducedTDArray);
 
 

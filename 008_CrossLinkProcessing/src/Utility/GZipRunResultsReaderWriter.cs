@@ -71,10 +71,10 @@ namespace CrossLink.Processing.Utility
 
                 // The cross-linker is not taken from the file but reassigned from the experiment,
                 // and is set only for cross-linked peptides.
-                rr.LinkedPeptide.CrossLinker = rr.LinkedPeptide.Type == CrossLinkType.NotCrossLinked ? null : Experiment.CrossLinker;
+                rr.LinkedPeptide.CrossLinker = rr.LinkedPeptide.Type == CrossLinkType.Free ? null : Experiment.CrossLinker;
             }
 
-            CrossLinkPeptideSearch.DefaultProcessor.InternXLsAndAssignIDs(rrs, null);
+            Steps.CrossLinkPeptideSearch.DefaultProcessor.InternXLsAndAssignIDs(rrs, null);
 
             return rrs;
         }
@@ -83,7 +83,7 @@ namespace CrossLink.Processing.Utility
         {
             if (rrs == null || !rrs.Any()) return;
 
-            CrossLinkPeptideSearch.DefaultProcessor.InternXLsAndAssignIDs(rrs, null);
+            Steps.CrossLinkPeptideSearch.DefaultProcessor.InternXLsAndAssignIDs(rrs, null);
             RunResult.CollapseDataForSerialization(rrs, GlobalPerformanceSettings.Default.PForOptions);
 
             // only the results belonging to the first result's sample are written

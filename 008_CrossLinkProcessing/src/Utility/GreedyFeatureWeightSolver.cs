@@ -9,6 +9,7 @@ using SelvaTor.Processing.Steps.Algorithms;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Accord.Math;
 using static Accord.Math.Elementwise;
 
 namespace CrossLink.Processing.Utility

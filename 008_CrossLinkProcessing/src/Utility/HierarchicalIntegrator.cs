@@ -219,16 +219,16 @@ namespace CrossLink.Processing.Utility
                     // recover state and run group; names containing '_' shift those parts.
                     groups = startingSet.ParallelGroupByToDictionary(x => x.Run.ProteinState.Name + "_" + x.Run.RunGroup.Name + "_" + x.Run.Source.Identifier);
                     break;
-                case IntegrationTarget.State:
+                case IntegrationTarget.State_Run_Group:
                     groups = startingSet.ParallelGroupByToDictionary(x => x.Run.ProteinState.Name + "_" + x.Run.RunGroup.Name);
                     break;
-                case IntegrationTarget.Experiment:
+                case IntegrationTarget.Run_Group:
                     groups = startingSet.ParallelGroupByToDictionary(x => x.Run.RunGroup.Name);
                     break;
-                case IntegrationTarget.Protein:
+                case IntegrationTarget.State_Group:
                     groups = startingSet.ParallelGroupByToDictionary(x => x.Run.ProteinState.Name);
                     break;
-                case IntegrationTarget.All:
+                case IntegrationTarget.Dataset:
                     // One group holding every match; its key has no '_', so the run group becomes
                     // "_".
                     groups.TryAdd("Integrated", startingSet);

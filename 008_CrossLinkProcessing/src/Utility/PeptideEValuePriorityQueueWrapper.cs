@@ -54,7 +54,7 @@ namespace CrossLink.Processing.Utility
         /// Enumerates without the lock and without ordering guarantees; concurrent Add calls during
         /// enumeration are unsafe.
         /// </summary>
-        public IEnumerable<(double, Peptide)> GetPeptides()
+        public IEnumerable<(double EValue, Peptide Peptide)> GetPeptides()
         {
             foreach (var node in _queue)
                 foreach (var p in node.Value)

@@ -370,7 +370,7 @@ namespace CrossLink.Processing.Utility
                 var rangeVector = new Vector<double>(range);
 
                 var index = 0;
-                if (Vector.IsHardwareAccelerated)
+                if (System.Numerics.Vector.IsHardwareAccelerated)
                 {
                     // Vector blocks are taken only while a full block fits; e.g. 10 values with 4
                     // lanes scale indices 0 to 7 here and 8 to 9 in the scalar loop.
@@ -410,7 +410,7 @@ namespace CrossLink.Processing.Utility
                 var rangeVector = new Vector<double>(range);
 
                 var index = 0;
-                if (Vector.IsHardwareAccelerated)
+                if (System.Numerics.Vector.IsHardwareAccelerated)
                 {
                     for (; index < values.Length - Vector<double>.Count; index += Vector<double>.Count)
                     {

@@ -23,10 +23,10 @@ namespace CrossLink.Processing.Utility
         private Dictionary<IntegrationTarget, Func<IAggregateMatch, string>> Groupers => new Dictionary<IntegrationTarget, Func<IAggregateMatch, string>>()
         {
             {IntegrationTarget.Dataset , (x => "Dataset")},
-            {IntegrationTarget.StateGroup, (x => x.StateGroup)},
-            {IntegrationTarget.RunGroup, (x => x.RunGroup)},
-            {IntegrationTarget.RunsInGroupStates, (x => $"({x.StateGroup}, {x.RunGroup})" )},
-            {IntegrationTarget.AllRuns, (x => x.RunIdentifier)}
+            {IntegrationTarget.State_Group, (x => x.StateGroup)},
+            {IntegrationTarget.Run_Group, (x => x.RunGroup)},
+            {IntegrationTarget.State_Run_Group, (x => $"({x.StateGroup}, {x.RunGroup})" )},
+            {IntegrationTarget.Run, (x => x.RunIdentifier)}
         };
 
         /// <summary>
@@ -73,9 +73,9 @@ namespace CrossLink.Processing.Utility
 
             var grouper = Groupers[_aggTarget];
 
-            // AllRuns is skipped here because its grouper keys on RunIdentifier, so these rows
+            // Run is skipped here because its grouper keys on RunIdentifier, so these rows
             // would repeat the per-run spectrum-match summaries added above.
-            if (_aggTarget != IntegrationTarget.AllRuns)
+            if (_aggTarget != IntegrationTarget.Run)
             {
 
                 rs.Summaries.AddRange(

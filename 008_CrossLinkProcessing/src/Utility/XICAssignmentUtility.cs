@@ -3,7 +3,6 @@ using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Extensions;
 using SelvaTor.Core.Indexing;
-using SelvaTor.Core.Interface;
 using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing;
@@ -160,7 +159,7 @@ namespace CrossLink.Processing.Utility
             {
                 // The first result in a charge group decides whether the whole group is handled as
                 // linear.
-                if (g.First().LinkedPeptide.Type == CrossLinkType.Linear)
+                if (g.First().LinkedPeptide.Type == CrossLinkType.Free)
                 {
                     // Remove Overlaps between MPPs of same alpha_beta configurations
 
@@ -329,8 +328,8 @@ namespace CrossLink.Processing.Utility
                 foreach (var rng in timeRanges)
                 {
                     // Let's cut the region out of the xic
-                    var tmp = rawXIC.RTValues.Select((rt, idx) => (rt, idx)).Where(t => rng.ContainsValue(t.Item1))
-                    .Select(t => (t.Item1, rawXIC.IntensityValues[t.Item2])).ToList();
+                    var tmp = rawXIC.XValues.Select((rt, idx) => (rt, idx)).Where(t => rng.ContainsValue(t.Item1))
+                    .Select(t => (t.Item1, rawXIC.YValues[t.Item2])).ToList();
 
                     // Second, let's copy it into a temporary array and smooth it as dictated in the settings
                     var xic

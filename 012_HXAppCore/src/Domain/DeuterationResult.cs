@@ -65,6 +65,14 @@ namespace HXApp.Core.Domain
         /// </summary>
         public Dictionary<string, (double Mean, double Total)> RescuedPermutations { get; set; }
 
+        /// <summary>
+        /// Cross-experiment recalibration checks: the two-sigma minus the one-sigma permutation
+        /// average, and the one-sigma average minus the MS1 average.
+        /// </summary>
+        public double ScramblingDelta { get; set; }
+
+        public double MonoScramblingDelta { get; set; }
+
         public int NumExchangeableHydrogens
         {
             get

@@ -45,7 +45,7 @@ namespace HXApp.Core.Domain
         {
             // The stamp is set only at creation. On load the DataContract serializer skips
             // constructors, so the stored value is kept.
-            StudioVersionAndTimeStamp = "v" + System.Reflection.Assembly.GetEntryAssembly().GetName().Version + " " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss");
+            StudioVersionAndTimeStamp = "v" + (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Result).Assembly).GetName().Version + " " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss");
             RunResults = new List<RunResult>();
             DeuterationResults = new List<DeuterationResult>();
             ComparisonResults = new List<TwoStateDeuterationComparisonResult>();

@@ -267,6 +267,9 @@ namespace HXApp.Core.Domain
         [DataMember(Order = 58)]
         public bool IsIdentityValid { get; set; }
 
+        [DataMember(Order = 59)]
+        public string Note { get; set; }
+
         public Range MergedFragmentationBin
         {
             get

@@ -5,7 +5,7 @@ namespace HXApp.Core.Processing
     /// </summary>
     public enum IsotopicProfileOperationType
     {
-        Add,
+        Insert,
         Remove,
         Replace,        
     }

@@ -11,7 +11,7 @@ namespace HXApp.Core.Utility
   public static class BayesianHDXUtility
   {
     private static readonly string _moduleName = "bayesian_hdx";
-    private static readonly string _modulePath = Path.GetDirectoryName(Assembly.GetAssembly(typeof(BayesianHDXUtility)).Location) + "\\Python\\bayesian_hdx\\module.py";
+    private static readonly string _modulePath = Path.Combine(Path.GetDirectoryName(Assembly.GetAssembly(typeof(BayesianHDXUtility)).Location), "Python", "bayesian_hdx", "module.py");
 
     public static ResidueResult Initialize(Result result, Protein protein, ProteinState state)
     {
@@ -34,7 +34,7 @@ namespace HXApp.Core.Utility
 
       using (Py.GIL()) //need to acquire PythonGIL if using background thread
       {
-        dynamic module = PythonEngine.ModuleFromString(_moduleName, File.ReadAllText(_modulePath));
+        dynamic module = PyModule.FromString(_moduleName, File.ReadAllText(_modulePath));
         module.run_single(
           residueResult.Protein.Name,
           residueResult.Protein.Sequence,
@@ -59,7 +59,7 @@ namespace HXApp.Core.Utility
     {
       using (Py.GIL()) //need to acquire PythonGIL if using background thread
       {
-        dynamic module = PythonEngine.ModuleFromString(_moduleName, File.ReadAllText(_modulePath));
+        dynamic module = PyModule.FromString(_moduleName, File.ReadAllText(_modulePath));
         var result = module.analyze_single(residueResult.Location, residueResult.StateFileName);
 
         // The Python result is converted to two arrays: index 0 holds the average and index 1 the

@@ -5,7 +5,6 @@ using SelvaTor.Core.Domain;
 using SelvaTor.Core.Utility;
 using Microsoft.Practices.Prism.PubSubEvents;
 using ObriRia.Core.Domain;
-using ObriRia.Core.Service;
 using ObriRia.Core.Utility;
 using Accord.MachineLearning;
 using Accord.Math;
@@ -288,7 +287,7 @@ namespace HXApp.Core.Utility
         /// <param name="charge"></param>
         /// <param name="ionType"></param>
         /// <returns></returns>
-        public static int CalculateNumberOfScramblingHydrogens(string sequence, int charge, IonType ionType)
+        public static int CalculateNumberOfScramblingHydrogens(string sequence, int charge, IonType ionType = IonType.Parent)
         {
             // most sources agree that all amide hydrogens can potentially scramble. 
             // Wales et al. 2008; PMID: 18318563 // eq (1)

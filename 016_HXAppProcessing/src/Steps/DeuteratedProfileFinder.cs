@@ -259,11 +259,11 @@ The p-value threshold below which a fit is considered very poor, and is severe e
                 }
             }
 
-            // This step flags a lone peak whose neighbors are both zero. At i = 0 and i =
-            // pred.Count - 1 it reads neighbor indices outside the predicted range.
+            // This step flags a lone peak whose neighbors are both zero; a neighbor outside the
+            // predicted range counts as zero.
             for (int i = 0; i < pred.Count; i++)
             {
-                if (isoProfile[i].Intensity > 0 && isoProfile[i-1].Intensity == 0 && isoProfile[i+1].Intensity == 0)
+                if (isoProfile[i].Intensity > 0 && (i == 0 || isoProfile[i-1].Intensity == 0) && (i + 1 >= pred.Count || isoProfile[i+1].Intensity == 0))
                 {
                     indicesToBeRemoved.Add(i);
                 }
@@ -385,7 +385,7 @@ The p-value threshold below which a fit is considered very poor, and is severe e
 
             int ch2SquarePval = 0;
             double ch2 = Double.NaN;
-            double pval = DeuteriumCalculationUtility.FitPValue(optimizedProfile, binomialExp, ref ch2, ref ch2SquarePval);
+            double pval = DeuteriumCalculationUtility.FitPValue(optimizedProfile, binomialExp, out ch2, out ch2SquarePval);
 
             return new Tuple<double, double>(ch2, pval);
         }

@@ -12,6 +12,8 @@ using SelvaTor.Core.Processing;
 using MathNet.Numerics;
 using Microsoft.Practices.Prism.PubSubEvents;
 using ObriRia.Core.Domain;
+using SelvaTor.Core.Utility;
+using Sample = Meta.Numerics.Statistics.Sample;
 
 namespace HXApp.Processing.Steps
 {

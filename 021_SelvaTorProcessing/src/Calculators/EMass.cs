@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -79,6 +80,8 @@ namespace SelvaTor.Processing.Calculators
                     ++index2;
                 }
             }
+            // Placeholder slots carry no isotope; they are dropped before the mass is converted.
+            y1.RemoveAll(isotope => isotope.Mass == DUMMY_MASS);
             // Heights are rescaled so the tallest peak is 100.
             var maxIntensity = y1.Max(isotope => isotope.Abundance);
             for (var delta = 0; delta < y1.Count; ++delta)
@@ -95,7 +98,7 @@ namespace SelvaTor.Processing.Calculators
 
             // Cutoff is on the 0 to 100 scale, so 6 digits gives 5e-7.
             var significantLimit = Math.Pow(10, -significantDigits) / 2.0;
-            var peaks = y1.Where(isotope => isotope.Abundance != DUMMY_MASS && isotope.Abundance >= significantLimit).Select(isotope => isotope.ToPeak).ToList();
+            var peaks = y1.Where(isotope => isotope.Abundance >= significantLimit).Select(isotope => isotope.ToPeak).ToList();
             return peaks;
         }
 
@@ -176,7 +179,7 @@ namespace SelvaTor.Processing.Calculators
             {
                 var line = rawLine.Split().Select(l => l.Trim()).Where(l => !string.IsNullOrWhiteSpace(l)).ToArray();
                 double mass;
-                if (!double.TryParse(line[0], out mass))
+                if (!double.TryParse(line[0], NumberStyles.Float, CultureInfo.InvariantCulture, out mass))
                 {
                     symbol = line[0];
                     dictionary.Add(symbol, new List<Isotope>());
@@ -193,7 +196,7 @@ namespace SelvaTor.Processing.Calculators
                         for (var index2 = 0; index2 < dummyCount; ++index2)
                             isotopes.Add(new Isotope(DUMMY_MASS, 0));
                     }
-                    isotopes.Add(new Isotope(mass, double.Parse(line[1])));
+                    isotopes.Add(new Isotope(mass, double.Parse(line[1], CultureInfo.InvariantCulture)));
                 }
             }
             return dictionary;

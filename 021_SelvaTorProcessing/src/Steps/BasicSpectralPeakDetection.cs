@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Linq;
+using DeconTools.Backend;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;

@@ -8,9 +8,12 @@ using SelvaTor.Core.Processing;
 namespace SelvaTor.Processing.Steps
 {
     /// <summary>
-    /// Declares no Export attributes of its own. It reuses Execute, resampling and logging from
-    /// SimpleMovingAverageSmoothing and replaces only Smooth.
+    /// Exports are not inherited, so it declares its own. It reuses Execute, resampling and logging
+    /// from SimpleMovingAverageSmoothing and replaces only Smooth.
     /// </summary>
+    [PartCreationPolicy(CreationPolicy.NonShared)]
+    [Export(typeof(ISmoothing))]
+    [Export(typeof(ExponentialMovingAverageSmoothing))]
     public class ExponentialMovingAverageSmoothing : SimpleMovingAverageSmoothing
     {
         private double _constant;

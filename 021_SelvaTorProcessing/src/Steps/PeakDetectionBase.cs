@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DeconTools.Backend;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
@@ -59,7 +60,7 @@ namespace SelvaTor.Processing.Steps
                 peakDetection.RawDataType = RawDataType.OrbitrapFT;
             }
 
-            return peakDetection.FindPeaks(xyData);
+            return peakDetection.FindPeaks(xyData.XValues, xyData.YValues);
         }
     }
 }

@@ -107,8 +107,8 @@ The size of the window to use for smoothing. It should be relative to the averag
         /// <summary>
         /// Averages a window around each point; fewer than two points are returned as-is. With
         /// WindowSize 14, an interior point i averages i - 7 to i + 6. Near the start the window is
-        /// cut: i = 3 averages 0 to 9. Near the end of 100 points, i = 95 averages 88 to 98, which
-        /// is 11 points.
+        /// cut: i = 3 averages 0 to 9. Near the end of 100 points, i = 95 averages 88 to 99, which
+        /// is 12 points.
         /// </summary>
         protected virtual IXYData Smooth(IXYData xyData)
         {
@@ -136,7 +136,7 @@ The size of the window to use for smoothing. It should be relative to the averag
 
                 if (stopIndex >= xyData.Count)
                 {
-                    curWindowSize = curWindowSize + (xyData.Count - 1 - stopIndex);
+                    curWindowSize = curWindowSize + (xyData.Count - stopIndex);
                 }
 
                 var sum = xyValues.GetRange(startIndex, curWindowSize).Sum(y => y);

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using SelvaTor.Core;
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
 using SelvaTor.Core.Processing;
 using SelvaTor.Core.Utility;

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace OpenDIA.Core.Converters
 {
-    public class StringToDoubleListConverter : TypeConverter
+    public class StringToDoubleListConverter : DefaultTypeConverter
     {
         public override object ConvertFromString(string text, IReaderRow row, MemberMapData memberMapData)
         {

@@ -10,6 +10,7 @@ using SelvaTor.Core.Serialization;
 
 using CsvHelper;
 using CsvHelper.Configuration;
+using ISerializer = SelvaTor.Core.Serialization.ISerializer;
 
 namespace OpenDIA.Core.Domain
 {

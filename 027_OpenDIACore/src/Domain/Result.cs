@@ -12,6 +12,7 @@ namespace OpenDIA.Core.Domain
     using CsvHelper;
     using CsvHelper.Configuration;
     using CsvHelper.TypeConversion;
+    using ISerializer = SelvaTor.Core.Serialization.ISerializer;
 
     using SelvaTor.Core;
     using SelvaTor.Core.Processing;
@@ -254,9 +255,9 @@ namespace OpenDIA.Core.Domain
             foreach(ScoredTransitionResult transitionResult in this.TransitionResults)
             {
                 // Each entry gets the first run, in Runs order, whose file name without extension
-                // occurs anywhere in the entry's FileName. An entry that matches no run gets null.
+                // equals that of the entry's FileName. An entry that matches no run gets null.
                 transitionResult.Run = this.Experiment.Runs.FirstOrDefault(
-                    run => transitionResult.FileName.Contains(Path.GetFileNameWithoutExtension(run.FileName)));
+                    run => string.Equals(Path.GetFileNameWithoutExtension(transitionResult.FileName), Path.GetFileNameWithoutExtension(run.FileName), StringComparison.OrdinalIgnoreCase));
             }
             // This is set even when no table could be read.
             IsLoaded = true;
@@ -290,11 +291,13 @@ namespace OpenDIA.Core.Domain
                     return;
                 }
                 // With MissingFieldFound set to null, short rows are read instead of throwing.
-                // InvariantCulture makes number parsing the same on every machine locale.
+                // InvariantCulture makes number parsing the same on every machine locale. Members
+                // of other classes (the run, the cached data) are not columns.
                 var configuration = new CsvConfiguration(CultureInfo.InvariantCulture)
                 {
                     Delimiter = ext == ".tsv" ? "\t" : ",",
-                    MissingFieldFound = null
+                    MissingFieldFound = null,
+                    IgnoreReferences = true
                 };
                 // FileShare.ReadWrite allows the table to be read while another process still has
                 // it open for writing.
@@ -312,6 +315,8 @@ namespace OpenDIA.Core.Domain
         [OnDeserialized]
         private void OnDeserialized(StreamingContext context)
         {
+            // The constructor does not run on deserialization.
+            TransitionResults = new List<ScoredTransitionResult>();
             // A saved name ending in .osw (in any letter case) is switched to the .tsv of the same
             // base name, because only the .tsv/.csv reader runs on load.
             if(Path.GetExtension(OpenSWATHResultsFileName).ToLowerInvariant() == ".osw")

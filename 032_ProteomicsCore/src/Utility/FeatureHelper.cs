@@ -86,7 +86,7 @@ namespace Proteomics.Core.Utility
         /// becomes a zero peak but a missing 300 gives null. Peaks under
         /// theoreticalPeaksIntensityCutoff (10 here) are skipped.
         /// </summary>
-        public static IsotopicProfile GetIsotopicProfile(IList<MSPeak> peaks, IsotopicProfile theoreticalProfile, MassTolerance massTolerance, double strictMatchIntensityCutoff, double theoreticalPeaksIntensityCutoff = 0.01)
+        public static IsotopicProfile GetIsotopicProfile(this IList<MSPeak> peaks, IsotopicProfile theoreticalProfile, MassTolerance massTolerance, double strictMatchIntensityCutoff, double theoreticalPeaksIntensityCutoff = 0.01)
         {
             var result = new IsotopicProfile(theoreticalProfile.MonoIsotopicMZ, theoreticalProfile.Charge);
 
@@ -137,7 +137,7 @@ namespace Proteomics.Core.Utility
             return result;
         }
 
-        public static IEnumerable<MSPeak> GetPeaksInRange(IList<MSPeak> sortedPeaks, double mass, double massTolerance)
+        public static IEnumerable<MSPeak> GetPeaksInRange(this IList<MSPeak> sortedPeaks, double mass, double massTolerance)
         {
             // Symmetric window: mass 500 with tolerance 0.01 searches 499.99 to 500.01.
             return GetPeaksInRange(sortedPeaks, new Range(mass - massTolerance, mass + massTolerance));
@@ -156,7 +156,7 @@ namespace Proteomics.Core.Utility
             return NormalizeSum(peaks, 100);
         }
 
-        public static IList<MSPeak> NormalizeSum(IList<MSPeak> peaks, double multiplier)
+        public static IList<MSPeak> NormalizeSum(this IList<MSPeak> peaks, double multiplier)
         {
             double sum = peaks.Sum(item => item.Intensity);
 
@@ -165,7 +165,7 @@ namespace Proteomics.Core.Utility
             return peaks.Select(msPeak => new MSPeak(msPeak.MZ, multiplier * msPeak.Intensity / sum, 0, 0, 0)).ToList();
         }
 
-        public static IEnumerable<Tuple<MSPeak, MSPeak>> PairPeaks(IEnumerable<MSPeak> observedProfile, IEnumerable<MSPeak> expectedProfile)
+        public static IEnumerable<Tuple<MSPeak, MSPeak>> PairPeaks(this IEnumerable<MSPeak> observedProfile, IEnumerable<MSPeak> expectedProfile)
         {
             var expected = expectedProfile.ToList();
             var observed = observedProfile.ToList();

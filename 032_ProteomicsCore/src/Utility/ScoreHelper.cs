@@ -36,7 +36,7 @@ namespace Proteomics.Core.Utility
             return !double.IsNaN(cutoff) ? cutoff : result;
         }
 
-        public static IEnumerable<(double Score, T)> GetQValues<T>(IList<T> rrs, System.Func<T, bool> decoySelector, System.Func<T, double> scoreSelector)
+        public static IEnumerable<(double Score, T)> GetQValues<T>(this IList<T> rrs, System.Func<T, bool> decoySelector, System.Func<T, double> scoreSelector)
         {
             return LinearFDR.GetQValues(rrs, decoySelector, scoreSelector, true);
         }

@@ -4,6 +4,7 @@ using Microsoft.Practices.Prism.Commands;
 using Proteomics.Core.Domain;
 using SelvaTor.Core;
 using SelvaTor.Composition;
+using HXLabeling = HXApp.Core.Domain.Labeling;
 
 namespace Proteomics.Modules.Results.Views
 {

@@ -509,8 +509,8 @@ namespace Proteomics.Modules.Results.Views
                 var peptides = kvp.Value.Item1;
                 var psms = kvp.Value.Item2;
                 RunResults.Add(new ProteinResultWrapper(
-                    proteinResult: kvp.Key,
-                    peptides: peptides,
+                    runResult: kvp.Key,
+                    pids: peptides,
                     psms: psms
                 ));
             }

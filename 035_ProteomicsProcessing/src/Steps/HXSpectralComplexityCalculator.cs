@@ -20,6 +20,7 @@ using Proteomics.Core.Domain.SearchResults.PercolatorResults;
 using Proteomics.Processing.Services;
 using Proteomics.Processing.Steps.Accord;
 using ObriRia.Core.Utility;
+using HXLabeling = HXApp.Core.Domain.Labeling;
 
 namespace Proteomics.Processing.Steps
 {

@@ -13,8 +13,8 @@ namespace Proteomics.Processing.Utility
 	{
 		/// <summary>
 		/// Selects up to maxMatchesPerSpectrum matches per scan, relabels decoy proteins, runs the
-		/// rescoring engine with protein inference, and returns a protein-to-match map that nothing
-		/// here fills, so it is always empty.
+		/// rescoring engine with protein inference, sets the rescored q-value on the lowest-E match
+		/// of each rescored entry passing 1% and returns those matches by protein.
 		/// </summary>
 		public static IDictionary<Protein, IEnumerable<PeptideSpectrumMatch>> RunPercolator(IEnumerable<PeptideSpectrumMatch> psms, string enzyme = "no_enzyme", double fdr = 0.01, int maxMatchesPerSpectrum = 100, string randomTextTag = "random")
 		{
@@ -202,6 +202,10 @@ namespace Proteomics.Processing.Utility
 				var _psms = spectrumIdPsmMap[psm.Id];
 				var minScore = _psms.Min(item => item.E);
 				var selectedPsm = _psms.FirstOrDefault(item => Math.Abs(item.E - minScore) < 0.00000001);
+				selectedPsm.Q = psm.QValue;
+				if (!proteinPsmMap.TryGetValue(selectedPsm.Peptide.Protein, out var proteinPsms))
+					proteinPsmMap.Add(selectedPsm.Peptide.Protein, proteinPsms = new List<PeptideSpectrumMatch>());
+				((List<PeptideSpectrumMatch>)proteinPsms).Add(selectedPsm);
 			}
 
 			return proteinPsmMap;

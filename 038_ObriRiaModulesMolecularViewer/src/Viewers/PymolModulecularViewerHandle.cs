@@ -108,6 +108,11 @@ namespace ObriRia.Modules.MolecularViewer.Viewers
         /// <returns>Return full path to PyMOL if it exists or return null if cannot find PyMOL</returns>
         public static string FindPymolPath()
         {
+            if (File.Exists(Properties.Settings.Default.PyMOLPath))
+            {
+                return Properties.Settings.Default.PyMOLPath;
+            }
+
             var result = FindPymolDefaultPath();
 
             if (result != null)
@@ -318,7 +323,7 @@ namespace ObriRia.Modules.MolecularViewer.Viewers
                         select += " or (resi ";
                     }
 
-                    select += range.Item1.Minimum + "-" + range.Item1.Maximum + " and " + range.Item2 + ")";
+                    select += range.Item1.Minimum + "-" + range.Item1.Maximum + " and chain " + range.Item2 + ")";
                 }
 
                 command.Append(select + ";");
@@ -500,6 +505,7 @@ namespace ObriRia.Modules.MolecularViewer.Viewers
 
                 this.pymol.BeginOutputReadLine();
                 this.pymol.BeginErrorReadLine();
+                this.commandTimer.Enabled = true;
             }
             catch (InvalidOperationException e)
             {

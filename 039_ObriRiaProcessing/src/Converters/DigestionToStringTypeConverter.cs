@@ -1,12 +1,15 @@
 namespace ObriRia.Processing.Converters
 {
     using System;
+    using System.Collections.Generic;
     using System.ComponentModel;
     using System.Globalization;
     using System.IO;
+    using System.Linq;
     using System.Runtime.Serialization.Json;
     using System.Text;
 
+    using Microsoft.Practices.ServiceLocation;
     using ObriRia.Core.Domain;
 
     /// <summary>
@@ -85,6 +88,8 @@ namespace ObriRia.Processing.Converters
             return base.ConvertTo(context, culture, value, destinationType);
         }
 
+        private static IEnumerable<Type> KnownTypes => ServiceLocator.Current.GetAllInstances<Digestion>().Select(item => item.GetType()).Distinct();
+
         /// <summary>
         /// The digestion to string.
         /// </summary>
@@ -97,9 +102,9 @@ namespace ObriRia.Processing.Converters
         private string DigestionToString(Digestion value)
         {
             string result = string.Empty;
-            // Serialised against the base Digestion type, so a derived instance may need
-            // known-type registration to round-trip.
-            var serializer = new DataContractJsonSerializer(typeof(Digestion));
+            // Serialised against the base Digestion type; the registered digestions are the known
+            // derived types, so a preset round-trips.
+            var serializer = new DataContractJsonSerializer(typeof(Digestion), KnownTypes);
             using (var stream = new MemoryStream())
             {
                 serializer.WriteObject(stream, value);
@@ -127,7 +132,7 @@ namespace ObriRia.Processing.Converters
         private Digestion StringToDigestion(string value)
         {
             Digestion result = null;
-            DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(Digestion));
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(Digestion), KnownTypes);
             // Decoded as ASCII, so non-ASCII characters in the JSON turn into '?' before parsing.
             using (MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(value)))
             {

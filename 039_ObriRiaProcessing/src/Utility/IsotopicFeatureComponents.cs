@@ -1,13 +1,10 @@
 using SelvaTor.Core.Domain;
-using SelvaTor.Core.Domain.Parsers;
 using SelvaTor.Core.Indexing;
-using SelvaTor.Features;
 using SelvaTor.Processing;
 using SelvaTor.Processing.Steps;
 using SelvaTor.Processing.Steps.Algorithms;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
-using SelvaTor.Utility;
 using Accord.Math;
 using Accord.Statistics;
 

@@ -1,7 +1,6 @@
 using CrossLink.Core.Domain;
 using CrossLink.Core.Events;
 using CrossLink.Core.Export;
-using CrossLink.Core.Scoring;
 using CrossLink.Processing.Steps;
 using CrossLink.Processing.Steps.EntrapmentAndTruth;
 using CrossLink.Processing.Steps.Scoring;
@@ -9,11 +8,9 @@ using CrossLink.Processing.Utility;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Extensions;
 using SelvaTor.Core.Performance;
-using SelvaTor.Core.Performance.Data.Params;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing;
 using SelvaTor.Processing.Steps;
-using SelvaTor.Processing.Steps.XIC;
 using Microsoft.Practices.Prism.PubSubEvents;
 using Newtonsoft.Json;
 using ObriRia.Core.Domain;
@@ -414,9 +411,9 @@ Options:
                     var run = kvp.Value.First().Run;
                     using (var sdp = run.Source.UseDataProvider())
                     {
-                        // The mass tolerance is fixed at 25 ppm here. It is not taken from the
-                        // search parameters.
-                        xicUtility.AssignPrecursors(worker, run.Source, res.RunResults, massTolerancePPM: 25);
+                        // The relative intensity floor is fixed at 25 here. It is not taken from
+                        // the search parameters.
+                        xicUtility.AssignPrecursors(worker, run.Source, kvp.Value, relativeIntensityFloor: 25);
                     }
                 }
             }

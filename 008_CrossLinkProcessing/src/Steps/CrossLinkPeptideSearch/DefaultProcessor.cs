@@ -12,11 +12,8 @@ using Accord.Math;
 using CrossLink.Core.Domain;
 using CrossLink.Core.Domain.OMSSA;
 using CrossLink.Core.Events;
-using CrossLink.Core.Tasks;
 using CrossLink.Core.Utility;
 using CrossLink.Processing.Algorithms;
-using CrossLink.Processing.Steps.CrossLinkPeptideSearch.Default;
-using CrossLink.Processing.Steps.CrossLinkProcessing;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
@@ -663,7 +660,7 @@ The minimum number of fragments required to be considered for acceptance. All ma
             // expectation value, so smaller expectations raise it. Cross-links use the weaker of
             // the two residue scores; mono-links use the alpha log score.
             rr.Score = rr.BestSiteScore
-                + (rr.LinkedPeptide.Type == CrossLinkType.Mono ? rr.AlphaLogScore : Math.Min(rr.CrossLinkSites.Max(s => s.FirstResidueScore), rr.CrossLinkSites.Max(s => s.SecondResidueScore)))
+                + (rr.LinkedPeptide.Type == CrossLinkType.DeadEnd ? rr.AlphaLogScore : Math.Min(rr.CrossLinkSites.Max(s => s.FirstResidueScore), rr.CrossLinkSites.Max(s => s.SecondResidueScore)))
                 + Math.Min(rr.AlphaLogScore, rr.BetaLogScore)
                 - Math.Log(rr.ProbabilisticScore); // Make sure we use isotope corrected scores after thresholding optimization
         }
@@ -1028,7 +1025,7 @@ The minimum number of fragments required to be considered for acceptance. All ma
             {
                 // Writes to the first free index 0-99 for this RT; if all 100 exist, nothing is
                 // written.
-                string path = string.Format("K:\\frag_exports\\{0}_{1}.csv", rt, i);
+                string path = Path.Combine(CrossLinkProcessingSettings.FragmentExportFolder, string.Format("{0}_{1}.csv", rt, i));
                 if (!File.Exists(path))
                 {
                     File.WriteAllText(path, string.Join("\n", lines));

@@ -132,9 +132,9 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
         {
             // The shift is applied to the uncharged mass and then converted back. At z = 2, a
             // water shift of 18.0106 Da moves the m/z by about 9.005.
-            var comp = pk.MZ.GetUnchargedMass(z) + neutralMass;
+            var comp = PeptideUtility.GetUnchargedMass(pk.MZ, z) + neutralMass;
 
-            var compmz = comp.GetChargedMass(z);
+            var compmz = PeptideUtility.GetChargedMass(comp, z);
             var mzt = tools.MassSelector.GetMZToleranceForMassOneSide(compmz);
 
             // A partner must be a different peak with more than 20% of pk's intensity. The result
@@ -149,8 +149,8 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
 
         public static IEnumerable<CrossLinkFragment> RetrievePlusNeutralMassFeatures(this CrossLinkFragment feat, MSDataTools tools, HashMassIndex<CrossLinkFragment> posIndex, double delta = 18.0105633)
         {
-            var massChanged = feat.MonoIsotopicMass.GetUnchargedMass(feat.Charge) + delta;
-            massChanged = massChanged.GetChargedMass(feat.Charge);
+            var massChanged = PeptideUtility.GetUnchargedMass(feat.MonoIsotopicMass, feat.Charge) + delta;
+            massChanged = PeptideUtility.GetChargedMass(massChanged, feat.Charge);
             var tolValue = tools.MassSelector.GetMZToleranceForMassOneSide(massChanged);
             return posIndex.GetRange(massChanged - tolValue, massChanged + tolValue);
         }
@@ -158,8 +158,8 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
         public static IEnumerable<FragmentFeature> RetrievePlusNeutralMassFeatures(this FragmentFeature feat, MSDataTools tools, HashMassIndex<FragmentFeature> posIndex, double delta = 18.0105633)
         {
             // Only the first observed peak is used, so Observed must not be empty.
-            var neutralMZ = feat.Observed[0].MZ.GetUnchargedMass(feat.Charge) + delta;
-            neutralMZ = neutralMZ.GetChargedMass(feat.Charge);
+            var neutralMZ = PeptideUtility.GetUnchargedMass(feat.Observed[0].MZ, feat.Charge) + delta;
+            neutralMZ = PeptideUtility.GetChargedMass(neutralMZ, feat.Charge);
             var tolValue = tools.MassSelector.GetMZToleranceForMassOneSide(neutralMZ);
             return posIndex.GetRange(neutralMZ - tolValue, neutralMZ + tolValue);
         }
@@ -170,8 +170,8 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             // each charge.
             for(int z = 1; z < 4; z++)
             {
-                var neutralMZ = feat.MZ.GetUnchargedMass(z) + delta;
-                neutralMZ = neutralMZ.GetChargedMass(z);
+                var neutralMZ = PeptideUtility.GetUnchargedMass(feat.MZ, z) + delta;
+                neutralMZ = PeptideUtility.GetChargedMass(neutralMZ, z);
                 var tolValue = tools.MassSelector.GetMZToleranceForMassOneSide(neutralMZ);
                 foreach(var p in posIndex.GetRange(neutralMZ - tolValue, neutralMZ + tolValue)) yield return p;
             }

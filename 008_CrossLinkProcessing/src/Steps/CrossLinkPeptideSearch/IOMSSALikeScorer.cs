@@ -7,6 +7,6 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
     /// </summary>
     public interface IOMSSALikeScorer
     {
-        (double, double, double) Score(OMSSALikeSpectrumParameters shared, OMSSALikeSpecificParameters specific, bool scoreBeta);
+        (double A, double B, double C) Score(OMSSALikeSpectrumParameters shared, OMSSALikeSpecificParameters specific, bool scoreBeta);
     }
 }

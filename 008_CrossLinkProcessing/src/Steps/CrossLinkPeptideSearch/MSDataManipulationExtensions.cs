@@ -1,4 +1,3 @@
-using SelvaTor.Core.Backend;
 using SelvaTor.Core.Domain;
 using SelvaTor.Processing;
 using ObriRia.Core.Utility;

@@ -10,7 +10,6 @@ using SelvaTor.Processing;
 using SelvaTor.Processing.Steps.Algorithms;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
-using ObriRia.Processing.Steps.PeptideSearch;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -347,7 +346,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                         FragmentIon alpha = f.AlphaFragment ?? f.BetaFragment;
                         // Skipped y1 fragments can leave an empty inner map for this peak. Those
                         // empty maps are pruned after the loop.
-                        if (excludeY1s && f.IsFree && alpha.Number == 1 && alpha.Type == SelvaTor.Core.ProductType.y)
+                        if (excludeY1s && f.IsFree && alpha.Number == 1 && alpha.Type == IonType.Y)
                         {
                             continue;
                         }
@@ -555,7 +554,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             return allFeatures;
         }
 
-        public MatchedSpectrum SetMatchedSpectrum(ICollection<RunResult> rrSet, double rt, MatchedSpectrum ms, bool solveOverlaps = true, ConcurrentDictionary<RunResult, bool> decisions = null)
+        public MatchedSpectrum SetMatchedSpectrum(ICollection<RunResult> rrSet, double rt, MatchedSpectrum ms = default, bool solveOverlaps = true, ConcurrentDictionary<RunResult, bool> decisions = null)
         {
             // Values already present on ms are reused, so Features is computed only once. The
             // extraction also removes unmatched fragments from each candidate's RTFragmentMap.

@@ -9,7 +9,6 @@ using SelvaTor.Core.Domain;
 using System.Linq;
 using System.Threading.Tasks;
 using Accord.Statistics;
-using CrossLink.Processing.Steps.CrossLinkPeptideSearch.Simulation;
 using CrossLink.Processing.Utility;
 using SelvaTor.Core.Indexing;
 using SelvaTor.Core.Extensions;
@@ -208,21 +207,21 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             var localized = chunk.SelectMany(x => x.RTFragmentMap.Keys.Select(rt => (x, rt))).GroupBy(t => t.rt).ToDictionary(g => g.Key, g => g.Select(x => x.Item1).ToList());
             foreach (var rr in chunk)
             {
-                if (rr.DecisionStatus == RunResultDecisionStatus.Invalid)
+                if (rr.DecisionStatus == RunResultDecisionStatus.Rejected)
                 {
                     continue;
                 }
                 if (rr.RTFragmentMap.All(x => !x.Value.GetAlphaFragments().DistinctBy(f => f.FeatureKey).Any()))
                 {
-                    rr.DecisionStatus = RunResultDecisionStatus.Invalid;
+                    rr.DecisionStatus = RunResultDecisionStatus.Rejected;
                 }
                 else if (rr.LinkedPeptide.BetaPeptide != null && rr.RTFragmentMap.All(x => !x.Value.GetBetaFragments().DistinctBy(f => f.FeatureKey).Any()))
                 {
-                    rr.DecisionStatus = RunResultDecisionStatus.Invalid;
+                    rr.DecisionStatus = RunResultDecisionStatus.Rejected;
                 }
                 else if (rr.BestSiteScore <= 1 || Math.Min(rr.AlphaLogScore, rr.BetaLogScore) <= 1 || rr.Score < 1)
                 {
-                    rr.DecisionStatus = RunResultDecisionStatus.Invalid;
+                    rr.DecisionStatus = RunResultDecisionStatus.Rejected;
                     continue;
                 }
             }
@@ -239,7 +238,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             {
                 if (rr.RTFragmentMap.Count == 0)
                 {
-                    rr.DecisionStatus = RunResultDecisionStatus.Invalid;
+                    rr.DecisionStatus = RunResultDecisionStatus.Rejected;
                     continue;
                 }
                 // Assumes FragmentRetentionTimes is non-empty whenever the map is non-empty.
@@ -343,11 +342,11 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             }
             // Cleanup after with the sites left in mapping.Keys
             rr.CrossLinkSites.RemoveAll(s => !mapping.ContainsKey(s));
-            if (rr.CrossLinkSites.Any(s => s.IsValid) || rr.LinkedPeptide.Type == CrossLinkType.NoLink)
+            if (rr.CrossLinkSites.Any(s => s.IsValid) || rr.LinkedPeptide.Type == CrossLinkType.Free)
             {
                 return;
             }
-            rr.DecisionStatus = RunResultDecisionStatus.Invalid;
+            rr.DecisionStatus = RunResultDecisionStatus.Rejected;
         }
 
         public Dictionary<RunResult, Scores> ScoreConflictGroup(MatchedSpectrum ms)
@@ -435,7 +434,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                     // going for their other times.
                     if (!ms.Features[rr].Any())
                     {
-                        rr.DecisionStatus = RunResultDecisionStatus.Invalid;
+                        rr.DecisionStatus = RunResultDecisionStatus.Rejected;
                         continue;
                     }
                     ms.Features[rr] = AllExtractor.Extract(rr, ms);
@@ -472,8 +471,8 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                         rr.ProbabilisticScoreBeta = scoresToStore.Ea;
                         rr.BetaScore = scoresToStore.AlphaScore;
                     }
-                    rr.CrossLinkSites = rr.GetCrossLinkSites();
-                    if (rr.LinkedPeptide.Type == CrossLinkType.NoLink)
+                    rr.CrossLinkSites = CrossLinkProcessingUtility.GetCrossLinkSites(rr);
+                    if (rr.LinkedPeptide.Type == CrossLinkType.Free)
                     {
                         continue;
                     }
@@ -506,21 +505,21 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                     {
                         rr.IsValid &= ms.Features[rr].Where(ff => ff.IsSimple).GetBetaFragments().WeightedGreaterThanUniqueSequences(Math.Max(1, SpectrumAnnotator.MinimumFragmentsRequired / 2.0));
                     }
-                    if (SpectrumAnnotator.Run.Experiment.CrossLinker.IsCleavable && rr.LinkedPeptide.Type != CrossLinkType.NoLink)
+                    if (SpectrumAnnotator.Run.Experiment.CrossLinker.IsCleavable && rr.LinkedPeptide.Type != CrossLinkType.Free)
                     {
                         rr.IsValid &= LinkedExtractor.Extract(rr, ms).Where(x => x.IsSimple &&
-                            x.Fragment.Type == CrossLinkType.CleavableLinked).GetAlphaFragments().OrderByDescending(f => f.Score).
+                            x.Fragment.Type == CrossLinkType.CleavedCrossLink).GetAlphaFragments().OrderByDescending(f => f.Score).
                             DistinctBy(f => f.Fragment.AlphaFragment.Sequence).WeightedGreaterThanUniqueSequences(Math.Max(1, SpectrumAnnotator.MinimumFragmentsRequired / 2.0))
                             || LinkedExtractor.Extract(rr, ms).
-                            Where(x => x.Fragment.Type == CrossLinkType.CleavableLinked).GetAlphaFragments().OrderByDescending(f => f.Score).
+                            Where(x => x.Fragment.Type == CrossLinkType.CleavedCrossLink).GetAlphaFragments().OrderByDescending(f => f.Score).
                             DistinctBy(f => f.Fragment.AlphaFragment.Sequence).WeightedGreaterThanUniqueSequences(Math.Max(1d, SpectrumAnnotator.MinimumFragmentsRequired));
                         if (rr.LinkedPeptide.BetaPeptide != null)
                         {
                             rr.IsValid &= LinkedExtractor.Extract(rr, ms).
-                            Where(x => x.IsSimple && x.Fragment.Type == CrossLinkType.CleavableLinked).GetBetaFragments().OrderByDescending(f => f.Score).
+                            Where(x => x.IsSimple && x.Fragment.Type == CrossLinkType.CleavedCrossLink).GetBetaFragments().OrderByDescending(f => f.Score).
                             DistinctBy(f => f.Fragment.BetaFragment.Sequence).WeightedGreaterThanUniqueSequences(Math.Max(1, SpectrumAnnotator.MinimumFragmentsRequired / 2.0))
                             || LinkedExtractor.Extract(rr, ms).
-                            Where(x => x.Fragment.Type == CrossLinkType.CleavableLinked).GetBetaFragments().OrderByDescending(f => f.Score).
+                            Where(x => x.Fragment.Type == CrossLinkType.CleavedCrossLink).GetBetaFragments().OrderByDescending(f => f.Score).
                             DistinctBy(f => f.Fragment.BetaFragment.Sequence).WeightedGreaterThanUniqueSequences(Math.Max(1d, SpectrumAnnotator.MinimumFragmentsRequired));
                         }
                     }
@@ -607,13 +606,13 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
         /// </summary>
         private static void CleanSiteListsAfterSiteSearch(RunResult rr)
         {
-            if (rr.LinkedPeptide.Type != CrossLinkType.MonoLink && rr.LinkedPeptide.BetaPeptide == null)
+            if (rr.LinkedPeptide.Type != CrossLinkType.DeadEnd && rr.LinkedPeptide.BetaPeptide == null)
             {
                 return;
             }
             // Clear duplicate sites, keeping the highest scoring ones
             var sites = rr.CrossLinkSites.OrderByDescending(s => s.SiteScore).ToList();
-            if (rr.LinkedPeptide.Type == CrossLinkType.MonoLink || (rr.LinkedPeptide.IsHomotypicInterLink && (rr.LinkedPeptide.AlphaPeptide == rr.LinkedPeptide.BetaPeptide ||
+            if (rr.LinkedPeptide.Type == CrossLinkType.DeadEnd || (rr.LinkedPeptide.IsHomotypicInterLink && (rr.LinkedPeptide.AlphaPeptide == rr.LinkedPeptide.BetaPeptide ||
                 rr.LinkedPeptide.AlphaPeptide.ModifiedSequence == rr.LinkedPeptide.BetaPeptide.ModifiedSequence)))
             {
                 var siteHashes = new HashSet<string>();
@@ -635,7 +634,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                 sites.RemoveRange(3, sites.Count - 3);
                 rr.CrossLinkSites.RemoveAll(s => !sites.Contains(s));
             }
-            if (rr.LinkedPeptide.Type == CrossLinkType.NoLink)
+            if (rr.LinkedPeptide.Type == CrossLinkType.Free)
             {
                 return;
             }
@@ -651,7 +650,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                 }
                 group.ForEach(x =>
                 {
-                    x.IsValid = rr.DecisionStatus == RunResultDecisionStatus.Valid;
+                    x.IsValid = rr.DecisionStatus == RunResultDecisionStatus.Accepted;
                 });
             }
         }
@@ -714,7 +713,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                 Shared = new Scores.ScoresComponent()
             };
             // If the peptide is a crosslink or monolink, more work needs to be done.
-            if (rr.LinkedPeptide.Type != CrossLinkType.NoLink)
+            if (rr.LinkedPeptide.Type != CrossLinkType.Free)
             {
                 var free = FreeExtractor.Extract(rr, ms);
                 var linked = LinkedExtractor.Extract(rr, ms);
@@ -761,7 +760,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                     Simple = PyramidScore(rr, simple, ms.PeakIdx, ms.Peaks, Nx, Np, habSimple, haSimple, hbSimple)
                 };
                 // If the peptide is a crosslink or monolink, more work needs to be done.
-                if (rr.LinkedPeptide.Type != CrossLinkType.NoLink)
+                if (rr.LinkedPeptide.Type != CrossLinkType.Free)
                 {
                     var free = FreeExtractor.Extract(rr, ms).AssignSharedFeatures(featureIndex, SpectrumAnnotator.Tools);
                     var linked = LinkedExtractor.Extract(rr, ms).AssignSharedFeatures(featureIndex, SpectrumAnnotator.Tools);
@@ -812,7 +811,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                 var countA = peptides.Add(rr.LinkedPeptide.AlphaPeptide.Id) ? 1 : 0;
                 var countB = (rr.LinkedPeptide.BetaPeptide != null) && peptides.Add(rr.LinkedPeptide.BetaPeptide.Id) ? 1 : 0;
                 nx2 += countA + countB;
-                if (rr.LinkedPeptide.Type != CrossLinkType.NoLink)
+                if (rr.LinkedPeptide.Type != CrossLinkType.Free)
                 {
                     np++;
                     np2 += countA + countB;
@@ -990,10 +989,10 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                 var (totalPeakCount, totalAlphaPeakCount, totalBetaPeakCount) = CountRelevantPeaks(rr, features, spectrum, spectrumPeaks);
                 var scores = new Scores.CrossLinkExpectationScores
                 {
-                    E = XLinkAlgorithm.ExScore(dd, Nxl, totalCount: totalPeakCount, h, spectrumPeaks.Count + 1, dt, m, omssaTol, ppmPar),
-                    Ea = XLinkAlgorithm.ExScore(aIonDependent, Np, totalCount: totalAlphaPeakCount, hA, spectrumPeaks.Count + 1, alphaOmssaT, alphaOmssaM,
+                    E = XLinkAlgorithm.ExScore(dd, Nxl, totalPeakCount, h, spectrumPeaks.Count + 1, dt, m, omssaTol, ppmPar),
+                    Ea = XLinkAlgorithm.ExScore(aIonDependent, Np, totalAlphaPeakCount, hA, spectrumPeaks.Count + 1, alphaOmssaT, alphaOmssaM,
                         omssaATol, ppmAPar),
-                    Eb = XLinkAlgorithm.ExScore(ibd, Np, totalCount: totalBetaPeakCount, hB, spectrumPeaks.Count + 1, dtB, mB, omssaBT,
+                    Eb = XLinkAlgorithm.ExScore(ibd, Np, totalBetaPeakCount, hB, spectrumPeaks.Count + 1, dtB, mB, omssaBT,
                         ppmBPar2)
                 };
                 totalTheoreticalScore += Math.Max(scores.Score, 0);
@@ -1043,7 +1042,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                         item.DecisionStatus = RunResultDecisionStatus.Undecided;
                     }
                     var group2 = group.GroupBy(y => y.PrecursorScore).OrderByDescending(g => g.Key).First();
-                    (group2.Count() < 2 ? group2.First() : group2.OrderBy(y => y.MonoIsotopicMass).First()).DecisionStatus = RunResultDecisionStatus.Valid;
+                    (group2.Count() < 2 ? group2.First() : group2.OrderBy(y => y.MonoIsotopicMass).First()).DecisionStatus = RunResultDecisionStatus.Accepted;
                 }
             });
             // This must run before chunking, because only Undecided entries are dropped here. Any

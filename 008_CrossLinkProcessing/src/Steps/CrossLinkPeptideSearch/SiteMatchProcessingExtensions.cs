@@ -6,7 +6,6 @@ using CrossLink.Core.Domain;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Extensions;
 using SelvaTor.Core.Indexing;
-using SelvaTor.Core.Statistics;
 using SelvaTor.Processing;
 
 namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch

@@ -85,7 +85,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
         public override PersistedProcessingStep BuildSerializableParameterList() => new PersistedProcessingStep(this, false);
 
-        public override IEnumerable<RunResult> GenerateIntraObligateCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide, List<(double, double)>)> finalPeptidesMap, ElutionTimeSelector ets, MSDataTools msTools, bool validatePrecursors = false)
+        public override IEnumerable<RunResult> GenerateIntraObligateCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap, ElutionTimeSelector ets, MSDataTools msTools, bool validatePrecursors = false)
         {
             throw new NotImplementedException("RT Iterative MZG Pairing required");
         }
@@ -93,7 +93,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         /// <summary>
         /// Searches all pairings of final peptides against the finest granularity of MS1 scans (no smoothing or peak picking is longer required). Results returned directly as RunResult instances
         /// </summary>
-        public override (List<RunResult>, int, IDictionary<double, int>) GenerateSearchCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide, List<(double, double)>)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools)
+        public override (List<RunResult> RunResults, int NumAugmentedResults, IDictionary<double, int> RTNumResults) GenerateSearchCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools)
         {
             var totsw = Stopwatch.StartNew();
 
@@ -199,7 +199,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                 for (var z = 1; z <= MaxCharge && mzSortedTuples.Count > 0; ++z)
                 {
                     //Monomer
-                    var mono = new CrossLinkPeptide(peptide, null, null, null, z);
+                    var mono = new CrossLinkPeptide(peptide, null, null, null, z, CrossLinkType.Free);
 
                     // The mass range is inclusive at both ends; only values strictly outside it
                     // are skipped.
@@ -252,7 +252,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                 {
                                     break;
                                 }
-                                var lt = new CrossLinkPeptide(peptide, null, xlinker, bm, z, CrossLinkType.Loop);
+                                var lt = new CrossLinkPeptide(peptide, null, xlinker, bm, z, CrossLinkType.SelfLinked);
                                 if (!(lt.MonoIsotopicMass < MinMassRange || lt.MonoIsotopicMass > MaxMassRange))
                                 {
                                     var (loops, hmm) = ExtricateCandidateRTs(ms1Selector, lt, mzSortedTuples, 2, 6);
@@ -281,7 +281,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         /// <param name="lowerMZThreshold"></param>
         /// <param name="upperMZThreshold"></param>
         /// <returns></returns>
-        public (List<double>, List<(double, double)>) ExtricateCandidateRTs(AccurateMassSelector mztSelector, CrossLinkPeptide xl, List<(double, double)> mzSortedTuples, double lowerMZThreshold, double upperMZThreshold)
+        public (List<double>, List<(double, double)>) ExtricateCandidateRTs(AccurateMassSelector mztSelector, CrossLinkPeptide xl, List<(double, double)> mzSortedTuples, double lowerMZThreshold = 2, double upperMZThreshold = 6)
         {
             var tolMassOneSide = mztSelector.GetMZToleranceForMassOneSide(xl.MonoIsotopicMass);
             // This is a quick reject when the peptide mass lies outside the whole sorted precursor
@@ -346,7 +346,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         /// <param name="xlinker">The crosslinker entity to be used.</param>
         /// <returns></returns>
         public virtual IDictionary<CrossLinkPeptide, IList<double>> GenerateCrossLinksAndGetRts(BackgroundWorker bw, CrossLinker xlinker,
-            IRun run, ElutionTimeSelector ets, AccurateMassSelector ms1Selector, IDictionary<int, (Peptide, List<(double, double)>)> finalPeptidesMap)
+            IRun run, ElutionTimeSelector ets, AccurateMassSelector ms1Selector, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap)
         {
             var finalRtMap = MakeFinalRTPSMMap(finalPeptidesMap);
 
@@ -427,7 +427,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         {
                             foreach (var bm in boundMasses)
                             {
-                                var lt = new CrossLinkPeptide(peptide, null, xlinker, bm, z, CrossLinkType.Loop);
+                                var lt = new CrossLinkPeptide(peptide, null, xlinker, bm, z, CrossLinkType.SelfLinked);
                                 if (lt.MonoIsotopicMass >= MinMassRange && lt.MonoIsotopicMass <= MaxMassRange)
                                 {
                                     var rts = GetValidRetentionTimesByCheckingPrecursors(lt, sortedRtPrecursorList, ms1Selector);
@@ -488,7 +488,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                         for (int bMNum = 0; bMNum < boundMasses.Length; ++bMNum)
                                         {
                                             var bM = boundMasses[bMNum];
-                                            var pl = new CrossLinkPeptide(peptide, peptide2, xlinker, bM, z, CrossLinkType.Xlink);
+                                            var pl = new CrossLinkPeptide(peptide, peptide2, xlinker, bM, z, CrossLinkType.CrossLinked);
                                             if (pl.MonoIsotopicMass >= MinMassRange && pl.MonoIsotopicMass <= MaxMassRange)
                                             {
                                                 var rts = GetValidRetentionTimesByCheckingPrecursors(pl, mPrecursorRts, ms1Selector);
@@ -507,7 +507,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                                 for (int qMNum = 0; qMNum < deMasses.Length; ++qMNum)
                                                 {
                                                     var qM = deMasses[qMNum];
-                                                    var q1 = new CrossLinkPeptide(peptide, peptide2, xlinker, bM, qM, z, CrossLinkType.BEster);
+                                                    var q1 = new CrossLinkPeptide(peptide, peptide2, xlinker, bM, qM, z, CrossLinkType.CrossLinkedPlusDeadEnd);
                                                     if (q1.MonoIsotopicMass >= MinMassRange && q1.MonoIsotopicMass <= MaxMassRange)
                                                     {
                                                         var rts = GetValidRetentionTimesByCheckingPrecursors(q1, mPrecursorRts, ms1Selector);
@@ -528,7 +528,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                 // Then do monomers
                 for (int z = 1; z <= MaxCharge; ++z)
                 {
-                    var m = new CrossLinkPeptide(peptide, null, null, null, z);
+                    var m = new CrossLinkPeptide(peptide, null, null, null, z, CrossLinkType.Free);
                     if (m.MonoIsotopicMass >= MinMassRange && m.MonoIsotopicMass <= MaxMassRange)
                     {
                         var rts = GetValidRetentionTimesByCheckingPrecursors(m, sortedRtPrecursorList, ms1Selector);

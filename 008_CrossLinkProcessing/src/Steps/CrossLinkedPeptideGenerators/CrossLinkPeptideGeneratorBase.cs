@@ -8,19 +8,15 @@ using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Extensions;
 using SelvaTor.Core.Indexing;
-using SelvaTor.Core.Logging;
 using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Core.Utility;
 using SelvaTor.Processing;
 using SelvaTor.Processing.Steps;
 using SelvaTor.Processing.Steps.Algorithms;
-using SelvaTor.Processing.Steps.Detectors;
-using SelvaTor.Processing.Steps.Selectors;
 using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
-using ObriRia.Processing.Steps.Analytics;
 using ObriRia.Processing.Utility;
 using System;
 using System.Collections.Concurrent;
@@ -388,11 +384,11 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         #endregion Default Settings
 
 
-        public abstract ConcurrentDictionary<CrossLinkPeptide, IList<double>> SearchMonomers(BackgroundWorker bw, CrossLinker xlinker, AccurateMassSelector ms1Selector, IDictionary<double, double> rtPrecursors, Dictionary<Peptide, int> siteCounts, IDictionary<int, (Peptide peptide, List<(double precursor, double product)> ids)> finalPeptidesMap);
+        public abstract ConcurrentDictionary<CrossLinkPeptide, IList<double>> SearchMonomers(BackgroundWorker bw, CrossLinker xlinker, AccurateMassSelector ms1Selector, IDictionary<double, double> rtPrecursors, Dictionary<Peptide, int> siteCounts, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap);
 
-        public abstract IEnumerable<RunResult> GenerateIntraObligateCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide peptide, List<(double precursor, double product)> ids)> finalPeptidesMap, ElutionTimeSelector ets, MSDataTools msTools, bool validatePrecursors = false);
+        public abstract IEnumerable<RunResult> GenerateIntraObligateCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap, ElutionTimeSelector ets, MSDataTools msTools, bool validatePrecursors = false);
 
-        public abstract (List<RunResult> searchMatches, int todo, IDictionary<double,int> rtNumResultsMap) GenerateSearchCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide peptide, List<(double precursor, double product)> ids)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools);
+        public abstract (List<RunResult> RunResults, int NumAugmentedResults, IDictionary<double, int> RTNumResults) GenerateSearchCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools);
 
         /// <summary>
         /// Gets or sets the pipeline's log.
@@ -468,7 +464,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         /// </summary>
         /// <param name="exp">The experiment containing the sample and cross-linker.</param>
         /// <returns></returns>
-        public virtual (List<RunResult> runResults, int todo, IDictionary<double, int> rtNumResultsMap, int peptidesCoveredByScans) CreateCrossLinkSearchDatabase(BackgroundWorker bw, Experiment exp, IRun run, ElutionTimeSelector ets, IPeptideDatabaseCreator dbr, MSDataTools ms1Tools, MSDataTools ms2Tools)
+        public virtual (List<RunResult> candidateRunResults, int events, IDictionary<double, int> rtsMap, int CandidatePeptidesPriorToPresearch) CreateCrossLinkSearchDatabase(BackgroundWorker bw, Experiment exp, IRun run, ElutionTimeSelector ets, IPeptideDatabaseCreator dbr, MSDataTools ms1Tools, MSDataTools ms2Tools)
         {
             ElutionTimeSelector = ets;
             MSTools = ms1Tools;
@@ -799,7 +795,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
                     FragmentRetentionTimes = collapsedRts[rt].Distinct().ToList(),
                     ElutionWidth = elutionTimeSelector.ElutionWidth,
-                    DecisionStatus = RunResultDecisionStatus.NoAction
+                    DecisionStatus = RunResultDecisionStatus.Unknown
                 }));
             }
 
@@ -844,7 +840,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     {
                         FragmentRetentionTimes = new List<double>() { rt },
                         ElutionWidth = ets.ElutionWidth,
-                        DecisionStatus = RunResultDecisionStatus.NoAction,
+                        DecisionStatus = RunResultDecisionStatus.Unknown,
                         StartRT = rt,
                         BestFragmentRT = rt,
                         BestAlphaRT = rt,
@@ -901,7 +897,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                             FragmentRetentionTimes =
                             [times.First()],
                             ElutionWidth = ets.ElutionWidth,
-                            DecisionStatus = RunResultDecisionStatus.NoAction,
+                            DecisionStatus = RunResultDecisionStatus.Unknown,
                             StartRT =times.First()
                         };
                     }
@@ -920,7 +916,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         {
                             FragmentRetentionTimes = [rt],
                             ElutionWidth = ets.ElutionWidth,
-                            DecisionStatus = RunResultDecisionStatus.NoAction,
+                            DecisionStatus = RunResultDecisionStatus.Unknown,
                             StartRT = rt
                         };
                     }
@@ -960,7 +956,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         RT = rt,
                         FragmentRetentionTimes = [rt],
                         ElutionWidth = elutionTimeSelector.ElutionWidth,
-                        DecisionStatus = RunResultDecisionStatus.NoAction,
+                        DecisionStatus = RunResultDecisionStatus.Unknown,
                         StartRT = rt - (elutionTimeSelector.ElutionWidth / 2),
                         BestFragmentRT = rt,
                         BestAlphaRT = rt,
@@ -1032,7 +1028,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     EndRT = collapsedRts[rt].Max() + (elutionTimeSelector.ElutionWidth / 2),
                     FragmentRetentionTimes = collapsedRts[rt].Distinct().ToList(),
                     ElutionWidth = elutionTimeSelector.ElutionWidth,
-                    DecisionStatus = RunResultDecisionStatus.NoAction
+                    DecisionStatus = RunResultDecisionStatus.Unknown
                 }));
             }
 
@@ -1385,7 +1381,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             foreach (var (rt, rrGroup) in RTGrouper(rrs, rtMatchTolerance))
             {
                 ValidatePrecursorGroup(run, msRTs, elutionTimeSelector, ms1Selector, msSmoother, msExtractor, msPeakDetector, rrGroup);
-                foreach (var rr in rrGroup.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.NoAction))
+                foreach (var rr in rrGroup.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Unknown))
                 {
                     yield return rr;
                 }
@@ -1730,10 +1726,8 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                 {
                     //Get the actual spectrum for this mass group -- it might be fast to cache this somehow in both fwd and rev search passes 
                     //Flaw here -- the tolerances are no longer valid -- they are being assessed after the merge between the two networks -- no good
-                    var massSpecDynamic = tools.Extractor.Execute(run.Source, startRT, endRT, zppGroup.Key, negativeRange: 0,
-                            positiveRange:
-                            0); //Note -- I'm not sure if we're applying our negative range properly for profile mode searches or if we're even able to -- there is no isolation window here, so there's really not much point in doing otherwise
-                    if (!massSpecDynamic.IntensityValues.Any()) //Empty capture
+                    var massSpecDynamic = tools.Extractor.Execute(run.Source, startRT, endRT, zppGroup.Key); //Note -- I'm not sure if we're applying our negative range properly for profile mode searches or if we're even able to -- there is no isolation window here, so there's really not much point in doing otherwise
+                    if (!massSpecDynamic.YValues.Any()) //Empty capture
                     {
                         foreach (var rr in zppGroup)
                         {
@@ -1980,7 +1974,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         [Conditional("DEBUG")]
         public void BenchmarkRtMap(IDictionary<double, List<(Peptide peptide, double end)>> rtMap)
         {
-            string groundTruthPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "..\\..\\projects\\CrossLinkDataVisualization\\data\\ground_truth.csv");
+            string groundTruthPath = Properties.Settings.Default.GroundTruthTablePath;
             if (!File.Exists(groundTruthPath))
             {
                 return;
@@ -2173,7 +2167,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             IMassSpectrum spec)
         {
             // An all-zero spectrum yields an empty index marked as invalid.
-            if (!spec.IntensityValues.Any(x => x > 0))
+            if (!spec.YValues.Any(x => x > 0))
             {
                 return (new HashMassIndex<MSPeak>(0.0001), false);
             }
@@ -2187,7 +2181,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             else
             {
                 // Centroid data is used as peaks directly, without peak picking.
-                var peaks = spec.XValues.Select((x, i) => (x, new MSPeak(x, spec.IntensityValues[i], 0, 0, 0)));
+                var peaks = spec.XValues.Select((x, i) => (x, new MSPeak(x, spec.YValues[i], 0, 0, 0)));
                 peakTuples = peaks;
             }
 

@@ -16,6 +16,7 @@ using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing;
 using SelvaTor.Processing.Steps;
+using SelvaTor.Core.Utility;
 using SelvaTor.Store.DataStructures;
 using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
@@ -355,7 +356,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                 return link;
             }
             else {
-                CrossLinkPeptide xlp = new CrossLinkPeptide(a, b, xl, xl.BoundMasses[bm], de >= 0 ? xl.DeadEndMasses[de] : null, z, de > -1 ? CrossLinkType.CrossLinkWithDeadEnd : CrossLinkType.CrossLink);
+                CrossLinkPeptide xlp = new CrossLinkPeptide(a, b, xl, xl.BoundMasses[bm], de >= 0 ? xl.DeadEndMasses[de] : null, z, de > -1 ? CrossLinkType.CrossLinkedPlusDeadEnd : CrossLinkType.CrossLinked);
 
                 // Out-of-range dimers are still cached, so later lookups return the cached
                 // instance and skip range checking. They are only filtered out on this first
@@ -471,11 +472,11 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             (int listMaxSize, int typeMassListCapacity) = CalculateMonomericCandidateListCapacity(xl, canSelfLink);
             List<CrossLinkPeptide> candidates = new List<CrossLinkPeptide>(listMaxSize);
             // Order doesn't really matter here, since PeptideLinkMap based off peptides vs. masses, not per say cross-linked peptides vs. xlinker.
-            List<ValueTuple<MassModification, CrossLinkType>> xlPeptideMasses = new List<ValueTuple<MassModification, CrossLinkType>>(typeMassListCapacity) { new ValueTuple<MassModification, CrossLinkType>(null, CrossLinkType.None) }; // --xlPeptide masses--
+            List<ValueTuple<MassModification, CrossLinkType>> xlPeptideMasses = new List<ValueTuple<MassModification, CrossLinkType>>(typeMassListCapacity) { new ValueTuple<MassModification, CrossLinkType>(null, CrossLinkType.Free) }; // --xlPeptide masses--
             if(xl != null) {
                 xlPeptideMasses.AddRange(xl.DeadEndMasses?.Select(m => new ValueTuple<MassModification, CrossLinkType>(m, CrossLinkType.DeadEnd)) ?? new List<ValueTuple<MassModification, CrossLinkType>>(0));
                 if(canSelfLink) {
-                    xlPeptideMasses.AddRange(xl.BoundMasses?.Select(m => new ValueTuple<MassModification, CrossLinkType>(m, CrossLinkType.SelfLink)) ?? new List<ValueTuple<MassModification, CrossLinkType>>(0));
+                    xlPeptideMasses.AddRange(xl.BoundMasses?.Select(m => new ValueTuple<MassModification, CrossLinkType>(m, CrossLinkType.SelfLinked)) ?? new List<ValueTuple<MassModification, CrossLinkType>>(0));
                 }
             }
 

@@ -15,9 +15,6 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
     using Accord.Statistics.Distributions.Univariate;
 
     using ObriRia.Core.Domain;
-    using ObriRia.Core.Indexing;
-    using ObriRia.Core.Proteomics;
-    using ObriRia.Core.Services;
     using ObriRia.Core.Utility;
 
     using SelvaTor.Core.Domain;
@@ -29,8 +26,6 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
     using CrossLink.Core.Domain;
     using CrossLink.Core.Utility;
-    using CrossLink.Core.Extensions;
-    using CrossLink.Core.Extensions.Indexing;
 
     using Microsoft.Practices.ServiceLocation;
 
@@ -154,7 +149,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         {
                             var xl = byType[0].First();
                             var newXLs = new List<CrossLinkPeptide>();
-                            if (byType[0].Key != CrossLinkType.GloballyDeadEndXLink)
+                            if (byType[0].Key != CrossLinkType.CrossLinkedPlusDeadEnd)
                             {
                                 // The XL+DE variant is only built when the option is on and both
                                 // peptides have at least two sites and can self-link.
@@ -168,7 +163,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                 {
                                     foreach (var d in xlinker.DeadEndMasses)
                                     {
-                                        newXLs.Add(new CrossLinkPeptide(xl.AlphaPeptide, xl.BetaPeptide, xl.CrossLinker, b, d, 0, CrossLinkType.GloballyDeadEndXLink));
+                                        newXLs.Add(new CrossLinkPeptide(xl.AlphaPeptide, xl.BetaPeptide, xl.CrossLinker, b, d, 0, CrossLinkType.CrossLinkedPlusDeadEnd));
                                     }
                                 }
                             }
@@ -176,7 +171,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                             {
                                 foreach (var tuple in xlinker.BoundMasses)
                                 {
-                                    newXLs.Add(new CrossLinkPeptide(xl.AlphaPeptide, xl.BetaPeptide, xl.CrossLinker, tuple, 0, CrossLinkType.SharedXLink));
+                                    newXLs.Add(new CrossLinkPeptide(xl.AlphaPeptide, xl.BetaPeptide, xl.CrossLinker, tuple, 0, CrossLinkType.CrossLinked));
                                 }
                             }
                             foreach (var _xl in CreateAcrossCharges(newXLs))
@@ -296,7 +291,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         public override IDictionary<CrossLinkPeptide, IList<double>> GenerateCrossLinksAndGetRts(
             BackgroundWorker bw, CrossLinker xlinker,
             IRun run, ElutionTimeSelector ets, AccurateMassSelector ms1Selector,
-            IDictionary<int, (Peptide, List<(double, double)>)> finalPeptidesMap)
+            IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap)
         {
             var rtPrecursors = this.MakePrecursorMap(run, this.FragmentMSLevel);
             var siteMaps = CacheSiteUnionCounts(finalPeptidesMap.Values.Select(t => t.Item1), xlinker);
@@ -377,7 +372,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         for (int j = 0; j < boundMasses.Length; j++)
                         {
                             var x = boundMasses[j];
-                            var xl = new CrossLinkPeptide(p1, p2, xlinker, x, i, CrossLinkType.SharedXLink);
+                            var xl = new CrossLinkPeptide(p1, p2, xlinker, x, i, CrossLinkType.CrossLinked);
 
                             // ExtricateCandidateRTs returns the RTs matched by xl and the RTs
                             // still unclaimed. A matched RT is removed from others, so later
@@ -397,7 +392,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                 for (int k = 0; k < deMasses.Length; k++)
                                 {
                                     var x_De = deMasses[k];
-                                    var xlDE = new CrossLinkPeptide(p1, p2, xlinker, x, x_De, i, CrossLinkType.GloballyDeadEndXLink);
+                                    var xlDE = new CrossLinkPeptide(p1, p2, xlinker, x, x_De, i, CrossLinkType.CrossLinkedPlusDeadEnd);
 
                                     List<double> candidatesDE;
                                     (candidatesDE, others) = this.ExtricateCandidateRTs(ms1Selector, xlDE, others);
@@ -558,27 +553,27 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         // type, even if many prior results share it.
                         switch (xl.Type)
                         {
-                            case CrossLinkType.None:
+                            case CrossLinkType.Free:
                                 if (free.TryAdd(p.Id, p))
                                 {
-                                    newXLs.Add(new CrossLinkPeptide(p, null, null, null, 0, CrossLinkType.None));
+                                    newXLs.Add(new CrossLinkPeptide(p, null, null, null, 0, CrossLinkType.Free));
                                 }
                                 break;
-                            case CrossLinkType.GloballyDeadEnd:
+                            case CrossLinkType.DeadEnd:
                                 if (de.TryAdd(p.Id, p) && CrossLinkUtility.CountSites(p, xlinker) > 0)
                                 {
                                     foreach (var m in xlinker.DeadEndMasses)
                                     {
-                                        newXLs.Add(new CrossLinkPeptide(p, null, xlinker, m, null, 0, CrossLinkType.GloballyDeadEnd));
+                                        newXLs.Add(new CrossLinkPeptide(p, null, xlinker, m, null, 0, CrossLinkType.DeadEnd));
                                     }
                                 }
                                 break;
-                            case CrossLinkType.IntraXLink:
+                            case CrossLinkType.SelfLinked:
                                 if (self.TryAdd(p.Id, p) && CrossLinkUtility.CanSelfLink(p, xlinker))
                                 {
                                     foreach (var m in xlinker.BoundMasses)
                                     {
-                                        newXLs.Add(new CrossLinkPeptide(p, null, xlinker, m, null, 0, CrossLinkType.IntraXLink));
+                                        newXLs.Add(new CrossLinkPeptide(p, null, xlinker, m, null, 0, CrossLinkType.SelfLinked));
                                     }
                                 }
                                 break;
@@ -631,7 +626,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         // peptide has been claimed.
                         for (int i = 1; i <= this.MaxCharge && (others.Any()); i++)
                         {
-                            var xlNone = new CrossLinkPeptide(p1, null, null, null, i, CrossLinkType.None);
+                            var xlNone = new CrossLinkPeptide(p1, null, null, null, i, CrossLinkType.Free);
                             // Hypotheses outside the configured mass range are skipped without
                             // consuming any RTs.
                             if (xlNone.MonoIsotopicMass >= this.MinMassRange && xlNone.MonoIsotopicMass <= this.MaxMassRange)
@@ -653,7 +648,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                 {
                                     if (others.Count < 1)
                                         break;
-                                    var xlDE = new CrossLinkPeptide(p1, null, xlinker, m, i, CrossLinkType.GloballyDeadEnd);
+                                    var xlDE = new CrossLinkPeptide(p1, null, xlinker, m, i, CrossLinkType.DeadEnd);
                                     if (xlDE.MonoIsotopicMass >= this.MinMassRange && xlDE.MonoIsotopicMass <= this.MaxMassRange)
                                     {
                                         List<double> candidates;
@@ -672,7 +667,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                     {
                                         if (others.Count < 1)
                                             break;
-                                        var xlSelf = new CrossLinkPeptide(p1, null, xlinker, m, i, CrossLinkType.IntraXLink);
+                                        var xlSelf = new CrossLinkPeptide(p1, null, xlinker, m, i, CrossLinkType.SelfLinked);
                                         if (xlSelf.MonoIsotopicMass >= this.MinMassRange && xlSelf.MonoIsotopicMass <= this.MaxMassRange)
                                         {
                                             List<double> candidates;

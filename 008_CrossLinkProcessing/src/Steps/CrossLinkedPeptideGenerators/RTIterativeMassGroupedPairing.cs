@@ -147,7 +147,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
         /// to know how many peptides to expect in the XICs generated from the target-decoy dbs
         /// </returns>
         public override (List<RunResult> RunResults, int NumAugmentedResults, IDictionary<double, int> RTNumResults)
-            GenerateSearchCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools)
+            GenerateSearchCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools)
         {
             var timer = Stopwatch.StartNew();
             var results = GenerateInterProteinCandidates(bw, run, xlinker, finalPeptidesMap, elutionTimeSelector, msTools);
@@ -172,7 +172,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
             }
         }
 
-        public virtual List<RunResult> GenerateInterProteinCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools)
+        public virtual List<RunResult> GenerateInterProteinCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap, ElutionTimeSelector elutionTimeSelector, MSDataTools msTools)
         {
             // The counts are taken before unlinkable peptides are removed, and are then used to
             // decide that removal.
@@ -190,8 +190,8 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
 
             // if we have an interface (not our more precise ConcurrentDictionary),
             // we need to load the values into a usable structure
-            finalPeptidesMap = finalPeptidesMap as ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)>
-                ?? new ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)>(finalPeptidesMap);
+            finalPeptidesMap = finalPeptidesMap as ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>
+                ?? new ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>(finalPeptidesMap);
 
             // At some RT, there should be N precursors that can be grouped.
             // Each group will have M peptides that fall within that group of
@@ -318,7 +318,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
 
         public override IEnumerable<RunResult> GenerateIntraObligateCandidates(
             BackgroundWorker bw, IRun run, CrossLinker xlinker, 
-            IDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> finalPeptidesMap,
+            IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap,
             ElutionTimeSelector ets,
             MSDataTools msTools,
             bool validatePrecursors = false)
@@ -344,8 +344,8 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
             }
 
             RemoveUnlinkablePeptides(finalPeptidesMap, siteCounts);
-            finalPeptidesMap = finalPeptidesMap as ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> ??
-                               new ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)>(finalPeptidesMap);
+            finalPeptidesMap = finalPeptidesMap as ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> ??
+                               new ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>(finalPeptidesMap);
 
             var proteinSpecificRTMaps = CreateIntraObligateProteinPairingIndex(finalPeptidesMap);
 
@@ -409,10 +409,9 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
             var results2 = CSMTransform(candidates, run, ets);
             CrossLinkPeptideSearch.DefaultProcessor.InternXLsAndAssignIDs(results2, GlobalPerformanceSettings.Default.PForOptions);
 
-            // The condition is reversed from what the flag's name suggests: when
-            // validatePrecursors is true, pair results are returned without revalidation here.
-            // When it is false, they are validated.
-            foreach (var c in validatePrecursors ? results2 : ValidateCandidatePrecursors(bw, run, results2, msRTs, ets, tools.MassSelector, tools.Smoother, tools.Extractor, tools.PeakPicker, true).ToList())
+            // Pair results are validated against their precursors only when validatePrecursors is
+            // true, as the monomer results above are.
+            foreach (var c in !validatePrecursors ? results2 : ValidateCandidatePrecursors(bw, run, results2, msRTs, ets, tools.MassSelector, tools.Smoother, tools.Extractor, tools.PeakPicker, true).ToList())
             {
                 results.Add(c);
             }
@@ -500,7 +499,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
 
         public override IDictionary<CrossLinkPeptide, IList<double>> GenerateCrossLinksAndGetRts(BackgroundWorker bw,
             CrossLinker xlinker, IRun run, ElutionTimeSelector ets, AccurateMassSelector ms1Selector,
-            IDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> finalPeptidesMap)
+            IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap)
         {
             var rtPrecursors = MakePrecursorMap(run, FragmentMSLevel);
             var siteCounts = CacheSiteUnionCounts(finalPeptidesMap.Values.Select(t => t.Peptide), xlinker);
@@ -512,8 +511,8 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
 
             // if we have an interface (not our more precise ConcurrentDictionary),
             // we need to load the values into a usable structure
-            finalPeptidesMap = finalPeptidesMap as ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)>
-                ?? new ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)>(finalPeptidesMap);
+            finalPeptidesMap = finalPeptidesMap as ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>
+                ?? new ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>(finalPeptidesMap);
 
             var rtMap = CreatePairingIndex(run, finalPeptidesMap);
 
@@ -566,7 +565,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
             AccurateMassSelector ms1Selector,
             IDictionary<double, (double cursorMZ, int precursorZ)> rtPrecursors, 
             Dictionary<Peptide, int> siteCounts,
-            IDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> finalPeptidesMap)
+            IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap)
         {
             var candidateMap = new ConcurrentDictionary<CrossLinkPeptide, List<double>>();
 
@@ -630,7 +629,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                 // only look for peptides up to the maximum charge
                 for (var z = 1; z <= MaxCharge && remainingRTMassTuples.Count > 0; z++)
                 {
-                    foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.LinearPeptide,
+                    foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.Free,
                             null, xlinker, ms1Selector, lowerMZThreshold, upperMZThreshold, ref remainingRTMassTuples, keepAllRTMassTuples))
                     {
                         // TryAdd keeps the first list for a key, so a later duplicate crosslink's
@@ -651,7 +650,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                             {
                                 break;
                             }
-                            foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.DeadEndPeptide,
+                            foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.DeadEnd,
                                     deXL, xlinker, ms1Selector, lowerMZThreshold, upperMZThreshold, ref remainingRTMassTuples, keepAllRTMassTuples))
                             {
                                 candidateMap.TryAdd(c.XL, c.Candidates);
@@ -665,7 +664,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                                 {
                                     break;
                                 }
-                                foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.CleavedLinkerPeptide,
+                                foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.CleavedCrossLink,
                                     cleavedMass, xlinker, ms1Selector, lowerMZThreshold, upperMZThreshold, ref remainingRTMassTuples, keepAllRTMassTuples))
                                 {
                                     candidateMap.TryAdd(c.XL, c.Candidates);
@@ -680,7 +679,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                                 {
                                     break;
                                 }
-                                foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.MonoLinkPeptide,
+                                foreach (var c in GenerateValidXLMonomersForTypeAndMod(p1, z, CrossLinkType.DeadEnd,
                                     boundMass, xlinker, ms1Selector, lowerMZThreshold, upperMZThreshold, ref remainingRTMassTuples, keepAllRTMassTuples))
                                 {
                                     candidateMap.TryAdd(c.XL, c.Candidates);
@@ -732,7 +731,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                 {
                     // Linear peptides use the threshold divided by 100, as a fraction. Modified
                     // monomers use the raw percent value, which is a looser cut.
-                    var dividedE = type == CrossLinkType.LinearPeptide ? AlphaPercentEThreshold / 100.0 : AlphaPercentEThreshold;
+                    var dividedE = type == CrossLinkType.Free ? AlphaPercentEThreshold / 100.0 : AlphaPercentEThreshold;
                     var (singleLinksRTs, remainingCandidates) = ExtricateCandidateRTs(ms1Selector, xlc, remainingRTMassTuples, lowerMZThreshold, upperMZThreshold, dividedE, keepAllRTMassTuples);
                     rts = singleLinksRTs;
                     remainingRTMassTuples = remainingCandidates;
@@ -958,7 +957,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                     {
                         foreach (var p2 in betaIndex[p2Mass])
                         {
-                            var xl = new CrossLinkPeptide(p1, p2, xlinker, bm, z, CrossLinkType.InterLink);
+                            var xl = new CrossLinkPeptide(p1, p2, xlinker, bm, z, CrossLinkType.CrossLinked);
                             yield return xl;
                             if (IncludeH2OLossPrecursors)
                             {
@@ -979,7 +978,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                     {
                         foreach (var p2 in alphaIndex[p2Mass])
                         {
-                            var xl = new CrossLinkPeptide(p1, p2, xlinker, bm, z, CrossLinkType.InterLink);
+                            var xl = new CrossLinkPeptide(p1, p2, xlinker, bm, z, CrossLinkType.CrossLinked);
                             yield return xl;
                             if (IncludeH2OLossPrecursors)
                             {
@@ -999,7 +998,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
         /// <param name="run">IRun to extract MS1 scans from</param>
         /// <param name="finalPeptidesMap">The scores/intensities for the peptides that scored well enough to be paired</param>
         protected ConcurrentDictionary<double, (Dictionary<double, List<Peptide>> AlphaPeptideIndex, Dictionary<double, List<Peptide>> BetaPeptideIndex)>
-            CreatePairingIndex(IRun run, IDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> finalPeptidesMap)
+            CreatePairingIndex(IRun run, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap)
         {
             if (!finalPeptidesMap.Any())
             {
@@ -1080,21 +1079,21 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
         /// create an elegant data structure which can be used to efficiently do computations on a race-free collection of PSMs object
         /// </summary>
         protected ConcurrentDictionary<int, ConcurrentDictionary<double, (Dictionary<double, List<Peptide>> AlphaPeptideIndex, Dictionary<double, List<Peptide>> BetaPeptideIndex)>>
-            CreateIntraObligateProteinPairingIndex(IDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)> finalPeptidesMap)
+            CreateIntraObligateProteinPairingIndex(IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap)
         {
             // this data structure is created for intra-links because they involve self pairings,
             // although we release this flexibility only for the obligate xl
 
             // create a collection of PSMs concurrent dictionaries, corresponding to each priority protein
             // (alpha lhs sequence) we have values for.
-            var proteinPeptidesMap = new ConcurrentDictionary<int, ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)>>();
+            var proteinPeptidesMap = new ConcurrentDictionary<int, ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>>();
 
             Parallel.ForEach(finalPeptidesMap, GlobalPerformanceSettings.Default.PForOptions, kvp => {
 
                 // Peptides are grouped by the absolute protein ID, so signed IDs of the same
                 // magnitude fall into one protein group. A repeated peptide key inside a group
                 // throws.
-                if (!proteinPeptidesMap.GetOrAdd(Math.Abs(kvp.Value.Peptide.Protein.Id), new ConcurrentDictionary<int, (Peptide Peptide, List<(double Score, double Intensity)> PSMs)>()).TryAdd(kvp.Key, kvp.Value))
+                if (!proteinPeptidesMap.GetOrAdd(Math.Abs(kvp.Value.Peptide.Protein.Id), new ConcurrentDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>()).TryAdd(kvp.Key, kvp.Value))
                 {
                     throw new Exception("Could not add psm map entry because there was a peptide ID collision!");
                 }                

@@ -1,5 +1,4 @@
 using CrossLink.Core.Domain;
-using CrossLink.Processing.Utilities;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
@@ -9,9 +8,7 @@ using SelvaTor.Processing;
 using SelvaTor.Processing.Steps;
 using Microsoft.Practices.ServiceLocation;
 using Newtonsoft.Json;
-using NFX.Collections.Generic;
 using ObriRia.Core.Domain;
-using ObriRia.Core.Services;
 using ObriRia.Core.Utility;
 using System;
 using System.Collections.Concurrent;
@@ -57,7 +54,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             return new PersistedProcessingStep(this, false);
         }
 
-        public override IDictionary<CrossLinkPeptide, IList<double>> GenerateCrossLinksAndGetRts(BackgroundWorker bw, CrossLinker xlinker, IRun run, ElutionTimeSelector ets, AccurateMassSelector ms1Selector, IDictionary<int, (Peptide, List<(double, double)>)> finalPeptidesMap)
+        public override IDictionary<CrossLinkPeptide, IList<double>> GenerateCrossLinksAndGetRts(BackgroundWorker bw, CrossLinker xlinker, IRun run, ElutionTimeSelector ets, AccurateMassSelector ms1Selector, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap)
         {
             var precursorMap = MakePrecursorMap(run, FragmentMSLevel);
 
@@ -354,7 +351,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             {
                 foreach (MassModification xlinkMass in xlinker.BoundMasses)
                 {
-                    CrossLinkPeptide xl = new CrossLinkPeptide(p1, p2, xlinker, xlinkMass, z, CrossLinkType.Between);
+                    CrossLinkPeptide xl = new CrossLinkPeptide(p1, p2, xlinker, xlinkMass, z, CrossLinkType.CrossLinked);
                     // The first bound mass inside the mass window decides the result; if its
                     // isotope check fails, no other mass is tried.
                     if (Math.Abs(xl.MonoIsotopicMass - rtMass) < fr ||
@@ -375,7 +372,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
             foreach (MassModification m in xlinker.BoundMasses)
             {
-                CrossLinkPeptide xl = new CrossLinkPeptide(p1, p2, xlinker, m, z, CrossLinkType.Between);
+                CrossLinkPeptide xl = new CrossLinkPeptide(p1, p2, xlinker, m, z, CrossLinkType.CrossLinked);
                 if (Math.Abs(xl.MonoIsotopicMass - rtMass) < fr ||
                     (rtMass > xl.MonoIsotopicMass && Math.Abs(xl.MonoIsotopicMass - rtMass) < backwardsTolerance))
                 {
@@ -392,7 +389,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                 // also try the bound mass combined with each dead-end mass
                 foreach (MassModification m2 in xlinker.DeadEndMasses)
                 {
-                    xl = new CrossLinkPeptide(p1, p2, xlinker, m, m2, z, CrossLinkType.BetweenDeadEnd);
+                    xl = new CrossLinkPeptide(p1, p2, xlinker, m, m2, z, CrossLinkType.CrossLinkedPlusDeadEnd);
                     if (Math.Abs(xl.MonoIsotopicMass - rtMass) < fr ||
                         (rtMass > xl.MonoIsotopicMass && Math.Abs(xl.MonoIsotopicMass - rtMass) < backwardsTolerance))
                     {
@@ -621,7 +618,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                 if (zMask[j] > 0)
                 {
                     var p2 = partners[j];
-                    var xl = new CrossLinkPeptide(p1, p2, xlinker, bm, (int)zMask[j], CrossLinkType.Between);
+                    var xl = new CrossLinkPeptide(p1, p2, xlinker, bm, (int)zMask[j], CrossLinkType.CrossLinked);
 
                     yield return (xl, j);
                 }
@@ -694,14 +691,14 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     switch (mzSelector.MassToleranceOption)
                     {
                         // constant mass tolerance
-                        case MassToleranceOption.Const:
+                        case MassToleranceOption.Th:
                             // The vector path stores twice the tolerance, but the scalar remainder
                             // stores the one-sided value, so the last elements get a narrower
                             // window.
                             mtq.CopyTo(r, i);
                             break;
                         // parts per million
-                        case MassToleranceOption.PerMillion:
+                        case MassToleranceOption.PPM:
                             (new Vector<double>(mz, i) * (mtq / q)).CopyTo(r, i);
                             break;
                         default:

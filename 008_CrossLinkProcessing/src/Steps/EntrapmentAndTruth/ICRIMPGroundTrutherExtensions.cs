@@ -1,5 +1,4 @@
 using CrossLink.Core.Domain;
-using CrossLink.Core.Other;
 using CrossLink.Processing.Steps.Scoring;
 using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
@@ -33,15 +32,15 @@ namespace CrossLink.Processing.Steps.EntrapmentAndTruth
                 string label;
                 if (rr.Decoy)
                 {
-                    label = rr.DecisionStatus == RunResultDecisionStatus.MarkedAsValid ? "Decoy+" : "Decoy-";
+                    label = rr.DecisionStatus == RunResultDecisionStatus.Accepted ? "Decoy+" : "Decoy-";
                 }
                 else if (gt.IsTrue(rr))
                 {
-                    label = rr.DecisionStatus == RunResultDecisionStatus.MarkedAsValid ? "True+" : "False-";
+                    label = rr.DecisionStatus == RunResultDecisionStatus.Accepted ? "True+" : "False-";
                 }
                 else
                 {
-                    label = rr.DecisionStatus == RunResultDecisionStatus.MarkedAsValid ? "False+" : "True-";
+                    label = rr.DecisionStatus == RunResultDecisionStatus.Accepted ? "False+" : "True-";
                 }
 
                 // Cross-link sites take the label of their run result, so sites of one run result

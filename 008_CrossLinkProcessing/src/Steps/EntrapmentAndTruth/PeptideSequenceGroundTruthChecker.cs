@@ -245,7 +245,7 @@ If checked, protein names will be parsed for their accession code, and the acces
                         // Digest products with no linkable site go to the free set. Unset
                         // crosslinker flags default to peptide N-terminus and protein N-terminus
                         // being linkable, and both C-termini not being linkable.
-                        if (!seq.AnySites(false, true, false, true, xl.BindingSites1.Union(xl.BindingSites2).ToArray(), xl.CanBeLinkedToPeptideNTerminalResidue ?? true, xl.CanBeLinkedToPeptideCTerminalResidue ?? false, xl.CanBeLinkedToProteinNTerminal ?? true, xl.CanBeLinkedToProteinCTerminal ?? false, true))
+                        if (!ExperimentalCrossLinkUtility.AnySites(seq, false, true, false, true, xl.BindingSites1.Union(xl.BindingSites2).ToArray(), xl.CanBeLinkedToPeptideNTerminalResidue ?? true, xl.CanBeLinkedToPeptideCTerminalResidue ?? false, xl.CanBeLinkedToProteinNTerminal ?? true, xl.CanBeLinkedToProteinCTerminal ?? false, true))
                         {
                             this.AdditionalFreePeptideSequenceGroups.GetOrAdd(psmPeptide.Sequence, _ => new HashSet<string>());
                         }
@@ -305,7 +305,7 @@ If checked, protein names will be parsed for their accession code, and the acces
 
             // The free set counts for the alpha only on loop links, because a loop link has no
             // second peptide to pair with.
-            return this.SequenceGroups.ContainsKey(obs.AlphaPeptide.Sequence) || (obs.Type == CrossLinkType.LoopLink && this.AdditionalFreePeptideSequenceGroups.ContainsKey(obs.AlphaPeptide.Sequence));
+            return this.SequenceGroups.ContainsKey(obs.AlphaPeptide.Sequence) || (obs.Type == CrossLinkType.SelfLinked && this.AdditionalFreePeptideSequenceGroups.ContainsKey(obs.AlphaPeptide.Sequence));
         }
 
         public bool IsBetaTrue(CrossLinkPeptide obs)
@@ -369,17 +369,17 @@ If checked, protein names will be parsed for their accession code, and the acces
         {
             // Only the first supporting match is judged, so a residue pair is true or false by its
             // first support entry alone, and an empty Support throws InvalidOperationException.
-            return this.IsTrue(obs.Support.First().match.RunResult.LinkedPeptide);
+            return this.IsTrue(obs.Support.First().Site.RunResult.LinkedPeptide);
         }
 
         public bool IsAlphaTrue(UniqueResiduePair obs)
         {
-            return this.IsAlphaTrue(obs.Support.First().match.RunResult.LinkedPeptide);
+            return this.IsAlphaTrue(obs.Support.First().Site.RunResult.LinkedPeptide);
         }
 
         public bool IsBetaTrue(UniqueResiduePair obs)
         {
-            return this.IsBetaTrue(obs.Support.First().match.RunResult.LinkedPeptide);
+            return this.IsBetaTrue(obs.Support.First().Site.RunResult.LinkedPeptide);
         }
 
         public bool IsTrue(ProteinProteinInteraction obs)

@@ -1,10 +1,8 @@
 using CrossLink.Core;
-using CrossLink.Core.Constants;
 using CrossLink.Core.Domain;
 using CrossLink.Processing.Algorithms;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Extensions;
-using SelvaTor.Core.Instrumentation;
 using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing;
@@ -431,7 +429,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                 {
                     {
                         // Labelled peptides are kept, but they are not given alternative proteins.
-                        if (p.IsLabelled)
+                        if (p.Protein.IsLabelled)
                         {
                             lock (filteredLock)
                             {
@@ -482,7 +480,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                 foreach (var p in kvp.Value)
                 {
                     {
-                        if (p.IsLabelled)
+                        if (p.Protein.IsLabelled)
                         {
                             filteredPeptides.Add(p);
                             continue;
@@ -537,12 +535,12 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
             return peptides;
         }
 
-        public virtual (bool passesThreshold, double eabScore) PassesEThreshold(ReductionScoringTuple match, int Npeptides, double toleranceAt1000MZ)
+        public virtual (bool, double) PassesEThreshold(ReductionScoringTuple match, int Npeptides, double toleranceAt1000MZ)
         {
             return PassesEThreshold(match, Npeptides, toleranceAt1000MZ, this.PercentEThreshold);
         }
 
-        public virtual (bool passesThreshold, double eabScore) PassesEThreshold(ReductionScoringTuple match, int Npeptides, double toleranceAt1000MZ, double percentEThreshold)
+        public virtual (bool, double) PassesEThreshold(ReductionScoringTuple match, int Npeptides, double toleranceAt1000MZ, double percentEThreshold)
         {
             // Matches with fewer than FragmentCountThreshold fragments fail at once, and Npeptides
             // is returned in place of a score.
@@ -552,17 +550,17 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
 
             double eabScore = XLinkAlgorithm.EabScore(false, Npeptides, match.Y, match.H, match.V, toleranceAt1000MZ, MZRangeOMSSA);
             // The score is turned into a percentage of the library size. For example, a score of
-            // 50 with 1000 peptides gives 5 percent. The check passes when this percentage is at
-            // least the threshold.
+            // 50 with 1000 peptides gives 5 percent. The check passes when this percentage is
+            // below the threshold (smaller E-values are better).
             eabScore = 100 * eabScore / Npeptides;
 
-            return (eabScore >= percentEThreshold, eabScore);
+            return (eabScore < percentEThreshold, eabScore);
         }
         /// <summary>
         /// This is the m/z range passed to EabScore for every match.
         /// </summary>
         public const double MZRangeOMSSA = 1200;
 
-        public abstract (IDictionary<int, (Peptide, List<(double Mass, double Intensity)> FragmentIons)>, int FragmentIonCount) CreatePeptideDatabase(BackgroundWorker bw, Experiment exp, IRun run, ICrossLinkPeptideGenerator pg, MSDataTools ms2Tools);
+        public abstract (IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptides, int events) CreatePeptideDatabase(BackgroundWorker bw, Experiment exp, IRun run, ICrossLinkPeptideGenerator pg, MSDataTools ms2Tools);
     }
 }

@@ -11,10 +11,10 @@ using SelvaTor.Core.Indexing;
 using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing;
+using SelvaTor.Core.Utility;
 using SelvaTor.Store.DataStructures;
 using Microsoft.Practices.ServiceLocation;
 using Newtonsoft.Json;
-using ObriRia.Core.DataStructures;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
 using System;
@@ -246,8 +246,7 @@ Ambiguous peptides are treated as the same sequence and only searched once for a
             var rrs = new List<RunResult>();
             if (existing.Any())
             {
-                // This runs on the empty list as it stands, before anything is added.
-                Processing.Steps.CrossLinkPeptideSearch.DefaultProcessor.InternXLsAndAssignIDs(rrs, null);
+                Processing.Steps.CrossLinkPeptideSearch.DefaultProcessor.InternXLsAndAssignIDs(existing, null);
                 Parallel.ForEach(existing, GlobalPerformanceSettings.Default.PForOptions, rr =>
                 {
                     // The first instance of each charged crosslink key wins. Duplicate instances
@@ -257,7 +256,7 @@ Ambiguous peptides are treated as the same sequence and only searched once for a
                     {
                         if (rr.LinkedPeptide.MassModification != null)
                         {
-                            rr.LinkedPeptide.MassModification = (rr.LinkedPeptide.Type == CrossLinkType.SingleDeadEnd) ? exp.CrossLinker.DeadEndMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name) : exp.CrossLinker.BoundMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name);
+                            rr.LinkedPeptide.MassModification = (rr.LinkedPeptide.Type == CrossLinkType.DeadEnd) ? exp.CrossLinker.DeadEndMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name) : exp.CrossLinker.BoundMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name);
                         }
 
                         if (rr.LinkedPeptide.SecondaryMassModification != null)
@@ -306,7 +305,7 @@ Ambiguous peptides are treated as the same sequence and only searched once for a
                     {
                         if (rr.LinkedPeptide.MassModification != null)
                         {
-                            rr.LinkedPeptide.MassModification = (rr.LinkedPeptide.Type == CrossLinkType.SingleDeadEnd) ? exp.CrossLinker.DeadEndMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name) : exp.CrossLinker.BoundMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name);
+                            rr.LinkedPeptide.MassModification = (rr.LinkedPeptide.Type == CrossLinkType.DeadEnd) ? exp.CrossLinker.DeadEndMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name) : exp.CrossLinker.BoundMasses.FirstOrDefault(m => m.Name == rr.LinkedPeptide.MassModification.Name);
                         }
 
                         if (rr.LinkedPeptide.SecondaryMassModification != null)
@@ -1227,7 +1226,7 @@ Ambiguous peptides are treated as the same sequence and only searched once for a
                         {
                             lock (fragIndex)
                             {
-                                fragIndex.Add(peptide.MonoIsotopicMass, (protein.Id, peptide.AminoAcidStart, peptide.AminoAcidStop, ReductionIonType.Peptide));
+                                fragIndex.Add(peptide.MonoIsotopicMass, (protein.Id, peptide.AminoAcidStart, peptide.AminoAcidStop, ReductionIonType.Parent));
                             }
                         }
 
@@ -1241,7 +1240,7 @@ Ambiguous peptides are treated as the same sequence and only searched once for a
                                 {
                                     lock (fragIndex)
                                     {
-                                        fragIndex.Add(peptide.MonoIsotopicMass + mod.MonoisotopicMass, (protein.Id, peptide.AminoAcidStart, peptide.AminoAcidStop, ReductionIonType.Peptide));
+                                        fragIndex.Add(peptide.MonoIsotopicMass + mod.MonoisotopicMass, (protein.Id, peptide.AminoAcidStart, peptide.AminoAcidStop, ReductionIonType.Parent));
                                     }
                                 }
                             }
@@ -1331,12 +1330,12 @@ Ambiguous peptides are treated as the same sequence and only searched once for a
             var key = (false, match.Y, match.H, match.V);
             var results = 
                 (!_evalCache.ContainsKey(key)) ? 
-                XLinkAlgorithm.EabScore(false, Npeptides, match.Y, match.H, match.V, toleranceAt1000MZ, this.MZRangeOMSSA) : 
+                XLinkAlgorithm.EabScore(false, Npeptides, match.Y, match.H, match.V, toleranceAt1000MZ, MZRangeOMSSA) : 
                 _evalCache[key];
             // The score is converted to a percentage of the library size. For example, a score of
-            // 50 with 1000 peptides gives 5, which then passes a threshold of 5 or lower.
+            // 50 with 1000 peptides gives 5, which then passes a threshold above 5.
             results = 100 * results / Npeptides;
-            return (results >= percentEThreshold, results);
+            return (results < percentEThreshold, results);
         }
 
         /// <summary>

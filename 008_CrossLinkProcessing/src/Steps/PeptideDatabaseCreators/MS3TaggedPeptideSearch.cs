@@ -113,7 +113,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                     var delta = IsotopicProfile.GlobalAverageUnitDistanceBetweenIsotopes / z;
                     foreach (var tagMass in xlinker.GetAllCleavedTagsMassModifications())
                     {
-                        var peptide = new CrossLinkPeptide(p, null, xlinker, tagMass, z, CrossLinkType.Tagged);
+                        var peptide = new CrossLinkPeptide(p, null, xlinker, tagMass, z, CrossLinkType.CleavedCrossLink);
                         // Each candidate is keyed at the isotope peaks -1, 0, +1 and +2 around its
                         // monoisotopic value, so precursors picked off the monoisotopic peak still
                         // match.

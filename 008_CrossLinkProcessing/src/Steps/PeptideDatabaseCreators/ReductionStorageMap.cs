@@ -1,6 +1,7 @@
 using CrossLink.Core.Domain;
 using CrossLink.Processing.Utility;
 using SelvaTor.Core.Performance;
+using SelvaTor.Core.Utility;
 using SelvaTor.Store.DataStructures;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;

@@ -282,7 +282,7 @@ namespace Proteomics.Modules.Results.PostProcessing.PRMExport
             // A positive MinCoverage parameter is used as given. Otherwise the value is derived
             // from the peptides grouped by protein.
             if (Parameters.MinCoverage > 0) return Parameters.MinCoverage;
-            var minCoverage = 0.0;
+            var minCoverage = double.MaxValue;
             foreach (var group in peps.GroupBy(p => p.Protein))
             {
                 minCoverage = System.Math.Min(minCoverage, ProteinUtility.CalculateProteinSequenceCoverage(@group.Key, @group.ToList()));

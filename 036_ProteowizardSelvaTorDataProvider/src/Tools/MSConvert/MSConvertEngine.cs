@@ -53,6 +53,7 @@ namespace Proteowizard.SelvaTor.DataProvider.Tools.MSConvert
             }
 
             _progressTracker = new MSConvertProgressTracker(input.InputFiles);
+            var failedFiles = _progressTracker.FailedFiles;
             // The tracker is cleared on both success and failure so that this instance can run
             // again after an exception.
             try
@@ -81,14 +82,13 @@ namespace Proteowizard.SelvaTor.DataProvider.Tools.MSConvert
                 }
             }
 
-            // Every input file is reported as a success and FailedFiles is always empty, whatever
-            // the tool printed.
-            var successFiles = input.InputFiles.ToList();
+            // A file counts as failed when the tool printed an error while processing it.
+            var successFiles = input.InputFiles.Where(file => !failedFiles.Contains(file)).ToList();
 
             var output = new MSConvertOutput
             {
                 SuccessFiles = successFiles,
-                FailedFiles = new List<string>(),
+                FailedFiles = failedFiles.ToList(),
             };
 
             return output;
@@ -102,12 +102,11 @@ namespace Proteowizard.SelvaTor.DataProvider.Tools.MSConvert
 
         private void Execute(string args)
         {
-            // msconvert.exe is expected in "External Libraries" beside this assembly, and the
-            // assembly folder is used as the working directory.
+            // The msconvert setting is resolved against this assembly's folder (by default
+            // msconvert.exe in "External Libraries"), which is also the working directory.
             var directory = Path.GetDirectoryName(Assembly.GetAssembly(typeof(MSConvertEngine)).Location);
 
-            var exeDirectory = Path.Combine(directory, "External Libraries");
-            base.Execute(Path.Combine(exeDirectory, "msconvert.exe"), directory, args, OnOutputReceived, OnErrorReceived);
+            base.Execute(Path.Combine(directory, Properties.Settings.Default.MSConvertPath), directory, args, OnOutputReceived, OnErrorReceived);
         }
 
         private void OnProgressUpdated(MSConvertProgressUpdatedEventArgs e)

@@ -106,7 +106,7 @@ namespace CrossLink.Core.Domain
             AccurateMassSelector ms1Selector, 
             IDictionary<double, double> rtPrecursors, 
             Dictionary<Peptide, int> siteCounts, 
-            IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double Intensity)> Profile)> finalPeptidesMap);
+            IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap);
 
         /// <summary>
         /// Compares and scores a single target-decoy pair
@@ -179,6 +179,6 @@ namespace CrossLink.Core.Domain
         /// Produces candidates for obligate intra links from the reduced peptide map. Precursor
         /// validation is off unless requested.
         /// </summary>
-        IEnumerable<RunResult> GenerateIntraObligateCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double Intensity)> Profile)> finalPeptidesMap, ElutionTimeSelector ets, MSDataTools msTools, bool validatePrecursors = false);
+        IEnumerable<RunResult> GenerateIntraObligateCandidates(BackgroundWorker bw, IRun run, CrossLinker xlinker, IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptidesMap, ElutionTimeSelector ets, MSDataTools msTools, bool validatePrecursors = false);
     }
 }

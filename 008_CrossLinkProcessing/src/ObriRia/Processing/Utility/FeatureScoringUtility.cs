@@ -162,7 +162,7 @@ namespace ObriRia.Processing.Utility
         /// <summary>
         /// Extract the final data points and generate for comparison
         /// </summary>
-        public static (bool copasettic, double score ,PrecursorMatchScores observed,PrecursorMatchScores smoothedGradientObserved) ScoreMatchedProfiles(
+        public static (bool copasettic, double score ,PrecursorMatchScores? observed, PrecursorMatchScores? smoothedGradientObserved) ScoreMatchedProfiles(
             Dictionary<int,double> theoreticProfile, 
             Dictionary<int,double> observedProfile, bool compareGradient=true,
             bool smoothBeforeGradient = true)

@@ -46,7 +46,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch.FragmentExtraction
             // Groups doublet ions by peptide sequence, then by charge, keeping a charge group only
             // when it holds at least two distinct modification masses. Masses are compared as
             // int(1E4 * mass), so 12.34567 and 12.34568 both become 123456 and count as one.
-            var doublets = frags.Where(f => f.Fragment.Type == CrossLinkType.Doublet)
+            var doublets = frags.Where(f => f.Fragment.Type == CrossLinkType.CleavedCrossLink)
                                 .GroupBy(f => f.Fragment.AlphaFragment?.Sequence ?? f.Fragment.BetaFragment.Sequence)
                                 .Select(g => g.GroupBy(f => f.Charge)
                                               .Where(gg => gg.DistinctBy(x => (int)(1E4 * x.Fragment.MassModification.MonoisotopicMass)).Count() > 1)

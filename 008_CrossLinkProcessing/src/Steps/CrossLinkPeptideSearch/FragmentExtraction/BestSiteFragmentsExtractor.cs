@@ -18,7 +18,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch.FragmentExtraction
         /// </summary>
         public override HashSet<FragmentFeature> Extract(RunResult rr, MatchedSpectrum ms)
         {
-            if (rr.LinkedPeptide.Type == CrossLinkType.NoLink)
+            if (rr.LinkedPeptide.Type == CrossLinkType.Free)
                 return new HashSet<FragmentFeature>(ms.Features[rr]);
 
             // Sites are sorted by score first, so a higher-scoring invalid site is skipped in

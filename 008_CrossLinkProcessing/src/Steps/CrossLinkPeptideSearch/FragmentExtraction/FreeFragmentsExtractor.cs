@@ -20,7 +20,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch.FragmentExtraction
         public override HashSet<FragmentFeature> Extract(RunResult rr, MatchedSpectrum ms)
         {
             return new HashSet<FragmentFeature>(
-                base.Extract(rr, ms).Where(f => f.IsSimple && f.Fragment.Type == CrossLinkType.NoLink));
+                base.Extract(rr, ms).Where(f => f.IsSimple && f.Fragment.Type == CrossLinkType.Free));
         }
     }
 }

@@ -23,7 +23,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch.FragmentExtraction
             var simple = FreeExtractor.Extract(rr, ms);
             // Linked fragments are added only for linked candidates, and the set keeps a fragment
             // counted once when both extractors return it.
-            if (rr.LinkedPeptide.Type != CrossLinkType.NoLink)
+            if (rr.LinkedPeptide.Type != CrossLinkType.Free)
             {
                 var linked = LinkedExtractor.Extract(rr, ms);
                 foreach (var f in linked)

@@ -5,15 +5,10 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.HitMapping
     using System.ComponentModel.Composition;
     using System.Diagnostics.CodeAnalysis;
     using SelvaTor.Core;
-    using SelvaTor.Core.Data;
     using SelvaTor.Core.Domain;
-    using SelvaTor.Core.Domain.Enum;
-    using SelvaTor.Core.Plugin;
     using SelvaTor.Processing.Steps;
     using Microsoft.Practices.ServiceLocation;
     using ObriRia.Core.Domain;
-    using ObriRia.Core.Domain.Enum;
-    using ObriRia.Core.Processing;
     using ObriRia.Core.Utility;
     using ObriRia.Processing;
     using ObriRia.Processing.Algorithms;

@@ -15,7 +15,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.HitMapping
         /// <summary>
         /// Entries are indexed by mass; each key is three ints plus the reduction ion type.
         /// </summary>
-        HashMassIndex<(int, int, int, ReductionIonType)> FragmentDatabase { get; }
+        HashMassIndex<(int protein, int start, int end, ReductionIonType fragment)> FragmentDatabase { get; }
         /// <summary>
         /// The six matched sets all belong to the single retention time passed with them.
         /// </summary>

@@ -135,7 +135,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.HitMapping
                 foreach (var entry in entries)
                 {
                     // Parent entries are never stored from a linked bin.
-                    if (entry.fragment == ReductionIonType.ParentRemove || entry.fragment == ReductionIonType.Parent)
+                    if (entry.fragment == ReductionIonType.Parent)
                     {
                         continue;
                     }

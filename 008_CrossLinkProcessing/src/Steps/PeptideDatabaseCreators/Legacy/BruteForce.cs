@@ -34,7 +34,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
         }
 
 
-        public override (IDictionary<int, (Peptide, List<(double, double)>)> reducedList, int totalReductions) CreatePeptideDatabase(BackgroundWorker worker, Experiment exp, IRun run,
+        public override (IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptides, int events) CreatePeptideDatabase(BackgroundWorker worker, Experiment exp, IRun run,
             ICrossLinkPeptideGenerator pg, MSDataTools ms2Tools)
         {
             CrossLinkGenerator = pg;

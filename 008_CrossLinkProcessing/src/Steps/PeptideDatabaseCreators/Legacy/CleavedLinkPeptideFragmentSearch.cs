@@ -16,6 +16,7 @@ using SelvaTor.Core.Extensions;
 using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Core.Utility;
+using SelvaTor.Processing;
 using SelvaTor.Processing.Steps;
 using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
@@ -39,8 +40,8 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
 
         protected AccurateMassSelector MS2Selector { get; set; }
 
-        public override (IDictionary<int, (Peptide Candidate, List<(double RT, double Score)> RtToScoreMap)>
-            ReducedDatabase, int CandidateCount) CreatePeptideDatabase(BackgroundWorker worker,
+        public override (IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>
+            finalPeptides, int events) CreatePeptideDatabase(BackgroundWorker worker,
                 Experiment exp, IRun run, ICrossLinkPeptideGenerator pg, MSDataTools ms2Tools)
         {
             CrossLinkGenerator = pg;
@@ -68,7 +69,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
             return p;
         }
 
-        protected override IDictionary<int, (Peptide Candidate, List<(double RT, double Score)> RtToScoreMap)>
+        protected override IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)>
             ReduceCandidatesInMemory(BackgroundWorker worker, IRun run,
                 AccurateMassSelector msmsMassSelector,
             ISmoothing msmsSmoother, ISpectralPeakDetection msmsPeakDetector, IList<Peptide> peptides,

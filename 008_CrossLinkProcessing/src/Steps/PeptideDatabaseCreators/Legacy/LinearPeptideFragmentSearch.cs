@@ -18,7 +18,6 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
     using SelvaTor.Core.Extensions;
     using SelvaTor.Core.Performance;
     using SelvaTor.Core.Processing;
-    using SelvaTor.Core.Scoring;
     using SelvaTor.Core.Utility;
     using SelvaTor.Processing;
     using SelvaTor.Processing.Steps;
@@ -161,7 +160,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
         [Browsable(false)]
         public ILibraryReductionStorageFactory StorageFactory { get; set; } = ReductionStorageFactoryTypes.Factories["Default"];
 
-        public override (IDictionary<int, (Peptide peptide, List<(double eab, double pseudoPercentE)> peptidePoint)> reducedDatabase, int count) CreatePeptideDatabase(System.ComponentModel.BackgroundWorker worker, Experiment exp, IRun run, ICrossLinkPeptideGenerator pg, MSDataTools ms2Tools)
+        public override (IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> finalPeptides, int events) CreatePeptideDatabase(System.ComponentModel.BackgroundWorker worker, Experiment exp, IRun run, ICrossLinkPeptideGenerator pg, MSDataTools ms2Tools)
         {
             CrossLinkGenerator = pg;
             List<Peptide> peptides = GetIndividualPeptidesForCrossLinking(exp.Proteins.ToList(), exp.AminoAcidModifications.ToList()).ToList();
@@ -184,7 +183,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
             return retVal;
         }
 
-        public virtual IDictionary<int, (Peptide peptide, List<(double eab, double pseudoPercentE)> peptidePoint)> ReduceCandidatesInMemory(System.ComponentModel.BackgroundWorker worker, IRun run, AccurateMassSelector msmsMassSelector, ISmoothing msmsSmoother, ISpectralPeakDetection msmsPeakDetector, IList<Peptide> peptides)
+        public virtual IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> ReduceCandidatesInMemory(System.ComponentModel.BackgroundWorker worker, IRun run, AccurateMassSelector msmsMassSelector, ISmoothing msmsSmoother, ISpectralPeakDetection msmsPeakDetector, IList<Peptide> peptides)
         {
             return ReduceCandidatesInMemory(worker, run, msmsMassSelector, msmsSmoother, msmsPeakDetector, peptides, PercentEThreshold);
         }
@@ -193,7 +192,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
         /// This is where the work is done. Loop over both precursor data and peptide database and
         /// search for evidence of peptides fragmentation.
         /// </summary>
-        protected virtual IDictionary<int, (Peptide peptide, List<(double eab, double pseudoPercentE)> peptidePoint)> ReduceCandidatesInMemory(System.ComponentModel.BackgroundWorker worker, IRun run, AccurateMassSelector msmsMassSelector, ISmoothing msmsSmoother, ISpectralPeakDetection msmsPeakDetector, IList<Peptide> peptides, double percentEThreshold)
+        protected virtual IDictionary<int, (Peptide Peptide, List<(double RetentionTime, double EValue)> PSMs)> ReduceCandidatesInMemory(System.ComponentModel.BackgroundWorker worker, IRun run, AccurateMassSelector msmsMassSelector, ISmoothing msmsSmoother, ISpectralPeakDetection msmsPeakDetector, IList<Peptide> peptides, double percentEThreshold)
         {
             var peakRTDict = new Dictionary<MSPeak, double>();
             var rtNumPeaksDict = new Dictionary<double, int>();

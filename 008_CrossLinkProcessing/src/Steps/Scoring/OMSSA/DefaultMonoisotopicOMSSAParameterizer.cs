@@ -1,7 +1,6 @@
 using CrossLink.Core.Domain;
 using CrossLink.Core.Domain.OMSSA;
 using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
-using SelvaTor.Core.Enums;
 using SelvaTor.Core.Extensions;
 using SelvaTor.Core.Indexing;
 using SelvaTor.Processing.Steps;

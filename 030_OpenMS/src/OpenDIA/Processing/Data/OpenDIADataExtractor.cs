@@ -76,6 +76,7 @@ namespace OpenDIA.Processing.Data {
 
             transitionResult.CachedParentSpectrum = this.GetParentSpectrum(transitionResult);
             transitionResult.CachedParentSpectrumPeaks = this.GetMSPeaks(transitionResult.CachedParentSpectrum);
+            transitionResult.CachedFragmentSpectrum = this.GetFragmentSpectrum(transitionResult);
         }
 
         /// <summary>
@@ -144,7 +145,7 @@ namespace OpenDIA.Processing.Data {
                 // Extract the parent chromatogram.
                 var mzExtractionDelta = new MassTolerance {
                     Value = this._routine.OpenswathWorkflow.MzExtractionWindowMs1,
-                    Option = this._routine.OpenswathWorkflow.MzExtractionWindowMs1Unit?.ToLowerInvariant() == "ppm" ? MassToleranceOption.PPM : MassToleranceOption.DA,
+                    Option = this._routine.OpenswathWorkflow.MzExtractionWindowMs1Unit?.ToLowerInvariant() == "ppm" ? MassToleranceOption.PPM : MassToleranceOption.Th,
                 }.GetDeltaMZ(transitionResult.MZ);
 
                 var msExtractionSettings = new DataExtractionSettings {
@@ -159,7 +160,7 @@ namespace OpenDIA.Processing.Data {
                 // Extract the fragment chromatograms.
                 var mzExtractionDelta2 = new MassTolerance {
                     Value = this._routine.OpenswathWorkflow.MzExtractionWindow,
-                    Option = this._routine.OpenswathWorkflow.MzExtractionWindowUnit?.ToLowerInvariant() == "ppm" ? MassToleranceOption.PPM : MassToleranceOption.DA,
+                    Option = this._routine.OpenswathWorkflow.MzExtractionWindowUnit?.ToLowerInvariant() == "ppm" ? MassToleranceOption.PPM : MassToleranceOption.Th,
                 }.GetDeltaMZ(transitionResult.MZ);
 
                 foreach (var kvpair in chromatogramsIdMap) {
@@ -206,7 +207,10 @@ namespace OpenDIA.Processing.Data {
                         continue;
                     }
 
-                    var frag = PeptideUtility.BuildFragmentIon(peptide, type, posFrom, posTo);
+                    // The annotation gives the ion number; backward ions (x, y, z) are cut that
+                    // many residues before the end of the sequence.
+                    var cleavePos = PeptideUtility.IsForwardIon(type) ? posFrom : peptide.Sequence.Length - posFrom;
+                    var frag = PeptideUtility.BuildFragmentIon(peptide, type, cleavePos, posTo);
 
                     ret.Add(chromQ, frag);
                 }

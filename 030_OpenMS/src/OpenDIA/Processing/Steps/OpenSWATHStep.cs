@@ -11,7 +11,7 @@ using Xceed.Wpf.Toolkit.PropertyGrid;
 
 namespace OpenDIA.Processing.Steps
 {
-    [Export(typeof(IProcessingStep)), PartCreationPolicy(CreationPolicy.NonShared)]
+    [Export, Export(typeof(IProcessingStep)), PartCreationPolicy(CreationPolicy.NonShared)]
     public class OpenSWATHStep : ProcessingStepBase
     {
         private int _batchSize = 1000;
@@ -24,10 +24,10 @@ namespace OpenDIA.Processing.Steps
         }
 
         /// <summary>
-        /// The default is the command-line token from ValueToCLIMap, not the display label that
-        /// OpenSWATHReadOptions.GetValues lists for the grid.
+        /// The default is a display label, as OpenSWATHReadOptions.GetValues lists them for the grid;
+        /// ToArgument turns it into the command-line token.
         /// </summary>
-        public string _readOption = OpenSWATHReadOptions.ValueToCLIMap["Working Memory Cache"];
+        public string _readOption = "Working Memory Cache";
         [PersistentParameter("ReadOption")]
         [DisplayName("Read Option")]
         [ItemsSource(typeof(OpenSWATHReadOptions))]

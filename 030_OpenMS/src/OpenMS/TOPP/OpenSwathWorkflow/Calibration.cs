@@ -11,7 +11,6 @@ namespace OpenMS.TOPP.OpenSwathWorkflow
 	[OpenMSNodeParameterMSSAttribute("Calibration", null)]
 	[System.ComponentModel.Composition.PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.NonShared)]
 	[System.ComponentModel.Composition.Export]
-	[System.ComponentModel.Composition.Export(typeof(IProcessingStep))]
 	
 	public class Calibration : SelvaTor.Core.ViewModelBase, OpenMS.Parameters.IOpenMSParameters
 	{

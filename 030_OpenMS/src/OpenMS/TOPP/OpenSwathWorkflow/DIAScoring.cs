@@ -9,7 +9,6 @@ namespace OpenMS.TOPP.OpenSwathWorkflow
 	[OpenMSNodeParameterMSSAttribute("DIAScoring", null)]
 	[System.ComponentModel.Composition.PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.NonShared)]
 	[System.ComponentModel.Composition.Export]
-	[System.ComponentModel.Composition.Export(typeof(IProcessingStep))]
 	
 	public class DIAScoring : SelvaTor.Core.ViewModelBase, OpenMS.Parameters.IOpenMSParameters
 	{

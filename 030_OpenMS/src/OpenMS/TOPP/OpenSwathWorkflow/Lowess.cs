@@ -10,7 +10,6 @@ namespace OpenMS.TOPP.OpenSwathWorkflow
 	[OpenMSNodeParameterMSSAttribute("lowess", null)]
 	[System.ComponentModel.Composition.PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.NonShared)]
 	[System.ComponentModel.Composition.Export]
-	[System.ComponentModel.Composition.Export(typeof(IProcessingStep))]
 	
 	public class Lowess : SelvaTor.Core.ViewModelBase, OpenMS.Parameters.IOpenMSParameters
 	{

@@ -1,5 +1,4 @@
 using SelvaTor.Core.Processing;
-using SelvaTor.Python;
 using OpenMS.Parameters.Attributes;
 using OpenMS.Parameters.SelvaTor.Attributes;
 using System.ComponentModel;

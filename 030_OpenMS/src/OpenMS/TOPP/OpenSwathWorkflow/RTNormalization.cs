@@ -16,7 +16,7 @@ namespace OpenMS.TOPP.OpenSwathWorkflow
     ///The warning about the algorithm not finding a linear regression are only for debugging purposes and can be safely ignored.
     /// </summary>
     [OpenMSNodeParameterMSS("RTNormalization")]
-    [Export, Export(typeof(IProcessingStep)), PartCreationPolicy(CreationPolicy.NonShared)]
+    [Export, PartCreationPolicy(CreationPolicy.NonShared)]
     public class RTNormalization : ViewModelBase, IOpenMSParameters
     {
         /// <summary>

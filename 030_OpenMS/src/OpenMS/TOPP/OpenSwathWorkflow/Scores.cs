@@ -15,7 +15,6 @@ namespace OpenMS.TOPP.OpenSwathWorkflow
     [OpenMSNodeParameterMSSAttribute("Scores")]
 
     [Export]
-    [Export(typeof(IProcessingStep))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class Scores : ViewModelBase, IOpenMSParameters
     {

@@ -9,13 +9,12 @@ using OpenMS.Parameters.SelvaTor.Attributes;
 namespace OpenMS.TOPP.OpenSwathWorkflow
 {
     /// <summary>
-    /// MEF exports this class both by its concrete type and as an IProcessingStep. NonShared means
+    /// MEF exports this class by its concrete type (it is a node of the workflow step, not a step). NonShared means
     /// each import gets its own instance, so two workflows never share these settings. The node
     /// attribute names the "Scoring" section these values belong to.
     /// </summary>
     [OpenMSNodeParameterMSS("Scoring")]
     [Export]
-    [Export(typeof(IProcessingStep))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class Scoring : ViewModelBase, IOpenMSParameters
     {

@@ -9,12 +9,12 @@ using System.ComponentModel;
 namespace OpenMS.TOPP.OpenSwathWorkflow
 {
     /// <summary>
-    /// Exported both as its own type and as IProcessingStep. NonShared gives every import a fresh
+    /// Exported as its own type (a node of the workflow step, not a step). NonShared gives every import a fresh
     /// instance, so edits made in one workflow never reach another. Each property below is tied to
     /// a parameter of this node by the name and type in its OpenMSItemParameterMSS attribute.
     /// </summary>
     [OpenMSNodeParameterMSS(name: "TransitionGroupPicker")]
-    [Export, Export(typeof(IProcessingStep)), PartCreationPolicy(CreationPolicy.NonShared)]
+    [Export, PartCreationPolicy(CreationPolicy.NonShared)]
     public class TransitionGroupPicker : SelvaTor.Core.ViewModelBase, OpenMS.Parameters.IOpenMSParameters  
     {
 #region Members

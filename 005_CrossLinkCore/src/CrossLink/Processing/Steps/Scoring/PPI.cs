@@ -133,12 +133,12 @@ namespace CrossLink.Processing.Steps.Scoring
             {
                 if (!_isObligate.HasValue)
                 {
-                    // Strips the decoy prefix only from names that do not start with it, then
-                    // compares ordinally. The result is cached on first read.
-                    _isObligate = string.Compare(B.Protein.Name.StartsWith(Constants.DecoyPrefix) ? B.Protein.Name :
-                        B.Protein.Name.Replace(Constants.DecoyPrefix, ""),
-                        A.Protein.Name.StartsWith(Constants.DecoyPrefix) ? A.Protein.Name :
-                        A.Protein.Name.Replace(Constants.DecoyPrefix, ""),
+                    // Strips the decoy prefix from names that start with it, then compares
+                    // ordinally. The result is cached on first read.
+                    _isObligate = string.Compare(B.Protein.Name.StartsWith(Constants.DecoyPrefix) ?
+                        B.Protein.Name.Replace(Constants.DecoyPrefix, "") : B.Protein.Name,
+                        A.Protein.Name.StartsWith(Constants.DecoyPrefix) ?
+                        A.Protein.Name.Replace(Constants.DecoyPrefix, "") : A.Protein.Name,
                         StringComparison.Ordinal) == 0;
                 }
 

@@ -20,8 +20,8 @@ namespace Microsoft.Practices.Prism.Regions
         /// <param name="regionName">Name of the target region to add view to.</param>
         public static void Display<T>(this IRegionManager regionManager, string regionName, IServiceLocator serviceLocator) where T : UIElement
         {
-            // Forwards to the non-generic overload taking a Type, which is not among these files,
-            // so any checks on the region name or view type happen there.
+            // Forwards to the non-generic overload taking a Type, so the checks on the region name
+            // and view type happen there.
             Display(regionManager, regionName, typeof(T), serviceLocator);
         }
 

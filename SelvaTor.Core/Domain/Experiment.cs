@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using Microsoft.Practices.Prism.PubSubEvents;
-using SelvaTor.Core.Domain;
-using SelvaTor.Core.Events;
 using SelvaTor.Core.Serialization;
 
-namespace SelvaTor.Core
+namespace SelvaTor.Core.Domain
 {
     /// <summary>
     /// A kind of experiment (one per application family): its name, its tags (routines carrying
@@ -106,7 +103,7 @@ namespace SelvaTor.Core
     /// folder beside it that holds them.
     /// </summary>
     [DataContract(IsReference = true)]
-    public class ProjectBase : DerivableDataContractBase
+    public class ProjectBase : DerivableDataContractReferenceBase
     {
         public const string FileExtension = ".stproj";
 
@@ -133,7 +130,12 @@ namespace SelvaTor.Core
         /// </summary>
         public string Directory => Path.GetDirectoryName(Path.GetFullPath(Location));
 
-        public IList<ExperimentBase> Experiments { get; } = new List<ExperimentBase>();
+        private IList<ExperimentBase> _experiments;
+
+        /// <summary>
+        /// The open experiments (not stored in the project file, which lists their files).
+        /// </summary>
+        public IList<ExperimentBase> Experiments => _experiments ?? (_experiments = new List<ExperimentBase>());
 
         [DataMember(Order = 1)]
         private List<ExperimentEntry> ExperimentEntries { get; set; } = new List<ExperimentEntry>();
@@ -194,65 +196,6 @@ namespace SelvaTor.Core
         {
             [DataMember(Order = 0)] public string RelativePath { get; set; }
             [DataMember(Order = 1)] public string ExperimentTypeName { get; set; }
-        }
-    }
-
-    /// <summary>
-    /// The open project.
-    /// </summary>
-    public interface IDocumentManager
-    {
-        ProjectBase Project { get; }
-        void New(string path);
-        void Open(string path);
-        void Save();
-        void Close();
-    }
-
-    /// <summary>
-    /// Holds the open project; closing it publishes <see cref="ProjectClosedEvent"/>.
-    /// </summary>
-    public class DocumentManager : IDocumentManager
-    {
-        private readonly IEventAggregator _eventAggregator;
-
-        public DocumentManager(IEventAggregator eventAggregator)
-        {
-            _eventAggregator = eventAggregator;
-        }
-
-        /// <summary>
-        /// The experiment types a project's experiments can be opened with.
-        /// </summary>
-        public IList<IExperimentType> ExperimentTypes { get; } = new List<IExperimentType>();
-
-        public ProjectBase Project { get; private set; }
-
-        public void New(string path)
-        {
-            Close();
-            Project = new ProjectBase(path);
-            System.IO.Directory.CreateDirectory(Project.Directory);
-            Project.Save();
-        }
-
-        public void Open(string path)
-        {
-            Close();
-            Project = ProjectBase.Open(path, ExperimentTypes);
-        }
-
-        public void Save()
-        {
-            Project?.Save();
-        }
-
-        public void Close()
-        {
-            if (Project == null) return;
-            var project = Project;
-            Project = null;
-            _eventAggregator?.GetEvent<ProjectClosedEvent>().Publish(project);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using SelvaTor.Core;
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Extensions;
 
 namespace SelvaTor.Processing.Steps.Views

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using HXApp.Core.Domain;
+using HXApp.Modules.Project.ExportWizardViews;
+using HXApp.Modules.Project.ExportWizardViews.ExportData;
+using HXApp.Processing;
+using HXApp.Processing.Steps;
+using Microsoft.Practices.Prism.PubSubEvents;
+using NPOI.XSSF.UserModel;
+using ObriRia.Core.Domain;
+using ObriRia.Core.Utility;
+using Proteowizard.SelvaTor.DataProvider;
+using SelvaTor.Core;
+using SelvaTor.Core.Domain;
+using SelvaTor.Core.Processing;
+using SelvaTor.Processing.Steps;
+using Xunit;
+
+namespace SelvaTor.Tests.HX
+{
+    /// <summary>
+    /// Runs the HX-MS routine once over four mzML runs made here: two replicates of an "apo" state
+    /// that took up deuterium with ratio 0.6 and two of a "holo" state at 0.3.
+    /// </summary>
+    public sealed class HXMSRoutineFixture : IDisposable
+    {
+        public const double ApoRatio = 0.6;
+        public const double HoloRatio = 0.3;
+
+        public HXMSRoutineFixture()
+        {
+            Directory = Path.Combine(Path.GetTempPath(), "hx-ms-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(Directory);
+
+            var project = new ProjectBase(Path.Combine(Directory, "project" + ProjectBase.FileExtension));
+            Experiment = new Experiment("experiment", project, null);
+            Experiment.CreateDirectoryStructure();
+
+            Peptide = new Peptide { Id = 1, Sequence = "GAGSLLVKEAG", Charge = 2, RetentionTime = 10.0 };
+            Peptide.MonoIsotopicMass = Peptide.GetMonoIsotopicMass();
+            Peptide.TheoreticalIsotopicProfile = Peptide.GetIsotopicProfile();
+            Experiment.Peptides.PeptideCollection.Add(Peptide);
+            Exchangers = HXApp.Core.Utility.DeuteriumCalculationUtility.CalculateNumberOfLabileBackboneHydrogens(Peptide.Sequence, false);
+
+            var labeling = new Labeling(1.0, 90.0);
+            Experiment.Labeling.Add(labeling);
+            var natural = Peptide.TheoreticalIsotopicProfile.Peaks.Select(p => (p.MZ, p.Intensity)).ToList();
+            foreach (var (state, ratio) in new[] { (new ProteinState("apo"), ApoRatio), (new ProteinState("holo"), HoloRatio) })
+            {
+                Experiment.ProteinStates.Add(state);
+                for (var replicate = 1; replicate <= 2; replicate++)
+                {
+                    var file = Path.Combine(Directory, state.Name + replicate + ".mzML");
+                    SyntheticHXData.WriteMzML(file, SyntheticHXData.DeuteratedPattern(natural, Peptide.Charge, Exchangers, ratio));
+                    new Run(Path.GetFileName(file), file, state, labeling, Experiment, new PwizDataProvider());
+                }
+            }
+
+            var events = new EventAggregator();
+            Routine = new PeptideHXMSRoutine(new AccurateMassSelector(), new DeuteratedProfileFinder(), new XicSettings(), new ResultSettings { ResultName = "hx-ms" },
+                new DeuterationResultGenerator(events), new DeconvolutionDefaultPropertySelector(),
+                new IXicExtractor[] { new BasicXicExtractor(events) }, new ISmoothing[0], new IChromatographicPeakDetection[0],
+                new ISpectrumSelection[] { new BasicSpectrumSelection() }, new ISmoothing[0], new ISpectralPeakDetection[] { new BasicSpectralPeakDetection(events) },
+                new ITTestCalculator[] { new TwoStateStudentsTTestCalculator(events) }) { EventAggregator = events };
+            events.GetEvent<SelvaTor.Core.Events.OutputEvent>().Subscribe(text => Output.Add(text));
+            events.GetEvent<SelvaTor.Core.Events.OutputDetailedEvent>().Subscribe(text => Output.Add(text));
+
+            Routine.Execute(new BackgroundWorker(), Experiment);
+            Result = Experiment.Results.SingleOrDefault()?.Result ?? throw new InvalidOperationException(string.Join(Environment.NewLine, Output));
+        }
+
+        public string Directory { get; }
+        public Experiment Experiment { get; }
+        public Peptide Peptide { get; }
+        public int Exchangers { get; }
+        public PeptideHXMSRoutine Routine { get; }
+        public Result Result { get; }
+        public List<string> Output { get; } = new List<string>();
+
+        public void Dispose()
+        {
+            System.IO.Directory.Delete(Directory, true);
+        }
+    }
+
+    public class HXMSRoutineTests : IClassFixture<HXMSRoutineFixture>
+    {
+        private readonly HXMSRoutineFixture _fixture;
+
+        public HXMSRoutineTests(HXMSRoutineFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void RoutineMeasuresTheDeuterationOfTheShiftedIsotopePattern()
+        {
+            var result = _fixture.Result;
+            Assert.Equal(4, result.RunResults.Count);
+            foreach (var runResult in result.RunResults)
+            {
+                var ratio = runResult.Run.ProteinState.Name == "apo" ? HXMSRoutineFixture.ApoRatio : HXMSRoutineFixture.HoloRatio;
+                var expected = _fixture.Exchangers * ratio * SyntheticHXData.DeuteriumShift;
+                Assert.True(Math.Abs(runResult.FittedDeuteration - expected) < 0.25, $"{runResult.Run.FileName}: fitted {runResult.FittedDeuteration}, expected {expected}; {string.Join(" | ", _fixture.Output)}");
+                Assert.InRange(runResult.StartRt, 9.5, 10.0);
+                Assert.InRange(runResult.StopRt, 10.0, 10.5);
+            }
+
+            var apo = result.DeuterationResults.Single(dr => dr.ProteinState.Name == "apo");
+            Assert.Equal(2, apo.NValue);
+
+            var comparison = result.ComparisonResults.Single(cr => cr.ProteinState1.Name == "apo" && cr.ProteinState2.Name == "holo");
+            var expectedDelta = _fixture.Exchangers * (HXMSRoutineFixture.ApoRatio - HXMSRoutineFixture.HoloRatio) * SyntheticHXData.DeuteriumShift;
+            Assert.True(Math.Abs(comparison.DeltaDeuteration - expectedDelta) < 0.3, $"delta {comparison.DeltaDeuteration}, expected {expectedDelta}");
+            Assert.True(comparison.PValue < 0.01, $"p {comparison.PValue}");
+        }
+
+        [Fact]
+        public void SavedResultOpensWithTheSameDeuteration()
+        {
+            var opened = Result.Open(_fixture.Experiment, _fixture.Result.Location);
+
+            Assert.Equal(_fixture.Result.RunResults.Select(rr => rr.FittedDeuteration), opened.RunResults.Select(rr => rr.FittedDeuteration));
+            Assert.Equal(_fixture.Result.ComparisonResults.Select(cr => cr.PValue), opened.ComparisonResults.Select(cr => cr.PValue));
+            Assert.Same(_fixture.Experiment.Runs[0], opened.RunResults[0].Run);
+        }
+
+        [Fact]
+        public void ReprocessingWithAnEmptiedElutionWindowFlagsTheRunResult()
+        {
+            var result = Result.Open(_fixture.Experiment, _fixture.Result.Location);
+            var runResult = result.RunResults[0];
+            runResult.StartRt = 1.0;
+            runResult.StopRt = 1.5;
+            runResult.RequiresMSExtraction = true;
+
+            _fixture.Routine.ReExecute(new BackgroundWorker(), result, new List<RunResult> { runResult }, true);
+
+            Assert.Contains(runResult.AssessmentFlags, flag => flag.Id == HXApp.Core.Processing.AssessmentFlag.TooFewPeaks.Id);
+            Assert.False(runResult.IsUsedInCalculation);
+            Assert.Equal(1, result.DeuterationResults.Single(dr => dr.ProteinState.Name == runResult.Run.ProteinState.Name).NValue);
+        }
+
+        [Fact]
+        public void GothenburgExportWritesTheSummaryAndThePeptideKinetics()
+        {
+            var container = new ExportContainer(_fixture.Experiment)
+            {
+                SelectedResult = _fixture.Experiment.Results.Single(),
+                TargetState = _fixture.Experiment.ProteinStates[0],
+                ControlState = _fixture.Experiment.ProteinStates[1],
+                ExportLocation = Path.Combine(_fixture.Directory, "export")
+            };
+            var export = (ExportDataViewModel)Activator.CreateInstance(typeof(ExportDataViewModel).Assembly.GetType("HXApp.Modules.Project.ExportWizardViews.ExportData.GothenburgExpotDataViewModel"), container);
+
+            export.DoExport();
+
+            var folder = Path.Combine(container.ExportLocation, "gothenburg_guidelines");
+            using (var stream = File.OpenRead(Path.Combine(folder, "summary_no_protein.xlsx")))
+            {
+                var sheet = new XSSFWorkbook(stream).GetSheet("Summary");
+                Assert.Equal("# of Peptides", sheet.GetRow(5).GetCell(0).StringCellValue);
+                Assert.Equal("1", sheet.GetRow(5).GetCell(1).StringCellValue);
+            }
+
+            var csv = File.ReadAllLines(Path.Combine(folder, "peptides_kinetics_no_protein.csv"));
+            Assert.Equal(3, csv.Length);
+            Assert.Contains("\"GAGSLLVKEAG\"", csv[1]);
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace SelvaTor.Tests.HX
+{
+    /// <summary>
+    /// Writes small mzML runs of one eluting peptide whose isotope pattern is the natural one
+    /// shifted by a binomial deuterium uptake.
+    /// </summary>
+    internal static class SyntheticHXData
+    {
+        public const double DeuteriumShift = 1.0062775;
+
+        /// <summary>
+        /// Natural isotope peaks (m/z, relative intensity) convolved with Binomial(exchangers,
+        /// ratio) deuterium incorporation at the given charge.
+        /// </summary>
+        public static IList<(double Mz, double Intensity)> DeuteratedPattern(IList<(double Mz, double Intensity)> natural, int charge, int exchangers, double ratio)
+        {
+            var peaks = new List<(double, double)>();
+            for (var d = 0; d <= exchangers; d++)
+            {
+                var p = Binomial(exchangers, d) * Math.Pow(ratio, d) * Math.Pow(1 - ratio, exchangers - d);
+                peaks.AddRange(natural.Select(n => (n.Mz + d * DeuteriumShift / charge, n.Intensity * p)));
+            }
+
+            return peaks.Where(p => p.Item2 > 1e-4).ToList();
+        }
+
+        /// <summary>
+        /// One MS1 profile scan every 0.05 min from 9 to 11 min: Gaussian peaks of 0.01 m/z width on
+        /// a 0.002 m/z grid, eluting as a Gaussian centred at 10 min.
+        /// </summary>
+        public static void WriteMzML(string path, IList<(double Mz, double Intensity)> pattern)
+        {
+            var grid = new List<double>();
+            for (var mz = pattern.Min(p => p.Mz) - 2; mz <= pattern.Max(p => p.Mz) + 2; mz += 0.002)
+                grid.Add(Math.Round(mz, 4));
+
+            var spectra = new StringBuilder();
+            var index = 0;
+            for (var rt = 9.0; rt <= 11.0001; rt += 0.05, index++)
+            {
+                var elution = Math.Exp(-Math.Pow(rt - 10.0, 2) / (2 * 0.15 * 0.15));
+                var intensities = grid.Select(mz => 1.0).ToArray();
+                foreach (var peak in pattern)
+                {
+                    var centre = (int)Math.Round((peak.Mz - grid[0]) / 0.002);
+                    for (var i = Math.Max(0, centre - 12); i <= Math.Min(grid.Count - 1, centre + 12); i++)
+                        intensities[i] += 1e6 * elution * peak.Intensity * Math.Exp(-Math.Pow(grid[i] - peak.Mz, 2) / (2 * 0.004 * 0.004));
+                }
+                spectra.AppendFormat(CultureInfo.InvariantCulture,
+                    "<spectrum index=\"{0}\" id=\"scan={1}\" defaultArrayLength=\"{2}\">" +
+                    "<cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"1\"/>" +
+                    "<cvParam cvRef=\"MS\" accession=\"MS:1000128\" name=\"profile spectrum\" value=\"\"/>" +
+                    "<scanList count=\"1\"><scan><cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"{3}\" unitCvRef=\"UO\" unitAccession=\"UO:0000031\" unitName=\"minute\"/></scan></scanList>" +
+                    "<binaryDataArrayList count=\"2\">{4}{5}</binaryDataArrayList></spectrum>\n",
+                    index, index + 1, grid.Count, rt.ToString("R", CultureInfo.InvariantCulture),
+                    BinaryArray("MS:1000514", "m/z array", grid.ToArray()), BinaryArray("MS:1000515", "intensity array", intensities));
+            }
+
+            File.WriteAllText(path,
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<mzML xmlns=\"http://psi.hupo.org/ms/mzml\" version=\"1.1.0\">" +
+                "<run id=\"" + Path.GetFileNameWithoutExtension(path) + "\"><spectrumList count=\"" + index + "\">\n" + spectra + "</spectrumList></run></mzML>\n");
+        }
+
+        private static string BinaryArray(string accession, string name, double[] values)
+        {
+            var bytes = new byte[values.Length * 8];
+            Buffer.BlockCopy(values, 0, bytes, 0, bytes.Length);
+            return "<binaryDataArray encodedLength=\"" + Convert.ToBase64String(bytes).Length + "\">" +
+                   "<cvParam cvRef=\"MS\" accession=\"MS:1000523\" name=\"64-bit float\" value=\"\"/>" +
+                   "<cvParam cvRef=\"MS\" accession=\"MS:1000576\" name=\"no compression\" value=\"\"/>" +
+                   "<cvParam cvRef=\"MS\" accession=\"" + accession + "\" name=\"" + name + "\" value=\"\"/>" +
+                   "<binary>" + Convert.ToBase64String(bytes) + "</binary></binaryDataArray>";
+        }
+
+        private static double Binomial(int n, int k)
+        {
+            var result = 1.0;
+            for (var i = 1; i <= k; i++)
+                result = result * (n - k + i) / i;
+            return result;
+        }
+    }
+}
