@@ -267,7 +267,7 @@ namespace HXApp.Processing
                 {
                     var fragmentIon2 = new FragmentIon(fragmentIon) {Charge = i};
 
-                    fragmentIon2.ElementalComposition = fragmentIon2.GetMolecularFormulaFromFragmentIonCharged().MolecularFormulaString;
+                    fragmentIon2.ElementalComposition = PeptideUtility.GetMolecularFormulaFromFragmentIonCharged(fragmentIon2).MolecularFormulaString;
                     fragmentIon2.MonoIsotopicMass = fragmentIon2.GetMonoIsotopicMass();
 
                     fragmentIons.Add(fragmentIon2);

@@ -242,7 +242,7 @@ namespace HXApp.Processing
             var settings = new DataExtractionSettings
             {
                 MSLevel = "2",
-                PrecursorMass = range.Middle,
+                PrecursorMass = (range.Minimum + range.Maximum) / 2.0,
                 PrecursorMassTolerance = range.Length / 2,
                 RTRanges = new List<Range> { new Range(parentRunResult.StartRt, parentRunResult.StopRt) },
                 IonMobility = peptide.IonMobility,

@@ -61,7 +61,7 @@ namespace HXApp.Processing
                 // gives ±0.01. Any other option leaves the tolerance at 0.
                 mzTolerance = fragment.MonoIsotopicMass * Ms2XicExtractor.MassTolerance / 1e6;
             }
-            else if (Ms2XicExtractor.MassToleranceOption == MassToleranceOption.Da)
+            else if (Ms2XicExtractor.MassToleranceOption == MassToleranceOption.Th)
             {
                 mzTolerance = Ms2XicExtractor.MassTolerance;
             }
@@ -73,7 +73,7 @@ namespace HXApp.Processing
             var settings = new DataExtractionSettings()
             {
                 MSLevel = "2",
-                PrecursorMass = bin.Middle,
+                PrecursorMass = (bin.Minimum + bin.Maximum) / 2.0,
                 PrecursorMassTolerance = bin.Length / 2.0,
                 IonMobility = immid,
                 IonMobilityTolerance = imtol,
@@ -151,7 +151,7 @@ namespace HXApp.Processing
 
                     if (chargesStates.Maximum != chargesStates.Minimum)
                     {
-                        this.INTERNAL_RT_XIC_ALIGNMENT_TASK_DISPLAY_AS_ERROR_MESSAGE(run.Name + " Charge state changes across element, unable to proceed with alignment");
+                        OutputText("ERROR: " + run.Name + " Charge state changes across element, unable to proceed with alignment");
                     }
 
                     List<RunResult> rrCollection = null;
@@ -159,7 +159,7 @@ namespace HXApp.Processing
                     {
                         // Reference runs are excluded, and replicates whose protein state is not
                         // the reference are ordered first.
-                        rrCollection = col.Where(m => !m.Run.IsReference).OrderBy(m => m.Run.ProteinState.IsReference).ToList();
+                        rrCollection = col.Where(m => m.Run != referenceRun).OrderBy(m => m.Run.ProteinState.IsReference).ToList();
                     }
 
                     // ...strongest charge state, most intense ratio envelope
@@ -184,13 +184,11 @@ namespace HXApp.Processing
                             new Range(minRT, maxRT)
                         },
 
-                        PrecursorIndexes = Enumerable.Range(bestPIC.MonoIsotopicIndex, bestPIC.MaximumMassDifference - bestPIC.MonoIsotopicMassDifference + 1).Select(it => it.ToString()).ToArray(),
-
-                        PrecursorModifications = new string[] { "0" },
+                        MZRanges = Enumerable.Range(bestPIC.MonoIsotopicIndex, bestPIC.MaximumMassDifference - bestPIC.MonoIsotopicMassDifference + 1).Select(it => new Range(bestPIC.MonoIsotopicMass + it * Constants.MassDifferenceForC13 / bestPIC.ChargeState - bestPIC.MassTolerance, bestPIC.MonoIsotopicMass + it * Constants.MassDifferenceForC13 / bestPIC.ChargeState + bestPIC.MassTolerance)).ToList(),
                     };
 
-                    var refXIC = Ms1XicExtractor.GetIonChromatogram(referenceRun, settings);
-                    double referencePeptideRT = refXIC.XValues.YAtMaximum();
+                    var refXIC = referenceRun.GetExtractedIonChromatogram(settings);
+                    double referencePeptideRT = ApexRT(refXIC);
 
                     // Process all other runs
                     foreach (var rr in rrCollection)
@@ -203,30 +201,28 @@ namespace HXApp.Processing
                         {
                             MSLevel = SelvaTor.Core.StringTable.MS1TermString,
 
-                            RTTolerance = XicSettings.RTTolerance,
+                            RTTolerance = XicSettings.RTVariance,
                             RTRanges = new Range[]
                             {
                                 new Range(startRT, stopRT)
                             },
                         };
-                        var xic = Ms1XicExtractor.GetIonChromatogram(rr.Run, exSettings);
+                        var xic = rr.Run.GetExtractedIonChromatogram(exSettings);
 
-                        var alignedData = Ms1XicAligner.Execute(referenceRun.RunId, referenceXData, referenceYData, rr.Run.RunId, xic.XValues, xic.YValues);
+                        var alignedData = (XData: xic.XValues, YData: xic.YValues);
 
-                        xic.RetentionTimeOffset = shift + xic.XValues.YAtMaximum() - alignedData.XData.YAtMaximum();
+                        xic.RetentionTimeOffset = shift + ApexRT(xic) - ApexRT(new XYData(alignedData.XData, alignedData.YData));
 
-                        run.AlignedXICs[refPep] = new IonChromatogram(
-                            Ms1XicExtractor.PrecursorMz,
-                            alignedData.IsExtrapolated,
-                            Ms1XicExtractor.Level,
-                            Ms1XicExtractor.PrecursorMass,
-                            Ms1XicExtractor.IonMobility,
+                        rr.Run.AlignedXICs[refPep] = new IonChromatogram(
+                            xic.StartMZ,
+                            xic.EndMZ,
+                            xic.Level,
+                            xic.PrecursorMass,
+                            xic.IonMobility,
                             alignedData.XData,
                             alignedData.YData)
                         {
-                            StartRetentionTime = Ms1XicExtractor.StartRetentionTime - refXIC.XValues.YAtMaximum() + referencePeptideRT,
-                            EndRetentionTime = Ms1XicExtractor.EndRetentionTime - refXIC.XValues.YAtMaximum() + referencePeptideRT,
-                            RetentionTimeOffset = 0
+                            RetentionTimeOffset = xic.RetentionTimeOffset
                         };
                     }
                 });
@@ -418,7 +414,7 @@ namespace HXApp.Processing
 
                 foreach (var fragmentResult in ffs)
                 {
-                    var key = fragmentResult.FragmentIon.GetIdentifierLabel(useModificationPrefix: true, includeNTerminalLabel: true);
+                    var key = fragmentResult.FragmentIon.GetIdentifierLabel(true, true);
 
                     if (!ffMap.TryGetValue(key, out var col))
                     {
@@ -545,7 +541,7 @@ namespace HXApp.Processing
 
                         foreach (var fragmentResult in validFragments)
                         {
-                            var key = fragmentResult.FragmentIon.GetIdentifierLabel(useModificationPrefix: true, includeNTerminalLabel: true);
+                            var key = fragmentResult.FragmentIon.GetIdentifierLabel(true, true);
 
                             if (!chosenFragments.Contains(key))
                             {

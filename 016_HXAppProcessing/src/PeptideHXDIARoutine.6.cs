@@ -124,19 +124,19 @@ namespace HXApp.Processing
                 {
                     foreach (RunResult fragment in p1FragmentMap[r])
                     {
-                        if (!pm1.TryGetValue(fragment.Precursor, out var fragments))
+                        if (!pm1.TryGetValue((RunResult)fragment.Precursor, out var fragments))
                         {
                             fragments = new List<RunResult>();
-                            pm1.Add(fragment.Precursor, fragments);
+                            pm1.Add((RunResult)fragment.Precursor, fragments);
                         }
                         fragments.Add(fragment);
                     }
                     foreach (RunResult fragment in p2FragmentMap[r])
                     {
-                        if (!pm2.TryGetValue(fragment.Precursor, out var fragments))
+                        if (!pm2.TryGetValue((RunResult)fragment.Precursor, out var fragments))
                         {
                             fragments = new List<RunResult>();
-                            pm2.Add(fragment.Precursor, fragments);
+                            pm2.Add((RunResult)fragment.Precursor, fragments);
                         }
                         fragments.Add(fragment);
                     }

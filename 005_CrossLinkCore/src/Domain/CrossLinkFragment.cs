@@ -684,9 +684,9 @@ namespace CrossLink.Core.Domain
                         siteOfInterest = site.SecondSite;
                     }
                     thisIsOK = ion.AminoAcidStart - 1 <= siteOfInterest && ion.AminoAcidStop - 1 >= siteOfInterest;
-                    // && binds tighter than ||, so the homotypic check runs even when thisIsOK is
-                    // already true, and can swap to the other site and override a passing result.
-                    if (!thisIsOK && Precursor.Type == CrossLinkType.SelfLinked || (checkObligate && Precursor.IsHomotypicInterLink && Precursor.AlphaPeptide.Sequence == Precursor.BetaPeptide.Sequence))
+                    // When the site fails, a loop link or a homotypic link may still carry the
+                    // other site on this ion.
+                    if (!thisIsOK && (Precursor.Type == CrossLinkType.SelfLinked || (checkObligate && Precursor.IsHomotypicInterLink && Precursor.AlphaPeptide.Sequence == Precursor.BetaPeptide.Sequence)))
                     {
                         // Alpha absent means the ion is beta, so the other site is FirstSite;
                         // otherwise it is SecondSite.

@@ -103,7 +103,7 @@ namespace CrossLink.Core.Export
                     x.StartRT,
                     x.RT,
                     x.EndRT,
-                    x.BestFragmentRT,
+                    rt,
                     x.IndexedRT,
                     x.LinkedPeptide.MonoIsotopicMass,
                     x.Charge,

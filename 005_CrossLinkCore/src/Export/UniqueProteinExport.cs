@@ -35,10 +35,6 @@ namespace CrossLink.Core.Export
                         "Notes",
                     }); }
 
-        /// <summary>
-        /// Notes come only from the first supporting peptide pair; with no support the field is an
-        /// empty quoted string.
-        /// </summary>
         public override string Record(UniqueProtein item)
         {
             var record = string.Join(AttributeDelimiter, new object[] {
@@ -51,7 +47,7 @@ namespace CrossLink.Core.Export
                     item.Decoy,
                     item.IsTD,
                     "\"" + item.Protein.Name.Replace(AttributeDelimiter, NestedDelimiter).Replace(RecordDelimiter, NestedDelimiter) + "\"",
-                    "\"" + item.UniquePeptidePairSupport?.FirstOrDefault()?.Notes + "\"",
+                    "\"" + item.Notes + "\"",
                 });
 
             return record;
