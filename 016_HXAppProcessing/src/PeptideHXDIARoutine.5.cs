@@ -184,7 +184,7 @@ namespace HXApp.Processing
                             new Range(minRT, maxRT)
                         },
 
-                        MZRanges = Enumerable.Range(bestPIC.MonoIsotopicIndex, bestPIC.MaximumMassDifference - bestPIC.MonoIsotopicMassDifference + 1).Select(it => new Range(bestPIC.MonoIsotopicMass + it * Constants.MassDifferenceForC13 / bestPIC.ChargeState - bestPIC.MassTolerance, bestPIC.MonoIsotopicMass + it * Constants.MassDifferenceForC13 / bestPIC.ChargeState + bestPIC.MassTolerance)).ToList(),
+                        MZRanges = Enumerable.Range(bestPIC.MonoIsotopicIndex, bestPIC.MaximumMassDifference - bestPIC.MonoIsotopicMassDifference + 1).Select(it => new Range(bestPIC.MonoIsotopicMass + it * HXApp.Core.Constants.MassDifferenceForC13 / bestPIC.ChargeState - bestPIC.MassTolerance, bestPIC.MonoIsotopicMass + it * HXApp.Core.Constants.MassDifferenceForC13 / bestPIC.ChargeState + bestPIC.MassTolerance)).ToList(),
                     };
 
                     var refXIC = referenceRun.GetExtractedIonChromatogram(settings);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Accord.Statistics.Models.Regression.Linear;
+using SelvaTor.Core.Domain;
 
 namespace HXApp.Processing
 {
@@ -46,6 +47,21 @@ namespace HXApp.Processing
             }
 
             return (inliers.ToArray(), loss);
+        }
+
+        /// <summary>
+        /// Retention time of the most intense point of a chromatogram; NaN when it is empty.
+        /// </summary>
+        private static double ApexRT(IXYData xic)
+        {
+            var apex = -1;
+            for (var i = 0; i < xic.Count; i++)
+            {
+                if (apex < 0 || xic.YValues[i] > xic.YValues[apex])
+                    apex = i;
+            }
+
+            return apex < 0 ? double.NaN : xic.XValues[apex];
         }
     }
 }

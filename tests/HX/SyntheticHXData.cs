@@ -37,35 +37,62 @@ namespace SelvaTor.Tests.HX
         /// </summary>
         public static void WriteMzML(string path, IList<(double Mz, double Intensity)> pattern)
         {
-            var grid = new List<double>();
-            for (var mz = pattern.Min(p => p.Mz) - 2; mz <= pattern.Max(p => p.Mz) + 2; mz += 0.002)
-                grid.Add(Math.Round(mz, 4));
+            WriteMzML(path, pattern, null, 0, 0);
+        }
 
+        /// <summary>
+        /// As above; with a fragment pattern, each MS1 scan is followed 0.01 min later by a DIA
+        /// MS2 scan isolating the window centred at <paramref name="windowCentre"/>.
+        /// </summary>
+        public static void WriteMzML(string path, IList<(double Mz, double Intensity)> pattern, IList<(double Mz, double Intensity)> fragments, double windowCentre, double windowHalfWidth)
+        {
             var spectra = new StringBuilder();
             var index = 0;
-            for (var rt = 9.0; rt <= 11.0001; rt += 0.05, index++)
+            for (var rt = 9.0; rt <= 11.0001; rt += 0.05)
             {
                 var elution = Math.Exp(-Math.Pow(rt - 10.0, 2) / (2 * 0.15 * 0.15));
-                var intensities = grid.Select(mz => 1.0).ToArray();
-                foreach (var peak in pattern)
+                AppendSpectrum(spectra, index++, rt, pattern, elution, "");
+                if (fragments != null)
                 {
-                    var centre = (int)Math.Round((peak.Mz - grid[0]) / 0.002);
-                    for (var i = Math.Max(0, centre - 12); i <= Math.Min(grid.Count - 1, centre + 12); i++)
-                        intensities[i] += 1e6 * elution * peak.Intensity * Math.Exp(-Math.Pow(grid[i] - peak.Mz, 2) / (2 * 0.004 * 0.004));
+                    var precursor = string.Format(CultureInfo.InvariantCulture,
+                        "<precursorList count=\"1\"><precursor><isolationWindow>" +
+                        "<cvParam cvRef=\"MS\" accession=\"MS:1000828\" name=\"isolation window lower offset\" value=\"{1}\"/>" +
+                        "<cvParam cvRef=\"MS\" accession=\"MS:1000829\" name=\"isolation window upper offset\" value=\"{1}\"/></isolationWindow>" +
+                        "<selectedIonList count=\"1\"><selectedIon><cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"{0}\"/></selectedIon></selectedIonList>" +
+                        "<activation><cvParam cvRef=\"MS\" accession=\"MS:1000133\" name=\"collision-induced dissociation\" value=\"\"/></activation></precursor></precursorList>",
+                        windowCentre, windowHalfWidth);
+                    AppendSpectrum(spectra, index++, rt + 0.01, fragments, elution, precursor);
                 }
-                spectra.AppendFormat(CultureInfo.InvariantCulture,
-                    "<spectrum index=\"{0}\" id=\"scan={1}\" defaultArrayLength=\"{2}\">" +
-                    "<cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"1\"/>" +
-                    "<cvParam cvRef=\"MS\" accession=\"MS:1000128\" name=\"profile spectrum\" value=\"\"/>" +
-                    "<scanList count=\"1\"><scan><cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"{3}\" unitCvRef=\"UO\" unitAccession=\"UO:0000031\" unitName=\"minute\"/></scan></scanList>" +
-                    "<binaryDataArrayList count=\"2\">{4}{5}</binaryDataArrayList></spectrum>\n",
-                    index, index + 1, grid.Count, rt.ToString("R", CultureInfo.InvariantCulture),
-                    BinaryArray("MS:1000514", "m/z array", grid.ToArray()), BinaryArray("MS:1000515", "intensity array", intensities));
             }
 
             File.WriteAllText(path,
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<mzML xmlns=\"http://psi.hupo.org/ms/mzml\" version=\"1.1.0\">" +
                 "<run id=\"" + Path.GetFileNameWithoutExtension(path) + "\"><spectrumList count=\"" + index + "\">\n" + spectra + "</spectrumList></run></mzML>\n");
+        }
+
+        private static void AppendSpectrum(StringBuilder spectra, int index, double rt, IList<(double Mz, double Intensity)> pattern, double elution, string precursor)
+        {
+            var grid = new List<double>();
+            for (var mz = pattern.Min(p => p.Mz) - 2; mz <= pattern.Max(p => p.Mz) + 2; mz += 0.002)
+                grid.Add(Math.Round(mz, 4));
+
+            var intensities = grid.Select(mz => 1.0).ToArray();
+            foreach (var peak in pattern)
+            {
+                var centre = (int)Math.Round((peak.Mz - grid[0]) / 0.002);
+                for (var i = Math.Max(0, centre - 12); i <= Math.Min(grid.Count - 1, centre + 12); i++)
+                    intensities[i] += 1e6 * elution * peak.Intensity * Math.Exp(-Math.Pow(grid[i] - peak.Mz, 2) / (2 * 0.004 * 0.004));
+            }
+
+            spectra.AppendFormat(CultureInfo.InvariantCulture,
+                "<spectrum index=\"{0}\" id=\"scan={1}\" defaultArrayLength=\"{2}\">" +
+                "<cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"{6}\"/>" +
+                "<cvParam cvRef=\"MS\" accession=\"MS:1000128\" name=\"profile spectrum\" value=\"\"/>" +
+                "<scanList count=\"1\"><scan><cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"{3}\" unitCvRef=\"UO\" unitAccession=\"UO:0000031\" unitName=\"minute\"/></scan></scanList>" +
+                "{7}<binaryDataArrayList count=\"2\">{4}{5}</binaryDataArrayList></spectrum>\n",
+                index, index + 1, grid.Count, rt.ToString("R", CultureInfo.InvariantCulture),
+                BinaryArray("MS:1000514", "m/z array", grid.ToArray()), BinaryArray("MS:1000515", "intensity array", intensities),
+                precursor.Length == 0 ? 1 : 2, precursor);
         }
 
         private static string BinaryArray(string accession, string name, double[] values)

@@ -550,7 +550,7 @@ namespace CrossLink.Processing.Utility
             var finalAgg = new FinalAggregator(bw, fdrReducer);
             finalAgg.SpectrumMatches.AddRange(groupAgg.SpectrumMatches);
             
-            var peptidePairs = groupAgg.PeptidePairs.ParallelGroupByReduce(x => x.RepresentativeRunResult.LinkedPeptide.UniquePeptidePairKey(), v => new RunResultGroup(v));
+            var peptidePairs = groupAgg.PeptidePairs.ParallelGroupByReduce(x => x.RepresentativeRunResult.LinkedPeptide.UniquePeptidePairKey(), v => new RunResultGroup(v)).ToList();
             if (peptidePairs.Any())
             {
                 NormalizeGroupErrors(peptidePairs, c => c.RepresentativeRunResult.LinkedPeptide.BetaPeptide == null ? 0 : c.RepresentativeRunResult.FDRClass);
@@ -562,7 +562,7 @@ namespace CrossLink.Processing.Utility
                 finalAgg.RemoveCutoffUPPsFromSupportLists();
             }
 
-            var residuePairs = groupAgg.ResiduePairs.ParallelGroupByReduce(x => x.Key, v => new UniqueResiduePair(v));
+            var residuePairs = groupAgg.ResiduePairs.ParallelGroupByReduce(x => x.Key, v => new UniqueResiduePair(v)).ToList();
             if (residuePairs.Any())
             {
                 NormalizeGroupErrors(residuePairs, x => x.InterProteinStatus && !x.IsObligate);
@@ -587,7 +587,7 @@ namespace CrossLink.Processing.Utility
                     };
                     site.IsValid &= site.Q < fdrReducer.FalseDiscoveryRate;
                     return site;
-                });
+                }).ToList();
             if (peptideResiduePairs.Any())
             {
                 CSMCLAMRegression.Scale(peptideResiduePairs, uprp => uprp.SiteScore, (uprp, s) => uprp.SiteScore = s);
@@ -598,7 +598,7 @@ namespace CrossLink.Processing.Utility
             // must be present, or the lookup throws.
             var proteinsMap = groupAgg.Proteins.ParallelGroupByToDictionary(x => x.Protein.Name, v => new UniqueProtein(v));
 
-            var ppis = groupAgg.ProteinProteinInteractions.ParallelGroupByReduce(x => x.Key, v => new PPI(v));
+            var ppis = groupAgg.ProteinProteinInteractions.ParallelGroupByReduce(x => x.Key, v => new PPI(v)).ToList();
             if (ppis.Any())
             {
                 Parallel.ForEach(ppis, GlobalPerformanceSettings.Default.PForOptions, ppi =>

@@ -62,8 +62,7 @@ namespace CrossLink.Processing.Utility
                     ).Concat
                     (
                         y.GroupBy(x => x.LinkedPeptide.MassModification?.Name ?? "Free/Unlabeled").Select(g => SummarizeSet(g, g.First().RunIdentifier, "Spectrum Matches", g.Key ))
-                    ),
-                    _parallelOptions
+                    )
                 ).SelectMany(smList => smList)
            );
 
@@ -93,8 +92,7 @@ namespace CrossLink.Processing.Utility
                         ).Concat
                         (
                             y.GroupBy(x => x.LinkedPeptide.MassModification?.Name ?? "Free/Unlabeled").Select(g => SummarizeSet(g, grouper(g.First()), "Spectrum Matches", g.Key))
-                        ),
-                        _parallelOptions
+                        )
                     ).SelectMany(smList => smList)
                );
             }
@@ -112,8 +110,7 @@ namespace CrossLink.Processing.Utility
                     }.Concat
                     (
                         y.GroupBy(x => x.RepresentativeRunResult.FDRClass).Select(g => SummarizeSet(g, grouper(g.First()), "Modified Peptide-Pairs", CrimpFDR.GetFDRClassString(g.Key)))
-                    ),
-                    _parallelOptions
+                    )
                 ).SelectMany(smList => smList)
            );
 
@@ -130,8 +127,7 @@ namespace CrossLink.Processing.Utility
                     }.Concat
                     (
                         y.GroupBy(x => x.RepresentativeRunResult.FDRClass).Select(g => SummarizeSet(g, grouper(g.First()), "Linked Peptide-Pairs", CrimpFDR.GetFDRClassString(g.Key)))
-                    ),
-                    _parallelOptions
+                    )
                 ).SelectMany(smList => smList)
            );
 
@@ -148,8 +144,7 @@ namespace CrossLink.Processing.Utility
                     }.Concat
                     (
                         y.Where(x => (x.RepresentativeRunResult.LinkedPeptide.BetaPeptide != null)).GroupBy(x => x.RepresentativeRunResult.FDRClass).Select(g => SummarizeSet(g, grouper(y.First()), "Unique Peptide-Pairs", CrimpFDR.GetFDRClassString(g.Key)))
-                    ),
-                    _parallelOptions
+                    )
                 ).SelectMany(smList => smList)
            );
 
@@ -168,8 +163,7 @@ namespace CrossLink.Processing.Utility
                                             new[] {
                                                 SummarizeSet(y, grouper(y.First()), "Unique Residue-Pairs", "Dimers")
                                             }
-                                        ),
-                    _parallelOptions
+                                        )
                 ).SelectMany(smList => smList)
             );
 
@@ -178,8 +172,7 @@ namespace CrossLink.Processing.Utility
                 result.UniqueProteins.ParallelGroupByReduce(
 
                     protein => grouper(protein),
-                    y => SummarizeSet(y, grouper(y.First()), "Proteins", "All"),
-                    _parallelOptions
+                    y => SummarizeSet(y, grouper(y.First()), "Proteins", "All")
                 )
             );
 
@@ -188,8 +181,7 @@ namespace CrossLink.Processing.Utility
                 result.ProteinProteinInteractions.ParallelGroupByReduce(
 
                     protein => grouper(protein),
-                    y => SummarizeSet(y, grouper(y.First()), "Protein-Protein Interactions", "All"),
-                    _parallelOptions
+                    y => SummarizeSet(y, grouper(y.First()), "Protein-Protein Interactions", "All")
                 )
             );
 
@@ -198,8 +190,7 @@ namespace CrossLink.Processing.Utility
                 result.HeteroProteinInteractions.ParallelGroupByReduce(
 
                     protein => grouper(protein),
-                    y => SummarizeSet(y, grouper(y.First()), "Protein-Protein Interactions", "Heterotypic"),
-                    _parallelOptions
+                    y => SummarizeSet(y, grouper(y.First()), "Protein-Protein Interactions", "Heterotypic")
                 )
             );
 
@@ -208,8 +199,7 @@ namespace CrossLink.Processing.Utility
                 result.HomoProteinInteractions.ParallelGroupByReduce(
 
                     protein => grouper(protein),
-                    y => SummarizeSet(y, grouper(y.First()), "Protein-Protein Interactions", "Homotypic"),
-                    _parallelOptions
+                    y => SummarizeSet(y, grouper(y.First()), "Protein-Protein Interactions", "Homotypic")
                 )
             );
 

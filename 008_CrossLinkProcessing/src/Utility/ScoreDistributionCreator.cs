@@ -32,11 +32,11 @@ namespace CrossLink.Processing.Utility
 		{
 			// Matches with a beta peptide are cross-linked (CSM), the rest are linear (PSM); each
 			// key yields one histogram, and a key with no members yields none.
-			var toReturn = agg.SpectrumMatches.ParallelGroupByToDictionary(rr => rr.LinkedPeptide.BetaPeptide != null ? "CSM" : "PSM",
-				RunResultTransformer()).Select(x => x.Value)
+			var toReturn = agg.SpectrumMatches.ParallelGroupByToDictionary(rr => rr.LinkedPeptide.BetaPeptide != null ? "CSM" : "PSM")
+				.Select(x => RunResultTransformer()(x.Key, x.Value))
 				.ToList();
-			toReturn.AddRange(agg.PeptidePairs.ParallelGroupByToDictionary(rr => rr.RepresentativeRunResult.LinkedPeptide.BetaPeptide == null ? "Unique Peptides" : "Unique Peptide-Pairs", PeptidePairTransformer()).Select(x => x.Value));
-			toReturn.AddRange(agg.ResiduePairs.ParallelGroupByToDictionary(rr => rr.IsObligate ? "Intra/Obligate-URP" : "Hetero Inter-Protein-URP", ResiduePairTransformer()).Select(x => x.Value));
+			toReturn.AddRange(agg.PeptidePairs.ParallelGroupByToDictionary(rr => rr.RepresentativeRunResult.LinkedPeptide.BetaPeptide == null ? "Unique Peptides" : "Unique Peptide-Pairs").Select(x => PeptidePairTransformer()(x.Key, x.Value)));
+			toReturn.AddRange(agg.ResiduePairs.ParallelGroupByToDictionary(rr => rr.IsObligate ? "Intra/Obligate-URP" : "Hetero Inter-Protein-URP").Select(x => ResiduePairTransformer()(x.Key, x.Value)));
 			// One PPI transformer is shared by the three interaction histograms below, since it
 			// holds no state beyond the annotator.
 			var ppiTrans = ProteinInteractionTransformer();

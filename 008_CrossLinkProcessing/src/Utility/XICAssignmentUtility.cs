@@ -248,7 +248,7 @@ namespace CrossLink.Processing.Utility
 
             // Isotope masses are binned, and each bin collects every elution time that asked for
             // that mass. This gives one extraction per bin instead of one per profile.
-            var isotopeTimes = new HashMassWithUniqueValuesIndex<double>();
+            var isotopeTimes = new HashMassWithUniqueValuesIndex<double>(XICMassSelector.GetMZToleranceForMassOneSide(1000));
 
             // First, let's iterate over each time in the profile list to compile a list of isotopes in the MPPs selected.
             var c = profiles.Count;

@@ -89,6 +89,14 @@ namespace HXApp.Core.Domain
         }
 
         /// <summary>
+        /// XICs of reference peptides aligned to the reference run, filled by the HX-DIA XIC
+        /// alignment from parallel workers.
+        /// </summary>
+        public System.Collections.Concurrent.ConcurrentDictionary<Peptide, IIonChromatogram> AlignedXICs => System.Threading.LazyInitializer.EnsureInitialized(ref _alignedXICs);
+
+        private System.Collections.Concurrent.ConcurrentDictionary<Peptide, IIonChromatogram> _alignedXICs;
+
+        /// <summary>
         /// Optional fragmentation bins file to be loaded for this run.
         /// </summary>
         public string FragmentationBinsFileToBeLoaded

@@ -270,6 +270,12 @@ namespace HXApp.Core.Domain
         [DataMember(Order = 59)]
         public string Note { get; set; }
 
+        /// <summary>
+        /// The message of an error that stopped the calculation of this result.
+        /// </summary>
+        [DataMember(Order = 60)]
+        public string Error { get; set; }
+
         public Range MergedFragmentationBin
         {
             get

@@ -77,8 +77,8 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             // or when the list has no hit.
             if (mz < ExpectedSinglePeakFeatures.MaxMass() + tol3 && z == 1)
             {
-                if (ExpectedSinglePeakFeatures.Any(mz2 - tol2, mz2 + tol2) ||
-                    ExpectedSinglePeakFeatures.Any(mz3 - tol3, mz3 + tol3))
+                if (ExpectedSinglePeakFeatures.GetRange(mz2 - tol2, mz2 + tol2).Any() ||
+                    ExpectedSinglePeakFeatures.GetRange(mz3 - tol3, mz3 + tol3).Any())
                 {
                     return true;
                 }

@@ -38,7 +38,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             // An observed-only fragment is kept as missed only if no expected-only fragment lies
             // within tolerance of its mass, of its mass plus water (the 18.0105633 default delta),
             // or of its mass plus ammonia (17.026549).
-            observedMissed.RemoveAll(f => rightMasses.Any(f.MonoIsotopicMass - tools.MassSelector.GetMZToleranceForMassOneSide(f.MonoIsotopicMass), f.MonoIsotopicMass + tools.MassSelector.GetMZToleranceForMassOneSide(f.MonoIsotopicMass))
+            observedMissed.RemoveAll(f => rightMasses.GetRange(f.MonoIsotopicMass - tools.MassSelector.GetMZToleranceForMassOneSide(f.MonoIsotopicMass), f.MonoIsotopicMass + tools.MassSelector.GetMZToleranceForMassOneSide(f.MonoIsotopicMass)).Any()
             || f.RetrievePlusNeutralMassFeatures(tools, rightMasses).Any()
             || f.RetrievePlusNeutralMassFeatures(tools, rightMasses, delta: 17.026549).Any());
 
@@ -225,12 +225,12 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
         {
             // Each feature is located by its first observed m/z with a one-sided tolerance on each
             // side. AssignExclusiveFeatures below is the exact complement for the same index.
-            return new HashSet<FragmentFeature>(left.Where(ff => rightIndex.Any(ff.Observed[0].MZ - tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ), ff.Observed[0].MZ + tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ))));
+            return new HashSet<FragmentFeature>(left.Where(ff => rightIndex.GetRange(ff.Observed[0].MZ - tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ), ff.Observed[0].MZ + tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ)).Any()));
         }
 
         public static HashSet<FragmentFeature> AssignExclusiveFeatures(this IEnumerable<FragmentFeature> left, HashMassIndex<FragmentFeature> rightIndex, MSDataTools tools)
         {
-            return new HashSet<FragmentFeature>(left.Where(ff => !rightIndex.Any(ff.Observed[0].MZ - tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ), ff.Observed[0].MZ + tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ))));
+            return new HashSet<FragmentFeature>(left.Where(ff => !rightIndex.GetRange(ff.Observed[0].MZ - tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ), ff.Observed[0].MZ + tools.MassSelector.GetMZToleranceForMassOneSide(ff.Observed[0].MZ)).Any()));
         }
 
         public static int CountUniqueSequences(this IEnumerable<FragmentFeature> db)

@@ -618,7 +618,7 @@ Ambiguous peptides are treated as the same sequence and only searched once for a
             nextPeptideID = 0;
             _peakCache = new ConcurrentDictionary<double, (IMassSpectrum, ICollection<PeakData>)>();
             _y1RtCache = new ConcurrentDictionary<double, HashSet<char>>();
-            _y1Index = new HashMassWithUniqueValuesIndex<char>();
+            _y1Index = new HashMassWithUniqueValuesIndex<char>(0.0001);
             _evalCache = new ConcurrentDictionary<(bool, int, int, int), double>();
         }
 

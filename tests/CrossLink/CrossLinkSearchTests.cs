@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.Composition.Hosting;
+using System.IO;
+using System.Linq;
+using CrossLink.Core.Domain;
+using CrossLink.Processing;
+using CrossLink.Processing.Steps;
+using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
+using CrossLink.Processing.Steps.CrossLinkedPeptideGenerators;
+using CrossLink.Processing.Steps.PeptideDatabaseCreators;
+using Microsoft.Practices.Prism.MefExtensions;
+using Microsoft.Practices.Prism.PubSubEvents;
+using Microsoft.Practices.ServiceLocation;
+using ObriRia.Core.Domain;
+using Proteowizard.SelvaTor.DataProvider;
+using SelvaTor.Core.Processing;
+using SelvaTor.Processing.Steps;
+using SelvaTor.Tests.CL;
+using Xunit;
+
+namespace SelvaTor.Tests.CrossLink
+{
+    /// <summary>
+    /// One run holding a DSS cross-link between LVNEVTEFAK(9)TR and SLHTLFGDK(9)LR (3+, three
+    /// fragment spectra around 10.5 min), searched once against a two-protein FASTA by the
+    /// cross-link search routine as MEF composes it.
+    /// </summary>
+    public class CrossLinkSearchFixture : IDisposable
+    {
+        public const string Alpha = "LVNEVTEFAKTR", Beta = "SLHTLFGDKLR";
+        public const string Fasta = ">PA protein A\nGSGRLVNEVTEFAKTRWYEDHR\n>PB protein B\nAGGKSLHTLFGDKLRQNPYEAGR\n";
+        public const double Linker = 138.0680796;
+        private const double Proton = 1.00727646688, Water = 18.0105646837, Neutron = 1.0033548;
+
+        private static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
+        {
+            { 'G', 57.02146 }, { 'A', 71.03711 }, { 'S', 87.03203 }, { 'P', 97.05276 }, { 'V', 99.06841 }, { 'T', 101.04768 },
+            { 'L', 113.08406 }, { 'N', 114.04293 }, { 'D', 115.02694 }, { 'Q', 128.05858 }, { 'K', 128.09496 }, { 'E', 129.04259 },
+            { 'H', 137.05891 }, { 'F', 147.06841 }, { 'R', 156.10111 }, { 'Y', 163.06333 }, { 'W', 186.07931 }
+        };
+
+        public CrossLinkSearchFixture()
+        {
+            Directory = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            SavedRoutines.Directory = Path.Combine(Directory, "Routines");
+            Experiment = new Experiment("xl", null, null) { Directory = Path.Combine(Directory, "xl") };
+            Experiment.CreateDirectoryStructure();
+            Experiment.ProteinInfo = Fasta;
+            Experiment.CrossLinker = Dss();
+            var path = Path.Combine(Experiment.DataLocation, "run1.mzML");
+            WriteRun(path);
+            new Run("run1.mzML", path, new ProteinState("Apo"), new RunGroup("G1", 1), Experiment, new PwizDataProvider());
+
+            var container = new CompositionContainer(new TypeCatalog(
+                typeof(CrossLinkSearchRoutine), typeof(CrossLinkRoutineParameters), typeof(AccurateMassSelector), typeof(ElutionTimeSelector),
+                typeof(RunResultInspector), typeof(ResultSettings), typeof(BasicSpectrumSelection), typeof(BasicSpectralPeakDetection),
+                typeof(BasicXicExtractor), typeof(ChromatographicPeakDetection), typeof(DirectProteinFragmentSearch),
+                typeof(RTIterativeMassGroupedPairing), typeof(DefaultProcessor), typeof(CrimpFDR), typeof(CSVResultsExporter),
+                typeof(NaiveTrypsinDigestion)));
+            container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
+            container.ComposeExportedValue<IServiceLocator>(new MefServiceLocatorAdapter(container));
+            Routine = (CrossLinkSearchRoutine)container.GetExportedValues<IProcessingRoutine>().Single();
+            Routine.EventAggregator = container.GetExportedValue<IEventAggregator>();
+
+            Result = Routine.Search(new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true }, Experiment, "search");
+        }
+
+        public string Directory { get; }
+        public Experiment Experiment { get; }
+        public CrossLinkSearchRoutine Routine { get; }
+        public Result Result { get; }
+
+        public static CrossLinker Dss()
+        {
+            var linker = new CrossLinker { Name = "DSS", BindingSites1 = "K", BindingSites2 = "K" };
+            linker.BoundMasses.Add(new MassModification("DSS", "C8H10O2"));
+            linker.DeadEndMasses.Add(new MassModification("DSS-OH", "C8H12O3"));
+            return linker;
+        }
+
+        public static double Mass(string peptide) => peptide.Sum(c => Residues[c]) + Water;
+
+        /// <summary>
+        /// b and y ions (1+, and 2+ for the linked ones) of one peptide of the pair: those holding
+        /// the linked lysine carry the other peptide and the linker.
+        /// </summary>
+        private static IEnumerable<double> Fragments(string peptide, string other)
+        {
+            int site = peptide.IndexOf('K');
+            double shift = Mass(other) + Linker;
+            for (var n = 1; n < peptide.Length; n++)
+            {
+                var b = peptide.Take(n).Sum(c => Residues[c]) + (n > site ? shift : 0);
+                var y = peptide.Skip(n).Sum(c => Residues[c]) + Water + (n <= site ? shift : 0);
+                foreach (var m in new[] { b, y })
+                {
+                    yield return m + Proton;
+                    if (m > 1500)
+                        yield return (m + 2 * Proton) / 2;
+                }
+            }
+        }
+
+        private static void WriteRun(string path)
+        {
+            var neutral = Mass(Alpha) + Mass(Beta) + Linker;
+            var mz = (neutral + 3 * Proton) / 3;
+            var spectra = new List<(string, int, double, bool, double, int, double[], double[])>();
+            var ms2Times = new[] { 10.46, 10.52, 10.58 };
+            for (var i = 0; i <= 20; i++)
+            {
+                var minutes = 10.0 + 0.05 * i;
+                var apex = Math.Exp(-Math.Pow(minutes - 10.5, 2) / (2 * 0.1 * 0.1));
+                var envelope = Enumerable.Range(0, 4).Select(k => (mz + k * Neutron / 3, 1e6 * apex * new[] { 1.0, 0.95, 0.5, 0.2 }[k] + 10)).ToList();
+                spectra.Add(("scan=" + (spectra.Count + 1), 1, minutes * 60, true, 0, 0, envelope.Select(p => p.Item1).ToArray(), envelope.Select(p => p.Item2).ToArray()));
+                foreach (var t in ms2Times.Where(t => t > minutes && t <= minutes + 0.05))
+                {
+                    var peaks = Fragments(Alpha, Beta).Concat(Fragments(Beta, Alpha)).Select((m, k) => (m, 1000.0 + 37 * (k % 11)))
+                        .Concat(Enumerable.Range(0, 20).Select(k => (201.3 + 61.7 * k, 50.0))).OrderBy(p => p.Item1).ToList();
+                    spectra.Add(("scan=" + (spectra.Count + 1), 2, t * 60, true, mz, 3, peaks.Select(p => p.Item1).ToArray(), peaks.Select(p => p.Item2).ToArray()));
+                }
+            }
+            MzMLWriter.Write(path, spectra.ToArray(), new (string, double[], double[])[0]);
+        }
+
+        public void Dispose()
+        {
+            try { System.IO.Directory.Delete(Directory, true); } catch (IOException) { }
+        }
+    }
+
+    public class CrossLinkSearchTests : IClassFixture<CrossLinkSearchFixture>
+    {
+        private readonly CrossLinkSearchFixture _run;
+
+        public CrossLinkSearchTests(CrossLinkSearchFixture run)
+        {
+            _run = run;
+        }
+
+        /// <summary>
+        /// The search accepts the cross-linked pair, at the two lysines, and aggregates it into one
+        /// peptide pair and one residue pair between the two proteins.
+        /// </summary>
+        [Fact]
+        public void Search_FindsTheCrossLinkedPairAndItsResiduePair()
+        {
+            var match = _run.Result.RunResults.Where(rr => rr.IsValid && !rr.Decoy).OrderByDescending(rr => rr.Score).First();
+
+            Assert.Equal(CrossLinkType.CrossLinked, match.LinkedPeptide.Type);
+            Assert.Equal(CrossLinkSearchFixture.Alpha, match.LinkedPeptide.AlphaPeptide.Sequence);
+            Assert.Equal(CrossLinkSearchFixture.Beta, match.LinkedPeptide.BetaPeptide.Sequence);
+            Assert.Equal(3, match.Charge);
+            var site = match.CrossLinkSites.Where(s => s.IsValid).OrderByDescending(s => s.SiteScore).First();
+            Assert.Equal((9, 8), (site.FirstSite, site.SecondSite));
+            Assert.Contains(_run.Result.UniquePeptidePairs, upp => upp.IsValid && upp.Key == match.LinkedPeptide.UniquePeptidePairKey());
+            Assert.Contains(_run.Result.UniqueLinkedResiduePairs, urp => urp.IsValid && urp.InterProteinStatus);
+        }
+    }
+}
