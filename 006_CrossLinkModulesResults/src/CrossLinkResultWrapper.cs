@@ -20,7 +20,7 @@ namespace CrossLink.Modules.Results
 
 		public RunResult RunResult { get; }
 
-		public bool IsCrossLinked => Type == CrossLinkType.Assigned || Type == CrossLinkType.Ambiguous;
+		public bool IsCrossLinked => RunResult.LinkedPeptide.IsCrosslinked;
 
 		public RunResultDecisionStatus DecisionStatus => RunResult.DecisionStatus;
 

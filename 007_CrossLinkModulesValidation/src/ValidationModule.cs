@@ -1,5 +1,4 @@
 using CrossLink.Core.Domain;
-using CrossLink.Core.Extensions;
 using CrossLink.Core.Events;
 using CrossLink.Modules.Validation.Views;
 using SelvaTor.Core;
@@ -8,7 +7,6 @@ using Microsoft.Practices.Prism.MefExtensions.Modularity;
 using System;
 using System.Collections.Generic;
 using SelvaTor.UI.Controls;
-using ObriRia.Modules.MolecularViewer.Services;
 using Microsoft.Practices.Prism.Regions;
 using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.Prism.Commands;

@@ -286,14 +286,13 @@ namespace CrossLink.Modules.Validation
         {
             get
             {
-                return Math.Round(RunResult.BestFragmentRT, 2);
+                return Math.Round(RunResult.RT, 2);
             }
 
             set
             {
-                // The comparison uses the unrounded best fragment RT, while the command writes
-                // RunResult.RT. Undo restores RT to that previous best fragment RT value.
-                double oldValue = RunResult.BestFragmentRT;
+                // The comparison uses the unrounded RT, and undo restores it.
+                double oldValue = RunResult.RT;
                 double newValue = value;
                 if (oldValue != newValue)
                 {
@@ -526,7 +525,7 @@ namespace CrossLink.Modules.Validation
         public double ProbablistincScoreAlphaBetaRatio => Math.Min(ProbablisticScoreAlpha, ProbablisticScoreBeta) / Math.Max(ProbablisticScoreAlpha, ProbablisticScoreBeta);
 
         [Browsable(false)]
-        public bool IsCrossLinked => Type == CrossLinkType.CrossLinked || Type == CrossLinkType.HomodimericCrossLinked;
+        public bool IsCrossLinked => Type == CrossLinkType.CrossLinked || Type == CrossLinkType.CrossLinkedPlusDeadEnd;
 
         [Browsable(false)]
         [ReadOnly(true)]

@@ -7,9 +7,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
-using ObriRia.DataModel;
 using HXApp.Core;
-using ObriRia.UI.Events;
 using ObriRia.UI.Controls;
 
 namespace HXApp.Modules.Results.Views

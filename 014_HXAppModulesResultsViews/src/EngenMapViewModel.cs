@@ -87,7 +87,7 @@ namespace HXApp.Modules.Results.Views
             _canHideFlags = true;
             _canChangeOneMinusP = true;
 
-            _resultMeasurementType = ResultDeuterationMeasurementType.CorrectedFinalExchange;
+            _resultMeasurementType = ResultDeuterationMeasurementType.PercentCorrectedFinalDeuteration;
             _selectedAssessmentFlagTypes = new List<AssessmentFlagImpact>
             {
                 AssessmentFlagImpact.Major,
@@ -584,22 +584,22 @@ namespace HXApp.Modules.Results.Views
         {
             switch (SelectedResultMeasurementType)
             {
-                case ResultDeuterationMeasurementType.CorrectedAverage:
+                case ResultDeuterationMeasurementType.PercentCorrectedDeuteration:
                     return "% Corrected Deuteration";
 
-                case ResultDeuterationMeasurementType.MeasuredAverage:
+                case ResultDeuterationMeasurementType.MeasuredDeuteration:
                     return "Measured Deuteration";
 
-                case ResultDeuterationMeasurementType.CorrectedRescuedAverage:
+                case ResultDeuterationMeasurementType.PercentCorrectedRescuedDeuteration:
                     return "% Corrected Rescued Deuteration";
 
-                case ResultDeuterationMeasurementType.RescuedAverage:
+                case ResultDeuterationMeasurementType.RescuedDeuteration:
                     return "Rescued Deuteration";
 
-                case ResultDeuterationMeasurementType.CorrectedFinalExchange:
+                case ResultDeuterationMeasurementType.PercentCorrectedFinalDeuteration:
                     return "% Corrected Final Deuteration";
 
-                case ResultDeuterationMeasurementType.RescuedFinalExchange:
+                case ResultDeuterationMeasurementType.FinalDeuteration:
                     return "Rescued Final Deuteration";
 
                 default:

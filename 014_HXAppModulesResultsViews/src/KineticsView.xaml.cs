@@ -327,7 +327,7 @@ namespace HXApp.Modules.Results.Views
 			// drawn.
 			foreach (var type in ViewModel.SelectedResultMeasurementTypes)
 			{
-				if (type == ResultDeuterationMeasurementType.CorrectedDeuteration || type == ResultDeuterationMeasurementType.CorrectedDeuterationCorrectedMaximum)
+				if (type == ResultDeuterationMeasurementType.MeasuredDeuteration || type == ResultDeuterationMeasurementType.PercentCorrectedDeuteration)
 				{
 					if (ControlResults != null && ControlResults.Any())
 					{
@@ -336,7 +336,7 @@ namespace HXApp.Modules.Results.Views
 					RenderKineticsResults(TargetResults, (Brush) Resources["TargetColor"], (Brush) Resources["TargetDarkColor"], type);
 				}
 
-				if (type == ResultDeuterationMeasurementType.RescuedCorrectedDeuteration || type == ResultDeuterationMeasurementType.RescuedCorrectedDeuterationCorrectedMaximum)
+				if (type == ResultDeuterationMeasurementType.RescuedDeuteration || type == ResultDeuterationMeasurementType.PercentCorrectedRescuedDeuteration)
 				{
 					if (ControlResults != null && ControlResults.Any())
 					{
@@ -345,7 +345,7 @@ namespace HXApp.Modules.Results.Views
 					RenderKineticsResults(TargetResults, (Brush) Resources["RescuedTargetColor"], (Brush) Resources["RescuedTargetDarkColor"], type);
 				}
 
-				if (type == ResultDeuterationMeasurementType.FinalCorrectedDeuteration || type == ResultDeuterationMeasurementType.FinalCorrectedDeuterationCorrectedMaximum)
+				if (type == ResultDeuterationMeasurementType.FinalDeuteration || type == ResultDeuterationMeasurementType.PercentCorrectedFinalDeuteration)
 				{
 					if (ControlResults != null && ControlResults.Any())
 					{
@@ -363,9 +363,9 @@ namespace HXApp.Modules.Results.Views
 			// reaches 100. Otherwise it reaches the exchangeable hydrogen count of the first
 			// target result.
 			double yMax = 100;
-			if (!ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.CorrectedDeuterationCorrectedMaximum) &&
-			!ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.RescuedCorrectedDeuterationCorrectedMaximum) &&
-			!ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.FinalCorrectedDeuterationCorrectedMaximum))
+			if (!ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.PercentCorrectedDeuteration) &&
+			!ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.PercentCorrectedRescuedDeuteration) &&
+			!ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.PercentCorrectedFinalDeuteration))
 			{
 				yMax = TargetResults.First().NumExchangeableHydrogens;
 			}
@@ -447,9 +447,9 @@ namespace HXApp.Modules.Results.Views
 			{
 				return "% Corrected Deuteration";
 			}
-			if (ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.CorrectedDeuterationCorrectedMaximum) ||
-				ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.RescuedCorrectedDeuterationCorrectedMaximum) ||
-				ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.FinalCorrectedDeuterationCorrectedMaximum))
+			if (ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.PercentCorrectedDeuteration) ||
+				ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.PercentCorrectedRescuedDeuteration) ||
+				ViewModel.SelectedResultMeasurementTypes.Contains(ResultDeuterationMeasurementType.PercentCorrectedFinalDeuteration))
 			{
 				return "% Corrected Deuteration";
 			}

@@ -18,7 +18,7 @@ namespace HXApp.Modules.Results.Views
         public KineticsViewModel()
         {
             _xicMode = XICMode.Modelled;
-            _resultMeasurementTypes = new List<ResultDeuterationMeasurementType>() { ResultDeuterationMeasurementType.Microscopic };
+            _resultMeasurementTypes = new List<ResultDeuterationMeasurementType>() { ResultDeuterationMeasurementType.MeasuredDeuteration };
             _resultMeasurementTypeValues = _resultMeasurementTypes.First().ToString();
             _proteinStates = new List<ProteinState>();
             _labelings = new List<Labeling>();
@@ -320,7 +320,7 @@ namespace HXApp.Modules.Results.Views
                     foreach (string measurementType in values)
                     {
                         // Enum.TryParse is case-sensitive here and does not trim whitespace. For
-                        // example, "Microscopic, Final" yields only Microscopic, because " Final"
+                        // example, "MeasuredDeuteration, FinalDeuteration" yields only MeasuredDeuteration, because " FinalDeuteration"
                         // has a leading space.
                         if (Enum.TryParse(measurementType, out ResultDeuterationMeasurementType type))
                         {

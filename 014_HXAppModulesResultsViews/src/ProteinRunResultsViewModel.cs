@@ -53,8 +53,8 @@ namespace HXApp.Modules.Results.Views
 
                     // Any warning or error flag on any run or deuteration result excludes the
                     // whole peptide.
-                    bool noRunFlags = !runResults.SelectMany(rr => rr.AssessmentFlags).Any(flag => flag.Impact == AssessmentFlagImpact.Warning || flag.Impact == AssessmentFlagImpact.Error);
-                    bool noDeutFlags = !deuterationResults.SelectMany(rr => rr.AssessmentFlags).Any(flag => flag.Impact == AssessmentFlagImpact.Warning || flag.Impact == AssessmentFlagImpact.Error);
+                    bool noRunFlags = !runResults.SelectMany(rr => rr.AssessmentFlags).Any(flag => flag.Impact == AssessmentFlagImpact.Major || flag.Impact == AssessmentFlagImpact.Critical);
+                    bool noDeutFlags = !deuterationResults.SelectMany(rr => rr.AssessmentFlags).Any(flag => flag.Impact == AssessmentFlagImpact.Major || flag.Impact == AssessmentFlagImpact.Critical);
 
                     // Only create a result if it makes it to the uptake table
                     if (noRunFlags && noDeutFlags)

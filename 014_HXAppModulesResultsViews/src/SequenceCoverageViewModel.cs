@@ -871,7 +871,7 @@ namespace HXApp.Modules.Results.Views
                     return "Rescued Deuteration";
                 case ResultDeuterationMeasurementType.PercentCorrectedFinalDeuteration:
                     return "% Corrected Final Deuteration";
-                case ResultDeuterationMeasurementType.RescuedFinalDeuteration:
+                case ResultDeuterationMeasurementType.FinalDeuteration:
                     return "Rescued Final Deuteration";
                 default:
                     return "% Corrected Deuteration";
@@ -943,7 +943,7 @@ namespace HXApp.Modules.Results.Views
             var stringBuilder1 = new StringBuilder();
             var stringBuilder2 = new StringBuilder();
 
-            stringBuilder1.AppendLine($"set_color defaultColor=[{vm.Color.R:F3}, {vm.Color.G:F3}, {vm.Color.B:F3}]");
+            stringBuilder1.AppendLine($"set_color defaultColor=[{vm.Color.R / 255f:F3}, {vm.Color.G / 255f:F3}, {vm.Color.B / 255f:F3}]");
             stringBuilder1.AppendLine("color defaultColor, all");
 
             // Residues with the same RGB share one named PyMOL colour (c0, c1, …), so the script

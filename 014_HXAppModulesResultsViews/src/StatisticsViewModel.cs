@@ -68,7 +68,7 @@ namespace HXApp.Modules.Results.Views {
             _proteinStates = new List<ProteinState>();
             _labelings = new List<Labeling>();
             _ttestResults = new List<TwoStateDeuterationComparisonResult>();
-            _resultMeasurementType = ResultDeuterationMeasurementType.Centroid;
+            _resultMeasurementType = ResultDeuterationMeasurementType.MeasuredDeuteration;
         }
 
         public Result Result { get; private set; }

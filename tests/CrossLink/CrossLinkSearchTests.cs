@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
@@ -15,6 +16,7 @@ using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
 using Proteowizard.SelvaTor.DataProvider;
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing.Steps;
 using SelvaTor.Tests.CL;
@@ -29,7 +31,7 @@ namespace SelvaTor.Tests.CrossLink
     /// </summary>
     public class CrossLinkSearchFixture : IDisposable
     {
-        public const string Alpha = "LVNEVTEFAKTR", Beta = "SLHTLFGDKLR";
+        public const string Alpha = "LVNEVTEFAKTR", Beta = "SLHTLFGDKLR", DecoyBeta = "QKLDGFLTHLK";
         public const string Fasta = ">PA protein A\nGSGRLVNEVTEFAKTRWYEDHR\n>PB protein B\nAGGKSLHTLFGDKLRQNPYEAGR\n";
         public const double Linker = 138.0680796;
         private const double Proton = 1.00727646688, Water = 18.0105646837, Neutron = 1.0033548;
@@ -51,7 +53,8 @@ namespace SelvaTor.Tests.CrossLink
             Experiment.CrossLinker = Dss();
             var path = Path.Combine(Experiment.DataLocation, "run1.mzML");
             WriteRun(path);
-            new Run("run1.mzML", path, new ProteinState("Apo"), new RunGroup("G1", 1), Experiment, new PwizDataProvider());
+            new Run("run1.mzML", path, new ProteinState("Apo"), new RunGroup("G1", 1), Experiment, new PwizDataProvider())
+                .Sample.MS2FragmentationMethods = new[] { FragmentationMethod.Cid };
 
             var container = new CompositionContainer(new TypeCatalog(
                 typeof(CrossLinkSearchRoutine), typeof(CrossLinkRoutineParameters), typeof(AccurateMassSelector), typeof(ElutionTimeSelector),
@@ -63,10 +66,12 @@ namespace SelvaTor.Tests.CrossLink
             container.ComposeExportedValue<IServiceLocator>(new MefServiceLocatorAdapter(container));
             Routine = (CrossLinkSearchRoutine)container.GetExportedValues<IProcessingRoutine>().Single();
             Routine.EventAggregator = container.GetExportedValue<IEventAggregator>();
+            Routine.EventAggregator.GetEvent<SelvaTor.Core.Events.OutputEvent>().Subscribe(Log.Add);
 
             Result = Routine.Search(new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true }, Experiment, "search");
         }
 
+        public static System.Collections.Generic.List<string> Log = new System.Collections.Generic.List<string>();
         public string Directory { get; }
         public Experiment Experiment { get; }
         public CrossLinkSearchRoutine Routine { get; }
@@ -122,6 +127,16 @@ namespace SelvaTor.Tests.CrossLink
                     spectra.Add(("scan=" + (spectra.Count + 1), 2, t * 60, true, mz, 3, peaks.Select(p => p.Item1).ToArray(), peaks.Select(p => p.Item2).ToArray()));
                 }
             }
+            // A weaker spectrum explained in part by the target alpha linked to QKLDGFLTHLK, a
+            // peptide of protein B's decoy, gives the FDR its decoy match.
+            var decoyMz = (Mass(Alpha) + Mass(DecoyBeta) + Linker + 3 * Proton) / 3;
+            var decoyPeaks = Fragments(Alpha, DecoyBeta).Concat(Fragments(DecoyBeta, Alpha)).Where((m, k) => k % 3 == 0)
+                .Concat(Enumerable.Range(0, 40).Select(k => 187.1 + 41.9 * k)).OrderBy(m => m).ToArray();
+            spectra.Add(("scan=" + (spectra.Count + 1), 2, 11.0 * 60, true, decoyMz, 3, decoyPeaks, decoyPeaks.Select(m => 300.0).ToArray()));
+            // A noise spectrum of a light precursor widens the run's precursor mass range, as the
+            // linear peptides of a real run do.
+            var noise = Enumerable.Range(0, 30).Select(k => 150.7 + 29.3 * k).ToArray();
+            spectra.Add(("scan=" + (spectra.Count + 1), 2, 11.5 * 60, true, 500.27, 2, noise, noise.Select(m => 100.0).ToArray()));
             MzMLWriter.Write(path, spectra.ToArray(), new (string, double[], double[])[0]);
         }
 

@@ -96,7 +96,7 @@ namespace CrossLink.Core.Domain
 
         public Result()
         {
-            StudioVersionAndTimeStamp = "v" + Assembly.GetEntryAssembly().GetName().Version.ToString() + " " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss");
+            StudioVersionAndTimeStamp = "v" + (Assembly.GetEntryAssembly() ?? typeof(Result).Assembly).GetName().Version.ToString() + " " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss");
             RunResults = new List<RunResult>();
             UniqueProteins = new List<UniqueProtein>();
             UniquePeptidePairs = new List<RunResultGroup>();
@@ -113,7 +113,7 @@ namespace CrossLink.Core.Domain
         /// </summary>
         public Result(Result shallowCopied, string name)
         {
-            StudioVersionAndTimeStamp = "v" + Assembly.GetEntryAssembly().GetName().Version.ToString() + " " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss");
+            StudioVersionAndTimeStamp = "v" + (Assembly.GetEntryAssembly() ?? typeof(Result).Assembly).GetName().Version.ToString() + " " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss");
             Name = name;
             RunResults = shallowCopied.RunResults.ToList();
             Experiment = shallowCopied.Experiment;

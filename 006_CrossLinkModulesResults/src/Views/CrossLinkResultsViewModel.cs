@@ -30,10 +30,10 @@ namespace CrossLink.Modules.Results.Views
 				var resultWrapper = new CrossLinkResultWrapper(runResult);
 
                 //If it was not assigned, we don't show it
-			    if (resultWrapper.Type == CrossLinkType.NA)
+			    if (resultWrapper.Type == CrossLinkType.Free)
 			        continue;
 
-				// Only Assigned, Ambiguous and other non-NA types reach the list.
+				// Every type but Free reaches the list.
 				_crossLinkResults.Add(resultWrapper);
 			}
         }

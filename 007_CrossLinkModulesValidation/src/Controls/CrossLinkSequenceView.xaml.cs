@@ -1,5 +1,4 @@
 using CrossLink.Core.Domain;
-using CrossLink.Modules.Validation.Wrappers;
 using ObriRia.Core.Domain;
 using ObriRia.UI.Controls.Helpers;
 using System;
@@ -174,20 +173,20 @@ namespace CrossLink.Modules.Validation.Controls
             // Rows that do not apply to the current link type get zero margin, so they take no
             // extra space. The -3 bottom and top margins on the inner rows pull them closer to the
             // linked rows next to them.
-            alphaBackwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, margin, margin, -3) : new Thickness(0);
-            alphaBackwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore || linkType == CrossLinkType.SelfLinked || linkType == CrossLinkType.CrossLinkNH ? new Thickness(margin, margin, margin, smallMargin) : new Thickness(0);
+            alphaBackwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, margin, margin, -3) : new Thickness(0);
+            alphaBackwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked || linkType == CrossLinkType.SelfLinked || linkType == CrossLinkType.DeadEnd ? new Thickness(margin, margin, margin, smallMargin) : new Thickness(0);
             alphaBackwardFragmentsStackPanel.Margin = new Thickness(margin, smallMargin, margin, smallMargin);
             alphaSequenceStackPanel.Margin = new Thickness(margin, 0, margin, 0);
             alphaForwardFragmentsStackPanel.Margin = new Thickness(margin, smallMargin, margin, smallMargin);
-            alphaForwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore || linkType == CrossLinkType.SelfLinked || linkType == CrossLinkType.CrossLinkNH ? new Thickness(margin, smallMargin, margin, margin) : new Thickness(0); ;
-            alphaForwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, -3, margin, margin) : new Thickness(0);
-            betaBackwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, margin, margin, -3) : new Thickness(0);
-            betaBackwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, margin, margin, smallMargin) : new Thickness(0);
-            betaBackwardFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, smallMargin, margin, smallMargin) : new Thickness(0);
-            betaSequenceStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, 0, margin, 0) : new Thickness(0);
-            betaForwardFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, smallMargin, margin, smallMargin) : new Thickness(0);
-            betaForwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, smallMargin, margin, margin) : new Thickness(0);
-            betaForwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.InnerLinkBack || linkType == CrossLinkType.InnerLinkFore ? new Thickness(margin, -3, margin, margin) : new Thickness(0);
+            alphaForwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked || linkType == CrossLinkType.SelfLinked || linkType == CrossLinkType.DeadEnd ? new Thickness(margin, smallMargin, margin, margin) : new Thickness(0); ;
+            alphaForwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, -3, margin, margin) : new Thickness(0);
+            betaBackwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, margin, margin, -3) : new Thickness(0);
+            betaBackwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, margin, margin, smallMargin) : new Thickness(0);
+            betaBackwardFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, smallMargin, margin, smallMargin) : new Thickness(0);
+            betaSequenceStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, 0, margin, 0) : new Thickness(0);
+            betaForwardFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, smallMargin, margin, smallMargin) : new Thickness(0);
+            betaForwardLinkedFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, smallMargin, margin, margin) : new Thickness(0);
+            betaForwardInnerFragmentsStackPanel.Margin = linkType == CrossLinkType.CrossLinkedPlusDeadEnd || linkType == CrossLinkType.CrossLinked ? new Thickness(margin, -3, margin, margin) : new Thickness(0);
 
             var alphaColor = (SolidColorBrush)Application.Current.Resources["XLAlphaColorBrush"];
             var betaColor = (SolidColorBrush)Application.Current.Resources["XLBetaColorBrush"];
@@ -246,7 +245,7 @@ namespace CrossLink.Modules.Validation.Controls
                     var isSupported = supportingFragments.Contains(fragment);
                     var endBrush = unsupportedColor;
                     if (isSupported) endBrush = alphaColor;
-                    if (fragment.Type == CrossLinkType.Unknown)
+                    if (fragment.Type == CrossLinkType.Free)
                     {
                         // A forward ion numbered n ends after residue n, so it matches index i = n
                         // - 1. For example, forward ion 3 is marked at i = 2.
@@ -270,7 +269,7 @@ namespace CrossLink.Modules.Validation.Controls
                             DrawBackwardFragmentLines(fragment, alphaBackwardLinkedFragmentFrame, endBrush);
                         }
                     }
-                    else if (fragment.Type == CrossLinkType.InnerLinkFore || fragment.Type == CrossLinkType.InnerLinkBack)
+                    else if (fragment.Type == CrossLinkType.CrossLinked || fragment.Type == CrossLinkType.CrossLinkedPlusDeadEnd)
                     {
                         // When beta is the parent ion, this is an alpha fragment carrying the
                         // whole beta chain, and it goes in the linked row. When neither side is
@@ -294,7 +293,7 @@ namespace CrossLink.Modules.Validation.Controls
                             DrawBackwardFragmentLines(fragment, alphaBackwardInnerFragmentFrame, isSupported ? innerColor : unsupportedColor);
                         }
                     }
-                    else if (fragment.Type == CrossLinkType.CrossLinkNH || fragment.Type == CrossLinkType.CrossLinkOH)
+                    else if (fragment.Type == CrossLinkType.DeadEnd || fragment.Type == CrossLinkType.CleavedCrossLink)
                     {
                         if (!alphaForwardLinkedFragmentFrame.Children.OfType<Line>().Any() && fragment.AlphaFragment != null && fragment.AlphaFragment.IsForwardIon && fragment.AlphaFragment.Number == i + 1)
                         {
@@ -327,7 +326,7 @@ namespace CrossLink.Modules.Validation.Controls
             }
 
             // Update Beta Peptide
-            if (peptide.Type == CrossLinkType.InnerLinkBack || peptide.Type == CrossLinkType.InnerLinkFore)
+            if (peptide.Type == CrossLinkType.CrossLinkedPlusDeadEnd || peptide.Type == CrossLinkType.CrossLinked)
             {
                 for (int i = 0; i < betaPeptide.Sequence.Length; i++)
                 {
@@ -367,7 +366,7 @@ namespace CrossLink.Modules.Validation.Controls
                         var isSupported = supportingFragments.Contains(fragment);
                         var endBrush = unsupportedColor;
                         if (isSupported) endBrush = betaColor;
-                        if (fragment.Type == CrossLinkType.Unknown)
+                        if (fragment.Type == CrossLinkType.Free)
                         {
                             if (!betaForwardFragmentFrame.Children.OfType<Line>().Any() && fragment.BetaFragment != null && fragment.BetaFragment.IsForwardIon && fragment.BetaFragment.Number == i + 1)
                             {
@@ -378,7 +377,7 @@ namespace CrossLink.Modules.Validation.Controls
                                 DrawBackwardFragmentLines(fragment, betaBackwardFragmentFrame, endBrush);
                             }
                         }
-                        else if (fragment.Type == CrossLinkType.InnerLinkFore || fragment.Type == CrossLinkType.InnerLinkBack)
+                        else if (fragment.Type == CrossLinkType.CrossLinked || fragment.Type == CrossLinkType.CrossLinkedPlusDeadEnd)
                         {
                             // This mirrors the alpha case: a beta fragment carrying the whole
                             // alpha parent goes in the linked row.
@@ -399,7 +398,7 @@ namespace CrossLink.Modules.Validation.Controls
                                 DrawBackwardFragmentLines(fragment, betaBackwardInnerFragmentFrame, isSupported ? innerColor : unsupportedColor);
                             }
                         }
-                        else if (fragment.Type == CrossLinkType.CrossLinkNH || fragment.Type == CrossLinkType.CrossLinkOH)
+                        else if (fragment.Type == CrossLinkType.DeadEnd || fragment.Type == CrossLinkType.CleavedCrossLink)
                         {
                             if (!betaForwardLinkedFragmentFrame.Children.OfType<Line>().Any() && fragment.BetaFragment != null && fragment.BetaFragment.IsForwardIon && fragment.BetaFragment.Number == i + 1)
                             {
@@ -547,6 +546,7 @@ namespace CrossLink.Modules.Validation.Controls
                     case ".gif":
                         ImageHelper.SaveAsGif(bmp, stream);
                         break;
+                    case ".jpg":
                     case ".jpeg":
                         ImageHelper.SaveAsJpeg(bmp, stream);
                         break;

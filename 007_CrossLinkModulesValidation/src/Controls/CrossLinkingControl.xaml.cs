@@ -345,7 +345,7 @@ namespace CrossLink.Modules.Validation.Controls
                     var annotationColor = Color.FromArgb(Math.Min((byte)50, parentSeriesColor.A), parentSeriesColor.R, parentSeriesColor.G, parentSeriesColor.B);
                     // Half-width in m/z of each theoretical bar. It is the same for every peak and
                     // narrows as charge rises, unless the real mass tolerance is used instead.
-                    double width = 0.1 / ((_runResult.RunResult.LinkedPeptide.Charge / 3) + 1);
+                    double width = 0.1 / ((_runResult.RunResult.LinkedPeptide.Charge / 3d) + 1);
                     // Only isotopes above the 1% intensity cutoff are drawn. Every returned
                     // isotope still feeds the cumulative curve, even one skipped for a
                     // non-positive m/z or intensity.
@@ -386,7 +386,7 @@ namespace CrossLink.Modules.Validation.Controls
                 {
                     var conflictColor = (Color)Application.Current.Resources["XLConflictColor"];
                     var annotationColor = Color.FromArgb(Math.Min((byte)50, conflictColor.A), conflictColor.R, conflictColor.G, conflictColor.B);
-                    double width = 0.1 / ((_runResult.RunResult.LinkedPeptide.Charge / 3) + 1);
+                    double width = 0.1 / ((_runResult.RunResult.LinkedPeptide.Charge / 3d) + 1);
                     foreach (var item in _runResult.ComparisonPartner.RunResult.LinkedPeptide.TheoreticalIsotopicProfile.Peaks)
                     {
                         if (item.MZ > 0 && item.Intensity > 0)
@@ -414,7 +414,7 @@ namespace CrossLink.Modules.Validation.Controls
             // start of this method are kept.
             if(_resultHasChanged)
             {                
-                parentSpectrum.GraphControl.Series.VisibleXRange = new DataRange(_runResult.RunResult.CachedParentSpectrum?.MZValues.Min() ?? 0, _runResult.RunResult.CachedParentSpectrum?.MZValues.Max() ?? 0);
+                parentSpectrum.GraphControl.Series.VisibleXRange = new DataRange(_runResult.RunResult.CachedParentSpectrum?.XValues.Min() ?? 0, _runResult.RunResult.CachedParentSpectrum?.XValues.Max() ?? 0);
                 parentSpectrum.GraphControl.Series.VisibleYRange = new DataRange(0, intensityMax * 1.1);
             }
             else
@@ -599,7 +599,7 @@ namespace CrossLink.Modules.Validation.Controls
                     // fragments collapsed for that test.
                     foreach (var item in _runResult.RunResult.CachedFragmentMonoisotopicPeaks.Keys)
                     {
-                        if (!item.EvaluateForSite(_runResult.BestCrossLinkSite.Site, collapseInternalFragments: true))
+                        if (!item.EvaluateForSite(_runResult.BestCrossLinkSite.Site))
                         {
                             frags.Add(item, _runResult.RunResult.CachedFragmentMonoisotopicPeaks[item]);
                         }
@@ -634,7 +634,7 @@ namespace CrossLink.Modules.Validation.Controls
                     var frags = new Dictionary<CrossLinkFragment, MSPeak>();
                     foreach (var item in _runResult.RunResult.CachedFragmentMonoisotopicPeaks.Keys)
                     {
-                        if (item.EvaluateForSite(_runResult.BestCrossLinkSite.Site, collapseInternalFragments: true))
+                        if (item.EvaluateForSite(_runResult.BestCrossLinkSite.Site))
                         {
                             frags.Add(item, _runResult.RunResult.CachedFragmentMonoisotopicPeaks[item]);
                         }
@@ -688,7 +688,7 @@ namespace CrossLink.Modules.Validation.Controls
                     {
                         innerColor = Color.FromArgb((byte)(innerColor.A * 0.5), innerColor.R, innerColor.G, innerColor.B);
                     }
-                    else if (item.Type == CrossLinkType.InternalAlphaBeta || item.Type == CrossLinkType.InternalAlphaAlpha)
+                    else if (item.IsInner)
                     {
                         if (item.AlphaFragment.Type != ModificationType.CLReporter && item.BetaFragment.Type != ModificationType.CLReporter)
                         {
@@ -772,7 +772,7 @@ namespace CrossLink.Modules.Validation.Controls
         {
             if (_runResult != null)
             {
-                _runResult.DecisionStatus = RunResultDecisionStatus.Undetermined;
+                _runResult.DecisionStatus = RunResultDecisionStatus.Unknown;
             }
         }
 
@@ -832,8 +832,8 @@ namespace CrossLink.Modules.Validation.Controls
             double startX = theoreticalPeaks.First().MZ - marginLow;
             double endX = theoreticalPeaks.Last().MZ + marginHigh;
             var pointsToAdd = new List<XYPoint>();
-            int startIndex = data.XValues.BinarySearch(startX, NotFoundSearchOption.Next);
-            int endIndex = data.XValues.BinarySearch(endX, NotFoundSearchOption.Previous);
+            int startIndex = data.XValues.BinarySearch(startX, NotFoundSearchOption.NextHigherScanOrValueToRight);
+            int endIndex = data.XValues.BinarySearch(endX, NotFoundSearchOption.PreviousLowerScanOrValueToLeft);
             double max = 0;
             // Zero-intensity points at both window ends pin the line plot to the baseline, even
             // when the raw data has no points there.
@@ -868,7 +868,7 @@ namespace CrossLink.Modules.Validation.Controls
             var scaleFactor = initalMax / (realPeaks.Any() ? theoreticalPeaks.First().Intensity : theoreticalPeaks.Max(item => item.Intensity));
             // Same charge-dependent half-width as in the parent spectrum, replaced by half the
             // fragment tolerance when real tolerance is enabled.
-            double width = 0.1 / ((_runResult.RunResult.LinkedPeptide.Charge / 3) + 1);
+            double width = 0.1 / ((_runResult.RunResult.LinkedPeptide.Charge / 3d) + 1);
             double yMax = 0, xMax = 0;
             foreach (var item in realPeaks)
             {

@@ -67,7 +67,7 @@ namespace CrossLink.Modules.Validation.Views
 			}
 
             // Only accepted hits are drawn. Decoy status is not checked here.
-            var accRRs = this.ViewModel.Result.RunResults.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Accept); 
+            var accRRs = this.ViewModel.Result.RunResults.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Accepted); 
             AddPoints(accRRs, Colors.CornflowerBlue); 
         }
 

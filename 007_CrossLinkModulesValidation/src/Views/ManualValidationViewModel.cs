@@ -99,6 +99,7 @@ namespace CrossLink.Modules.Validation.Views
 			ScoreDistribution = new DelegateCommand(OnScoreDistribution);
 			RTCorrelationPlot = new DelegateCommand(OnRTCorrelation);
 			MassAccuracyPlot = new DelegateCommand(OnMassAccuracy);
+			IdentificationDensityPlot = new DelegateCommand(OnIdentificationDensity);
 
 			MolecularViewerController = new DelegateCommand(OnMolecularViewerController);
 
@@ -125,6 +126,7 @@ namespace CrossLink.Modules.Validation.Views
 		public DelegateCommand RTCorrelationPlot { get; set; }
 		public DelegateCommand MolecularViewerController { get; set; }
 		public DelegateCommand MassAccuracyPlot { get; set; }
+		public DelegateCommand IdentificationDensityPlot { get; set; }
 
 		public DelegateCommand ReprocessAll { get; set; }
 
@@ -402,6 +404,11 @@ namespace CrossLink.Modules.Validation.Views
 			massaccplot.Show();
 		}
 
+		private void OnIdentificationDensity()
+		{
+			new IdentificationDensityControlView(new IdentificationDensityControlVM(_result)).Show();
+		}
+
 		private void OnMolecularViewerController()
 		{
 			var pdbs = string.Join(";", _result.Experiment.Proteins.Select(item => item.PDBFilePath).Distinct());
@@ -522,10 +529,10 @@ namespace CrossLink.Modules.Validation.Views
 			}
 			Task t = new Task(() => {
 				var alphaPeptide = SelectedRunResult.RunResult.LinkedPeptide.AlphaPeptide;
-				// For types other than inter- and intra-protein, the beta site is measured against
+				// For types other than the two-peptide cross-links, the beta site is measured against
 				// the alpha peptide.
 				var betaPeptide = alphaPeptide;
-				if ((SelectedRunResult.RunResult.LinkedPeptide.Type == CrossLinkType.InterProtein) || (SelectedRunResult.RunResult.LinkedPeptide.Type == CrossLinkType.IntraProtein)) {
+				if ((SelectedRunResult.RunResult.LinkedPeptide.Type == CrossLinkType.CrossLinked) || (SelectedRunResult.RunResult.LinkedPeptide.Type == CrossLinkType.CrossLinkedPlusDeadEnd)) {
 					betaPeptide = SelectedRunResult.RunResult.LinkedPeptide.BetaPeptide;
 				}
 				var aChain = string.IsNullOrEmpty(alphaPeptide.Protein.PDBStructureReference) ? "all" : alphaPeptide.Protein.PDBStructureReference;

@@ -77,24 +77,24 @@ namespace CrossLink.Modules.Validation.Views
             // Series order sets the drawing order: accepted first, then decoys, then rejected on
             // top. Decoys are their own group whatever their decision status, so no hit lands in
             // two series.
-            this.AddPointsToPPMPlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Accept),
+            this.AddPointsToPPMPlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Accepted),
                                     ((SolidColorBrush)this.Resources["AcceptedColor"]).Color);
             
             this.AddPointsToPPMPlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == true),
                                    ((SolidColorBrush)this.Resources["DecoyColor"]).Color);
 
-            this.AddPointsToPPMPlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Reject),
+            this.AddPointsToPPMPlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Rejected),
                                     ((SolidColorBrush)this.Resources["RejectedColor"]).Color);
 
             // The score plot uses the same three groups and colours in the same order, so the two
             // plots match.
-            this.AddPointsToPPMScorePlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Accept),
+            this.AddPointsToPPMScorePlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Accepted),
                                          ((SolidColorBrush)this.Resources["AcceptedColor"]).Color);
 
             this.AddPointsToPPMScorePlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == true),
                                          ((SolidColorBrush)this.Resources["DecoyColor"]).Color);
 
-            this.AddPointsToPPMScorePlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Reject),
+            this.AddPointsToPPMScorePlot(this.ViewModel.Result.RunResults.Where(rr => rr.Decoy == false && rr.DecisionStatus == RunResultDecisionStatus.Rejected),
                                          ((SolidColorBrush)this.Resources["RejectedColor"]).Color);
             
         }

@@ -12,7 +12,6 @@ using CrossLink.Modules.Validation.Controls;
 using CrossLink.Modules.Validation.Controls.RetentionTimeNormalizationControl;
 using CrossLink.Processing.Steps;
 using MassSpecGraph.Series;
-using MassSpecGraph.Series.Math;
 using MassSpecGraph.Series.Visualization;
 using SelvaTor.Core.Extensions;
 using Microsoft.Practices.Prism.Mvvm;
@@ -100,7 +99,7 @@ namespace CrossLink.Modules.Validation.Views
                 Color fieldColor = Color.FromRgb((byte)r.Next(0, 250), (byte)r.Next(0, 245), (byte)r.Next(0, 240));
                 // Every group gets a legend entry, but only its accepted hits are plotted, so a
                 // group with no accepted hits shows in the legend with no points.
-                var series1 = this.CreateRTCorrelationSeries(rrs.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Accept), fieldColor);
+                var series1 = this.CreateRTCorrelationSeries(rrs.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Accepted), fieldColor);
                 ViewModel.LegendItems.Add(NewLegendEntry(new SolidColorBrush(fieldColor), field.Key));
                 this.rtCorrelation.GraphControl.Series.Add(series1);
             }
@@ -166,12 +165,12 @@ namespace CrossLink.Modules.Validation.Views
         /// </summary>
         public static string ConvertType(CrossLinkType type) {
             switch (type) {
-                case CrossLinkType.CleavedCrosslink: return "Cleaved XL";
-                case CrossLinkType.Crosslink: return "Crosslink";
-                case CrossLinkType.MonoLink: return "Mono-Link";
-                case CrossLinkType.LoopLink: return "Loop-Link";
-                case CrossLinkType.FreePeptide: return "Free Pep.";
-                case CrossLinkType.HybridMono: return "XL + Mono";
+                case CrossLinkType.CleavedCrossLink: return "Cleaved XL";
+                case CrossLinkType.CrossLinked: return "Crosslink";
+                case CrossLinkType.DeadEnd: return "Mono-Link";
+                case CrossLinkType.SelfLinked: return "Loop-Link";
+                case CrossLinkType.Free: return "Free Pep.";
+                case CrossLinkType.CrossLinkedPlusDeadEnd: return "XL + Mono";
                 default: return "";
             }
         }

@@ -87,7 +87,7 @@ namespace CrossLink.Modules.Validation.Views
                 var runResults = _filteredRunResults.ToList();
                 if (!ViewFreePeptide)
                 {
-                    runResults = runResults.Where(x => (x.RunResult.LinkedPeptide.Type != CrossLinkType.FreePeptide)).ToList();
+                    runResults = runResults.Where(x => (x.RunResult.LinkedPeptide.Type != CrossLinkType.Free)).ToList();
                 }
                 if (!ShowHeteroTypes)
                 {
@@ -103,15 +103,15 @@ namespace CrossLink.Modules.Validation.Views
                 {
                     // Intra links here are cross-links that are not inter-protein; mono, loop and
                     // free peptides pass this filter.
-                    runResults = runResults.Where(x => ((x.RunResult.InterProteinStatus) || (x.RunResult.LinkedPeptide.Type != CrossLinkType.CrossLink))).ToList();
+                    runResults = runResults.Where(x => ((x.RunResult.InterProteinStatus) || (x.RunResult.LinkedPeptide.Type != CrossLinkType.CrossLinked))).ToList();
                 }
                 if (!ShowMonoLinks)
                 {
-                    runResults = runResults.Where(x => (!(x.RunResult.LinkedPeptide.Type == CrossLinkType.MonoLink))).ToList();
+                    runResults = runResults.Where(x => (!(x.RunResult.LinkedPeptide.Type == CrossLinkType.DeadEnd))).ToList();
                 }
                 if (!ShowLoopLinks)
                 {
-                    runResults = runResults.Where(x => (!(x.RunResult.LinkedPeptide.Type == CrossLinkType.LoopLink))).ToList();
+                    runResults = runResults.Where(x => (!(x.RunResult.LinkedPeptide.Type == CrossLinkType.SelfLinked))).ToList();
                 }
                 // Only applies when the run contains labelled proteins. Rows without a beta
                 // peptide always pass; otherwise both sides must share the same labelling.

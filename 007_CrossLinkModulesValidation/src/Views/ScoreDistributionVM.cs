@@ -51,10 +51,10 @@ namespace CrossLink.Modules.Validation.Views {
             }
             
             // The indexer creates or replaces the entry instead of throwing. Spectrum matches and
-            // unique peptide pairs whose decision is still Undefined are left out of these two
+            // unique peptide pairs whose decision is still Unknown are left out of these two
             // combined levels. The later levels include every item.
-            dsdict["Spectrum Match"]= result.RunResults.Where((rr)=>rr.DecisionStatus!=RunResultDecisionStatus.Undefined).Select((x)=>(IAggregateMatch)x).ToList();
-            dsdict["UPP"]= result.UniquePeptidePairs.Where((rr)=> rr.DecisionStatus!=RunResultDecisionStatus.Undefined).Select((x)=>(IAggregateMatch)x).ToList();
+            dsdict["Spectrum Match"]= result.RunResults.Where((rr)=>rr.DecisionStatus!=RunResultDecisionStatus.Unknown).Select((x)=>(IAggregateMatch)x).ToList();
+            dsdict["UPP"]= result.UniquePeptidePairs.Where((rr)=> rr.DecisionStatus!=RunResultDecisionStatus.Unknown).Select((x)=>(IAggregateMatch)x).ToList();
             dsdict["URP"]= result.UniqueLinkedResiduePairs.Select((x)=>(IAggregateMatch)x).ToList();
             dsdict["Protein"]= result.UniqueProteins.Select((x)=>(IAggregateMatch)x).ToList();
             dsdict["Hetero-PPI"]= result.HeteroProteinInteractions.Select((x)=>(IAggregateMatch)x).ToList();

@@ -97,6 +97,18 @@ namespace ObriRia.Core.Domain
         [DataMember(Order = 19)]
         public virtual string ElementalComposition { get; set; }
 
+        /// <summary>
+        /// Scores of the peptide's MS1 signal, set by the HX routines; NaN until scored.
+        /// </summary>
+        [DataMember(Order = 20)]
+        public virtual double MS1FitPValue { get; set; } = double.NaN;
+
+        [DataMember(Order = 21)]
+        public virtual double MS1Density { get; set; } = double.NaN;
+
+        [DataMember(Order = 22)]
+        public virtual double MS1TotalIntensity { get; set; } = double.NaN;
+
         public virtual bool IsDecoy
         {
             get { return Protein != null && Protein.IsDecoy; }

@@ -1,8 +1,5 @@
 using CrossLink.Core.Domain;
-using CrossLink.Modules.Validation.Report;
 using MassSpecGraph;
-using SelvaTor.Composition.Contracts;
-using SelvaTor.UI.Controls.Chart;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows.Controls;
@@ -17,7 +14,7 @@ namespace CrossLink.Modules.Validation.Controls.RetentionTimeNormalizationContro
             Result = result;
             HueSelectors = new ObservableCollection<string>(new[] { "State", "Run", "Charge", "Type", "FDR Class" });
 
-            var rtModel = result.RTModel;
+            (double slope, double intercept, double R2) rtModel = result.RTModel;
             // A model whose slope, intercept and R² are all zero counts as absent, and RTModel
             // then stays null.
             if (rtModel.slope != 0 || rtModel.intercept != 0 || rtModel.R2 != 0)

@@ -795,7 +795,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
                     FragmentRetentionTimes = collapsedRts[rt].Distinct().ToList(),
                     ElutionWidth = elutionTimeSelector.ElutionWidth,
-                    DecisionStatus = RunResultDecisionStatus.Unknown
+                    DecisionStatus = RunResultDecisionStatus.Accepted
                 }));
             }
 
@@ -840,7 +840,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     {
                         FragmentRetentionTimes = new List<double>() { rt },
                         ElutionWidth = ets.ElutionWidth,
-                        DecisionStatus = RunResultDecisionStatus.Unknown,
+                        DecisionStatus = RunResultDecisionStatus.Accepted,
                         StartRT = rt,
                         BestFragmentRT = rt,
                         BestAlphaRT = rt,
@@ -897,7 +897,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                             FragmentRetentionTimes =
                             [times.First()],
                             ElutionWidth = ets.ElutionWidth,
-                            DecisionStatus = RunResultDecisionStatus.Unknown,
+                            DecisionStatus = RunResultDecisionStatus.Accepted,
                             StartRT =times.First()
                         };
                     }
@@ -916,7 +916,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         {
                             FragmentRetentionTimes = [rt],
                             ElutionWidth = ets.ElutionWidth,
-                            DecisionStatus = RunResultDecisionStatus.Unknown,
+                            DecisionStatus = RunResultDecisionStatus.Accepted,
                             StartRT = rt
                         };
                     }
@@ -956,7 +956,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                         RT = rt,
                         FragmentRetentionTimes = [rt],
                         ElutionWidth = elutionTimeSelector.ElutionWidth,
-                        DecisionStatus = RunResultDecisionStatus.Unknown,
+                        DecisionStatus = RunResultDecisionStatus.Accepted,
                         StartRT = rt - (elutionTimeSelector.ElutionWidth / 2),
                         BestFragmentRT = rt,
                         BestAlphaRT = rt,
@@ -1028,7 +1028,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     EndRT = collapsedRts[rt].Max() + (elutionTimeSelector.ElutionWidth / 2),
                     FragmentRetentionTimes = collapsedRts[rt].Distinct().ToList(),
                     ElutionWidth = elutionTimeSelector.ElutionWidth,
-                    DecisionStatus = RunResultDecisionStatus.Unknown
+                    DecisionStatus = RunResultDecisionStatus.Accepted
                 }));
             }
 
@@ -1381,7 +1381,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             foreach (var (rt, rrGroup) in RTGrouper(rrs, rtMatchTolerance))
             {
                 ValidatePrecursorGroup(run, msRTs, elutionTimeSelector, ms1Selector, msSmoother, msExtractor, msPeakDetector, rrGroup);
-                foreach (var rr in rrGroup.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Unknown))
+                foreach (var rr in rrGroup.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Accepted))
                 {
                     yield return rr;
                 }

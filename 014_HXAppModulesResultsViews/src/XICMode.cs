@@ -1,0 +1,10 @@
+namespace HXApp.Modules.Results.Views
+{
+    /// <summary>
+    /// How the kinetics view shows extracted ion chromatograms.
+    /// </summary>
+    public enum XICMode
+    {
+        Modelled
+    }
+}
