@@ -231,19 +231,14 @@ namespace CrossLink.Processing
             }
             OutputText($"{result.RunResults.Count} spectrum matches");
 
-            OutputText("DBG " + string.Join(";", result.RunResults.Select(r => r.DecisionStatus + "/" + r.Q + "/" + r.Score)));
             Inspector.AssessRunResults(worker, result.RunResults);
-            OutputText("DBG " + string.Join(";", result.RunResults.Select(r => r.DecisionStatus + "/" + r.Q + "/" + r.Score)));
             FDRReducer.AddQValues(worker, result.RunResults);
-            OutputText("DBG " + string.Join(";", result.RunResults.Select(r => r.DecisionStatus + "/" + r.Q + "/" + r.Score)));
             FDRReducer.Reduce(worker, result.RunResults);
-            OutputText("DBG " + string.Join(";", result.RunResults.Select(r => r.DecisionStatus + "/" + r.Q + "/" + r.Score)));
 
             if (FDRReducer is CrimpFDR crimp)
             {
                 new HierarchicalIntegrator(crimp).AggregateSpectrumMatches(worker, result, RoutineParameters.IntegrationTarget);
             }
-            OutputText("DBG " + string.Join(";", result.RunResults.Select(r => r.DecisionStatus + "/" + r.Q + "/" + r.Score)));
             return result;
         }
 

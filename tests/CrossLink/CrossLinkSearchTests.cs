@@ -6,6 +6,7 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using CrossLink.Core.Domain;
+using CrossLink.Core.Export;
 using CrossLink.Processing;
 using CrossLink.Processing.Steps;
 using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
@@ -66,12 +67,10 @@ namespace SelvaTor.Tests.CrossLink
             container.ComposeExportedValue<IServiceLocator>(new MefServiceLocatorAdapter(container));
             Routine = (CrossLinkSearchRoutine)container.GetExportedValues<IProcessingRoutine>().Single();
             Routine.EventAggregator = container.GetExportedValue<IEventAggregator>();
-            Routine.EventAggregator.GetEvent<SelvaTor.Core.Events.OutputEvent>().Subscribe(Log.Add);
 
             Result = Routine.Search(new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true }, Experiment, "search");
         }
 
-        public static System.Collections.Generic.List<string> Log = new System.Collections.Generic.List<string>();
         public string Directory { get; }
         public Experiment Experiment { get; }
         public CrossLinkSearchRoutine Routine { get; }
@@ -130,9 +129,9 @@ namespace SelvaTor.Tests.CrossLink
             // A weaker spectrum explained in part by the target alpha linked to QKLDGFLTHLK, a
             // peptide of protein B's decoy, gives the FDR its decoy match.
             var decoyMz = (Mass(Alpha) + Mass(DecoyBeta) + Linker + 3 * Proton) / 3;
-            var decoyPeaks = Fragments(Alpha, DecoyBeta).Concat(Fragments(DecoyBeta, Alpha)).Where((m, k) => k % 3 == 0)
+            var decoyPeaks = Fragments(Alpha, DecoyBeta).Where((m, k) => k % 2 == 0).Concat(Fragments(DecoyBeta, Alpha))
                 .Concat(Enumerable.Range(0, 40).Select(k => 187.1 + 41.9 * k)).OrderBy(m => m).ToArray();
-            spectra.Add(("scan=" + (spectra.Count + 1), 2, 11.0 * 60, true, decoyMz, 3, decoyPeaks, decoyPeaks.Select(m => 300.0).ToArray()));
+            spectra.Add(("scan=" + (spectra.Count + 1), 2, 10.93 * 60, true, decoyMz, 3, decoyPeaks, decoyPeaks.Select(m => 300.0).ToArray()));
             // A noise spectrum of a light precursor widens the run's precursor mass range, as the
             // linear peptides of a real run do.
             var noise = Enumerable.Range(0, 30).Select(k => 150.7 + 29.3 * k).ToArray();
@@ -172,6 +171,53 @@ namespace SelvaTor.Tests.CrossLink
             Assert.Equal((9, 8), (site.FirstSite, site.SecondSite));
             Assert.Contains(_run.Result.UniquePeptidePairs, upp => upp.IsValid && upp.Key == match.LinkedPeptide.UniquePeptidePairKey());
             Assert.Contains(_run.Result.UniqueLinkedResiduePairs, urp => urp.IsValid && urp.InterProteinStatus);
+        }
+
+        /// <summary>
+        /// A saved result opens again with its matches bound to the experiment's run and its
+        /// aggregated pairs and sites kept.
+        /// </summary>
+        [Fact]
+        public void SaveAndOpen_KeepsMatchesAndAggregates()
+        {
+            var result = _run.Result;
+            result.Save();
+
+            var opened = Result.Open(_run.Experiment, result.Location);
+
+            Assert.Equal(result.RunResults.Count, opened.RunResults.Count);
+            Assert.All(opened.RunResults, rr => Assert.Same(_run.Experiment.Runs[0], rr.Run));
+            var match = opened.RunResults.Where(rr => rr.IsValid && !rr.Decoy).OrderByDescending(rr => rr.Score).First();
+            Assert.Equal(CrossLinkSearchFixture.Alpha + "|" + CrossLinkSearchFixture.Beta, match.LinkedPeptide.AlphaPeptide.Sequence + "|" + match.LinkedPeptide.BetaPeptide.Sequence);
+            Assert.Equal(result.UniquePeptidePairs.Count, opened.UniquePeptidePairs.Count);
+            Assert.Equal(result.UniqueLinkedResiduePairs.Count, opened.UniqueLinkedResiduePairs.Count);
+        }
+
+        /// <summary>
+        /// Every exporter writes its header and a record per exported item; the spectrum-match
+        /// file names the linked lysines (K14 of protein A, K13 of protein B).
+        /// </summary>
+        [Fact]
+        public void Exporters_WriteTheirFiles()
+        {
+            var formatters = new IExportFormatter[]
+            {
+                new SpectrumMatchExport(), new XiFDRExport(), new UPPExport(), new ModifiedPPExport(), new LinkedPPExport(), new IMProvExporter(),
+                new URPExport(), new XiViewSitesExport(), new XiViewPeptidesExport(), new UniqueProteinExport(),
+                new ProteinProteinInteractionExport(), new HomoProteinInteractionExport(), new HeteroProteinInteractionExport()
+            };
+            foreach (var formatter in formatters)
+            {
+                var path = Path.Combine(_run.Directory, formatter.GetType().Name + ".csv");
+                formatter.Export(_run.Result, path, true, true, 0.05);
+                var lines = File.ReadAllLines(path).Where(l => l.Length > 0).ToList();
+                // The only interaction here is between two proteins, so the homotypic file has no
+                // record.
+                Assert.True(lines.Count >= (formatter is HomoProteinInteractionExport ? 1 : 2), formatter.GetType().Name);
+                Assert.Equal(formatter.Header, lines[0]);
+            }
+            Assert.Contains("K14", File.ReadAllText(Path.Combine(_run.Directory, "SpectrumMatchExport.csv")));
+            Assert.Contains("K13", File.ReadAllText(Path.Combine(_run.Directory, "SpectrumMatchExport.csv")));
         }
     }
 }

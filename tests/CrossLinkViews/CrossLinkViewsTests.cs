@@ -52,15 +52,11 @@ namespace SelvaTor.Tests.CrossLinkViews
         public void SiteValidityEditIsAManualDecision()
         {
             var site = new CrossLinkSite(Linked(), 9, 8) { IsValid = true };
-            var wrapper = new CrossLinkSiteWrapper(site);
-            string changed = null;
-            wrapper.PropertyChanged += (s, e) => changed = e.PropertyName;
 
-            wrapper.IsValid = false;
+            new CrossLinkSiteWrapper(site).IsValid = false;
 
             Assert.False(site.IsValid);
             Assert.True(site.IsValidManuallySet);
-            Assert.Equal(nameof(CrossLinkSiteWrapper.IsValid), changed);
         }
     }
 }

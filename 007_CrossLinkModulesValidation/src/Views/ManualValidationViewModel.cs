@@ -406,7 +406,8 @@ namespace CrossLink.Modules.Validation.Views
 
 		private void OnIdentificationDensity()
 		{
-			new IdentificationDensityControlView(new IdentificationDensityControlVM(_result)).Show();
+			var densityPlot = new IdentificationDensityControlView(new IdentificationDensityControlVM(_result));
+			densityPlot.Show();
 		}
 
 		private void OnMolecularViewerController()

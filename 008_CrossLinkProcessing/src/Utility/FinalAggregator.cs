@@ -486,7 +486,7 @@ namespace CrossLink.Processing.Utility
                 GlobalPerformanceSettings.Default.PForOptions, t => t.Item2.Q = t.Item1);
 
             Parallel.ForEach(DimerFDR.GetQValues(GlobalPerformanceSettings.Default.PForOptions, proteins, p => p.IsDD, p => p.IsTD || useRejectDecoys && !p.Decoy && !p.IsValid, p => p.Score, true), 
-                GlobalPerformanceSettings.Default.PForOptions, t => t.Item2.Q = 2 * t.Item2.Q * t.Item1 / (t.Item2.Q + t.Item1));
+                GlobalPerformanceSettings.Default.PForOptions, t => t.Item2.Q = 2 / (1 / t.Item2.Q + 1 / t.Item1));
         }
         
         /// <summary>

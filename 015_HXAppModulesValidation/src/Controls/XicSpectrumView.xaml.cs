@@ -456,7 +456,7 @@ namespace HXApp.Modules.Validation.Controls
                 {
                     // When the result has no tolerance, an absolute 0.1 is used for matching and
                     // shading.
-                    massTolerance = new MassTolerance { Value = 0.1, Option = MassToleranceOption.Absolute };
+                    massTolerance = new MassTolerance { Value = 0.1, Option = MassToleranceOption.Th };
                 }
 
                 #region Find appropriate maximum intensity

@@ -77,6 +77,9 @@ namespace SelvaTor
 
         protected override void InitializeShell()
         {
+            // Modules hand their shared resources (colours, brushes) to the application this way.
+            foreach (var resources in Container.GetExportedValues<ResourceDictionary>("ApplicationResources"))
+                Application.Current.Resources.MergedDictionaries.Add(resources);
             Application.Current.MainWindow = (Window)Shell;
             Application.Current.MainWindow.Show();
         }

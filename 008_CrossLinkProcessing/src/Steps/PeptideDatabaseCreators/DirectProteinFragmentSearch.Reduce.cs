@@ -53,7 +53,6 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                 return;
             }
 
-            System.IO.File.AppendAllText("/tmp/cl-tests/dbg.txt", $"chunk {chunkNumber}: prots {chunk.Count} idx {fragIndex.Count} rts {rts.Count} peakcache {_peakCache.Count} peaks {string.Join(",", _peakCache.Values.Select(v => v.Item2.Count))}\n");
             var peptides = GetIndividualPeptidesForCrossLinking(chunk, run.Experiment.AminoAcidModifications.Where(item => item.Type == AminoAcidModificationRuleType.Static), false, false).ToList();
             var tolerance = ms2Tools.MassSelector.GetMZToleranceForMass(1000);
             var methods = run.Source.MS2FragmentationMethods;
@@ -77,7 +76,6 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                         hitsPerRT[rt] = n + 1;
                     }
                 }
-                lock (FragmentSeries) System.IO.File.AppendAllText("/tmp/cl-tests/dbg.txt", $"{peptide.Sequence} {peptide.Protein.Id} {peptide.AminoAcidStart}-{peptide.AminoAcidStop} hits {string.Join(",", hitsPerRT.Select(k => k.Key + ":" + k.Value))}\n");
                 if (hitsPerRT.Count == 0)
                 {
                     return;
@@ -88,7 +86,6 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                 {
                     var match = new ReductionScoringTuple(possible, System.Math.Min(kvp.Value, possible), _peakCache[kvp.Key].Item2.Count);
                     var (passes, percentE) = PassesEThreshold(match, peptideCount, tolerance);
-                    lock (FragmentSeries) System.IO.File.AppendAllText("/tmp/cl-tests/dbg.txt", $"  {peptide.Sequence} rt {kvp.Key} H {possible} Y {kvp.Value} V {match.V} N {peptideCount} pass {passes} %E {percentE}\n");
                     if (passes)
                     {
                         storageMap.GetOrAdd(kvp.Key, _ => new PeptideEValuePriorityQueueWrapper(CrossLinkGenerator.TopN)).Add(peptide, percentE);

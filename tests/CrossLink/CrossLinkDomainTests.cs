@@ -1,0 +1,30 @@
+using CrossLink.Core.Domain;
+using CrossLink.Processing.Steps.Scoring;
+using ObriRia.Core.Domain;
+using Xunit;
+
+namespace SelvaTor.Tests.CrossLink
+{
+    public class CrossLinkDomainTests
+    {
+        /// <summary>
+        /// A target peptide linked to the decoy peptide at the mirrored place of the same protein
+        /// (residues 3-9 of 20 mirror 12-18) is a homotypic link; a decoy protein and its target
+        /// form an obligate interaction.
+        /// </summary>
+        [Fact]
+        public void DecoyOfTheSameProtein_IsHomotypicAndObligate()
+        {
+            var target = new Protein { Id = 1, Name = "P", Sequence = "GSGKLVNEAFKTRWYEDHRA" };
+            var decoy = new Protein { Id = -1, Name = "DECOY_P", Sequence = "ARHDEYWRTKFAENVLKGSG", IsDecoy = true };
+            var t = new Peptide { Protein = target, Sequence = "GKLVNE", AminoAcidStart = 3, AminoAcidStop = 8 };
+            var d = new Peptide { Protein = decoy, Sequence = "RTKFAEN", AminoAcidStart = 12, AminoAcidStop = 18 };
+            var linker = CrossLinkSearchFixture.Dss();
+
+            var xl = new CrossLinkPeptide(t, d, linker, linker.BoundMasses[0], 3, CrossLinkType.CrossLinked);
+
+            Assert.True(xl.IsHomotypicInterLink);
+            Assert.True(new PPI { A = new UniqueProtein(decoy), B = new UniqueProtein(target) }.IsObligate);
+        }
+    }
+}

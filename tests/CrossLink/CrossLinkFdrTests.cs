@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using CrossLink.Core.Domain;
+using CrossLink.Processing.Steps;
+using ObriRia.Core.Domain;
+using Xunit;
+
+namespace SelvaTor.Tests.CrossLink
+{
+    public class CrossLinkFdrTests
+    {
+        private static readonly Protein TargetA = new Protein { Id = 1, Name = "A", Sequence = "LVNEVTEFAKTR" };
+        private static readonly Protein TargetB = new Protein { Id = 2, Name = "B", Sequence = "SLHTLFGDKLR" };
+        private static readonly Protein DecoyB = new Protein { Id = -2, Name = "DECOY_B", Sequence = "QKLDGFLTHLK", IsDecoy = true };
+
+        private static RunResult Match(Protein beta, double score)
+        {
+            var alpha = new Peptide { Protein = TargetA, Sequence = TargetA.Sequence, AminoAcidStart = 1, AminoAcidStop = 12 };
+            var b = new Peptide { Protein = beta, Sequence = beta.Sequence, AminoAcidStart = 1, AminoAcidStop = 11 };
+            var xl = new CrossLinkPeptide(alpha, b, CrossLinkSearchFixture.Dss(), CrossLinkSearchFixture.Dss().BoundMasses[0], 3, CrossLinkType.CrossLinked);
+            return new RunResult(null, xl) { Score = score, DecisionStatus = RunResultDecisionStatus.Accepted };
+        }
+
+        /// <summary>
+        /// Target-decoy matches estimate the error: targets above every decoy keep q 0 and stay
+        /// accepted, a target under most decoys gets a high q and is rejected at 5 % FDR.
+        /// </summary>
+        [Fact]
+        public void CrimpFDR_GivesQValuesFromDecoysAndRejectsAboveTheRate()
+        {
+            var targets = new[] { 30.0, 28, 26, 24, 22, 20, 18, 16, 14, 2 }.Select(s => Match(TargetB, s)).ToList();
+            var decoys = new[] { 12.0, 10, 8, 6, 4, 3 }.Select(s => Match(DecoyB, s)).ToList();
+            var all = targets.Concat(decoys).ToList();
+            var fdr = new CrimpFDR { FalseDiscoveryRate = 0.05 };
+
+            fdr.AddQValues(new BackgroundWorker(), all);
+            fdr.Reduce(new BackgroundWorker(), all);
+
+            Assert.All(targets.Take(9), rr => Assert.Equal(0, rr.Q, 6));
+            Assert.All(targets.Take(9), rr => Assert.True(rr.IsValid));
+            Assert.True(targets.Last().Q >= 0.05);
+            Assert.False(targets.Last().IsValid);
+        }
+    }
+}
