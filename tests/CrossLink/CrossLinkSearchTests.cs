@@ -6,12 +6,9 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using CrossLink.Core.Domain;
+using CrossLink.Core.Events;
 using CrossLink.Core.Export;
 using CrossLink.Processing;
-using CrossLink.Processing.Steps;
-using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
-using CrossLink.Processing.Steps.CrossLinkedPeptideGenerators;
-using CrossLink.Processing.Steps.PeptideDatabaseCreators;
 using Microsoft.Practices.Prism.MefExtensions;
 using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.ServiceLocation;
@@ -28,7 +25,8 @@ namespace SelvaTor.Tests.CrossLink
     /// <summary>
     /// One run holding a DSS cross-link between LVNEVTEFAK(9)TR and SLHTLFGDK(9)LR (3+, three
     /// fragment spectra around 10.5 min), searched once against a two-protein FASTA by the
-    /// cross-link search routine as MEF composes it.
+    /// cross-link search routine as MEF composes it from its assembly; the result comes with
+    /// ViewResultsEvent.
     /// </summary>
     public class CrossLinkSearchFixture : IDisposable
     {
@@ -57,24 +55,22 @@ namespace SelvaTor.Tests.CrossLink
             new Run("run1.mzML", path, new ProteinState("Apo"), new RunGroup("G1", 1), Experiment, new PwizDataProvider())
                 .Sample.MS2FragmentationMethods = new[] { FragmentationMethod.Cid };
 
-            var container = new CompositionContainer(new TypeCatalog(
-                typeof(CrossLinkSearchRoutine), typeof(CrossLinkRoutineParameters), typeof(AccurateMassSelector), typeof(ElutionTimeSelector),
-                typeof(RunResultInspector), typeof(ResultSettings), typeof(BasicSpectrumSelection), typeof(BasicSpectralPeakDetection),
-                typeof(BasicXicExtractor), typeof(ChromatographicPeakDetection), typeof(DirectProteinFragmentSearch),
-                typeof(RTIterativeMassGroupedPairing), typeof(DefaultProcessor), typeof(CrimpFDR), typeof(CSVResultsExporter),
-                typeof(NaiveTrypsinDigestion)));
+            var container = new CompositionContainer(new AggregateCatalog(new AssemblyCatalog(typeof(CrossLinkSearchRoutine).Assembly), new TypeCatalog(
+                typeof(AccurateMassSelector), typeof(ElutionTimeSelector), typeof(BasicSpectrumSelection), typeof(BasicSpectralPeakDetection),
+                typeof(BasicXicExtractor), typeof(ChromatographicPeakDetection), typeof(NaiveTrypsinDigestion))));
             container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
             container.ComposeExportedValue<IServiceLocator>(new MefServiceLocatorAdapter(container));
             Routine = (CrossLinkSearchRoutine)container.GetExportedValues<IProcessingRoutine>().Single();
             Routine.EventAggregator = container.GetExportedValue<IEventAggregator>();
+            Routine.EventAggregator.GetEvent<ViewResultsEvent>().Subscribe(result => Result = result);
 
-            Result = Routine.Search(new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true }, Experiment, "search");
+            Routine.Execute(new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true }, Experiment);
         }
 
         public string Directory { get; }
         public Experiment Experiment { get; }
         public CrossLinkSearchRoutine Routine { get; }
-        public Result Result { get; }
+        public Result Result { get; private set; }
 
         public static CrossLinker Dss()
         {

@@ -41,11 +41,11 @@ namespace SelvaTor.Tests.HX
                 peptide.TheoreticalIsotopicProfile = peptide.GetIsotopicProfile();
                 experiment.Peptides.PeptideCollection.Add(peptide);
 
-                // b and y ions far enough apart that their envelopes do not overlap.
+                // Six b and y ions far enough apart that their envelopes do not overlap.
                 var fragments = new List<FragmentIon>();
                 foreach (var fragment in peptide.GenerateFragmentIons(FragmentationMethod.Cid).Where(f => f.Charge == 1 && !f.IsParentIon && f.Number >= 3 && (f.Type == IonType.B || f.Type == IonType.Y)).OrderBy(f => f.MonoIsotopicMass))
                 {
-                    if (fragments.Count == 0 || fragment.MonoIsotopicMass - fragments.Last().MonoIsotopicMass > 15)
+                    if (fragments.Count < 6 && (fragments.Count == 0 || fragment.MonoIsotopicMass - fragments.Last().MonoIsotopicMass > 15))
                     {
                         fragment.TheoreticalIsotopicProfile = fragment.GetIsotopicProfile();
                         fragments.Add(fragment);
@@ -88,7 +88,7 @@ namespace SelvaTor.Tests.HX
 
                 var result = experiment.Results.SingleOrDefault()?.Result;
                 Assert.True(result != null, string.Join(Environment.NewLine, output));
-                Assert.True(result.FragmentRunResults.Count(rr => rr.IsUsedInCalculation) >= 6, string.Join(Environment.NewLine, result.FragmentRunResults.Select(rr => rr.FragmentIon.GetIdentifierLabel(true, true) + ": " + rr.RejectionReason)));
+                Assert.True(result.FragmentRunResults.Count(rr => rr.IsUsedInCalculation || rr.IsValidButNotUsedInCalculation) == 12, string.Join(Environment.NewLine, result.FragmentRunResults.Select(rr => rr.FragmentIon.GetIdentifierLabel(true, true) + ": " + rr.RejectionReason)));
                 foreach (var runResult in result.RunResults)
                 {
                     Assert.True(runResult.IsMS2Valid);

@@ -32,11 +32,14 @@ namespace HXApp.Modules.Results
 
         /// <summary>
         /// Shows or hides result panels to match the routine and experiment of the result being
-        /// viewed. The peptide list is shown for every result.
+        /// viewed. The peptide list, the deuteration table and the protein list are shown for every
+        /// result.
         /// </summary>
         private void OnViewResult(Result result)
         {
             AdaptSharedView(typeof(PeptidesView), _bottomRegion);
+            AdaptSharedView(typeof(DeuterationResultsView), _bottomRightRegion);
+            AdaptSharedView(typeof(ProteinRunResultsView), _documentRegion);
 
             var routineId = result.ProcessingRoutine.TypeId;
             // Only the two peptide routines get the extra panels; any other routine removes them
@@ -105,7 +108,7 @@ namespace HXApp.Modules.Results
         }
 
         /// <summary>
-        /// Closing a project removes every panel this module adds, including the peptide list that
+        /// Closing a project removes every panel this module adds, including the lists that
         /// OnViewResult always shows.
         /// </summary>
         private void OnClosed(object value)
@@ -117,6 +120,8 @@ namespace HXApp.Modules.Results
             RemoveSharedView(typeof(StatisticsView), _documentRegion);
             RemoveSharedView(typeof(KineticsView), _rightBottomRegion);
             RemoveSharedView(typeof(PeptidesView), _bottomRegion);
+            RemoveSharedView(typeof(DeuterationResultsView), _bottomRightRegion);
+            RemoveSharedView(typeof(ProteinRunResultsView), _documentRegion);
         }
 
         /// <summary>

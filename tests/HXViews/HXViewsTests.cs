@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using HXApp.Core.Domain;
+using HXApp.Core.Events;
+using HXApp.Core.Processing;
+using HXApp.Modules.Results.Views;
+using HXApp.Modules.Validation.Views;
+using Microsoft.Practices.Prism.PubSubEvents;
+using ObriRia.Core.Domain;
+using Xunit;
+using ValidationRunResultViewModel = HXApp.Modules.Validation.RunResultViewModel;
+
+namespace SelvaTor.Tests.HXViews
+{
+    /// <summary>
+    /// The parts of the HX results (014) and manual validation (015) view models whose types stay
+    /// clear of WPF (the plot view models hold System.Windows.Media colours and do not load here).
+    /// </summary>
+    public class HXViewsTests
+    {
+        private static readonly ProteinState Apo = new ProteinState("apo");
+        private static readonly ProteinState Holo = new ProteinState("holo");
+        private static readonly Labeling OneMinute = new Labeling(1, 90);
+        private static readonly Labeling TenMinutes = new Labeling(10, 90);
+
+        private static RunResult AddRunResult(Result result, Experiment experiment, Peptide peptide, string file, ProteinState state, Labeling labeling)
+        {
+            var runResult = new RunResult(peptide, new Run(file, file, state, labeling, experiment, null)) { StartRt = 4, StopRt = 5 };
+            result.RunResults.Add(runResult);
+            result.DeuterationResults.Add(new DeuterationResult(peptide, state, labeling, new List<RunResult> { runResult }));
+            return runResult;
+        }
+
+        /// <summary>
+        /// An aggregator made outside the test runner's synchronization context delivers UI-thread
+        /// subscriptions at once.
+        /// </summary>
+        private static EventAggregator Aggregator()
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                return new EventAggregator();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        [Fact]
+        public void PeptideListHidesPeptidesFlaggedWithTheChosenImpacts()
+        {
+            var experiment = new Experiment();
+            var result = new Result();
+            var kept = new Peptide { Id = 1, Sequence = "LVNEVTEFAK" };
+            var flagged = new Peptide { Id = 2, Sequence = "SLHTLFGDK" };
+            AddRunResult(result, experiment, kept, "a.mzML", Apo, OneMinute);
+            AddRunResult(result, experiment, flagged, "a.mzML", Apo, OneMinute).AssessmentFlags.Add(AssessmentFlag.TooFewPeaks);
+            var aggregator = Aggregator();
+            var viewModel = new PeptidesViewModel(aggregator);
+
+            aggregator.GetEvent<ViewResultEvent>().Publish(result);
+
+            Assert.Equal(new[] { 1 }, viewModel.Peptides.Select(p => p.Id));
+            viewModel.SelectedAssessmentFlagTypeValues = "Minor";
+            Assert.Equal(new[] { 1, 2 }, viewModel.Peptides.Select(p => p.Id));
+            Assert.False(viewModel.Peptides.Single(p => p.Id == 2).Decision);
+        }
+
+        [Fact]
+        public void ManualValidationEditReachesThePeptideList()
+        {
+            var experiment = new Experiment();
+            var result = new Result();
+            var peptide = new Peptide { Id = 1, Sequence = "LVNEVTEFAK" };
+            var runResult = AddRunResult(result, experiment, peptide, "a.mzML", Apo, OneMinute);
+            var aggregator = Aggregator();
+            var peptides = new PeptidesViewModel(aggregator);
+            aggregator.GetEvent<ViewResultEvent>().Publish(result);
+            var row = peptides.Peptides.Single();
+            Assert.True(row.Decision);
+
+            runResult.AssessmentFlags.Add(AssessmentFlag.TooFewPeaks);
+            new ValidationRunResultViewModel(aggregator, runResult, false).UpdateBindings();
+
+            Assert.False(row.Decision);
+            Assert.Equal((int)AssessmentFlagImpact.Critical, row.TotalFlagImpact);
+        }
+
+        [Fact]
+        public void EditsPropagateToTheChosenScope()
+        {
+            var experiment = new Experiment();
+            var result = new Result();
+            var peptide = new Peptide { Id = 1, Sequence = "LVNEVTEFAK" };
+            var others = new[]
+            {
+                AddRunResult(result, experiment, peptide, "b.mzML", Apo, OneMinute),
+                AddRunResult(result, experiment, peptide, "c.mzML", Apo, TenMinutes),
+                AddRunResult(result, experiment, peptide, "d.mzML", Holo, OneMinute),
+            }.Select(rr => new ValidationRunResultViewModel(null, rr, false)).ToList();
+            var selectedRun = new Run("a.mzML", "a.mzML", Apo, OneMinute, experiment, null);
+
+            string[] Files(ApplyChangesOption option) => ManualValidationViewModel
+                .FilterRunResults(others, Apo, OneMinute, selectedRun, option).Select(vm => vm.FileName).ToArray();
+
+            Assert.Equal(new[] { "b.mzML", "c.mzML" }, Files(ApplyChangesOption.ProteinState));
+            Assert.Equal(new[] { "b.mzML", "d.mzML" }, Files(ApplyChangesOption.Labeling));
+            Assert.Equal(new[] { "b.mzML" }, Files(ApplyChangesOption.ProteinStateAndLabeling));
+            Assert.Empty(Files(ApplyChangesOption.Run));
+            Assert.Equal(3, Files(ApplyChangesOption.AllRuns).Length);
+            Assert.Throws<NotSupportedException>(() => Files((ApplyChangesOption)7));
+        }
+    }
+}
