@@ -17,8 +17,8 @@ namespace SelvaTor.Core
 
         public Range(double minimum, double maximum)
         {
-            Minimum = Math.Min(minimum, maximum);
-            Maximum = Math.Max(minimum, maximum);
+            Minimum = minimum;
+            Maximum = maximum;
         }
 
         [DataMember(Order = 0)]

@@ -309,7 +309,7 @@ namespace HXApp.Processing
                 }
                 catch (Exception e)
                 {
-                    OutputText($"Error processing peptide id '{peptide.Id}' in run '{run.FileName}': {e}");
+                    OutputText($"Error processing peptide id '{peptide.Id}' in run '{run.FileName}': {e.Message}");
                 }
 
                 UpdateAssessmentFlags(runResult);

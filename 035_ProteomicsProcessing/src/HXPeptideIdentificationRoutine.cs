@@ -8,6 +8,7 @@ using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing;
+using SelvaTor.Processing.Steps;
 using Proteomics.Core.Domain;
 using Proteomics.Core.Events;
 using Proteomics.Processing.Steps;

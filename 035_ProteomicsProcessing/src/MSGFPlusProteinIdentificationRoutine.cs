@@ -18,12 +18,9 @@ using MSGFPlus.Processing.Events;
 using PeptideSpectrumMatch = MSGFPlus.Processing.PeptideSpectrumMatch;
 using Protein = ObriRia.Core.Domain.Protein;
 using SelvaTor.Processing;
-using Proteomics.Processing.Steps.Staged;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
 
-using ObriRia.Core.Domain.Formulas;
-using SelvaTor.Core.IO;
 using Percolator.Processing;
 using FeatureInput = Percolator.Processing.FeatureInput;
 using SelvaTor.Core.Performance;

@@ -20,7 +20,7 @@ using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
 using ObriRia.Processing.Algorithms;
 using ObriRia.Processing.Steps;
-using ProcessingStepSelector = SelvaTor.Processing.ProcessingStepSelector;
+using ProcessingStepSelector = SelvaTor.Core.Processing.ProcessingStepSelector;
 
 namespace Proteomics.Processing
 {

@@ -1,4 +1,3 @@
-using hx_be_app;
 using Accord.Math;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
@@ -8,7 +7,6 @@ using SelvaTor.Processing.Steps;
 using Microsoft.Practices.ServiceLocation;
 using Proteomics.Core;
 using Proteomics.Core.Domain;
-using Proteomics.Core.Structure;
 using Proteomics.Core.Utility;
 using Proteomics.Processing.Steps;
 using System;

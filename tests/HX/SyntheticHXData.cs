@@ -32,8 +32,8 @@ namespace SelvaTor.Tests.HX
         }
 
         /// <summary>
-        /// One MS1 profile scan every 0.05 min from 9 to 11 min: Gaussian peaks of 0.01 m/z width on
-        /// a 0.002 m/z grid, eluting as a Gaussian centred at 10 min.
+        /// One MS1 profile scan every 0.05 min from 9 to 11 min: Gaussian peaks of 0.01 m/z width,
+        /// sampled every 0.002 m/z around each peak, eluting as a Gaussian centred at 10 min.
         /// </summary>
         public static void WriteMzML(string path, IList<(double Mz, double Intensity)> pattern)
         {
@@ -72,17 +72,9 @@ namespace SelvaTor.Tests.HX
 
         private static void AppendSpectrum(StringBuilder spectra, int index, double rt, IList<(double Mz, double Intensity)> pattern, double elution, string precursor)
         {
-            var grid = new List<double>();
-            for (var mz = pattern.Min(p => p.Mz) - 2; mz <= pattern.Max(p => p.Mz) + 2; mz += 0.002)
-                grid.Add(Math.Round(mz, 4));
-
-            var intensities = grid.Select(mz => 1.0).ToArray();
-            foreach (var peak in pattern)
-            {
-                var centre = (int)Math.Round((peak.Mz - grid[0]) / 0.002);
-                for (var i = Math.Max(0, centre - 12); i <= Math.Min(grid.Count - 1, centre + 12); i++)
-                    intensities[i] += 1e6 * elution * peak.Intensity * Math.Exp(-Math.Pow(grid[i] - peak.Mz, 2) / (2 * 0.004 * 0.004));
-            }
+            // Points of a 0.002 m/z lattice within 0.05 of some peak, the same in every scan.
+            var grid = pattern.SelectMany(p => Enumerable.Range((int)Math.Round(p.Mz / 0.002) - 25, 51)).Distinct().OrderBy(i => i).Select(i => Math.Round(i * 0.002, 4)).ToList();
+            var intensities = grid.Select(mz => 1.0 + 1e6 * elution * pattern.Where(p => Math.Abs(p.Mz - mz) < 0.03).Sum(p => p.Intensity * Math.Exp(-Math.Pow(mz - p.Mz, 2) / (2 * 0.004 * 0.004)))).ToArray();
 
             spectra.AppendFormat(CultureInfo.InvariantCulture,
                 "<spectrum index=\"{0}\" id=\"scan={1}\" defaultArrayLength=\"{2}\">" +

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using HXApp.Core.Domain;
@@ -7,8 +8,12 @@ using HXApp.Core.Events;
 using HXApp.Core.Processing;
 using HXApp.Modules.Results.Views;
 using HXApp.Modules.Validation.Views;
+using HXApp.Processing;
 using Microsoft.Practices.Prism.PubSubEvents;
 using ObriRia.Core.Domain;
+using SelvaTor.Core.Domain;
+using SelvaTor.Core.Events;
+using SelvaTor.Core.Processing;
 using Xunit;
 using ValidationRunResultViewModel = HXApp.Modules.Validation.RunResultViewModel;
 
@@ -89,6 +94,43 @@ namespace SelvaTor.Tests.HXViews
 
             Assert.False(row.Decision);
             Assert.Equal((int)AssessmentFlagImpact.Critical, row.TotalFlagImpact);
+        }
+
+        private sealed class TestRoutine : HXRoutineBase
+        {
+            public override string TypeId => "hx-views-test";
+            public override string Name => "HX views test";
+            public override void Execute(BackgroundWorker worker, ExperimentBase experiment) { }
+        }
+
+        [Fact]
+        public void ValidationShowsThePeptidesRunsOfTheChosenStateAndLabeling()
+        {
+            var experiment = new Experiment { Name = "exp" };
+            experiment.ProteinStates.AddRange(new[] { Apo, Holo });
+            experiment.Labeling.AddRange(new[] { OneMinute, TenMinutes });
+            var routine = new TestRoutine();
+            var result = new Result("result", experiment) { ProcessingRoutine = new PersistedProcessingRoutine(routine) };
+            var peptide = new Peptide { Id = 1, Sequence = "LVNEVTEFAK" };
+            foreach (var (file, state, labeling) in new[] { ("b", Apo, OneMinute), ("a", Apo, OneMinute), ("c", Holo, OneMinute), ("d", Apo, TenMinutes) })
+            {
+                var runResult = AddRunResult(result, experiment, peptide, file, state, labeling);
+                runResult.Spectrum = new MassSpectrum();
+                runResult.XIC = new IonChromatogram();
+            }
+            var aggregator = Aggregator();
+            object selected = null;
+            aggregator.GetEvent<ObjectSelectionEvent>().Subscribe(item => selected = item, ThreadOption.PublisherThread, true, null);
+            var viewModel = new ManualValidationViewModel(aggregator, new IProcessingRoutine[] { routine });
+
+            aggregator.GetEvent<ViewResultEvent>().Publish(result);
+            aggregator.GetEvent<PeptideSelectedEvent>().Publish(new PeptidePayload(peptide) { ProteinState = Apo, Labeling = OneMinute });
+
+            Assert.Same(routine, viewModel.RoutineUsed);
+            Assert.Equal(new[] { "a", "b" }, viewModel.PeptideRunResults.Select(vm => vm.FileName));
+            Assert.Same(viewModel.SelectedPeptideRunResult, selected);
+            Assert.Equal("a", viewModel.SelectedPeptideRunResult.FileName);
+            Assert.Equal(new[] { "b", "c" }, viewModel.SelectedPeptideRunResult.AdjacentReplicates.Select(vm => vm.FileName).OrderBy(f => f));
         }
 
         [Fact]

@@ -40,9 +40,9 @@ namespace SelvaTor.Tests.Proteomics
                     "<spectrum index=\"{0}\" id=\"scan={1}\" defaultArrayLength=\"2\"><cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"{2}\"/>" +
                     "<cvParam cvRef=\"MS\" accession=\"MS:1000128\" name=\"profile spectrum\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000285\" name=\"total ion current\" value=\"{3}\"/>" +
                     "<scanList count=\"1\"><scan><cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"{4}\" unitCvRef=\"UO\" unitAccession=\"UO:0000031\" unitName=\"minute\"/></scan></scanList>{5}" +
-                    "<binaryDataArrayList count=\"2\"><binaryDataArray encodedLength=\"0\"><cvParam cvRef=\"MS\" accession=\"MS:1000523\" name=\"64-bit float\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000576\" name=\"no compression\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000514\" name=\"m/z array\" value=\"\"/><binary>{6}</binary></binaryDataArray>" +
-                    "<binaryDataArray encodedLength=\"0\"><cvParam cvRef=\"MS\" accession=\"MS:1000523\" name=\"64-bit float\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000576\" name=\"no compression\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000515\" name=\"intensity array\" value=\"\"/><binary>{7}</binary></binaryDataArray></binaryDataArrayList></spectrum>\n",
-                    i, i + 1, level, intensity.Sum(), rt, precursor, Binary(mz), Binary(intensity));
+                    "<binaryDataArrayList count=\"2\"><binaryDataArray encodedLength=\"{8}\"><cvParam cvRef=\"MS\" accession=\"MS:1000523\" name=\"64-bit float\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000576\" name=\"no compression\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000514\" name=\"m/z array\" value=\"\"/><binary>{6}</binary></binaryDataArray>" +
+                    "<binaryDataArray encodedLength=\"{9}\"><cvParam cvRef=\"MS\" accession=\"MS:1000523\" name=\"64-bit float\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000576\" name=\"no compression\" value=\"\"/><cvParam cvRef=\"MS\" accession=\"MS:1000515\" name=\"intensity array\" value=\"\"/><binary>{7}</binary></binaryDataArray></binaryDataArrayList></spectrum>\n",
+                    i, i + 1, level, intensity.Sum(), rt, precursor, Binary(mz), Binary(intensity), Binary(mz).Length, Binary(intensity).Length);
             }
 
             var path = Path.Combine(directory, "run.mzML");

@@ -1,6 +1,5 @@
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
-using SelvaTor.Processing.Algorithms;
 using Proteomics.Core.Domain;
 using Proteomics.Processing;
 using System;

@@ -3,7 +3,6 @@ using System.Windows;
 using Microsoft.Practices.Prism.Commands;
 using Proteomics.Core.Domain;
 using SelvaTor.Core;
-using SelvaTor.Composition;
 
 namespace Proteomics.Modules.Results.Views
 {

@@ -14,8 +14,7 @@ namespace Proteomics.Modules.Results.Views
     using SelvaTor.UI.Controls;
 
     using MassSpecGraph.Axis;
-    using MassSpecGraph.FormatterService;
-    using MassSpecGraph.Series;
+        using MassSpecGraph.Series;
     using MassSpecGraph.Series.Annotation;
     using MassSpecGraph.Series.Label;
     using MassSpecGraph.Series.Visualization;
@@ -237,13 +236,13 @@ namespace Proteomics.Modules.Results.Views
                         // through each theoretical box. Example: intensity 50 with ymax 2e6 gives
                         // a box 1e6 high.
                         var annotation = new RectangleAnnotation(
-                            backgroundColor: Color.FromArgb(0, 0, 0, 0),
-                            outlineColor: isomassColor,
-                            outlineThickness: new Thickness(0.5),
-                            x1: element.MZ - delta2,
-                            y1: 0,
-                            x2: element.MZ + delta2,
-                            y2: (element.Intensity / 100.0 * ymax));
+                            Color.FromArgb(0, 0, 0, 0),
+                            isomassColor,
+                            new Thickness(0.5),
+                            element.MZ - delta2,
+                            0,
+                            element.MZ + delta2,
+                            (element.Intensity / 100.0 * ymax));
                         ms1Series.Annotations.Add(annotation);
                     }
                 }

@@ -8,17 +8,12 @@ using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Processing;
 using SelvaTor.Core.Utility;
-using SelvaTor.Processing.Services;
 using SelvaTor.Processing.Steps;
 using SelvaTor.Processing.Steps.Algorithms;
 using MSGFPlus.Processing;
 using Percolator.Processing;
 using Proteomics.Core;
 using Proteomics.Core.Domain;
-using Proteomics.Core.Domain.SearchResults;
-using Proteomics.Core.Domain.SearchResults.PercolatorResults;
-using Proteomics.Processing.Services;
-using Proteomics.Processing.Steps.Accord;
 using ObriRia.Core.Utility;
 using HXLabeling = HXApp.Core.Domain.Labeling;
 

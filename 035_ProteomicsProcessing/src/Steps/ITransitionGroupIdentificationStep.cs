@@ -6,7 +6,6 @@ namespace Proteomics.Processing.Steps
     using SelvaTor.Processing;
     using Proteomics.Core.Domain;
     using ObriRia.Core.Domain;
-    using ObriRia.Core.Statistics;
     
     /// <summary>
     /// Defines the identification of transition groups in MS1 space.

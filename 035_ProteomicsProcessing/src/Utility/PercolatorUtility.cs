@@ -1,6 +1,5 @@
 using Percolator.Processing;
 using Proteomics.Core.Domain;
-using Proteomics.Processing.Domain;
 using ObriRia.Core.Domain;
 using ObriRia.Processing.Utility;
 using System;
