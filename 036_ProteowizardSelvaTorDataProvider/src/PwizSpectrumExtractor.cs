@@ -354,7 +354,7 @@ namespace Proteowizard.SelvaTor.DataProvider
             // sorted ascending for the binary search.
             foreach (var mzRange in Range.MergeOverlappingRanges(mzRanges))
             {
-                var indexOfLower = SearchUtility.BinarySearch(spectrum.XValues, mzRange.Minimum, NotFoundSearchOption.ReturnNextHighest);
+                var indexOfLower = SearchUtility.BinarySearch(spectrum.XValues, mzRange.Minimum, NotFoundSearchOption.NextHigherScanOrValueToRight);
 
                 if (indexOfLower >= 0)
                 {

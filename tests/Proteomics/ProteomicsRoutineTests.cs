@@ -11,20 +11,28 @@ using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
 using Proteomics.Core.Domain;
+using Proteomics.Core.Events;
 using Proteomics.Processing;
+using Proteomics.Processing.PostProcessing;
 using Proteomics.Processing.Steps;
 using Proteowizard.SelvaTor.DataProvider;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing.Steps;
 using Xunit;
+using FragmentationMethod = SelvaTor.Core.Domain.FragmentationMethod;
 using Sample = SelvaTor.Core.Domain.Sample;
 
 namespace SelvaTor.Tests.Proteomics
 {
     public class ProteomicsRoutineTests
     {
-        internal const string Fasta = ">P1 first\nMKWVTFISLLLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFK\n";
-        internal const string Peptide = "DLGEEHFK";
+        internal static readonly string[] Peptides =
+        {
+            "DLGEEHFK", "SEIAHR", "AGFAGDDAPR", "TLVGEFSK", "GIDLSHFR", "VAPEDLTK",
+            "HEIDFSTR", "LAGDVFSK", "FTDGAIVK", "EISHLDTR", "SAVLDGFK", "TGEHLIDR"
+        };
+
+        internal static readonly string Fasta = ">P1 first\nMK" + string.Concat(Peptides.Take(6)) + "\n>P2 second\nMK" + string.Concat(Peptides.Skip(6)) + "\n";
         private const double Proton = 1.00727646688, Water = 18.0105646837;
 
         private static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
@@ -35,30 +43,35 @@ namespace SelvaTor.Tests.Proteomics
         };
 
         /// <summary>
-        /// Centroid mzML: MS2 scans of DLGEEHFK (2+) at 10.0, 10.1 and 10.2 min holding its b and y
-        /// ions, between MS1 scans holding its precursor isotopes.
+        /// Centroid mzML: for each peptide (2+), three MS2 scans holding its b and y ions 0.1 min
+        /// apart, between MS1 scans holding its precursor isotopes; the peptides elute 2 min apart
+        /// (RT normalisation fits at least ten peptides).
         /// </summary>
         internal static string WriteRun(string directory)
         {
-            var masses = Peptide.Select(c => Residues[c]).ToArray();
-            var neutral = masses.Sum() + Water;
-            var precursor = (neutral + 2 * Proton) / 2;
-            var fragments = new List<double>();
-            for (var i = 1; i < masses.Length; i++)
+            var spectra = new List<(int Level, double RT, IList<double> MZ, IList<double> Intensity, double Precursor)>();
+            for (var k = 0; k < Peptides.Length; k++)
             {
-                fragments.Add(masses.Take(i).Sum() + Proton);
-                fragments.Add(neutral - masses.Take(i).Sum() + Proton);
-            }
-
-            var spectra = new List<(int Level, double RT, IList<double> MZ, IList<double> Intensity)>();
-            foreach (var rt in new[] { 9.95, 10.0, 10.05, 10.1, 10.15, 10.2, 10.25 })
-            {
-                if (Math.Round(rt * 100) % 10 == 5)
-                    spectra.Add((1, rt, new[] { precursor, precursor + 1.00335 / 2, precursor + 2 * 1.00335 / 2, 612.3 }, new[] { 1e6, 5.2e5, 1.6e5, 2e4 }));
-                else
+                var masses = Peptides[k].Select(c => Residues[c]).ToArray();
+                var neutral = masses.Sum() + Water;
+                var precursor = (neutral + 2 * Proton) / 2;
+                var fragments = new List<double>();
+                for (var i = 1; i < masses.Length; i++)
                 {
-                    var mz = fragments.Concat(new[] { 233.7, 811.2 }).OrderBy(m => m).ToList();
-                    spectra.Add((2, rt, mz, mz.Select((m, i) => 1000.0 + 150 * (i % 5)).ToList()));
+                    fragments.Add(masses.Take(i).Sum() + Proton);
+                    fragments.Add(neutral - masses.Take(i).Sum() + Proton);
+                }
+
+                foreach (var offset in new[] { -0.05, 0.0, 0.05, 0.1, 0.15, 0.2, 0.25 })
+                {
+                    var rt = 10 + 2 * k + offset;
+                    if (Math.Round(offset * 100) % 10 != 0)
+                        spectra.Add((1, rt, new[] { precursor, precursor + 1.00335 / 2, precursor + 2 * 1.00335 / 2, 1612.3 }, new[] { 1e6, 5.2e5, 1.6e5, 2e4 }, 0));
+                    else
+                    {
+                        var mz = fragments.Concat(new[] { 233.7, 811.2 }).OrderBy(m => m).ToList();
+                        spectra.Add((2, rt, mz, mz.Select((m, i) => 1000.0 + 150 * (i % 5)).ToList(), precursor));
+                    }
                 }
             }
 
@@ -66,7 +79,7 @@ namespace SelvaTor.Tests.Proteomics
             var xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<mzML xmlns=\"http://psi.hupo.org/ms/mzml\" version=\"1.1.0\"><run id=\"run\"><spectrumList count=\"" + spectra.Count + "\">\n");
             for (var i = 0; i < spectra.Count; i++)
             {
-                var (level, rt, mz, intensity) = spectra[i];
+                var (level, rt, mz, intensity, precursor) = spectra[i];
                 var precursorList = level == 2
                     ? string.Format(CultureInfo.InvariantCulture, "<precursorList count=\"1\"><precursor><selectedIonList count=\"1\"><selectedIon><cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"{0}\"/><cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/></selectedIon></selectedIonList></precursor></precursorList>", precursor)
                     : string.Empty;
@@ -83,28 +96,34 @@ namespace SelvaTor.Tests.Proteomics
             return path;
         }
 
+        private static readonly MefServiceLocatorAdapter Locator = new MefServiceLocatorAdapter(new CompositionContainer(new AssemblyCatalog(typeof(Digestion).Assembly), true));
+
         /// <summary>
         /// An experiment with the run and FASTA in its Data folder; the service locator gives the
         /// exported digestions.
         /// </summary>
         internal static Experiment NewExperiment()
         {
-            var container = new CompositionContainer(new AssemblyCatalog(typeof(Digestion).Assembly));
-            var locator = new MefServiceLocatorAdapter(container);
-            ServiceLocator.SetLocatorProvider(() => locator);
+            ServiceLocator.SetLocatorProvider(() => Locator);
             SavedRoutines.Directory = ProteowizardDataProviderTests.NewDirectory();
 
             var experiment = new Experiment("Exp", null, null) { Directory = ProteowizardDataProviderTests.NewDirectory(), FASTAFileName = "db.fasta" };
             experiment.CreateDirectoryStructure();
             File.WriteAllText(Path.Combine(experiment.DataLocation, "db.fasta"), Fasta);
             var path = WriteRun(experiment.DataLocation);
-            experiment.Runs.Add(new Run(new Sample("run.mzML", path, new PwizDataProvider()), experiment));
+            // The provider does not read the activation type, so the method is given.
+            var sample = new Sample("run.mzML", path, new PwizDataProvider()) { MS2FragmentationMethods = new List<FragmentationMethod> { FragmentationMethod.Hcd } };
+            experiment.Runs.Add(new Run(sample, experiment));
             return experiment;
         }
 
-        internal static TransitionGroupIdentificationRoutine NewTransitionRoutine(IEventAggregator ea)
+        /// <summary>
+        /// The routine's steps as MEF would hand them in: one of each kind.
+        /// </summary>
+        internal static object[] RoutineSteps(IEventAggregator ea)
         {
-            return new TransitionGroupIdentificationRoutine(
+            return new object[]
+            {
                 new AccurateMassSelector(), new AccurateMassSelector(), new RetentionTimeSettings(), new PeptideConflictResolutionSettings(),
                 new PeptideIdentificationParameters(), new MS1FeatureDetector(), new HXSpectralComplexityCalculator(ea),
                 new ITransitionGroupIdentificationStep[] { new TransitionGroupIdentificationStep() },
@@ -116,8 +135,15 @@ namespace SelvaTor.Tests.Proteomics
                 new ISmoothing[0],
                 new ISpectralPeakDetection[] { new BasicSpectralPeakDetection(ea) },
                 new ISmoothing[0],
-                new ISpectralPeakDetection[] { new BasicSpectralPeakDetection(ea) })
-            { EventAggregator = ea };
+                new ISpectralPeakDetection[] { new BasicSpectralPeakDetection(ea) }
+            };
+        }
+
+        internal static T NewRoutine<T>(IEventAggregator ea) where T : ProcessingRoutineBase
+        {
+            var routine = (T)Activator.CreateInstance(typeof(T), RoutineSteps(ea));
+            routine.EventAggregator = ea;
+            return routine;
         }
 
         /// <summary>
@@ -132,14 +158,102 @@ namespace SelvaTor.Tests.Proteomics
             var errors = new List<string>();
             ea.GetEvent<SelvaTor.Core.Events.OutputEvent>().Subscribe(errors.Add);
 
-            NewTransitionRoutine(ea).Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
+            NewRoutine<TransitionGroupIdentificationRoutine>(ea).Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
 
-            var result = Assert.Single(experiment.Results);
-            Assert.True(result.PeptideIdentifications.Any(), string.Join("\n", errors));
-            var identification = Assert.Single(result.PeptideIdentifications, pid => pid.Peptide.Sequence == Peptide);
+            Assert.True(experiment.Results.Count == 1, string.Join("\n", errors));
+            var result = experiment.Results[0];
+            var identification = result.PeptideIdentifications.First(pid => pid.Peptide.Sequence == Peptides[0]);
             Assert.Equal(2, identification.Charge);
             Assert.NotEmpty(identification.Transitions);
-            Assert.Equal(Peptide, Assert.Single(Result.Open(experiment, result.Location).PeptideIdentifications, pid => pid.Peptide.Sequence == Peptide).Peptide.Sequence);
+            Assert.All(result.PeptideIdentifications, pid => Assert.Contains(pid.Peptide.Sequence, Peptides));
+            Assert.Equal(result.PeptideIdentifications.Select(pid => pid.PrimaryKey), Result.Open(experiment, result.Location).PeptideIdentifications.Select(pid => pid.PrimaryKey));
+        }
+
+        /// <summary>
+        /// Reprocessing picks the transitions of the result's identifications again and reports
+        /// completion with that result.
+        /// </summary>
+        [Fact]
+        public void ReprocessTransitions_PicksTransitionsAgain()
+        {
+            var experiment = NewExperiment();
+            var ea = new EventAggregator();
+            var worker = new BackgroundWorker { WorkerReportsProgress = true };
+            NewRoutine<TransitionGroupIdentificationRoutine>(ea).Execute(worker, experiment);
+            var result = experiment.Results[0];
+            foreach (var psm in result.PeptideIdentifications.SelectMany(pid => pid.PeptideSpectrumMatches))
+                psm.Transitions = new List<TransitionGroupMatch>();
+            var completed = new List<(bool, Result)>();
+            ea.GetEvent<TransitionGroupReProcessingCompleted>().Subscribe(completed.Add);
+
+            NewRoutine<PickTransitionsRoutine>(ea).Execute(worker, experiment, new PickTransitionsData { Result = result });
+
+            Assert.Same(result, Assert.Single(completed).Item2);
+            Assert.NotEmpty(result.PeptideIdentifications.First(pid => pid.Peptide.Sequence == Peptides[0]).Transitions);
+        }
+    
+        /// <summary>
+        /// The MS-GF+ routine searches the run against the FASTA and saves protein results.
+        /// </summary>
+        [Fact]
+        public void MSGFPlusProteinIdentification_FindsTheProteins()
+        {
+            var experiment = NewExperiment();
+            var ea = new EventAggregator();
+            var errors = new List<string>();
+            ea.GetEvent<SelvaTor.Core.Events.OutputEvent>().Subscribe(errors.Add);
+            var step = new MSGFPlusPeptideIdentificationStep(ea);
+            step.Parameters.MinPepLength = 5;
+
+            new MSGFPlusProteinIdentificationRoutine(step) { EventAggregator = ea }.Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
+
+            Assert.True(experiment.Results.Count == 1, string.Join("\n", errors));
+            var proteins = experiment.Results[0].RunResults.Where(pr => !pr.IsDecoy).ToList();
+            Assert.Contains(proteins, pr => pr.Protein.Name.StartsWith("P1"));
+            Assert.Contains(proteins.SelectMany(pr => pr.PeptideSpectrumMatches), psm => psm.Peptide.Sequence == Peptides[0]);
+            Assert.True(File.Exists(experiment.Results[0].Location));
+        }
+    
+        /// <summary>
+        /// The transition list export writes one row per distinct transition and reads back with
+        /// the precursor's modified sequence and charge.
+        /// </summary>
+        [Fact]
+        public void TransitionExport_WritesDistinctTransitionsThatReadBack()
+        {
+            var experiment = NewExperiment();
+            NewRoutine<TransitionGroupIdentificationRoutine>(new EventAggregator()).Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
+            var records = experiment.Results[0].PeptideIdentifications.SelectMany(pid => pid.Transitions)
+                .Select(tgm => new TransitionGroupRecord(tgm)).GroupBy(r => r.PrimaryKey).Select(g => g.First()).ToList();
+            var file = Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "transitions.tsv");
+
+            TransitionGroup.WriteToTSV(records, file);
+
+            var read = TransitionGroup.ReadFromTSV(file);
+            Assert.Equal(records.Count, read.Count);
+            Assert.Contains(read, tg => tg.ModifiedPeptideSequence == Peptides[0] && tg.PrecursorCharge == 2);
+        }
+
+        /// <summary>
+        /// Percolator's rescoring reaches the matches: they get its q-values and come back grouped
+        /// by protein.
+        /// </summary>
+        [Fact]
+        public void Percolator_RescoredMatchesComeBackByProtein()
+        {
+            var experiment = NewExperiment();
+            var run = experiment.Runs[0];
+            run.Sample.OpenDataProvider();
+            var ea = new EventAggregator();
+            var psms = new OMSSAPeptideIdentificationStep().Execute(new BackgroundWorker { WorkerReportsProgress = true }, run, new AccurateMassSelector(), new AccurateMassSelector(),
+                null, new BasicSpectralPeakDetection(ea), experiment.Proteins);
+            foreach (var psm in psms)
+                psm.Q = double.NaN;
+
+            var rescored = global::Proteomics.Processing.Utility.PercolatorUtility.RunPercolator(psms);
+
+            Assert.NotEmpty(rescored);
+            Assert.All(rescored.Values.SelectMany(v => v), psm => Assert.False(double.IsNaN(psm.Q)));
         }
     }
 }

@@ -18,6 +18,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using Microsoft.Practices.ServiceLocation;
 using SelvaTor.Core.Utility;
+using SelvaTor.Core.Extensions;
 using ObriRia.Processing.Converters;
 using Xceed.Wpf.Toolkit.PropertyGrid;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
