@@ -22,6 +22,17 @@ namespace Proteowizard.SelvaTor.DataProvider
     [Export(typeof(ISpectrumExtractor))]
     internal class PwizSpectrumExtractor : ISpectrumExtractor, IPwizSpectrumExtractor
     {
+        /// <summary>
+        /// The activation terms of a precursor and the fragmentation methods they stand for.
+        /// </summary>
+        private static readonly Dictionary<CVID, FragmentationMethod> ActivationMethods = new Dictionary<CVID, FragmentationMethod>
+        {
+            { CVID.MS_collision_induced_dissociation, FragmentationMethod.Cid },
+            { CVID.MS_beam_type_collision_induced_dissociation, FragmentationMethod.Hcd },
+            { CVID.MS_electron_transfer_dissociation, FragmentationMethod.Etd },
+            { CVID.MS_electron_capture_dissociation, FragmentationMethod.Ecd }
+        };
+
         private readonly Run _run;
         private readonly SpectrumCache _spectrumCache;
         /// <summary>
@@ -199,6 +210,7 @@ namespace Proteowizard.SelvaTor.DataProvider
                 double prec_ce = 0;
                 double prec_isoWindowLower = 0;
                 double prec_isoWindowUpper = 0;
+                var fragmentationMethods = new List<FragmentationMethod>();
 
                 // With several precursors or selected ions, the last one read wins.
                 if (msLevel > 1)
@@ -207,6 +219,7 @@ namespace Proteowizard.SelvaTor.DataProvider
                     {
                         CVParam mzParam = precursor.activation.cvParam(CVID.MS_collision_energy);
                         if (!mzParam.empty()) prec_ce = (double)(mzParam.value);
+                        fragmentationMethods.AddRange(ActivationMethods.Where(m => !precursor.activation.cvParam(m.Key).empty()).Select(m => m.Value));
 
                         var lowerOffset = precursor.isolationWindow.cvParam(CVID.MS_isolation_window_lower_offset);
                         if (!lowerOffset.empty()) prec_isoWindowLower = (double)(lowerOffset.value);
@@ -253,7 +266,8 @@ namespace Proteowizard.SelvaTor.DataProvider
                     AcquisitionType = AcquisitionType,
                     CollisionEnergy = prec_ce,
                     IsolationWindowLowerOffset = prec_isoWindowLower,
-                    IsolationWindowUpperOffset = prec_isoWindowUpper
+                    IsolationWindowUpperOffset = prec_isoWindowUpper,
+                    FragmentationMethods = fragmentationMethods.Distinct().ToList()
                 };
             }
 

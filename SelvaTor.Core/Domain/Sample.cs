@@ -83,6 +83,11 @@ namespace SelvaTor.Core.Domain
         private List<FragmentationMethod> _ms2FragmentationMethods;
 
         /// <summary>
+        /// Static: deserialisation runs no field initialisers.
+        /// </summary>
+        private static readonly object FragmentationMethodsLock = new object();
+
+        /// <summary>
         /// The file name without its extension.
         /// </summary>
         public string Name => Path.GetFileNameWithoutExtension(FileName ?? string.Empty);
@@ -133,25 +138,37 @@ namespace SelvaTor.Core.Domain
         }
 
         /// <summary>
-        /// The fragmentation methods of the MS2 spectra, read from the file once and then kept.
+        /// The fragmentation methods of the MS2 spectra, read from the file once (opening it for
+        /// that when it is closed) and then kept.
         /// </summary>
         public IList<FragmentationMethod> MS2FragmentationMethods
         {
             get
             {
-                if (_ms2FragmentationMethods == null && DataProviderIsOpen)
+                lock (FragmentationMethodsLock)
                 {
-                    _ms2FragmentationMethods = Extractor.SpectrumInfoList
-                        .Where(s => s.Level == "2")
-                        .SelectMany(s => s.FragmentationMethods ?? new List<FragmentationMethod>())
-                        .Distinct()
-                        .ToList();
+                    if (_ms2FragmentationMethods == null && _dataProvider != null)
+                    {
+                        using (UseDataProvider())
+                        {
+                            _ms2FragmentationMethods = Extractor.SpectrumInfoList
+                                .Where(s => s.Level == "2")
+                                .SelectMany(s => s.FragmentationMethods ?? new List<FragmentationMethod>())
+                                .Distinct()
+                                .ToList();
+                        }
+                    }
                 }
 
                 return _ms2FragmentationMethods ?? new List<FragmentationMethod>();
             }
             set { _ms2FragmentationMethods = value?.ToList(); }
         }
+
+        /// <summary>
+        /// Whether the file holds MS2 spectra; false while the provider is closed.
+        /// </summary>
+        public bool HasMS2Data => DataProviderIsOpen && Extractor.SpectrumInfoList.Any(s => s.Level == "2");
 
         private ISpectrumExtractor Extractor => RequireOpen().SpectrumExtractor;
 

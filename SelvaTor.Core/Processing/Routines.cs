@@ -70,6 +70,11 @@ namespace SelvaTor.Core.Processing
             _processingSteps.Insert(Math.Max(0, Math.Min(index, _processingSteps.Count)), selector);
         }
 
+        protected void DeregisterStep(IProcessingStepSelector selector)
+        {
+            _processingSteps.Remove(selector);
+        }
+
         /// <summary>
         /// Restores a saved state: in each selector (matched by key) the saved step (matched by type)
         /// is selected and gets its saved parameters; a selector that allows null and was saved
@@ -130,9 +135,20 @@ namespace SelvaTor.Core.Processing
         /// </summary>
         protected void ReportProgressAndIncrement(BackgroundWorker worker, string text)
         {
+            IncrementProgress();
+            ReportProgress(worker, text);
+        }
+
+        /// <summary>
+        /// Counts one more of the steps set by <see cref="SetProgressFinish"/> (safe across
+        /// threads), moves the percentage the next report shows, and returns the count so far.
+        /// </summary>
+        protected long IncrementProgress()
+        {
             var done = System.Threading.Interlocked.Increment(ref _progress);
-            var percent = _progressFinish > 0 ? 100L * done / _progressFinish : _lastPercent;
-            ReportProgress(worker, text, percent);
+            if (_progressFinish > 0)
+                _lastPercent = (int)Math.Max(0, Math.Min(100, 100L * done / _progressFinish));
+            return done;
         }
 
         protected void OutputText(string text)

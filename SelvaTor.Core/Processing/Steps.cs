@@ -139,6 +139,14 @@ namespace SelvaTor.Core.Processing
                 _selectedProcessingStep = ProcessingSteps.FirstOrDefault();
         }
 
+        /// <summary>
+        /// A selector over the steps with <paramref name="selectedStep"/> selected.
+        /// </summary>
+        public ProcessingStepSelector(string key, IEnumerable<IProcessingStep> steps, IProcessingStep selectedStep) : this(key, steps)
+        {
+            _selectedProcessingStep = selectedStep;
+        }
+
         public string Key { get; }
         /// <summary>
         /// Whether the choice may be left empty.

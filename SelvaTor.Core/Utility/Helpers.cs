@@ -23,7 +23,7 @@ namespace SelvaTor.Core.Utility
         /// <summary>
         /// The characters of <paramref name="text"/> in random order.
         /// </summary>
-        public static string ScrambleString(string text)
+        public static string ScrambleString(this string text)
         {
             if (string.IsNullOrEmpty(text)) return text;
             var chars = text.ToCharArray();

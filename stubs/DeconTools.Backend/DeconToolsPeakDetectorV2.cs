@@ -7,11 +7,13 @@ using System.Linq;
 namespace DeconTools.Backend
 {
     /// <summary>
-    /// Where a peak is placed: Apex puts it on its highest point.
+    /// Where a peak is placed: Apex puts it on its highest point; Unknown is a peak not fitted
+    /// by the detector.
     /// </summary>
     public enum PeakFitType
     {
-        Apex
+        Apex,
+        Unknown
     }
 
     /// <summary>
@@ -33,6 +35,15 @@ namespace DeconTools.Backend
             Width = width;
             SignalToNoise = signalToNoise;
             BackgroundIntensity = backgroundIntensity;
+        }
+
+        /// <summary>
+        /// A peak built by hand from a centroid: the fit type and the m/z bounds the caller gives
+        /// are not kept, nothing reads them back.
+        /// </summary>
+        public Peak(double position, double height, double width, double signalToNoise, PeakFitType fitType, double start, double end, double backgroundIntensity, double area)
+            : this(position, height, width, signalToNoise, backgroundIntensity)
+        {
         }
 
         public double Position { get; }

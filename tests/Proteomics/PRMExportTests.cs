@@ -15,7 +15,7 @@ namespace SelvaTor.Tests.Proteomics
         /// <summary>
         /// One precursor per bin cannot cover the proteins, so the export adds experiments until
         /// they reach the coverage their identifications allow; each experiment writes its
-        /// precursor, key point and transition files.
+        /// precursor (with each peptide's elution window), key point and transition files.
         /// </summary>
         [Fact]
         public void PRMExport_WritesFilesPerExperimentUntilProteinsAreCovered()
@@ -33,7 +33,10 @@ namespace SelvaTor.Tests.Proteomics
             var directory = Path.GetDirectoryName(file);
             foreach (var name in new[] { "prm_1_precursors.csv", "prm_1_KeyPointPrecursors.tsv", "prm_1_Transitions.tsv", "prm_1_RTKeyPointTransitions.tsv", "prm_2_precursors.csv" })
                 Assert.True(File.Exists(Path.Combine(directory, name)), name);
-            Assert.StartsWith("iRT,StartRT,RT,EndRT,m/z,z,Sequence,ModifiedSequence", File.ReadAllText(Path.Combine(directory, "prm_1_precursors.csv")));
+            var precursors = File.ReadAllLines(Path.Combine(directory, "prm_1_precursors.csv"));
+            Assert.Equal("iRT,StartRT,RT,EndRT,m/z,z,Sequence,ModifiedSequence", precursors[0]);
+            var rts = precursors[1].Split(',').Skip(1).Take(3).Select(double.Parse).ToList();
+            Assert.True(rts[0] <= rts[1] && rts[1] <= rts[2] && rts[0] < rts[2], precursors[1]);
         }
     }
 }

@@ -19,7 +19,6 @@ using Proteowizard.SelvaTor.DataProvider;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing.Steps;
 using Xunit;
-using FragmentationMethod = SelvaTor.Core.Domain.FragmentationMethod;
 using Sample = SelvaTor.Core.Domain.Sample;
 
 namespace SelvaTor.Tests.Proteomics
@@ -81,7 +80,7 @@ namespace SelvaTor.Tests.Proteomics
             {
                 var (level, rt, mz, intensity, precursor) = spectra[i];
                 var precursorList = level == 2
-                    ? string.Format(CultureInfo.InvariantCulture, "<precursorList count=\"1\"><precursor><selectedIonList count=\"1\"><selectedIon><cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"{0}\"/><cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/></selectedIon></selectedIonList></precursor></precursorList>", precursor)
+                    ? string.Format(CultureInfo.InvariantCulture, "<precursorList count=\"1\"><precursor><selectedIonList count=\"1\"><selectedIon><cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"{0}\"/><cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/></selectedIon></selectedIonList><activation><cvParam cvRef=\"MS\" accession=\"MS:1000422\" name=\"beam-type collision-induced dissociation\" value=\"\"/></activation></precursor></precursorList>", precursor)
                     : string.Empty;
                 xml.AppendFormat(CultureInfo.InvariantCulture,
                     "<spectrum index=\"{0}\" id=\"scan={1}\" defaultArrayLength=\"{2}\"><cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"{3}\"/><cvParam cvRef=\"MS\" accession=\"MS:1000127\" name=\"centroid spectrum\" value=\"\"/>" +
@@ -111,9 +110,7 @@ namespace SelvaTor.Tests.Proteomics
             experiment.CreateDirectoryStructure();
             File.WriteAllText(Path.Combine(experiment.DataLocation, "db.fasta"), Fasta);
             var path = WriteRun(experiment.DataLocation);
-            // The provider does not read the activation type, so the method is given.
-            var sample = new Sample("run.mzML", path, new PwizDataProvider()) { MS2FragmentationMethods = new List<FragmentationMethod> { FragmentationMethod.Hcd } };
-            experiment.Runs.Add(new Run(sample, experiment));
+            experiment.Runs.Add(new Run(new Sample("run.mzML", path, new PwizDataProvider()), experiment));
             return experiment;
         }
 
@@ -214,6 +211,35 @@ namespace SelvaTor.Tests.Proteomics
             Assert.True(File.Exists(experiment.Results[0].Location));
         }
     
+        /// <summary>
+        /// Both middle-down routines search the run's spectra against the digested FASTA and save
+        /// protein results.
+        /// </summary>
+        [Theory]
+        [InlineData(typeof(MiddleDownProteinIdentificationRoutine))]
+        [InlineData(typeof(MiddleDownProteinIdentificationRoutine2))]
+        public void MiddleDownProteinIdentification_FindsTheProteins(Type routineType)
+        {
+            var experiment = NewExperiment();
+            var ea = new EventAggregator();
+            var errors = new List<string>();
+            ea.GetEvent<SelvaTor.Core.Events.OutputEvent>().Subscribe(errors.Add);
+            var generator = new global::ObriRia.Processing.Steps.PeptideGenerator(Locator, ea);
+            var pickers = new ISpectralPeakDetection[] { new BasicSpectralPeakDetection(ea) { PeakToBackgroundRatio = 1 } };
+            var routine = (ProcessingRoutineBase)(routineType == typeof(MiddleDownProteinIdentificationRoutine)
+                ? new MiddleDownProteinIdentificationRoutine(Locator, generator, new AccurateMassSelector(), new AccurateMassSelector(), new ISmoothing[0], pickers)
+                : (object)new MiddleDownProteinIdentificationRoutine2(Locator, generator, new AccurateMassSelector(), new AccurateMassSelector(), new ISmoothing[0], new ISmoothing[0], pickers, pickers));
+            routine.EventAggregator = ea;
+            // The sample holds short tryptic peptides at 2+.
+            generator.Digestion = new TrypsinDigestion();
+
+            routine.Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
+
+            Assert.True(experiment.Results.Count == 1, string.Join("\n", errors));
+            Assert.True(experiment.Results[0].RunResults.Any(pr => !pr.IsDecoy && pr.Protein.Name.StartsWith("P")), string.Join("\n", errors));
+            Assert.True(File.Exists(experiment.Results[0].Location));
+        }
+
         /// <summary>
         /// The transition list export writes one row per distinct transition and reads back with
         /// the precursor's modified sequence and charge.

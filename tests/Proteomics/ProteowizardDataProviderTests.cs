@@ -34,7 +34,7 @@ namespace SelvaTor.Tests.Proteomics
             {
                 var (level, rt, mz, intensity) = spectra[i];
                 var precursor = level == 2
-                    ? "<precursorList count=\"1\"><precursor><selectedIonList count=\"1\"><selectedIon><cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"500\"/><cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/></selectedIon></selectedIonList></precursor></precursorList>"
+                    ? "<precursorList count=\"1\"><precursor><selectedIonList count=\"1\"><selectedIon><cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"500\"/><cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/></selectedIon></selectedIonList><activation><cvParam cvRef=\"MS\" accession=\"MS:1000133\" name=\"collision-induced dissociation\" value=\"\"/></activation></precursor></precursorList>"
                     : string.Empty;
                 xml.AppendFormat(CultureInfo.InvariantCulture,
                     "<spectrum index=\"{0}\" id=\"scan={1}\" defaultArrayLength=\"2\"><cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"{2}\"/>" +
@@ -53,7 +53,7 @@ namespace SelvaTor.Tests.Proteomics
         internal static string NewDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
         /// <summary>
-        /// A sample opens through the provider; with two RT windows and two m/z windows the XIC
+        /// A sample opens through the provider and knows the MS2 activation; with two RT windows and two m/z windows the XIC
         /// covers both (the later window's scans and the last window's end m/z).
         /// </summary>
         [Fact]
@@ -71,6 +71,7 @@ namespace SelvaTor.Tests.Proteomics
                 Assert.Equal(new[] { 500.0, 600.0 }, spectrum.XValues);
                 Assert.Equal(new[] { 200.0, 20.0 }, spectrum.YValues);
                 Assert.Equal(500, sample.GetSpectrumInfo(1.5).PrecursorMass);
+                Assert.Equal(new[] { FragmentationMethod.Cid }, sample.MS2FragmentationMethods);
 
                 var tic = sample.GetTic();
                 Assert.Equal(new[] { 110.0, 220.0, 330.0 }, tic["1"].YValues);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Linq;
+using DeconTools.Backend;
 using HXApp.Core.Utility;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;

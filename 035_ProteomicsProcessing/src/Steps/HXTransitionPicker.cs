@@ -479,7 +479,7 @@ namespace Proteomics.Processing.Steps {
             double startRT,
             double endRT,
             MSDataTools ms1Tools) {
-            var xic = ms1Tools.Extractor.Execute(run.Sample, startRT, endRT, pep.MonoIsotopicMass, 0, 0);
+            IXYData xic = ms1Tools.Extractor.Execute(run.Sample, startRT, endRT, pep.MonoIsotopicMass, 0, 0);
             if (ms1Tools.Smoother != null && ms1Tools.Smoother.Enabled)
                 xic = ms1Tools.Smoother.Execute(xic);
             var pickedPeaks = ms1Tools.PeakPicker.Execute(xic);

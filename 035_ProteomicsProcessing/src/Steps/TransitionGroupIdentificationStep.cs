@@ -539,7 +539,7 @@ namespace Proteomics.Processing.Steps
                 var rtEnd = value2.Select(p => p.RT).Maximum();
                 // The MS1 XIC spans only the group's first to last PSM RT, within the mass
                 // tolerance of the peptide.
-                var xic = run.Sample.GetExtractedIonChromatogram(
+                IXYData xic = run.Sample.GetExtractedIonChromatogram(
                     new DataExtractionSettings()
                     {
                         MSLevel = "1",
@@ -573,7 +573,7 @@ namespace Proteomics.Processing.Steps
 
         protected virtual bool HasValidPrecursor(Run run, Peptide pep, double startRT, double endRT, MSDataTools ms1Tools)
         {
-            var xic = ms1Tools.Extractor.Execute(run.Sample, startRT, endRT, pep.MonoIsotopicMass);
+            IXYData xic = ms1Tools.Extractor.Execute(run.Sample, startRT, endRT, pep.MonoIsotopicMass);
             if (ms1Tools.Smoother != null && ms1Tools.Smoother.Enabled)
             {
                 xic = ms1Tools.Smoother.Execute(xic);

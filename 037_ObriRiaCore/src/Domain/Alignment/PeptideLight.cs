@@ -15,6 +15,13 @@ namespace ObriRia.Core.Domain.Alignment
         public double RT { get; set; }
 
         /// <summary>
+        /// Where the peptide starts and stops eluting.
+        /// </summary>
+        public double MinRT { get; set; }
+
+        public double MaxRT { get; set; }
+
+        /// <summary>
         /// Setting it marks the index as set; a reference peptide keeps its index once set, and
         /// only HardSetIndexedRT changes it then.
         /// </summary>

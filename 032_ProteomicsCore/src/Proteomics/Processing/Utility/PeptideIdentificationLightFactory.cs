@@ -14,7 +14,9 @@ namespace Proteomics.Processing.Utility
             {
                 ModdedSequence = ExtractModifiedSequence(pid),
                 Charge = pid.Charge,
-                RT = pid.RT
+                RT = pid.RT,
+                MinRT = pid.StartRT,
+                MaxRT = pid.EndRT
             };
         }
 
@@ -28,6 +30,8 @@ namespace Proteomics.Processing.Utility
                 ModdedSequence = ExtractModifiedSequence(pid),
                 Charge = pid.Charge,
                 RT = pid.RT,
+                MinRT = pid.StartRT,
+                MaxRT = pid.EndRT,
                 IndexedRT = iRT
             };
         }
