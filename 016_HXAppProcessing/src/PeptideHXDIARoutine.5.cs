@@ -236,15 +236,9 @@ namespace HXApp.Processing
         private IEnumerable<Peptide> GetReferencePeptides(Experiment experiment, int numberOfPeptides = 0)
         {
 
-            // If any peptide carries an "E" score, every peptide is ranked by it. Indexing
-            // Scores["E"] then throws for a peptide that lacks that key.
-            bool useEScore = false;
-            if (experiment.Peptides.PeptideCollection.Any(p => p.Scores.ContainsKey("E")))
-            {
-                useEScore = true; //if the protein has any peptides that have an E score given by decyder, filter on that, not fit P value
-            }
+            // Peptides hold no DeCyder "E" score, so every peptide is ranked by its MS1 fit p-value.
             return experiment.Peptides.PeptideCollection        //for each Peptide
-                    .OrderByDescending(p => useEScore ? p.Scores["E"] : p.MS1FitPValue)  //order by score
+                    .OrderByDescending(p => p.MS1FitPValue)  //order by score
                     .Take(numberOfPeptides > 0 ? numberOfPeptides : experiment.Peptides.PeptideCollection.Count);  //and take the top X peptides
         }
 

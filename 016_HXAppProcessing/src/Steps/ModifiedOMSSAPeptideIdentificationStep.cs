@@ -171,7 +171,7 @@ namespace HXApp.Processing.Steps
                     {
                         var newFrags = new List<FragmentIon>();
                         List<FragmentIon> frags = PeptideUtility.GenerateFragmentIons(peptide, fragMethod,
-                            false, false).Where(item => item.Type != FragmentIonType.Other).ToList();
+                            false, false).Where(item => item.Type != IonType.NonStandardFragment).ToList();
                         var newFragMassesDict = new List<Tuple<double, int, FragmentIon>>();
 
                         // Only singly charged fragments are used, so their mass can be compared
