@@ -75,7 +75,8 @@ namespace SelvaTor.Core.Domain
 
         public MSPeak this[int index]
         {
-            get { return Peaks[index]; }
+            // Past the last peak an isotope is empty: the validation view reads the slot it may insert into.
+            get { return index < Peaks.Count ? Peaks[index] : new MSPeak(ExpectedMZ(index), 0); }
             set
             {
                 while (Peaks.Count <= index)
