@@ -491,7 +491,7 @@ namespace Proteomics.Processing.Steps
 
             foreach( var aaMod in mods)
             {
-                builder.AppendLine(string.Format("{0},{1},{2},any,{3}", aaMod.Elements.MonoIsotopicMass, aaMod.Sites, aaMod.Type == AminoAcidModificationRuleType.Fixed? "fix":"opt", aaMod.Title));
+                builder.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2},any,{3}", aaMod.Elements.MonoIsotopicMass, aaMod.Sites, aaMod.Type == AminoAcidModificationRuleType.Fixed? "fix":"opt", aaMod.Title));
             }
 
             File.WriteAllText(path, builder.ToString());
