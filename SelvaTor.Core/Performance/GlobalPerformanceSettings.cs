@@ -13,6 +13,18 @@ namespace SelvaTor.Core.Performance
         private int _numberOfLogicalCoresUsable = Environment.ProcessorCount;
 
         /// <summary>
+        /// Starts from the values last saved on the settings page (<see cref="PerformanceSettings"/>).
+        /// </summary>
+        public GlobalPerformanceSettings()
+        {
+            var stored = new StoredPerformanceSettings();
+            if (stored.NumberOfLogicalCoresUsable > 0)
+                NumberOfLogicalCoresUsable = stored.NumberOfLogicalCoresUsable;
+            BetaFeaturesEnabled = stored.BetaFeaturesEnabled;
+            HoldsDataInMemory = stored.HoldsDataInMemory;
+        }
+
+        /// <summary>
         /// How many cores parallel loops may use (at least 1, at most the machine's count).
         /// </summary>
         public int NumberOfLogicalCoresUsable
