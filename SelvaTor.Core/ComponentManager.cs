@@ -80,12 +80,19 @@ namespace SelvaTor.Core
         private static readonly XmlSerializer ManifestSerializer = new XmlSerializer(typeof(ComponentInfo));
 
         /// <summary>
+        /// The components found so far, by folder: the same folder gives the same object, so a
+        /// change made to it is seen by every holder until it is applied to the manifest.
+        /// </summary>
+        private static readonly Dictionary<string, ComponentInfo> Components = new Dictionary<string, ComponentInfo>(StringComparer.Ordinal);
+
+        /// <summary>
         /// Allows loading of unsigned components (the component manager's developer mode).
         /// </summary>
         public static bool DeveloperMode { get; set; }
 
         /// <summary>
-        /// The components of the global folder, then those of the local folder.
+        /// The components of the global folder, then those of the local folder. A component is read
+        /// from its manifest once; later calls give the same object.
         /// </summary>
         public static IEnumerable<ComponentInfo> GetComponents()
         {
@@ -94,10 +101,21 @@ namespace SelvaTor.Core
             {
                 if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) continue;
                 components.AddRange(Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.Ordinal)
-                    .Where(IsComponentDirectory).Select(GetComponentInfo));
+                    .Where(IsComponentDirectory).Select(GetKnownComponent));
             }
 
             return components;
+        }
+
+        private static ComponentInfo GetKnownComponent(string path)
+        {
+            lock (Components)
+            {
+                var key = Path.GetFullPath(path);
+                if (!Components.TryGetValue(key, out var info))
+                    Components[key] = info = GetComponentInfo(path);
+                return info;
+            }
         }
 
         public static bool IsComponentDirectory(string path)
@@ -179,6 +197,8 @@ namespace SelvaTor.Core
         {
             if (Directory.Exists(component.Location))
                 Directory.Delete(component.Location, true);
+            lock (Components)
+                Components.Remove(Path.GetFullPath(component.Location));
         }
     }
 }
