@@ -4,6 +4,7 @@ namespace SelvaTor.Tests.Core
     using System.IO;
     using System.Linq;
     using SelvaTor.Core;
+    using SelvaTor.Core.Utility;
     using Xunit;
 
     public class ComponentManagerTests
@@ -61,6 +62,45 @@ namespace SelvaTor.Tests.Core
             finally
             {
                 ComponentManager.DeveloperMode = false;
+                (Constants.GlobalComponentsFolder, Constants.LocalComponentsFolder) = (global, local);
+                if (Directory.Exists(root)) Directory.Delete(root, true);
+            }
+        }
+
+        /// <summary>
+        /// The extension manager's calls, in its order, when a zip holds a newer version of an
+        /// installed component: the install dialog changes the row the manager shows, and Apply
+        /// writes that version where the next start reads it.
+        /// </summary>
+        [Fact]
+        public void InstallingANewerVersionMarksTheRowAndMakesItCurrentAfterApply()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "selvator-components-" + Guid.NewGuid().ToString("N"));
+            var (global, local) = (Constants.GlobalComponentsFolder, Constants.LocalComponentsFolder);
+            try
+            {
+                Constants.GlobalComponentsFolder = Path.Combine(root, "missing");
+                Constants.LocalComponentsFolder = Path.Combine(root, "installed");
+                var signed = typeof(Uri).Assembly.Location;
+                AddComponent(Constants.LocalComponentsFolder, "Alpha", "1.0", signed, "1.0");
+                AddComponent(Path.Combine(root, "zip"), "Alpha", "2.0", signed, "2.0");
+                var row = ComponentManager.GetComponents().Single();
+
+                // InstallDialogView.InstallComponent
+                var componentInfo = ComponentManager.GetComponentInfo(Path.Combine(root, "zip", "Alpha"));
+                var matchingComponent = ComponentManager.GetComponents().Where(item => item.Name == componentInfo.Name).FirstOrDefault();
+                matchingComponent.CurrentVersion = componentInfo.CurrentVersion;
+                FileHelper.DirectoryCopy(Path.Combine(componentInfo.AbsoluteVersionsPath, "2.0"), Path.Combine(matchingComponent.AbsoluteVersionsPath, "2.0"), true);
+                Assert.Same(row, matchingComponent);
+
+                // ExtensionManagerView.OnApply; the next start reads the manifest afresh.
+                ComponentManager.ApplyChangesToComponent(row);
+                var restarted = ComponentManager.GetComponentInfo(row.Location);
+                Assert.Equal(new Version(2, 0), restarted.CurrentVersion);
+                Assert.False(restarted.HasError);
+            }
+            finally
+            {
                 (Constants.GlobalComponentsFolder, Constants.LocalComponentsFolder) = (global, local);
                 if (Directory.Exists(root)) Directory.Delete(root, true);
             }

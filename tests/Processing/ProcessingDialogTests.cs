@@ -2,14 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using Microsoft.Practices.Prism.MefExtensions;
+using Microsoft.Practices.Prism.PubSubEvents;
+using Proteomics.Processing;
+using Proteomics.Processing.Steps;
 using SelvaTor.Core;
 using SelvaTor.Core.Domain;
+using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing.Steps;
 using SelvaTor.Processing.Views;
+using SelvaTor.Tests.Proteomics;
 using Xunit;
 
 namespace SelvaTor.Tests.Processing
@@ -97,6 +103,55 @@ namespace SelvaTor.Tests.Processing
 
                 Assert.Empty(dialog.Tags);
                 Assert.False(dialog.CanProcess);
+            }
+        }
+
+        /// <summary>
+        /// A routine that ran is offered among the recently used at the dialog's next opening, and
+        /// choosing it gives the routine the parameters it ran with.
+        /// </summary>
+        [Fact]
+        public void RoutineThatRanIsListedAmongTheRecentlyUsedWithItsParameters()
+        {
+            var experiment = ProteomicsRoutineTests.NewExperiment();
+            var ea = new EventAggregator();
+            var ran = ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(ea);
+            ran.ParentAccurateMassSelector.MassTolerance = 12;
+            ran.Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
+
+            var container = new CompositionContainer();
+            container.ComposeExportedValue<IProcessingRoutine>(ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(ea));
+            var dialog = new ProcessingDialogViewModel(Project(experiment), new MefServiceLocatorAdapter(container));
+            dialog.SelectedPersistedRoutine = Assert.Single(dialog.RecentRoutinesUsed);
+
+            var routine = (TransitionGroupIdentificationRoutine)dialog.SelectedProcessingRoutineViewModel.ProcessingRoutine;
+            Assert.Equal(12, routine.ParentAccurateMassSelector.MassTolerance);
+            Assert.True(dialog.CanProcess);
+        }
+
+        /// <summary>
+        /// Beta features switched on and saved on the settings page list the beta routines in the
+        /// dialog, and are still on at the next start.
+        /// </summary>
+        [Fact]
+        public void BetaFeaturesSwitchedOnInTheSettingsListBetaRoutinesAndAreKept()
+        {
+            var container = new CompositionContainer();
+            container.ComposeExportedValue<IProcessingRoutine>(new MSGFPlusProteinIdentificationRoutine(new MSGFPlusPeptideIdentificationStep(new EventAggregator())));
+            var page = new PerformanceSettings();
+            try
+            {
+                page.BetaFeaturesEnabled = true;
+                page.OnSaveEvent();
+
+                var dialog = new ProcessingDialogViewModel(Project(), new MefServiceLocatorAdapter(container));
+                Assert.Equal("MS-GF+ Protein Identification", dialog.Tags.SelectMany(tag => tag.Children).Single().Name);
+                Assert.True(new GlobalPerformanceSettings().BetaFeaturesEnabled);
+            }
+            finally
+            {
+                page.BetaFeaturesEnabled = false;
+                page.OnSaveEvent();
             }
         }
 
