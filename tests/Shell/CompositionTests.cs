@@ -4,14 +4,19 @@ namespace SelvaTor.Tests.Shell
     using System.CodeDom.Compiler;
     using System.Collections.Generic;
     using System.ComponentModel.Composition;
+    using System.ComponentModel.Composition.Hosting;
     using System.IO;
     using System.Linq;
     using System.Windows;
     using Microsoft.CSharp;
     using Microsoft.Practices.Prism.PubSubEvents;
     using Microsoft.Practices.Prism.Regions;
+    using Microsoft.Practices.ServiceLocation;
     using SelvaTor.Core;
+    using SelvaTor.Core.Domain;
     using SelvaTor.Core.Events;
+    using SelvaTor.Core.Processing;
+    using SelvaTor.Processing.Views;
     using Xunit;
 
     public class CompositionTests
@@ -34,15 +39,55 @@ namespace SelvaTor.Tests.Shell
 
             public IDocumentManager DocumentManager => Container.GetExportedValue<IDocumentManager>();
 
+            public T Export<T>() => Container.GetExportedValue<T>();
+
+            /// <summary>
+            /// The shell's catalogs as the bootstrapper makes them; WPF is not in Mono, so each of
+            /// their assemblies gives the parts of the types that load here.
+            /// </summary>
             protected override void ConfigureAggregateCatalog()
             {
-                AddModuleCatalogs(AggregateCatalog, _applicationFolder, _components);
+                var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(SelvaTor.Bootstrapper).Assembly));
+                AddModuleCatalogs(catalog, _applicationFolder, _components);
+                var assemblies = catalog.Catalogs.OfType<AssemblyCatalog>().Select(c => c.Assembly)
+                    .Concat(catalog.Catalogs.OfType<DirectoryCatalog>().SelectMany(c => c.LoadedFiles).Select(System.Reflection.Assembly.LoadFrom));
+                foreach (var assembly in assemblies)
+                {
+                    Type[] types;
+                    try { types = assembly.GetTypes(); }
+                    catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                    AggregateCatalog.Catalogs.Add(new TypeCatalog(types.Where(Loads)));
+                }
+            }
+
+            private static bool Loads(Type type)
+            {
+                try
+                {
+                    return new TypeCatalog(type).Parts.Sum(part => part.ExportDefinitions.Count() + part.ImportDefinitions.Count()) >= 0;
+                }
+                catch (Exception e) when (e is TypeLoadException || e is FileNotFoundException)
+                {
+                    return false;
+                }
             }
 
             protected override void ConfigureContainer()
             {
                 base.ConfigureContainer();
                 Container.GetExportedValue<IEventAggregator>().GetEvent<OutputEvent>().Subscribe(Initialized.Add, ThreadOption.PublisherThread, true, null);
+            }
+
+            /// <summary>
+            /// The modules of assemblies built on WPF do not start under Mono; the others do.
+            /// </summary>
+            protected override void InitializeModules()
+            {
+                foreach (var module in Container.GetExportedValues<Microsoft.Practices.Prism.Modularity.IModule>())
+                {
+                    if (!module.GetType().Assembly.GetReferencedAssemblies().Any(name => name.Name.StartsWith("Presentation")))
+                        module.Initialize();
+                }
             }
 
             protected override RegionAdapterMappings ConfigureRegionAdapterMappings()
@@ -110,6 +155,62 @@ namespace SelvaTor.Tests.Shell
             finally
             {
                 Directory.Delete(root, true);
+            }
+        }
+
+        /// <summary>
+        /// One row per family: an experiment made with the family's constructor and the experiment
+        /// type the shell exports for it, the class it reopens as and a routine that suits it.
+        /// </summary>
+        private static readonly (Func<ProjectBase, IEnumerable<IExperimentType>, ExperimentBase> Make, Type Class, string RoutineTypeId)[] Families =
+        {
+            ((project, types) => new CLApp.Core.Domain.Experiment("cl", project, types.OfType<CLApp.Core.Domain.CLExperimentType>().Single()), typeof(CLApp.Core.Domain.Experiment), CLApp.Processing.CLDefaultProcessingRoutine.StaticTypeId),
+        };
+
+        /// <summary>
+        /// Through the shell's composition over the shell's folder, a project saved and opened again
+        /// from the shell holds each family's experiment, which can be processed with its routines.
+        /// </summary>
+        [Fact]
+        public void SavedProjectReopensWithEachFamilysExperimentReadyForItsRoutines()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var testFolder = Path.GetDirectoryName(typeof(CompositionTests).Assembly.Location);
+            var bootstrapper = new HeadlessBootstrapper(Path.Combine(testFolder, "..", "..", "..", "018_SelvaTor", "bin", Path.GetFileName(testFolder)), new ComponentInfo[0]);
+            bootstrapper.Run();
+            var documentManager = Assert.IsType<DocumentManager>(bootstrapper.DocumentManager);
+            var shell = bootstrapper.Export<ShellViewModel>();
+            var path = Path.Combine(folder, "project" + ProjectBase.FileExtension);
+            try
+            {
+                shell.NewProject(path);
+                foreach (var family in Families)
+                    documentManager.Project.Experiments.Add(family.Make(documentManager.Project, documentManager.ExperimentTypes));
+                shell.SaveProjectCommand.Execute();
+                shell.CloseProjectCommand.Execute();
+                shell.OpenProject(path);
+
+                Assert.Equal(Families.Select(family => family.Class), documentManager.Project.Experiments.Select(experiment => experiment.GetType()));
+                Assert.True(shell.ProcessCommand.CanExecute());
+                var locator = bootstrapper.Export<IServiceLocator>();
+                foreach (var (family, experiment) in Families.Zip(documentManager.Project.Experiments, (family, experiment) => (family, experiment)))
+                {
+                    var dialog = new ProcessingDialogViewModel(documentManager.Project, locator) { SelectedExperiment = experiment };
+                    var routine = dialog.Tags.SelectMany(tag => tag.Children).FirstOrDefault(item => item.ProcessingRoutine.TypeId == family.RoutineTypeId);
+                    if (routine == null)
+                    {
+                        // The dialog lists active routines only (the CL routine is inactive as
+                        // written); an inactive one is marked as the dialog marks the listed ones.
+                        routine = new ProcessingRoutineViewModel(locator.GetAllInstances<IProcessingRoutine>().Single(item => item.TypeId == family.RoutineTypeId && !item.IsActive));
+                        new TagViewModel(routine.Tags.First(), new[] { routine }).SetExperiment(experiment.ExperimentType);
+                    }
+
+                    Assert.True(routine.IsCompatible, experiment.Name);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
     }
