@@ -23,7 +23,7 @@ namespace SelvaTor.Tests.DIA
         /// <summary>
         /// For a result made by the routine (found through MEF, its saved settings restored), the
         /// extractor gives the parent chromatogram and one chromatogram per annotated fragment ion
-        /// from the result's sqMass file; "y3" is the last three residues.
+        /// from the result's sqMass file, times in minutes; "y3" is the last three residues.
         /// </summary>
         [Fact]
         public void StoredChromatogramsAreGivenPerFragmentIon()
@@ -56,7 +56,7 @@ namespace SelvaTor.Tests.DIA
 
                 Assert.Equal(20, transition.CachedParentXIC.Count);
                 Assert.Equal(new[] { "DEK", "PTIDEK" }, transition.CachedTransitionXICs.Keys.Select(f => f.Sequence).OrderBy(s => s.Length));
-                Assert.All(transition.CachedTransitionXICPeaks.Values, peaks => Assert.Equal(1060, peaks.Single().RT, 0));
+                Assert.All(transition.CachedTransitionXICPeaks.Values, peaks => Assert.Equal(1060 / 60.0, peaks.Single().RT, 2));
             }
             finally
             {

@@ -180,7 +180,7 @@ namespace OpenDIA.Core.Domain
             System.IO.Directory.CreateDirectory(this.TempLocation);
         }
 
-        private void LoadSwathWindows()
+        internal void LoadSwathWindows()
         {
             // File.Exists returns false for a null path, so an unset file name leaves SwathWindows
             // empty.

@@ -252,8 +252,16 @@ namespace OpenDIA.Core.Domain
         public void LoadTransitionResults()
         {
             this.LoadTransitionResultsTSV();
+            if((this.Experiment.SwathWindows?.Count ?? 0) == 0)
+            {
+                this.Experiment.LoadSwathWindows();
+            }
             foreach(ScoredTransitionResult transitionResult in this.TransitionResults)
             {
+                // The SWATH window is the experiment's window that holds the precursor m/z (of
+                // overlapping ones, the one whose centre is nearest); null when none does.
+                transitionResult.SwathWindow = (this.Experiment.SwathWindows ?? new List<Range>()).Where(window => window.ContainsValue(transitionResult.MZ))
+                    .OrderBy(window => Math.Abs((window.Minimum + window.Maximum) / 2 - transitionResult.MZ)).FirstOrDefault();
                 // Each entry gets the first run, in Runs order, whose file name without extension
                 // equals that of the entry's FileName. An entry that matches no run gets null.
                 transitionResult.Run = this.Experiment.Runs.FirstOrDefault(

@@ -6,7 +6,7 @@ using SelvaTor.Core.Domain;
 namespace OpenDIA.Processing.Data {
     /// <summary>
     /// Gives the chromatograms of a .chrom file (OpenSWATH's chromatogram output in mzML form) by
-    /// their native ids. The file is read once, when constructed; times are kept in seconds, as
+    /// their native ids. The file is read once, when constructed; times are given in minutes, as
     /// the sqMass extractor gives them.
     /// </summary>
     internal class ChromChromatogramExtractor : IChromatogramExtractor {
@@ -28,7 +28,7 @@ namespace OpenDIA.Processing.Data {
 
             var pairs = new TimeIntensityPairList();
             _file.run.chromatogramList.chromatogram(index, true).getTimeIntensityPairs(ref pairs);
-            return new IonChromatogram(0, 0, pairs.Select(p => p.time), pairs.Select(p => p.intensity)) { Title = id };
+            return new IonChromatogram(0, 0, pairs.Select(p => p.time / 60.0), pairs.Select(p => p.intensity)) { Title = id };
         }
 
         public void Dispose() { _file.Dispose(); }

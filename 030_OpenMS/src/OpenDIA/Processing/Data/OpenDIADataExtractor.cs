@@ -93,7 +93,10 @@ namespace OpenDIA.Processing.Data {
 
             // Load the chromatograms from OpenSWATH output file. Each transition result is generated from an OpenSWATH result file with chromatogram output.
             var chromatogramsIdMap = this.ParseFragmentAnnotations(transitionResult);
-            var chromatogramPath = this._result.AvailableChromatogramFile;
+            // Each run's chromatograms are in the file named after the run; a result with one
+            // chromatogram file uses it for every run.
+            var chromatogramPath = this._result.AvailableSqMassFiles.Union(this._result.AvailableChromFiles)
+                .FirstOrDefault(file => string.Equals(Path.GetFileNameWithoutExtension(file), transitionResult.Run.Name, StringComparison.OrdinalIgnoreCase)) ?? this._result.AvailableChromatogramFile;
             // A null or empty chromatogram file path falls back to extracting from the raw data
             // through the run's data provider.
             if (!string.IsNullOrEmpty(chromatogramPath)) {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using SelvaTor.Core.DataProvider.External;
 using SelvaTor.Core.Domain;
 
@@ -14,7 +15,14 @@ namespace OpenDIA.Processing.Data {
         /// Dispose is called.
         /// </summary>
         public SqMassChromatogramExtractor(string sqMassFile) { _extractor = new SqMassReader(sqMassFile); }
-        public IIonChromatogram GetChromatogramById(string id) { return _extractor.GetChromatogramById(id); }
+        /// <summary>
+        /// The file holds times in seconds; the chromatogram gives them in minutes, as the results
+        /// views and the peak bounds they draw (the *Minutes members) are.
+        /// </summary>
+        public IIonChromatogram GetChromatogramById(string id) {
+            var chromatogram = _extractor.GetChromatogramById(id);
+            return chromatogram == null ? null : new IonChromatogram(chromatogram.StartMZ, chromatogram.EndMZ, chromatogram.XValues.Select(t => t / 60.0), chromatogram.YValues) { Title = id };
+        }
         /// <summary>
         /// Releases the chromatogram file; call once retrieval is finished.
         /// </summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Diagnostics;
@@ -6,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using OpenDIA.Core;
 using OpenDIA.Core.Domain;
 using OpenDIA.Core.Events;
 using OpenDIA.Processing.Steps;
@@ -17,8 +19,10 @@ using SelvaTor.Core.Processing;
 namespace OpenDIA.Processing.Routines
 {
     /// <summary>
-    /// Runs OpenSWATH (OpenSwathWorkflow) over the runs of an OpenDIA experiment with its
-    /// transition library, and keeps the output table and chromatograms as a new result.
+    /// Runs OpenSWATH (OpenSwathWorkflow) over each run of an OpenDIA experiment with its
+    /// transition library (converted to PQP when it is not one), then PyProphet: merges the runs'
+    /// .osw files, scores the peak groups at MS2 level and exports the scored table. The table, the
+    /// report and each run's chromatograms are kept as a new result.
     /// </summary>
     [Export(typeof(IProcessingRoutine))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
@@ -27,10 +31,12 @@ namespace OpenDIA.Processing.Routines
         public const string StaticTypeId = "5d0c8e8a-3f0e-4b8e-9a52-0b6f8f1d2c71";
 
         /// <summary>
-        /// File names of the OpenSWATH output in the result's folder.
+        /// File names of the output in the result's folder: the scored table (PyProphet's export of
+        /// the merged .osw file of the same name) and the library in PQP form. Each run's
+        /// chromatograms are in a .sqMass file named after the run.
         /// </summary>
         public const string ResultsFileName = "OpenSWATH.tsv";
-        public const string ChromatogramsFileName = "OpenSWATH.sqMass";
+        public const string LibraryFileName = "library.pqp";
 
         [ImportingConstructor]
         public OpenDIARoutine(GeneralSettings generalSettings, OpenSWATHStep openSWATHStep, OpenSwathWorkflow openswathWorkflow)
@@ -53,7 +59,9 @@ namespace OpenDIA.Processing.Routines
 
         public override string Name => "OpenSWATH";
 
-        public override string Description => "Extracts and scores the library's transitions in the DIA (SWATH) runs with OpenSWATH.";
+        public override string Description => "Extracts and scores the library's transitions in the DIA (SWATH) runs with OpenSWATH and PyProphet.";
+
+        public override IList<Tag> Tags => new List<Tag> { Constants.DataIndependentAcquisitionTag };
 
         public override void Execute(BackgroundWorker worker, ExperimentBase experimentBase)
         {
@@ -85,19 +93,43 @@ namespace OpenDIA.Processing.Routines
                 OpenswathWorkflow.MzCorrectionFunction = OpenSWATHMassCorrectors.ToArgument(OpenSWATHStep.MassCorrectionMethod);
                 OpenswathWorkflow.EnableIpf = OpenSWATHStep.EnableUISScoring ? "true" : "false";
 
-                OpenswathWorkflow.In = experiment.Runs.Select(run => run.FullPath).ToList();
+                var engine = new OpenSwathWorkflowEngine();
                 OpenswathWorkflow.Tr = experiment.TransitionsFilePath;
+                if (!string.Equals(Path.GetExtension(OpenswathWorkflow.Tr), ".pqp", StringComparison.OrdinalIgnoreCase))
+                {
+                    ReportProgress(worker, "Converting the library...", 5);
+                    OpenswathWorkflow.Tr = Path.Combine(result.Directory, LibraryFileName);
+                    engine.ConvertLibrary(experiment.TransitionsFilePath, OpenswathWorkflow.Tr, result.Directory, OutputDetailedText);
+                }
+
                 OpenswathWorkflow.TrIrt = experiment.iRTTransitionsFilePath;
                 OpenswathWorkflow.SwathWindowsFile = experiment.SwathWindowsPath;
                 OpenswathWorkflow.TempDirectory = experiment.TempLocation;
-                OpenswathWorkflow.OutTsv = Path.Combine(result.Directory, ResultsFileName);
-                OpenswathWorkflow.OutChrom = Path.Combine(result.Directory, ChromatogramsFileName);
+                OpenswathWorkflow.OutTsv = null;
 
-                ReportProgress(worker, "Running OpenSWATH...", 10);
-                new OpenSwathWorkflowEngine().Execute(OpenswathWorkflow, result.Directory, OutputDetailedText);
+                // OpenSwathWorkflow takes one run at a time: several inputs are read as the split
+                // SWATH files of one run.
+                var runFiles = new List<string>();
+                foreach (var run in experiment.Runs)
+                {
+                    ReportProgress(worker, "Running OpenSWATH on " + run.FileName + "...", 10 + 70 * runFiles.Count / experiment.Runs.Count);
+                    OpenswathWorkflow.In = new List<string> { run.FullPath };
+                    OpenswathWorkflow.OutOsw = Path.Combine(experiment.TempLocation, run.Name + ".osw");
+                    OpenswathWorkflow.OutChrom = Path.Combine(result.Directory, run.Name + ".sqMass");
+                    engine.Execute(OpenswathWorkflow, result.Directory, OutputDetailedText);
+                    runFiles.Add(OpenswathWorkflow.OutOsw);
+                }
+
+                var merged = Path.Combine(result.Directory, Path.ChangeExtension(ResultsFileName, ".osw"));
+                ReportProgress(worker, "Scoring with PyProphet...", 80);
+                engine.PyProphet("merge", new[] { "--template=" + OpenswathWorkflow.Tr, "--out=" + merged }.Concat(runFiles), result.Directory, OutputDetailedText);
+                runFiles.ForEach(File.Delete);
+                engine.PyProphet("score", new[] { "--in=" + merged, "--level=ms2" }, result.Directory, OutputDetailedText);
+                engine.PyProphet("export", new[] { "--in=" + merged, "--out=" + Path.Combine(result.Directory, ResultsFileName), "--format=legacy_merged" }, result.Directory, OutputDetailedText);
 
                 result.OpenSWATHResultsFileName = ResultsFileName;
                 result.ProcessingRoutine = new PersistedProcessingRoutine(this);
+                SavedRoutines.Write(result.ProcessingRoutine);
                 result.TotalTime = timer.Elapsed;
                 result.Save();
                 experiment.Results.Add(result);

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using OpenMS.Parameters;
@@ -12,8 +13,9 @@ using SelvaTor.Core;
 namespace OpenDIA.Processing.Routines
 {
     /// <summary>
-    /// Runs OpenSwathWorkflow (the program named by the OpenSwathWorkflowPath setting) with the
-    /// parameters of an OpenMS parameter object as its command line.
+    /// Runs the outside programs of the OpenSWATH routine: OpenSwathWorkflow (the program named by
+    /// the OpenSwathWorkflowPath setting) with the parameters of an OpenMS parameter object as its
+    /// command line, TargetedFileConverter and PyProphet.
     /// </summary>
     public class OpenSwathWorkflowEngine : ProcessEngine
     {
@@ -23,11 +25,35 @@ namespace OpenDIA.Processing.Routines
         /// </summary>
         public void Execute(IOpenMSParameters parameters, string workingDirectory, Action<string> output)
         {
+            Execute(Properties.Settings.Default.OpenSwathWorkflowPath, ToArguments(parameters), workingDirectory, output);
+        }
+
+        /// <summary>
+        /// Runs TargetedFileConverter: converts a transition library to the file the output's
+        /// extension names (e.g. a TSV library to PQP).
+        /// </summary>
+        public void ConvertLibrary(string input, string output, string workingDirectory, Action<string> outputText)
+        {
+            Execute(Properties.Settings.Default.TargetedFileConverterPath, "-in " + Quote(input) + " -out " + Quote(output), workingDirectory, outputText);
+        }
+
+        /// <summary>
+        /// Runs PyProphet with a command ("merge", "score", "export") and its arguments. The
+        /// PyProphetPath setting is taken beside this assembly when a file is there.
+        /// </summary>
+        public void PyProphet(string command, IEnumerable<string> arguments, string workingDirectory, Action<string> output)
+        {
+            var path = Path.Combine(Path.GetDirectoryName(typeof(OpenSwathWorkflowEngine).Assembly.Location), Properties.Settings.Default.PyProphetPath);
+            Execute(File.Exists(path) ? path : Properties.Settings.Default.PyProphetPath, string.Join(" ", new[] { command }.Concat(arguments.Select(Quote))), workingDirectory, output);
+        }
+
+        private void Execute(string program, string arguments, string workingDirectory, Action<string> output)
+        {
             DataReceivedEventHandler onLine = (s, e) => { if (e.Data != null) output?.Invoke(e.Data); };
-            Execute(Properties.Settings.Default.OpenSwathWorkflowPath, workingDirectory, ToArguments(parameters), onLine, onLine);
+            Execute(program, workingDirectory, arguments, onLine, onLine);
             if (ExitCode != 0)
             {
-                throw new InvalidOperationException($"OpenSwathWorkflow failed (exit code {ExitCode}).");
+                throw new InvalidOperationException($"{Path.GetFileName(program)} failed (exit code {ExitCode}).");
             }
         }
 
