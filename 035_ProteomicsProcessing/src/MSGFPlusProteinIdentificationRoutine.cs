@@ -494,8 +494,9 @@ namespace Proteomics.Processing
                     }
                 }
 
+                // The peptide's modification sites count from 1.
                 if (rule != null)
-                    yield return new Tuple<int, AminoAcidModificationRule>(modTuple.Item1, rule);
+                    yield return new Tuple<int, AminoAcidModificationRule>(modTuple.Item1 + 1, rule);
             }
         }
 

@@ -397,9 +397,10 @@ namespace Proteomics.Processing.Steps
                 var finalCompositionString = string.Empty;
 
                 // add the modifications and update the composition
+                // MS-GF+ gives 0-based residue indexes; the peptide's sites count from 1.
                 foreach (var modInfo in msgfPsm.GetMatchingAminoAcidModificationIndexes(experiment.AminoAcidModifications))
                 {
-                    peptide.ElementalModificationSites.Add(modInfo);
+                    peptide.ElementalModificationSites.Add(new Tuple<int, AminoAcidModificationRule>(modInfo.Item1 + 1, modInfo.Item2));
                     finalCompositionString += modInfo.Item2.Composition;
                 }
 
