@@ -3,6 +3,7 @@ using System.Linq;
 using Microsoft.Practices.Prism.MefExtensions.Modularity;
 using Microsoft.Practices.Prism.PubSubEvents;
 using SelvaTor.Core;
+using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
 using SelvaTor.Core.Processing;
 using Proteomics.Core.Domain;
@@ -72,7 +73,10 @@ namespace Proteomics.Modules.Results
         private void OnPeptideSelected(PeptideIdentification identification)
         {
             if (_routine != null && identification.Run?.Sample != null)
+            {
+                OpenDataProvider(identification.Run.Sample);
                 Show<PeptideDetailView>(_documentRegion).DataContext = new PeptideDetailViewModel(identification, _routine);
+            }
             if (identification.DeuteriumExpansionSweepingFunction != null)
                 Show<SweepingFunctionView>(_documentRegion).DataContext = new SweepingFunctionViewModel(identification);
         }
@@ -80,13 +84,31 @@ namespace Proteomics.Modules.Results
         private void OnPSMSelected(PeptideSpectrumMatch psm)
         {
             if (psm.Run?.Sample != null)
+            {
+                OpenDataProvider(psm.Run.Sample);
                 Show<PeptideSpectrumMatchDetailView>(_documentRegion).DataContext = new PeptideSpectrumMatchDetailViewModel(psm, EventAggregator);
+            }
         }
 
         private void OnFeatureSelected(IFeature feature)
         {
             if (feature is FeatureResult featureResult && _routine != null)
+            {
+                OpenDataProvider(featureResult.Run.Sample);
                 Show<FeatureResultDetailView>(_documentRegion).DataContext = new FeatureResultDetailViewModel(featureResult, _routine);
+            }
+        }
+
+        /// <summary>
+        /// The inspectors read the run's spectra, but the routines close the providers when they
+        /// finish and a reopened experiment's samples have none: the provider is made again from
+        /// its type id, as the routines do, and opened.
+        /// </summary>
+        private void OpenDataProvider(Sample sample)
+        {
+            if (sample.DataProvider == null)
+                sample.DataProvider = ServiceLocator.GetAllInstances<IDataProvider>().First(item => item.TypeId == sample.DataProviderType);
+            sample.OpenDataProvider();
         }
 
         private void OnProjectClosed(object obj)

@@ -188,6 +188,7 @@ namespace Proteomics.Processing
                             FragmentHits = psm.NumMatchedMainIons,
                             E = psm.EValue,
                             Q = psm.QValue,
+                            RT = psm.RT,
                             Scan = psm.ScanNumber,
                             PPM = psm.PrecrusorErrorPPM
                         };

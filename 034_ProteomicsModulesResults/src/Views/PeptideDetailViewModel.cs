@@ -98,7 +98,8 @@ namespace Proteomics.Modules.Results.Views
                 }
             }
 
-            TheoreticalIsotopicProfile = Peptide.Peptide.TheoreticalIsotopicProfile;
+            // Identifications keep no profile of their own: it is worked out once from the peptide.
+            TheoreticalIsotopicProfile = Peptide.Peptide.TheoreticalIsotopicProfile ?? (Peptide.Peptide.TheoreticalIsotopicProfile = PeptideUtility.GetIsotopicProfile(Peptide.Peptide));
 
             ObservedPeaks = new List<MSPeak>();
 
