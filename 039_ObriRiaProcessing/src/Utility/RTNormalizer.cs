@@ -35,6 +35,7 @@ namespace ObriRia.Processing.Utility
         public RTNormalizer(List<TPeptideID> identifications, string referencePeptidesPath = null)
         {
             RTAlignmentMap = new RTAlignmentMap<TPeptideID, TPeptideLightFactory>(identifications, referencePeptidesPath, false);
+            RTReferenceTransitionGroupsFromFile = RTAlignmentMap.ReferenceTransitionGroups;
             ReferenceRTs = new List<double>();
             ReferenceIndexedRTs = new List<double>();
 
@@ -161,7 +162,8 @@ namespace ObriRia.Processing.Utility
             int loopCount = 0;
 
             NormalizeLoop();
-            while (loopCount < (RunPeptides.Keys.Count * 2) && RunPeptides.Count(kvp => kvp.Value.All(i => i.IsIndexedRTSet)) > 1)
+            // Reference peptides anchor the scale themselves; only without them is it re-anchored.
+            while (ReferenceRTs.Count == 0 && loopCount < (RunPeptides.Keys.Count * 2) && RunPeptides.Count(kvp => kvp.Value.All(i => i.IsIndexedRTSet)) > 1)
             {
                 // Re-anchors the first fully indexed run on raw RT, which resets its shared
                 // peptides and lets the next pass rebuild the others from fresh key points. The

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -15,9 +14,9 @@ namespace ObriRia.Core.Domain.Alignment
     {
         /// <summary>
         /// Records start from the identifications' indexed RTs when useIdentificationIndexedRTs is
-        /// set. The optional reference file lists reference peptides, one per line as
-        /// "modified sequence, indexed RT" (comma or tab separated); matching records become
-        /// references with that indexed RT.
+        /// set. The optional reference file is a transition list (TransitionGroup TSV) of the RT
+        /// standards: records of the same modified sequence and charge as one of its precursors
+        /// become references with its indexed RT.
         /// </summary>
         public RTAlignmentMap(List<TPeptideID> identifications, string referencePeptidesPath, bool useIdentificationIndexedRTs)
         {
@@ -30,21 +29,22 @@ namespace ObriRia.Core.Domain.Alignment
 
             if (!string.IsNullOrEmpty(referencePeptidesPath) && File.Exists(referencePeptidesPath))
             {
-                foreach (var fields in File.ReadAllLines(referencePeptidesPath).Select(l => l.Split(',', '\t')).Where(f => f.Length >= 2))
+                ReferenceTransitionGroups = TransitionGroup.ReadFromTSV(referencePeptidesPath);
+                foreach (var tg in ReferenceTransitionGroups)
                 {
-                    if (!double.TryParse(fields[fields.Length - 1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var iRT)
-                        || !PeptideIndex.TryGetValue(fields[0].Trim(), out var byCharge))
-                    {
-                        continue;
-                    }
-                    foreach (var light in byCharge.Values)
+                    if (PeptideIndex.TryGetValue(tg.ModifiedPeptideSequence ?? string.Empty, out var byCharge) && byCharge.TryGetValue(tg.PrecursorCharge, out var light))
                     {
                         light.IsReference = true;
-                        light.HardSetIndexedRT(iRT);
+                        light.HardSetIndexedRT(tg.IndexedRT);
                     }
                 }
             }
         }
+
+        /// <summary>
+        /// The transitions of the reference file; null without one.
+        /// </summary>
+        public IList<TransitionGroup> ReferenceTransitionGroups { get; }
 
         /// <summary>
         /// Records take the identifications' indexed RTs; records also found among the key
