@@ -12,6 +12,7 @@ using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
 using Proteomics.Core.Domain;
 using Proteomics.Core.Events;
+using Proteomics.Modules.Results.Views;
 using Proteomics.Processing;
 using Proteomics.Processing.PostProcessing;
 using Proteomics.Processing.Steps;
@@ -38,7 +39,8 @@ namespace SelvaTor.Tests.Proteomics
         {
             { 'G', 57.02146 }, { 'A', 71.03711 }, { 'S', 87.03203 }, { 'P', 97.05276 }, { 'V', 99.06841 },
             { 'T', 101.04768 }, { 'L', 113.08406 }, { 'I', 113.08406 }, { 'D', 115.02694 }, { 'K', 128.09496 },
-            { 'E', 129.04259 }, { 'H', 137.05891 }, { 'F', 147.06841 }, { 'R', 156.10111 }
+            { 'E', 129.04259 }, { 'H', 137.05891 }, { 'F', 147.06841 }, { 'R', 156.10111 },
+            { 'N', 114.04293 }, { 'M', 131.04049 }, { 'W', 186.07931 }, { 'm', 147.03540 } // m: oxidised M
         };
 
         /// <summary>
@@ -46,12 +48,13 @@ namespace SelvaTor.Tests.Proteomics
         /// apart, between MS1 scans holding its precursor isotopes; the peptides elute 2 min apart
         /// (RT normalisation fits at least ten peptides).
         /// </summary>
-        internal static string WriteRun(string directory)
+        internal static string WriteRun(string directory, IList<string> peptides = null, string name = "run.mzML")
         {
+            peptides = peptides ?? Peptides;
             var spectra = new List<(int Level, double RT, IList<double> MZ, IList<double> Intensity, double Precursor)>();
-            for (var k = 0; k < Peptides.Length; k++)
+            for (var k = 0; k < peptides.Count; k++)
             {
-                var masses = Peptides[k].Select(c => Residues[c]).ToArray();
+                var masses = peptides[k].Select(c => Residues[c]).ToArray();
                 var neutral = masses.Sum() + Water;
                 var precursor = (neutral + 2 * Proton) / 2;
                 var fragments = new List<double>();
@@ -90,7 +93,7 @@ namespace SelvaTor.Tests.Proteomics
                     i, i + 1, mz.Count, level, rt, precursorList, Binary(mz), Binary(intensity), Binary(mz).Length, Binary(intensity).Length);
             }
 
-            var path = Path.Combine(directory, "run.mzML");
+            var path = Path.Combine(directory, name);
             File.WriteAllText(path, xml.Append("</spectrumList></run></mzML>\n").ToString());
             return path;
         }
@@ -167,6 +170,28 @@ namespace SelvaTor.Tests.Proteomics
         }
 
         /// <summary>
+        /// The RT standards file anchors the indexed RTs of two runs: its transitions come with the
+        /// result and every peptide takes its indexed RT on the file's scale (three times RT):
+        /// a standard exactly, another peptide by the fit.
+        /// </summary>
+        [Fact]
+        public void TransitionLibrarySearch_IndexesRTsOnTheStandardsFile()
+        {
+            var experiment = NewExperiment();
+            experiment.Runs.Add(new Run(new Sample("run2.mzML", WriteRun(experiment.DataLocation, null, "run2.mzML"), new PwizDataProvider()), experiment));
+            var standards = Path.Combine(experiment.DataLocation, "irt.tsv");
+            TransitionGroup.WriteToTSV(Peptides.Take(6).Select((p, k) => new TransitionGroup { ModifiedPeptideSequence = p, PrecursorCharge = 2, IndexedRT = 3 * (10 + 2 * k) }), standards);
+            var routine = NewRoutine<TransitionGroupIdentificationRoutine>(new EventAggregator());
+            routine.RoutineParameters.RTStandardTSV = standards;
+
+            routine.Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
+
+            var result = experiment.Results[0];
+            Assert.Equal(6, result.GivenRTReferenceTransitions.Count);
+            Assert.All(new[] { 0, 8 }, k => Assert.InRange(result.PeptideIdentifications.First(pid => pid.Peptide.Sequence == Peptides[k]).IndexedRT, 3 * (10 + 2 * k) - 1, 3 * (10 + 2 * k) + 1));
+        }
+
+        /// <summary>
         /// Reprocessing picks the transitions of the result's identifications again and reports
         /// completion with that result.
         /// </summary>
@@ -196,6 +221,16 @@ namespace SelvaTor.Tests.Proteomics
         public void MSGFPlusProteinIdentification_FindsTheProteins()
         {
             var experiment = NewExperiment();
+            var result = RunMSGFPlus(experiment);
+
+            var proteins = result.RunResults.Where(pr => !pr.IsDecoy).ToList();
+            Assert.Contains(proteins, pr => pr.Protein.Name.StartsWith("P1"));
+            Assert.Contains(proteins.SelectMany(pr => pr.PeptideSpectrumMatches), psm => psm.Peptide.Sequence == Peptides[0]);
+            Assert.True(File.Exists(experiment.Results[0].Location));
+        }
+
+        private static Result RunMSGFPlus(Experiment experiment)
+        {
             var ea = new EventAggregator();
             var errors = new List<string>();
             ea.GetEvent<SelvaTor.Core.Events.OutputEvent>().Subscribe(errors.Add);
@@ -205,10 +240,34 @@ namespace SelvaTor.Tests.Proteomics
             new MSGFPlusProteinIdentificationRoutine(step) { EventAggregator = ea }.Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
 
             Assert.True(experiment.Results.Count == 1, string.Join("\n", errors));
-            var proteins = experiment.Results[0].RunResults.Where(pr => !pr.IsDecoy).ToList();
-            Assert.Contains(proteins, pr => pr.Protein.Name.StartsWith("P1"));
-            Assert.Contains(proteins.SelectMany(pr => pr.PeptideSpectrumMatches), psm => psm.Peptide.Sequence == Peptides[0]);
-            Assert.True(File.Exists(experiment.Results[0].Location));
+            return experiment.Results[0];
+        }
+
+        /// <summary>
+        /// MS-GF+ finds the oxidised peptide, and the oxidation lands on its M.
+        /// </summary>
+        [Fact]
+        public void MSGFPlusProteinIdentification_PutsModificationsOnTheirResidue()
+        {
+            var experiment = NewExperiment();
+            File.AppendAllText(experiment.FullFASTAFilePath, ">P3 third\nMKSVGDMFNWEK\n");
+            WriteRun(experiment.DataLocation, Peptides.Concat(new[] { "SVGDmFNWEK" }).ToList());
+            experiment.AminoAcidModifications.Add(new AminoAcidModificationRule("Oxidation", "M", "O", AminoAcidModificationRuleType.Variable));
+
+            var psms = RunMSGFPlus(experiment).RunResults.SelectMany(pr => pr.PeptideSpectrumMatches);
+
+            Assert.Contains(psms, psm => psm.Peptide.ModifiedSequence == "SVGDM[Oxidation]FNWEK");
+        }
+
+        /// <summary>
+        /// The protein table lists what MS-GF+ found: the proteins with their peptides.
+        /// </summary>
+        [Fact]
+        public void MSGFPlusResult_ProteinTableListsProteinsWithTheirPeptides()
+        {
+            var table = new ProteinRunResultsViewModel(RunMSGFPlus(NewExperiment()), new EventAggregator());
+
+            Assert.Contains(table.RunResults, pr => pr.ProteinResult.Protein.Name.StartsWith("P1") && pr.PeptideIdentifications.Any(pid => pid.Sequence == Peptides[0]));
         }
     
         /// <summary>
