@@ -188,6 +188,7 @@ namespace Proteomics.Processing
                             FragmentHits = psm.NumMatchedMainIons,
                             E = psm.EValue,
                             Q = psm.QValue,
+                            RT = psm.RT,
                             Scan = psm.ScanNumber,
                             PPM = psm.PrecrusorErrorPPM
                         };
@@ -494,8 +495,9 @@ namespace Proteomics.Processing
                     }
                 }
 
+                // The peptide's modification sites count from 1.
                 if (rule != null)
-                    yield return new Tuple<int, AminoAcidModificationRule>(modTuple.Item1, rule);
+                    yield return new Tuple<int, AminoAcidModificationRule>(modTuple.Item1 + 1, rule);
             }
         }
 
