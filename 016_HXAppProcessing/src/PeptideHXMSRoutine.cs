@@ -147,6 +147,7 @@ namespace HXApp.Processing
 
                 FinalizeResult(worker, result, experiment);
 
+                SavedRoutines.Write(result.ProcessingRoutine);
                 Directory.CreateDirectory(experiment.ResultsLocation);
                 result.Save();
                 OutputText("------ Processing Completed (" + DateTime.Now + ") - Duration = " + timer.Elapsed + " ------");
@@ -172,8 +173,9 @@ namespace HXApp.Processing
         }
 
         /// <summary>
-        /// Re-processes the given run results as their Requires* flags ask, then refreshes the
-        /// deuteration flags and t-tests of the peptides they belong to.
+        /// Re-processes the given run results as their Requires* flags ask (and extracts again the
+        /// spectrum and XIC that a saved result left out), then refreshes the deuteration flags and
+        /// t-tests of the peptides they belong to.
         /// </summary>
         public override IList<RunResult> ReExecute(BackgroundWorker worker, Result result, IList<RunResult> runResults, bool silent = false)
         {
@@ -184,7 +186,7 @@ namespace HXApp.Processing
             var changed = false;
             foreach (var runResult in runResults)
             {
-                if (!runResult.SkipDataExtraction && (runResult.RequiresXICExtraction || runResult.RequiresMSExtraction))
+                if (!runResult.SkipDataExtraction && (runResult.RequiresXICExtraction || runResult.RequiresMSExtraction || runResult.XIC == null || runResult.Spectrum == null))
                 {
                     OpenDataProvider(runResult.Run);
                 }
@@ -234,6 +236,20 @@ namespace HXApp.Processing
         {
             var recalculate = runResult.RequiresReCalculations;
 
+            // A spectrum or XIC that the saved result left out is extracted again to be shown; the
+            // values calculated from it stand.
+            if (!runResult.SkipDataExtraction && runResult.XIC == null && !runResult.RequiresXICExtraction)
+            {
+                OpenDataProvider(runResult.Run);
+                ExtractXICData(runResult, false);
+            }
+
+            if (!runResult.SkipDataExtraction && runResult.Spectrum == null && !runResult.RequiresMSExtraction && !runResult.RequiresXICExtraction)
+            {
+                OpenDataProvider(runResult.Run);
+                runResult.Spectrum = ExtractMSData(runResult);
+            }
+
             if (!runResult.SkipDataExtraction && runResult.RequiresXICExtraction)
             {
                 OpenDataProvider(runResult.Run);
@@ -250,17 +266,15 @@ namespace HXApp.Processing
 
             if (runResult.IsotopicProfileOperation != null && runResult.ObservedIsotopicProfile != null)
             {
-                var operation = runResult.IsotopicProfileOperation;
-                if (operation.Type == IsotopicProfileOperationType.Remove)
-                {
-                    runResult.ObservedIsotopicProfile.RemovePeak(operation.PeakIndex);
-                }
-                else
-                {
-                    runResult.ObservedIsotopicProfile[operation.PeakIndex] = operation.NewPeak;
-                }
-
+                Apply(runResult.IsotopicProfileOperation, runResult.ObservedIsotopicProfile);
                 runResult.IsotopicProfileOperation = null;
+                recalculate = true;
+            }
+
+            if (runResult.DeconvolutionIsotopicProfileOperation != null && runResult.DeconvolutionIsotopicProfile != null)
+            {
+                Apply(runResult.DeconvolutionIsotopicProfileOperation, runResult.DeconvolutionIsotopicProfile);
+                runResult.DeconvolutionIsotopicProfileOperation = null;
                 recalculate = true;
             }
 
@@ -436,43 +450,64 @@ namespace HXApp.Processing
             runResult.Spectrum = ExtractMSData(runResult);
             runResult.MSPeaks = runResult.Spectrum == null ? new List<MSPeak>() : MsPeakPicker.Execute(runResult.Spectrum).OrderBy(p => p.MZ).ToList();
             runResult.ObservedIsotopicProfile = DeuteratedProfileFinder.Execute(runResult, runResult.MSPeaks, AccurateMassSelector);
+        }
 
-            if (runResult.DeconvolutionType != HXDeconvolutionType.None && !runResult.SkipDeconvolution && runResult.Spectrum != null)
+        private static void Apply(IsotopicProfileOperation operation, IsotopicProfile profile)
+        {
+            if (operation.Type == IsotopicProfileOperationType.Remove)
             {
-                var deconvoluter = ServiceLocator?.GetAllInstances<IDeuteriumDeconvoluter>().FirstOrDefault(d => d.CanPerformFullSpectrumDeconvolution == (runResult.DeconvolutionType == HXDeconvolutionType.RawKaiser));
-                deconvoluter?.ExecuteSingle(runResult, runResult.Spectrum, runResult.MSPeaks);
+                profile.RemovePeak(operation.PeakIndex);
+            }
+            else
+            {
+                profile[operation.PeakIndex] = operation.NewPeak;
             }
         }
 
         /// <summary>
+        /// Fits the binomial deuterium uptake of the peptide to an observed profile over the given
+        /// undeuterated profile: the measured shift of the centroid, the fitted profile, its shift
+        /// and the fit's p-value (NaN with fewer than two peaks).
+        /// </summary>
+        private static (double Measured, double WeightedMeasured, IsotopicProfile Fitted, double FittedDeuteration, double WeightedFitted, double PValue) Fit(RunResult runResult, IsotopicProfile observed, IsotopicProfile theoretical)
+        {
+            var peptide = runResult.Peptide;
+            if (observed == null || observed.Count(peak => peak.Intensity > 0) < 2)
+                return (double.NaN, double.NaN, null, double.NaN, double.NaN, double.NaN);
+
+            var observedPeaks = observed.Peaks.ToList();
+            var ratio = DeuteriumCalculationUtility.GetDeuterationFromDistribution(peptide, observedPeaks, theoretical.Peaks.ToList(), runResult.IsTerminalAmideExchangable);
+            var fittedPeaks = DeuteriumCalculationUtility.PredictDeuteriumDistributionByBinomialExpansionForPeptide(peptide, ratio, theoretical.Peaks.ToList(), runResult.IsTerminalAmideExchangable);
+            var fitted = new IsotopicProfile(peptide.MonoIsotopicMass, peptide.Charge, fittedPeaks);
+            return (peptide.Charge * (observed.AverageMass - theoretical.AverageMass), peptide.Charge * (observed.WeightedAverageMass - theoretical.WeightedAverageMass), fitted,
+                peptide.Charge * (fitted.AverageMass - theoretical.AverageMass), peptide.Charge * (fitted.WeightedAverageMass - theoretical.WeightedAverageMass), DeuteriumCalculationUtility.FitPValue(observedPeaks, fittedPeaks));
+        }
+
+        /// <summary>
         /// Measured deuteration from the centroid shift, fitted deuteration from the binomial
-        /// expansion that best matches the observed profile, and the fit's p-value.
+        /// expansion that best matches the observed profile, and the fit's p-value; then the same
+        /// from the deconvoluted profile.
         /// </summary>
         protected virtual void ApplyDeuteriumCalculations(RunResult runResult)
         {
             var peptide = runResult.Peptide;
-            var theoretical = peptide.TheoreticalIsotopicProfile;
             var observed = runResult.ObservedIsotopicProfile;
 
-            runResult.MeasuredDeuteration = double.NaN;
-            runResult.FittedDeuteration = double.NaN;
-            runResult.FittedProfilePValue = double.NaN;
-            if (observed == null || observed.Count(peak => peak.Intensity > 0) < 2)
+            var fit = Fit(runResult, observed, peptide.TheoreticalIsotopicProfile);
+            runResult.MeasuredDeuteration = fit.Measured;
+            runResult.WeightedMeasuredDeuteration = fit.WeightedMeasured;
+            runResult.FittedDeuteratedIsotopicProfile = fit.Fitted ?? runResult.FittedDeuteratedIsotopicProfile;
+            runResult.FittedDeuteration = fit.FittedDeuteration;
+            runResult.WeightedFittedDeuteration = fit.WeightedFitted;
+            runResult.FittedProfilePValue = fit.PValue;
+            ApplyDeconvolution(runResult);
+            if (fit.Fitted == null)
             {
                 runResult.FinalFittedDeuteration = runResult.FittedDeuteration;
                 return;
             }
 
-            runResult.MeasuredDeuteration = peptide.Charge * (observed.AverageMass - theoretical.AverageMass);
-            runResult.WeightedMeasuredDeuteration = peptide.Charge * (observed.WeightedAverageMass - theoretical.WeightedAverageMass);
-
             var observedPeaks = observed.Peaks.ToList();
-            var ratio = DeuteriumCalculationUtility.GetDeuterationFromDistribution(peptide, observedPeaks, runResult.IsTerminalAmideExchangable);
-            var fittedPeaks = DeuteriumCalculationUtility.PredictDeuteriumDistributionByBinomialExpansionForPeptide(peptide, ratio, theoretical.Peaks.ToList(), runResult.IsTerminalAmideExchangable);
-            runResult.FittedDeuteratedIsotopicProfile = new IsotopicProfile(peptide.MonoIsotopicMass, peptide.Charge, fittedPeaks);
-            runResult.FittedDeuteration = peptide.Charge * (runResult.FittedDeuteratedIsotopicProfile.AverageMass - theoretical.AverageMass);
-            runResult.WeightedFittedDeuteration = peptide.Charge * (runResult.FittedDeuteratedIsotopicProfile.WeightedAverageMass - theoretical.WeightedAverageMass);
-            runResult.FittedProfilePValue = DeuteriumCalculationUtility.FitPValue(observedPeaks, fittedPeaks);
 
             runResult.Ex1FittedDeuteration1 = runResult.FittedDeuteration;
             runResult.Ex1FittedDeuteration2 = 0;
@@ -493,11 +528,58 @@ namespace HXApp.Processing
         }
 
         /// <summary>
+        /// Deconvolutes the spectrum by the run result's method (unless the user set its
+        /// deconvoluted profile by hand), takes the deconvoluted profile from the peaks of the
+        /// deconvoluted spectrum (isotope k carrying k deuterons) and fits it as the observed
+        /// profile is fitted, over the single undeuterated peak.
+        /// </summary>
+        protected virtual void ApplyDeconvolution(RunResult runResult)
+        {
+            var peptide = runResult.Peptide;
+            if (!runResult.SkipDeconvolution)
+            {
+                runResult.DeconvolutionSpectrum = null;
+                runResult.DeconvolutionPeaks = null;
+                runResult.DeconvolutionIsotopicProfile = null;
+                var profile = runResult.DeconvolutionUseFittedProfileForCentroid ? runResult.FittedDeuteratedIsotopicProfile : runResult.ObservedIsotopicProfile;
+                if (runResult.DeconvolutionType != HXDeconvolutionType.None && runResult.Spectrum != null && profile != null)
+                {
+                    var deconvoluter = ServiceLocator?.GetAllInstances<IDeuteriumDeconvoluter>().FirstOrDefault(d => d.CanPerformFullSpectrumDeconvolution == (runResult.DeconvolutionType == HXDeconvolutionType.RawKaiser));
+                    deconvoluter?.ExecuteSingle(runResult, runResult.Spectrum, profile.Where(peak => peak.Intensity > 0).ToList());
+                }
+
+                if (runResult.DeconvolutionSpectrum != null)
+                {
+                    runResult.DeconvolutionPeaks = MsPeakPicker.Execute(runResult.DeconvolutionSpectrum).OrderBy(p => p.MZ).ToList();
+                    var deconvoluted = new IsotopicProfile(peptide.MonoIsotopicMass, peptide.Charge);
+                    for (var k = 0; k <= runResult.NumExchangableHydrogens; k++)
+                    {
+                        var mz = peptide.MonoIsotopicMass + k * HXApp.Core.Constants.MassDifferenceForH2 / peptide.Charge;
+                        deconvoluted[k] = runResult.DeconvolutionPeaks.Where(p => Math.Abs(p.MZ - mz) < 0.5 / peptide.Charge).OrderByDescending(p => p.Intensity).FirstOrDefault() ?? new MSPeak(mz, 0, 0, 0, 0);
+                    }
+
+                    runResult.DeconvolutionIsotopicProfile = deconvoluted;
+                }
+            }
+
+            var fit = Fit(runResult, runResult.DeconvolutionIsotopicProfile, new IsotopicProfile(peptide.MonoIsotopicMass, peptide.Charge, new[] { new MSPeak(peptide.MonoIsotopicMass, 1, 0, 0, 0) }));
+            runResult.DeconvolutionMeasuredDeuteration = fit.Measured;
+            runResult.DeconvolutionWeightedMeasuredDeuteration = fit.WeightedMeasured;
+            runResult.DeconvolutionFittedIsotopicProfile = fit.Fitted;
+            runResult.DeconvolutionFittedDeuteration = fit.FittedDeuteration;
+            runResult.DeconvolutionWeightedFittedDeuteration = fit.WeightedFitted;
+            runResult.DeconvolutionFittedProfilePValue = fit.PValue;
+        }
+
+        /// <summary>
         /// Replaces the built-in flags of a peptide run result from its profile and fit; a
-        /// critical or very poor result is left out of the calculations.
+        /// critical or very poor result is left out of the calculations, and one that these flags
+        /// had left out counts again once it passes.
         /// </summary>
         protected virtual void UpdateAssessmentFlags(RunResult runResult)
         {
+            bool Excludes(AssessmentFlag flag) => flag.Impact == AssessmentFlagImpact.Critical || flag.Id == AssessmentFlag.SingleBinomialVeryPoorFit.Id;
+            var wasExcluded = runResult.AssessmentFlags.Any(Excludes);
             runResult.AssessmentFlags.RemoveAll(flag => AssessmentFlag.DefaultFlags.Any(item => item.Id == flag.Id));
 
             if (runResult.ObservedIsotopicProfile == null || runResult.ObservedIsotopicProfile.Count(peak => peak.Intensity > 0) < 3)
@@ -523,9 +605,13 @@ namespace HXApp.Processing
                 runResult.AssessmentFlags.Add(AssessmentFlag.OverMaximumPercentDeuteration);
             }
 
-            if (runResult.AssessmentFlags.Any(flag => flag.Impact == AssessmentFlagImpact.Critical || flag.Id == AssessmentFlag.SingleBinomialVeryPoorFit.Id))
+            if (runResult.AssessmentFlags.Any(Excludes))
             {
                 runResult.IsUsedInCalculation = false;
+            }
+            else if (wasExcluded)
+            {
+                runResult.IsUsedInCalculation = true;
             }
         }
 

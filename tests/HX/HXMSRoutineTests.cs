@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using HXApp.Core.Domain;
@@ -8,6 +10,7 @@ using HXApp.Modules.Project.ExportWizardViews;
 using HXApp.Modules.Project.ExportWizardViews.ExportData;
 using HXApp.Processing;
 using HXApp.Processing.Steps;
+using Microsoft.Practices.Prism.MefExtensions;
 using Microsoft.Practices.Prism.PubSubEvents;
 using NPOI.XSSF.UserModel;
 using ObriRia.Core.Domain;
@@ -34,6 +37,7 @@ namespace SelvaTor.Tests.HX
         {
             Directory = Path.Combine(Path.GetTempPath(), "hx-ms-" + Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(Directory);
+            SavedRoutines.Directory = Path.Combine(Directory, "Routines");
 
             var project = new ProjectBase(Path.Combine(Directory, "project" + ProjectBase.FileExtension));
             Experiment = new Experiment("experiment", project, null);
@@ -129,10 +133,11 @@ namespace SelvaTor.Tests.HX
         }
 
         [Fact]
-        public void ReprocessingWithAnEmptiedElutionWindowFlagsTheRunResult()
+        public void ReprocessingWithAnEmptiedElutionWindowFlagsTheRunResultUntilTheWindowIsFixed()
         {
             var result = Result.Open(_fixture.Experiment, _fixture.Result.Location);
             var runResult = result.RunResults[0];
+            var (start, stop) = (runResult.StartRt, runResult.StopRt);
             runResult.StartRt = 1.0;
             runResult.StopRt = 1.5;
             runResult.RequiresMSExtraction = true;
@@ -141,7 +146,74 @@ namespace SelvaTor.Tests.HX
 
             Assert.Contains(runResult.AssessmentFlags, flag => flag.Id == HXApp.Core.Processing.AssessmentFlag.TooFewPeaks.Id);
             Assert.False(runResult.IsUsedInCalculation);
-            Assert.Equal(1, result.DeuterationResults.Single(dr => dr.ProteinState.Name == runResult.Run.ProteinState.Name).NValue);
+            var deuterationResult = result.DeuterationResults.Single(dr => dr.ProteinState.Name == runResult.Run.ProteinState.Name);
+            Assert.Equal(1, deuterationResult.NValue);
+
+            (runResult.StartRt, runResult.StopRt) = (start, stop);
+            runResult.RequiresMSExtraction = true;
+            _fixture.Routine.ReExecute(new BackgroundWorker(), result, new List<RunResult> { runResult }, true);
+
+            Assert.True(runResult.IsUsedInCalculation);
+            Assert.Equal(2, deuterationResult.NValue);
+        }
+
+        [Fact]
+        public void ReprocessingASavedRunResultExtractsTheSpectrumAndXicItLeftOut()
+        {
+            var result = Result.Open(_fixture.Experiment, _fixture.Result.Location);
+            var runResult = result.RunResults[0];
+            Assert.Null(runResult.Spectrum);
+            Assert.Null(runResult.XIC);
+
+            _fixture.Routine.ReExecute(new BackgroundWorker(), result, new List<RunResult> { runResult }, true);
+
+            Assert.Contains(runResult.Spectrum.YValues, y => y > 1000);
+            Assert.Contains(runResult.XIC.YValues, y => y > 1000);
+            Assert.Equal(_fixture.Result.RunResults[0].FittedDeuteration, runResult.FittedDeuteration);
+        }
+
+        [Fact]
+        public void DeconvolutionFitsTheDeuteronsOfTheDeconvolutedProfileAndTakesTheUsersEdit()
+        {
+            var result = Result.Open(_fixture.Experiment, _fixture.Result.Location);
+            var runResult = result.RunResults[0];
+            var expected = _fixture.Exchangers * HXMSRoutineFixture.ApoRatio * SyntheticHXData.DeuteriumShift;
+            using (var container = new CompositionContainer(new TypeCatalog(typeof(HotchkoKaiserDeconvoluter))))
+            {
+                container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
+                _fixture.Routine.ServiceLocator = new MefServiceLocatorAdapter(container);
+                runResult.DeconvolutionType = HXDeconvolutionType.RawKaiser;
+                runResult.RequiresReCalculations = true;
+                _fixture.Routine.ReExecute(new BackgroundWorker(), result, new List<RunResult> { runResult }, true);
+                _fixture.Routine.ServiceLocator = null;
+            }
+
+            Assert.Equal("apo", runResult.Run.ProteinState.Name);
+            Assert.Equal(_fixture.Exchangers + 1, runResult.DeconvolutionIsotopicProfile.Count);
+            Assert.True(Math.Abs(runResult.DeconvolutionFittedDeuteration - expected) < 0.1, $"deconvoluted {runResult.DeconvolutionFittedDeuteration}, expected {expected}");
+
+            // The user takes the last deuteron's peak out of the deconvoluted profile, as the validation view does.
+            var before = runResult.DeconvolutionMeasuredDeuteration;
+            runResult.DeconvolutionIsotopicProfileOperation = new HXApp.Core.Processing.IsotopicProfileOperation { Type = HXApp.Core.Processing.IsotopicProfileOperationType.Remove, PeakIndex = _fixture.Exchangers };
+            runResult.SkipDeconvolution = true;
+            runResult.RequiresReCalculations = true;
+            _fixture.Routine.ReExecute(new BackgroundWorker(), result, new List<RunResult> { runResult }, true);
+
+            Assert.Equal(0, runResult.DeconvolutionIsotopicProfile[_fixture.Exchangers].Intensity);
+            Assert.True(runResult.DeconvolutionMeasuredDeuteration < before - 0.01, $"{runResult.DeconvolutionMeasuredDeuteration} after, {before} before");
+        }
+
+        [Fact]
+        public void RunRoutineIsListedAmongTheRecentlyUsedWithItsParameters()
+        {
+            using (var container = new CompositionContainer())
+            {
+                var dialog = new SelvaTor.Processing.Views.ProcessingDialogViewModel(_fixture.Experiment.Project, new MefServiceLocatorAdapter(container));
+
+                var recent = Assert.Single(dialog.RecentRoutinesUsed).Routine;
+                Assert.Equal(PeptideHXMSRoutine.StaticTypeId, recent.TypeId);
+                Assert.Contains(recent.ProcessingSteps["Result Settings"].Parameters, parameter => parameter.Key == "ResultName" && parameter.Value == "hx-ms");
+            }
         }
 
         [Fact]
