@@ -56,8 +56,9 @@ namespace HXApp.Modules.Results.Views
                     bool noRunFlags = !runResults.SelectMany(rr => rr.AssessmentFlags).Any(flag => flag.Impact == AssessmentFlagImpact.Major || flag.Impact == AssessmentFlagImpact.Critical);
                     bool noDeutFlags = !deuterationResults.SelectMany(rr => rr.AssessmentFlags).Any(flag => flag.Impact == AssessmentFlagImpact.Major || flag.Impact == AssessmentFlagImpact.Critical);
 
-                    // Only create a result if it makes it to the uptake table
-                    if (noRunFlags && noDeutFlags)
+                    // Only create a result if it makes it to the uptake table; a peptide of no
+                    // protein has no protein row to join.
+                    if (noRunFlags && noDeutFlags && peptide.Protein != null)
                     {
                         HashSet<Peptide> peptides;
                         // Proteins with no passing peptide never get an entry, so they are absent

@@ -26,6 +26,14 @@ namespace HXApp.Modules.Results
 
         public override void Initialize()
         {
+            // The panels' view models listen for results themselves, so they are made now: one
+            // made while a result is being published would miss that result.
+            foreach (var viewModelType in new[] { typeof(PeptidesViewModel), typeof(DeuterationResultsViewModel), typeof(ProteinRunResultsViewModel), typeof(ResidueResultsViewModel),
+                typeof(EngenMapViewModel), typeof(SequenceCoverageViewModel), typeof(StatisticsViewModel), typeof(KineticsViewModel), typeof(DIAResultsViewModel) })
+            {
+                ServiceLocator.GetInstance(viewModelType);
+            }
+
             EventAggregator.GetEvent<ProjectClosedEvent>().Subscribe(OnClosed, ThreadOption.UIThread);
             EventAggregator.GetEvent<ViewResultEvent>().Subscribe(OnViewResult, ThreadOption.UIThread);
         }
