@@ -27,8 +27,9 @@ def _read_data(data_file):
 
 
 def _exchanging_residues(sequence, start, end):
-    # The first two residues of a peptide back-exchange and prolines have no amide hydrogen.
-    return [i for i in range(start + 1, end) if sequence[i - 1] != "P"]
+    # Residues are numbered from 1, the end included; the first two residues of a peptide
+    # back-exchange and prolines have no amide hydrogen.
+    return [i for i in range(start + 2, end + 1) if sequence[i - 1] != "P"]
 
 
 def _predict(log_pfs, residues, time):

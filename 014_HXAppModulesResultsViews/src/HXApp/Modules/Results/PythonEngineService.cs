@@ -7,7 +7,8 @@ namespace HXApp.Modules.Results
 {
     /// <summary>
     /// Starts Python in the background when first asked for. Which Python library is loaded comes
-    /// from the PYTHONNET_PYDLL environment variable (read by Python.Runtime).
+    /// from the PythonDLLPath setting, else from the PYTHONNET_PYDLL environment variable (read by
+    /// Python.Runtime).
     /// </summary>
     [Export(typeof(IPythonEngine))]
     [PartCreationPolicy(CreationPolicy.Shared)]
@@ -32,6 +33,11 @@ namespace HXApp.Modules.Results
             {
                 if (!PythonEngine.IsInitialized)
                 {
+                    if (!string.IsNullOrEmpty(Properties.Settings.Default.PythonDLLPath))
+                    {
+                        Runtime.PythonDLL = Properties.Settings.Default.PythonDLLPath;
+                    }
+
                     PythonEngine.Initialize();
                     PythonEngine.BeginAllowThreads();
                 }
