@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using HXApp.Core.Domain;
 using ObriRia.Core.Domain;
 
@@ -13,6 +15,23 @@ namespace HXApp.Modules.Project.ExportWizardViews
         public ExportContainer(Experiment experiment)
         {
             Experiment = experiment;
+        }
+
+        /// <summary>
+        /// The choices for a result: its entry among the experiment's results, the experiment's
+        /// first state as the target and its second (if any) as the control, and an "Export"
+        /// folder in the experiment's folder.
+        /// </summary>
+        public static ExportContainer ForResult(Result result)
+        {
+            var experiment = result.Experiment;
+            return new ExportContainer(experiment)
+            {
+                SelectedResult = experiment.Results.FirstOrDefault(placeholder => placeholder.Result == result) ?? new ResultPlaceholder(experiment, result),
+                TargetState = experiment.ProteinStates.FirstOrDefault(),
+                ControlState = experiment.ProteinStates.Skip(1).FirstOrDefault(),
+                ExportLocation = Path.Combine(experiment.Directory, "Export")
+            };
         }
 
         public Experiment Experiment { get; }

@@ -219,13 +219,10 @@ namespace SelvaTor.Tests.HX
         [Fact]
         public void GothenburgExportWritesTheSummaryAndThePeptideKinetics()
         {
-            var container = new ExportContainer(_fixture.Experiment)
-            {
-                SelectedResult = _fixture.Experiment.Results.Single(),
-                TargetState = _fixture.Experiment.ProteinStates[0],
-                ControlState = _fixture.Experiment.ProteinStates[1],
-                ExportLocation = Path.Combine(_fixture.Directory, "export")
-            };
+            // As the Tools menu's export starts it for the viewed result.
+            var container = ExportContainer.ForResult(_fixture.Result);
+            Assert.Same(_fixture.Experiment.Results.Single(), container.SelectedResult);
+            Assert.Equal(new[] { "apo", "holo" }, new[] { container.TargetState.Name, container.ControlState.Name });
             var export = (ExportDataViewModel)Activator.CreateInstance(typeof(ExportDataViewModel).Assembly.GetType("HXApp.Modules.Project.ExportWizardViews.ExportData.GothenburgExpotDataViewModel"), container);
 
             export.DoExport();
