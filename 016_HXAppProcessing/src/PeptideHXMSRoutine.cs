@@ -550,7 +550,10 @@ namespace HXApp.Processing
 
                 if (runResult.DeconvolutionSpectrum != null)
                 {
-                    runResult.DeconvolutionPeaks = MsPeakPicker.Execute(runResult.DeconvolutionSpectrum).OrderBy(p => p.MZ).ToList();
+                    // Peaks under the profile finder's share of the highest are left out, as from the observed profile.
+                    var peaks = MsPeakPicker.Execute(runResult.DeconvolutionSpectrum);
+                    var threshold = peaks.Select(p => p.Intensity).DefaultIfEmpty().Max() * DeuteratedProfileFinder.PercentIntensityThreshold / 100.0;
+                    runResult.DeconvolutionPeaks = peaks.Where(p => p.Intensity >= threshold).OrderBy(p => p.MZ).ToList();
                     var deconvoluted = new IsotopicProfile(peptide.MonoIsotopicMass, peptide.Charge);
                     for (var k = 0; k <= runResult.NumExchangableHydrogens; k++)
                     {

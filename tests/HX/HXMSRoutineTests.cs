@@ -192,14 +192,14 @@ namespace SelvaTor.Tests.HX
             Assert.Equal(_fixture.Exchangers + 1, runResult.DeconvolutionIsotopicProfile.Count);
             Assert.True(Math.Abs(runResult.DeconvolutionFittedDeuteration - expected) < 0.1, $"deconvoluted {runResult.DeconvolutionFittedDeuteration}, expected {expected}");
 
-            // The user takes the last deuteron's peak out of the deconvoluted profile, as the validation view does.
+            // The user takes the peak of one deuteron less than all out of the deconvoluted profile, as the validation view does.
             var before = runResult.DeconvolutionMeasuredDeuteration;
-            runResult.DeconvolutionIsotopicProfileOperation = new HXApp.Core.Processing.IsotopicProfileOperation { Type = HXApp.Core.Processing.IsotopicProfileOperationType.Remove, PeakIndex = _fixture.Exchangers };
+            runResult.DeconvolutionIsotopicProfileOperation = new HXApp.Core.Processing.IsotopicProfileOperation { Type = HXApp.Core.Processing.IsotopicProfileOperationType.Remove, PeakIndex = _fixture.Exchangers - 1 };
             runResult.SkipDeconvolution = true;
             runResult.RequiresReCalculations = true;
             _fixture.Routine.ReExecute(new BackgroundWorker(), result, new List<RunResult> { runResult }, true);
 
-            Assert.Equal(0, runResult.DeconvolutionIsotopicProfile[_fixture.Exchangers].Intensity);
+            Assert.Equal(0, runResult.DeconvolutionIsotopicProfile[_fixture.Exchangers - 1].Intensity);
             Assert.True(runResult.DeconvolutionMeasuredDeuteration < before - 0.01, $"{runResult.DeconvolutionMeasuredDeuteration} after, {before} before");
         }
 
