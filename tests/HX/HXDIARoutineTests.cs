@@ -32,6 +32,7 @@ namespace SelvaTor.Tests.HX
         {
             var directory = Path.Combine(Path.GetTempPath(), "hx-dia-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
+            SavedRoutines.Directory = Path.Combine(directory, "Routines");
             try
             {
                 var experiment = new Experiment("experiment", new ProjectBase(Path.Combine(directory, "project" + ProjectBase.FileExtension)), null) { IsMS2 = true };
