@@ -1,5 +1,7 @@
+using System.Linq;
 using CrossLink.Core.Domain;
 using CrossLink.Core.Events;
+using CrossLink.Core.Export;
 using CrossLink.Modules.Results.Views;
 using Microsoft.Practices.Prism.MefExtensions.Modularity;
 
@@ -17,7 +19,10 @@ namespace CrossLink.Modules.Results
 			AdaptSharedView(typeof(CrossLinkResultsView), _resultsRegion);
 
 			var view = (CrossLinkResultsView)ServiceLocator.GetInstance(typeof(CrossLinkResultsView));
-			view.ViewModel = new CrossLinkResultsViewModel(result, EventAggregator);
+			view.ViewModel = new CrossLinkResultsViewModel(result, EventAggregator)
+			{
+				ExportFormatters = ServiceLocator.GetAllInstances<IExportFormatter>().ToList()
+			};
 
 			EventAggregator.GetEvent<LoadManualValidationEvent>().Publish(result);
 		}

@@ -21,6 +21,18 @@ namespace CrossLink.Modules.Results
 			// UIThread delivery matters because the handlers touch views and regions.
 			EventAggregator.GetEvent<ViewResultsEvent>().Subscribe(OnViewResults, ThreadOption.UIThread);
 			EventAggregator.GetEvent<ProjectClosedEvent>().Subscribe(OnClosed, ThreadOption.UIThread);
+			EventAggregator.GetEvent<ExportResultEvent>().Subscribe(OnExportResult);
+		}
+
+		/// <summary>
+		/// Writes one export of a result, then tells that it is written.
+		/// </summary>
+		private void OnExportResult(ExportResultArgs args)
+		{
+			System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(args.Path));
+			args.Formatter.Export(args.Result, args.Path, args.RemoveDecoys, args.RemoveRejects, args.QThreshold);
+			EventAggregator.GetEvent<OutputEvent>().Publish("Exported " + args.Formatter.Name + " to " + args.Path);
+			EventAggregator.GetEvent<ExportResultFinishedEvent>().Publish(args);
 		}
 
 		/// <summary>

@@ -10,6 +10,7 @@ using CrossLink.Processing.Steps;
 using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
 using CrossLink.Processing.Steps.Scoring;
 using CrossLink.Processing.Utility;
+using SelvaTor.Core;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Events;
 using SelvaTor.Core.Processing;
@@ -147,6 +148,7 @@ namespace CrossLink.Processing
                 {
                     return;
                 }
+                SavedRoutines.Write(result.ProcessingRoutine);
                 result.Save();
                 Exporter?.WriteExports(EventAggregator, result);
                 OutputText("------ Processing Completed (" + DateTime.Now + ") - Duration = " + timer.Elapsed + " ------");
@@ -157,7 +159,9 @@ namespace CrossLink.Processing
                 return;
             }
 
-            EventAggregator?.GetEvent<ResultAddedEvent>().Publish(new ResultPlaceholder(result.Experiment, result));
+            var placeholder = new ResultPlaceholder(result.Experiment, result);
+            experiment.Results.Add(placeholder);
+            EventAggregator?.GetEvent<ResultAddedEvent>().Publish(placeholder);
             EventAggregator?.GetEvent<ViewResultsEvent>().Publish(result);
             EventAggregator?.GetEvent<StatusUpdateEvent>().Publish("Processing Succeeded");
         }
@@ -199,6 +203,7 @@ namespace CrossLink.Processing
             var runs = experiment.Runs.Where(r => r.MarkedForProcessing).ToList();
             foreach (var run in runs)
             {
+                RestoreDataProvider(run.Sample);
                 using (run.Sample.UseDataProvider())
                 {
                     foreach (var slice in Slice(run))
@@ -243,6 +248,17 @@ namespace CrossLink.Processing
         }
 
         /// <summary>
+        /// A run of a reopened experiment gets back a data provider of the type it was made with.
+        /// </summary>
+        private void RestoreDataProvider(Sample sample)
+        {
+            if (sample.DataProvider == null)
+            {
+                sample.DataProvider = ServiceLocator.GetAllInstances<IDataProvider>().First(item => item.TypeId == sample.DataProviderType);
+            }
+        }
+
+        /// <summary>
         /// The run whole, or cut into as many retention-time slices as the parameters ask for.
         /// </summary>
         private IEnumerable<IRun> Slice(Run run)
@@ -267,6 +283,7 @@ namespace CrossLink.Processing
             var timer = Stopwatch.StartNew();
             try
             {
+                RestoreDataProvider(runResult.Run.Sample);
                 using (runResult.Run.Sample.UseDataProvider())
                 {
                     Processor.Reprocess(runResult.Run, ms2Tools, runResult);

@@ -3,14 +3,18 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using Newtonsoft.Json;
 
 namespace SelvaTor.Core.Domain
 {
     /// <summary>
     /// The isotope peaks of one charged species. The list position is the isotope number (0 is the
     /// monoisotopic peak); a missing isotope is a zero-intensity peak at its expected m/z.
+    /// Json.NET writes it as an object of its data members, not as a bare list of peaks, so it
+    /// reads back.
     /// </summary>
     [DataContract(IsReference = true)]
+    [JsonObject(MemberSerialization.OptIn)]
     public class IsotopicProfile : IEnumerable<MSPeak>
     {
         /// <summary>

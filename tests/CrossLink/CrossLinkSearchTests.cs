@@ -8,14 +8,19 @@ using System.Linq;
 using CrossLink.Core.Domain;
 using CrossLink.Core.Events;
 using CrossLink.Core.Export;
+using CrossLink.Modules.Results;
+using CrossLink.Modules.Results.Views;
 using CrossLink.Processing;
 using Microsoft.Practices.Prism.MefExtensions;
+using Microsoft.Practices.Prism.Modularity;
+using Microsoft.Practices.Prism.Regions;
 using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
 using Proteowizard.SelvaTor.DataProvider;
 using SelvaTor.Core.Domain;
 using SelvaTor.Core.Processing;
+using SelvaTor.Processing.Events;
 using SelvaTor.Processing.Steps;
 using SelvaTor.Tests.CL;
 using Xunit;
@@ -24,15 +29,15 @@ namespace SelvaTor.Tests.CrossLink
 {
     /// <summary>
     /// One run holding a DSS cross-link between LVNEVTEFAK(9)TR and SLHTLFGDK(9)LR (3+, three
-    /// fragment spectra around 10.5 min), searched once against a two-protein FASTA by the
-    /// cross-link search routine as MEF composes it from its assembly; the result comes with
-    /// ViewResultsEvent.
+    /// fragment spectra around 10.5 min) and a second run holding a DSS mono-link on SLHTLFGDK(9)LR (2+, 10.7 min),
+    /// searched once against a two-protein FASTA by the cross-link search routine as MEF composes
+    /// it from its assembly; the experiment is of a project, the result comes with ViewResultsEvent.
     /// </summary>
     public class CrossLinkSearchFixture : IDisposable
     {
         public const string Alpha = "LVNEVTEFAKTR", Beta = "SLHTLFGDKLR", DecoyBeta = "QKLDGFLTHLK";
         public const string Fasta = ">PA protein A\nGSGRLVNEVTEFAKTRWYEDHR\n>PB protein B\nAGGKSLHTLFGDKLRQNPYEAGR\n";
-        public const double Linker = 138.0680796;
+        public const double Linker = 138.0680796, MonoLink = 156.0786442;
         private const double Proton = 1.00727646688, Water = 18.0105646837, Neutron = 1.0033548;
 
         private static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
@@ -46,18 +51,25 @@ namespace SelvaTor.Tests.CrossLink
         {
             Directory = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             SavedRoutines.Directory = Path.Combine(Directory, "Routines");
-            Experiment = new Experiment("xl", null, null) { Directory = Path.Combine(Directory, "xl") };
+            Project = new ProjectBase(Path.Combine(Directory, "p" + ProjectBase.FileExtension));
+            Experiment = new Experiment("xl", Project, new CrossLinkExperimentType());
+            Project.Experiments.Add(Experiment);
             Experiment.CreateDirectoryStructure();
             Experiment.ProteinInfo = Fasta;
             Experiment.CrossLinker = Dss();
-            var path = Path.Combine(Experiment.DataLocation, "run1.mzML");
-            WriteRun(path);
-            new Run("run1.mzML", path, new ProteinState("Apo"), new RunGroup("G1", 1), Experiment, new PwizDataProvider())
-                .Sample.MS2FragmentationMethods = new[] { FragmentationMethod.Cid };
+            foreach (var name in new[] { "run1.mzML", "run2.mzML" })
+            {
+                var path = Path.Combine(Experiment.DataLocation, name);
+                WriteRun(path, name == "run2.mzML");
+                new Run(name, path, new ProteinState("Apo"), new RunGroup("G1", 1), Experiment, new PwizDataProvider())
+                    .Sample.MS2FragmentationMethods = new[] { FragmentationMethod.Cid };
+            }
 
-            var container = new CompositionContainer(new AggregateCatalog(new AssemblyCatalog(typeof(CrossLinkSearchRoutine).Assembly), new TypeCatalog(
+            var container = Container = new CompositionContainer(new AggregateCatalog(new AssemblyCatalog(typeof(CrossLinkSearchRoutine).Assembly), new TypeCatalog(
                 typeof(AccurateMassSelector), typeof(ElutionTimeSelector), typeof(BasicSpectrumSelection), typeof(BasicSpectralPeakDetection),
-                typeof(BasicXicExtractor), typeof(ChromatographicPeakDetection), typeof(NaiveTrypsinDigestion))));
+                typeof(BasicXicExtractor), typeof(ChromatographicPeakDetection), typeof(NaiveTrypsinDigestion), typeof(PwizDataProvider),
+                typeof(UPPExport), typeof(ResultsModule))));
+            container.ComposeExportedValue<IRegionManager>(new RegionManager());
             container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
             container.ComposeExportedValue<IServiceLocator>(new MefServiceLocatorAdapter(container));
             Routine = (CrossLinkSearchRoutine)container.GetExportedValues<IProcessingRoutine>().Single();
@@ -68,6 +80,8 @@ namespace SelvaTor.Tests.CrossLink
         }
 
         public string Directory { get; }
+        public CompositionContainer Container { get; }
+        public ProjectBase Project { get; }
         public Experiment Experiment { get; }
         public CrossLinkSearchRoutine Routine { get; }
         public Result Result { get; private set; }
@@ -84,12 +98,13 @@ namespace SelvaTor.Tests.CrossLink
 
         /// <summary>
         /// b and y ions (1+, and 2+ for the linked ones) of one peptide of the pair: those holding
-        /// the linked lysine carry the other peptide and the linker.
+        /// the linked lysine carry the other peptide and the linker (or the mono-link alone).
         /// </summary>
-        private static IEnumerable<double> Fragments(string peptide, string other)
+        private static IEnumerable<double> Fragments(string peptide, string other) => Fragments(peptide, Mass(other) + Linker);
+
+        private static IEnumerable<double> Fragments(string peptide, double shift)
         {
             int site = peptide.IndexOf('K');
-            double shift = Mass(other) + Linker;
             for (var n = 1; n < peptide.Length; n++)
             {
                 var b = peptide.Take(n).Sum(c => Residues[c]) + (n > site ? shift : 0);
@@ -103,23 +118,31 @@ namespace SelvaTor.Tests.CrossLink
             }
         }
 
-        private static void WriteRun(string path)
+        private static void WriteRun(string path, bool monoLink)
         {
             var neutral = Mass(Alpha) + Mass(Beta) + Linker;
             var mz = (neutral + 3 * Proton) / 3;
+            var monoMz = (Mass(Beta) + MonoLink + 2 * Proton) / 2;
             var spectra = new List<(string, int, double, bool, double, int, double[], double[])>();
             var ms2Times = new[] { 10.46, 10.52, 10.58 };
             for (var i = 0; i <= 20; i++)
             {
                 var minutes = 10.0 + 0.05 * i;
                 var apex = Math.Exp(-Math.Pow(minutes - 10.5, 2) / (2 * 0.1 * 0.1));
-                var envelope = Enumerable.Range(0, 4).Select(k => (mz + k * Neutron / 3, 1e6 * apex * new[] { 1.0, 0.95, 0.5, 0.2 }[k] + 10)).ToList();
+                var envelope = monoLink
+                    ? Enumerable.Range(0, 3).Select(k => (monoMz + k * Neutron / 2, 1e6 * Math.Exp(-Math.Pow(minutes - 10.7, 2) / (2 * 0.1 * 0.1)) * new[] { 1.0, 0.7, 0.3 }[k] + 10)).ToList()
+                    : Enumerable.Range(0, 4).Select(k => (mz + k * Neutron / 3, 1e6 * apex * new[] { 1.0, 0.95, 0.5, 0.2 }[k] + 10)).ToList();
                 spectra.Add(("scan=" + (spectra.Count + 1), 1, minutes * 60, true, 0, 0, envelope.Select(p => p.Item1).ToArray(), envelope.Select(p => p.Item2).ToArray()));
-                foreach (var t in ms2Times.Where(t => t > minutes && t <= minutes + 0.05))
+                foreach (var t in ms2Times.Where(t => !monoLink && t > minutes && t <= minutes + 0.05))
                 {
                     var peaks = Fragments(Alpha, Beta).Concat(Fragments(Beta, Alpha)).Select((m, k) => (m, 1000.0 + 37 * (k % 11)))
                         .Concat(Enumerable.Range(0, 20).Select(k => (201.3 + 61.7 * k, 50.0))).OrderBy(p => p.Item1).ToList();
                     spectra.Add(("scan=" + (spectra.Count + 1), 2, t * 60, true, mz, 3, peaks.Select(p => p.Item1).ToArray(), peaks.Select(p => p.Item2).ToArray()));
+                }
+                if (monoLink && i == 14)
+                {
+                    var mono = Fragments(Beta, MonoLink).Select(m => (m, 1000.0)).Concat(Enumerable.Range(0, 20).Select(k => (203.3 + 59.7 * k, 50.0))).OrderBy(p => p.Item1).ToList();
+                    spectra.Add(("scan=" + (spectra.Count + 1), 2, 10.72 * 60, true, monoMz, 2, mono.Select(p => p.Item1).ToArray(), mono.Select(p => p.Item2).ToArray()));
                 }
             }
             // A weaker spectrum explained in part by the target alpha linked to QKLDGFLTHLK, a
@@ -127,7 +150,8 @@ namespace SelvaTor.Tests.CrossLink
             var decoyMz = (Mass(Alpha) + Mass(DecoyBeta) + Linker + 3 * Proton) / 3;
             var decoyPeaks = Fragments(Alpha, DecoyBeta).Where((m, k) => k % 2 == 0).Concat(Fragments(DecoyBeta, Alpha))
                 .Concat(Enumerable.Range(0, 40).Select(k => 187.1 + 41.9 * k)).OrderBy(m => m).ToArray();
-            spectra.Add(("scan=" + (spectra.Count + 1), 2, 10.93 * 60, true, decoyMz, 3, decoyPeaks, decoyPeaks.Select(m => 300.0).ToArray()));
+            if (!monoLink)
+                spectra.Add(("scan=" + (spectra.Count + 1), 2, 10.93 * 60, true, decoyMz, 3, decoyPeaks, decoyPeaks.Select(m => 300.0).ToArray()));
             // A noise spectrum of a light precursor widens the run's precursor mass range, as the
             // linear peptides of a real run do.
             var noise = Enumerable.Range(0, 30).Select(k => 150.7 + 29.3 * k).ToArray();
@@ -157,16 +181,85 @@ namespace SelvaTor.Tests.CrossLink
         [Fact]
         public void Search_FindsTheCrossLinkedPairAndItsResiduePair()
         {
-            var match = _run.Result.RunResults.Where(rr => rr.IsValid && !rr.Decoy).OrderByDescending(rr => rr.Score).First();
+            var match = _run.Result.RunResults.Where(rr => rr.IsValid && !rr.Decoy && rr.LinkedPeptide.Type == CrossLinkType.CrossLinked).OrderByDescending(rr => rr.Score).First();
 
-            Assert.Equal(CrossLinkType.CrossLinked, match.LinkedPeptide.Type);
             Assert.Equal(CrossLinkSearchFixture.Alpha, match.LinkedPeptide.AlphaPeptide.Sequence);
             Assert.Equal(CrossLinkSearchFixture.Beta, match.LinkedPeptide.BetaPeptide.Sequence);
             Assert.Equal(3, match.Charge);
+            Assert.InRange(match.RT, 10.4, 10.6);
             var site = match.CrossLinkSites.Where(s => s.IsValid).OrderByDescending(s => s.SiteScore).First();
             Assert.Equal((9, 8), (site.FirstSite, site.SecondSite));
             Assert.Contains(_run.Result.UniquePeptidePairs, upp => upp.IsValid && upp.Key == match.LinkedPeptide.UniquePeptidePairKey());
             Assert.Contains(_run.Result.UniqueLinkedResiduePairs, urp => urp.IsValid && urp.InterProteinStatus);
+        }
+
+        /// <summary>
+        /// The mono-link spectrum is matched: its candidates pass through the search's cache of
+        /// intra-protein and mono-link candidates, which must read back.
+        /// </summary>
+        [Fact]
+        public void Search_MatchesTheMonoLinkSpectrum()
+        {
+            Assert.Contains(_run.Result.RunResults, rr => rr.IsValid && !rr.Decoy && rr.LinkedPeptide.Type == CrossLinkType.DeadEnd
+                && rr.LinkedPeptide.AlphaPeptide.Sequence == CrossLinkSearchFixture.Beta);
+        }
+
+        /// <summary>
+        /// The saved project reopens its experiment through the experiment type, as the shell does,
+        /// and the reopened experiment is searched as the new one was (by a routine as the
+        /// processing dialog gets it).
+        /// </summary>
+        [Fact]
+        public void ReopenedExperiment_IsSearchedAsANewOne()
+        {
+            _run.Project.Save();
+
+            var project = ProjectBase.Open(_run.Project.Location, new IExperimentType[] { new CrossLinkExperimentType() });
+
+            var experiment = Assert.IsType<Experiment>(Assert.Single(project.Experiments));
+            var routine = (CrossLinkSearchRoutine)_run.Container.GetExportedValues<IProcessingRoutine>().Single();
+            var result = routine.Search(new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true }, experiment, "reopened");
+            Assert.Contains(result.RunResults, rr => rr.IsValid && !rr.Decoy && rr.LinkedPeptide.Type == CrossLinkType.CrossLinked);
+        }
+
+        /// <summary>
+        /// A decision taken on the shown result is in the result of the reopened project after
+        /// File > Save Project.
+        /// </summary>
+        [Fact]
+        public void SavedProject_KeepsManualDecisions()
+        {
+            var index = _run.Result.RunResults.FindLastIndex(rr => rr.LinkedPeptide.Type == CrossLinkType.CrossLinked);
+            _run.Result.RunResults[index].DecisionStatus = RunResultDecisionStatus.Rejected;
+
+            _run.Project.Save();
+
+            var experiment = (Experiment)ProjectBase.Open(_run.Project.Location, new IExperimentType[] { new CrossLinkExperimentType() }).Experiments.Single();
+            var placeholder = Assert.Single(experiment.Results);
+            placeholder.Open();
+            Assert.Equal(RunResultDecisionStatus.Rejected, placeholder.Result.RunResults[index].DecisionStatus);
+        }
+
+        /// <summary>
+        /// The results view starts the aggregation update in the post-processing dialog (here run
+        /// as the processing module's worker runs it); its completion comes back to the view, whose
+        /// enabled exports the results module writes.
+        /// </summary>
+        [Fact]
+        public void AggregationUpdate_FromTheResultsView_WritesTheEnabledExports()
+        {
+            var ea = _run.Routine.EventAggregator;
+            _run.Container.GetExportedValues<IModule>().OfType<ResultsModule>().Single().Initialize();
+            var routine = _run.Container.GetExportedValue<IPostProcessingRoutine<UpdateAggregationEventParameters>>();
+            ea.GetEvent<PostProcessingDialogStartedEvent<UpdateAggregationEventParameters>>()
+                .Subscribe(e => routine.Execute(new BackgroundWorker { WorkerReportsProgress = true }, e.Experiment, e.Data));
+            var formatter = _run.Container.GetExportedValue<UPPExport>();
+            formatter.Enabled = true;
+
+            new CrossLinkResultsViewModel(_run.Result, ea) { ExportFormatters = new IExportFormatter[] { formatter } }.UpdateAggregationCommand.Execute();
+
+            var file = Assert.Single(System.IO.Directory.GetFiles(_run.Result.ExportLocation));
+            Assert.Contains(CrossLinkSearchFixture.Alpha, File.ReadAllText(file));
         }
 
         /// <summary>
@@ -182,8 +275,8 @@ namespace SelvaTor.Tests.CrossLink
             var opened = Result.Open(_run.Experiment, result.Location);
 
             Assert.Equal(result.RunResults.Count, opened.RunResults.Count);
-            Assert.All(opened.RunResults, rr => Assert.Same(_run.Experiment.Runs[0], rr.Run));
-            var match = opened.RunResults.Where(rr => rr.IsValid && !rr.Decoy).OrderByDescending(rr => rr.Score).First();
+            Assert.All(opened.RunResults, rr => Assert.Contains(rr.Run, _run.Experiment.Runs));
+            var match = opened.RunResults.Where(rr => rr.IsValid && !rr.Decoy && rr.LinkedPeptide.Type == CrossLinkType.CrossLinked).OrderByDescending(rr => rr.Score).First();
             Assert.Equal(CrossLinkSearchFixture.Alpha + "|" + CrossLinkSearchFixture.Beta, match.LinkedPeptide.AlphaPeptide.Sequence + "|" + match.LinkedPeptide.BetaPeptide.Sequence);
             Assert.Equal(result.UniquePeptidePairs.Count, opened.UniquePeptidePairs.Count);
             Assert.Equal(result.UniqueLinkedResiduePairs.Count, opened.UniqueLinkedResiduePairs.Count);

@@ -71,6 +71,11 @@ namespace CrossLink.Core.Domain
         public override IEnumerable<Sample> Samples => Runs.Select(r => r.Sample);
 
         /// <summary>
+        /// The result files of the experiment; those open are written again by <see cref="Save"/>.
+        /// </summary>
+        public List<ResultPlaceholder> Results { get; private set; } = new List<ResultPlaceholder>();
+
+        /// <summary>
         /// One pair for each protein state and run group.
         /// </summary>
         public IEnumerable<ProteinStateConcentrationPair> AllStateConcentrationPairs =>
@@ -88,6 +93,10 @@ namespace CrossLink.Core.Domain
             using (var fs = new FileStream(Location, FileMode.Create))
             {
                 new XmlSerializer().Serialize(fs, this);
+            }
+            foreach (var result in Results)
+            {
+                result.Save();
             }
         }
 
@@ -110,6 +119,9 @@ namespace CrossLink.Core.Domain
             {
                 run.Experiment = experiment;
             }
+            experiment.Results = System.IO.Directory.Exists(experiment.ResultsLocation)
+                ? System.IO.Directory.GetFiles(experiment.ResultsLocation, "*" + Result.ResultFileExtension).Select(f => new ResultPlaceholder(experiment, f)).ToList()
+                : new List<ResultPlaceholder>();
             return experiment;
         }
     }

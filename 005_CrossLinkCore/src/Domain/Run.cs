@@ -42,7 +42,7 @@ namespace CrossLink.Core.Domain
         public ISample Source { get => Sample; }
         /// <summary>
         /// Not a data member, so this path is lost on serialization, as are Experiment and the
-        /// flags below.
+        /// conversion flags below.
         /// </summary>
         public string OpenFormatPath { get; set; }
 
@@ -69,6 +69,8 @@ namespace CrossLink.Core.Domain
         public virtual Experiment Experiment { get; internal set; }
         public virtual bool ConvertToMSSData { get; set; }
         public virtual bool ConvertToOpenFormat { get; set; }
+
+        [DataMember(Order = 6)]
         public virtual bool MarkedForProcessing { get; set; }
     }
 }

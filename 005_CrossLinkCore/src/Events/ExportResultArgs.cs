@@ -13,6 +13,9 @@ namespace CrossLink.Core.Events
         public Result Result { get; set; }
         public IExportFormatter Formatter { get; set; }
         public string Path { get; set; }
+        public bool RemoveDecoys { get; set; }
+        public bool RemoveRejects { get; set; }
+        public double QThreshold { get; set; } = 1;
     }
 
     /// <summary>

@@ -834,10 +834,11 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
                 foreach (var rt in times)
                 {
-                    // Creates one result per distinct RT, with no clustering. Start, end and all
-                    // "best" RTs are the same point.
+                    // Creates one result per distinct RT, with no clustering. The RT, start, end
+                    // and all "best" RTs are the same point.
                     var rr = new RunResult(runObj, zpp)
                     {
+                        RT = rt,
                         FragmentRetentionTimes = new List<double>() { rt },
                         ElutionWidth = ets.ElutionWidth,
                         DecisionStatus = RunResultDecisionStatus.Accepted,

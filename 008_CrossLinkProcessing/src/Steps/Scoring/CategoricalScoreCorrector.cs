@@ -170,8 +170,9 @@ namespace CrossLink.Processing.Steps.Scoring
                 }
                 catch (Exception ex)
                 {
-                    // If a group has no decoys, Average throws on the empty sequence.
-                    return y.Where(decoySelector).Select(scoreSelector).Average();
+                    // A group with no decoys gets 0, as in the two-score version; its bias is
+                    // then the global decoy mean.
+                    return y.Where(decoySelector).Select(scoreSelector).DefaultIfEmpty().Average();
                 }
             }, po);
 
