@@ -29,9 +29,10 @@ namespace SelvaTor.Tests.CrossLink
 {
     /// <summary>
     /// One run holding a DSS cross-link between LVNEVTEFAK(9)TR and SLHTLFGDK(9)LR (3+, three
-    /// fragment spectra around 10.5 min) and a second run holding a DSS mono-link on SLHTLFGDK(9)LR (2+, 10.7 min),
-    /// searched once against a two-protein FASTA by the cross-link search routine as MEF composes
-    /// it from its assembly; the experiment is of a project, the result comes with ViewResultsEvent.
+    /// fragment spectra around 10.5 min) and a second run holding a DSS mono-link on
+    /// SLHTLFGDK(9)LR (2+, 10.7 min), searched once against a two-protein FASTA by the cross-link
+    /// search routine as MEF composes it from its assembly; the experiment is of a project, the
+    /// result comes with ViewResultsEvent.
     /// </summary>
     public class CrossLinkSearchFixture : IDisposable
     {
