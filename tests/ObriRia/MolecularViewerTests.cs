@@ -15,8 +15,23 @@ namespace SelvaTor.Tests.ObriRia
     {
         static MolecularViewerTests()
         {
-            // Mono has no WPF: the viewer's signatures name System.Windows.Media.Color, so an empty
-            // type of that name lets the handle load where PresentationCore is missing.
+            LetColorLoad();
+        }
+
+        private static bool _colorLoads;
+
+        /// <summary>
+        /// Mono has no WPF: the viewer's signatures name System.Windows.Media.Color, so an empty
+        /// type of that name lets the handle load where PresentationCore is missing. A test that
+        /// loads the viewer's types earlier (the shell's composition) calls it first.
+        /// </summary>
+        internal static void LetColorLoad()
+        {
+            if (_colorLoads)
+            {
+                return;
+            }
+            _colorLoads = true;
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
             {
                 if (!args.Name.StartsWith("PresentationCore,"))

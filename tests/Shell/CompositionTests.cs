@@ -21,6 +21,11 @@ namespace SelvaTor.Tests.Shell
 
     public class CompositionTests
     {
+        static CompositionTests()
+        {
+            SelvaTor.Tests.ObriRia.MolecularViewerTests.LetColorLoad();
+        }
+
         /// <summary>
         /// The shell's composition without its window and its WPF region adapters.
         /// </summary>
@@ -165,6 +170,10 @@ namespace SelvaTor.Tests.Shell
         private static readonly (Func<ProjectBase, IEnumerable<IExperimentType>, ExperimentBase> Make, Type Class, string RoutineTypeId)[] Families =
         {
             ((project, types) => new CLApp.Core.Domain.Experiment("cl", project, types.OfType<CLApp.Core.Domain.CLExperimentType>().Single()), typeof(CLApp.Core.Domain.Experiment), CLApp.Processing.CLDefaultProcessingRoutine.StaticTypeId),
+            ((project, types) => new HXApp.Core.Domain.Experiment("hx", project, types.OfType<HXApp.Core.Domain.HXExperimentType>().Single()), typeof(HXApp.Core.Domain.Experiment), HXApp.Processing.PeptideHXMSRoutine.StaticTypeId),
+            ((project, types) => new global::CrossLink.Core.Domain.Experiment("crosslink", project, types.OfType<global::CrossLink.Core.Domain.CrossLinkExperimentType>().Single()), typeof(global::CrossLink.Core.Domain.Experiment), global::CrossLink.Processing.CrossLinkSearchRoutine.StaticTypeId),
+            ((project, types) => new OpenDIA.Core.Domain.Experiment("dia", project, types.OfType<OpenDIA.Core.Domain.OpenDIAExperimentType>().Single()), typeof(OpenDIA.Core.Domain.Experiment), OpenDIA.Processing.Routines.OpenDIARoutine.StaticTypeId),
+            ((project, types) => new global::Proteomics.Core.Domain.Experiment("proteomics", project, types.OfType<global::Proteomics.Core.Domain.ProteomicsExperimentType>().Single()), typeof(global::Proteomics.Core.Domain.Experiment), "TransitionGroupIdentificationRoutine"),
         };
 
         /// <summary>
