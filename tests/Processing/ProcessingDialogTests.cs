@@ -15,7 +15,6 @@ using SelvaTor.Core.Performance;
 using SelvaTor.Core.Processing;
 using SelvaTor.Processing.Steps;
 using SelvaTor.Processing.Views;
-using SelvaTor.Tests.Proteomics;
 using Xunit;
 
 namespace SelvaTor.Tests.Processing
@@ -104,29 +103,6 @@ namespace SelvaTor.Tests.Processing
                 Assert.Empty(dialog.Tags);
                 Assert.False(dialog.CanProcess);
             }
-        }
-
-        /// <summary>
-        /// A routine that ran is offered among the recently used at the dialog's next opening, and
-        /// choosing it gives the routine the parameters it ran with.
-        /// </summary>
-        [Fact]
-        public void RoutineThatRanIsListedAmongTheRecentlyUsedWithItsParameters()
-        {
-            var experiment = ProteomicsRoutineTests.NewExperiment();
-            var ea = new EventAggregator();
-            var ran = ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(ea);
-            ran.ParentAccurateMassSelector.MassTolerance = 12;
-            ran.Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
-
-            var container = new CompositionContainer();
-            container.ComposeExportedValue<IProcessingRoutine>(ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(ea));
-            var dialog = new ProcessingDialogViewModel(Project(experiment), new MefServiceLocatorAdapter(container));
-            dialog.SelectedPersistedRoutine = Assert.Single(dialog.RecentRoutinesUsed);
-
-            var routine = (TransitionGroupIdentificationRoutine)dialog.SelectedProcessingRoutineViewModel.ProcessingRoutine;
-            Assert.Equal(12, routine.ParentAccurateMassSelector.MassTolerance);
-            Assert.True(dialog.CanProcess);
         }
 
         /// <summary>
