@@ -189,7 +189,8 @@ namespace SelvaTor.Core.Extensions
         }
 
         /// <summary>
-        /// Every way to pick one value from each key's list.
+        /// Every way to pick at most one value from each key's list (a key may be left out), the
+        /// empty choice first.
         /// </summary>
         public static IEnumerable<IDictionary<TKey, TValue>> Permute<TKey, TValue>(this IDictionary<TKey, IList<TValue>> choices)
         {
@@ -198,11 +199,11 @@ namespace SelvaTor.Core.Extensions
             {
                 var key = kvp.Key;
                 var values = kvp.Value;
-                result = result.SelectMany(partial => values.Select(value =>
+                result = result.SelectMany(partial => new[] { partial }.Concat(values.Select(value =>
                 {
                     var next = new Dictionary<TKey, TValue>(partial) { [key] = value };
                     return (IDictionary<TKey, TValue>)next;
-                })).ToList();
+                }))).ToList();
             }
 
             return result;

@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
+using Microsoft.Practices.Prism.MefExtensions;
+using Microsoft.Practices.Prism.PubSubEvents;
+using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
+using ObriRia.Processing.Steps;
 using SelvaTor.Core.Domain;
 using Xunit;
 
@@ -122,6 +126,26 @@ namespace SelvaTor.Tests.ObriRia
             var carbamidomethyl = new AminoAcidModificationRule("Carbamidomethyl", "C", "C2H3NO", AminoAcidModificationRuleType.Fixed);
             var other = new AminoAcidModificationRule("Other", "C", "C2H2O", AminoAcidModificationRuleType.Fixed);
             Assert.Throws<ArgumentException>(() => ProteinUtility.GetAllAminoAcidModificationCombinations("ACK", new[] { carbamidomethyl, other }).ToList());
+        }
+
+        /// <summary>
+        /// The Peptide Generator step lists each subset of the variable sites; the per-peptide
+        /// limit keeps the subsets within it.
+        /// </summary>
+        [Fact]
+        public void PeptideGeneratorListsEveryPartialModification()
+        {
+            var locator = new MefServiceLocatorAdapter(new CompositionContainer(new AssemblyCatalog(typeof(Digestion).Assembly), true));
+            ServiceLocator.SetLocatorProvider(() => locator);
+            var oxidation = new AminoAcidModificationRule("Oxidation", "M", "O", AminoAcidModificationRuleType.Variable);
+            var protein = new Protein("P", "AMGMK");
+            var generator = new PeptideGenerator(locator, new EventAggregator()) { Digestion = new LysCDigestion(), MaxCharge = 1 };
+
+            var peptides = generator.Execute(new[] { protein }, new[] { oxidation }).Select(p => p.ModifiedSequence);
+            var upToOne = protein.DigestProteinAndAssignModifications(new[] { oxidation }, generator.Digestion, 1).Select(p => p.ModifiedSequence);
+
+            Assert.Equal(new[] { "AMGMK", "AMGM[Oxidation]K", "AM[Oxidation]GMK", "AM[Oxidation]GM[Oxidation]K" }, peptides.OrderBy(p => p, StringComparer.Ordinal));
+            Assert.Equal(new[] { "AMGMK", "AMGM[Oxidation]K", "AM[Oxidation]GMK" }, upToOne.OrderBy(p => p, StringComparer.Ordinal));
         }
 
         [Fact]

@@ -169,11 +169,12 @@ namespace SelvaTor.Tests.Processing
         [Fact]
         public void EMassConvolutesTheIsotopesOfTheFormula()
         {
-            IList<MSPeak> carbon = null, iron = null;
+            IList<MSPeak> carbon = null, iron = null, mercury = null;
             InCommaCulture(() =>
             {
                 carbon = EMass.Calculate("C100", 0, 6, 1e-8);
                 iron = EMass.Calculate("Fe", 0, 400, 0);
+                mercury = EMass.Calculate("HgAgAu", 0, 400, 0);
             });
 
             // 13C/12C = 0.0107/0.9893, so M+1 is 1.0816 times M.
@@ -183,6 +184,8 @@ namespace SelvaTor.Tests.Processing
             Assert.Equal(1201.00335, carbon[1].MZ, 4);
             // Mass 55 has no iron isotope: its placeholder is no peak even with no cut-off.
             Assert.Equal(new[] { 54, 56, 57, 58 }, iron.Select(p => (int)Math.Round(p.MZ)));
+            // Every element MolecularFormula knows has its isotopes: 202Hg + 107Ag + 197Au leads.
+            Assert.Equal(100, mercury.Single(p => Math.Abs(p.MZ - 505.842) < 0.01).Intensity, 6);
         }
 
         [Fact]
