@@ -1,11 +1,17 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using Microsoft.Practices.Prism.MefExtensions;
 using Microsoft.Practices.Prism.PubSubEvents;
+using Proteomics.Core.Domain;
 using Proteomics.Modules.Results;
 using Proteomics.Modules.Results.PostProcessing.PRMExport;
 using Proteomics.Processing;
+using SelvaTor.Core.Domain;
+using SelvaTor.Core.Processing;
+using SelvaTor.Processing.Views;
 using Xunit;
 
 namespace SelvaTor.Tests.Proteomics
@@ -13,22 +19,39 @@ namespace SelvaTor.Tests.Proteomics
     public class PRMExportTests
     {
         /// <summary>
-        /// One precursor per bin cannot cover the proteins, so the export adds experiments until
-        /// they reach the coverage their identifications allow; each experiment writes its
+        /// The post-processing dialog offers the export for a reopened experiment with a library
+        /// result. One precursor per bin cannot cover the proteins, so the export adds experiments
+        /// until they reach the coverage their identifications allow; each experiment writes its
         /// precursor (with each peptide's elution window), key point and transition files.
         /// </summary>
         [Fact]
         public void PRMExport_WritesFilesPerExperimentUntilProteinsAreCovered()
         {
             var experiment = ProteomicsRoutineTests.NewExperiment();
+            var type = new ProteomicsExperimentType();
+            var project = new ProjectBase(Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "p" + ProjectBase.FileExtension));
+            experiment.FASTAFileName = experiment.FullFASTAFilePath;
+            experiment.Project = project;
+            experiment.ExperimentType = type;
+            project.Experiments.Add(experiment);
+            experiment.CreateDirectoryStructure();
             var worker = new BackgroundWorker { WorkerReportsProgress = true };
             ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(new EventAggregator()).Execute(worker, experiment);
-            var result = experiment.Results[0];
+            project.Save();
+            var reopened = ProjectBase.Open(project.Location, new[] { type }).Experiments.Single();
+            var result = ((Experiment)reopened).Results.Single();
             var peptides = result.PeptideIdentifications.Select(pid => new PeptideIdentificationWrapper(null, pid) { SelectedForExport = true }).ToList();
             var file = Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "prm.csv");
-            var routine = new ExportRoutine(new ExportParameters { MaxExperiments = 3, BinDepth = 1, BinWidth = 1000 });
+            var container = new CompositionContainer(new TypeCatalog(typeof(ExportRoutine), typeof(ExportParameters)));
+            var dialog = new PostProcessingDialogViewModel<ExportData>(reopened.Project, new MefServiceLocatorAdapter(container), new ExportData { PeptideResults = peptides, Result = result, FileName = file }) { SelectedExperiment = reopened };
+            dialog.SelectedTreeItem = dialog.Tags.SelectMany(tag => tag.Children).Single(item => item.IsCompatible);
+            var routine = (ExportRoutine)dialog.SelectedProcessingRoutineViewModel.ProcessingRoutine;
+            routine.Parameters.MaxExperiments = 3;
+            routine.Parameters.BinDepth = 1;
+            routine.Parameters.BinWidth = 1000;
+            Assert.True(dialog.CanProcess);
 
-            routine.Execute(worker, experiment, new ExportData { PeptideResults = peptides, Result = result, FileName = file });
+            ((IPostProcessingRoutine<ExportData>)routine).Execute(worker, dialog.SelectedExperiment, dialog.Result);
 
             var directory = Path.GetDirectoryName(file);
             foreach (var name in new[] { "prm_1_precursors.csv", "prm_1_KeyPointPrecursors.tsv", "prm_1_Transitions.tsv", "prm_1_RTKeyPointTransitions.tsv", "prm_2_precursors.csv" })
