@@ -104,6 +104,13 @@ namespace CLApp.Core.Domain
             {
                 ExcludedPSMFragments = new Dictionary<CLPSM, List<string>>();
             }
+            IntegratedFragments = new List<FragmentIdentification>();
+            PSMSpectra = new Dictionary<CLPSM, IMassSpectrum>();
+            PSMSpectraPeaks = new Dictionary<CLPSM, IList<MSPeak>>();
+            PSMFragments = new Dictionary<CLPSM, IList<FragmentIdentification>>();
+            ParentXicPeaks = new List<ChromatographicPeak>();
+            ParentSpectrumPeaks = new List<MSPeak>();
+            FragmentSpectrumPeaks = new List<MSPeak>();
         }
     }
 
