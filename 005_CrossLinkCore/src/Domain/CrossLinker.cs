@@ -168,6 +168,8 @@ namespace CrossLink.Core.Domain
             linker.CleavedLongSite1Masses = CleavedLongSite1Masses.Select(item => new MassModification(item.Name, item.ElementalComposition, item.MonoisotopicMassOffset)).ToList();
             linker.CleavedShortSite2Masses = CleavedShortSite2Masses.Select(item => new MassModification(item.Name, item.ElementalComposition, item.MonoisotopicMassOffset)).ToList();
             linker.CleavedLongSite2Masses = CleavedLongSite2Masses.Select(item => new MassModification(item.Name, item.ElementalComposition, item.MonoisotopicMassOffset)).ToList();
+            linker.BoundDiagnosticMassTags = BoundDiagnosticMassTags.Select(item => new MassModification(item.Name, item.ElementalComposition, item.MonoisotopicMassOffset)).ToList();
+            linker.DeadEndDiagnosticTags = DeadEndDiagnosticTags.Select(item => new MassModification(item.Name, item.ElementalComposition, item.MonoisotopicMassOffset)).ToList();
 
             // Keys are copied as they are and each list is rebuilt, so changing the clone's
             // fragment lists leaves the source unchanged.
