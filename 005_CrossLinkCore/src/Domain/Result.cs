@@ -126,6 +126,10 @@ namespace CrossLink.Core.Domain
             FragmentMZTolerance = shallowCopied.FragmentMZTolerance;
             FragmentMZToleranceMode = shallowCopied.FragmentMZToleranceMode;
             ScoreCutoff = shallowCopied.ScoreCutoff;
+            RealScoresByFile = shallowCopied.RealScoresByFile;
+            DecoyScoresByFile = shallowCopied.DecoyScoresByFile;
+            RealScores = shallowCopied.RealScores;
+            DecoyScores = shallowCopied.DecoyScores;
             RTModel = shallowCopied.RTModel;
             UniqueProteins = shallowCopied.UniqueProteins;
             UniquePeptidePairs = shallowCopied.UniquePeptidePairs;
