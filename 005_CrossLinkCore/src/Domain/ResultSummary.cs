@@ -2,6 +2,7 @@ namespace CrossLink.Core.Domain
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
 
     public class ResultSummary
@@ -54,12 +55,12 @@ namespace CrossLink.Core.Domain
 
         public string Record(string delimiter)
         {
-            // Error-rate figures are rounded to three places using the current culture, so the
-            // decimal separator can clash with the delimiter.
+            // Error-rate figures are rounded to three places and written with the invariant culture,
+            // so the decimal separator does not depend on the machine's culture.
             return string.Join(delimiter, AggregationGroup, MatchType, MatchCategory, 
                 $"{AcceptedTarget}", $"{AcceptedEntrapment}", $"{AcceptedDecoy}", 
                 $"{RejectedTarget}", $"{RejectedEntrapment}", $"{RejectedDecoy}", 
-                $"{Math.Round(BaselineFDR, 3)}", $"{Math.Round(RealizedFDR, 3)}", $"{Math.Round(Precision, 3)}", $"{Math.Round(Recall, 3)}", $"{Math.Round(Specificity, 3)}");
+                Math.Round(BaselineFDR, 3).ToString(CultureInfo.InvariantCulture), Math.Round(RealizedFDR, 3).ToString(CultureInfo.InvariantCulture), Math.Round(Precision, 3).ToString(CultureInfo.InvariantCulture), Math.Round(Recall, 3).ToString(CultureInfo.InvariantCulture), Math.Round(Specificity, 3).ToString(CultureInfo.InvariantCulture));
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 
@@ -87,10 +88,10 @@ namespace CrossLink.Core.Domain
 
 		/// <summary>
 		/// Writes 15 fields in a fixed order that readers of the file must match. SpecH, Site and
-		/// the feature sets are not written. The values are formatted with the current culture, so
-		/// a comma decimal separator can collide with the default delimiter.
+		/// the feature sets are not written. The values are formatted with the invariant culture, so
+		/// a decimal separator cannot collide with the default delimiter.
 		/// </summary>
-		public string CSVRecord(string delim = ",") => String.Join(delim, IsValid, RT, H, Ha, Hb, Score, PositiveScore, NegativeScore, NegativeAlternateScore, PositiveAlternateScore, MinHalfScore, MinHalfPositiveScore, MinHalfNegativeScore, MinHalfNegativeAlternateScore, MinHalfPositiveAlternateScore);
+		public string CSVRecord(string delim = ",") => String.Join(delim, new object[] { IsValid, RT, H, Ha, Hb, Score, PositiveScore, NegativeScore, NegativeAlternateScore, PositiveAlternateScore, MinHalfScore, MinHalfPositiveScore, MinHalfNegativeScore, MinHalfNegativeAlternateScore, MinHalfPositiveAlternateScore }.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)));
 
 	}
 }

@@ -1,5 +1,6 @@
 using CrossLink.Core.Domain;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -51,10 +52,21 @@ namespace CrossLink.Core.Export
                     // Writes the header even when items is empty, so an empty result still
                     // produces a file with one header line.
                     sw.Write(Header + RecordDelimiter);
-                    foreach (var item in items)
+                    // Numbers are written with the invariant culture, so a decimal comma can't
+                    // clash with the delimiter.
+                    var culture = CultureInfo.CurrentCulture;
+                    CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                    try
                     {
-                        var row = Record(item) + RecordDelimiter;
-                        sw.Write(row);
+                        foreach (var item in items)
+                        {
+                            var row = Record(item) + RecordDelimiter;
+                            sw.Write(row);
+                        }
+                    }
+                    finally
+                    {
+                        CultureInfo.CurrentCulture = culture;
                     }
                     // Appends a platform newline after the last RecordDelimiter, so the file ends
                     // with an extra blank line.
