@@ -107,12 +107,12 @@ namespace CrossLink.Core.Domain
         public IEnumerable<SiteMatch> WeighedSites
         {
             // This is empty once sites have been chosen explicitly. Otherwise it gives one entry
-            // per run result that has a site list. If no site is valid, the highest-scoring
+            // per run result that has a non-empty site list. If no site is valid, the highest-scoring
             // invalid one is used.
             get => (RunResults == null || _selectedSites != null)? new List<SiteMatch>() : 
                 RunResults.Select(item =>
                 {
-                    if (item.CrossLinkSites == null)
+                    if (item.CrossLinkSites == null || !item.CrossLinkSites.Any())
                     {
                         return null;
                     }
@@ -122,7 +122,7 @@ namespace CrossLink.Core.Domain
                                              .OrderByDescending(s => s.SiteScore)
                                              .FirstOrDefault();
                     
-                    // First throws when CrossLinkSites is an empty, non-null list.
+                    // Empty lists are skipped above, so First always finds a site here.
                     if (site == null) { site = item.CrossLinkSites.OrderByDescending(s => s.SiteScore).First(); }
 
                     return new SiteMatch(site, item, item.BestFragmentRT)
