@@ -102,11 +102,18 @@ namespace CrossLink.Core.Domain
 		public double ReplicateSimilarity { get; set; }
 
 		/// <summary>
-		/// Weights and Biases have no DataMember attribute, so after deserialization they may not
-		/// hold these defaults.
+		/// Weights and Biases have no DataMember attribute, so on deserialization they are reset
+		/// to these defaults.
 		/// </summary>
 		public double[] Weights { get; set; } = { 1, 1 };
 		public double[] Biases { get; set; } = { 0, 0 };
+
+		[OnDeserializing]
+		private void SetDefaultWeightsAndBiases(StreamingContext context)
+		{
+			Weights = new double[] { 1, 1 };
+			Biases = new double[] { 0, 0 };
+		}
 
 		/// <summary>
 		/// Returns two values, {Weights[0]*Share + Biases[0], Weights[1]*SpectrumSimilarity +
