@@ -37,12 +37,19 @@ namespace CrossLink.Core.Export
             return string.Join(AttributeDelimiter,
                 mergedUPP.StateGroup,
                 mergedUPP.RunGroup,
-                mergedUPP.RepresentativeRunResult.LinkedPeptide.AlphaPeptide.Protein.Name,
-                $"{mergedUPP.RepresentativeRunResult.LinkedPeptide.BetaPeptide?.Protein?.Name}",
+                QuoteField(mergedUPP.RepresentativeRunResult.LinkedPeptide.AlphaPeptide.Protein.Name),
+                QuoteField($"{mergedUPP.RepresentativeRunResult.LinkedPeptide.BetaPeptide?.Protein?.Name}"),
                 mergedUPP.RepresentativeRunResult.LinkedPeptide.AlphaPeptide.Sequence,
                 $"{mergedUPP.RepresentativeRunResult.LinkedPeptide.BetaPeptide?.Sequence}",
                 $"[{String.Join(";", mergedUPP.SelectedSites.Select(s => $"{s.FirstSiteAbsoluteLabel}-{s.SecondSiteAbsoluteLabel}"))}]"
             );
+        }
+
+        private string QuoteField(string value)
+        {
+            if (value == null || !(value.Contains(AttributeDelimiter) || value.Contains("\"") || value.Contains("\n") || value.Contains("\r")))
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         public override void Export(Result result, string path, bool removeDecoys, bool removeRejects, double qThreshold)
