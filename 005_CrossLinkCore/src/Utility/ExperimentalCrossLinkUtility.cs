@@ -58,10 +58,10 @@ namespace CrossLink.Core.Utility
 
             foreach (var fragment in alphaFragments)
             {
-                // For a heterobifunctional linker both binding sets are searched on the alpha
-                // fragment; otherwise only the first set is used, and the beta sites are the same
-                // list.
-                var alphaSites = xlp.CrossLinker.HeteroBiFunctional ? GetLinkSites(fragment, xlp.CrossLinker) : GetAlphaLinkSites(fragment, xlp.CrossLinker);
+                // For a heterobifunctional linker the alpha sites use the first binding set and the
+                // beta sites the second; otherwise only the first set is used, and the beta sites
+                // are the same list.
+                var alphaSites = xlp.CrossLinker.HeteroBiFunctional ? GetAlphaLinkSites(fragment, xlp.CrossLinker) : GetLinkSites(fragment, xlp.CrossLinker);
                 var betaSites = xlp.CrossLinker.HeteroBiFunctional ? GetBetaLinkSites(fragment, xlp.CrossLinker) : alphaSites;
                 // An alpha fragment with no possible site cannot carry the link, so no pairs are
                 // built from it.
@@ -1335,9 +1335,8 @@ namespace CrossLink.Core.Utility
                 }
                 else if (template.Type == CrossLinkType.Free && CountSites(template, rr.LinkedPeptide.CrossLinker) > 0)
                 {
-                    // Dead-end entries made from free fragments take the run's charge, not the
-                    // template's.
-                    yield return new CrossLinkFragment(rr.LinkedPeptide, template.AlphaFragment, template.BetaFragment, mm, null, rr.Charge, CrossLinkType.DeadEnd);
+                    // Dead-end entries made from free fragments take the template's charge.
+                    yield return new CrossLinkFragment(rr.LinkedPeptide, template.AlphaFragment, template.BetaFragment, mm, null, template.Charge, CrossLinkType.DeadEnd);
                 }
             }
         }
