@@ -125,14 +125,14 @@ namespace CrossLink.Core.Utility
             }
 
             // Sites are counted on the whole alpha peptide so that fragments holding fewer sites
-            // than the precursor can be told apart. A null linker gives 0, but the IsCleavable
-            // check below still reads CrossLinker.
+            // than the precursor can be told apart. A null linker gives 0 and skips the IsCleavable
+            // check below.
             int precursorSites = xlp.CrossLinker == null ? 0 : ExperimentalCrossLinkUtility.CountSites(xlp.AlphaPeptide, xlp.CrossLinker);
-            var alphaFragmentGroups = rawAlpha.GroupBy(f => ExperimentalCrossLinkUtility.CountSites(f, xlp.CrossLinker)).ToDictionary(g => g.Key, g => g.ToList());
+            var alphaFragmentGroups = rawAlpha.GroupBy(f => xlp.CrossLinker == null ? 0 : ExperimentalCrossLinkUtility.CountSites(f, xlp.CrossLinker)).ToDictionary(g => g.Key, g => g.ToList());
             // With a loop link, a fragment holding more than one site can still contain the intact
             // loop, so only those fragments carry the precursor modification.
             var monovalent = alphaFragmentGroups.Where(kvp => kvp.Key > 1).SelectMany(kvp => kvp.Value.Select(f => new CrossLinkFragment(xlp, f.AlphaFragment, null, xlp.MassModification, null, f.Charge, CrossLinkType.SelfLinked))).ToList();
-            if (xlp.CrossLinker.IsCleavable)
+            if (xlp.CrossLinker != null && xlp.CrossLinker.IsCleavable)
             {
                 // Fragments holding some but not all sites may have broken the loop. Each distinct
                 // cleaved tag by name is added as a separate CleavedCrossLink candidate.
@@ -162,9 +162,9 @@ namespace CrossLink.Core.Utility
             // Same site grouping as the loop-link case, but a single site is enough for a fragment
             // to carry the monovalent label.
             int precursorSites = xlp.CrossLinker == null ? 0 : ExperimentalCrossLinkUtility.CountSites(xlp.AlphaPeptide, xlp.CrossLinker);
-            var alphaFragmentGroups = rawAlpha.GroupBy(f => ExperimentalCrossLinkUtility.CountSites(f, xlp.CrossLinker)).ToDictionary(g => g.Key, g => g.ToList());
+            var alphaFragmentGroups = rawAlpha.GroupBy(f => xlp.CrossLinker == null ? 0 : ExperimentalCrossLinkUtility.CountSites(f, xlp.CrossLinker)).ToDictionary(g => g.Key, g => g.ToList());
             var monovalent = alphaFragmentGroups.Where(kvp => kvp.Key > 0).SelectMany(kvp => kvp.Value.Select(f => new CrossLinkFragment(xlp, f.AlphaFragment, null, xlp.MassModification, null, f.Charge, xlp.Type)));
-            if (xlp.CrossLinker.IsCleavable)
+            if (xlp.CrossLinker != null && xlp.CrossLinker.IsCleavable)
             {
                 // For a cleavable linker, each labelled fragment is replaced by one fragment per
                 // distinct cleaved tag, so the intact-label versions are dropped here.
