@@ -531,13 +531,15 @@ namespace CrossLink.Modules.Validation.Controls
 
             using (var stream = new FileStream(fileName, FileMode.Create))
             {
-                // The extension is compared case-insensitively and must include the leading dot.
+                // The extension is compared case-insensitively and must include the leading dot;
+                // any other extension is saved as TIFF.
                 switch (extension.ToLower(CultureInfo.InvariantCulture))
                 {
                     case ".tif":
                         ImageHelper.SaveAsTiff(bmp, stream);
                         break;
                     case ".tiff":
+                    default:
                         ImageHelper.SaveAsTiff(bmp, stream);
                         break;
                     case ".bmp":

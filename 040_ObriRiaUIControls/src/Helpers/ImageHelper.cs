@@ -48,8 +48,7 @@ namespace ObriRia.UI.Controls.Helpers
             int width, int height, int dpi)
         {
             BitmapSource image = GetImage(control, width, height, dpi);
-            // FileMode.Create truncates an existing file. An unlisted extension leaves an empty
-            // file, because no case writes anything to it.
+            // FileMode.Create truncates an existing file. An unlisted extension is saved as TIFF.
             using(FileStream stream = new FileStream(fileName, FileMode.Create))
             {
                 // Matching ignores case, so ".PNG" is treated the same as ".png".
@@ -59,6 +58,7 @@ namespace ObriRia.UI.Controls.Helpers
                         SaveAsTiff(image, stream);
                         break;
                     case ".tiff":
+                    default:
                         SaveAsTiff(image, stream);
                         break;
                     case ".bmp":
