@@ -160,7 +160,7 @@ namespace CrossLink.Modules.Validation.Controls
                 var vw = e.OldValue as ValidationWrapper;
                 // Detaches from the previous wrapper so it no longer triggers redraws here. Its
                 // comparison partner is cleared, so it starts in the normal view when shown again.
-                if (e.OldValue != null)
+                if (vw != null)
                 {
                     vw.ReprocessingEvent -= OnReprocessing;
                     vw.ComparisonPartner = null;
