@@ -88,14 +88,14 @@ namespace CrossLink.Modules.Validation.Controls
         // Example: min 1, t 10, max 1000, v 100 gives logs 0, 2.30, 6.91, 4.61, so w = half width
         // * 0.5.
         double w = (ActualWidth / 2) * ((logV - logT) / (logMax - logT));
-        drawingContext.DrawRectangle(Brushes.Red, null, new Rect((ActualWidth / 2) - w, 0.0, w, ActualHeight));
+        drawingContext.DrawRectangle(Brushes.Red, null, new Rect(ActualWidth / 2, 0.0, w, ActualHeight));
       }
       else
       {
          // Both log differences are negative or zero here, so w is non-negative; t equal to min
          // gives 0/0 and NaN.
          double w = (ActualWidth / 2) * ((logV - logT) / (logMin - logT));
-        drawingContext.DrawRectangle(Brushes.Green, null, new Rect(ActualWidth / 2, 0.0, w, ActualHeight));
+        drawingContext.DrawRectangle(Brushes.Green, null, new Rect((ActualWidth / 2) - w, 0.0, w, ActualHeight));
       }
       drawingContext.DrawRectangle(null, new Pen(Brushes.Gray, 0.5), new Rect(0.0, 0.0, ActualWidth, ActualHeight));
     }
