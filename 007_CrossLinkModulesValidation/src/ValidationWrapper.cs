@@ -583,9 +583,9 @@ namespace CrossLink.Modules.Validation
 
         private void OnFilterSelectionChanged(object sender, EventArgs e)
         {
-            // Only a change notification is raised here; the filtered collection itself is
-            // recomputed only when RelevantResults is assigned again.
-            NotifyPropertyChanged(() => FilteredResults);
+            // Reassigning a copy of RelevantResults recomputes the filtered collection and
+            // raises its change notification.
+            RelevantResults = new ObservableCollection<ValidationWrapper>(RelevantResults);
         }
     }
 }
