@@ -301,9 +301,10 @@ namespace CrossLink.Modules.Validation.Views
 			// handlers twice.
 			Unsubscribe();
 
-			// Run selection and site selection are handled on background threads, which is why the
-			// viewer commands below are run inside tasks.
-			_eventAggregator.GetEvent<RunResultSelectedEvent>().Subscribe(OnRunResultSelected, ThreadOption.BackgroundThread);
+			// Run selection is handled on the UI thread because reprocessing shows a progress
+			// dialog; site selection is handled on a background thread, and the viewer commands
+			// below are run inside tasks.
+			_eventAggregator.GetEvent<RunResultSelectedEvent>().Subscribe(OnRunResultSelected, ThreadOption.UIThread);
 			_eventAggregator.GetEvent<MolecularViewerLoadedEvent>().Subscribe(OnMolecularViewerOpened);
 			_eventAggregator.GetEvent<MolecularViewerClosedEvent>().Subscribe(OnMolecularViewerClosed);
 			_eventAggregator.GetEvent<CrossLinkSiteSelectedEvent>().Subscribe(OnSiteSelected, ThreadOption.BackgroundThread);
