@@ -440,8 +440,8 @@ namespace CrossLink.Processing
             }
 
 
-            var alphaMatchedFwdFrags = alphaPeptideFragments.Where(item => item.AlphaFragment.IsForwardIon).Select(item => item.AlphaFragment.Number).OrderBy(n => n).ToList();
-            var alphaMatchedBkdFrags = alphaPeptideFragments.Where(item => item.AlphaFragment.IsBackwardIon).Select(item => item.AlphaFragment.Number).OrderBy(n => n).ToList();
+            var alphaMatchedFwdFrags = alphaPeptideFragments.Where(item => item.AlphaFragment.IsForwardIon).Select(item => item.AlphaFragment.Number).Distinct().OrderBy(n => n).ToList();
+            var alphaMatchedBkdFrags = alphaPeptideFragments.Where(item => item.AlphaFragment.IsBackwardIon).Select(item => item.AlphaFragment.Number).Distinct().OrderBy(n => n).ToList();
             runResult.BestForwardContiguousAlpha = HighestContiguousSequence(alphaMatchedFwdFrags);
             runResult.BestBackwardContiguousAlpha = HighestContiguousSequence(alphaMatchedBkdFrags);
 
@@ -489,8 +489,8 @@ namespace CrossLink.Processing
                 return flagList;
             }
 
-            var betaMatchedFwdFrags = betaPeptideFragments.Where(item => item.BetaFragment.IsForwardIon).Select(item => item.BetaFragment.Number).OrderBy(n => n).ToList();
-            var betaMatchedBkdFrags = betaPeptideFragments.Where(item => item.BetaFragment.IsBackwardIon).Select(item => item.BetaFragment.Number).OrderBy(n => n).ToList();
+            var betaMatchedFwdFrags = betaPeptideFragments.Where(item => item.BetaFragment.IsForwardIon).Select(item => item.BetaFragment.Number).Distinct().OrderBy(n => n).ToList();
+            var betaMatchedBkdFrags = betaPeptideFragments.Where(item => item.BetaFragment.IsBackwardIon).Select(item => item.BetaFragment.Number).Distinct().OrderBy(n => n).ToList();
             runResult.BestForwardContiguousBeta = HighestContiguousSequence(betaMatchedFwdFrags);
             runResult.BestBackwardContiguousBeta = HighestContiguousSequence(betaMatchedBkdFrags);
             // GenericNoContiguousFragments is added at most once. The check compares flag names,
