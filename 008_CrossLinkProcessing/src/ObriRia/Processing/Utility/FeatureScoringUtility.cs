@@ -65,7 +65,7 @@ namespace ObriRia.Processing.Utility
 
             // Keys run from minus the padding count upward, with offset 0 as the monoisotopic peak
             // the observed channels are aligned to.
-            var tmap = theoreticProfile.ToPaddedPeakMap( relativeIntensityThreshold, maxRealIsotopes, negativeIsotopes);
+            var tmap = theoreticProfile.ToPaddedPeakMap( negativeIsotopes, maxRealIsotopes, relativeIntensityThreshold);
 
             // An empty or null spectrum yields null rather than an empty map, so callers must
             // check for null.
@@ -110,12 +110,12 @@ namespace ObriRia.Processing.Utility
                     // Offset 0 fixes the m/z shift for both sides, so later isotopes are searched
                     // at positions corrected by the observed drift.
                     MSPeak firstPeak = subsetPeaksLeft.OrderByDescending(p => p.Intensity).First();
-                    leftOffset = iterator.MZ - firstPeak.MZ;
+                    leftOffset = firstPeak.MZ - iterator.MZ;
                     leftTriadByAlign[i] = firstPeak;
 
-                    rightOffset = iterator.MZ - firstPeak.MZ;
+                    rightOffset = firstPeak.MZ - iterator.MZ;
                     MSPeak secondPeak = subsetPeaksLeft.OrderBy(p => p.MZ).First();
-                    leftTriadByAlign[i] = secondPeak;
+                    leftTriadByAbs[i] = secondPeak;
                 }
                 else
                 {
