@@ -299,7 +299,7 @@ namespace CrossLink.Processing.Steps
             var qvalues = new double[rrs.Count];
             var idx = rrs.Select((x, i) => (x, i)).ToDictionary(t => t.x, t => t.i);
 
-            Parallel.ForEach(LinearFDR.GetLocalQValues(rrs, dSelector, scoreSelector, po), po, t =>
+            Parallel.ForEach(LinearFDR.GetLocalQValues(rrs, dSelector, scoreSelector, po), po ?? GlobalPerformanceSettings.Default.PForOptions, t =>
             {
                 // idx maps each item to its position. Two equal items would make ToDictionary
                 // throw, so items must be distinct under their equality.
@@ -358,9 +358,8 @@ namespace CrossLink.Processing.Steps
 
             Parallel.ForEach(sites, GlobalPerformanceSettings.Default.PForOptions, s =>
             {
-                // The lookup uses the link class, not groupSelector. Unless groupSelector also
-                // returns the class number, keys may not match and such sites get Q = 1.
-                var cn = GetClassNumber(s.LinkedPeptide);
+                // The lookup uses groupSelector, the same key the tables are built with.
+                var cn = groupSelector(s);
                 var dict = s.IsValid ? scoreTuples : rejectedTuples;
                 // adding this because unknown mainly PSM at TDP where those cls of PSM has lower rank and eventually
                 // not exist in both
