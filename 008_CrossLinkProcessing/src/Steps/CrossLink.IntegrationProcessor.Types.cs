@@ -286,8 +286,8 @@ Database sharing is meant to recover from stochastic differences between DDA run
                 // and 19 taps.
                 int mu = (int)(Sigma * 2);
 
-                // A Sigma of 0 truncates to 0 and is raised to 3. The scalar formula then divides
-                // by zero.
+                // A Sigma of 0 truncates to 0 and is raised to 3. The kernel is then a single peak
+                // at the centre.
                 if (mu < 3)
                     mu = 3;
                 else if (mu % 2 == 0)
@@ -333,7 +333,7 @@ Database sharing is meant to recover from stochastic differences between DDA run
             // compute any remaining
             while (i < gaus.Length)
             {
-                gaus[i] = Math.Exp(-(Math.Pow((i - mu) / Sigma, 2.0) * 0.5));
+                gaus[i] = i == mu ? 1.0 : Math.Exp(-(Math.Pow((i - mu) / Sigma, 2.0) * 0.5));
                 i++;
             }
 
