@@ -83,6 +83,9 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             _zCheck = clonee._zCheck;
             _relativeIntensityThreshold = clonee._relativeIntensityThreshold;
             _fragmentCountThreshold = clonee._fragmentCountThreshold;
+            _searchNeutralLossFragments = clonee._searchNeutralLossFragments;
+            _denoiseSpectra = clonee._denoiseSpectra;
+            _excludeY1s = clonee._excludeY1s;
         }
 
         public override string TooltipMarkdown
@@ -555,7 +558,7 @@ The minimum number of fragments required to be considered for acceptance. All ma
                 var idx = new HashMassIndex<MSPeak>(spectrum.Select(f => (f.MZ, f)), 0.0001);
 
                 if (spectrum == null || !spectrum.Any()) continue;
-                List<CrossLinkFragment> matches = rr.RTFragmentMap[rt];
+                if (!rr.RTFragmentMap.TryGetValue(rt, out List<CrossLinkFragment> matches)) continue;
                 rtPeaks[rt] = spectrum;
                 rtNumPeakMap.Add(rt, spectrum.Count);
 
@@ -843,7 +846,8 @@ The minimum number of fragments required to be considered for acceptance. All ma
             foreach (var candidate in candidates)
             {
                 double oeRatio = (double)candidate.observed.Count / (double)candidate.expected.Count;
-                double scaledIntensity = (double)(candidate.observed.Count - intersection) / (double)candidate.expected.Count;
+                int candidateIntersection = obsProfile.Intersect(candidate.observed).Count();
+                double scaledIntensity = (double)(candidate.observed.Count - candidateIntersection) / (double)candidate.expected.Count;
                 // A decoy is reported only if it has peaks outside the overlap and more than 20%
                 // of the fragment's summed intensity.
                 if (scaledIntensity > 0 && candidate.intensity > 0.2 * targetSumI)
