@@ -64,7 +64,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
             var r = Math.Abs(a.Intensity - b.Intensity)/Math.Max(a.Intensity, b.Intensity);
             // The threshold scales with charge, e.g. 0.05 for z = 2.
             var k = z*0.025;
-            return r > k;
+            return r <= k;
         }
 
         bool CheckForLossFeaturePeaks(MSPeak ctx, double mz, double mz2, double mz3, int z)
