@@ -866,7 +866,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
         /// The window widens in steps: top 3, then 5, 10, 20. Each wider step is tried only if the
         /// list is long enough. The function returns at the first window where any accepted peak at
         /// isotope index iso is present. Lists shorter than 20 that reach the last check always
-        /// yield (false, 20, 0), even after a top-10 hit.
+        /// yield (false, 20, 0).
         /// </summary>
         public (bool, int, int) GetDataDependentOMSSAParameters(Dictionary<CrossLinkFragment, List<MSPeak>> acceptedFeatures,
             List<MSPeak> intensitySortedTopTwentyFragmentPeaks, int iso)
@@ -911,6 +911,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
                 omssaDt = 10;
                 omssaM = countTopTenCommon;
                 dataDependent = true;
+                return (dataDependent, omssaDt, omssaM);
             }
             if (intensitySortedTopTwentyFragmentPeaks.Count < 20)
             {
