@@ -39,7 +39,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
 
             if ( siteMatches.Count( s => s.IsValid ) > 1 )
             {
-                double bestScore = siteMatches.GroupBy( s => s.Score ).OrderByDescending( g => g.Key ).First().Key;
+                double bestScore = siteMatches.Where( s => s.IsValid ).GroupBy( s => s.Score ).OrderByDescending( g => g.Key ).First().Key;
                 foreach( var sm in siteMatches )
                     if ( sm.Score < bestScore )
                         sm.IsValid = false;
@@ -47,7 +47,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
 
             if ( siteMatches.Count( s => s.IsValid ) > 1 )
             {
-                double bestMinScore = siteMatches.GroupBy( s => s.MinHalfScore ).OrderByDescending( g => g.Key ).First().Key;
+                double bestMinScore = siteMatches.Where( s => s.IsValid ).GroupBy( s => s.MinHalfScore ).OrderByDescending( g => g.Key ).First().Key;
                 foreach( var sm in siteMatches )
                     if ( sm.MinHalfScore < bestMinScore )
                         sm.IsValid = false;
