@@ -129,9 +129,9 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
 
             HashSet<FragmentFeature> pbfs;
             HashSet<FragmentFeature> nbfs;
-            // The beta sets are split from the alpha ones only when both chains have the same
-            // sequence and modified sequence. Otherwise they alias the alpha sets.
-            if ( sm.RunResult.LinkedPeptide.BetaPeptide == null || sm.RunResult.LinkedPeptide.AlphaPeptide.Sequence != sm.RunResult.LinkedPeptide.BetaPeptide.Sequence || sm.RunResult.LinkedPeptide.AlphaPeptide.ModifiedSequence != sm.RunResult.LinkedPeptide.BetaPeptide.ModifiedSequence )
+            // The beta sets alias the alpha ones when there is no beta chain or both chains have
+            // the same sequence and modified sequence. Otherwise they are split from the alpha sets.
+            if ( sm.RunResult.LinkedPeptide.BetaPeptide == null || ( sm.RunResult.LinkedPeptide.AlphaPeptide.Sequence == sm.RunResult.LinkedPeptide.BetaPeptide.Sequence && sm.RunResult.LinkedPeptide.AlphaPeptide.ModifiedSequence == sm.RunResult.LinkedPeptide.BetaPeptide.ModifiedSequence ) )
                 (pbfs, nbfs) = (pafs, nafs);
             else
             {
