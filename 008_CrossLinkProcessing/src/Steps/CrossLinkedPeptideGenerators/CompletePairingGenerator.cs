@@ -285,9 +285,9 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         {
             var tolMassOneSide = mztSelector.GetMZToleranceForMassOneSide(xl.MonoIsotopicMass);
             // This is a quick reject when the peptide mass lies outside the whole sorted precursor
-            // range, widened by the tolerance. It depends on the tuples being sorted ascending by
+            // range, widened by the tolerance and, below, by the upper isotope window. It depends on the tuples being sorted ascending by
             // Item2 and non-empty; First()/Last() throw on an empty list.
-            if (xl.MonoIsotopicMass > mzSortedTuples.Last().Item2 + tolMassOneSide || xl.MonoIsotopicMass < mzSortedTuples.First().Item2 - tolMassOneSide)
+            if (xl.MonoIsotopicMass > mzSortedTuples.Last().Item2 + tolMassOneSide || xl.MonoIsotopicMass < mzSortedTuples.First().Item2 - upperMZThreshold / xl.Charge - tolMassOneSide)
             {
                 return (new List<double>(), mzSortedTuples);
             }
@@ -733,12 +733,17 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         protected void RemoveUnlinkablePeptides(IDictionary<int, (Peptide, List<(double, double)>)> psmsMap, Dictionary<Peptide, int> siteCountIndex)
         {
             // Keys are copied to a list first, so removing entries does not change the collection
-            // being enumerated. The lock serialises Remove because IDictionary is not assumed to
+            // being enumerated. The lock serialises reads and Remove because IDictionary is not assumed to
             // be thread-safe.
             Parallel.ForEach(psmsMap.Keys.ToList(), GlobalPerformanceSettings.Default.PForOptions, (pid) => {
                 // A peptide with no entry in the site index, or a site count below one, is removed
                 // from the map.
-                if (!siteCountIndex.ContainsKey(psmsMap[pid].Item1) || siteCountIndex[psmsMap[pid].Item1] < 1)
+                Peptide pep;
+                lock (__finalPeptidesMapLock)
+                {
+                    pep = psmsMap[pid].Item1;
+                }
+                if (!siteCountIndex.ContainsKey(pep) || siteCountIndex[pep] < 1)
                 {
                     lock (__finalPeptidesMapLock)
                     {
