@@ -353,14 +353,13 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             // Both orderings are looked up because a pair cached as (beta, alpha) by another
             // thread is the same dimer.
             if(dimerCache.TryGetValue((a.Id, b.Id, z, bm, de), out CrossLinkPeptide link) || dimerCache.TryGetValue((b.Id, a.Id, z, bm, de), out link)) {
-                return link;
+                return link.MonoIsotopicMass < MinMassRange || link.MonoIsotopicMass > MaxMassRange ? null : link;
             }
             else {
                 CrossLinkPeptide xlp = new CrossLinkPeptide(a, b, xl, xl.BoundMasses[bm], de >= 0 ? xl.DeadEndMasses[de] : null, z, de > -1 ? CrossLinkType.CrossLinkedPlusDeadEnd : CrossLinkType.CrossLinked);
 
                 // Out-of-range dimers are still cached, so later lookups return the cached
-                // instance and skip range checking. They are only filtered out on this first
-                // creation.
+                // instance; the range check is repeated on every lookup.
                 if(xlp.MonoIsotopicMass < MinMassRange || xlp.MonoIsotopicMass > MaxMassRange) { // Do not involve potential cross-links that will fall out of our range.
                     dimerCache.TryAdd((xlp.AlphaPeptide.Id, xlp.BetaPeptide.Id, z, bm, de), xlp);
                     return null;
