@@ -174,7 +174,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                                     newXLs.Add(new CrossLinkPeptide(xl.AlphaPeptide, xl.BetaPeptide, xl.CrossLinker, tuple, 0, CrossLinkType.CrossLinked));
                                 }
                             }
-                            foreach (var _xl in CreateAcrossCharges(newXLs))
+                            foreach (var _xl in newXLs.SelectMany(n => CreateAcrossCharges(new List<CrossLinkPeptide> { n })))
                             {
                                 this.AddPriorIndexIsotopeEntries(_xl);
                             }
@@ -585,7 +585,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
                         if (newXLs.Count > 0)
                         {
-                            foreach (var newXL in this.CreateAcrossCharges(newXLs))
+                            foreach (var newXL in newXLs.SelectMany(n => this.CreateAcrossCharges(new List<CrossLinkPeptide> { n })))
                             {
                                 this.AddPriorIndexIsotopeEntries(newXL);
                             }
