@@ -120,13 +120,19 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
                     var rawSpectrum = run.Source.GetSpectrumInfo(rt, 0);
 
-                    var psmsByRt = rtpsmMap[rt];
+                    List<(Peptide, double)> psmsByRt;
+                    lock (__syncRoot)
+                    {
+                        psmsByRt = rtpsmMap[rt];
+                    }
                     var mz = rawSpectrum.PrecursorMass;
                     var z = rawSpectrum.PrecursorCharge;
-                    // Removing entries from a plain dictionary while other threads read it is done
-                    // concurrently here; the keys were copied to a list beforehand so enumeration
-                    // is not affected.
-                    rtpsmMap.Remove(rt);
+                    // Entries are removed under the same lock that guards reads; the keys were
+                    // copied to a list beforehand so enumeration is not affected.
+                    lock (__syncRoot)
+                    {
+                        rtpsmMap.Remove(rt);
+                    }
 
                     foreach (var r in GetValidSpectrumCrossLinks(ms1Selector, xlinker, psmsByRt, skipPairs, mz, z).Select(
                         (xl) => cache.GetOrAdd(xl, xl))
