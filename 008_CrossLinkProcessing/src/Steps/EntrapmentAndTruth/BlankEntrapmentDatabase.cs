@@ -28,8 +28,7 @@ namespace CrossLink.Processing.Steps.EntrapmentAndTruth
 
         public List<Protein> Load(Experiment experiment)
         {
-            // The builder made here is local and is discarded, so nothing it gathers reaches
-            // MatchAnnotator or the caller.
+            // When no annotator was supplied, the builder made here becomes the MatchAnnotator.
             if (this.MatchAnnotator == null)
             {
                 // build ground truth from all proteins in current experiment
@@ -39,6 +38,8 @@ namespace CrossLink.Processing.Steps.EntrapmentAndTruth
                 {
                     builder.Add(experiment.Proteins[proteinIdx], experiment.Proteins);
                 }
+
+                this.MatchAnnotator = builder;
             }
 
             // Renormalize the protein IDs such that all proteins together are uniquely ID'd.
