@@ -17,8 +17,8 @@ using NFX;
 namespace CrossLink.Processing.Steps.EntrapmentAndTruth
 {
     /// <summary>
-    /// The part is shared, so SequenceGroups and AdditionalFreePeptideSequenceGroups are filled by
-    /// every Load call on the same instance and are never cleared.
+    /// The part is shared, so SequenceGroups and AdditionalFreePeptideSequenceGroups are cleared
+    /// and refilled by every Load call on the same instance.
     /// </summary>
     [Export]
     [Export(typeof(IProcessingStep))]
@@ -141,6 +141,9 @@ If checked, protein names will be parsed for their accession code, and the acces
                 this.ProteinChecker.Add("Cas9", "Cas9");
             }
 
+            this.SequenceGroups.Clear();
+            this.AdditionalFreePeptideSequenceGroups.Clear();
+
             var topology = 0;
             var peptideLoc = 1;
             var first = true;
@@ -148,6 +151,9 @@ If checked, protein names will be parsed for their accession code, and the acces
             // shifts the columns, and a short row throws IndexOutOfRangeException.
             foreach (var line in File.ReadLines(this._pathToGT))
             {
+                if (string.IsNullOrWhiteSpace(line))
+                    continue;
+
                 var split = line.Split(',');
                 if (first)
                 {
@@ -195,11 +201,17 @@ If checked, protein names will be parsed for their accession code, and the acces
                 this.ProteinChecker.Add("Cas9", "Cas9");
             }
 
+            this.SequenceGroups.Clear();
+            this.AdditionalFreePeptideSequenceGroups.Clear();
+
             var topology = 0;
             var peptideLoc = 1;
             var first = true;
             foreach (var line in File.ReadLines(this._pathToGT))
             {
+                if (string.IsNullOrWhiteSpace(line))
+                    continue;
+
                 var split = line.Split(',');
                 if (first)
                 {

@@ -160,11 +160,16 @@ The absolute path to the ground truth csv file. This csv file should have two co
             int col1 = 0;
             int col2 = 1;
 
+            ProteinInteractions.Clear();
+
             bool isHeader = true;
             // The first line is always treated as a header and is never loaded as data. The split
             // is a plain comma split, so quoted cells that contain commas are not handled.
             foreach (var line in File.ReadLines(_pathToGT))
             {
+                if (string.IsNullOrWhiteSpace(line))
+                    continue;
+
                 var cells = line.Split(new char[] { ',' });
                 if (isHeader)
                 {
