@@ -67,7 +67,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.HitMapping
             heteroShortMatched = heteroShortMatched ?? new HashSet<int>();
             // Homo and hetero doublets are pooled into one set before counting, so a bin found in
             // both counts once.
-            var doublets = new HashSet<int>(longMatched.Intersect(shortMatched.Union(freeMatched)).Union(heteroLongMatched.Intersect(heteroShortMatched.Union(freeMatched))));
+            var doublets = new HashSet<int>(longMatched.Intersect(shortMatched).Union(heteroLongMatched.Intersect(heteroShortMatched)));
             // With the default threshold of 1, this branch runs only when no doublet bin exists at
             // all.
             if (doublets.Count < MinDoubletThreshold)
