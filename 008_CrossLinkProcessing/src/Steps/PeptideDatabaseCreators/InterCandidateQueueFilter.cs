@@ -179,9 +179,12 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
             IEnumerable<Peptide> digest) : this(ea, xlg, run, xlinker)
         {
             this.Npeptides = AddRange(digest, run.Experiment.AminoAcidModifications.Where(item => item.Type == AminoAcidModificationRuleType.Fixed));
-            // LINQ Min throws on an empty sequence, so this needs at least one bound mass. It also
-            // needs the index to be non-empty.
-            this.MinimumDeltaMass = this.ProteinIDOnePlusPepMZIndex.MinMass() + this.XLinker.BoundMasses.Min(x => x.MonoisotopicMass) - 3.0;
+            // LINQ Min throws on an empty sequence, so this is computed only when there is at least
+            // one bound mass. It also needs the index to be non-empty.
+            if (this.XLinker.BoundMasses.Any())
+            {
+                this.MinimumDeltaMass = this.ProteinIDOnePlusPepMZIndex.MinMass() + this.XLinker.BoundMasses.Min(x => x.MonoisotopicMass) - 3.0;
+            }
         }
 
         /// <summary>
@@ -222,9 +225,12 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                     p.Id *= -1;
                 }
 
-                if (p.IsDecoy && p.Protein.Id >= 0)
+                lock (p.Protein)
                 {
-                    p.Protein.Id *= -1;
+                    if (p.IsDecoy && p.Protein.Id >= 0)
+                    {
+                        p.Protein.Id *= -1;
+                    }
                 }
 
                 foreach (Peptide item2 in p.GetPeptideVariantsWithModifications(varmods, false, 2, 1))
@@ -244,7 +250,7 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                         // All adds to the index from the parallel loop go through this lock.
                         lock (ProteinIDOnePlusPepMZIndex)
                         {
-                            this.ProteinIDOnePlusPepMZIndex.Add(p.UnchargedMass, Math.Abs(p.Protein.Id));
+                            this.ProteinIDOnePlusPepMZIndex.Add(item2.UnchargedMass, Math.Abs(p.Protein.Id));
                         }
                     }
                 }
@@ -253,7 +259,10 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
             // This is the smallest possible remaining mass: the lightest indexed peptide plus the
             // lightest bound linker mass, less 3 Da. For example, 500.0 + 138.07 - 3 = 635.07. A
             // candidate leaving less than this cannot have a partner.
-            this.MinimumDeltaMass = this.ProteinIDOnePlusPepMZIndex.MinMass() + this.XLinker.BoundMasses.Min(x => x.MonoisotopicMass) - 3.0;
+            if (this.XLinker.BoundMasses.Any())
+            {
+                this.MinimumDeltaMass = this.ProteinIDOnePlusPepMZIndex.MinMass() + this.XLinker.BoundMasses.Min(x => x.MonoisotopicMass) - 3.0;
+            }
 
             // The count includes every digest peptide seen, even those whose protein was already
             // in the bin.
