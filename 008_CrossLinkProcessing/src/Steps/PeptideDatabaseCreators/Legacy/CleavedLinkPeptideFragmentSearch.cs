@@ -367,8 +367,12 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
                 // tagged copy plus the untagged original.
                 if (fragSites == totalPeptideSites)
                 {
-                    frag.ElementalModification += tag.ElementalComposition;
-                    frag.MonoIsotopicMass = frag.MonoIsotopicMass + (tag.MonoisotopicMass + tag.MonoisotopicMassOffset);
+                    var fullFrag = new FragmentIon(frag);
+                    fullFrag.ElementalModification += tag.ElementalComposition;
+                    fullFrag.MonoIsotopicMass = fullFrag.MonoIsotopicMass + (tag.MonoisotopicMass + tag.MonoisotopicMassOffset);
+
+                    yield return fullFrag;
+                    continue;
                 }
                 else if (fragSites > 0)
                 {
@@ -379,9 +383,8 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
                     yield return tagFrag;
                 }
 
-                // Every fragment is always yielded, tagged or not. A fragment holding all of the
-                // peptide's sites is mutated in place rather than copied, so with several tags its
-                // mass and modification stack one tag per pass before it is yielded again.
+                // A fragment holding only some sites, or none, is also yielded untagged. A fragment
+                // holding all of the peptide's sites is copied per tag, so tags never stack on it.
                 yield return frag;
             }
         }
