@@ -201,12 +201,15 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators.Legacy
                         {
                             (Peptide, List<(double, double)>) value;
                             // The get-then-TryAdd pair can race between threads; when TryAdd
-                            // loses, this thread adds to a list that is not the one kept in the
+                            // loses, this thread reads back the list that is kept in the
                             // map.
                             if (!reductionMap.TryGetValue(index, out value))
                             {
                                 value = (null, new List<(double, double)>());
-                                reductionMap.TryAdd(index, value);
+                                if (!reductionMap.TryAdd(index, value))
+                                {
+                                    reductionMap.TryGetValue(index, out value);
+                                }
                             }
 
                             // Several spectra can hit the same peptide at once, so appending to
