@@ -71,9 +71,11 @@ namespace CrossLink.Processing.Steps.PeptideDatabaseCreators
                 // charges 1 through _maxCleavedLinkCharge are all tried.
                 if (_useReportedCharge)
                 {
-                    // Throws if no index exists for the reported charge, e.g. a charge above
-                    // _maxCleavedLinkCharge.
-                    query.AddRange(index[scan.PrecursorCharge].GetRange(scan.PrecursorMass - err, scan.PrecursorMass + err));
+                    // No candidates are found if no index exists for the reported charge, e.g. a
+                    // charge above _maxCleavedLinkCharge.
+                    HashMassIndex<CrossLinkPeptide> chargeIndex;
+                    if (index.TryGetValue(scan.PrecursorCharge, out chargeIndex))
+                        query.AddRange(chargeIndex.GetRange(scan.PrecursorMass - err, scan.PrecursorMass + err));
                 }
                 else 
                 {
