@@ -101,7 +101,7 @@ namespace CrossLink.Processing.Steps.Scoring
                 }
                 catch
                 {
-                    KL = 0;
+                    KL = 500;
                 }
 
                 try
