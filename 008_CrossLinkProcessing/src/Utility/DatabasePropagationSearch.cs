@@ -108,13 +108,9 @@ namespace CrossLink.Processing.Utility
             // get key
             string key = template.ModifiedPeptidePairKey(true);
 
-            // exit if unable to add
-            if (!TemplatePeptideTable.TryAdd(key, template))
-            {
-                // A duplicate key means the variant is already indexed at all its charges, so
-                // nothing is added twice; callers currently ignore the returned value.
-                return false;
-            }
+            // register template; a duplicate key keeps the first template, but this entry's
+            // retention times are still indexed under that key
+            template = TemplatePeptideTable.GetOrAdd(key, template);
 
             // get uncharged mass of template
             var uncharged = PeptideUtility.GetUnchargedMass(template.MonoIsotopicMass, template.Charge);
