@@ -23,7 +23,7 @@ namespace CrossLink.Processing.Utility
         private const double VarThreshold = 0.01;
 
         /// <summary>
-        /// The minimum absolute values for each column
+        /// The minimum value for each column
         /// </summary>
         protected double[] AbsMinima;
         /// <summary>
@@ -138,13 +138,13 @@ namespace CrossLink.Processing.Utility
                 return feat;
             }
             //assume column reduced
-            //apply absolute value shift
+            //apply minimum shift
             var outFeat = inplace ? feat : new double[feat.Length];            
             // Expects an array already reduced to the kept columns; only its first
             // AbsMinima.Length entries are written. With min -2 and max 6, the value 2 maps to
-            // (2+2)/(6+2) = 0.5.
+            // (2-(-2))/(6-(-2)) = 0.5.
             for (int i = 0; i < AbsMinima.Length; i++)            
-                outFeat[i] = (feat[i] + AbsMinima[i]) / (Maxima[i] + AbsMinima[i]);
+                outFeat[i] = (feat[i] - AbsMinima[i]) / (Maxima[i] - AbsMinima[i]);
                                         
             return outFeat;
         }
@@ -176,7 +176,7 @@ namespace CrossLink.Processing.Utility
                     maxima[j] = Math.Max(maxima[j], features[i][j]);
                 }
             }
-            return (absMinima: Abs(minima), maxima: maxima);
+            return (absMinima: minima, maxima: maxima);
         }
         /// <summary>
         /// Columns with variance near zero should be removed because matrix inversion is numerically singular
@@ -256,6 +256,12 @@ namespace CrossLink.Processing.Utility
         public override double[] RawFeatures(double[] item)
         {
             return item;
+        }
+
+        public new double[] Features(double[] raw)
+        {
+            var x = base.Features(raw);
+            return IsTrained ? PCA.Transform(x) : x;
         }
         /// <summary>
         /// Only the list holding the rows is new. Learning does not write to the caller's rows,
