@@ -59,9 +59,9 @@ namespace CrossLink.Processing.Utility
 
                 var (inliers, model_loss) = ModelLoss(Solution);
 
-                // A solution is accepted without IsModelOK when it has no inliers, or when
-                // IsModelOK is unset.
-                if (inliers == null || !inliers.Any() || IsModelOK?.Invoke(Solution, inliers, model_loss) != false)
+                // A solution needs at least one inlier; it is then accepted unless IsModelOK
+                // rejects it.
+                if (inliers != null && inliers.Any() && IsModelOK?.Invoke(Solution, inliers, model_loss) != false)
                 {
                     if (MinimalSolution == null || model_loss < MinimalLoss)
                     {
