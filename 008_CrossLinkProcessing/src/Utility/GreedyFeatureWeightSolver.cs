@@ -44,6 +44,7 @@ namespace CrossLink.Processing.Utility
             if (featureScoringClone.Values.All(arr => arr[0] <= 0))
             {
                 SolveOverlaps(ms);
+                featureScoringClone = ms.Features.SelectMany(kvp => kvp.Value).ToDictionary(f => f, f => new[] { f.Score, f.ScaledIntensity, f.FitScore });
             }
 
             if (ms.Features.Keys.Count == 1)
@@ -88,7 +89,7 @@ namespace CrossLink.Processing.Utility
             //solve overlaps for all features
             foreach (var kvp in ms.Features)
             {
-                SolveOverlaps(kvp.Value, ms.PeakIdx, maxCharge);
+                SolveOverlaps(kvp.Value, ms.PeakIdx, kvp.Key.Charge);
                 // With a single result, the first pass is final.
                 if (ms.Features.Count == 1)
                 {
