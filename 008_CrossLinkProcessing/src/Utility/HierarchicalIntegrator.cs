@@ -114,9 +114,9 @@ namespace CrossLink.Processing.Utility
             // validation.
             ConcurrentDictionary<string, double> allProteinScores = map.SelectMany(kvp => kvp.Value.Proteins).ParallelGroupByToDictionary(p => p.Protein.Name, g => g.Sum(p => p.Score) / (1 + g.Count()));
             
-            // Only peptides with a single candidate protein reach the body, so a non-empty isoform
+            // Only peptides with alternative candidate proteins reach the body, so an empty isoform
             // list here yields an early return.
-            Parallel.ForEach(startingSet.SelectMany(p => new Peptide[] { p.LinkedPeptide.AlphaPeptide, p.LinkedPeptide.BetaPeptide }).Where(p => p != null && IsProteotypic(p)).Distinct().ToList(), GlobalPerformanceSettings.Default.PForOptions, p =>
+            Parallel.ForEach(startingSet.SelectMany(p => new Peptide[] { p.LinkedPeptide.AlphaPeptide, p.LinkedPeptide.BetaPeptide }).Where(p => p != null && !IsProteotypic(p)).Distinct().ToList(), GlobalPerformanceSettings.Default.PForOptions, p =>
             {
                 List<ObriRia.Core.Domain.Protein> isos = new List<ObriRia.Core.Domain.Protein>();
                 if (p.AlternativeProteinIsoforms != null)
