@@ -76,6 +76,7 @@ namespace CrossLink.Processing.Utility
         public PartialResultCacher()
         {
             CachedRuns = new Dictionary<string, HashSet<PartialResultStage>>();
+            Worker = new BackgroundWorker();
         }
 
         public PartialResultCacher(BackgroundWorker bw, Experiment exp, CrossLinkRoutineBase routine, ICacheReaderWriter partialResultRW) : this()
@@ -104,7 +105,7 @@ namespace CrossLink.Processing.Utility
 
         /// <summary>
         /// Worker must be set before this runs, because cancellation is checked throughout; the
-        /// parameterless constructor leaves it null.
+        /// parameterless constructor assigns a default worker.
         /// </summary>
         public void Initialize(Experiment exp, CrossLinkRoutineBase routine, ICacheReaderWriter partialResultRW)
         {
@@ -197,9 +198,11 @@ namespace CrossLink.Processing.Utility
 
         public virtual void Remove(IRun run, PartialResultStage stage)
         {
-            // Only the file is deleted; the stage stays in CachedRuns, so Contains still reports
-            // it afterwards.
+            // The file is deleted and the stage is dropped from CachedRuns, so Contains no longer
+            // reports it afterwards.
             if (!Contains(run, stage)) return;
+
+            CachedRuns[run.Source.Identifier].Remove(stage);
 
             try
             {
