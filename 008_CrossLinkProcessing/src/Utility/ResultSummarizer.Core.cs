@@ -239,8 +239,9 @@ namespace CrossLink.Processing.Utility
         /// </summary>
         private static void CalculateStatistics(Dictionary<string, List<IAggregateMatch>> confusion, SummarySeries series)
         {
-            double accepted_decoy = confusion.ContainsKey("Accepted Entrapment") ? series.AcceptedEntrapment : series.AcceptedDecoy;
-            double rejected_decoy = confusion.ContainsKey("Rejected Entrapment") ? series.RejectedEntrapment : series.RejectedDecoy;
+            bool useEntrapment = confusion.ContainsKey("Accepted Entrapment") || confusion.ContainsKey("Rejected Entrapment");
+            double accepted_decoy = useEntrapment ? series.AcceptedEntrapment : series.AcceptedDecoy;
+            double rejected_decoy = useEntrapment ? series.RejectedEntrapment : series.RejectedDecoy;
 
             // Example: AT=90, RT=10, AD=10, RD=40 gives (10+40)/(90+10+10) = 50/110 ≈ 0.455.
             series.BaselineFDR = (accepted_decoy + rejected_decoy) / (series.AcceptedTarget + series.RejectedTarget + accepted_decoy);
