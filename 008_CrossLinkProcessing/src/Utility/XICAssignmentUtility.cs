@@ -176,7 +176,7 @@ namespace CrossLink.Processing.Utility
                         // larger score. For example, scores 10 then 1 give 9 / 11 ≈ 0.82, so the
                         // second is kept.
                         return sites.TakeWhile((s, i) => i < 3 && (i == 0 || Math.Abs(sites[i - 1].SiteScore - s.SiteScore) / (1 + Math.Max(sites[i - 1].SiteScore, s.SiteScore)) > 0.75));
-                    }).Select((s, acc) => s.GetURPKey()).OrderBy(k => k).Aggregate((k, acc) => string.IsNullOrWhiteSpace(acc) ? acc + "_" + k : k)).ToList())
+                    }).Select((s, acc) => s.GetURPKey()).OrderBy(k => k).Aggregate((acc, k) => acc + "_" + k)).ToList())
                     {
                         // First, let's just get the runresults in the exact same place
                         RemoveElutionOverlaps(zppGroup);
