@@ -119,6 +119,7 @@ namespace Calvetix.TalleDex.DataReader
             }
             catch
             {
+                ret = ReaderResult.InvalidArg;
             }
             return ret;
         }
