@@ -31,8 +31,11 @@ namespace HXApp.Core.Domain
         {
             // The ion mobility window is centered on the peptide's mobility; a zero start and stop
             // are read elsewhere as extraction having been off.
-            IonMobilityStart = peptide.IonMobility - peptide.IonMobilityTolerance;
-            IonMobilityStop = peptide.IonMobility + peptide.IonMobilityTolerance;
+            if (peptide.IonMobility > 0)
+            {
+                IonMobilityStart = peptide.IonMobility - peptide.IonMobilityTolerance;
+                IonMobilityStop = peptide.IonMobility + peptide.IonMobilityTolerance;
+            }
         }
 
         public RunResult(FragmentIon fragment, SampleResult parent, Sample sample) : base(fragment, parent, sample)
