@@ -1,6 +1,7 @@
 using HXApp.Core.Domain;
 using Python.Runtime;
 using ObriRia.Core.Domain;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -90,7 +91,7 @@ namespace HXApp.Core.Utility
         .Where(rr => rr.IsUsedInCalculation && rr.Run.ProteinState.Name == residueResult.State.Name && (rr.Peptide.Protein == null || rr.Peptide.Protein.Name == residueResult.Protein.Name)))
       {
         // The score column is fixed at 1.0 for every peptide row.
-        sb.AppendLine(string.Format("{0},{1},{2},{3},{4},1.0", runResult.Peptide.Sequence, runResult.Peptide.AminoAcidStart, runResult.Peptide.AminoAcidStop, runResult.Run.Labeling.LabelingTime, runResult.FittedDeuteration));
+        sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},1.0", runResult.Peptide.Sequence, runResult.Peptide.AminoAcidStart, runResult.Peptide.AminoAcidStop, runResult.Run.Labeling.LabelingTime, runResult.FittedDeuteration));
       }
 
       File.WriteAllText(residueResult.InitialDataFile, sb.ToString());
