@@ -9,6 +9,7 @@ using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -276,33 +277,33 @@ namespace HXApp.Modules.Project.ExportWizardViews.ExportData
                 builder.Append(item.Peptide.AminoAcidStop.ToString() + ",");
                 builder.Append(Quote(item.Peptide.Sequence) + ",");
                 builder.Append(item.Peptide.Charge.ToString() + ",");
-                builder.Append(Math.Round(item.Peptide.UnchargedMass, 4).ToString() + ",");
-                builder.Append(Math.Round(item.Peptide.RetentionTime, 6).ToString() + ",");
-                builder.Append(item.Labeling.LabelingTime.ToString() + ",");
+                builder.Append(Math.Round(item.Peptide.UnchargedMass, 4).ToString(CultureInfo.InvariantCulture) + ",");
+                builder.Append(Math.Round(item.Peptide.RetentionTime, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                builder.Append(item.Labeling.LabelingTime.ToString(CultureInfo.InvariantCulture) + ",");
                 // For MS2, the final values fill the general uptake columns, the fitted values
                 // fill the MS1 columns and the rescued values fill the MS2 columns.
                 if (result.Experiment.IsMS2)
                 {
-                    builder.Append(Math.Round(item.FinalFittedDeuterationAverage, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.FinalFittedDeuterationStandardDeviation, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.CorrectedPercentFinalFittedDeuterationAverage, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.CorrectedPercentFinalFittedDeuterationStandardDeviation, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.FittedDeuterationAverage, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.FittedDeuterationStandardDeviation, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationAverage, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationStandardDeviation, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.RescuedFittedDeuterationAverage, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.RescuedFittedDeuterationStandardDeviation, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.CorrectedPercentRescuedFittedDeuterationAverage, 6).ToString() + ",");
+                    builder.Append(Math.Round(item.FinalFittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.FinalFittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.CorrectedPercentFinalFittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.CorrectedPercentFinalFittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.FittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.FittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.RescuedFittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.RescuedFittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.CorrectedPercentRescuedFittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
                     // The last field ends the row with a newline instead of a comma.
-                    builder.Append(Math.Round(item.CorrectedPercentRescuedFittedDeuterationStandardDeviation, 6).ToString() + Environment.NewLine);
+                    builder.Append(Math.Round(item.CorrectedPercentRescuedFittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + Environment.NewLine);
                 }
                 else
                 {
-                    builder.Append(Math.Round(item.FittedDeuterationAverage, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.FittedDeuterationStandardDeviation, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationAverage, 6).ToString() + ",");
-                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationStandardDeviation, 6).ToString() + Environment.NewLine);
+                    builder.Append(Math.Round(item.FittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.FittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationAverage, 6).ToString(CultureInfo.InvariantCulture) + ",");
+                    builder.Append(Math.Round(item.CorrectedPercentFittedDeuterationStandardDeviation, 6).ToString(CultureInfo.InvariantCulture) + Environment.NewLine);
                 }
             }
 

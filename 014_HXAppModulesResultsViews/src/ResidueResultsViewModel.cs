@@ -186,7 +186,7 @@ namespace HXApp.Modules.Results.Views
                 for (var i = 0; i < sequence.Length; i++)
                 {
                     // Residue numbers are 1-based, so index 0 is written as residue 1.
-                    builder.AppendLine($"{i + 1},{sequence[i]},{value.ResidueResult.AverageProtectionFactors[i]},{value.ResidueResult.StdProtectionFactors[i]}");
+                    builder.AppendLine(FormattableString.Invariant($"{i + 1},{sequence[i]},{value.ResidueResult.AverageProtectionFactors[i]},{value.ResidueResult.StdProtectionFactors[i]}"));
                 }
 
                 File.WriteAllText(dlg.FileName, builder.ToString());
