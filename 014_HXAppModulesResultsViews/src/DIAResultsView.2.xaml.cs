@@ -30,12 +30,14 @@ namespace HXApp.Modules.Results.Views
                 ThreadOption.UIThread, false,
                 result => (object)result != (object)Result);
 
-            // Selections of a peptide with the same Id as the current one are dropped, so
-            // re-selecting it does not rerun Update.
+            // Selections of a peptide with the same Id, labeling and protein state as the current
+            // ones are dropped, so re-selecting it does not rerun Update.
             _eventAggregator.GetEvent<PeptideSelectedEvent>().Subscribe(
                 OnPeptideSelected,
                 ThreadOption.UIThread, false,
-                payload => payload?.Peptide?.Id != SelectedPeptide?.Id);
+                payload => payload?.Peptide?.Id != SelectedPeptide?.Id
+                           || payload?.Labeling?.Name != SelectedLabeling?.Name
+                           || payload?.ProteinState?.Name != SelectedProteinState?.Name);
         }
 
         /// <summary>
@@ -316,10 +318,12 @@ namespace HXApp.Modules.Results.Views
             IList<RunResult> fragmentResults;
             Result.FragmentRunResultMap.TryGetValue(SelectedPeptide.Id, out fragmentResults);
 
-            // Only the peptide spreads are cleared here. The run result lists and the result
+            // Only the peptide spreads and the run result lists are cleared here. The result
             // averages keep their earlier values.
             if (parentResults == null)
             {
+                ParentRunResults = new List<RunResult>();
+                FragmentRunResults = new List<RunResult>();
                 AveragePeptideRawError = double.NaN;
                 AveragePeptideFittedError = double.NaN;
                 AveragePeptideRescuedError = double.NaN;
