@@ -85,6 +85,10 @@ namespace HXApp.Modules.Results.Views
         /// </summary>
         private void OnResultsUpdated(IList<RunResult> runResults)
         {
+            if (DeuterationResults == null)
+            {
+                return;
+            }
             foreach (var item in DeuterationResults.Where(item => item.DeuterationResult.ReplicateResults.Intersect(runResults).Any()))
             {
                 item.RefreshValues();
@@ -96,6 +100,10 @@ namespace HXApp.Modules.Results.Views
         /// </summary>
         private void OnPeptideDeleted(PeptidePayload payload)
         {
+            if (Result == null)
+            {
+                return;
+            }
             UpdateResults();
         }
 
