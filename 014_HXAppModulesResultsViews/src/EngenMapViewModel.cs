@@ -561,14 +561,14 @@ namespace HXApp.Modules.Results.Views
             // With no data sets or no peptides the range falls back to 0, so an auto scale becomes
             // 0..0.
             var maxValue = Data.Any() && Data.Any(item => item.Peptides.Any())
-                ? Data.SelectMany(item => item.Peptides).Max(item => item.Value)
+                ? Data.SelectMany(item => item.Peptides).Max(item => !_controlProteinState.Equals(_nullState) ? Math.Abs(item.Value) : item.Value)
                 : 0;
 
             if (AutoStartStopValues)
             {
                 // In comparative mode the scale is symmetric around zero using the largest delta.
                 // For example, a maximum of 35 gives -35..35. Otherwise it runs from 0 to the
-                // maximum. Only the largest value is used, so deltas below -maxValue fall outside
+                // maximum. The largest absolute delta is used, so negative deltas also fit
                 // the scale.
                 _startValue = !_controlProteinState.Equals(_nullState) ? -maxValue : 0;
                 _stopValue = maxValue;
@@ -620,7 +620,7 @@ namespace HXApp.Modules.Results.Views
             if (obj == null || (obj?.Peptide?.Protein?.Name == _selectedProtein?.Name))
                 return;
 
-            SelectedProtein = Proteins.FirstOrDefault(p => p.Name == obj.Peptide.Protein.Name);
+            SelectedProtein = Proteins.FirstOrDefault(p => p.Name == obj.Peptide?.Protein?.Name);
         }
 
         private void OnRunResultsUpdated(IList<RunResult> obj)
@@ -639,10 +639,9 @@ namespace HXApp.Modules.Results.Views
             if ((payload.ControlProteinState == null && _controlProteinState != _nullState) ||
                 (payload.ControlProteinState != null && payload.ControlProteinState.Name != _controlProteinState?.State?.Name))
             {
-                // If no wrapper has that control name, this becomes null, and later checks that
-                // call Equals on it would throw.
+                // If no wrapper has that control name, this falls back to the null state.
                 _controlProteinState = payload.ControlProteinState != null
-                    ? ProteinStates.FirstOrDefault(p => p.State?.Name == payload.ControlProteinState.Name)
+                    ? ProteinStates.FirstOrDefault(p => p.State?.Name == payload.ControlProteinState.Name) ?? _nullState
                     : _nullState;
 
                 NotifyPropertyChanged(() => ControlProteinState);
