@@ -55,10 +55,14 @@ namespace HXApp.Modules.Results
             if (routineId == PeptideHXMSRoutine.StaticTypeId || routineId == PeptideHXDIARoutine.StaticTypeId)
             {
                 // The residue view needs at least two labelings. It is added when there are two or
-                // more but never removed here when there are fewer.
+                // more and removed when there are fewer.
                 if (result?.Experiment.Labeling.Count >= 2)
                 {
                     AdaptSharedView(typeof(ResidueResultsView), _documentRegion);
+                }
+                else
+                {
+                    RemoveSharedView(typeof(ResidueResultsView), _documentRegion);
                 }
 
                 AdaptSharedView(typeof(EngenMapView), _documentRegion);
