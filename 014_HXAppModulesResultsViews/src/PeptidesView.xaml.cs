@@ -110,12 +110,16 @@ namespace HXApp.Modules.Results.Views
             }
 
             // Picks the row just after the deleted block; if that is past the end, steps back to
-            // the row just before it. For example, with 5 rows and rows 3 to 4 deleted, index 5
-            // becomes 3 and then 2.
+            // the last row that is not being deleted. For example, with 5 rows and rows 3 to 4
+            // deleted, index 5 becomes 2.
             var maxDeletedIndex = maxIndex + 1;
             if (maxDeletedIndex >= listView.Items.Count)
             {
-                maxDeletedIndex -= 2; // Select one that actually remains.
+                maxDeletedIndex = listView.Items.Count - 1;
+                while (maxDeletedIndex >= 0 && e.Peptides.Cast<object>().Contains(listView.Items[maxDeletedIndex]))
+                {
+                    maxDeletedIndex--; // Select one that actually remains.
+                }
             }
 
             if (sender is PeptidesViewModel viewModel)
