@@ -143,6 +143,11 @@ namespace HXApp.Modules.Results.Views
         /// </summary>
         private void RefreshData()
         {
+            if (Result == null)
+            {
+                return;
+            }
+
             HashSet<int> flaggedPeptideIds = new HashSet<int>();
             if (_selectedAssessmentFlagTypes.Any())
             {
