@@ -840,6 +840,7 @@ namespace HXApp.Modules.Results.Views
             // all fragment values. Example: values from -12 to 8 give Start -12 and Stop 12 when
             // comparative; otherwise Start 0 and Stop 12. A fragment with an empty Values list
             // makes Max throw.
+            if (Fragments == null) return;
             var maxLimit = Fragments.Any() ? Fragments.Max(item => item.Values.Max()) : 0;
             var minLimit = Math.Max(
                 Math.Abs(Fragments.Any() ? Fragments.Min(item => item.Values.Min()) : 0),
