@@ -433,7 +433,7 @@ namespace HXApp.Modules.Validation.Controls
 
                         // A peak is highlighted when the observed profile holds a peak with the
                         // same m/z and intensity within 1e-8.
-                        if (_runResult.RunResult.ObservedIsotopicProfile.Peaks.Contains(peak, new MSPeakEqualityComparer()))
+                        if (_runResult.RunResult.ObservedIsotopicProfile != null && _runResult.RunResult.ObservedIsotopicProfile.Peaks.Contains(peak, new MSPeakEqualityComparer()))
                         {
                             peakLabel.IsHighlighted = true;
                         }
