@@ -85,23 +85,24 @@ namespace HXApp.Processing
                 }
             }
 
-            // rescueBest is shared across every replicate of the peptide, so once one replicate
-            // flips it to true, that replicate and every later one use the rescued value, while
-            // earlier replicates keep what they were given.
+            // rescueBest is the peptide-wide choice; a replicate with the very-poor-fit flag uses
+            // the rescued value on its own, without changing the choice for other replicates.
             foreach (var replicateResult in deuterationResults.SelectMany(item => item.ReplicateResults))
             {
                 var veryPoorFitFlag = replicateResult.AssessmentFlags.FirstOrDefault(f => f.Id == AssessmentFlag.SingleBinomialVeryPoorFit.Id);
 
+                var replicateRescueBest = rescueBest;
+
                 if (veryPoorFitFlag != null && !rescueBest)
                 {
-                    rescueBest = true;
+                    replicateRescueBest = true;
                 }
 
-                replicateResult.FinalFittedDeuteration = rescueBest ? replicateResult.RescuedFittedDeuteration : replicateResult.FittedDeuteration;
+                replicateResult.FinalFittedDeuteration = replicateRescueBest ? replicateResult.RescuedFittedDeuteration : replicateResult.FittedDeuteration;
 
                 // After switching to the rescued fit, the very-poor-fit flag is downgraded to a
                 // single poor-fit flag, never added twice.
-                if (veryPoorFitFlag != null && rescueBest)
+                if (veryPoorFitFlag != null && replicateRescueBest)
                 {
                     replicateResult.AssessmentFlags.Remove(veryPoorFitFlag);
 
@@ -340,13 +341,13 @@ namespace HXApp.Processing
 
             if (anyChanges)
             {
-                try
+                foreach (var run in result.Experiment.Runs)
                 {
-                    foreach (var run in result.Experiment.Runs)
+                    try
                     {
                         // peptideRunResult may be null for a run with no precursor result;
-                        // failures in the recalculation are swallowed so one run cannot stop the
-                        // others.
+                        // failures in the recalculation are caught per run so one run cannot stop
+                        // the others.
                         var peptideRunResult = peptideRunResults.FirstOrDefault(rr => rr.Run.FileName == run.FileName);
 
                         var fragmentRunResultsForRun = fragmentRunResults
@@ -355,9 +356,10 @@ namespace HXApp.Processing
 
                         ApplySurrogateDeuteriumCalculation(peptideRunResult, fragmentRunResultsForRun);
                     }
-                }
-                catch (Exception)
-                {
+                    catch (Exception ex)
+                    {
+                        OutputText("ERROR:" + run.FileName + Environment.NewLine + ex.Message + Environment.NewLine + ex);
+                    }
                 }
             }
         }
