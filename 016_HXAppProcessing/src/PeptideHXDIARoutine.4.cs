@@ -161,9 +161,9 @@ namespace HXApp.Processing
                 // Test the exp profile if each peak is sampled
                 var missingPeak = peaks.Where(peak => Math.Abs(peak.MZ - expPeak.MZ) <= mzTolerance && peak.Intensity > inclusionIntensityRatio * expAllMax).OrderByDescending(mspeak => mspeak.Intensity).FirstOrDefault();
 
-                // The best matching raw peak is compared with the observed profile's maximum, not
-                // with the expected peak's own height.
-                if (missingPeak == null || missingPeak.Intensity < missingNormalizedIntensityCutoff*allMax)
+                // The best matching raw peak is compared with the expected peak's own height,
+                // scaled to the observed profile's maximum.
+                if (missingPeak == null || missingPeak.Intensity < missingNormalizedIntensityCutoff * (expPeak.Intensity / expAllMax) * allMax)
                 {
                     fragRunResult.RejectionReason = missingIntensityRejectionReason;
                     return false;
