@@ -199,8 +199,14 @@ namespace HXApp.Processing.Steps
                 : double.NaN;
 
             // The t-test needs at least two points on each side; with fewer, the t, df and p
-            // fields keep their defaults while the deltas above are still set.
-            if (!(sampleCorrected1.Count > 1 && sampleCorrected2.Count > 1)) return;
+            // fields are reset to NaN/0 while the deltas above are still set.
+            if (!(sampleCorrected1.Count > 1 && sampleCorrected2.Count > 1))
+            {
+                twoStateResult.TTestValue = double.NaN;
+                twoStateResult.DegreesOfFreedom = 0;
+                twoStateResult.PValue = double.NaN;
+                return;
+            }
             try
             {
                 var r = Sample.StudentTTest(sampleCorrected1, sampleCorrected2);
@@ -247,7 +253,13 @@ namespace HXApp.Processing.Steps
                 ? sampleCorrected1.Average() - sampleCorrected2.Average()
                 : double.NaN;
 
-            if (!(sampleCorrected1.Count > 1 && sampleCorrected2.Count > 1)) return;
+            if (!(sampleCorrected1.Count > 1 && sampleCorrected2.Count > 1))
+            {
+                twoStateResult.TTestValueRescued = double.NaN;
+                twoStateResult.DegreesOfFreedomRescued = 0;
+                twoStateResult.PValueRescued = double.NaN;
+                return;
+            }
             try
             {
                 var r = Sample.StudentTTest(sampleCorrected1, sampleCorrected2);
@@ -291,7 +303,13 @@ namespace HXApp.Processing.Steps
                 ? sampleCorrected1.Average() - sampleCorrected2.Average()
                 : double.NaN;
 
-            if (!(sampleCorrected1.Count > 1 && sampleCorrected2.Count > 1)) return;
+            if (!(sampleCorrected1.Count > 1 && sampleCorrected2.Count > 1))
+            {
+                twoStateResult.TTestValueFinal = double.NaN;
+                twoStateResult.DegreesOfFreedomFinal = 0;
+                twoStateResult.PValueFinal = double.NaN;
+                return;
+            }
             try
             {
                 var r = Sample.StudentTTest(sampleCorrected1, sampleCorrected2);

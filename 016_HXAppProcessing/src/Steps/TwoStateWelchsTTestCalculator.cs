@@ -143,10 +143,15 @@ namespace HXApp.Processing.Steps
             var v2 = dr2.SelectMany(item => item.ValidResults).Select(item => item.CorrectedPercentFittedDeuteration).ToArray();
             twoStateResult.DeltaCorrectedPercentDeuteration = v1.Any() && v2.Any() ? v1.Average() - v2.Average() : double.NaN;
             // Welch's test needs at least two values per side to estimate a variance; with fewer,
-            // the t, degrees-of-freedom and p fields keep their earlier values while the counts
+            // the t, degrees-of-freedom and p fields are reset to NaN/0 while the counts
             // and deltas above are still updated.
             if (v1.Length <= 1 || v2.Length <= 1)
+            {
+                twoStateResult.TTestValue = double.NaN;
+                twoStateResult.DegreesOfFreedom = 0;
+                twoStateResult.PValue = double.NaN;
                 return;
+            }
             var tResult = MathUtility.TTestWelchs(v1, v2);
             twoStateResult.TTestValue = tResult.T;
             // The fractional Welch degrees of freedom are truncated toward zero, e.g. 7.8 is
@@ -174,7 +179,12 @@ namespace HXApp.Processing.Steps
             var v2 = dr2.SelectMany(item => item.ValidRescuedResults).Select(item => item.CorrectedPercentRescuedFittedDeuteration).ToArray();
             twoStateResult.DeltaCorrectedPercentRescuedDeuteration = v1.Any() && v2.Any() ? v1.Average() - v2.Average() : double.NaN;
             if (v1.Length <= 1 || v2.Length <= 1)
+            {
+                twoStateResult.TTestValueRescued = double.NaN;
+                twoStateResult.DegreesOfFreedomRescued = 0;
+                twoStateResult.PValueRescued = double.NaN;
                 return;
+            }
             var tResult = MathUtility.TTestWelchs(v1, v2);
             twoStateResult.TTestValueRescued = tResult.T;
             twoStateResult.DegreesOfFreedomRescued = (int)tResult.DF;
@@ -200,7 +210,12 @@ namespace HXApp.Processing.Steps
             var v2 = dr2.SelectMany(item => item.ValidFinalResults).Select(item => item.CorrectedPercentFinalFittedDeuteration).ToArray();
             twoStateResult.DeltaCorrectedPercentFinalDeuteration = v1.Any() && v2.Any() ? v1.Average() - v2.Average() : double.NaN;
             if (v1.Length <= 1 || v2.Length <= 1)
+            {
+                twoStateResult.TTestValueFinal = double.NaN;
+                twoStateResult.DegreesOfFreedomFinal = 0;
+                twoStateResult.PValueFinal = double.NaN;
                 return;
+            }
             var tResult = MathUtility.TTestWelchs(v1, v2);
             twoStateResult.TTestValueFinal = tResult.T;
             twoStateResult.DegreesOfFreedomFinal = (int)tResult.DF;
