@@ -480,6 +480,19 @@ namespace MassSpecGraph
             // Pixel sizes are truncated to whole pixels, so 800.7 becomes 800.
             var rtb = new RenderTargetBitmap((int)dpiAdjustedWidth, (int)dpiAdjustedHeight, dpi, dpi, PixelFormats.Default);
             rtb.Render(viewbox);
+
+            // The clone's template bound the shared axes to its own collection; bind them back
+            // to this control's series.
+            if (XAxis != null)
+            {
+                XAxis.DataSeries = Series;
+            }
+
+            if (YAxis != null)
+            {
+                YAxis.DataSeries = Series;
+            }
+
             return rtb;
         }
 
