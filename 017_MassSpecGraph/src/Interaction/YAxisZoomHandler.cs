@@ -59,7 +59,7 @@ namespace MassSpecGraph.Interaction
 
         internal virtual bool ArePointsEqual(Point startPoint, Point endPoint)
         {
-            return startPoint.Y != endPoint.Y;
+            return startPoint.Y == endPoint.Y;
         }
 
         internal override LabelDisplay GetLabelFormat()
