@@ -46,9 +46,8 @@ namespace MassSpecGraph.Renderer.Axis
             var pen = new Pen(this.axis.TickColor, 1.0);
 
             // Bar names are used only when the first series is drawn as bars and ShowNames is set.
-            // This reads dataSeries[0] without checking the count, so the collection must not be
-            // empty here.
-            if (majorTicks.Count > 0 && this.axis.ShowNames && this.dataSeries[0].VisualizationType is BarChartVisualization)
+            // This reads dataSeries[0] only when the collection is not empty.
+            if (majorTicks.Count > 0 && this.axis.ShowNames && this.dataSeries.Count > 0 && this.dataSeries[0].VisualizationType is BarChartVisualization)
             {
                 // Named ticks need just one tick, while numeric ticks need two to work out a step.
                 this.DrawNamedTicks(drawingContext, majorTicks, screenSize, pen);
