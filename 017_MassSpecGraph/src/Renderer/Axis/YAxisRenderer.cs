@@ -41,10 +41,9 @@ namespace MassSpecGraph.Renderer.Axis
 
             if (majorTicks.Count > 1)
             {
-                // This reads the second tick value itself, not the gap between ticks the way
-                // YAxisTicksRenderer does. The exponent in the title can therefore differ from the
-                // scaling applied to the tick labels.
-                smallestTick = majorTicks[1];
+                // This reads the gap between ticks the way YAxisTicksRenderer does, so the exponent
+                // in the title matches the scaling applied to the tick labels.
+                smallestTick = majorTicks[1] - majorTicks[0];
             }
 
             var multiplier = MassSpecGraph.Axis.LinearAxis.GetMultiplier(smallestTick);
