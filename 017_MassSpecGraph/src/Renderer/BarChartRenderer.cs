@@ -77,7 +77,7 @@ namespace MassSpecGraph.Renderer
                             BorderBrush = borderColor,
                             BorderThickness = new System.Windows.Thickness(borderThickness, borderThickness, borderThickness, 0),
                             Width = barWidth,
-                            Height = screenSize.Height - screenPoint.Y,
+                            Height = System.Math.Max(0, screenSize.Height - screenPoint.Y),
 
                         };
 
