@@ -52,13 +52,16 @@ namespace MassSpecGraph.Renderer
             MassSpecGraph.Series.DataRange xRange = dataSeries.VisibleXRange;
             MassSpecGraph.Series.DataRange yRange = dataSeries.VisibleYRange;
 
-            // The first point is drawn without the visibility check that the later points get.
+            // Every point, the first included, gets the same visibility check.
             if (series.Count > 0)
             {
                 System.Windows.Media.Brush pointColor = GetLineColor(series);
                 DataPoint dataPoint = series.GetDataPoint(0);
                 System.Windows.Point screenPoint = DataPointConverter.ToScreenPoint(dataPoint, xRange, yRange, screenSize);
-                DrawPoint(pointColor, screenPoint, dataPoint);
+                if (IsPointWithinVisibleRange(screenPoint))
+                {
+                    DrawPoint(pointColor, screenPoint, dataPoint);
+                }
 
                 for (int i = 0; i < series.Count - 1; i++)
                 {

@@ -44,9 +44,12 @@ namespace MassSpecGraph.Renderer
 
                 DataPoint dataPoint = series.GetDataPoint(0);
                 Point screenPoint = DataPointConverter.ToScreenPoint(dataPoint, visibleRangeX, visibleRangeY, screenSize);
-                // The first point is always drawn, even off screen. Every later point is drawn
-                // only when it falls within the plot area.
-                DrawPoint(pointColor, pointThickness, screenPoint, dataPoint);
+                // Every point, the first included, is drawn only when it falls within the plot
+                // area.
+                if (IsPointWithinVisibleRange(screenPoint))
+                {
+                    DrawPoint(pointColor, pointThickness, screenPoint, dataPoint);
+                }
 
                 for (int i = 0; i < series.Count - 1; i++)
                 {
