@@ -38,9 +38,9 @@ namespace MassSpecGraph.Renderer
             Brush borderColor = new SolidColorBrush(Color.FromArgb((byte)144, byte.MaxValue, byte.MaxValue, byte.MaxValue)); ;
             popupColor.Opacity = PopupOpacity;
 
-            // Pushes the offset 3 pixels further from the peak in its current direction. It
-            // mutates the stored label, so the gap grows each time the popup is re-rendered. Zero
-            // offset is left as is.
+            // Pushes the offset 3 pixels further from the peak in its current direction while the
+            // popup is drawn; the stored value is restored afterwards. Zero offset is left as is.
+            var originalXLabelOffset = peak.LabelInfo.XLabelOffset;
             if (peak.LabelInfo.XLabelOffset > 0)
             {
                 peak.LabelInfo.XLabelOffset += 3;
@@ -71,9 +71,8 @@ namespace MassSpecGraph.Renderer
                 maxWidthOfText = Math.Max(maxWidthOfText, other.Width);
             }
             double infoWidth = Math.Max(maxWidthOfText, Math.Max(xLabel.Width, yLabel.Width));
-            // The height allows three rows only, X, Y and one info row. More PopupInfo entries are
-            // drawn past the box's bottom.
-            double infoHeight = xLabel.Height * 3;
+            // The height allows X, Y and one row per PopupInfo entry, with at least three rows.
+            double infoHeight = xLabel.Height * Math.Max(3, peak.PopupInfo.Count + 2);
 
             Path rect = DrawLabelBox(peak, infoWidth, infoHeight, popupColor, borderColor, .5);
 
@@ -90,6 +89,8 @@ namespace MassSpecGraph.Renderer
                 // not change positions.
                 DrawLabel(null, peak.PopupInfo[i].InfoType + ": " + peak.PopupInfo[i].Value, xPosition, yPosition + (height * (i + 2)));
             }
+
+            peak.LabelInfo.XLabelOffset = originalXLabelOffset;
         }
     }
 }
