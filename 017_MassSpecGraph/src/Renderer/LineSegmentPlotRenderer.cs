@@ -21,6 +21,7 @@ namespace MassSpecGraph.Renderer
         System.Windows.Size screenSize;
         System.Windows.Controls.Canvas canvas;
         MassSpecGraph.Series.SeriesBase series;
+        System.Runtime.CompilerServices.ConditionalWeakTable<object, MassSpecGraph.Series.SeriesBase> lineSeries = new System.Runtime.CompilerServices.ConditionalWeakTable<object, MassSpecGraph.Series.SeriesBase>();
 
         public LineSegmentPlotRenderer(System.Windows.Controls.Canvas canvas, MassSpecGraph.Series.DataSeriesCollection dataSeries)
         {
@@ -66,6 +67,7 @@ namespace MassSpecGraph.Renderer
                         // is removed.
                         l.MouseDown += new System.Windows.Input.MouseButtonEventHandler(OnMouseDown);
                         l.Tag = segment;
+                        lineSeries.Add(l, series);
                         canvas.Children.Add(l);
                     }
                 }
@@ -74,7 +76,12 @@ namespace MassSpecGraph.Renderer
 
         private void OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            series.OnDataSelectionChanged((sender as System.Windows.Shapes.Shape).Tag);
+            MassSpecGraph.Series.SeriesBase owner;
+            if (!lineSeries.TryGetValue(sender, out owner))
+            {
+                owner = series;
+            }
+            owner.OnDataSelectionChanged((sender as System.Windows.Shapes.Shape).Tag);
         }
 
         private double GetLineThickness(MassSpecGraph.Series.SeriesBase series)
