@@ -147,19 +147,19 @@ namespace MassSpecGraph.Renderer
         }
         public bool RemoveEvents(FrameworkElement element)
         {
-            // Tag.ToString() throws on a Rectangle with a null Tag, for example one added by
-            // DrawSelectionBorder, which sets no tag.
-            if (element is Rectangle && ((Rectangle)element).Tag.ToString() == rightDragTag)
+            // A Rectangle with a null Tag, for example one added by
+            // DrawSelectionBorder, which sets no tag, matches none of the tags.
+            if (element is Rectangle && (((Rectangle)element).Tag as string) == rightDragTag)
             {
                 element.MouseDown -= new MouseButtonEventHandler(rightDragLine_MouseDown);
                 return true;
             }
-            if (element is Rectangle && ((Rectangle)element).Tag.ToString() == leftDragTag)
+            if (element is Rectangle && (((Rectangle)element).Tag as string) == leftDragTag)
             {
                 element.MouseDown -= new MouseButtonEventHandler(leftDragLine_MouseDown);
                 return true;
             }
-            if(element is Rectangle && ((Rectangle)element).Tag.ToString() == singleDragTag)
+            if(element is Rectangle && (((Rectangle)element).Tag as string) == singleDragTag)
             {
                 element.MouseDown -= new MouseButtonEventHandler(singleDragLine_MouseDown);
                 return true;
