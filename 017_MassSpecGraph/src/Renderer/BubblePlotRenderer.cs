@@ -19,6 +19,7 @@ namespace MassSpecGraph.Renderer
     {
         MassSpecGraph.Series.DataSeriesCollection dataSeries;
         MassSpecGraph.Series.SeriesBase series;
+        System.Runtime.CompilerServices.ConditionalWeakTable<object, MassSpecGraph.Series.SeriesBase> pointSeries = new System.Runtime.CompilerServices.ConditionalWeakTable<object, MassSpecGraph.Series.SeriesBase>();
         System.Windows.Controls.Canvas canvas;
         System.Windows.Size screenSize;
 
@@ -104,8 +105,13 @@ namespace MassSpecGraph.Renderer
         private void OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             // Tag holds the DataPoint set in DrawCircle. That is what the selection event
-            // receives.
-            series.OnDataSelectionChanged((sender as System.Windows.Shapes.Shape).Tag);
+            // receives, on the series that drew the clicked circle.
+            MassSpecGraph.Series.SeriesBase owner;
+            if (!pointSeries.TryGetValue(sender, out owner))
+            {
+                owner = series;
+            }
+            owner.OnDataSelectionChanged((sender as System.Windows.Shapes.Shape).Tag);
         }
 
         private bool IsPointWithinVisibleRange(System.Windows.Point point)
@@ -148,6 +154,7 @@ namespace MassSpecGraph.Renderer
 
             circle.MouseDown += new System.Windows.Input.MouseButtonEventHandler(OnMouseDown);
             circle.Tag = dataPoint;
+            pointSeries.Add(circle, series);
             Canvas.SetTop(circle, screenPoint.Y - offset);
             Canvas.SetLeft(circle, screenPoint.X - offset);
 

@@ -18,6 +18,7 @@ namespace MassSpecGraph.Renderer
         private const double PointOverlapThreshold = 2.0;
         private DataSeriesCollection dataSeries;
         private Series.SeriesBase series;
+        private readonly ConditionalWeakTable<object, SeriesBase> pointSeries = new ConditionalWeakTable<object, SeriesBase>();
         private Canvas canvas;
         private Size screenSize;
 
@@ -97,6 +98,7 @@ namespace MassSpecGraph.Renderer
 
             // A BasicShapeCachingCanvas takes shapes through AddElement; any other canvas gets
             // them added as plain children.
+            pointSeries.Add(point, series);
             BasicShapeCachingCanvas shapeCanvas = canvas as UI.BasicShapeCachingCanvas;
             if (shapeCanvas != null)
             {
@@ -198,9 +200,11 @@ namespace MassSpecGraph.Renderer
 
         private void OnMouseDown(object sender, MouseButtonEventArgs e) // reports the clicked data point to the series
         {
-            // Uses the series from the most recent Render, so when one renderer draws several
-            // series, a click is reported to the last series rendered.
-            series.OnDataSelectionChanged(((Shape)sender).Tag); 
+            // Reports to the series that drew the clicked shape.
+            SeriesBase owner;
+            if (!pointSeries.TryGetValue(sender, out owner))
+                owner = series;
+            owner.OnDataSelectionChanged(((Shape)sender).Tag); 
         }
 
         private double GetLineThickness(SeriesBase series)
