@@ -35,11 +35,11 @@ namespace MassSpecGraph.Series.Annotation
 
             int nearestDataPoint = -1;
 
-            // Looks from the low edge of the tolerance window. If the nearest point found lies
-            // past the high edge, or none exists, nothing matched.
+            // Looks from the low edge of the tolerance window. If the point found lies outside the
+            // window on either side, or none exists, nothing matched.
             nearestDataPoint = series.FindIndexOfNearestDataPoint(mz - tolerance);
 
-            if ((nearestDataPoint == -1) || (series.GetDataPoint(nearestDataPoint).X > mz + tolerance))
+            if ((nearestDataPoint == -1) || (System.Math.Abs(series.GetDataPoint(nearestDataPoint).X - mz) > tolerance))
             {
                 AddMissedFragmentAnnotation(series, mz, showLabels, label, offset, true);
             }
@@ -61,25 +61,6 @@ namespace MassSpecGraph.Series.Annotation
                     annotations.Add(new TextAnnotation(label, color, "Calibri", 12, mz, dataSeries.VisibleYRange.End - dataSeries.VisibleYRange.End * offset));
                 }
             }
-        }
-
-        private static int FindCloserPoint(SeriesBase series, double mz, int index)
-        {
-            double diff = System.Math.Abs(series.GetDataPoint(index).X - mz);
-            for (var i = index; i < series.Count; i++)
-            {
-                var previousDiff = System.Math.Abs(series.GetDataPoint(i).X - mz);
-                if (previousDiff < diff)
-                {
-                    diff = previousDiff;
-                    index = i;
-                }
-                else if (series.GetDataPoint(i).X > mz)
-                {
-                    break;
-                }
-            }
-            return index;
         }
 
         private Media.Color GetColor(IonSeries ionSeries)
