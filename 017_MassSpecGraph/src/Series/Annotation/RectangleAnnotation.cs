@@ -69,7 +69,7 @@ namespace MassSpecGraph.Series.Annotation
             };
 
             Canvas.SetTop(border, rectBottom);
-            Canvas.SetLeft(border, rectLeft);
+            Canvas.SetLeft(border, Math.Min(rectLeft, rectRight));
             canvas.Children.Add(border);
 
             if (IsAnyAnnotationEventLive)
