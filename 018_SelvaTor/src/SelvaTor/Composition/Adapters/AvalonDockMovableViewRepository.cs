@@ -78,9 +78,12 @@ namespace SelvaTor.Composition.Adapters
         /// <returns>Returns all of the views of the specified type</returns>
         public static IEnumerable<object> GetViews<T>()
         {
-            // This reads the dictionary without taking the lock, and the query is lazy, so it is
-            // evaluated only when the caller enumerates it.
-            return views.Keys.Where(view => view is T);
+            // This reads the dictionary under the lock and returns a snapshot, so the caller may
+            // enumerate it while views are added or removed.
+            lock (threadLock)
+            {
+                return views.Keys.Where(view => view is T).ToList();
+            }
         }
     }
 }
