@@ -49,12 +49,19 @@ namespace SelvaTor.Modules.ExtensionManager.Views
                 if (dr == MessageBoxResult.Yes)
                 {
                     // The "runas" verb asks Windows to start the same executable with
-                    // administrator rights. The current instance shuts down afterwards whether or
-                    // not the new one gets elevated.
+                    // administrator rights. The current instance shuts down only once the new one
+                    // has been started.
                     var startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName);
                     startInfo.Verb = "runas";
-                    Process.Start(startInfo);
-                    Application.Current.Shutdown();
+                    try
+                    {
+                        Process.Start(startInfo);
+                        Application.Current.Shutdown();
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                        // The elevation prompt was declined; keep running.
+                    }
                 }
             }
         }
@@ -75,15 +82,15 @@ namespace SelvaTor.Modules.ExtensionManager.Views
                 // installs.
                 var tempPath = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString());
 
-                // Extraction runs outside the try block, so a corrupt or unreadable archive throws
-                // here instead of reaching the failure message.
-                ZipFile.ExtractToDirectory(selectedFile, tempPath);
-
                 var success = false;
                 var moreInfo = string.Empty;
 
                 try
                 {
+                    // Extraction runs inside the try block, so a corrupt or unreadable archive
+                    // reaches the failure message.
+                    ZipFile.ExtractToDirectory(selectedFile, tempPath);
+
                     // Check if the extracted directory is a component directory itself
                     if (ComponentManager.IsComponentDirectory(tempPath))
                     {
