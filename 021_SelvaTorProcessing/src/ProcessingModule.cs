@@ -33,6 +33,7 @@ namespace SelvaTor.Processing
             {
                 SelvaTor.Processing.Properties.Settings.Default.Upgrade();
                 SelvaTor.Processing.Properties.Settings.Default.ApplicationVersion = startVersion;
+                SelvaTor.Processing.Properties.Settings.Default.Save();
                 // Reload makes the in-memory settings reflect the upgraded values before anything
                 // reads them.
                 SelvaTor.Processing.Properties.Settings.Default.Reload();
