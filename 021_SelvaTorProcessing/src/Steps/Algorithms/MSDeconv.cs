@@ -131,17 +131,14 @@ namespace SelvaTor.Processing.Steps.Algorithms
                         previousVertices.Where(previousSet =>
                             previousSet.Set.Count < vertex.Set.Count && vertex.Set.Except(previousSet.Set)
                                 .All(envelope => Math.Abs(envelope.StartMZ - interval.Minimum) < 1e-008));
-                    // A smaller set may follow a larger one. The dropped envelopes are those in
-                    // the previous set but not in this one, yet the filter inspects
-                    // vertex.Set.Except(previousSet.Set), which holds the envelopes in this set
-                    // that are missing from the previous one. When this set is a subset of the
-                    // previous one, that sequence is empty and All is true, so any strict subset
-                    // qualifies.
+                    // A smaller set may follow a larger one only if every dropped envelope, one in
+                    // the previous set but not in this one, stops exactly at this interval's lower
+                    // bound, within 1e-8. An envelope therefore cannot leave partway through its span.
                     IEnumerable<WeightedVertex> baseEndConditionEnforcedIntervalSpecific =
                         previousVertices.Where(
                             previousSet => previousSet.Set.Count > vertex.Set.Count &&
-                                        vertex.Set.Except(previousSet.Set)
-                                            .All(envelope => Math.Abs(envelope.StopMZ - interval.Maximum) < 1e-008));
+                                        previousSet.Set.Except(vertex.Set)
+                                            .All(envelope => Math.Abs(envelope.StopMZ - interval.Minimum) < 1e-008));
                     List<WeightedVertex> predecessors = equalitySpecific
                         .Union(candidateEndConditionEnforcedIntervalSpecific)
                         .Union(baseEndConditionEnforcedIntervalSpecific)
@@ -616,8 +613,8 @@ namespace SelvaTor.Processing.Steps.Algorithms
                 }
 
                 // Several peaks can fall within tolerance of one theoretical position. Among
-                // those, the one already stored is replaced by any later peak of lower intensity.
-                if (ret[profileOffset] < 0 || peaks[ret[profileOffset]].Intensity > peaks[startIndex].Intensity)
+                // those, the one already stored is replaced by any later peak of higher intensity.
+                if (ret[profileOffset] < 0 || peaks[ret[profileOffset]].Intensity < peaks[startIndex].Intensity)
                 {
                     ret[profileOffset] = startIndex;
                 }
@@ -646,7 +643,7 @@ namespace SelvaTor.Processing.Steps.Algorithms
                     continue;
                 }
 
-                if (ret[profileOffset] < 0 || peaks[ret[profileOffset]].Intensity > peaks[startIndex].Intensity)
+                if (ret[profileOffset] < 0 || peaks[ret[profileOffset]].Intensity < peaks[startIndex].Intensity)
                 {
                     ret[profileOffset] = startIndex;
                 }
@@ -695,15 +692,15 @@ namespace SelvaTor.Processing.Steps.Algorithms
             double delta = (theoreticalPeak.Intensity - peak.Intensity) / peak.Intensity;
             // When the experiment is below theory, the score is 1 - delta and reaches 0 once
             // theory is double the experiment. When the experiment meets or exceeds theory, delta
-            // is at most 0, so the result is the square root of a value of 1 or more and can
-            // exceed 1.
+            // lies between -1 and 0, so the result is the square root of theory over experiment
+            // and stays at most 1.
             if (peak.Intensity < theoreticalPeak.Intensity && delta <= 1)
             {
                 return 1 - delta;
             }
             if (peak.Intensity >= theoreticalPeak.Intensity && delta <= 1)
             {
-                return Math.Sqrt(1 - delta);
+                return Math.Sqrt(1 + delta);
             }
             return 0;
         }
@@ -731,10 +728,10 @@ namespace SelvaTor.Processing.Steps.Algorithms
 
                     // Skip the first charge state because they are the same and we don't need to compare it to itself
                     bool redundancyCheck = true;
-                    // With multiplier running from 2 up to but not including maxCharge / charge,
-                    // the highest multiple itself is never checked. For maxCharge 12 and charge 2,
-                    // only charges 4, 6, 8 and 10 are compared, not 12.
-                    for (int multiplier = 2; multiplier < maxMultiples; multiplier++)
+                    // With multiplier running from 2 up to and including maxCharge / charge,
+                    // the highest multiple is checked too. For maxCharge 12 and charge 2,
+                    // charges 4, 6, 8, 10 and 12 are compared.
+                    for (int multiplier = 2; multiplier <= maxMultiples; multiplier++)
                     {
                         // Harmonic frequencies of a charge state differ by multiplications of the charge state number.
                         int highestCharge = envelope.Charge * multiplier;
@@ -865,10 +862,9 @@ namespace SelvaTor.Processing.Steps.Algorithms
                 yield break;
             }
 
-            // The first interval ends at the start of the first envelope in the given order, and
-            // the last interval begins at the stop of the last one. Neither is necessarily the
-            // extreme m/z, because the input order is by score within each window.
-            yield return new Range(0, envelopeDefinitions.First().StartMZ);
+            // The first interval ends at the lowest start of any envelope, and the last interval
+            // begins at the highest stop, whatever order the envelopes arrive in.
+            yield return new Range(0, envelopeDefinitions.Min(envelope => envelope.StartMZ));
 
             List<double> allInitialBreaks = new List<double>();
             foreach (EnvelopeDefinition envelope in envelopeDefinitions)
@@ -886,7 +882,7 @@ namespace SelvaTor.Processing.Steps.Algorithms
                 // close the interval range at the beginning, exlusive on the end
                 yield return new Range(sortedDistinctBreaks[i], sortedDistinctBreaks[i + 1]);
             }
-            yield return new Range(envelopeDefinitions.Last().StopMZ, double.PositiveInfinity);
+            yield return new Range(envelopeDefinitions.Max(envelope => envelope.StopMZ), double.PositiveInfinity);
         }
 
         private IDictionary<Range, IList<EnvelopeDefinition>> GetAllContainingEnvelopesForEachInterval(
