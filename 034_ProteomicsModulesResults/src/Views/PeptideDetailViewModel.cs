@@ -57,6 +57,7 @@ namespace Proteomics.Modules.Results.Views
                 {
                     foreach (FragmentIon frag in psm.Transitions.Select(t => t.Fragment).Concat(psm.Transitions.SelectMany(t => t.OverlappingFragments ?? new List<FragmentIon>())))
                     {
+                        _transitionFIDs.Add(_FID(frag));
                         double tol = processingRoutine.FragmentAccurateMassSelector.GetMZToleranceForMassOneSide(frag.MonoIsotopicMass);
                         // A tolerance stored on the match overrides the routine's fragment
                         // tolerance, so labels agree with how the match was scored.
@@ -210,7 +211,7 @@ namespace Proteomics.Modules.Results.Views
             return $"{f.Type}_{f.Number}_{f.Charge}";
         }
 
-        private HashSet<string> _transitionFIDs { get; }
+        private HashSet<string> _transitionFIDs { get; } = new HashSet<string>();
         public bool IsTransition(FragmentIon f)
         {
             return _transitionFIDs.Contains(_FID(f));
