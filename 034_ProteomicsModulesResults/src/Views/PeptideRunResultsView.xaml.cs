@@ -72,17 +72,20 @@ namespace Proteomics.Modules.Results.Views
             }
 
             var nextIndex = maximumDeleteIndex + 1;
-            // If nothing follows the deleted block, steps back two. With items [A,B,C] and C
-            // deleted, max index 2, next 3 is out of range, so index 1 (B) is chosen. This assumes
-            // the entry before the last deleted one survives.
+            // If nothing follows the deleted block, steps back to the nearest earlier entry that
+            // is not being deleted. With items [A,B,C] and B and C deleted, index 0 (A) is chosen.
             if (nextIndex >= listView.Items.Count)
-                nextIndex -= 2;
+            {
+                nextIndex = maximumDeleteIndex - 1;
+                while (nextIndex >= 0 && e.Peptides.Cast<object>().Contains(listView.Items[nextIndex]))
+                    nextIndex--;
+            }
 
             if (sender is PeptideRunResultsViewModel viewModel)
             {
-                // Covers an empty list, or a list where every deleted item is missing (-1 + 1 = 0,
-                // then 0 - 2 = -2 when the list is empty). The selection is cleared rather than
-                // indexing out of range.
+                // Covers an empty list (-1 + 1 = 0 is past the end, then -1 - 1 = -2), or a list
+                // whose entries are all being deleted (the step back ends at -1). The selection is
+                // cleared rather than indexing out of range.
                 if (nextIndex < 0 || nextIndex >= listView.Items.Count)
                     viewModel.SelectedPeptideResult = null;
                 else
