@@ -213,8 +213,8 @@ namespace Proteomics.Modules.Results.Views
                 var simIntensities = new List<double>();
                 // Profile intensities are percentages of the most intense isotope, so outline
                 // heights are scaled to the spectrum's highest point. An empty or null Y set falls
-                // back to 1; with an empty set, Max would throw instead.
-                var ymax = ViewModel.CachedParentSpectrum.YValues?.Max() ?? 1.0;
+                // back to 1, since Max would throw on an empty set.
+                var ymax = ViewModel.CachedParentSpectrum.YValues?.Any() == true ? ViewModel.CachedParentSpectrum.YValues.Max() : 1.0;
 
                 foreach (var element in ViewModel.TheoreticalIsotopicProfile.Peaks)
                 {
