@@ -143,6 +143,8 @@ namespace Proteomics.Modules.Results.Views
         private void Sort(string sortBy, ListSortDirection direction)
         {
             System.ComponentModel.ICollectionView dataView = System.Windows.Data.CollectionViewSource.GetDefaultView(peptideListView.ItemsSource);
+            if (dataView == null)
+                return;
 
             // Drop any existing entry for this property first, so a property appears only once and
             // its new direction replaces the old one.

@@ -199,6 +199,10 @@ namespace Proteomics.Modules.Results.Views
         private void Sort(string sortBy, ListSortDirection direction)
         {
             ICollectionView dataView = CollectionViewSource.GetDefaultView(this.proteinListView.ItemsSource);
+            if (dataView == null)
+            {
+                return;
+            }
 
             // A property name appears at most once in the list, so the first match is the only one
             // to remove. The break also stops the loop before the removal shifts the indexes.
