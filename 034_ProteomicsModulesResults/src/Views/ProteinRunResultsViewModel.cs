@@ -49,6 +49,10 @@ namespace Proteomics.Modules.Results.Views
             // first pass. Nothing recomputes it when the filters change.
             HasTransitions = RunResults.Any(rr =>
                 rr.Transitions.Any());
+            if (HasTransitions)
+            {
+                FilterRunResults();
+            }
 
             ReProcessTransitions = new DelegateCommand(OnReProcessTransitions);
             ExportTransitions = new DelegateCommand(OnExportTransitions);
