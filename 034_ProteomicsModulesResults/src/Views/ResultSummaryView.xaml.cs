@@ -60,11 +60,14 @@ namespace Proteomics.Modules.Results.Views
       this.UpdateScoreHistorgram();
       this.UpdatePPMDistribution();
 
-      // The RT plot is left untouched when there are no transitions, so it keeps whatever series
-      // it last showed.
+      // The RT plot is only drawn when there are transitions; otherwise it is emptied.
       if (this.ViewModel?.HasTransitions == true)
       {
         this.UpdateRTCorrelation();
+      }
+      else
+      {
+        this.rtCorrelation.GraphControl.Series.Clear();
       }
     }
 
