@@ -557,7 +557,10 @@ namespace Proteomics.Processing
                                         {
                                             totalNumFragmentHits++;
                                             totalFragmentPPMError += (1e6 * Math.Abs((congruentPoint.MZ - lookupMass)) / lookupMass);
-                                            majorPeakFiltering = true;
+                                            if (validSpectrum.TopPeaks.Contains(congruentPoint))
+                                            {
+                                                majorPeakFiltering = true;
+                                            }
 
                                             if (!fragmentIonHits.Contains(lookupPoint.Item3))
                                             {
