@@ -150,8 +150,7 @@ namespace Proteomics.Processing.Steps
         #region Processing Step Overrides
 
         /// <summary>
-        /// SummationRange is not written to the parameter list, so a restored step keeps the
-        /// default of 10 unless the base class records it.
+        /// Writes this step's parameters, including SummationRange, to the parameter list.
         /// </summary>
         public override PersistedProcessingStep BuildSerializableParameterList()
         {
@@ -160,6 +159,7 @@ namespace Proteomics.Processing.Steps
             step.AddParameter("ExpansionPercentIntensityCutoff", ExpansionPercentIntensityCutoff);
             step.AddParameter("IncludeDefaultPosition", IncludeDefaultPosition);
             step.AddParameter("CalculationType", CalculationType);
+            step.AddParameter("SummationRange", SummationRange);
             step.AddParameter("NearbyFeaturesPercentIntensityCutoff", NearbyFeaturesPercentIntensityCutoff);
             step.AddParameter("NearbyFeaturesLowerMassOffset", NearbyFeaturesLowerMassOffset);
             step.AddParameter("NearbyFeaturesUpperMassOffset", NearbyFeaturesUpperMassOffset);
@@ -470,13 +470,13 @@ namespace Proteomics.Processing.Steps
         }
 
         /// <summary>
-        /// May return null when an identified peptide carries no theoretical profile; the ?. skips
-        /// trimming in that case, but callers dereference the result.
+        /// Uses the peptide's theoretical profile when one exists; otherwise, including an
+        /// identified peptide with no theoretical profile, an averagine profile is predicted.
         /// </summary>
         public IsotopicProfile GetTrimmedIsotopicProfile(IFeature feature)
         {
             IsotopicProfile overallProfile;
-            if (feature is PeptideIdentification)
+            if (feature is PeptideIdentification && ((PeptideIdentification)feature).Peptide.TheoreticalIsotopicProfile != null)
             {
                 overallProfile = ((PeptideIdentification)feature).Peptide.TheoreticalIsotopicProfile;
             }
