@@ -513,14 +513,14 @@ namespace Proteomics.Processing
                                 }
                                 else
                                 {
-                                    expectedFragments = validSpectrum.Run.Sample.MS2FragmentationMethods.SelectMany(method => fragmentDict[method]).ToList();
+                                    expectedFragments = validSpectrum.Run.Sample.MS2FragmentationMethods.Distinct().SelectMany(method => fragmentDict[method]).ToList();
                                 }
                                 // Expected masses come from the sample's MS2 methods, while
                                 // expectedFragments may come from the spectrum's own methods. Both
                                 // dictionaries were built from the sample methods of all valid
                                 // spectra, so a spectrum method outside that set would throw
                                 // KeyNotFoundException.
-                                List<Tuple<double, int, FragmentIon>> expectedMasses = validSpectrum.Run.Sample.MS2FragmentationMethods.SelectMany(method => fragMassesDict[method]).ToList();
+                                List<Tuple<double, int, FragmentIon>> expectedMasses = validSpectrum.Run.Sample.MS2FragmentationMethods.Distinct().SelectMany(method => fragMassesDict[method]).ToList();
                                 // This is incremented before the hit filters, so N counts every
                                 // candidate tried on the spectrum, including ones discarded below.
                                 runNDict[validSpectrum.Run].AddOrUpdate(validSpectrum.RT, 1, (rt, count) => count + 1);

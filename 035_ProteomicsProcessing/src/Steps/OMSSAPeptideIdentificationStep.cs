@@ -126,7 +126,7 @@ namespace Proteomics.Processing.Steps
 		{
 			get
 			{
-				return _digestion.GetType().ToString();
+				return _digestion == null ? null : _digestion.GetType().ToString();
 			}
 			set
 			{
@@ -433,9 +433,9 @@ namespace Proteomics.Processing.Steps
 					var fragMassesDict = fragments.Item1;
 					var fragmentDict = fragments.Item2;
 
-					var allFragments = run.Sample.MS2FragmentationMethods.SelectMany(method => fragmentDict[method]).ToList();
+					var allFragments = differentFragMethodMasses.SelectMany(method => fragmentDict[method]).ToList();
 
-					var allFragMasses = run.Sample.MS2FragmentationMethods.SelectMany(method => fragMassesDict[method]).ToList();
+					var allFragMasses = differentFragMethodMasses.SelectMany(method => fragMassesDict[method]).ToList();
 
 					// Sort allFragMasses, to create a reference in the same order as the filtered peaks.
 					allFragMasses.Sort((first, second) => first.Item1.CompareTo(second.Item1));
