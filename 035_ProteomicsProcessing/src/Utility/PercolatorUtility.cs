@@ -107,9 +107,9 @@ namespace Proteomics.Processing.Utility
 					PeptideSpectrumMatches = new List<PeptideSpectrumMatchXMLInput>()
 				};
 
-				// A sequence listed twice for this scan produces two entries, each carrying every
+				// A sequence listed twice for this scan produces one entry, carrying every
 				// occurrence of that sequence in this scan.
-				foreach (var sequence in idScanPsmMaps[scanNumber])
+				foreach (var sequence in idScanPsmMaps[scanNumber].Distinct())
 				{
 					var occurrences = new List<OccurenceXMLInput>();
 					var _psms = sequencePsmMaps[sequence];
@@ -129,8 +129,8 @@ namespace Proteomics.Processing.Utility
 					}
 
 					// _psms was filled in ascending E across every scan, so the features come from
-					// the lowest-E match for this sequence, which may belong to another scan.
-					var peptide = _psms.First();
+					// the lowest-E match for this sequence within the current scan.
+					var peptide = _psms.First(item => item.Scan == scanNumber);
 					var psmInput = new PeptideSpectrumMatchXMLInput();
 					psmInput.Occurences = occurrences;
 					psmInput.ExperimentalMass = peptide.ExperimentalMass;
