@@ -44,6 +44,7 @@ namespace ObriRia.Core.Domain
             AminoAcidStop = toCopy.AminoAcidStop;
             Type = toCopy.Type;
             ElementalModification = toCopy.ElementalModification;
+            Protein = toCopy.Protein;
             // Rules are cloned so that editing a copy's modification sites leaves the source
             // untouched.
             ElementalModificationSites = toCopy.ElementalModificationSites.Select(t => new Tuple<int, AminoAcidModificationRule>(t.Item1, t.Item2.Clone())).ToList();
