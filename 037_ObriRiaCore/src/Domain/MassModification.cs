@@ -92,8 +92,8 @@ namespace ObriRia.Core.Domain
         public List<MolecularFormula> CleavageTransforms { get; set; }
 
         /// <summary>
-        /// Setting the formula caches its mass. If that calculation throws, the previous cached
-        /// mass is kept silently.
+        /// Setting the formula caches its mass. If that calculation throws, the cached mass is
+        /// reset to zero rather than left over from the previous formula.
         /// </summary>
         public MolecularFormula MolecularFormula
         {
@@ -107,6 +107,7 @@ namespace ObriRia.Core.Domain
                 }
                 catch
                 {
+                    _massFromElementalFormula = 0;
                 }
             }
         }
