@@ -475,9 +475,9 @@ namespace ObriRia.Core.Utility
                 return peptide.Sequence.Substring(0, n);
             }
 
-            // A non-positive n starts at index |n| − 1. For example, n = −3 on a 7-residue
-            // sequence starts at index 2 and returns 5 residues.
-            var idx = Math.Abs(n) - 1;
+            // A non-positive n takes the last |n| residues. For example, n = −3 on a 7-residue
+            // sequence starts at index 4 and returns 3 residues.
+            var idx = peptide.Sequence.Length - Math.Abs(n);
             return peptide.Sequence.Substring(idx, peptide.Sequence.Length - idx);
         }
 
