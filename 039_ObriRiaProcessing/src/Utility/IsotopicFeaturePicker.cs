@@ -70,7 +70,7 @@ namespace ObriRia.Processing.Utility
 
 			// If the monoisotopic slot is missing the result is an empty profile at the expected
 			// m/z.
-			if (!map.Any() || !map.ContainsKey(expected.MonoisotopicPeakIndex))
+			if (!map.Any() || !map.ContainsKey(expected.MonoisotopicPeakIndex) || map[expected.MonoisotopicPeakIndex] == null)
 			{
 				return new IsotopicProfile(expected.MonoIsotopicMZ, expected.Charge, new List<MSPeak>());
 			}
