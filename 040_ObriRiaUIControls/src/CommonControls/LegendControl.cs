@@ -225,8 +225,8 @@ namespace ObriRia.UI.Controls.CommonControls {
             drawingContext.DrawRectangle(ittensorBrush, new Pen(Brushes.Gray, 0.5), colorIntervalRectangle);
 
             // Height is set during rendering, so the parent layout grows to fit the bar and
-            // labels. titleHeight is not part of this sum.
-            Height = Padding + _intervalHeight + padding + textHeight + Padding;
+            // labels. titleHeight is part of this sum.
+            Height = Padding + titleHeight + _intervalHeight + padding + textHeight + Padding;
         }
 
 
