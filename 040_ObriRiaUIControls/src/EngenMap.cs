@@ -26,7 +26,7 @@ namespace ObriRia.UI.Controls
         // Dependency properties
         public static readonly DependencyProperty DataProperty =
             DependencyProperty.Register("Data", typeof(EngenDataCollection), typeof(EngenMap), 
-                new PropertyMetadata(new EngenDataCollection(), OnDataPropertyChanged));
+                new PropertyMetadata(null, OnDataPropertyChanged));
 
         /// <summary>
         /// The default is false, so the legend is created collapsed unless ShowLegend is set.
@@ -99,6 +99,11 @@ namespace ObriRia.UI.Controls
         static EngenMap()
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(EngenMap), new FrameworkPropertyMetadata(typeof(EngenMap)));
+        }
+
+        public EngenMap()
+        {
+            SetCurrentValue(DataProperty, new EngenDataCollection());
         }
 
         // Properties
