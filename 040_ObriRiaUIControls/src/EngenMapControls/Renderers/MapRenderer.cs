@@ -27,12 +27,12 @@ namespace ObriRia.UI.Controls.EngenMapControls.Renderers
         public void Render(DrawingContext drawingContext, EngenDataCollection data, MapControlProperties properties)
         {
             FormattedText emptyResults = null;
-            if (!data.Any())
+            if (data == null || !data.Any())
             {
                 emptyResults = GetLabelElement("No data.", properties);
             }
             // This check runs after the data check, so "No peptides found." wins when both apply.
-            if (!data.Labels.Any())
+            if (data != null && !data.Labels.Any())
             {
                 emptyResults = GetLabelElement("No peptides found.", properties);
             }
