@@ -31,7 +31,7 @@ namespace ObriRia.UI.Controls
         {
             TitleProperty = DependencyProperty.Register("Title", typeof(string), typeof(SequenceViewer), new PropertyMetadata(string.Empty, OnTitlePropertyChanged));
             TitleFontFamilyProperty = DependencyProperty.Register("TitleFontFamily", typeof(FontFamily), typeof(SequenceViewer), new PropertyMetadata(new FontFamily("Calibri"), OnTitleFontFamiliyPropertyChanged));
-            TitleFontSizeProperty = DependencyProperty.Register("TitleSize", typeof(double), typeof(SequenceViewer), new PropertyMetadata(20.0, OnTitleFontSizePropertyChanged));
+            TitleFontSizeProperty = DependencyProperty.Register("TitleFontSize", typeof(double), typeof(SequenceViewer), new PropertyMetadata(20.0, OnTitleFontSizePropertyChanged));
             TitleBrushProperty = DependencyProperty.Register("TitleBrush", typeof(Brush), typeof(SequenceViewer), new PropertyMetadata(new SolidColorBrush(Colors.Black), OnTitleBrushPropertyChanged));
 
             ShowTitleProperty = DependencyProperty.Register("ShowTitle", typeof(bool), typeof(SequenceViewer), new PropertyMetadata(true, OnShowTitlePropertyChanged));
