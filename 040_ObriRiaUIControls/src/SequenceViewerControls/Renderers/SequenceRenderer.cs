@@ -460,8 +460,8 @@ namespace ObriRia.UI.Controls.SequenceViewerControls.Renderers
 
         /// <summary>
         /// Returns true where no fragment covers the residue. Positions past the end of the
-        /// sequence are ignored, but a StartAminoAcid below 1 would index before the start of the
-        /// array.
+        /// sequence are ignored, fragments that Render does not draw are skipped, and a
+        /// StartAminoAcid of 0 starts at the first residue.
         /// </summary>
         private static bool[] GetNoCoverageArray(string sequence, IList<ISequenceFragment> fragments)
         {
@@ -472,7 +472,11 @@ namespace ObriRia.UI.Controls.SequenceViewerControls.Renderers
             }
             foreach (var fragment in fragments)
             {
-                for (int i = fragment.StartAminoAcid - 1; i < fragment.StopAminoAcid; i++)
+                if (fragment.StartAminoAcid < 0 || fragment.StopAminoAcid < 0)
+                {
+                    continue;
+                }
+                for (int i = Math.Max(0, fragment.StartAminoAcid - 1); i < fragment.StopAminoAcid; i++)
                 {
                     if (i >= sequence.Length)
                     {
