@@ -1,3 +1,4 @@
+using System.Globalization;
 using CrossLink.Core.Domain;
 using CrossLink.Processing.Steps.Scoring;
 using ObriRia.Core.Domain;
@@ -25,6 +26,34 @@ namespace SelvaTor.Tests.CrossLink
 
             Assert.True(xl.IsHomotypicInterLink);
             Assert.True(new PPI { A = new UniqueProtein(decoy), B = new UniqueProtein(target) }.IsObligate);
+        }
+
+        /// <summary>
+        /// A run result without sites is left out of a peptide pair's weighed sites.
+        /// </summary>
+        [Fact]
+        public void WeighedSites_SkipARunResultWithoutSites()
+        {
+            Assert.Empty(new RunResultGroup(new[] { new RunResult() }).WeighedSites);
+        }
+
+        /// <summary>
+        /// Under a culture with a decimal comma a summary row still has one field per header column.
+        /// </summary>
+        [Fact]
+        public void SummaryRow_LinesUpWithTheHeader_UnderADecimalComma()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var row = new SummarySeries { AggregationGroup = "CSM", MatchType = "CSM", MatchCategory = "Overall", BaselineFDR = 0.05, RealizedFDR = 0.0125 }.Record(",");
+                Assert.Equal(SummarySeries.Header.Count, row.Split(',').Length);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }
