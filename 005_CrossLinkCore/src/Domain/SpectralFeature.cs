@@ -38,7 +38,7 @@ namespace CrossLink.Core.Domain
             Expected = exp ?? new List<MSPeak>();
             Observed = obs ?? new List<MSPeak>();
             Intensity = Observed.Sum(p => p.Intensity);
-            OERatio = (double)Observed.Count / (double)Expected.Count;
+            OERatio = (double)Observed.Count / Expected.Count;
             Score = frag.Weight;
         }
         /// <summary>
