@@ -42,5 +42,18 @@ namespace SelvaTor.Tests.CrossLink
             Assert.True(targets.Last().Q >= 0.05);
             Assert.False(targets.Last().IsValid);
         }
+
+        /// <summary>
+        /// Local q-values run with the default parallel options when none are given: the top
+        /// target, above every decoy, gets q 0 and the first decoy one per three targets.
+        /// </summary>
+        [Fact]
+        public void CrimpFDR_LocalQValuesWithoutParallelOptions()
+        {
+            var q = new CrimpFDR().LocalQValues(new BackgroundWorker(), new[] { 9.0, 8, 7, 3, 2 }, s => s, s => s < 5);
+
+            Assert.Equal(0, q[0], 6);
+            Assert.Equal(1.0 / 3, q[3], 6);
+        }
     }
 }
