@@ -11,6 +11,8 @@ using CrossLink.Core.Export;
 using CrossLink.Modules.Results;
 using CrossLink.Modules.Results.Views;
 using CrossLink.Processing;
+using CrossLink.Processing.Steps;
+using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
 using Microsoft.Practices.Prism.MefExtensions;
 using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Prism.Regions;
@@ -308,6 +310,35 @@ namespace SelvaTor.Tests.CrossLink
             }
             Assert.Contains("K14", File.ReadAllText(Path.Combine(_run.Directory, "SpectrumMatchExport.csv")));
             Assert.Contains("K13", File.ReadAllText(Path.Combine(_run.Directory, "SpectrumMatchExport.csv")));
+        }
+
+        /// <summary>
+        /// Site competition keeps the best of the sites still valid: a site already out on the
+        /// combined score does not knock out both of the remaining ones by its higher Score.
+        /// </summary>
+        [Fact]
+        public void SiteCompetition_KeepsOneOfTheRemainingSites()
+        {
+            var kept = new SiteMatch { IsValid = true, Score = 10, MinHalfScore = 5 };
+            var sites = new[] { kept, new SiteMatch { IsValid = true, Score = 12, MinHalfScore = 2 }, new SiteMatch { IsValid = true, Score = 9, MinHalfScore = 6 } };
+
+            var filtered = new SiteMatchCompetition(null).CompetitivelyFilter(sites).ToList();
+
+            Assert.Equal(new[] { kept }, filtered.Where(s => s.IsValid));
+        }
+
+        /// <summary>
+        /// The Gaussian smoother as created, with Sigma 0, leaves the trace as it is instead of
+        /// turning it into NaN.
+        /// </summary>
+        [Fact]
+        public void GaussianSmoother_WithSigmaZero_KeepsTheTrace()
+        {
+            var trace = new XYData(new[] { 1.0, 2, 3, 4, 5 }, new[] { 0.0, 5, 10, 5, 0 });
+
+            var smoothed = new GaussianKernelSmoother().Execute(trace);
+
+            Assert.Equal(trace.YValues, smoothed.YValues);
         }
     }
 }
