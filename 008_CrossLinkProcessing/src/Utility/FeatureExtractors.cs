@@ -25,7 +25,7 @@ namespace CrossLink.Processing.Utility
         /// <summary>
         /// The minimum value for each column
         /// </summary>
-        protected double[] AbsMinima;
+        protected double[] Minima;
         /// <summary>
         /// The maximum value for each column
         /// </summary>
@@ -59,7 +59,7 @@ namespace CrossLink.Processing.Utility
             //Remove them
             data = data.Select(r => r.Where((x, i) => !RemoveColumns.Contains(i)).ToArray()).ToArray();
             //find ranges for min-max scaling.
-            (AbsMinima, Maxima) = FindColumnScalingParameters(data);
+            (Minima, Maxima) = FindColumnScalingParameters(data);
             // Set only after the columns to drop and the scaling ranges exist, so Features never
             // scales with half-learned state.
             IsTrained = true;
@@ -74,7 +74,7 @@ namespace CrossLink.Processing.Utility
                 return RawFeatures(item);
             }
 
-            // Columns are dropped by their raw index before scaling, because AbsMinima and Maxima
+            // Columns are dropped by their raw index before scaling, because Minima and Maxima
             // were learned on the reduced columns.
             return Scale(RawFeatures(item).Where((x, i) => !RemoveColumns.Contains(i)).ToArray());
         }
@@ -141,10 +141,10 @@ namespace CrossLink.Processing.Utility
             //apply minimum shift
             var outFeat = inplace ? feat : new double[feat.Length];            
             // Expects an array already reduced to the kept columns; only its first
-            // AbsMinima.Length entries are written. With min -2 and max 6, the value 2 maps to
+            // Minima.Length entries are written. With min -2 and max 6, the value 2 maps to
             // (2-(-2))/(6-(-2)) = 0.5.
-            for (int i = 0; i < AbsMinima.Length; i++)            
-                outFeat[i] = (feat[i] - AbsMinima[i]) / (Maxima[i] - AbsMinima[i]);
+            for (int i = 0; i < Minima.Length; i++)            
+                outFeat[i] = (feat[i] - Minima[i]) / (Maxima[i] - Minima[i]);
                                         
             return outFeat;
         }
@@ -153,7 +153,7 @@ namespace CrossLink.Processing.Utility
         /// </summary>
         /// <param name="features"></param>
         /// <returns></returns>
-        public virtual (double[] absMinima, double[] maxima) FindColumnScalingParameters(double[][] features)
+        public virtual (double[] minima, double[] maxima) FindColumnScalingParameters(double[][] features)
         {            
             // Needs at least one row; an empty dataset throws here.
             var minima = new double[features[0].Length];
@@ -176,7 +176,7 @@ namespace CrossLink.Processing.Utility
                     maxima[j] = Math.Max(maxima[j], features[i][j]);
                 }
             }
-            return (absMinima: minima, maxima: maxima);
+            return (minima: minima, maxima: maxima);
         }
         /// <summary>
         /// Columns with variance near zero should be removed because matrix inversion is numerically singular
