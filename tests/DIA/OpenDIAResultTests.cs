@@ -69,7 +69,8 @@ namespace SelvaTor.Tests.DIA
 
         /// <summary>
         /// The .osw reader gives the features under the q-value cutoff, with the peptide's proteins
-        /// and the feature's transitions joined in.
+        /// and the feature's transitions joined in; a feature scored without MS1 data (no
+        /// FEATURE_MS1 row) is still read, with no precursor area or apex.
         /// </summary>
         [Fact]
         public void OswReaderGivesTheFeaturesUnderTheCutoff()
@@ -100,12 +101,12 @@ namespace SelvaTor.Tests.DIA
                         "INSERT INTO PRECURSOR VALUES (7, 0, 30, 2, 464.7347)",
                         "INSERT INTO PRECURSOR_PEPTIDE_MAPPING VALUES (7, 5)",
                         "INSERT INTO RUN VALUES (3, 'run1.mzML')",
-                        "INSERT INTO FEATURE VALUES (100, 3, 7, 1260, 10, 30.5, 1230, 1290), (101, 3, 7, 1400, 150, 42, 1380, 1420)",
+                        "INSERT INTO FEATURE VALUES (100, 3, 7, 1260, 10, 30.5, 1230, 1290), (101, 3, 7, 1400, 150, 42, 1380, 1420), (102, 3, 7, 1500, 10, 50, 1480, 1520)",
                         "INSERT INTO FEATURE_MS1 VALUES (100, 1e4, 2e3), (101, 1, 1)",
-                        "INSERT INTO FEATURE_MS2 VALUES (100, 3e5, 5e4), (101, 1, 1)",
-                        "INSERT INTO SCORE_MS2 VALUES (100, 1, 2.5, 0.001), (101, 2, -1, 0.2)",
+                        "INSERT INTO FEATURE_MS2 VALUES (100, 3e5, 5e4), (101, 1, 1), (102, 4e5, 6e4)",
+                        "INSERT INTO SCORE_MS2 VALUES (100, 1, 2.5, 0.001), (101, 2, -1, 0.2), (102, 3, 2, 0.002)",
                         "INSERT INTO TRANSITION VALUES (10, 'y', 3, 1), (13, 'y', 6, 1)",
-                        "INSERT INTO FEATURE_TRANSITION VALUES (100, 10, 100, 10), (100, 13, 200.5, 20), (101, 10, 1, 1), (101, 13, 1, 1)"
+                        "INSERT INTO FEATURE_TRANSITION VALUES (100, 10, 100, 10), (100, 13, 200.5, 20), (101, 10, 1, 1), (101, 13, 1, 1), (102, 10, 50, 5)"
                     })
                         using (var command = new SQLiteCommand(sql, connection))
                             command.ExecuteNonQuery();
@@ -115,13 +116,16 @@ namespace SelvaTor.Tests.DIA
                 var reader = Activator.CreateInstance(readerType, path);
                 var rows = ((IEnumerable<ScoredTransitionResult>)readerType.GetMethod("GetScoredTransitionResults").Invoke(reader, new object[] { 0.01 })).ToList();
 
-                var row = Assert.Single(rows);
-                Assert.Equal(100, row.ID);
+                Assert.Equal(2, rows.Count);
+                var row = rows.Single(r => r.ID == 100);
                 Assert.Equal("P1;P2", row.ProteinName);
                 Assert.Equal(1250, row.AssayRT);
                 Assert.Equal(0.5, row.DeltaiRT, 6);
                 Assert.Equal(new[] { 100, 200.5 }, row.AggrPeakArea);
                 Assert.Equal(new[] { "10_y3_1", "13_y6_1" }, row.AggrFragmentAnnotation);
+                var withoutMs1 = rows.Single(r => r.ID == 102);
+                Assert.Equal(4e5, withoutMs1.Intensity);
+                Assert.True(double.IsNaN(withoutMs1.AggrPrecPeakArea) && double.IsNaN(withoutMs1.AggrPrecPeakApex));
             }
             finally
             {
