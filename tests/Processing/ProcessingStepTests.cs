@@ -203,6 +203,25 @@ namespace SelvaTor.Tests.Processing
             Assert.Contains(results, r => r.Charge == 1 && Math.Abs(r.MonoIsotopicMZ - 900.5) < 0.01);
         }
 
+        /// <summary>
+        /// An envelope at the highest charge searched keeps that charge, and a weak peak beside the
+        /// monoisotope does not take its place.
+        /// </summary>
+        [Fact]
+        public void MSDeconvKeepsTheTopChargeAndTheStrongestPeakOfEachIsotope()
+        {
+            var predictor = new PoissonIsotopicDistributionPredictor();
+            var triple = predictor.GetIsotopicDistribution(600.3, 3, 0.01, 3).Select(p => new MSPeak(p.MZ, p.Intensity * 10, 0, 0, 0)).ToList();
+            var noisy = predictor.GetIsotopicDistribution(600.3, 2, 0.01, 3).Select(p => new MSPeak(p.MZ, p.Intensity * 10, 0, 0, 0))
+                .Concat(new[] { new MSPeak(600.302, 5, 0, 0, 0) }).OrderBy(p => p.MZ).ToList();
+            var tolerance = new MassTolerance { Value = 10, Option = MassToleranceOption.PPM };
+
+            var top = Assert.Single(new MSDeconv().Deconvolute(triple, 1, 3, tolerance));
+            Assert.Equal(3, top.Charge);
+            Assert.Equal(600.3, top.MonoIsotopicMZ, 2);
+            Assert.Contains(new MSDeconv().Deconvolute(noisy, 1, 3, tolerance), r => r.Charge == 2 && Math.Abs(r.MonoIsotopicMZ - 600.3) < 0.01);
+        }
+
         private static MassSpectrum Scan(double rt, params (double Mz, double Intensity)[] points)
         {
             return new MassSpectrum(points.Select(p => p.Mz), points.Select(p => p.Intensity)) { StartRT = rt, EndRT = rt, Level = "1" };
