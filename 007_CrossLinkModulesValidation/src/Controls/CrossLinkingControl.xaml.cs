@@ -984,10 +984,10 @@ namespace CrossLink.Modules.Validation.Controls
             {
                 var filePath = dialog.FileName;
                 // The image format passed on is the extension of the chosen file name.
-                var fileDir = System.IO.Path.GetExtension(filePath) ?? ".tiff";
+                var extension = System.IO.Path.GetExtension(filePath) ?? ".tiff";
 
                 // Saved at the viewer's current on-screen size, at 300 dpi.
-                fragmentSequenceViewer.SaveImage(filePath, fileDir, width: (int)fragmentSequenceViewer.ActualWidth, height: (int)fragmentSequenceViewer.ActualHeight, dpi: 300);
+                fragmentSequenceViewer.SaveImage(filePath, extension, width: (int)fragmentSequenceViewer.ActualWidth, height: (int)fragmentSequenceViewer.ActualHeight, dpi: 300);
                 MessageBox.Show("Image saved to '" + filePath + "'.", "Image Saved", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
