@@ -63,6 +63,38 @@ namespace SelvaTor.Tests.HX
         }
 
         /// <summary>
+        /// Two replicates a side give a t-test; once one replicate is left out, one value remains
+        /// on that side and no t, degrees of freedom or p can be told.
+        /// </summary>
+        [Fact]
+        public void TTestCalculatorsClearTheTestWhenOneSideKeepsASingleValue()
+        {
+            var peptide = MakePeptide();
+            var labeling = new Labeling(1.0, 90.0);
+            var result = new Result("result", new Experiment { Name = "exp" });
+            foreach (var state in new[] { new ProteinState("apo"), new ProteinState("holo") })
+            {
+                var replicates = new[] { 2.0, 2.5 }.Select(d => new RunResult(peptide, new Run("a.mzML", "a.mzML", state, labeling, new Experiment(), null)) { IsUsedInCalculation = true, FittedDeuteration = state.Name == "apo" ? d : d + 2 }).ToList();
+                result.RunResults.AddRange(replicates);
+                result.DeuterationResults.Add(new DeuterationResult(peptide, state, labeling, replicates));
+            }
+            var events = new EventAggregator();
+            foreach (ITTestCalculator calculator in new ITTestCalculator[] { new TwoStateStudentsTTestCalculator(events), new TwoStateWelchsTTestCalculator(events) })
+            {
+                result.RunResults[0].IsUsedInCalculation = true;
+                var comparison = new TwoStateDeuterationComparisonResult(peptide, result.DeuterationResults[0].ProteinState, result.DeuterationResults[1].ProteinState, labeling);
+                calculator.Calculate(result, comparison);
+                Assert.False(double.IsNaN(comparison.PValue));
+
+                result.RunResults[0].IsUsedInCalculation = false;
+                calculator.Calculate(result, comparison);
+
+                Assert.Equal(1, comparison.N1);
+                Assert.True(double.IsNaN(comparison.TTestValue) && double.IsNaN(comparison.PValue) && comparison.DegreesOfFreedom == 0);
+            }
+        }
+
+        /// <summary>
         /// A lone observed peak at the first or the last predicted m/z has a neighbour outside the
         /// prediction; it is dropped like any lone peak.
         /// </summary>
