@@ -133,6 +133,33 @@ namespace SelvaTor.Tests.HXViews
             Assert.Equal(new[] { "b", "c" }, viewModel.SelectedPeptideRunResult.AdjacentReplicates.Select(vm => vm.FileName).OrderBy(f => f));
         }
 
+        /// <summary>
+        /// The same peptide picked in another labeling shows that labeling's runs, and a peptide
+        /// with no runs shows none.
+        /// </summary>
+        [Fact]
+        public void DIAPanelFollowsEachPeptideSelection()
+        {
+            var experiment = new Experiment("exp", new ProjectBase("project" + ProjectBase.FileExtension), null);
+            experiment.ProteinStates.Add(Apo);
+            experiment.Labeling.AddRange(new[] { OneMinute, TenMinutes });
+            var result = new Result("result", experiment);
+            var peptide = new Peptide { Id = 1, Sequence = "LVNEVTEFAK" };
+            experiment.Peptides.PeptideCollection.Add(peptide);
+            AddRunResult(result, experiment, peptide, "a", Apo, OneMinute);
+            AddRunResult(result, experiment, peptide, "d", Apo, TenMinutes);
+            var aggregator = Aggregator();
+            var viewModel = new DIAResultsViewModel(aggregator);
+            viewModel.SetResult(result);
+
+            aggregator.GetEvent<PeptideSelectedEvent>().Publish(new PeptidePayload(peptide) { ProteinState = Apo, Labeling = OneMinute });
+            aggregator.GetEvent<PeptideSelectedEvent>().Publish(new PeptidePayload(peptide) { ProteinState = Apo, Labeling = TenMinutes });
+            Assert.Equal(new[] { "d" }, viewModel.ParentRunResults.Select(rr => rr.Run.FileName));
+
+            aggregator.GetEvent<PeptideSelectedEvent>().Publish(new PeptidePayload(new Peptide { Id = 2, Sequence = "SLHTLFGDK" }) { ProteinState = Apo, Labeling = TenMinutes });
+            Assert.Empty(viewModel.ParentRunResults);
+        }
+
         [Fact]
         public void EditsPropagateToTheChosenScope()
         {
