@@ -342,9 +342,9 @@ namespace HXApp.Processing
             // exchangeable hydrogens, a trimmed profile of 3 and charge 2, it spans about 2.01 m/z
             // below and about 3.52 m/z above.
             var startMz = feature.MonoIsotopicMass -
-                          numExchangeableHydrogens * 1.0062775 / feature.Charge;
+                          numExchangeableHydrogens * HXApp.Core.Constants.MassDifferenceForH2 / feature.Charge;
             var endMz = feature.MonoIsotopicMass +
-                        (numExchangeableHydrogens + trimmedProfile.Count) * 1.0062775 /
+                        (numExchangeableHydrogens + trimmedProfile.Count) * HXApp.Core.Constants.MassDifferenceForH2 /
                         feature.Charge;
             try
             {

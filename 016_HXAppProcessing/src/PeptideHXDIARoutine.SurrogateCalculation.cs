@@ -119,7 +119,7 @@ namespace HXApp.Processing
                 // for charges 1 through 4. For charge 2 the tested position is mono minus 0.50168.
                 for (int i = 1; i <= 4; ++i)
                 {
-                    var otherPeakMZ = fragRunResult.FragmentIon.MonoIsotopicMass - 1.0033554 / i;
+                    var otherPeakMZ = fragRunResult.FragmentIon.MonoIsotopicMass - HXApp.Core.Constants.MassDifferenceForC13 / i;
                     if (Math.Abs(overlapPeak.MZ - otherPeakMZ) <= mzTolerance)
                     {
                         fragRunResult.RejectionReason = "Incoming overlap on monoisotopic peak.";

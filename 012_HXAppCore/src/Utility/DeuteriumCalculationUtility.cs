@@ -57,7 +57,7 @@ namespace HXApp.Core.Utility
                 // that use the per-deuterium shift that line 156 applies for full deuteration.
                 // Example: charge 2 with 2 isotopologs shown gives i = 3 at mass + 3 * 1.0062775 /
                 // 2 = mass + 1.5094.
-                double spacing = i < numIsotopologsToShow ? 1.0033554 : 1.0062775;
+                double spacing = i < numIsotopologsToShow ? Constants.MassDifferenceForC13 : Constants.MassDifferenceForH2;
                 var monoIsotopicMz = molecule.MonoIsotopicMass + i * (spacing / molecule.Charge);
                 list.Add(monoIsotopicMz);
             }
@@ -187,7 +187,7 @@ namespace HXApp.Core.Utility
             {
                 return nonDeuteratedTheoreticalDistribution.Select(item =>
                 {
-                    return new MSPeak(item.MZ + num * 1.0062775 / (double)charge, item.Intensity, 0, 0, 0);
+                    return new MSPeak(item.MZ + num * Constants.MassDifferenceForH2 / (double)charge, item.Intensity, 0, 0, 0);
                 }).ToList();
             }
 
@@ -206,7 +206,7 @@ namespace HXApp.Core.Utility
                 double multiplier = nonDeuteratedArea / deuteratedArea;
                 // Peak i is placed with the same two-spacing rule as GetPredictedDeuteratedMasses.
                 // The count comes from the default 5% cutoff, not from the input length.
-                double spacing = i < numIsotopicPeaks ? 1.0033554 : 1.0062775;
+                double spacing = i < numIsotopicPeaks ? Constants.MassDifferenceForC13 : Constants.MassDifferenceForH2;
                 MSPeak item2 = new MSPeak(monoisotopicMz + i * (spacing / (double)charge), multiplier * spectrumValues[i], 0, 0, 0);
                 list.Add(item2);
             }
