@@ -381,8 +381,8 @@ namespace HXApp.Processing
                         {
                             // The new window is the mean start and stop of the unflagged runs in
                             // the same group.
-                            double startRt = uncertainIsotopicProfiles.Average(rr => (double)rr.StartRt);
-                            double stopRt = uncertainIsotopicProfiles.Average(rr => (double)rr.StopRt);
+                            double startRt = uncertainIsotopicProfiles.Average(rr => rr.StartRt);
+                            double stopRt = uncertainIsotopicProfiles.Average(rr => rr.StopRt);
                             foreach (RunResult df in accurateIsotopicProfile)
                             {
                                 df.StartRt = startRt;

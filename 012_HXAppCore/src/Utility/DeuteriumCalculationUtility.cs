@@ -187,7 +187,7 @@ namespace HXApp.Core.Utility
             {
                 return nonDeuteratedTheoreticalDistribution.Select(item =>
                 {
-                    return new MSPeak(item.MZ + num * Constants.MassDifferenceForH2 / (double)charge, item.Intensity, 0, 0, 0);
+                    return new MSPeak(item.MZ + num * Constants.MassDifferenceForH2 / charge, item.Intensity, 0, 0, 0);
                 }).ToList();
             }
 
@@ -207,7 +207,7 @@ namespace HXApp.Core.Utility
                 // Peak i is placed with the same two-spacing rule as GetPredictedDeuteratedMasses.
                 // The count comes from the default 5% cutoff, not from the input length.
                 double spacing = i < numIsotopicPeaks ? Constants.MassDifferenceForC13 : Constants.MassDifferenceForH2;
-                MSPeak item2 = new MSPeak(monoisotopicMz + i * (spacing / (double)charge), multiplier * spectrumValues[i], 0, 0, 0);
+                MSPeak item2 = new MSPeak(monoisotopicMz + i * (spacing / charge), multiplier * spectrumValues[i], 0, 0, 0);
                 list.Add(item2);
             }
             return list;
