@@ -34,8 +34,8 @@ namespace MassSpecGraph.Renderer
         public void Render(MassSpecGraph.Series.SeriesBase series, System.Windows.Size screenSize)
         {
             this.screenSize = screenSize;
-            MassSpecGraph.Series.DataRange range1 = dataSeries.VisibleXRange;           // horizontal range
-            MassSpecGraph.Series.DataRange range2 = dataSeries.VisibleYRange;           // vertical range
+            MassSpecGraph.Series.DataRange xRange = dataSeries.VisibleXRange;           // horizontal range
+            MassSpecGraph.Series.DataRange yRange = dataSeries.VisibleYRange;           // vertical range
 
 
             if (series.Count > 0)
@@ -66,12 +66,12 @@ namespace MassSpecGraph.Renderer
                     System.Windows.Media.Brush barColor = dataPoint is MassSpecGraph.Series.NamedDataPoint ? (dataPoint as MassSpecGraph.Series.NamedDataPoint).Color : System.Windows.Media.Brushes.Transparent; // the point color
 
 
-                    System.Windows.Point screenPoint = DataPointConverter.ToScreenPoint(dataPoint, range1, range2, screenSize); // convert data point value to screen point on the graph
+                    System.Windows.Point screenPoint = DataPointConverter.ToScreenPoint(dataPoint, xRange, yRange, screenSize); // convert data point value to screen point on the graph
                     // Only X is tested, so a bar whose Y lies above the top still gets drawn with
                     // its top off screen.
                     if (IsBarWithinVisibleRange(screenPoint))
                     {
-                        Border temp = new Border()
+                        Border bar = new Border()
                         {
                             Background = (barColor == System.Windows.Media.Brushes.Transparent ? fillColor : barColor),
                             BorderBrush = borderColor,
@@ -81,9 +81,9 @@ namespace MassSpecGraph.Renderer
 
                         };
 
-                        Canvas.SetTop(temp, screenPoint.Y);
-                        Canvas.SetLeft(temp, sum_bar + screenPoint.X - barWidth / 2);
-                        canvas.Children.Add(temp);
+                        Canvas.SetTop(bar, screenPoint.Y);
+                        Canvas.SetLeft(bar, sum_bar + screenPoint.X - barWidth / 2);
+                        canvas.Children.Add(bar);
                         // Only drawn bars advance the shift, so skipped points leave the offsets
                         // of later bars unchanged.
                         sum_bar -= move;

@@ -30,8 +30,8 @@ namespace MassSpecGraph.Renderer
         public void Render(MassSpecGraph.Series.SeriesBase series, System.Windows.Size screenSize)
         {
             this.screenSize = screenSize;
-            MassSpecGraph.Series.DataRange range1 = dataSeries.VisibleXRange;
-            MassSpecGraph.Series.DataRange range2 = dataSeries.VisibleYRange;
+            MassSpecGraph.Series.DataRange xRange = dataSeries.VisibleXRange;
+            MassSpecGraph.Series.DataRange yRange = dataSeries.VisibleYRange;
 
             if (series.Count > 0)
             {
@@ -46,12 +46,12 @@ namespace MassSpecGraph.Renderer
 
                 GeometryGroup group = new GeometryGroup();
                 MassSpecGraph.Series.DataPoint dataPoint1 = series.GetDataPoint(0);
-                System.Windows.Point screenPoint1 = DataPointConverter.ToScreenPoint(dataPoint1, range1, range2, screenSize);
+                System.Windows.Point screenPoint1 = DataPointConverter.ToScreenPoint(dataPoint1, xRange, yRange, screenSize);
 
                 for (int i = 0; i < series.Count - 1; i++)
                 {
                     MassSpecGraph.Series.DataPoint dataPoint2 = series.GetDataPoint(i + 1);
-                    System.Windows.Point screenPoint2 = DataPointConverter.ToScreenPoint(dataPoint2, range1, range2, screenSize);
+                    System.Windows.Point screenPoint2 = DataPointConverter.ToScreenPoint(dataPoint2, xRange, yRange, screenSize);
 
                     // Segments shorter than a sub-pixel are skipped without moving the start
                     // point, so the next segment is drawn from the last kept point. Dense data
