@@ -113,12 +113,12 @@ namespace MassSpecGraph.Label
                                      - visibleXRange.Start;
 
                 var initialIndex = series.FindIndexOfNearestDataPoint(label.X - labelDataWidth/2);
-                var finalItnex = series.FindIndexOfNearestDataPoint(label.X + labelDataWidth/2);
+                var finalIndex = series.FindIndexOfNearestDataPoint(label.X + labelDataWidth/2);
                 var peakIndex = series.FindIndexOfNearestDataPoint(label.X);
 
                 IList<DataPoint> dataPoints = new List<DataPoint>();
 
-                for (var j = initialIndex; j <= finalItnex; j++)
+                for (var j = initialIndex; j <= finalIndex; j++)
                 {
                     var x = DataPointConverter.ToScreenValue(series.GetDataPoint(j).X, visibleXRange, screenSize.Width);
                     var y = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint(j).Y, visibleYRange, screenSize.Height);
@@ -127,14 +127,14 @@ namespace MassSpecGraph.Label
             }
         }
 
-        private void OptimalCollideHighlightedLabels(IList<LabelBase> highligthedLabels)
+        private void OptimalCollideHighlightedLabels(IList<LabelBase> highlightedLabels)
         {
-            if (highligthedLabels == null || highligthedLabels.Count == 0)
+            if (highlightedLabels == null || highlightedLabels.Count == 0)
             {
                 return;
             }
 
-            foreach (var currentLabel in highligthedLabels)
+            foreach (var currentLabel in highlightedLabels)
             {
                 if (currentLabel.LabelInfo == null)
                 {
@@ -148,7 +148,7 @@ namespace MassSpecGraph.Label
                     currentLabel.LabelInfo.DesiredHeight);
 
                 // get a list of labels that overlap this one sorted by Y
-                var overlappingLabels = highligthedLabels.Where(item => item.LabelInfo != null
+                var overlappingLabels = highlightedLabels.Where(item => item.LabelInfo != null
                     && item != currentLabel
                     && item.LabelInfo.LabelScreenPoint.X <= currentLabel.LabelInfo.LabelScreenPoint.X + currentLabel.LabelInfo.DesiredWidth
                     && item.LabelInfo.LabelScreenPoint.X + item.LabelInfo.DesiredWidth >= currentLabel.LabelInfo.LabelScreenPoint.X)
