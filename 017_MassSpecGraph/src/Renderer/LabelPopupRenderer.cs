@@ -35,7 +35,7 @@ namespace MassSpecGraph.Renderer
             // A transparent label colour means no colour was set, so the series colour is used,
             // cloned before its opacity changes.
             Brush popupColor = newColor == Colors.Transparent ? color.Clone() : new SolidColorBrush(newColor);
-            Brush borderColor = new SolidColorBrush(Color.FromArgb((byte)144, byte.MaxValue, byte.MaxValue, byte.MaxValue)); ;
+            Brush borderColor = new SolidColorBrush(Color.FromArgb(144, byte.MaxValue, byte.MaxValue, byte.MaxValue));
             popupColor.Opacity = PopupOpacity;
 
             // Pushes the offset 3 pixels further from the peak in its current direction while the
