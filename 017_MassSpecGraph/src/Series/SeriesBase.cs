@@ -190,7 +190,7 @@ namespace MassSpecGraph.Series
             int upperIndex = -1;
 
             // Starts at the middle point, with half the count as the first jump.
-            BinarySearch(dataPoint, out upperIndex, (int)Math.Floor((double)this.Count / (double)2), (int)Math.Floor((double)this.Count / (double)2));
+            BinarySearch(dataPoint, out upperIndex, (int)Math.Floor((double)this.Count / 2), (int)Math.Floor((double)this.Count / 2));
 
             return upperIndex;
         }
@@ -263,7 +263,7 @@ namespace MassSpecGraph.Series
 
                     // Jumps right by half the previous distance, never past the last point. Once
                     // the distance reaches 0, the search moves one point per call.
-                    return BinarySearch(searchValue, out upperIndex, Math.Min(this.Count - 1, index + (int)Math.Floor((double)distance / (double)2)), (int)Math.Floor((double)distance / (double)2));
+                    return BinarySearch(searchValue, out upperIndex, Math.Min(this.Count - 1, index + (int)Math.Floor((double)distance / 2)), (int)Math.Floor((double)distance / 2));
                 }
             }
             else if (xValue.CompareTo(searchValue) > 0)
@@ -298,7 +298,7 @@ namespace MassSpecGraph.Series
                     }
 
                     // Mirrors the rightward jump, never going below 0.
-                    return BinarySearch(searchValue, out upperIndex, Math.Max(0, index - (int)Math.Floor((double)distance / (double)2)), (int)Math.Floor((double)distance / (double)2));
+                    return BinarySearch(searchValue, out upperIndex, Math.Max(0, index - (int)Math.Floor((double)distance / 2)), (int)Math.Floor((double)distance / 2));
                 }
             }
             else
