@@ -43,11 +43,11 @@ namespace MassSpecGraph.Renderer
             var originalXLabelOffset = peak.LabelInfo.XLabelOffset;
             if (peak.LabelInfo.XLabelOffset > 0)
             {
-                peak.LabelInfo.XLabelOffset += 3;
+                peak.LabelInfo.XLabelOffset += TextXPadding;
             }
             else if (peak.LabelInfo.XLabelOffset < 0)
             {
-                peak.LabelInfo.XLabelOffset -= 3;
+                peak.LabelInfo.XLabelOffset -= TextXPadding;
             }
 
             // Text is measured only to size the box. The visible text is drawn later by DrawLabel.
