@@ -215,6 +215,28 @@ namespace SelvaTor.Tests.Proteomics
         }
     
         /// <summary>
+        /// A library-search result opens in the views: the first protein list already applies the
+        /// protein FDR, the peptide detail marks the transitions, and the trimmed profile needs no
+        /// stored profile.
+        /// </summary>
+        [Fact]
+        public void TransitionResult_OpensInProteinTableAndPeptideDetail()
+        {
+            var experiment = NewExperiment();
+            var ea = new EventAggregator();
+            var routine = NewRoutine<TransitionGroupIdentificationRoutine>(ea);
+            routine.Execute(new BackgroundWorker { WorkerReportsProgress = true }, experiment);
+            var result = experiment.Results[0];
+            var identification = result.PeptideIdentifications.First(pid => pid.Peptide.Sequence == Peptides[0]);
+            result.RunResults.First(pr => pr.Protein.Name.StartsWith("P2")).Q = 1;
+
+            Assert.NotNull(new HXSpectralComplexityCalculator(ea).GetTrimmedIsotopicProfile(identification));
+            Assert.DoesNotContain(new ProteinRunResultsViewModel(result, ea).RunResults, pr => pr.ProteinResult.Protein.Name.StartsWith("P2"));
+            identification.Run.Sample.OpenDataProvider();
+            Assert.True(new PeptideDetailViewModel(identification, routine).IsTransition(identification.BestPeptideSpectrumMatch.Transitions.First().Fragment));
+        }
+
+        /// <summary>
         /// The MS-GF+ routine searches the run against the FASTA and saves protein results.
         /// </summary>
         [Fact]
