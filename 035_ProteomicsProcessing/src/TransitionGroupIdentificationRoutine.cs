@@ -408,8 +408,8 @@ namespace Proteomics.Processing
             // Window spans nE deuterium shifts below the monoisotopic m/z and nE plus the isotope
             // count above it, each step 1.0062775 Da divided by charge. Example: nE 10, 3
             // isotopes, charge 2 gives about 5.03 below and 6.54 above.
-            double startMz = feature.MonoIsotopicMass - ((nE * 1.0062775) / feature.Charge),
-                endMz = feature.MonoIsotopicMass + (((nE + profile.Count) * 1.0062775) / feature.Charge);
+            double startMz = feature.MonoIsotopicMass - ((nE * HXSpectralComplexityCalculator.MassOfDeuterium) / feature.Charge),
+                endMz = feature.MonoIsotopicMass + (((nE + profile.Count) * HXSpectralComplexityCalculator.MassOfDeuterium) / feature.Charge);
 
             var dataExtractor = new DataExtractionSettings { MSLevel = "2", PrecursorMassTolerance = double.MaxValue };
 
