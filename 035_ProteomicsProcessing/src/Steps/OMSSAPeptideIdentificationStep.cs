@@ -408,7 +408,7 @@ namespace Proteomics.Processing.Steps
 
 				// Keep the peaks above a percentage of the base peak, then take the top N of those by intensity.
 				var filteredPeaks = peaks.Where(item => item.Intensity >= OMSSAAlgorithm.DefaultPercentIntensityCutoff / 100 * maxIntensity).ToList();
-				var top40Peaks = filteredPeaks.OrderByDescending(item => item.Intensity).Take(numberOfTopOMSSAPeaks).ToList();
+				var topNPeaks = filteredPeaks.OrderByDescending(item => item.Intensity).Take(numberOfTopOMSSAPeaks).ToList();
 
 				// The window is ±delta around the precursor mass. Both PrecursorMassTolerance
 				// properties edit this one instance.
@@ -426,16 +426,16 @@ namespace Proteomics.Processing.Steps
 
 					// This is made distinct because PrepareFragments adds one dictionary key per
 					// method, and Dictionary.Add throws on a duplicate.
-					var differentFragMethodMasses = run.Sample.MS2FragmentationMethods.Distinct().ToList();
+					var distinctFragmentationMethods = run.Sample.MS2FragmentationMethods.Distinct().ToList();
 
-					var fragments = PrepareFragments(pep, differentFragMethodMasses);
+					var fragments = PrepareFragments(pep, distinctFragmentationMethods);
 
 					var fragMassesDict = fragments.Item1;
 					var fragmentDict = fragments.Item2;
 
-					var allFragments = differentFragMethodMasses.SelectMany(method => fragmentDict[method]).ToList();
+					var allFragments = distinctFragmentationMethods.SelectMany(method => fragmentDict[method]).ToList();
 
-					var allFragMasses = differentFragMethodMasses.SelectMany(method => fragMassesDict[method]).ToList();
+					var allFragMasses = distinctFragmentationMethods.SelectMany(method => fragMassesDict[method]).ToList();
 
 					// Sort allFragMasses, to create a reference in the same order as the filtered peaks.
 					allFragMasses.Sort((first, second) => first.Item1.CompareTo(second.Item1));
@@ -476,9 +476,9 @@ namespace Proteomics.Processing.Steps
 						}
 						else
 						{
-							// Contains depends on how MSPeak defines equality, since top40Peaks
+							// Contains depends on how MSPeak defines equality, since topNPeaks
 							// holds the same instances as filteredPeaks.
-							if (top40Peaks.Contains(experimentalPeak))
+							if (topNPeaks.Contains(experimentalPeak))
 							{
 								peakInTopNPeaks = true;
 							}
