@@ -422,17 +422,16 @@ namespace Proteomics.Processing
                         List<IsotopicProfile> possiblePrecursors = new List<IsotopicProfile>();
                         for (int charge = _peptideGenerator.MinCharge; charge <= _peptideGenerator.MaxCharge; charge++)
                         { 
-                            // The charge-1 peptide m/z is shifted to the trial charge. Despite its
-                            // name, the variable holds a charged m/z.
-                            double unChargedMonoIsotopicMass = PeptideUtility.GetChargedMassFromDifferentCharge(peptide.MonoIsotopicMass, peptide.Charge, charge);
-                            double parentTolerance = _parentAccurateMassSelector.GetMZToleranceForMassOneSide(unChargedMonoIsotopicMass);
+                            // The charge-1 peptide m/z is shifted to the trial charge.
+                            double chargedMonoIsotopicMZ = PeptideUtility.GetChargedMassFromDifferentCharge(peptide.MonoIsotopicMass, peptide.Charge, charge);
+                            double parentTolerance = _parentAccurateMassSelector.GetMZToleranceForMassOneSide(chargedMonoIsotopicMZ);
 
-                            IsotopicProfile minProfile = new IsotopicProfile(unChargedMonoIsotopicMass - 1.0, charge);
-                            IsotopicProfile maxProfile = new IsotopicProfile(unChargedMonoIsotopicMass + 1.0, charge);
+                            IsotopicProfile minProfile = new IsotopicProfile(chargedMonoIsotopicMZ - 1.0, charge);
+                            IsotopicProfile maxProfile = new IsotopicProfile(chargedMonoIsotopicMZ + 1.0, charge);
                             int tempCharge = charge;
                             // The 1.0 m/z window only narrows the sorted search. The real filter
                             // is the same charge plus the parent tolerance on each side.
-                            possiblePrecursors.AddRange(orderedValidPrecursorsList.GetRange(minProfile, maxProfile, _isotopicProfileMZComparer).Where(profile => profile.Charge == tempCharge && profile.MonoIsotopicMZ >= unChargedMonoIsotopicMass - parentTolerance && profile.MonoIsotopicMZ <= unChargedMonoIsotopicMass + parentTolerance));
+                            possiblePrecursors.AddRange(orderedValidPrecursorsList.GetRange(minProfile, maxProfile, _isotopicProfileMZComparer).Where(profile => profile.Charge == tempCharge && profile.MonoIsotopicMZ >= chargedMonoIsotopicMZ - parentTolerance && profile.MonoIsotopicMZ <= chargedMonoIsotopicMZ + parentTolerance));
                         }
 
                         // possiblePrecursors still not guaranteed unique (e.g. peptide has charges 1-5 and possiblePrecursorsList 5+ and 3+)
