@@ -8,7 +8,11 @@ using Microsoft.Practices.ServiceLocation;
 using ObriRia.Core.Domain;
 using ObriRia.Core.Utility;
 using ObriRia.Processing.Steps;
+using ObriRia.Processing.Utility;
 using SelvaTor.Core.Domain;
+using SelvaTor.Core.Indexing;
+using SelvaTor.Processing;
+using SelvaTor.Processing.Steps;
 using Xunit;
 
 namespace SelvaTor.Tests.ObriRia
@@ -62,6 +66,9 @@ namespace SelvaTor.Tests.ObriRia
 
             var masses = PeptideUtility.GenerateFragmentIonMasses(peptide, FragmentationMethod.Cid).ToList();
             Assert.Contains(masses, m => m.ionNumber == -1 && Math.Abs(m.ionMass - 148.06043) < 1e-4);
+            // Backward ions are numbered negative: y3 is -3 and holds the last three residues.
+            Assert.Equal("PEP", PeptideUtility.LookupFragmentSequence(peptide, 3));
+            Assert.Equal("IDE", PeptideUtility.LookupFragmentSequence(peptide, -3));
         }
 
         [Fact]
@@ -76,6 +83,17 @@ namespace SelvaTor.Tests.ObriRia
             Assert.Equal(0, profile.HighestPeakIndex);
             Assert.InRange(profile[1].Intensity / profile[0].Intensity, 0.35, 0.45);
             Assert.Equal(1.0034, profile[1].MZ - profile[0].MZ, 2);
+        }
+
+        [Fact]
+        public void ProfileWithNoPeakInTheSpectrumIsEmpty()
+        {
+            var expected = new IsotopicProfile(500.0, 1, new[] { new MSPeak(500.0, 100), new MSPeak(501.0034, 50) });
+            var tools = new MSDataTools { MassSelector = new AccurateMassSelector() };
+
+            var observed = new IsotopicFeaturePicker().PickProfile(new HashMassIndex<MSPeak>(1.0), tools, expected);
+
+            Assert.True(observed.IsEmpty);
         }
 
         [Fact]
