@@ -210,19 +210,19 @@ namespace ObriRia.UI.Controls.CommonControls {
                 }
             }
             // draw the horizontal color interval
-            LinearGradientBrush ittensorBrush = new LinearGradientBrush();
-            ittensorBrush.StartPoint = new Point(0, 0);
-            ittensorBrush.EndPoint = new Point(1, 0);
+            LinearGradientBrush gradientBrush = new LinearGradientBrush();
+            gradientBrush.StartPoint = new Point(0, 0);
+            gradientBrush.EndPoint = new Point(1, 0);
             // The mid colour stop goes at MidValue's fraction of the range. For example, min 0,
             // max 10, mid 2.5 gives 0.25.
             double midGradientPosition = (_midValue - min) / (max - min);
-            ittensorBrush.GradientStops.Add(new GradientStop(this.MinColor, 0.0));
-            ittensorBrush.GradientStops.Add(new GradientStop(this.MidColor, midGradientPosition));
-            ittensorBrush.GradientStops.Add(new GradientStop(this.MaxColor, 1.0));
+            gradientBrush.GradientStops.Add(new GradientStop(this.MinColor, 0.0));
+            gradientBrush.GradientStops.Add(new GradientStop(this.MidColor, midGradientPosition));
+            gradientBrush.GradientStops.Add(new GradientStop(this.MaxColor, 1.0));
             // The bar sits below the title and the row of labels. The gradient runs from left to
             // right across it.
             Rect colorIntervalRectangle = new Rect(topLeftX, Padding + padding + textHeight + titleHeight, totalWidth, _intervalHeight);
-            drawingContext.DrawRectangle(ittensorBrush, new Pen(Brushes.Gray, 0.5), colorIntervalRectangle);
+            drawingContext.DrawRectangle(gradientBrush, new Pen(Brushes.Gray, 0.5), colorIntervalRectangle);
 
             // Height is set during rendering, so the parent layout grows to fit the bar and
             // labels. titleHeight is part of this sum.
