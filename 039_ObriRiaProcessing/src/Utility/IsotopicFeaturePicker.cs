@@ -131,7 +131,6 @@ namespace ObriRia.Processing.Utility
 			{
 				MSPeak mip = kvp.Key;
 				var expectedFeaures = kvp.Value;
-				MSPeak tmpMip = mip;
 				// Features with the same charge and the same mass rounded to 4 decimals share one
 				// fit, for example 1000.00001 and 1000.00004 at charge 2 both round to 1000.0000.
 				foreach (var dedupFeature in expectedFeaures
@@ -141,18 +140,18 @@ namespace ObriRia.Processing.Utility
 				{
 					IMonoIsotopicMass feature = dedupFeature.First();
 					IsotopicProfile expectedProfile = predictor.GetIsotopicDistribution(feature.MonoIsotopicMass, feature.Charge, relativeIntensityThresholdFraction, minIsotopes);
-					IsotopicProfile actualProfile = PickProfile(spectrum, tools, expectedProfile, tmpMip);
+					IsotopicProfile actualProfile = PickProfile(spectrum, tools, expectedProfile, mip);
 					if (actualProfile != null && !actualProfile.IsEmpty)
 					{
-						if (!profiles.ContainsKey(tmpMip))
+						if (!profiles.ContainsKey(mip))
 						{
-							profiles[tmpMip] = new Dictionary<IMonoIsotopicMass, (IsotopicProfile expected, IsotopicProfile observed)>();
+							profiles[mip] = new Dictionary<IMonoIsotopicMass, (IsotopicProfile expected, IsotopicProfile observed)>();
 						}
 						foreach (IMonoIsotopicMass f in dedupFeature)
 						{
 							// Every feature in a duplicate group gets the same expected and
 							// observed pair.
-							profiles[tmpMip][f] = (expectedProfile, actualProfile);
+							profiles[mip][f] = (expectedProfile, actualProfile);
 						}
 					}
 				}
