@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using CrossLink.Core.Domain;
@@ -298,15 +299,27 @@ namespace SelvaTor.Tests.CrossLink
                 new URPExport(), new XiViewSitesExport(), new XiViewPeptidesExport(), new UniqueProteinExport(),
                 new ProteinProteinInteractionExport(), new HomoProteinInteractionExport(), new HeteroProteinInteractionExport()
             };
-            foreach (var formatter in formatters)
+            // A decimal comma in the machine's culture must not split a number into two fields.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                var path = Path.Combine(_run.Directory, formatter.GetType().Name + ".csv");
-                formatter.Export(_run.Result, path, true, true, 0.05);
-                var lines = File.ReadAllLines(path).Where(l => l.Length > 0).ToList();
-                // The only interaction here is between two proteins, so the homotypic file has no
-                // record.
-                Assert.True(lines.Count >= (formatter is HomoProteinInteractionExport ? 1 : 2), formatter.GetType().Name);
-                Assert.Equal(formatter.Header, lines[0]);
+                foreach (var formatter in formatters)
+                {
+                    var path = Path.Combine(_run.Directory, formatter.GetType().Name + ".csv");
+                    formatter.Export(_run.Result, path, true, true, 0.05);
+                    var lines = File.ReadAllLines(path).Where(l => l.Length > 0).ToList();
+                    // The only interaction here is between two proteins, so the homotypic file has no
+                    // record.
+                    Assert.True(lines.Count >= (formatter is HomoProteinInteractionExport ? 1 : 2), formatter.GetType().Name);
+                    Assert.Equal(formatter.Header, lines[0]);
+                    if (formatter is UniqueProteinExport)
+                        Assert.Equal(lines[0].Split(',').Length, lines[1].Split(',').Length);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
             Assert.Contains("K14", File.ReadAllText(Path.Combine(_run.Directory, "SpectrumMatchExport.csv")));
             Assert.Contains("K13", File.ReadAllText(Path.Combine(_run.Directory, "SpectrumMatchExport.csv")));
