@@ -541,9 +541,9 @@ namespace CLApp.Modules.Validation.Controls
             // A lone theoretical peak gets the full 1.2 m/z margin on both sides. An isotope
             // series gets only 0.5 past its last peak, because the series already spans several
             // m/z.
-            var startTolerance = theoreticalPeaks.First() == theoreticalPeaks.Last() ? tolerance : 0.5;
+            var endTolerance = theoreticalPeaks.First() == theoreticalPeaks.Last() ? tolerance : 0.5;
             var start = theoreticalPeaks.First().MZ - tolerance;
-            var end = theoreticalPeaks.Last().MZ + startTolerance;
+            var end = theoreticalPeaks.Last().MZ + endTolerance;
             var theoreticalProfileData = new List<XYPoint>();
 
             var min = SearchUtility.BinarySearch(data.XValues, start, NotFoundSearchOption.NextHigherScanOrValueToRight);
