@@ -706,8 +706,8 @@ namespace CLApp.Modules.Validation.Controls
             if (!String.IsNullOrEmpty(_selectedXICSeriesTitle) && _validationWrapper != null && xic.GraphControl.Series.SelectedDataRange != null && xic.GraphControl.Series.SelectedDataRange.End - xic.GraphControl.Series.SelectedDataRange.Start > 0.00000001)
             {
                 // Reverse lookup from the series title to its state key in the label map.
-                var title = _labelTitleMap.Keys.FirstOrDefault((int key) => _labelTitleMap[key] == _selectedXICSeriesTitle);
-                var currentRanges = _validationWrapper.RunResult.States[title].XicSelections;
+                var state = _labelTitleMap.Keys.FirstOrDefault((int key) => _labelTitleMap[key] == _selectedXICSeriesTitle);
+                var currentRanges = _validationWrapper.RunResult.States[state].XicSelections;
                 if (currentRanges == null)
                     return;
 
