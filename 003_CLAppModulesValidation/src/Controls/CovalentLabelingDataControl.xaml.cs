@@ -548,7 +548,7 @@ namespace CLApp.Modules.Validation.Controls
 
             var min = SearchUtility.BinarySearch(data.XValues, start, NotFoundSearchOption.NextHigherScanOrValueToRight);
             var max = SearchUtility.BinarySearch(data.XValues, end, NotFoundSearchOption.PreviousLowerScanOrValueToLeft);
-            var max_p = 0.0;
+            var maxObservedIntensity = 0.0;
             theoreticalProfileData.Add(new XYPoint(start, 0));
             // The whole point range is skipped when the search results fall outside the data or
             // cross each other. The profile then holds only the two zero end points.
@@ -560,8 +560,8 @@ namespace CLApp.Modules.Validation.Controls
                     // maximum. The wider margins are drawn for context but do not set the y scale.
                     if (data.XValues[i] > theoreticalPeaks.First().MZ - 0.1 && data.XValues[i] < theoreticalPeaks.Last().MZ + 0.1)
                     {
-                        if (data.YValues[i] > max_p)
-                            max_p = data.YValues[i];
+                        if (data.YValues[i] > maxObservedIntensity)
+                            maxObservedIntensity = data.YValues[i];
                     }
 
                     theoreticalProfileData.Add(new XYPoint(data.XValues[i], data.YValues[i]));
@@ -588,12 +588,12 @@ namespace CLApp.Modules.Validation.Controls
             // match in width.
             var peakRange = 0.1 / ((_validationWrapper.RunResult.Peptide.Charge / 3.0) + 1);
 
-            var max_s = 0.0;
+            var maxPeakIntensity = 0.0;
 
             foreach (var peak in realPeaks)
             {
-                if (peak.Intensity > max_s)
-                    max_s = peak.Intensity;
+                if (peak.Intensity > maxPeakIntensity)
+                    maxPeakIntensity = peak.Intensity;
 
                 var peakLabel = new MSPeakLabel(peak.MZ, peak.Intensity, name, charge, true, color)
                 {
@@ -616,14 +616,14 @@ namespace CLApp.Modules.Validation.Controls
                                                                     0,
                                                                     peak.MZ + peakRange,
                                                                     (peak.Intensity * intensityMatch));
-                    if ((peak.Intensity * intensityMatch) > max_s)
-                        max_s = (peak.Intensity * intensityMatch);
+                    if ((peak.Intensity * intensityMatch) > maxPeakIntensity)
+                        maxPeakIntensity = (peak.Intensity * intensityMatch);
                     spectrumSeries.Annotations.Add(isotopeAnnotation);
                 }
             }
             // The y range must fit whichever is taller, the observed signal or the scaled
             // theoretical boxes. Otherwise boxes or peaks would be clipped.
-            var max_x = Math.Max(max_p, max_s);
+            var maxIntensity = Math.Max(maxObservedIntensity, maxPeakIntensity);
             var tip = new ToolTip
             {
                 Background = new SolidColorBrush(Colors.Transparent),
@@ -635,7 +635,7 @@ namespace CLApp.Modules.Validation.Controls
             graphView.GraphControl.FontSize = 11;
             graphView.GraphControl.Series.Add(spectrumSeries);
             // Leaves 20% headroom above the tallest element so the peak labels stay visible.
-            graphView.GraphControl.Series.VisibleYRange.End = max_x * 1.2;
+            graphView.GraphControl.Series.VisibleYRange.End = maxIntensity * 1.2;
             var border = new System.Windows.Controls.Border
             {
                 BorderBrush = new SolidColorBrush(color)
