@@ -39,10 +39,10 @@ namespace CLApp.Modules.Validation.Views
             _eventAggregator = eventAggregator;
             _percentInterpolationThreshold = result.PercentInterpolationThreshold ?? Constants.DefaultPercentInterpolcationThreshold;
 
-            var mscore = result.ProcessingRoutine.ProcessingSteps.Where(item => item.Key == "MS-GF+ Configuration").Select(item => item.Value).FirstOrDefault();
-            if (mscore != null)
+            var step = result.ProcessingRoutine.ProcessingSteps.Where(item => item.Key == "MS-GF+ Configuration").Select(item => item.Value).FirstOrDefault();
+            if (step != null)
             {
-                var qValueCutoff = mscore.Parameters.Where(item => item.Key == "CutoffQValue").FirstOrDefault();
+                var qValueCutoff = step.Parameters.Where(item => item.Key == "CutoffQValue").FirstOrDefault();
                 if (qValueCutoff != null)
                 {
                     double.TryParse(qValueCutoff.Value, out _qCutoff);
