@@ -99,28 +99,28 @@ namespace CLApp.Modules.Validation.Controls
 
                 // Four cells are made for each residue so the forward, backward, labelled and
                 // unlabelled rows stay aligned with the sequence column.
-                var fsForward = new Grid()
+                var unlabelledForwardFragmentsGrid = new Grid()
                 {
                     SnapsToDevicePixels = true,
                     Width = SequenceCellWidth,
                     Height = FragmentCellHeight
                 };
 
-                var fsBackward = new Grid()
+                var unlabelledBackwardFragmentsGrid = new Grid()
                 {
                     SnapsToDevicePixels = true,
                     Width = SequenceCellWidth,
                     Height = FragmentCellHeight
                 };
 
-                var fsLabelledForward = new Grid()
+                var labelledForwardFragmentsGrid = new Grid()
                 {
                     SnapsToDevicePixels = true,
                     Width = SequenceCellWidth,
                     Height = FragmentCellHeight
                 };
 
-                var fsLabelledBackward = new Grid()
+                var labelledBackwardFragmentsGrid = new Grid()
                 {
                     SnapsToDevicePixels = true,
                     Width = SequenceCellWidth,
@@ -131,8 +131,8 @@ namespace CLApp.Modules.Validation.Controls
                 // conditioned one wins.
                 foreach (var fragment in ViewModel.Fragments.OrderByDescending(item => item.IsConditioned))
                 {
-                    var grid = fsForward;
-                    var backwardGrid = fsBackward;
+                    var forwardFragmentsGrid = unlabelledForwardFragmentsGrid;
+                    var backwardFragmentsGrid = unlabelledBackwardFragmentsGrid;
 
                     var brush = _unlabelledBrush;
 
@@ -140,8 +140,8 @@ namespace CLApp.Modules.Validation.Controls
                     // the unlabelled rows.
                     if (fragment.NumLabels > 0)
                     {
-                        grid = fsLabelledForward;
-                        backwardGrid = fsLabelledBackward;
+                        forwardFragmentsGrid = labelledForwardFragmentsGrid;
+                        backwardFragmentsGrid = labelledBackwardFragmentsGrid;
                         brush = _labelledBrush;
                     }
 
@@ -152,21 +152,21 @@ namespace CLApp.Modules.Validation.Controls
 
                     // Only the first matching fragment draws in a cell. A forward ion numbered n
                     // ends after residue n, i.e. index n-1.
-                    if (grid.Children.Count == 0 && PeptideUtility.IsForwardIon(fragment.Fragment.Type) && fragment.Fragment.Number == i + 1)
+                    if (forwardFragmentsGrid.Children.Count == 0 && PeptideUtility.IsForwardIon(fragment.Fragment.Type) && fragment.Fragment.Number == i + 1)
                     {
-                        DrawForwardFragmentLines(fragment, grid, brush);
+                        DrawForwardFragmentLines(fragment, forwardFragmentsGrid, brush);
                     }
-                    else if (backwardGrid.Children.Count == 0 && PeptideUtility.IsBackwardIon(fragment.Fragment.Type) && fragment.Fragment.Number == ViewModel.Sequence.Length - i)
+                    else if (backwardFragmentsGrid.Children.Count == 0 && PeptideUtility.IsBackwardIon(fragment.Fragment.Type) && fragment.Fragment.Number == ViewModel.Sequence.Length - i)
                     {
-                        DrawBackwardFragmentLines(fragment, backwardGrid, brush);
+                        DrawBackwardFragmentLines(fragment, backwardFragmentsGrid, brush);
                     }
                 }
 
-                unlabelledForwardFragmentsStackPanel.Children.Add(fsForward);
-                unlabelledBackwardFragmentsStackPanel.Children.Add(fsBackward);
+                unlabelledForwardFragmentsStackPanel.Children.Add(unlabelledForwardFragmentsGrid);
+                unlabelledBackwardFragmentsStackPanel.Children.Add(unlabelledBackwardFragmentsGrid);
 
-                labelledForwardFragmentsStackPanel.Children.Add(fsLabelledForward);
-                labelledBackwardFragmentsStackPanel.Children.Add(fsLabelledBackward);
+                labelledForwardFragmentsStackPanel.Children.Add(labelledForwardFragmentsGrid);
+                labelledBackwardFragmentsStackPanel.Children.Add(labelledBackwardFragmentsGrid);
             }
         }
 
