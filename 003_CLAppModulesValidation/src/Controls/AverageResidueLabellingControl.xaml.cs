@@ -174,7 +174,7 @@ namespace CLApp.Modules.Validation.Controls
         {
             var cell = new Grid() { SnapsToDevicePixels = true, Width = SequenceCellWidth };
             
-            var textBox = new TextBlock()
+            var aminoAcidTextBlock = new TextBlock()
             {
                 SnapsToDevicePixels = true,
                 Text = aminoAcid.ToString(),
@@ -183,7 +183,7 @@ namespace CLApp.Modules.Validation.Controls
                 FontWeight = _sequenceFontWeight
             };
 
-            cell.Children.Add(textBox);
+            cell.Children.Add(aminoAcidTextBlock);
 
             return cell;
         }
