@@ -649,7 +649,7 @@ namespace CLApp.Modules.Results.Views
                 Result.LabellingResults.Where(
                         item => !double.IsNaN(item.AverageLabelling) && item.AverageLabelling > 0.0 && item.ProteinState == SelectedControlState.Name
                                 && item.ReagentName == SelectedReagent.Name && item.Peptide.Protein.Name == SelectedProtein.Name).ToDictionary(k => k.Peptide.GetUniqueHash());
-            var residues = new List<SequenceFragment>();
+            var frags = new List<SequenceFragment>();
             // Only peptides present in both states are kept, matched by unique peptide hash.
             // ToDictionary throws when two results in one state share a hash.
             foreach (KeyValuePair<string, PeptideLabellingResult> labelling in control)
@@ -664,7 +664,7 @@ namespace CLApp.Modules.Results.Views
                 // Both labellings are filtered to be positive, so the ratio is always finite. For
                 // example, target 0.1 over control 0.5 gives -log10(0.2) ≈ 0.70.
                 double ratio = -1 * Math.Log10(targetLabelling.AverageLabelling / controlLabelling.AverageLabelling);
-                residues.Add(
+                frags.Add(
                     new SequenceFragment
                         {
                             Sequence = controlLabelling.Peptide.Sequence,
@@ -675,7 +675,7 @@ namespace CLApp.Modules.Results.Views
                         });
             }
 
-            return residues;
+            return frags;
         }
 
         /// <summary>
