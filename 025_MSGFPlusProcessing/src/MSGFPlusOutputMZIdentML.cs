@@ -77,20 +77,20 @@ namespace MSGFPlus.Processing
             }
 
             // Only the first identification list is read; any further lists are ignored.
-            foreach (var tsm in mzid.DataCollection.AnalysisData.SpectrumIdentificationList[0].SpectrumIdentificationResult)
+            foreach (var spectrumResult in mzid.DataCollection.AnalysisData.SpectrumIdentificationList[0].SpectrumIdentificationResult)
             {
-                string ssm = tsm.spectraData_ref;
-                string sm = spectraDataDic[ssm];
+                string spectraDataRef = spectrumResult.spectraData_ref;
+                string specFile = spectraDataDic[spectraDataRef];
 
                 // A missing or unparsable scan number leaves zero.
-                int.TryParse(tsm.cvParam.FirstOrDefault(x => x.accession == "MS:1001115")?.value, out int scanNumber);
+                int.TryParse(spectrumResult.cvParam.FirstOrDefault(x => x.accession == "MS:1001115")?.value, out int scanNumber);
 
 
                 // A missing retention time leaves zero rather than NaN, so the NaN check below
                 // only guards explicit NaN text.
-                double.TryParse(tsm.cvParam.FirstOrDefault(x => x.accession == "MS:1000016")?.value, NumberStyles.Float, CultureInfo.InvariantCulture, out double retentionTime);
+                double.TryParse(spectrumResult.cvParam.FirstOrDefault(x => x.accession == "MS:1000016")?.value, NumberStyles.Float, CultureInfo.InvariantCulture, out double retentionTime);
                 
-                var retentionTimeUnit = tsm.cvParam.FirstOrDefault(x => x.accession == "MS:1000016")?.unitName;
+                var retentionTimeUnit = spectrumResult.cvParam.FirstOrDefault(x => x.accession == "MS:1000016")?.unitName;
 
                 // Times are normalised to minutes: 90 seconds becomes 1.5, 2 hours becomes 120.
                 // Other units pass unchanged, and RTUnit still records the unit as it was read.
@@ -102,63 +102,63 @@ namespace MSGFPlus.Processing
                         retentionTime *= 60;
                 }
 
-                string osm = tsm.spectrumID;
-                foreach (SpectrumIdentificationItemType tspm in tsm.SpectrumIdentificationItem)
+                string spectrumId = spectrumResult.spectrumID;
+                foreach (SpectrumIdentificationItemType identificationItem in spectrumResult.SpectrumIdentificationItem)
                 {
-                    double calculatedMZ = tspm.calculatedMassToCharge;
-                    double experimentalMZ = tspm.experimentalMassToCharge;
-                    int charge = tspm.chargeState;
+                    double calculatedMZ = identificationItem.calculatedMassToCharge;
+                    double experimentalMZ = identificationItem.experimentalMassToCharge;
+                    int charge = identificationItem.chargeState;
                     
                     // Scores absent from the item stay zero, so a zero can mean missing as well as
                     // measured.
-                    int.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:RawScore")?.value, 
+                    int.TryParse(identificationItem.cvParam.FirstOrDefault(x => x.name == "MS-GF:RawScore")?.value, 
                         out int msgfScore);
-                    int.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:DeNovoScore")?.value, 
+                    int.TryParse(identificationItem.cvParam.FirstOrDefault(x => x.name == "MS-GF:DeNovoScore")?.value, 
                         out int denovoScore);
                     
-                    double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:SpecEValue")?.value, 
+                    double.TryParse(identificationItem.cvParam.FirstOrDefault(x => x.name == "MS-GF:SpecEValue")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double specEValue);
-                    double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:EValue")?.value, 
+                    double.TryParse(identificationItem.cvParam.FirstOrDefault(x => x.name == "MS-GF:EValue")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double eValue);
-                    double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:QValue")?.value, 
+                    double.TryParse(identificationItem.cvParam.FirstOrDefault(x => x.name == "MS-GF:QValue")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double qValue);
-                    double.TryParse(tspm.cvParam.FirstOrDefault(x => x.name == "MS-GF:PepQValue")?.value, 
+                    double.TryParse(identificationItem.cvParam.FirstOrDefault(x => x.name == "MS-GF:PepQValue")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double pepQValue);
 
-                    int.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "IsotopeError")?.value, 
+                    int.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "IsotopeError")?.value, 
                         out int isotopeError);
-                    string? fragmentationMethod = tspm.userParam.FirstOrDefault(x => x.name == "AssumedDissociationMethod")?.value;
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "ExplainedIonCurrentRatio")?.value, 
+                    string? fragmentationMethod = identificationItem.userParam.FirstOrDefault(x => x.name == "AssumedDissociationMethod")?.value;
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "ExplainedIonCurrentRatio")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double explainedIonRatio);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "NTermIonCurrentRatio")?.value, 
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "NTermIonCurrentRatio")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double nTermIonRatio);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "CTermIonCurrentRatio")?.value, 
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "CTermIonCurrentRatio")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double cTermIonRatio);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MS2IonCurrent")?.value, 
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "MS2IonCurrent")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double ms2IonCurrent);
-                    int.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "NumMatchedMainIons")?.value, 
+                    int.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "NumMatchedMainIons")?.value, 
                         out int numMatchedMainIons);
 
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanErrorAll")?.value, 
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "MeanErrorAll")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double meanErrorAll);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevErrorAll")?.value, 
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "StdevErrorAll")?.value, 
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevErrorAll);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanErrorTop7")?.value,
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "MeanErrorTop7")?.value,
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double meanErrorTop7);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevErrorTop7")?.value,
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "StdevErrorTop7")?.value,
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevErrorTop7);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanRelErrorAll")?.value,
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "MeanRelErrorAll")?.value,
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double meanRelErrorAll);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevRelErrorAll")?.value,
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "StdevRelErrorAll")?.value,
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevRelErrorAll);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "MeanRelErrorTop7")?.value,
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "MeanRelErrorTop7")?.value,
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double meanRelErrorTop7);
-                    double.TryParse(tspm.userParam.FirstOrDefault(x => x.name == "StdevRelErrorTop7")?.value,
+                    double.TryParse(identificationItem.userParam.FirstOrDefault(x => x.name == "StdevRelErrorTop7")?.value,
                         NumberStyles.Float, CultureInfo.InvariantCulture, out double stdevRelErrorTop7);
 
                     // The peptide, its modifications and its sequence are shared by every evidence
                     // row produced for this item.
-                    var peptidePair = peptideEvidenceDic[tspm.peptide_ref];
+                    var peptidePair = peptideEvidenceDic[identificationItem.peptide_ref];
                     string peptideSequence = peptidePair.Item1.PeptideSequence;
                     
                     List<Tuple<int, double>> mods = new List<Tuple<int, double>>();
@@ -177,9 +177,9 @@ namespace MSGFPlus.Processing
                     // One match is emitted per protein evidence, so a peptide shared by several
                     // proteins yields several rows for the same spectrum, all sharing the same
                     // mods list.
-                    foreach (var tpes in tspm.PeptideEvidenceRef)
+                    foreach (var evidenceRef in identificationItem.PeptideEvidenceRef)
                     {
-                        var peptideEvidence = peptidePair.Item2[tpes.peptideEvidence_ref];
+                        var peptideEvidence = peptidePair.Item2[evidenceRef.peptideEvidence_ref];
                         string proteinSequence = dbSeqDic[peptideEvidence.dBSequence_ref].accession;
 
                         // A protein counts as decoy when its accession contains the tag anywhere,
@@ -192,8 +192,8 @@ namespace MSGFPlus.Processing
                         {
                             Guid = Guid.NewGuid(),
                             IsDecoy = isDecoy,
-                            SpecFile = sm,
-                            SpecID = osm,
+                            SpecFile = specFile,
+                            SpecID = spectrumId,
                             ScanNumber = scanNumber,
                             
                             RT = retentionTime,
