@@ -170,7 +170,7 @@ namespace MSGFPlus.Processing
                             // mzIdentML locations are 1-based with 0 for the N-terminus and
                             // length + 1 for the C-terminus, so subtracting one gives 0-based
                             // residue indices, and terminal mods go on the first or last residue.
-                            mods.Add(new Tuple<int, double>(Math.Min(Math.Max(mod.location - 1, 0), peptideSequence.Length - 1), (double)mod.monoisotopicMassDelta));
+                            mods.Add(new Tuple<int, double>(Math.Min(Math.Max(mod.location - 1, 0), peptideSequence.Length - 1), mod.monoisotopicMassDelta));
                         }
                     }
 
