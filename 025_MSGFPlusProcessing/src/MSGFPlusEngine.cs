@@ -239,8 +239,6 @@ namespace MSGFPlus.Processing
                 _searchOutputTracer = new MSGFPlusSearchOutputTracer(Parameters.NumThreads);
             }
 
-            var message = data;
-
             // Thread lines look like "pool-1-thread-3: ..."; the number after the last dash before
             // the colon is the thread key, 3 here.
             if (data.StartsWith("pool-"))
@@ -298,7 +296,7 @@ namespace MSGFPlus.Processing
             return new MSGFPlusProgressUpdatedEventArgs
             {
                 IsIntermediate = false,
-                Message = message,
+                Message = data,
                 PercentProgress = _searchOutputTracer.Progress,
                 Step = _searchOutputTracer.Step
             };
