@@ -71,9 +71,7 @@ namespace MSGFPlus.Processing
             Dictionary<string, string> spectraDataDic = new Dictionary<string, string>();
             foreach (SpectraDataType spectraData in mzid.DataCollection.Inputs.SpectraData)
             {
-                string name = spectraData.name;
-                string id = spectraData.id;
-                spectraDataDic.Add(id, name);
+                spectraDataDic.Add(spectraData.id, spectraData.name);
             }
 
             // Only the first identification list is read; any further lists are ignored.
