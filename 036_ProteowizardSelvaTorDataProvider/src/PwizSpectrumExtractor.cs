@@ -467,9 +467,9 @@ namespace Proteowizard.SelvaTor.DataProvider
 
         private double GetIonMobility(Scan scan)
         {
-            const CVID mtsID = CVID.MS_ion_mobility_drift_time;
-            const CVID mosID = CVID.MS_inverse_reduced_ion_mobility;
-            const CVID moipID = CVID.MS_FAIMS_compensation_voltage;
+            const CVID driftTimeID = CVID.MS_ion_mobility_drift_time;
+            const CVID inverseReducedIonMobilityID = CVID.MS_inverse_reduced_ion_mobility;
+            const CVID faimsCompensationVoltageID = CVID.MS_FAIMS_compensation_voltage;
             const CVID ionMobilityPointID = CVID.MS_ion_mobility_attribute;
 
             if (scan == null)
@@ -483,9 +483,9 @@ namespace Proteowizard.SelvaTor.DataProvider
                 // milliseconds, the others in their own units.
                 Func<double>[] fs = new Func<double>[]
                 {
-                       () => (double)scan.cvParam(mtsID).timeInSeconds() * 1000,
-                       () => (double)scan.cvParam(mosID).value,
-                       () => (double)scan.cvParam(moipID).value,
+                       () => (double)scan.cvParam(driftTimeID).timeInSeconds() * 1000,
+                       () => (double)scan.cvParam(inverseReducedIonMobilityID).value,
+                       () => (double)scan.cvParam(faimsCompensationVoltageID).value,
                        () => (double)scan.cvParams.FirstOrDefault(cvp => CV.cvIsA(ionMobilityPointID, cvp.cvid)).value
                 };
 
