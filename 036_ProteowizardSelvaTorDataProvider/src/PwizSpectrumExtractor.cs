@@ -483,7 +483,7 @@ namespace Proteowizard.SelvaTor.DataProvider
                 // milliseconds, the others in their own units.
                 Func<double>[] fs = new Func<double>[]
                 {
-                       () => (double)scan.cvParam(driftTimeID).timeInSeconds() * 1000,
+                       () => scan.cvParam(driftTimeID).timeInSeconds() * 1000,
                        () => (double)scan.cvParam(inverseReducedIonMobilityID).value,
                        () => (double)scan.cvParam(faimsCompensationVoltageID).value,
                        () => (double)scan.cvParams.FirstOrDefault(cvp => CV.cvIsA(ionMobilityPointID, cvp.cvid)).value
