@@ -217,8 +217,8 @@ namespace Proteowizard.SelvaTor.DataProvider
                 {
                     foreach (var precursor in spectrum.precursors)
                     {
-                        CVParam mzParam = precursor.activation.cvParam(CVID.MS_collision_energy);
-                        if (!mzParam.empty()) prec_ce = (double)(mzParam.value);
+                        CVParam collisionEnergyParam = precursor.activation.cvParam(CVID.MS_collision_energy);
+                        if (!collisionEnergyParam.empty()) prec_ce = (double)(collisionEnergyParam.value);
                         fragmentationMethods.AddRange(ActivationMethods.Where(m => !precursor.activation.cvParam(m.Key).empty()).Select(m => m.Value));
 
                         var lowerOffset = precursor.isolationWindow.cvParam(CVID.MS_isolation_window_lower_offset);
