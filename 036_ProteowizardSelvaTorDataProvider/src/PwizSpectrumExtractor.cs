@@ -193,8 +193,7 @@ namespace Proteowizard.SelvaTor.DataProvider
 
             if (_spectrumInfoCache != null && _spectrumInfoCache.IsInCache(spectrumIdx))
             {
-                var specCacheItem = _spectrumInfoCache.Read(spectrumIdx);
-                return specCacheItem;
+                return _spectrumInfoCache.Read(spectrumIdx);
             }
 
             IMassSpectrum specInfo = null;
