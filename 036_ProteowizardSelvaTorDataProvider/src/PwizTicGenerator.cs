@@ -62,9 +62,7 @@ namespace Proteowizard.SelvaTor.DataProvider
                 var tiVar = spectrum.cvParam(pwiz.CLI.cv.CVID.MS_total_ion_current);
                 var tic = !tiVar.empty() ? (double)tiVar.value : 0;
 
-                var msLevelKey = msLevel.ToString();
-
-                var key = msLevelKey;
+                var key = msLevel.ToString();
                 if (!xyData.TryGetValue(key, out var points))
                 {
                     points = new List<XYPoint>();
