@@ -17,9 +17,9 @@ namespace Proteowizard.SelvaTor.DataProvider
             cache = new ConcurrentDictionary<int, SpectrumCacheItem>();
         }
 
-        public void AddOrUpdate(int timePoint, IMassSpectrum spectrum)
+        public void AddOrUpdate(int index, IMassSpectrum spectrum)
         {
-            cache[timePoint] = new SpectrumCacheItem(spectrum);
+            cache[index] = new SpectrumCacheItem(spectrum);
         }
 
         /// <summary>
