@@ -42,9 +42,9 @@ namespace Proteowizard.SelvaTor.DataProvider.Utility
 
         public IIonChromatogram GetChromatogramByIndex(int index)
         {
-            Chromatogram chromatogram1 = _run.chromatogramList.chromatogram(index, true);
+            Chromatogram chromatogram = _run.chromatogramList.chromatogram(index, true);
             TimeIntensityPairList pairs = new TimeIntensityPairList();
-            chromatogram1.getTimeIntensityPairs(ref pairs);
+            chromatogram.getTimeIntensityPairs(ref pairs);
             List<XYPoint> xyPointList = new List<XYPoint>();
             foreach (TimeIntensityPair timeIntensityPair in pairs)
                 xyPointList.Add(new XYPoint(timeIntensityPair.time / 60.0, timeIntensityPair.intensity));
