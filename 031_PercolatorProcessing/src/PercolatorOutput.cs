@@ -247,7 +247,7 @@ namespace Percolator.Processing
             {
                 calcMass = double.NaN;
             }
-            var pio = new PeptideSpectrumMatchOutput()
+            return new PeptideSpectrumMatchOutput()
             {
                 Id = psmElement?.Attribute(pNameSpace + "psm_id").Value,
                 ProteinIds = new List<string>()
@@ -264,7 +264,6 @@ namespace Percolator.Processing
                 FlankC = psmElement?.Element(nameSpace + "peptide_seq")?.Attribute("c")?.Value,
                 FlankN = psmElement?.Element(nameSpace + "peptide_seq")?.Attribute("n")?.Value
             };
-            return pio;
         }
 
         /// <summary>
