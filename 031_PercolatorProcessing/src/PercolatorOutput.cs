@@ -328,7 +328,7 @@ namespace Percolator.Processing
                 Id = proteinElement?.Attribute(pNameSpace + "protein_id")?.Value,
                 QValue = qValue,
                 Pep = pep,
-                PeptideSequences = proteinElement?.Descendants(nameSpace + "peptide_seq").Select(psmId => psmId.Attribute("seq").Value).ToList()
+                PeptideSequences = proteinElement?.Descendants(nameSpace + "peptide_seq").Select(peptideSeq => peptideSeq.Attribute("seq").Value).ToList()
             };
         }
     }
