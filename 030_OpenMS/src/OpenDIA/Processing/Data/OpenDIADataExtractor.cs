@@ -203,7 +203,7 @@ namespace OpenDIA.Processing.Data {
             // and is caught, so the first annotation with that key is kept.
             foreach (var anno in transitionResult.AggrFragmentAnnotation) {
                 try {
-                    var (chromQ, type, posFrom, posTo) = this.GetFragmentInfo(anno);
+                    var (chromQ, type, posFrom, charge) = this.GetFragmentInfo(anno);
                     // Ion type letters other than a, b, c, x, y and z leave the type as None and
                     // the annotation is ignored.
                     if (type == IonType.None) {
@@ -213,7 +213,7 @@ namespace OpenDIA.Processing.Data {
                     // The annotation gives the ion number; backward ions (x, y, z) are cut that
                     // many residues before the end of the sequence.
                     var cleavePos = PeptideUtility.IsForwardIon(type) ? posFrom : peptide.Sequence.Length - posFrom;
-                    var frag = PeptideUtility.BuildFragmentIon(peptide, type, cleavePos, posTo);
+                    var frag = PeptideUtility.BuildFragmentIon(peptide, type, cleavePos, charge);
 
                     ret.Add(chromQ, frag);
                 }
@@ -306,15 +306,15 @@ namespace OpenDIA.Processing.Data {
         /// Get the fragment info from fragment annotation.
         /// </summary>
         /// <param name="annotation">An annotation for fragment i.e. "ESATSTVK_y5_2"</param>
-        /// <returns>Compiled fragment id (use this for dictionaries), ion type, index from and index to.</returns>
-        private (string compileFragmentId, IonType ionType, int indexFrom, int indexTo) GetFragmentInfo(string annotation) {
+        /// <returns>Compiled fragment id (use this for dictionaries), ion type, index from and charge.</returns>
+        private (string compileFragmentId, IonType ionType, int indexFrom, int charge) GetFragmentInfo(string annotation) {
             // The annotation must have at least three '_'-separated parts, with a letter followed
             // by an integer in the second. For "ESATSTVK_y5_2" this gives "ESATSTVK", type y,
-            // position 5 and the value 2.
+            // position 5 and charge 2.
             var vals = annotation.Split('_');
             // A non-integer third part throws FormatException, and ParseFragmentAnnotations
             // swallows it.
-            var chromQ = int.Parse(vals[2]);
+            var charge = int.Parse(vals[2]);
 
             var typeStr = vals[1];
             var fragId = vals[0];
@@ -352,7 +352,7 @@ namespace OpenDIA.Processing.Data {
                     }
             }
 
-            return (fragId, type, posFrom, chromQ);
+            return (fragId, type, posFrom, charge);
         }
 
         /// <summary>
