@@ -181,17 +181,17 @@ namespace Proteomics.Core.Utility
 
             // One observed peak may pair with several expected peaks, since nothing is removed.
             // observed must not be empty, or Min throws.
-            foreach (var expetedPeak in expected)
+            foreach (var expectedPeak in expected)
             {
                 //Get minimal distance in all observed peaks to current expected peak
-                double minDistance = observed.Min(peak => Math.Abs(peak.MZ - expetedPeak.MZ));
+                double minDistance = observed.Min(peak => Math.Abs(peak.MZ - expectedPeak.MZ));
 
                 //Find peak corresponding to calculated minimal distance
-                var pickedPeak = observed.FirstOrDefault(peak => Math.Abs(Math.Abs(peak.MZ - expetedPeak.MZ) - minDistance) < 1e-08 && Math.Abs(peak.MZ - expetedPeak.MZ) < isotopicDistance);
+                var pickedPeak = observed.FirstOrDefault(peak => Math.Abs(Math.Abs(peak.MZ - expectedPeak.MZ) - minDistance) < 1e-08 && Math.Abs(peak.MZ - expectedPeak.MZ) < isotopicDistance);
 
                 if (pickedPeak != null)
                 {
-                    result.Add(new Tuple<MSPeak, MSPeak>(pickedPeak, expetedPeak));
+                    result.Add(new Tuple<MSPeak, MSPeak>(pickedPeak, expectedPeak));
                 }
             }
 
