@@ -49,7 +49,7 @@ namespace Proteomics.Core.Utility
             {
                 // The key leaves out modifications, so differently modified forms with the same
                 // sequence, charge, span and protein fall into one group.
-                string uniqueKey = string.Format("{0}_{1}_{2}_{3}_{4}", ms2.Peptide.Sequence, ((SelvaTor.Core.Domain.Molecule)ms2.Peptide).Charge, ms2.Peptide.AminoAcidStart, ms2.Peptide.AminoAcidStop, ms2.Peptide.Protein.Name);
+                string uniqueKey = string.Format("{0}_{1}_{2}_{3}_{4}", ms2.Peptide.Sequence, ms2.Peptide.Charge, ms2.Peptide.AminoAcidStart, ms2.Peptide.AminoAcidStop, ms2.Peptide.Protein.Name);
                 if (!peptideDictionary.TryGetValue(uniqueKey, out List<PeptideIdentification> group))
                 {
                     group = new List<PeptideIdentification>();
@@ -66,7 +66,7 @@ namespace Proteomics.Core.Utility
         /// </summary>
         public static string GetPeptideUniqueHash(Peptide peptide)
         {
-            return CryptoUtility.Sha256(string.Join("_", GetProteinUniqueHash(peptide.Protein), peptide.Sequence, ((SelvaTor.Core.Domain.Molecule)peptide).Charge, peptide.AminoAcidStart, peptide.AminoAcidStop, peptide.ElementalModification));
+            return CryptoUtility.Sha256(string.Join("_", GetProteinUniqueHash(peptide.Protein), peptide.Sequence, peptide.Charge, peptide.AminoAcidStart, peptide.AminoAcidStop, peptide.ElementalModification));
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace Proteomics.Core.Utility
         /// </summary>
         public static string GetPeptideUniqueHash(Peptide peptide, string modifications)
         {
-            return CryptoUtility.Sha256(string.Join("_", GetProteinUniqueHash(peptide.Protein), peptide.Sequence, ((SelvaTor.Core.Domain.Molecule)peptide).Charge, peptide.AminoAcidStart, peptide.AminoAcidStop, modifications));
+            return CryptoUtility.Sha256(string.Join("_", GetProteinUniqueHash(peptide.Protein), peptide.Sequence, peptide.Charge, peptide.AminoAcidStart, peptide.AminoAcidStop, modifications));
         }
 
         /// <summary>
