@@ -62,8 +62,8 @@ namespace Proteomics.Modules.Project.Controls
             {
                 // For length 200, width 400 and a range of 50 to 100, the block starts at x 100
                 // and is 100 wide.
-                double xStart = (double)range.Minimum / ProteinSequenceLength * ActualWidth;
-                double width = (double)(range.Maximum - range.Minimum) / ProteinSequenceLength * ActualWidth;
+                double xStart = range.Minimum / ProteinSequenceLength * ActualWidth;
+                double width = (range.Maximum - range.Minimum) / ProteinSequenceLength * ActualWidth;
                 drawingContext.DrawRectangle(_coverageBrush, null, new Rect(xStart, 0, width, ActualHeight));
             }
         }
