@@ -12,7 +12,7 @@ namespace SelvaTor.Core.Domain
     [DataContract]
     public class DataExtractionSettings
     {
-        [DataMember] public string MSLevel { get; set; } = "1";
+        [DataMember] public string MSLevel { get; set; } = StringTable.MS1TermString;
         [DataMember] public DataAggregationType AggregationType { get; set; } = DataAggregationType.Sum;
         [DataMember] public IList<Range> RTRanges { get; set; } = new List<Range> { new Range(0, double.MaxValue) };
         [DataMember] public IList<Range> MZRanges { get; set; } = new List<Range> { new Range(0, double.MaxValue) };

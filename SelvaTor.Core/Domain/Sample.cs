@@ -67,7 +67,7 @@ namespace SelvaTor.Core.Domain
                 if ((_fragmentationBins == null || _fragmentationBins.Count == 0) && DataProviderIsOpen)
                 {
                     _fragmentationBins = Extractor.SpectrumInfoList
-                        .Where(s => s.Level == "2" && (s.IsolationWindowLowerOffset > 0 || s.IsolationWindowUpperOffset > 0))
+                        .Where(s => s.Level == StringTable.MS2TermString && (s.IsolationWindowLowerOffset > 0 || s.IsolationWindowUpperOffset > 0))
                         .Select(s => new Range(s.PrecursorMass - s.IsolationWindowLowerOffset, s.PrecursorMass + s.IsolationWindowUpperOffset))
                         .Distinct()
                         .OrderBy(r => r)
@@ -152,7 +152,7 @@ namespace SelvaTor.Core.Domain
                         using (UseDataProvider())
                         {
                             _ms2FragmentationMethods = Extractor.SpectrumInfoList
-                                .Where(s => s.Level == "2")
+                                .Where(s => s.Level == StringTable.MS2TermString)
                                 .SelectMany(s => s.FragmentationMethods ?? new List<FragmentationMethod>())
                                 .Distinct()
                                 .ToList();
@@ -168,7 +168,7 @@ namespace SelvaTor.Core.Domain
         /// <summary>
         /// Whether the file holds MS2 spectra; false while the provider is closed.
         /// </summary>
-        public bool HasMS2Data => DataProviderIsOpen && Extractor.SpectrumInfoList.Any(s => s.Level == "2");
+        public bool HasMS2Data => DataProviderIsOpen && Extractor.SpectrumInfoList.Any(s => s.Level == StringTable.MS2TermString);
 
         private ISpectrumExtractor Extractor => RequireOpen().SpectrumExtractor;
 
