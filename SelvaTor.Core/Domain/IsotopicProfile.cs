@@ -29,8 +29,6 @@ namespace SelvaTor.Core.Domain
         /// </summary>
         private const double HeavyIsotopesPerDalton = 0.000594;
 
-        private const double ProtonMass = 1.00727646688;
-
         public IsotopicProfile()
         {
             Peaks = new List<MSPeak>();
@@ -89,7 +87,7 @@ namespace SelvaTor.Core.Domain
             }
         }
 
-        public double MonoIsotopicMass => Charge == 0 ? MonoIsotopicMZ : (MonoIsotopicMZ - ProtonMass) * Math.Abs(Charge);
+        public double MonoIsotopicMass => Charge == 0 ? MonoIsotopicMZ : (MonoIsotopicMZ - Element.ProtonMass) * Math.Abs(Charge);
 
         public int HighestPeakIndex
         {
@@ -281,7 +279,7 @@ namespace SelvaTor.Core.Domain
         /// </summary>
         public static int ApproximateIndexOfHighestIsotope(double value, int z, bool valueIsMass)
         {
-            var mass = valueIsMass ? value : (value - ProtonMass) * Math.Abs(z == 0 ? 1 : z);
+            var mass = valueIsMass ? value : (value - Element.ProtonMass) * Math.Abs(z == 0 ? 1 : z);
             return ApproximateIndexOfHighestIsotope(mass);
         }
 
