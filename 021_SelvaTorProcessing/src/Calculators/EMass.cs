@@ -44,7 +44,7 @@ namespace SelvaTor.Processing.Calculators
         {
             // Start from a single zero-mass, unit-abundance entry, since convolving with it leaves
             // any distribution unchanged.
-            var y1 = new List<Isotope>
+            var distribution = new List<Isotope>
             {
                 new Isotope(0, 1)
             };
@@ -52,41 +52,40 @@ namespace SelvaTor.Processing.Calculators
             foreach (var element in formula.Elements)
             {
                 // Throws KeyNotFoundException for symbols absent from the data file.
-                var v3 = _map[element.Symbol].ToList();
-                var isotopesList = new List<List<Isotope>> {v3};
+                var elementIsotopes = _map[element.Symbol].ToList();
+                var isotopesList = new List<List<Isotope>> {elementIsotopes};
                 // Atom counts are truncated to whole numbers.
-                var index1 = (int) formula[element];
-                var index2 = 0;
+                var atomCount = (int) formula[element];
+                var k = 0;
                 // Square-and-multiply over the atom count: isotopesList[k] holds the distribution
                 // for 2^k atoms, and each set bit is folded into the result. For 5 atoms (binary
                 // 101) the 1-atom and 4-atom distributions are used.
-                while (index1 > 0)
+                while (atomCount > 0)
                 {
-                    var count = isotopesList.Count;
-                    if (index2 == count)
+                    if (k == isotopesList.Count)
                     {
                         isotopesList.Add(new List<Isotope>());
-                        Convolute(isotopesList[index2], isotopesList[index2 - 1], isotopesList[index2 - 1]);
-                        Prune(isotopesList[index2], pruningLimit);
+                        Convolute(isotopesList[k], isotopesList[k - 1], isotopesList[k - 1]);
+                        Prune(isotopesList[k], pruningLimit);
                     }
-                    if ((index1 & 1) > 0)
+                    if ((atomCount & 1) > 0)
                     {
                         var isotopes = new List<Isotope>();
-                        Convolute(isotopes, y1, isotopesList[index2]);
+                        Convolute(isotopes, distribution, isotopesList[k]);
                         Prune(isotopes, pruningLimit);
-                        y1 = isotopes;
+                        distribution = isotopes;
                     }
-                    index1 >>= 1;
-                    ++index2;
+                    atomCount >>= 1;
+                    ++k;
                 }
             }
             // Placeholder slots carry no isotope; they are dropped before the mass is converted.
-            y1.RemoveAll(isotope => isotope.Mass == DUMMY_MASS);
+            distribution.RemoveAll(isotope => isotope.Mass == DUMMY_MASS);
             // Heights are rescaled so the tallest peak is 100.
-            var maxIntensity = y1.Max(isotope => isotope.Abundance);
-            for (var delta = 0; delta < y1.Count; ++delta)
+            var maxIntensity = distribution.Max(isotope => isotope.Abundance);
+            for (var i = 0; i < distribution.Count; ++i)
             {
-                var isotope = y1[delta];
+                var isotope = distribution[i];
                 // Converts neutral mass to m/z, so 1000 at charge +2 gives 500 minus one electron
                 // mass, while charge 0 keeps the neutral mass.
                 if (charge > 0)
@@ -98,7 +97,7 @@ namespace SelvaTor.Processing.Calculators
 
             // Cutoff is on the 0 to 100 scale, so 6 digits gives 5e-7.
             var significantLimit = Math.Pow(10, -significantDigits) / 2.0;
-            var peaks = y1.Where(isotope => isotope.Abundance >= significantLimit).Select(isotope => isotope.ToPeak).ToList();
+            var peaks = distribution.Where(isotope => isotope.Abundance >= significantLimit).Select(isotope => isotope.ToPeak).ToList();
             return peaks;
         }
 
@@ -113,25 +112,25 @@ namespace SelvaTor.Processing.Calculators
             result.Clear();
             if (g.Count == 0 || f.Count == 0)
                 return;
-            var count1 = g.Count;
-            var count2 = f.Count;
-            for (var index1 = 0; index1 < count1 + count2 - 1; ++index1)
+            var gCount = g.Count;
+            var fCount = f.Count;
+            for (var k = 0; k < gCount + fCount - 1; ++k)
             {
-                double num1 = 0, num2 = 0;
-                var num3 = index1 < count2 - 1 ? 0 : index1 - count2 + 1;
-                int val1 = index1 < count1 - 1 ? index1 : count1 - 1;
-                for (var index2 = num3; index2 <= val1; ++index2)
+                double abundance = 0, weightedMass = 0;
+                var first = k < fCount - 1 ? 0 : k - fCount + 1;
+                int last = k < gCount - 1 ? k : gCount - 1;
+                for (var i = first; i <= last; ++i)
                 {
-                    var d = g[index2].Abundance * f[index1 - index2].Abundance;
-                    var v2 = g[index2].Mass + f[index1 - index2].Mass;
-                    num1 += d;
-                    num2 += d * v2;
+                    var pairAbundance = g[i].Abundance * f[k - i].Abundance;
+                    var pairMass = g[i].Mass + f[k - i].Mass;
+                    abundance += pairAbundance;
+                    weightedMass += pairAbundance * pairMass;
                 }
-                var isotope = new Isotope(DUMMY_MASS, num1);
+                var isotope = new Isotope(DUMMY_MASS, abundance);
                 // With zero total abundance the slot keeps the placeholder mass.
-                if (num1 != 0.0)
-                    isotope.Mass = num2 / num1;
-                isotope.Abundance = num1;
+                if (abundance != 0.0)
+                    isotope.Mass = weightedMass / abundance;
+                isotope.Abundance = abundance;
                 result.Add(isotope);
             }
         }
@@ -142,15 +141,15 @@ namespace SelvaTor.Processing.Calculators
         /// </summary>
         internal static void Prune(List<Isotope> isotopes, double limit)
         {
-            int count;
-            for (count = 0; count <= isotopes.Count - 1 && isotopes[count].Abundance <= limit; ++count) { }
-            int num;
-            for (num = isotopes.Count - 1; num >= 0 && isotopes[num].Abundance <= limit; --num) { }
-            if (num < isotopes.Count - 1)
-                isotopes.RemoveRange(num + 1, isotopes.Count - num - 1);
-            if (count <= 0)
+            int first;
+            for (first = 0; first <= isotopes.Count - 1 && isotopes[first].Abundance <= limit; ++first) { }
+            int last;
+            for (last = isotopes.Count - 1; last >= 0 && isotopes[last].Abundance <= limit; --last) { }
+            if (last < isotopes.Count - 1)
+                isotopes.RemoveRange(last + 1, isotopes.Count - last - 1);
+            if (first <= 0)
                 return;
-            isotopes.RemoveRange(0, count);
+            isotopes.RemoveRange(0, first);
         }
 
         /// <summary>
@@ -158,12 +157,12 @@ namespace SelvaTor.Processing.Calculators
         /// </summary>
         internal static void Prune(ref Isotope[] isotopes, double limit)
         {
-            int num1;
-            for (num1 = 0; num1 <= isotopes.Length - 1 && isotopes[num1].Abundance <= limit; ++num1) { }
-            int num2;
-            for (num2 = isotopes.Length - 1; num2 >= 0 && isotopes[num2].Abundance <= limit; --num2) { }
-            int length = num2 - num1 + 1;
-            Array.Copy(isotopes, num1, isotopes, 0, length);
+            int first;
+            for (first = 0; first <= isotopes.Length - 1 && isotopes[first].Abundance <= limit; ++first) { }
+            int last;
+            for (last = isotopes.Length - 1; last >= 0 && isotopes[last].Abundance <= limit; --last) { }
+            int length = last - first + 1;
+            Array.Copy(isotopes, first, isotopes, 0, length);
             Array.Resize(ref isotopes, length);
         }
 
@@ -189,11 +188,11 @@ namespace SelvaTor.Processing.Calculators
                     var isotopes = dictionary[symbol];
                     if (isotopes.Count > 0)
                     {
-                        var mass1 = isotopes.Last().Mass;
+                        var lastMass = isotopes.Last().Mass;
                         // Fills skipped nominal masses with zero-abundance placeholders, so masses
                         // 16 then 18 give (int)(2-0.5)=1 gap entry.
-                        var dummyCount = (int)(mass - mass1 - 0.5);
-                        for (var index2 = 0; index2 < dummyCount; ++index2)
+                        var dummyCount = (int)(mass - lastMass - 0.5);
+                        for (var i = 0; i < dummyCount; ++i)
                             isotopes.Add(new Isotope(DUMMY_MASS, 0));
                     }
                     isotopes.Add(new Isotope(mass, double.Parse(line[1], CultureInfo.InvariantCulture)));
