@@ -113,7 +113,7 @@ namespace HXApp.Core.Utility
         /// <returns></returns>
         public static IList<double> PerformBionomialExpansion(ICollection<double> valueList, double p, int n)
         {
-            List<IList<double>> list = new List<IList<double>>();
+            List<IList<double>> rows = new List<IList<double>>();
             foreach (double value in valueList)
             {
                 // Near-zero intensities are skipped, so they contribute no binomial row. Row l
@@ -123,39 +123,39 @@ namespace HXApp.Core.Utility
                     continue;
                 }
 
-                IList<double> list2 = new List<double>();
+                IList<double> row = new List<double>();
                 for (int i = 0; i <= n; i++)
                 {
                     // Binomial probability of i deuterons among n sites. Example: p = 0.5, n = 2
                     // gives 0.25, 0.5, 0.25.
-                    double num = MathUtility.BinomialCoefficient(n, i) * Math.Pow(p, i) * Math.Pow(1.0 - p, n - i);
-                    list2.Add(num * value);
+                    double probability = MathUtility.BinomialCoefficient(n, i) * Math.Pow(p, i) * Math.Pow(1.0 - p, n - i);
+                    row.Add(probability * value);
                 }
 
-                list.Add(list2);
+                rows.Add(row);
             }
 
-            List<double> list3 = new List<double>();
+            List<double> expansion = new List<double>();
             // The result has valueList.Count + n slots, so every input isotope can be shifted by
             // up to n deuterons.
             for (int j = 0; j < valueList.Count + n; j++)
             {
-                list3.Add(0.0);
+                expansion.Add(0.0);
             }
 
             for (int k = 0; k <= n; k++)
             {
-                for (int l = 0; l < list.Count; l++)
+                for (int l = 0; l < rows.Count; l++)
                 {
                     // Discrete convolution: row l shifted by k deuterons lands in slot l + k. Each
                     // row sums to its input value, so the total equals the summed kept
                     // intensities. Example: inputs [1, 0.5] with p = 0.5 and n = 1 give [0.5,
                     // 0.75, 0.25].
-                    list3[l + k] += list[l][k];
+                    expansion[l + k] += rows[l][k];
                 }
             }
 
-            return list3;
+            return expansion;
         }
 
         /// <summary>
@@ -172,29 +172,28 @@ namespace HXApp.Core.Utility
             // Negative rates from an optimizer are clamped to 0, which means no shift.
             deuterationRatio = Math.Max(0, deuterationRatio);
 
-            int num = numExchangableHydrogens;
             // With no exchangeable sites or a zero rate, the undeuterated peaks come back
             // unchanged as a new list.
-            if (num < 1 || (deuterationRatio < 1E-08))
+            if (numExchangableHydrogens < 1 || (deuterationRatio < 1E-08))
             {
                 return nonDeuteratedTheoreticalDistribution.ToList();
             }
 
-            // At exactly full deuteration every peak moves by num deuterium shifts with its
-            // intensity kept. This skips the expansion, whose p^n and (1-p)^0 terms would add
-            // nothing.
+            // At exactly full deuteration every peak moves by numExchangableHydrogens deuterium
+            // shifts with its intensity kept. This skips the expansion, whose p^n and (1-p)^0 terms
+            // would add nothing.
             if (Math.Abs(deuterationRatio - 1.0) < 1E-08)
             {
                 return nonDeuteratedTheoreticalDistribution.Select(item =>
                 {
-                    return new MSPeak(item.MZ + num * Constants.MassDifferenceForH2 / charge, item.Intensity, 0, 0, 0);
+                    return new MSPeak(item.MZ + numExchangableHydrogens * Constants.MassDifferenceForH2 / charge, item.Intensity, 0, 0, 0);
                 }).ToList();
             }
 
             // The input is enumerated only once when it is already a list.
             IList<MSPeak> peaks = nonDeuteratedTheoreticalDistribution as IList<MSPeak> ?? nonDeuteratedTheoreticalDistribution.ToList();
             var nonDeuteratedArea = peaks.Sum((item) => { return item.Intensity; });
-            IList<double> spectrumValues = PerformBionomialExpansion(peaks.Select(item => item.Intensity).ToList(), deuterationRatio, num);
+            IList<double> spectrumValues = PerformBionomialExpansion(peaks.Select(item => item.Intensity).ToList(), deuterationRatio, numExchangableHydrogens);
             var deuteratedArea = spectrumValues.Sum((item) => { return item; });
 
             List<MSPeak> list = new List<MSPeak>();
@@ -207,8 +206,7 @@ namespace HXApp.Core.Utility
                 // Peak i is placed with the same two-spacing rule as GetPredictedDeuteratedMasses.
                 // The count comes from the default 5% cutoff, not from the input length.
                 double spacing = i < numIsotopicPeaks ? Constants.MassDifferenceForC13 : Constants.MassDifferenceForH2;
-                MSPeak item2 = new MSPeak(monoisotopicMz + i * (spacing / charge), multiplier * spectrumValues[i], 0, 0, 0);
-                list.Add(item2);
+                list.Add(new MSPeak(monoisotopicMz + i * (spacing / charge), multiplier * spectrumValues[i], 0, 0, 0));
             }
             return list;
         }
@@ -792,9 +790,8 @@ namespace HXApp.Core.Utility
             var orderedPoints = PairPeaks(observedProfile, expectedProfile);
             // The degrees of freedom are pairs minus 1. With fewer than 2 pairs both chi and the
             // p-value are NaN.
-            int num = orderedPoints.Count - 1;
-            df = num;
-            if (num <= 0)
+            df = orderedPoints.Count - 1;
+            if (df <= 0)
             {
                 chi = double.NaN;
                 return double.NaN;
@@ -804,8 +801,7 @@ namespace HXApp.Core.Utility
             var sumSqIntTheoretical = NormalizeSum(orderedPoints.Select(pair => pair.Item2).ToList(), 100.0).Select(peak => peak.Intensity).ToList();
 
             chi = MathUtility.ChiSquared(sumSqIntMeasured, sumSqIntTheoretical);
-            double num3 = MathUtility.ChiSquarePval(chi, num);
-            return num3;
+            return MathUtility.ChiSquarePval(chi, df);
         }
 
         /// <summary>
