@@ -188,7 +188,7 @@ namespace Proteomics.Processing.Steps
                 { MaxDegreeOfParallelism = GlobalPerformanceSettings.Default.NumberOfLogicalCoresUsable },
                 (g, state) =>
             {
-                int temp = progress++;
+                progress++;
                 // Progress is reported before the cancellation check, so a cancelled iteration
                 // still advances the reported count.
                 bw.ReportProgress((int)(100.0 * progress / finish), String.Format("Generating Transition Groups ({0}/{1})", progress, finish));
@@ -480,7 +480,7 @@ namespace Proteomics.Processing.Steps
             var tol = ms1Tools.MassSelector.MassTolerance;
 
             var rtToPsms = new Dictionary<double, List<PeptideSpectrumMatch>>();
-            List<PeptideSpectrumMatch> value = null;
+            List<PeptideSpectrumMatch> group = null;
             double refRT = -1.0;
             for (int i = 0; i < psms.Count; ++i)
             {
@@ -489,20 +489,20 @@ namespace Proteomics.Processing.Steps
                 if (refRT < 0)
                 {
                     refRT = rt;
-                    value = new List<PeptideSpectrumMatch> { psm };
+                    group = new List<PeptideSpectrumMatch> { psm };
                     continue;
                 }
 
                 // combine PSMs that are within window (half) of refRT
                 if (rt > refRT + (rtSettings.RTExtractionWidth / 2))
                 {
-                    if (value != null)
+                    if (group != null)
                     {
                         // handles floating point whatnot EX: 11.40000000001
-                        var temp = value.Select(p => p.RT).Mean();
-                        if (!rtToPsms.ContainsKey(temp))
+                        var meanRT = group.Select(p => p.RT).Mean();
+                        if (!rtToPsms.ContainsKey(meanRT))
                         {
-                            rtToPsms.Add(temp, value);
+                            rtToPsms.Add(meanRT, group);
                         }
 
                         refRT = -1;
@@ -514,29 +514,29 @@ namespace Proteomics.Processing.Steps
                     continue;
                 }
 
-                if (value != null)
+                if (group != null)
                 {
-                    value.Add(psm);
+                    group.Add(psm);
                     refRT = rt;
                 }
             }
 
             // The last open group is never closed inside the loop, so it is added here.
-            if (value != null && value.Count > 0)
+            if (group != null && group.Count > 0)
             {
-                var temp = value.Select(p => p.RT).Mean();
-                if (!rtToPsms.ContainsKey(temp))
+                var meanRT = group.Select(p => p.RT).Mean();
+                if (!rtToPsms.ContainsKey(meanRT))
                 {
-                    rtToPsms.Add(temp, value);
+                    rtToPsms.Add(meanRT, group);
                 }
             }
 
             foreach (var kvp in rtToPsms)
             {
-                var value2 = kvp.Value;
+                var groupPsms = kvp.Value;
 
-                var rtStart = value2.Select(p => p.RT).Minimum();
-                var rtEnd = value2.Select(p => p.RT).Maximum();
+                var rtStart = groupPsms.Select(p => p.RT).Minimum();
+                var rtEnd = groupPsms.Select(p => p.RT).Maximum();
                 // The MS1 XIC spans only the group's first to last PSM RT, within the mass
                 // tolerance of the peptide.
                 IXYData xic = run.Sample.GetExtractedIonChromatogram(
@@ -551,7 +551,7 @@ namespace Proteomics.Processing.Steps
                     xic = xicSmoother.Execute(xic);
                 }
 
-                var id = new PeptideIdentification(run, peptide, value2)
+                var id = new PeptideIdentification(run, peptide, groupPsms)
                 {
                     StartRT = rtStart,
                     RT = kvp.Key,
