@@ -28,7 +28,7 @@ namespace CrossLink.Processing.Utility
             // charge 8.
             for (int cz = Math.Min(8, maxCharge); cz >= minCharge; --cz)
             {
-                bool flag = true;
+                bool isCandidate = true;
                 double chargedIsotopeDistance = IsotopicProfile.GlobalAverageUnitDistanceBetweenIsotopes / cz;
                 // Only the neighbours one isotope below (i = -1) and above (i = 1) are examined.
                 for (int i = -1; i <= 1; ++i)
@@ -53,7 +53,7 @@ namespace CrossLink.Processing.Utility
                         // stays a candidate on the lower neighbour alone.
                         if (cz > 1)
                         {
-                            flag = false;
+                            isCandidate = false;
                             break;
                         }
                     }
@@ -62,7 +62,7 @@ namespace CrossLink.Processing.Utility
                         excluded.Add(cz);
                     }
                 }
-                if (flag)
+                if (isCandidate)
                 {
                     wzs.Add(cz);
                 }
