@@ -30,24 +30,24 @@ namespace MassSpecGraph.Label
 
         private void LookForward(int index, LabelBase label, Size screenSize, SeriesBase series, DataRange visibleYRange, DataRange visibleXRange, double labelDataWidth)
         {
-            int index2 = index;
+            int pointIndex = index;
             // ToScreenValue measures upward from the bottom, so subtracting from the height flips
             // it into WPF's top-down coordinates.
-            double screenY1 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint(index2).Y, visibleYRange, screenSize.Height);
-            // Walks right until half a label width past the peak or the last point, so index2 + 1
+            double screenY1 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint(pointIndex).Y, visibleYRange, screenSize.Height);
+            // Walks right until half a label width past the peak or the last point, so pointIndex + 1
             // is always a valid index.
-            while (series.GetDataPoint(index2).X < label.X + (labelDataWidth / 2) && (index2 + 1) < series.Count)
+            while (series.GetDataPoint(pointIndex).X < label.X + (labelDataWidth / 2) && (pointIndex + 1) < series.Count)
             {
-                double screenY2 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint((index2 + 1)).Y, visibleYRange, screenSize.Height);
+                double screenY2 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint((pointIndex + 1)).Y, visibleYRange, screenSize.Height);
                 // A segment crosses the label when it starts below the label's top edge and the
                 // next point rises above its bottom edge.
                 if ((screenY1 > label.LabelInfo.LabelScreenPoint.Y &&
                     screenY2 < label.LabelInfo.LabelScreenPoint.Y + label.LabelInfo.DesiredHeight) &&
-                    index2 > 0)
+                    pointIndex > 0)
                 {
                     // Offset is the gap between the point before the crossing and the label's
                     // right edge, which is negative and pushes the label left of the line.
-                    label.LabelInfo.XLabelOffset = DataPointConverter.ToScreenValue(series.GetDataPoint(index2 - 1).X, visibleXRange, screenSize.Width) - (label.LabelInfo.LabelScreenPoint.X + label.LabelInfo.DesiredWidth);
+                    label.LabelInfo.XLabelOffset = DataPointConverter.ToScreenValue(series.GetDataPoint(pointIndex - 1).X, visibleXRange, screenSize.Width) - (label.LabelInfo.LabelScreenPoint.X + label.LabelInfo.DesiredWidth);
                     // Scaling by 1.1 adds a 10% margin so the label clears the line instead of
                     // touching it.
                     label.LabelInfo.XLabelOffset *= 1.1;
@@ -57,7 +57,7 @@ namespace MassSpecGraph.Label
                 else
                 {
                     screenY1 = screenY2;
-                    index2++;
+                    pointIndex++;
                 }
             }
 
@@ -68,12 +68,12 @@ namespace MassSpecGraph.Label
             // Converts the forward offset into data units so the backward scan starts from where
             // the label now sits.
             var labelWidthInDataPoints = DataPointConverter.ToDataPoint(label.LabelInfo.XLabelOffset, screenSize.Width, visibleXRange) - visibleXRange.Start;
-            int index2 = index;
-            double screenY1 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint(index2).Y, visibleYRange, screenSize.Height);
+            int pointIndex = index;
+            double screenY1 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint(pointIndex).Y, visibleYRange, screenSize.Height);
             // The loop stops at index 1, so the point at index 0 is never examined here.
-            while (series.GetDataPoint(index2).X > label.X + labelWidthInDataPoints - labelDataWidth / 2 && (index2 - 1) > 0)
+            while (series.GetDataPoint(pointIndex).X > label.X + labelWidthInDataPoints - labelDataWidth / 2 && (pointIndex - 1) > 0)
             {
-                double screenY2 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint((index2 - 1)).Y, visibleYRange, screenSize.Height);
+                double screenY2 = screenSize.Height - DataPointConverter.ToScreenValue(series.GetDataPoint((pointIndex - 1)).Y, visibleYRange, screenSize.Height);
                 if ((screenY1 > label.LabelInfo.LabelScreenPoint.Y &&
                     screenY2 < label.LabelInfo.LabelScreenPoint.Y + label.LabelInfo.DesiredHeight))
                 {
@@ -84,7 +84,7 @@ namespace MassSpecGraph.Label
                         label.LabelInfo.IsVisible = false;
                         return;
                     }
-                    label.LabelInfo.XLabelOffset = DataPointConverter.ToScreenValue(series.GetDataPoint(index2 - 1).X, visibleXRange, screenSize.Width) - label.LabelInfo.BaseLabelScreenPoint.X;
+                    label.LabelInfo.XLabelOffset = DataPointConverter.ToScreenValue(series.GetDataPoint(pointIndex - 1).X, visibleXRange, screenSize.Width) - label.LabelInfo.BaseLabelScreenPoint.X;
                     label.LabelInfo.XLabelOffset *= 1.1;
                     label.LabelInfo.YLabelOffset = label.LabelInfo.DesiredHeight / 4;
                     return;
@@ -92,7 +92,7 @@ namespace MassSpecGraph.Label
                 else
                 {
                     screenY1 = screenY2;
-                    index2--;
+                    pointIndex--;
                 }
             }
 
