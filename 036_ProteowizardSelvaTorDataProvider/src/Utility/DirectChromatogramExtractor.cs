@@ -76,8 +76,8 @@ namespace Proteowizard.SelvaTor.DataProvider.Utility
         private IDictionary<string, int> LoadChromatogramIds(Run run)
         {
             Dictionary<string, int> dictionary = new Dictionary<string, int>();
-            int num = run.chromatogramList.size();
-            for (int index = 0; index < num; ++index)
+            int count = run.chromatogramList.size();
+            for (int index = 0; index < count; ++index)
             {
                 ChromatogramIdentity chromatogramIdentity = run.chromatogramList.chromatogramIdentity(index);
                 // Only the first index seen for a repeated id is kept, so later chromatograms that
