@@ -76,6 +76,20 @@ namespace SelvaTor.Tests.CL
         }
 
         /// <summary>
+        /// With no known values on either side the gap spans the whole peptide, the last residue
+        /// included, and the labelling is spread over all its bindable residues.
+        /// </summary>
+        [Fact]
+        public void FilledInLabelling_WithoutBackwardValues_ReachesTheLastResidue()
+        {
+            var filled = FragmentLabellingHelper.ApplyFilledInLabelling(Serine, "SAS", 0.6,
+                new[] { double.NaN, double.NaN, double.NaN }, new[] { double.NaN, double.NaN, double.NaN });
+
+            Assert.Equal(new[] { 0.3, 0, 0.3 }, filled.Item1, new ToleranceComparer());
+            Assert.Equal(new[] { 0.3, 0, 0.3 }, filled.Item2, new ToleranceComparer());
+        }
+
+        /// <summary>
         /// A header naming the attribute (alphanumerics and dashes, first letter lower case), then
         /// one tab-led line per residue with its chain and value rounded to 5 places.
         /// </summary>

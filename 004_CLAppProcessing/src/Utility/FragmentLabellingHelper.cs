@@ -45,9 +45,9 @@ namespace CLApp.Processing.Utility
                     rev = sequence.Length - i - 1;
             }
 
-            // With no backward values at all, the gap runs to the last residue.
+            // With no backward values at all, the gap runs through the last residue.
             if (rev == -1)
-                rev = sequence.Length - 1;
+                rev = sequence.Length;
 
             if (pos >= -1 && rev >= 0 && rev - pos > 1)
             {
