@@ -29,6 +29,20 @@ namespace SelvaTor.Tests.CrossLink
         }
 
         /// <summary>
+        /// A fragment without a tertiary modification has a loss only where one of its ions has;
+        /// a water or ammonia loss as tertiary modification is flagged as such.
+        /// </summary>
+        [Fact]
+        public void NeutralLossFlags_FollowTheTertiaryModification()
+        {
+            var ion = new FragmentIon { Sequence = "GKLVNE" };
+
+            Assert.False(new CrossLinkFragment(null, ion, null, null, null, 1, CrossLinkType.Free).NeutralLoss);
+            Assert.True(new CrossLinkFragment(null, ion, null, null, null, 1, CrossLinkType.Free, MassModification.H2OLoss).H2OLoss);
+            Assert.True(new CrossLinkFragment(null, ion, null, null, null, 1, CrossLinkType.Free, MassModification.NH3Loss).NH3Loss);
+        }
+
+        /// <summary>
         /// A run result without sites is left out of a peptide pair's weighed sites.
         /// </summary>
         [Fact]

@@ -271,11 +271,11 @@ namespace CrossLink.Core.Domain
 
         public bool H2OLoss
         {
-            // TertiaryMassModification is read without a null check, so this throws when no
-            // tertiary modification is set. It counts as a water loss when the tertiary mass is
-            // within 0.0001 Da of 18.0105633, or when either ion carries its own loss.
+            // A missing tertiary modification counts as mass 0. It counts as a water loss when
+            // the tertiary mass, negative for a loss, is within 0.0001 Da of -18.0105633, or when
+            // either ion carries its own loss.
             get => Math.Abs(
-                    TertiaryMassModification.MonoisotopicMass - 18.0105633
+                    (TertiaryMassModification?.MonoisotopicMass ?? 0) + 18.0105633
                    ) < 0.0001 ||
                    (AlphaFragment?.H2OLoss ?? false) ||
                    (BetaFragment?.H2OLoss ?? false);
@@ -283,10 +283,10 @@ namespace CrossLink.Core.Domain
 
         public bool NH3Loss
         {
-            // As with H2OLoss, a missing tertiary modification throws here. An ammonia loss is a
-            // tertiary mass within 0.0001 Da of 17.026549, or a loss flagged on either ion.
+            // As with H2OLoss, a missing tertiary modification counts as mass 0. An ammonia loss
+            // is a tertiary mass within 0.0001 Da of -17.026549, or a loss flagged on either ion.
             get => Math.Abs(
-                    TertiaryMassModification.MonoisotopicMass - 17.026549
+                    (TertiaryMassModification?.MonoisotopicMass ?? 0) + 17.026549
                    ) < 0.0001 ||
                    (AlphaFragment?.NH3Loss ?? false) ||
                    (BetaFragment?.NH3Loss ?? false);
