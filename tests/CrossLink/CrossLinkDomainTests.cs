@@ -1,5 +1,7 @@
+using System.ComponentModel.Composition.Hosting;
 using System.Globalization;
 using CrossLink.Core.Domain;
+using CrossLink.Core.Export;
 using CrossLink.Processing.Steps.Scoring;
 using ObriRia.Core.Domain;
 using Xunit;
@@ -40,6 +42,20 @@ namespace SelvaTor.Tests.CrossLink
             Assert.False(new CrossLinkFragment(null, ion, null, null, null, 1, CrossLinkType.Free).NeutralLoss);
             Assert.True(new CrossLinkFragment(null, ion, null, null, null, 1, CrossLinkType.Free, MassModification.H2OLoss).H2OLoss);
             Assert.True(new CrossLinkFragment(null, ion, null, null, null, 1, CrossLinkType.Free, MassModification.NH3Loss).NH3Loss);
+        }
+
+        /// <summary>
+        /// The XiView sites formatter is offered as a residue-pair formatter, not as a site
+        /// formatter, and writes a pair whose proteins are not set.
+        /// </summary>
+        [Fact]
+        public void XiViewSitesExport_IsAResiduePairFormatter_AndWritesAPairWithoutProteins()
+        {
+            var container = new CompositionContainer(new TypeCatalog(typeof(XiViewSitesExport), typeof(XiViewPeptidesExport)));
+
+            Assert.IsType<XiViewPeptidesExport>(Assert.Single(container.GetExportedValues<IExportFormatter<CrossLinkSite>>()));
+            var formatter = Assert.IsType<XiViewSitesExport>(Assert.Single(container.GetExportedValues<IExportFormatter<UniqueResiduePair>>()));
+            Assert.Equal("5,9,\"\",\"\",False,False,2", formatter.Record(new UniqueResiduePair { FirstSiteAbsolute = 5, SecondSiteAbsolute = 9, Score = 2 }));
         }
 
         /// <summary>

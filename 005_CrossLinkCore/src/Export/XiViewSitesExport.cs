@@ -41,8 +41,7 @@ namespace CrossLink.Core.Export
 		}
 
 		/// <summary>
-		/// FirstSiteProtein is read without a null check for its decoy flag, while the second
-		/// protein falls back to false.
+		/// A decoy flag of a protein that is not set is written as false.
 		/// </summary>
 		public override string Record(UniqueResiduePair site)
 			=> string.Join(AttributeDelimiter,
@@ -50,7 +49,7 @@ namespace CrossLink.Core.Export
 				site.SecondSiteAbsolute,
 				"\"" + site.FirstSiteProtein?.Name + "\"",
 				"\"" + site.SecondSiteProtein?.Name + "\"",
-				site.FirstSiteProtein.IsDecoy,
+				site.FirstSiteProtein?.IsDecoy ?? false,
 				site.SecondSiteProtein?.IsDecoy ?? false,
 				site.Score);
 
