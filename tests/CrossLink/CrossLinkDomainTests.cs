@@ -12,8 +12,8 @@ namespace SelvaTor.Tests.CrossLink
     {
         /// <summary>
         /// A target peptide linked to the decoy peptide at the mirrored place of the same protein
-        /// (residues 3-9 of 20 mirror 12-18) is a homotypic link; a decoy protein and its target
-        /// form an obligate interaction.
+        /// (residues 3-9 of 20 mirror 12-18) is a homotypic inter-protein link; a decoy protein and
+        /// its target form an obligate interaction, also as the proteins of a residue pair.
         /// </summary>
         [Fact]
         public void DecoyOfTheSameProtein_IsHomotypicAndObligate()
@@ -27,7 +27,9 @@ namespace SelvaTor.Tests.CrossLink
             var xl = new CrossLinkPeptide(t, d, linker, linker.BoundMasses[0], 3, CrossLinkType.CrossLinked);
 
             Assert.True(xl.IsHomotypicInterLink);
+            Assert.True(xl.InterProteinStatus);
             Assert.True(new PPI { A = new UniqueProtein(decoy), B = new UniqueProtein(target) }.IsObligate);
+            Assert.True(new UniqueResiduePair { FirstSiteProtein = decoy, SecondSiteProtein = target }.IsObligate);
         }
 
         /// <summary>
