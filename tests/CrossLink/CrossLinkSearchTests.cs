@@ -340,6 +340,25 @@ namespace SelvaTor.Tests.CrossLink
             Assert.Equal(new[] { kept }, filtered.Where(s => s.IsValid));
         }
 
+        private class KeyedFragment : CrossLinkFragment
+        {
+            public int Key;
+            public override int FeatureKey => Key;
+        }
+
+        /// <summary>
+        /// The set-difference distance is the share of unexpected observed fragments in the
+        /// expected count: one of four gives 0.25.
+        /// </summary>
+        [Fact]
+        public void SetDifferenceRatioDistance_IsTheShareOfTheExpectedCount()
+        {
+            var expected = Enumerable.Range(1, 4).Select(k => (CrossLinkFragment)new KeyedFragment { Key = k }).ToList();
+            var observed = new List<CrossLinkFragment> { expected[0], new KeyedFragment { Key = 5 } };
+
+            Assert.Equal(0.25, observed.SetDifferenceRatioDistance(expected), 6);
+        }
+
         /// <summary>
         /// The Gaussian smoother as created, with Sigma 0, leaves the trace as it is instead of
         /// turning it into NaN.

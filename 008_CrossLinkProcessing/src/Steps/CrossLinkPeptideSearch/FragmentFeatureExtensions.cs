@@ -16,7 +16,7 @@ namespace CrossLink.Processing.Steps.CrossLinkPeptideSearch
         public static double SetDifferenceRatioDistance(this List<CrossLinkFragment> observed, List<CrossLinkFragment> expected)
         {
             var difference = observed.LeftDifference(expected.DistinctBy(f => f.FeatureKey)).ToList();
-            var expectedCount = difference.Count;
+            var expectedCount = expected.Count;
 
             if (expectedCount == 0) return 0;
 
