@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using CrossLink.Core.Domain;
 using CrossLink.Processing.Steps;
+using CrossLink.Processing.Steps.EntrapmentAndTruth;
 using ObriRia.Core.Domain;
 using Xunit;
 
@@ -54,6 +56,28 @@ namespace SelvaTor.Tests.CrossLink
 
             Assert.Equal(0, q[0], 6);
             Assert.Equal(1.0 / 3, q[3], 6);
+        }
+
+        /// <summary>
+        /// Loaded with the linker and digestion, linkable peptides of two FREE rows make no true
+        /// cross-link, while two of one group do.
+        /// </summary>
+        [Fact]
+        public void GroundTruth_FreeRowsMakeNoTruePair()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "Sequence,Group\nLVNEVTEKPFAR,FREE\nSLHTLFGDKPLR,FREE\nWYEDKPHR,G1\nAGGKPQNPYEAGR,G1\n");
+            var gt = new PeptideSequenceGroundTruthChecker { GroundTruthPath = path };
+            gt.Load(CrossLinkSearchFixture.Dss(), new NaiveTrypsinDigestion());
+            File.Delete(path);
+            var cas9 = new Protein { Id = 1, Name = "Cas9", Sequence = "LVNEVTEKPFARSLHTLFGDKPLRWYEDKPHRAGGKPQNPYEAGR" };
+            CrossLinkPeptide Pair(string a, string b) => new CrossLinkPeptide(
+                new Peptide { Protein = cas9, Sequence = a, AminoAcidStart = cas9.Sequence.IndexOf(a) + 1, AminoAcidStop = cas9.Sequence.IndexOf(a) + a.Length },
+                new Peptide { Protein = cas9, Sequence = b, AminoAcidStart = cas9.Sequence.IndexOf(b) + 1, AminoAcidStop = cas9.Sequence.IndexOf(b) + b.Length },
+                CrossLinkSearchFixture.Dss(), CrossLinkSearchFixture.Dss().BoundMasses[0], 3, CrossLinkType.CrossLinked);
+
+            Assert.False(gt.IsTrue(Pair("LVNEVTEKPFAR", "SLHTLFGDKPLR")));
+            Assert.True(gt.IsTrue(Pair("WYEDKPHR", "AGGKPQNPYEAGR")));
         }
     }
 }

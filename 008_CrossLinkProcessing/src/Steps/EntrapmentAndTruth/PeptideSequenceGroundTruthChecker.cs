@@ -254,10 +254,10 @@ If checked, protein names will be parsed for their accession code, and the acces
                     {
                         // Do not want to promote consideration of a peptide that doesn't have any place a link could be anywhere in the sequence.
                         var seq = psmPeptide.Sequence.ToCharArray();
-                        // Digest products with no linkable site go to the free set. Unset
-                        // crosslinker flags default to peptide N-terminus and protein N-terminus
-                        // being linkable, and both C-termini not being linkable.
-                        if (!ExperimentalCrossLinkUtility.AnySites(seq, false, true, false, true, xl.BindingSites1.Union(xl.BindingSites2).ToArray(), xl.CanBeLinkedToPeptideNTerminalResidue ?? true, xl.CanBeLinkedToPeptideCTerminalResidue ?? false, xl.CanBeLinkedToProteinNTerminal ?? true, xl.CanBeLinkedToProteinCTerminal ?? false, true))
+                        // Digest products of FREE rows, and those with no linkable site, go to
+                        // the free set. Unset crosslinker flags default to peptide N-terminus and
+                        // protein N-terminus being linkable, and both C-termini not being linkable.
+                        if (membership.EqualsIgnoreCase("FREE") || !ExperimentalCrossLinkUtility.AnySites(seq, false, true, false, true, xl.BindingSites1.Union(xl.BindingSites2).ToArray(), xl.CanBeLinkedToPeptideNTerminalResidue ?? true, xl.CanBeLinkedToPeptideCTerminalResidue ?? false, xl.CanBeLinkedToProteinNTerminal ?? true, xl.CanBeLinkedToProteinCTerminal ?? false, true))
                         {
                             this.AdditionalFreePeptideSequenceGroups.GetOrAdd(psmPeptide.Sequence, _ => new HashSet<string>());
                         }
