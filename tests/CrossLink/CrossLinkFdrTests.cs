@@ -5,6 +5,7 @@ using System.Linq;
 using CrossLink.Core.Domain;
 using CrossLink.Processing.Steps;
 using CrossLink.Processing.Steps.EntrapmentAndTruth;
+using CrossLink.Processing.Steps.Scoring;
 using ObriRia.Core.Domain;
 using Xunit;
 
@@ -56,6 +57,21 @@ namespace SelvaTor.Tests.CrossLink
 
             Assert.Equal(0, q[0], 6);
             Assert.Equal(1.0 / 3, q[3], 6);
+        }
+
+        /// <summary>
+        /// Without decoy scores the alpha and beta scores are left as they are, not divided by the
+        /// root of a zero decoy mean.
+        /// </summary>
+        [Fact]
+        public void DimericScoreCorrection_WithoutDecoys_LeavesTheScores()
+        {
+            var scores = new List<double[]> { new[] { 12.0, 9 }, new[] { 7.0, 4 } };
+
+            scores.CorrectForCategorySpecificDimericError(s => 1, s => false, s => false, s => s[0], s => s[1], (s, v) => s[0] = v, (s, v) => s[1] = v);
+
+            Assert.Equal(new[] { 12.0, 9 }, scores[0]);
+            Assert.Equal(new[] { 7.0, 4 }, scores[1]);
         }
 
         /// <summary>

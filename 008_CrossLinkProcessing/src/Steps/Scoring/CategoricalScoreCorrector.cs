@@ -22,7 +22,7 @@ namespace CrossLink.Processing.Steps.Scoring
         /// <summary>
         /// Treats the decoy mean as a Poisson-like rate and rewrites each score as (score - bias) /
         /// sqrt(bias). Decoy alpha and beta scores are pooled together; null beta scores are
-        /// skipped.
+        /// skipped. Without any decoy score the scores are left untouched.
         /// </summary>
         public static void CorrectForCategorySpecificDimericError<T, TKey>(
             this List<T> rrs,
@@ -45,6 +45,13 @@ namespace CrossLink.Processing.Steps.Scoring
                     .Where(s => s != null)
                     .Select(s => (double)s))
                 .ToArray();
+
+            // With no decoy score there is no null model, so the scores are left untouched, as in
+            // the single-score version.
+            if (globallyCalibratedSubset.Length < 1)
+            {
+                return;
+            }
 
             double avgScore = 0;
 
