@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
@@ -14,6 +15,7 @@ using CrossLink.Modules.Results.Views;
 using CrossLink.Processing;
 using CrossLink.Processing.Steps;
 using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
+using CrossLink.Processing.Utility;
 using Microsoft.Practices.Prism.MefExtensions;
 using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Prism.Regions;
@@ -344,6 +346,7 @@ namespace SelvaTor.Tests.CrossLink
         {
             public int Key;
             public override int FeatureKey => Key;
+            public override double MonoIsotopicMass => Key;
         }
 
         /// <summary>
@@ -357,6 +360,43 @@ namespace SelvaTor.Tests.CrossLink
             var observed = new List<CrossLinkFragment> { expected[0], new KeyedFragment { Key = 5 } };
 
             Assert.Equal(0.25, observed.SetDifferenceRatioDistance(expected), 6);
+        }
+
+        /// <summary>
+        /// Two pairs in one charge and m/z bin of a retention time: the better key is accepted,
+        /// though it came in rejected, and the other stays rejected. Of two accepted matches of
+        /// equal support in different bins, where one holds just the other's fragments and three
+        /// more, the one with fewer fragments of its own is rejected.
+        /// </summary>
+        [Fact]
+        public void ResolveConflicts_AcceptsTheWinningKeyOnly()
+        {
+            var protein = new Protein { Id = 1, Name = "A", Sequence = CrossLinkSearchFixture.Alpha + CrossLinkSearchFixture.Beta + "LSHTLFGDKLR" };
+            RunResult Match(string beta, double score, int charge = 3) => new RunResult(null, new CrossLinkPeptide(
+                new Peptide { Protein = protein, Sequence = CrossLinkSearchFixture.Alpha, AminoAcidStart = 1, AminoAcidStop = 12 },
+                new Peptide { Protein = protein, Sequence = beta, AminoAcidStart = protein.Sequence.IndexOf(beta) + 1, AminoAcidStop = protein.Sequence.IndexOf(beta) + 11 },
+                CrossLinkSearchFixture.Dss(), CrossLinkSearchFixture.Dss().BoundMasses[0], charge, CrossLinkType.CrossLinked)) { Score = score, BestFragmentRT = 10.5 };
+            var winner = Match(CrossLinkSearchFixture.Beta, 10);
+            var loser = Match("LSHTLFGDKLR", 5);
+            var all = new List<RunResult> { winner, loser };
+            var decisions = new ConcurrentDictionary<RunResult, bool>(all.ToDictionary(rr => rr, rr => false));
+
+            CSMCLAMRegression.ResolveConflicts(all, decisions, new ConcurrentDictionary<double, List<RunResult>> { [10.5] = all });
+
+            Assert.True(decisions[winner]);
+            Assert.False(decisions[loser]);
+
+            var fewer = Match(CrossLinkSearchFixture.Beta, 10, 3);
+            var more = Match("LSHTLFGDKLR", 10, 2);
+            fewer.RTFragmentMap[10.5] = Enumerable.Range(1, 10).Select(k => (CrossLinkFragment)new KeyedFragment { Key = 100 * k }).ToList();
+            more.RTFragmentMap[10.5] = Enumerable.Range(1, 13).Select(k => (CrossLinkFragment)new KeyedFragment { Key = 100 * k }).ToList();
+            all = new List<RunResult> { fewer, more };
+            decisions = new ConcurrentDictionary<RunResult, bool>(all.ToDictionary(rr => rr, rr => true));
+
+            CSMCLAMRegression.ResolveConflicts(all, decisions, new ConcurrentDictionary<double, List<RunResult>> { [10.5] = all });
+
+            Assert.False(decisions[fewer]);
+            Assert.True(decisions[more]);
         }
 
         /// <summary>

@@ -285,7 +285,7 @@ namespace CrossLink.Processing.Utility
 						}
 						else
 						{
-							if (rr.LinkedPeptide.ModifiedPeptidePairKey() != key)
+							if (rr.LinkedPeptide.ModifiedPeptidePairKey() == key)
 								decisions[rr] = true;
 						}
 					}
@@ -334,7 +334,7 @@ namespace CrossLink.Processing.Utility
 								if (q > 1)
 									decisions[accepted[j]] = false;
 								else if (q < -1)
-									decisions[accepted[j]] = true;
+									decisions[accepted[i]] = false;
 							}
 						}
 						else if (xb)
