@@ -27,12 +27,12 @@ namespace CrossLink.Processing.Utility
 
         public void Add(Peptide peptide, double percentE)
         {
-            // don't even bother adding if the queue is full and the item is below the lowest
-            if (_queue.Count >= _maxCapacity && percentE > _queue.First.Priority)
-                return;
-
             lock (_lock)
             {
+                // don't even bother adding if the queue is full and the item is below the lowest
+                if (_queue.Count >= _maxCapacity && percentE > _queue.First.Priority)
+                    return;
+
                 var bucket = _queue.FirstOrDefault(item => item.Priority == percentE);
                 // The value is a struct, so an absent bucket comes back as the default node, which
                 // is detected with IsEmpty rather than a null check.
