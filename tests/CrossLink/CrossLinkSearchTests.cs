@@ -342,6 +342,20 @@ namespace SelvaTor.Tests.CrossLink
             Assert.Equal(new[] { kept }, filtered.Where(s => s.IsValid));
         }
 
+        /// <summary>
+        /// The per-FDR-class rows of the unique peptide-pairs count every pair of the group, the
+        /// mono-link with the cross-link, as the "All" row does.
+        /// </summary>
+        [Fact]
+        public void Summary_PeptidePairClassRows_CountMonomersToo()
+        {
+            var rows = new ResultSummarizer(IntegrationTarget.Dataset).Summarize(_run.Result).Summaries.Where(s => s.MatchType == "Unique Peptide-Pairs").ToList();
+            int Total(SummarySeries s) => s.AcceptedTarget + s.AcceptedDecoy + s.AcceptedEntrapment + s.RejectedTarget + s.RejectedDecoy + s.RejectedEntrapment;
+
+            Assert.Contains(_run.Result.UniquePeptidePairs, upp => upp.RepresentativeRunResult.LinkedPeptide.BetaPeptide == null);
+            Assert.Equal(Total(rows.Single(s => s.MatchCategory == "All")), rows.Where(s => !new[] { "All", "Dimers", "Monomers" }.Contains(s.MatchCategory)).Sum(Total));
+        }
+
         private class KeyedFragment : CrossLinkFragment
         {
             public int Key;

@@ -143,7 +143,7 @@ namespace CrossLink.Processing.Utility
                         SummarizeSet(y.Where( x => (x.RepresentativeRunResult.LinkedPeptide.BetaPeptide == null)).ToList(), grouper(y.First()), "Unique Peptide-Pairs", "Monomers" )
                     }.Concat
                     (
-                        y.Where(x => (x.RepresentativeRunResult.LinkedPeptide.BetaPeptide != null)).GroupBy(x => x.RepresentativeRunResult.FDRClass).Select(g => SummarizeSet(g, grouper(y.First()), "Unique Peptide-Pairs", CrimpFDR.GetFDRClassString(g.Key)))
+                        y.GroupBy(x => x.RepresentativeRunResult.FDRClass).Select(g => SummarizeSet(g, grouper(y.First()), "Unique Peptide-Pairs", CrimpFDR.GetFDRClassString(g.Key)))
                     )
                 ).SelectMany(smList => smList)
            );
