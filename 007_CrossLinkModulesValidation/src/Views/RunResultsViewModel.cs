@@ -50,6 +50,7 @@ namespace CrossLink.Modules.Validation.Views
             _eventAggregator.GetEvent<RunResultSelectedEvent>().Subscribe(OnRunResultSelected, ThreadOption.UIThread);
             _eventAggregator.GetEvent<StateConcentrationPairSelectedEvent>().Subscribe(OnStateConcentrationPairSelected, ThreadOption.UIThread);
             _eventAggregator.GetEvent<RunSelectedEvent>().Subscribe(OnRunSelected, ThreadOption.UIThread);            
+            _eventAggregator.GetEvent<ScoreCutoffChanged>().Subscribe(OnScoreCutoffChanged, ThreadOption.UIThread);
         }
 
         public void Unsubscribe()
@@ -57,6 +58,7 @@ namespace CrossLink.Modules.Validation.Views
             _eventAggregator.GetEvent<RunResultSelectedEvent>().Unsubscribe(OnRunResultSelected);
             _eventAggregator.GetEvent<StateConcentrationPairSelectedEvent>().Unsubscribe(OnStateConcentrationPairSelected);
             _eventAggregator.GetEvent<RunSelectedEvent>().Unsubscribe(OnRunSelected);
+            _eventAggregator.GetEvent<ScoreCutoffChanged>().Unsubscribe(OnScoreCutoffChanged);
             
         }
 
