@@ -8,12 +8,8 @@ namespace MassSpecGraph.Label
     {
         public void ProcessLabels(LabelCollection labels, SeriesBase series, Size screenSize, DataRange visibleXRange, DataRange visibleYRange)
         {
-            // Allows up to half a label's width or height of overlap before a label is hidden.
-            var overlapDetector = new OverlapDetector(.5, .5);
-            overlapDetector.Execute(labels, series, screenSize, visibleXRange, visibleYRange);
-
-            // Every label inside the visible range is then shown again, which overrides the hiding
-            // done by the overlap detector.
+            // Every label inside the visible range is shown first; the overlap detector below then
+            // hides the ones that overlap.
             foreach (var label in labels)
             {
                 if (label.X >= visibleXRange.Start && label.X <= visibleXRange.End)
@@ -24,6 +20,10 @@ namespace MassSpecGraph.Label
                     }
                 }
             }
+
+            // Allows up to half a label's width or height of overlap before a label is hidden.
+            var overlapDetector = new OverlapDetector(.5, .5);
+            overlapDetector.Execute(labels, series, screenSize, visibleXRange, visibleYRange);
 
             var boundChecker = new BoundChecker();
             boundChecker.Execute(labels, screenSize);
