@@ -13,6 +13,8 @@ namespace SelvaTor.Tests.DIA
     using OpenDIA.Core.Domain;
     using OpenDIA.Processing.Data;
     using OpenDIA.Processing.Routines;
+    using SelvaTor.Core;
+    using SelvaTor.Core.DataProvider;
     using SelvaTor.Core.Domain;
     using SelvaTor.Core.Processing;
     using SelvaTor.Processing.Steps;
@@ -31,16 +33,7 @@ namespace SelvaTor.Tests.DIA
             var root = Path.Combine(Path.GetTempPath(), "dia-" + Guid.NewGuid().ToString("N"));
             try
             {
-                var experiment = new Experiment("exp", new ProjectBase(Path.Combine(root, "p" + ProjectBase.FileExtension)), null);
-                experiment.CreateDirectoryStructure();
-
-                var container = new CompositionContainer(new AggregateCatalog(
-                    new AssemblyCatalog(typeof(OpenDIARoutine).Assembly), new TypeCatalog(typeof(ChromatographicPeakDetection))));
-                container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
-                var locator = new MefServiceLocatorAdapter(container);
-                container.ComposeExportedValue<IServiceLocator>(locator);
-                var routine = locator.GetAllInstances<IProcessingRoutine>().OfType<OpenDIARoutine>().Single();
-
+                var experiment = NewExperiment(root, out var locator, out var routine);
                 var result = new Result(experiment) { ProcessingRoutine = new PersistedProcessingRoutine(routine) };
                 Directory.CreateDirectory(result.Directory);
                 WriteSqMass(Path.Combine(result.Directory, "run1.sqMass"), "1_Precursor_i0", "10", "13");
@@ -61,6 +54,85 @@ namespace SelvaTor.Tests.DIA
             finally
             {
                 if (Directory.Exists(root)) Directory.Delete(root, true);
+            }
+        }
+
+        /// <summary>
+        /// Without a chromatogram file the extractor reads the run's raw data; a fragment window
+        /// set in ppm (the default 50 ppm) is taken around each fragment's own m/z, not the
+        /// precursor's.
+        /// </summary>
+        [Fact]
+        public void RawDataFragmentWindowsFollowEachFragmentMass()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "dia-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var experiment = NewExperiment(root, out var locator, out var routine);
+                var result = new Result(experiment) { ProcessingRoutine = new PersistedProcessingRoutine(routine) };
+                Directory.CreateDirectory(result.Directory);
+                var provider = new RecordingDataProvider();
+                var transition = new ScoredTransitionResult
+                {
+                    GroupID = 1, Sequence = "PEPTIDEK", Charge = 2, MZ = 1000, LeftWidth = 1000, RightWidth = 1100,
+                    SwathWindow = new Range(990, 1015),
+                    AggrFragmentAnnotation = new List<string> { "10_y3_1", "13_y6_1" },
+                    Run = new Run("run1.mzML", null, experiment, provider)
+                };
+
+                using (var extractor = new OpenDIADataExtractor(result, locator))
+                    extractor.ExtractChromatograms(null, transition);
+
+                var fragmentRanges = provider.Requests.Where(s => s.MSLevel == "2").Select(s => s.MZRanges.Single()).ToList();
+                Assert.Equal(2, fragmentRanges.Count);
+                Assert.All(fragmentRanges, r => Assert.Equal(r.Center * 50e-6, r.Length / 2, 9));
+                Assert.Equal(1000 * 50e-6, provider.Requests.Single(s => s.MSLevel == "1").MZRanges.Single().Length / 2, 9);
+            }
+            finally
+            {
+                if (Directory.Exists(root)) Directory.Delete(root, true);
+            }
+        }
+
+        /// <summary>
+        /// An experiment under <paramref name="root"/> and the routine, found through MEF, with
+        /// the locator that resolves it and the peak detection.
+        /// </summary>
+        private static Experiment NewExperiment(string root, out MefServiceLocatorAdapter locator, out OpenDIARoutine routine)
+        {
+            var experiment = new Experiment("exp", new ProjectBase(Path.Combine(root, "p" + ProjectBase.FileExtension)), null);
+            experiment.CreateDirectoryStructure();
+
+            var container = new CompositionContainer(new AggregateCatalog(
+                new AssemblyCatalog(typeof(OpenDIARoutine).Assembly), new TypeCatalog(typeof(ChromatographicPeakDetection))));
+            container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
+            locator = new MefServiceLocatorAdapter(container);
+            container.ComposeExportedValue<IServiceLocator>(locator);
+            routine = locator.GetAllInstances<IProcessingRoutine>().OfType<OpenDIARoutine>().Single();
+            return experiment;
+        }
+
+        /// <summary>
+        /// An open data provider that keeps each chromatogram request and answers with a small
+        /// peak.
+        /// </summary>
+        private class RecordingDataProvider : IDataProvider, IXicGenerator
+        {
+            public List<DataExtractionSettings> Requests { get; } = new List<DataExtractionSettings>();
+            public string TypeId => "recording";
+            public string Name => TypeId;
+            public bool IsOpen => true;
+            public void Open(string path) { }
+            public void Close() { }
+            public ISpectrumExtractor SpectrumExtractor => null;
+            public ITicGenerator TicGenerator => null;
+            public IXicGenerator XicGenerator => this;
+
+            public IIonChromatogram GetExtractedIonChromatogram(DataExtractionSettings settings)
+            {
+                Requests.Add(settings);
+                return new IonChromatogram(settings.MZRanges[0].Minimum, settings.MZRanges[0].Maximum,
+                    Enumerable.Range(0, 20).Select(i => new XYPoint(16 + 0.1 * i, 1e4 * Math.Exp(-Math.Pow(i - 10, 2) / 8))));
             }
         }
 

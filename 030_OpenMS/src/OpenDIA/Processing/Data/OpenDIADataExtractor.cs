@@ -161,14 +161,15 @@ namespace OpenDIA.Processing.Data {
                 transitionResult.CachedParentXICPeaks = this.GetXICPeaks(transitionResult.CachedParentXIC);
 
                 // Extract the fragment chromatograms.
-                var mzExtractionDelta2 = new MassTolerance {
+                var mzExtractionTolerance2 = new MassTolerance {
                     Value = this._routine.OpenswathWorkflow.MzExtractionWindow,
                     Option = this._routine.OpenswathWorkflow.MzExtractionWindowUnit?.ToLowerInvariant() == "ppm" ? MassToleranceOption.PPM : MassToleranceOption.Th,
-                }.GetDeltaMZ(transitionResult.MZ);
+                };
 
                 foreach (var kvpair in chromatogramsIdMap) {
                     var fragment = kvpair.Value;
                     var mass = fragment.MonoIsotopicMass;
+                    var mzExtractionDelta2 = mzExtractionTolerance2.GetDeltaMZ(mass);
                     // The precursor range covers the whole isolation window: its centre plus or
                     // minus half its width. For example, a window of 400 to 425 gives 412.5 ±
                     // 12.5.
