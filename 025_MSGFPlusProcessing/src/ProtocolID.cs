@@ -14,6 +14,6 @@ namespace MSGFPlus.Processing
         [EnumDisplayName("Phosphorylation")]
         Phosphorylation = 1,
         [EnumDisplayName("ITRAQ Phosopho")]
-        ITRAQPhospho = 2
+        ITRAQPhospho = 3
     }
 }

@@ -112,6 +112,17 @@ namespace SelvaTor.Tests.MSGF
         }
 
         /// <summary>
+        /// The protocol goes to the jar as its own number: 0 automatic, 1 phosphorylation, 3
+        /// iTRAQ phosphorylation.
+        /// </summary>
+        [Fact]
+        public void ToArgsString_SendsTheJarsProtocolNumbers()
+        {
+            Assert.Equal(new[] { "0", "1", "3" }, new[] { ProtocolID.NoProtocol, ProtocolID.Phosphorylation, ProtocolID.ITRAQPhospho }
+                .Select(p => new MSGFPlusParameters { ProtocolID = p }.ToArgsString().Split(new[] { "-protocol " }, StringSplitOptions.None)[1].Split(' ')[0]));
+        }
+
+        /// <summary>
         /// Writes one MS2 spectrum per peptide (charge 2) holding its singly charged b and y ions
         /// and a few unrelated peaks.
         /// </summary>
