@@ -381,14 +381,14 @@ namespace Proteomics.Processing
             ResetProgress(worker);
             SetProgressFinish(proteins.Count);
 
-            IDictionary<Peptide, ConcurrentBag<double>> allPeptides = new ConcurrentDictionary<Peptide, ConcurrentBag<double>>();
-            IDictionary<double, int> rtPeptideHitCount = new ConcurrentDictionary<double, int>();
+            var allPeptides = new ConcurrentDictionary<Peptide, ConcurrentBag<double>>();
+            var rtPeptideHitCount = new ConcurrentDictionary<double, int>();
 
-            // Every MS/MS retention time starts at zero so the ++ in the parallel loop never finds
+            // Every MS/MS retention time starts at zero so the count read for scoring never finds
             // a missing key.
             foreach (var rt in msmsSpectraInfos.Keys)
             {
-                rtPeptideHitCount.Add(rt, 0);
+                rtPeptideHitCount.TryAdd(rt, 0);
             }
 
             Parallel.ForEach(proteins, new ParallelOptions { MaxDegreeOfParallelism = GlobalPerformanceSettings.Default.NumberOfLogicalCoresUsable }, (protein, state) =>
@@ -447,13 +447,11 @@ namespace Proteomics.Processing
                         potentialRTIndexes = potentialRTIndexes.Distinct().ToList();
                         ConcurrentBag<double> rtSet;
 
-                        // This check-then-add on the shared dictionary is not atomic. Two proteins
-                        // that digest to an equal peptide on different threads can both miss it,
-                        // and the second Add will then throw.
+                        // Two proteins that digest to an equal peptide on different threads can
+                        // both miss the lookup; GetOrAdd then hands both the one stored set.
                         if (!allPeptides.TryGetValue(peptide, out rtSet))
                         {
-                            rtSet = new ConcurrentBag<double>();
-                            allPeptides.Add(peptide, rtSet);
+                            rtSet = allPeptides.GetOrAdd(peptide, new ConcurrentBag<double>());
                         }
 
                         // One precursor mass can map to several retention times, so each matching
@@ -471,10 +469,9 @@ namespace Proteomics.Processing
                                     rtSet.Add(rt);
                                     // This counter counts every peptide whose mass and charge fit
                                     // the spectrum at this retention time. It is later passed to
-                                    // EScore and stored as NumConflictingResults. The increment is
-                                    // a read-modify-write through the indexer and is not atomic
-                                    // across threads.
-                                    rtPeptideHitCount[rt]++;
+                                    // EScore and stored as NumConflictingResults. AddOrUpdate makes
+                                    // the increment atomic across threads.
+                                    rtPeptideHitCount.AddOrUpdate(rt, 1, (key, count) => count + 1);
                                 }
                             }
                             else
@@ -483,7 +480,7 @@ namespace Proteomics.Processing
                                 if (msmsSpectraInfos[rt].PrecursorCharge == peptide.Charge)
                                 {
                                     rtSet.Add(rt);
-                                    rtPeptideHitCount[rt]++;
+                                    rtPeptideHitCount.AddOrUpdate(rt, 1, (key, count) => count + 1);
                                 }
                             }
                         }
