@@ -141,7 +141,7 @@ namespace Proteowizard.SelvaTor.DataProvider
                 var maximumRt = settings.RTRanges.Max(range => range.Maximum);
 
                 // Assumes retention time never decreases with scan number; returns the last scan
-                // at or before minimumRt, or scan 1.
+                // before minimumRt, or scan 1.
                 var foundIdx = QuickSearchScanRt(_scanList, minimumRt);
 
                 // Iterate through the spectrum infos. Pull the scan list out
@@ -532,12 +532,7 @@ namespace Proteowizard.SelvaTor.DataProvider
                 int guess = (min + max) / 2;
                 var guessSpec = GetSpectrumInfo(scanList[guess]);
 
-                if (targetRt == guessSpec.StartRT)
-                {
-                    return scanList[guess];
-                }
-
-                if (targetRt < guessSpec.StartRT)
+                if (targetRt <= guessSpec.StartRT)
                 {
                     max = guess - 1;
                 }
@@ -546,8 +541,8 @@ namespace Proteowizard.SelvaTor.DataProvider
                     min = guess + 1;
                 }
             }
-            // Not found: min - 1 is the last scan with RT below the target, clamped to the first
-            // scan. Throws on an empty list.
+            // min - 1 is the last scan with RT below the target, clamped to the first scan, so no
+            // scan at the target RT is passed over. Throws on an empty list.
             return scanList[Math.Max(0, min - 1)];
         }
 

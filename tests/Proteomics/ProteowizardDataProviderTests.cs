@@ -94,6 +94,33 @@ namespace SelvaTor.Tests.Proteomics
         }
 
         /// <summary>
+        /// The first three scans share RT 2 (as ion mobility frames do); an XIC whose RT range starts there sums both MS1
+        /// scans at that RT.
+        /// </summary>
+        [Fact]
+        public void Xic_RangeStartingAtSharedRt_SumsEveryScanAtThatRt()
+        {
+            var path = WriteMzML(NewDirectory());
+            File.WriteAllText(path, File.ReadAllText(path).Replace("value=\"1\" unitCvRef", "value=\"2\" unitCvRef").Replace("value=\"1.5\" unitCvRef", "value=\"2\" unitCvRef"));
+            var sample = new Sample("run.mzML", path, new PwizDataProvider());
+            sample.OpenDataProvider();
+            try
+            {
+                var xic = sample.GetExtractedIonChromatogram(new DataExtractionSettings
+                {
+                    MSLevel = "1",
+                    RTRanges = new List<Range> { new Range(2.0, 3.0) },
+                    MZRanges = new List<Range> { new Range(499.9, 500.1) }
+                });
+                Assert.Equal(new[] { 300.0, 300.0 }, xic.YValues);
+            }
+            finally
+            {
+                sample.CloseDataProvider();
+            }
+        }
+
+        /// <summary>
         /// The msconvert setting points at Debian's msconvert; the mzML converts to mzXML.
         /// </summary>
         [Fact]
