@@ -61,5 +61,35 @@ namespace SelvaTor.Tests.Proteomics
             var rts = precursors[1].Split(',').Skip(1).Take(3).Select(double.Parse).ToList();
             Assert.True(rts[0] <= rts[1] && rts[1] <= rts[2] && rts[0] < rts[2], precursors[1]);
         }
+
+        /// <summary>
+        /// The user leaves one peptide unmarked: the export bins only the identifications marked
+        /// for export, so the unmarked peptide is not among the precursors.
+        /// </summary>
+        [Fact]
+        public void PRMExport_BinsOnlyIdentificationsSelectedForExport()
+        {
+            var experiment = ProteomicsRoutineTests.NewExperiment();
+            var type = new ProteomicsExperimentType();
+            var project = new ProjectBase(Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "p" + ProjectBase.FileExtension));
+            experiment.FASTAFileName = experiment.FullFASTAFilePath;
+            experiment.Project = project;
+            experiment.ExperimentType = type;
+            project.Experiments.Add(experiment);
+            experiment.CreateDirectoryStructure();
+            var worker = new BackgroundWorker { WorkerReportsProgress = true };
+            ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(new EventAggregator()).Execute(worker, experiment);
+            var result = experiment.Results.Single();
+            var unmarked = result.PeptideIdentifications.First(pid => !pid.IsRTReference).Peptide.Sequence;
+            var peptides = result.PeptideIdentifications.Select(pid => new PeptideIdentificationWrapper(null, pid) { SelectedForExport = pid.Peptide.Sequence != unmarked }).ToList();
+            var file = Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "prm.csv");
+            var routine = new ExportRoutine(new ExportParameters { MaxExperiments = 1, BinDepth = 100, BinWidth = 1000 });
+
+            ((IPostProcessingRoutine<ExportData>)routine).Execute(worker, experiment, new ExportData { PeptideResults = peptides, Result = result, FileName = file });
+
+            var precursors = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(file), "prm_1_precursors.csv")).Skip(1).ToList();
+            Assert.NotEmpty(precursors);
+            Assert.All(precursors, line => Assert.NotEqual(unmarked, line.Split(',')[6]));
+        }
     }
 }

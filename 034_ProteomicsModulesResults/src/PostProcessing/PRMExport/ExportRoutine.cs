@@ -94,7 +94,7 @@ namespace Proteomics.Modules.Results.PostProcessing.PRMExport
             // export. Duplicate sequences are removed first so that repeats do not count twice.
             var minCoverage = CalculateDefaultMinCoverage(Data.PeptideResults.Select(p => p.Identification.Peptide)
                 .DistinctBy(p => p.Sequence));
-            var identifications = Data.PeptideResults.Select(pw => pw.Identification).ToList();
+            var identifications = Data.PeptideResults.Where(pw => pw.SelectedForExport).Select(pw => pw.Identification).ToList();
             var references = identifications.Where(p => p.IsRTReference).ToList();
             // Coverage is tracked only for proteins that have at least one peptide selected for
             // export.
