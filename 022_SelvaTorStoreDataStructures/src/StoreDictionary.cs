@@ -119,6 +119,7 @@ namespace SelvaTor.Store.DataStructures
                     {
                         if (enumerator.MoveNext())
                         {
+                            i--;
                             continue;
                         }
                         break;
