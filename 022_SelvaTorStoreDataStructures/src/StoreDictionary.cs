@@ -136,7 +136,7 @@ namespace SelvaTor.Store.DataStructures
 
         public bool Remove(KeyValuePair<K, V> item)
         {
-            return Remove(item.Key);
+            return Contains(item) && Remove(item.Key);
         }
 
         public int Count

@@ -50,6 +50,16 @@ namespace SelvaTor.Tests.Store
         }
 
         [Fact]
+        public void RemoveOfAPairWithAnotherValueKeepsTheEntry()
+        {
+            var map = NewMap("removepair");
+            map.Add(1, "a");
+
+            Assert.False(map.Remove(new KeyValuePair<int, string>(1, "b")));
+            Assert.Equal("a", map[1]);
+        }
+
+        [Fact]
         public void TryRemoveOfAnAbsentKeyWithValueTypedValuesReturnsFalse()
         {
             var map = new StoreDictionary<int, (int, double)>(new PileStore().GetOrCreateTable<int>("tuples"));
