@@ -237,6 +237,27 @@ namespace SelvaTor.Tests.Proteomics
         }
 
         /// <summary>
+        /// Without deuterium the target does not shift, so an overlapping neighbour gives no
+        /// deuteration error to relate to it: the overlap error is zero, not infinite or NaN.
+        /// </summary>
+        [Fact]
+        public void OverlapError_IsZeroWithoutDeuterium()
+        {
+            var calculator = new HXSpectralComplexityCalculator(new EventAggregator());
+            FeatureResult Feature(double mz)
+            {
+                var profile = new global::SelvaTor.Processing.Steps.Algorithms.AveragineIsotopicDistributionPredictor().GetIsotopicDistribution(mz, 2, 0.001);
+                var observed = new global::SelvaTor.Core.Domain.IsotopicProfile(mz, 2, profile.Peaks.Select(p => new global::SelvaTor.Core.Domain.MSPeak(p.MZ, 1e5 * p.Intensity, 0.02, 0, 0)));
+                return new FeatureResult(null, observed, profile);
+            }
+
+            var error = calculator.CalculateDeuterationOverlapErrorForTimePoint(Feature(600.3), new global::HXApp.Core.Domain.Labeling(10, 0),
+                new List<IFeature> { Feature(601.1) }, new AccurateMassSelector());
+
+            Assert.Equal(0, error);
+        }
+
+        /// <summary>
         /// The MS-GF+ routine searches the run against the FASTA and saves protein results.
         /// </summary>
         [Fact]

@@ -174,7 +174,7 @@ namespace Proteomics.Processing.Steps
         /// <summary>
         /// Returns the relative shift in deuterated centroid mass caused by neighbouring features:
         /// (observed shift - target-only shift) / target-only shift. Returns 0 when there are no
-        /// neighbours.
+        /// neighbours or no deuterium.
         /// </summary>
         public double CalculateDeuterationOverlapErrorForTimePoint(IFeature targetFeature, HXLabeling labeling, IList<IFeature> nearbyFeatures, AccurateMassSelector massSelector, bool saveData = false)
         {
@@ -287,9 +287,9 @@ namespace Proteomics.Processing.Steps
             // charge to convert m/z into Da.
             var totalTheoMass = targetFeature.Charge*(observedProfile.AverageMass - targetFeature.TheoreticalIsotopicProfile.AverageMass);
             var newMass = targetFeature.Charge * (theoPeaks.AverageMass - targetFeature.TheoreticalIsotopicProfile.AverageMass);
-            // If the target-only shift is zero (no deuteration, so newMass is 0), this division
-            // yields infinity or NaN rather than throwing.
-            var error2 = (totalTheoMass - newMass)/newMass;
+            // Without deuterium (zero labeling time or percent) the target does not shift, so
+            // newMass is only sampling noise and there is no deuteration for neighbours to skew.
+            var error2 = absDeuteriumRatio > 0 ? (totalTheoMass - newMass)/newMass : 0;
 
             return error2;
         }
