@@ -414,6 +414,25 @@ namespace SelvaTor.Tests.CrossLink
         }
 
         /// <summary>
+        /// A residue pair from an accepted match whose only site is invalid is not valid: the
+        /// site checks hold whatever the match's decision.
+        /// </summary>
+        [Fact]
+        public void AggregateURPs_InvalidSiteOfAnAcceptedMatch_IsNotValid()
+        {
+            var protein = new Protein { Id = 1, Name = "A", Sequence = CrossLinkSearchFixture.Alpha + CrossLinkSearchFixture.Beta };
+            var xl = new CrossLinkPeptide(new Peptide { Protein = protein, Sequence = CrossLinkSearchFixture.Alpha, AminoAcidStart = 1, AminoAcidStop = 12 },
+                new Peptide { Protein = protein, Sequence = CrossLinkSearchFixture.Beta, AminoAcidStart = 13, AminoAcidStop = 23 },
+                CrossLinkSearchFixture.Dss(), CrossLinkSearchFixture.Dss().BoundMasses[0], 3, CrossLinkType.CrossLinked);
+            var rr = new RunResult(null, xl) { Score = 10, DecisionStatus = RunResultDecisionStatus.Accepted };
+            rr.CrossLinkSites.Add(new CrossLinkSite(xl, 9, 8) { IsValid = false, SiteScore = 1 });
+
+            var urps = new FinalAggregator(null, null).AggregateURPs(new List<RunResultGroup> { new RunResultGroup(new[] { rr }) }, 0);
+
+            Assert.False(Assert.Single(urps).IsValid);
+        }
+
+        /// <summary>
         /// The Gaussian smoother as created, with Sigma 0, leaves the trace as it is instead of
         /// turning it into NaN.
         /// </summary>

@@ -511,8 +511,8 @@ namespace CrossLink.Processing.Utility
                         FirstSiteProtein = t.RunResultGroup.RepresentativeRunResult.LinkedPeptide.AlphaPeptide.Protein, 
                         SecondSiteAbsolute = t.Site.Site.SecondSiteAbsolute,
                         SecondSiteProtein = t.RunResultGroup.RepresentativeRunResult.LinkedPeptide.BetaPeptide.Protein,
-                        IsValid = t.RunResultGroup.RepresentativeRunResult.DecisionStatus == RunResultDecisionStatus.Accepted ||
-                                  t.RunResultGroup.RunResults.Any(s => s.DecisionStatus == RunResultDecisionStatus.Accepted) &&
+                        IsValid = (t.RunResultGroup.RepresentativeRunResult.DecisionStatus == RunResultDecisionStatus.Accepted ||
+                                  t.RunResultGroup.RunResults.Any(s => s.DecisionStatus == RunResultDecisionStatus.Accepted)) &&
                                   t.Site.IsValid && t.Site.Site.IsValid
                     };
                     var list = urpGroups.GetOrAdd(urp, _ => new List<(SiteMatch Site, RunResultGroup RunResultGroup)>());
