@@ -15,6 +15,7 @@ using CrossLink.Modules.Results.Views;
 using CrossLink.Processing;
 using CrossLink.Processing.Steps;
 using CrossLink.Processing.Steps.CrossLinkPeptideSearch;
+using CrossLink.Processing.Steps.CrossLinkedPeptideGenerators;
 using CrossLink.Processing.Utility;
 using Microsoft.Practices.Prism.MefExtensions;
 using Microsoft.Practices.Prism.Modularity;
@@ -414,16 +415,39 @@ namespace SelvaTor.Tests.CrossLink
         }
 
         /// <summary>
+        /// The cross-linked pair of the fixture, both peptides in one protein.
+        /// </summary>
+        private static CrossLinkPeptide Pair()
+        {
+            var protein = new Protein { Id = 1, Name = "A", Sequence = CrossLinkSearchFixture.Alpha + CrossLinkSearchFixture.Beta };
+            return new CrossLinkPeptide(new Peptide { Protein = protein, Sequence = CrossLinkSearchFixture.Alpha, AminoAcidStart = 1, AminoAcidStop = 12 },
+                new Peptide { Protein = protein, Sequence = CrossLinkSearchFixture.Beta, AminoAcidStart = 13, AminoAcidStop = 23 },
+                CrossLinkSearchFixture.Dss(), CrossLinkSearchFixture.Dss().BoundMasses[0], 3, CrossLinkType.CrossLinked);
+        }
+
+        /// <summary>
+        /// A candidate whose precursor is in no MS1 scan near its retention time fails the
+        /// single-thread validation and is not returned.
+        /// </summary>
+        [Fact]
+        public void ValidateCandidatePrecursorsSingleThread_DropsACandidateWithoutPrecursor()
+        {
+            var rr = new RunResult(null, Pair()) { RT = 50, StartRT = 50, EndRT = 50.2, FragmentRetentionTimes = new List<double> { 50 }, DecisionStatus = RunResultDecisionStatus.Accepted };
+
+            var validated = new RTIterativePairing((IServiceLocator)null).ValidateCandidatePrecursorsSingleThread(null, new List<RunResult> { rr },
+                new List<double> { 10.0, 10.05, 10.1 }, new ElutionTimeSelector(), null, null, null, null);
+
+            Assert.Empty(validated);
+        }
+
+        /// <summary>
         /// A residue pair from an accepted match whose only site is invalid is not valid: the
         /// site checks hold whatever the match's decision.
         /// </summary>
         [Fact]
         public void AggregateURPs_InvalidSiteOfAnAcceptedMatch_IsNotValid()
         {
-            var protein = new Protein { Id = 1, Name = "A", Sequence = CrossLinkSearchFixture.Alpha + CrossLinkSearchFixture.Beta };
-            var xl = new CrossLinkPeptide(new Peptide { Protein = protein, Sequence = CrossLinkSearchFixture.Alpha, AminoAcidStart = 1, AminoAcidStop = 12 },
-                new Peptide { Protein = protein, Sequence = CrossLinkSearchFixture.Beta, AminoAcidStart = 13, AminoAcidStop = 23 },
-                CrossLinkSearchFixture.Dss(), CrossLinkSearchFixture.Dss().BoundMasses[0], 3, CrossLinkType.CrossLinked);
+            var xl = Pair();
             var rr = new RunResult(null, xl) { Score = 10, DecisionStatus = RunResultDecisionStatus.Accepted };
             rr.CrossLinkSites.Add(new CrossLinkSite(xl, 9, 8) { IsValid = false, SiteScore = 1 });
 

@@ -1381,8 +1381,8 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 
             foreach (var (rt, rrGroup) in RTGrouper(rrs, rtMatchTolerance))
             {
-                ValidatePrecursorGroup(run, msRTs, elutionTimeSelector, ms1Selector, msSmoother, msExtractor, msPeakDetector, rrGroup);
-                foreach (var rr in rrGroup.Where(rr => rr.DecisionStatus == RunResultDecisionStatus.Accepted))
+                var passed = ValidatePrecursorGroup(run, msRTs, elutionTimeSelector, ms1Selector, msSmoother, msExtractor, msPeakDetector, rrGroup);
+                foreach (var rr in rrGroup.Where(rr => passed[rr] && rr.DecisionStatus == RunResultDecisionStatus.Accepted))
                 {
                     yield return rr;
                 }
