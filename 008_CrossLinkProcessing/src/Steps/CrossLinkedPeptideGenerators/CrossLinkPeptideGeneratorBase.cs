@@ -1730,7 +1730,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     var massSpecDynamic = tools.Extractor.Execute(run.Source, startRT, endRT, zppGroup.Key); //Note -- I'm not sure if we're applying our negative range properly for profile mode searches or if we're even able to -- there is no isolation window here, so there's really not much point in doing otherwise
                     if (!massSpecDynamic.YValues.Any()) //Empty capture
                     {
-                        foreach (var rr in zppGroup)
+                        foreach (var rr in left)
                         {
                             ret[rr] = false;
                         }
