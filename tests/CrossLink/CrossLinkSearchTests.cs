@@ -441,6 +441,21 @@ namespace SelvaTor.Tests.CrossLink
         }
 
         /// <summary>
+        /// Two close RTs of a candidate whose run has closed before the next RT both move to the
+        /// mergeable candidates; the last is not lost.
+        /// </summary>
+        [Fact]
+        public void ExtractMergeableCandidates_MovesEveryRTOfAClosedRun()
+        {
+            var xl = Pair();
+            var map = new ConcurrentDictionary<CrossLinkPeptide, List<double>> { [xl] = new List<double> { 10.0, 10.1 } };
+
+            var mergeable = new RTIterativeMassGroupedPairing((IServiceLocator)null).ExtractMergeableCandidates(map, new ElutionTimeSelector(), 20);
+
+            Assert.Equal(new[] { 10.0, 10.1 }, mergeable[xl]);
+        }
+
+        /// <summary>
         /// A residue pair from an accepted match whose only site is invalid is not valid: the
         /// site checks hold whatever the match's decision.
         /// </summary>

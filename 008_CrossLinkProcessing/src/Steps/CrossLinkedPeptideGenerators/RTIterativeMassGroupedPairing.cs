@@ -461,10 +461,10 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                 candidateList.Sort();
                 bool keepAll = false;
                 int firstValidIndex = 0;
-                // Starting at 1 means index 0 is never a split point. A run ends at i when the
-                // next RT, or nextRT after the last one, is more than half an elution width later.
-                // The moved range is [firstValidIndex, i), so the element at i itself is not
-                // copied into mergeable.
+                // Starting at 1 means index 0 is never a split point, so the first two RTs always
+                // move together. A run ends at i when the next RT, or nextRT after the last one,
+                // is more than half an elution width later. The moved range is
+                // [firstValidIndex, i], so the element at i closes the run.
                 for (int i = 1; i < candidateList.Count; i++)
                 {
                     var _rt = i + 1 == candidateList.Count ? nextRT : candidateList[i + 1];
@@ -476,7 +476,7 @@ The minimum relative (%) intensity for checking precursor peaks (MS1).
                         keepAll = true;
 
                         var keepList = mergeable.GetOrAdd(xl, new List<double>());
-                        keepList.AddRange(candidateList.GetRange(firstValidIndex, i - firstValidIndex));
+                        keepList.AddRange(candidateList.GetRange(firstValidIndex, i + 1 - firstValidIndex));
                         firstValidIndex = i + 1;
                     }
                 }
