@@ -364,6 +364,29 @@ namespace SelvaTor.Tests.CrossLink
             public override double MonoIsotopicMass => Key;
         }
 
+        private class IonFragment : KeyedFragment
+        {
+            public FragmentIon Alpha, Beta;
+            public override FragmentIon AlphaFragment => Alpha;
+            public override FragmentIon BetaFragment => Beta;
+        }
+
+        /// <summary>
+        /// With charges told apart, as site scoring counts, an alpha and a beta fragment give one
+        /// possible fragment for each peptide and two in all.
+        /// </summary>
+        [Fact]
+        public void ExpectedCounts_WithCharges_CountsEachPeptideOwnFragments()
+        {
+            var frags = new List<CrossLinkFragment>
+            {
+                new IonFragment { Key = 100, Alpha = new FragmentIon { Type = IonType.Y } },
+                new IonFragment { Key = 200, Beta = new FragmentIon { Type = IonType.B } }
+            };
+
+            Assert.Equal((2, 1, 1), new DefaultProcessor((IEventAggregator)null).ExpectedCounts(frags, true, true));
+        }
+
         /// <summary>
         /// The set-difference distance is the share of unexpected observed fragments in the
         /// expected count: one of four gives 0.25.

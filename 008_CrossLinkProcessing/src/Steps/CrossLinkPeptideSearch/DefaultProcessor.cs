@@ -1398,11 +1398,11 @@ The minimum number of fragments required to be considered for acceptance. All ma
             var j = 0;
             if(chargeDifferentation)
             {
-                // When charges are told apart, all three counts use the same unfiltered set, so
-                // alpha and beta equal the total.
+                // When charges are told apart, the key adds the charge; alpha and beta take the
+                // same fragments as below.
                 m = frags.DistinctBy(f => (int)Math.Round(f.MonoIsotopicMass, 4) * 100000 + f.Charge).Count();
-                i = frags.DistinctBy(f => (int)Math.Round(f.MonoIsotopicMass, 4) * 100000 + f.Charge).Count();
-                j = separateBeta ? frags.DistinctBy(f => (int)Math.Round(f.MonoIsotopicMass, 4) * 100000 + f.Charge).Count() : i;
+                i = frags.Where(f => f.AlphaFragment != null && (!f.AlphaFragment.IsParentIon || f.IsCleavedLink)).DistinctBy(f => (int)Math.Round(f.MonoIsotopicMass, 4) * 100000 + f.Charge).Count();
+                j = separateBeta ? frags.Where(f => f.BetaFragment != null && (!f.BetaFragment.IsParentIon || f.IsCleavedLink)).DistinctBy(f => (int)Math.Round(f.MonoIsotopicMass, 4) * 100000 + f.Charge).Count() : i;
             } else
             {
                 // This key drops charge and scales a mass already truncated to an integer by
