@@ -479,6 +479,19 @@ namespace SelvaTor.Tests.CrossLink
         }
 
         /// <summary>
+        /// The last elution group of a peptide ends at its last RT, as the groups before it do.
+        /// </summary>
+        [Fact]
+        public void ElutionGroupTransform_EndsTheLastGroupAtItsLastRT()
+        {
+            var csm = new ConcurrentDictionary<CrossLinkPeptide, List<double>> { [Pair()] = new List<double> { 10.0, 10.1 } };
+
+            var groups = new RTIterativePairing((IServiceLocator)null).ElutionGroupTransform(csm, _run.Experiment.Runs.First(), new ElutionTimeSelector { ElutionWidth = 0.6 });
+
+            Assert.Equal(10.1, Assert.Single(groups).EndRT);
+        }
+
+        /// <summary>
         /// A residue pair from an accepted match whose only site is invalid is not valid: the
         /// site checks hold whatever the match's decision.
         /// </summary>

@@ -908,8 +908,8 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     }
                     else
                     {
-                        // The group ends at its last member RT. The final group added after the
-                        // loop never has EndRT set.
+                        // The group ends at its last member RT, as does the final group added
+                        // after the loop.
                         rr.EndRT = rr.FragmentRetentionTimes.Last();
                         lock (rrs) rrs.Add(rr);
 
@@ -923,6 +923,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                     }
                 }
 
+                rr.EndRT = rr.FragmentRetentionTimes.Last();
                 lock (rrs) rrs.Add(rr);
             }
             );
