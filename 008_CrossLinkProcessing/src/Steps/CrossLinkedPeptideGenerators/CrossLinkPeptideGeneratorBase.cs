@@ -106,7 +106,11 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             MaxCharge = cpg.MaxCharge;
             TopN = cpg.TopN;
             NegativeIsotopesToCheck = cpg.NegativeIsotopesToCheck;
+            MaxRealIsotopes = cpg.MaxRealIsotopes;
             RawIntensityThreshold = cpg.RawIntensityThreshold;
+            IsolationWindowLower = cpg.IsolationWindowLower;
+            IsolationWindowUpper = cpg.IsolationWindowUpper;
+            InSourceFragmentation = cpg.InSourceFragmentation;
 
             // MS levels
             PrecursorMSLevel = cpg.PrecursorMSLevel;
