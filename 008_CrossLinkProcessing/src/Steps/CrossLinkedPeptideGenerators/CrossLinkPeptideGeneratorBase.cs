@@ -1290,8 +1290,10 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             if (res == null)
             {
                 // When no envelope fits, the result is judged by the weaker highest-peak check. A
-                // result that passes this way is neither added to accepted nor indexed.
-                return WeaklyValidateHighestPeaks(rr, PrecursorTools, massSpecIndex).valid;
+                // result that passes this way is added to accepted but not indexed.
+                var weak = WeaklyValidateHighestPeaks(rr, PrecursorTools, massSpecIndex).valid;
+                if (weak) lock (accepted) accepted.Add(rr);
+                return weak;
             }
 
             // The accepted profile is indexed at the precursor scan's RT, not the fragment RT,
