@@ -2041,7 +2041,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
         public bool FindBestMS2PrecursorFeature(PrecursorDataTools tools, RunResult rr, double mass, bool cacheData, IList<double> msRts, IList<double> ms2RTs, bool requireMIP = true)
         {
             var weakHolder = new List<(double, List<MSPeak>)>();
-            var normalHolder = new List<(double score, double fragmentRt, IMassSpectrum spec, IsotopicProfile profile, IsotopicFeatureScores scores)>();
+            var normalHolder = new List<(double score, double fragmentRt, IMassSpectrum spec, IsotopicProfile profile, IsotopicFeatureScores scores, IsotopicProfile theoretic, bool badMIP, double monoPPM, double highestPPM)>();
             
             foreach (double queryRt in ms2RTs)
             {
@@ -2067,7 +2067,8 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
                 // from normalHolder after the loop.
                 if(FitPrecursor(rr, tools, massSpecIndex))
                 {
-                    normalHolder.Add((rr.PrecursorScore, queryRt, massSpec, rr.ParentIsotopicProfile, rr.PrecursorValidationScores));
+                    normalHolder.Add((rr.PrecursorScore, queryRt, massSpec, rr.ParentIsotopicProfile, rr.PrecursorValidationScores,
+                        rr.LinkedPeptide.TheoreticalIsotopicProfile, rr.PossiblyBadMIP, rr.MonoisotopicPeakObservedPPM, rr.HighestPeakObservedPPM));
                     weakHolder.Add((queryRt, rr.ParentIsotopicProfile.Peaks.ToList()));
                 }
                 else if (!requireMIP)
@@ -2105,6 +2106,10 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             rr.PrecursorScore = best.score;
             rr.ParentIsotopicProfile = best.profile;
             rr.PrecursorValidationScores = best.scores;
+            rr.LinkedPeptide.TheoreticalIsotopicProfile = best.theoretic;
+            rr.PossiblyBadMIP = best.badMIP;
+            rr.MonoisotopicPeakObservedPPM = best.monoPPM;
+            rr.HighestPeakObservedPPM = best.highestPPM;
             
             rr.PrecursorPeakObservedPPM = CrossLinkPeptideSearch.DefaultProcessor.PrecursorPPM(rr, rr.Run.Source.GetSpectrumInfo(best.fragmentRt));
             if (cacheData)
