@@ -27,7 +27,7 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
 {
     public class OpenModificationGenerator : CompletePairingGenerator
     {
-        string _massPairLimiter;
+        string _massPairLimiter = MassPairLimiters.SameElution;
         [Browsable(false)]
         public IOpenModSearchStorageFactory OpenStorageFactory { get; set; } = OpenModReductionStorageFactoryTypes.Factories["Default"];
 
