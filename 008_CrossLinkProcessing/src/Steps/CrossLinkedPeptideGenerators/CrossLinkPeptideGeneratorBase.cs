@@ -1310,7 +1310,9 @@ namespace CrossLink.Processing.Steps.CrossLinkedPeptideGenerators
             // The tolerance is one elution width in RT, the one-sided MS1 tolerance in m/z, and
             // exactly 1 in charge.
             double[] tolerance = [ElutionTimeSelector.ElutionWidth, MSTools.MassSelector.GetMZToleranceForMassOneSide(rr.MonoIsotopicMass), 1.0];
-            if (accepted.Contains(rr))
+            bool known;
+            lock (accepted) known = accepted.Contains(rr);
+            if (known)
             {
                 //Redundancy check; early abort
                 return (true, position, tolerance);
