@@ -1132,7 +1132,7 @@ namespace CrossLink.Processing.Utility
 						|| next.LinkedPeptide.AlphaPeptide.Sequence.Contains(rr.LinkedPeptide.AlphaPeptide.Sequence))
 					{
 						rr.ComplementaryRunResults.Add(next);
-						next.ComplementaryRunResults.Add(rr);
+						lock (next.ComplementaryRunResults) next.ComplementaryRunResults.Add(rr);
 					}
 
 					// A beta sequence is tested only one way round for containment: the
@@ -1143,7 +1143,7 @@ namespace CrossLink.Processing.Utility
 							|| next.LinkedPeptide.BetaPeptide.Sequence.Contains(rr.LinkedPeptide.AlphaPeptide.Sequence))
 						{
 							rr.ComplementaryRunResults.Add(next);
-							next.ComplementaryRunResults.Add(rr);
+							lock (next.ComplementaryRunResults) next.ComplementaryRunResults.Add(rr);
 						}
 					}
 				}
