@@ -492,6 +492,23 @@ namespace SelvaTor.Tests.CrossLink
         }
 
         /// <summary>
+        /// Integrated per run group, the peptide pairs carry the run group's name as their run
+        /// group.
+        /// </summary>
+        [Fact]
+        public void AggregateSpectrumMatches_ByRunGroup_LabelsTheRunGroup()
+        {
+            _run.Result.Save();
+            var opened = Result.Open(_run.Experiment, _run.Result.Location);
+
+            var agg = new HierarchicalIntegrator(new CrimpFDR { FalseDiscoveryRate = 0.05 })
+                .AggregateSpectrumMatches(new BackgroundWorker { WorkerReportsProgress = true }, opened.RunResults, IntegrationTarget.Run_Group);
+
+            Assert.NotEmpty(agg.PeptidePairs);
+            Assert.All(agg.PeptidePairs, upp => Assert.Equal("G1", upp.RunGroup));
+        }
+
+        /// <summary>
         /// A residue pair from an accepted match whose only site is invalid is not valid: the
         /// site checks hold whatever the match's decision.
         /// </summary>

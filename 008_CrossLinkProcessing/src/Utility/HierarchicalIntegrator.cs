@@ -223,7 +223,8 @@ namespace CrossLink.Processing.Utility
                     groups = startingSet.ParallelGroupByToDictionary(x => x.Run.ProteinState.Name + "_" + x.Run.RunGroup.Name);
                     break;
                 case IntegrationTarget.Run_Group:
-                    groups = startingSet.ParallelGroupByToDictionary(x => x.Run.RunGroup.Name);
+                    // An empty state part ahead of the '_' puts the name in the run group.
+                    groups = startingSet.ParallelGroupByToDictionary(x => "_" + x.Run.RunGroup.Name);
                     break;
                 case IntegrationTarget.State_Group:
                     groups = startingSet.ParallelGroupByToDictionary(x => x.Run.ProteinState.Name);
@@ -250,8 +251,7 @@ namespace CrossLink.Processing.Utility
                 FinalAggregator grpAgg = new FinalAggregator(bw, fdr);
                 string[] splits = grp.Key.Split('_');
                 string stateGroup = splits[0];
-                // For Experiment and Protein targets the single key part lands in stateGroup even
-                // though it may be a run group name.
+                // For the State_Group and Dataset targets the single key part lands in stateGroup.
                 string runGroup = splits.Length > 1 ? splits[1] : "_";
 
                 // Matches are first integrated per source, then concatenated into one group
