@@ -19,6 +19,22 @@ namespace SelvaTor.Tests.Proteomics
     public class PRMExportTests
     {
         /// <summary>
+        /// An experiment in a new project, with the library routine's result.
+        /// </summary>
+        private static Experiment NewLibraryExperiment(ProteomicsExperimentType type, BackgroundWorker worker)
+        {
+            var experiment = ProteomicsRoutineTests.NewExperiment();
+            var project = new ProjectBase(Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "p" + ProjectBase.FileExtension));
+            experiment.FASTAFileName = experiment.FullFASTAFilePath;
+            experiment.Project = project;
+            experiment.ExperimentType = type;
+            project.Experiments.Add(experiment);
+            experiment.CreateDirectoryStructure();
+            ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(new EventAggregator()).Execute(worker, experiment);
+            return experiment;
+        }
+
+        /// <summary>
         /// The post-processing dialog offers the export for a reopened experiment with a library
         /// result. One precursor per bin cannot cover the proteins, so the export adds experiments
         /// until they reach the coverage their identifications allow; each experiment writes its
@@ -27,16 +43,9 @@ namespace SelvaTor.Tests.Proteomics
         [Fact]
         public void PRMExport_WritesFilesPerExperimentUntilProteinsAreCovered()
         {
-            var experiment = ProteomicsRoutineTests.NewExperiment();
             var type = new ProteomicsExperimentType();
-            var project = new ProjectBase(Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "p" + ProjectBase.FileExtension));
-            experiment.FASTAFileName = experiment.FullFASTAFilePath;
-            experiment.Project = project;
-            experiment.ExperimentType = type;
-            project.Experiments.Add(experiment);
-            experiment.CreateDirectoryStructure();
             var worker = new BackgroundWorker { WorkerReportsProgress = true };
-            ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(new EventAggregator()).Execute(worker, experiment);
+            var project = NewLibraryExperiment(type, worker).Project;
             project.Save();
             var reopened = ProjectBase.Open(project.Location, new[] { type }).Experiments.Single();
             var result = ((Experiment)reopened).Results.Single();
@@ -69,16 +78,8 @@ namespace SelvaTor.Tests.Proteomics
         [Fact]
         public void PRMExport_BinsOnlyIdentificationsSelectedForExport()
         {
-            var experiment = ProteomicsRoutineTests.NewExperiment();
-            var type = new ProteomicsExperimentType();
-            var project = new ProjectBase(Path.Combine(ProteowizardDataProviderTests.NewDirectory(), "p" + ProjectBase.FileExtension));
-            experiment.FASTAFileName = experiment.FullFASTAFilePath;
-            experiment.Project = project;
-            experiment.ExperimentType = type;
-            project.Experiments.Add(experiment);
-            experiment.CreateDirectoryStructure();
             var worker = new BackgroundWorker { WorkerReportsProgress = true };
-            ProteomicsRoutineTests.NewRoutine<TransitionGroupIdentificationRoutine>(new EventAggregator()).Execute(worker, experiment);
+            var experiment = NewLibraryExperiment(new ProteomicsExperimentType(), worker);
             var result = experiment.Results.Single();
             var unmarked = result.PeptideIdentifications.First(pid => !pid.IsRTReference).Peptide.Sequence;
             var peptides = result.PeptideIdentifications.Select(pid => new PeptideIdentificationWrapper(null, pid) { SelectedForExport = pid.Peptide.Sequence != unmarked }).ToList();
